@@ -1,0 +1,14 @@
+using Unity.Jobs;
+using Unity.Collections;
+using ValdeDor.Common.Architecture.Components;
+using UnityEngine;
+
+namespace ValdeDor.Common.Architecture.Systems
+{
+    public class RotationSystem
+    {
+        public RotationSystem()
+        {
+        }
+    }
+}

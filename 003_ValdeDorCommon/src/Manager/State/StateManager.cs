@@ -1,0 +1,124 @@
+using ValdeDor.Common.Assets.Types.Utilities;
+using ValdeDor.Common.Manager.Event;
+using ValdeDor.Common.Manager.Login;
+using ValdeDor.Common.Utilities;
+
+namespace ValdeDor.Common.Manager.State
+{
+    /// <summary>
+    /// Relays AssetCache and StateData property changes into EventManager events so listeners need
+    /// no direct reference to the cache.
+    /// </summary>
+    public class StateManager : Singleton<StateManager>
+    {
+        bool _assetCacheEventHandlersInitialized;
+
+        /// <summary>
+        /// The cache handlers are attached on first access to Assets, not in the constructor, so
+        /// events are relayed only after something has read this property.
+        /// </summary>
+        public AssetCache Assets
+        {
+            get
+            {
+                EnsureAssetCacheEventHandlers();
+                return Singleton<AssetCache>.Instance;
+            }
+        }
+        public StateData Data => Singleton<StateData>.Instance;
+        public UserData User => Singleton<UserData>.Instance;
+
+        private StateManager()
+        {
+            Singleton<StateData>.Instance.PropertyChanged += (sender, args) =>
+            {
+                switch (args.PropertyName)
+                {
+                    case "CurrentState":
+                        EventManager.TriggerEvent(CommonEventCatalog.OnCurrentStateChange, Singleton<StateData>.Instance.CurrentState);
+                        break;
+                    default:
+                        break;
+                }
+            };
+        }
+
+        void EnsureAssetCacheEventHandlers()
+        {
+            if (_assetCacheEventHandlersInitialized)
+            {
+                return;
+            }
+
+            AssetCache assetCache = Singleton<AssetCache>.Instance;
+            // The flag is set before subscribing, so a re-entrant read of Assets during setup
+            // cannot attach the handlers twice.
+            _assetCacheEventHandlersInitialized = true;
+
+            assetCache.PropertyChanged += (sender, args) =>
+            {
+                switch (args.PropertyName)
+                {
+                    case "LoadedBook":
+                        EventManager.TriggerEvent(CommonEventCatalog.OnBookLoadedChange, assetCache.LoadedBook);
+                        // Subscribes to the collection current at this moment. Each LoadedBook
+                        // change adds another handler, and earlier ones stay attached, so the
+                        // event can fire more than once per change.
+                        assetCache.LoadedChapters.CollectionChanged += (_, _) => EventManager.TriggerEvent(CommonEventCatalog.OnChaptersLoadedChange, assetCache.LoadedChapters);
+                        break;
+                    case "LoadedChapters":
+                        EventManager.TriggerEvent(CommonEventCatalog.OnChaptersLoadedChange, assetCache.LoadedChapters);
+                        break;
+                    case "Map":
+                        EventManager.TriggerEvent(CommonEventCatalog.OnMapChange, assetCache.Map);
+                        break;
+                    case "LoadedSparks":
+                        EventManager.TriggerEvent(CommonEventCatalog.OnSparksLoadedChange, assetCache.LoadedSparks);
+                        break;
+                    case "SelectedBook":
+                        EventManager.TriggerEvent(CommonEventCatalog.OnBookSelectedChange, assetCache.SelectedBook);
+                        break;
+                    case "LoadedPlayer":
+                        EventManager.TriggerEvent(CommonEventCatalog.OnPlayerLoadedChange, assetCache.LoadedPlayer);
+                        break;
+                    case "SelectedPlayer":
+                        EventManager.TriggerEvent(CommonEventCatalog.OnPlayerSelectedChange, assetCache.SelectedPlayer);
+                        break;
+                    case "SelectedSparks":
+                        EventManager.TriggerEvent(CommonEventCatalog.OnSparksSelectedChange, assetCache.SelectedSparks);
+                        break;
+                    default:
+                        break;
+                }
+            };
+
+            assetCache.OnSelectedChapterChangeDone += (sender, chapter) =>
+            {
+                EventManager.TriggerEvent(CommonEventCatalog.OnChapterSelectedChangeDone, chapter);
+                // Adds a LoadedSparks handler on every chapter change without removing older ones,
+                // so each change adds one more trigger for the same event.
+                assetCache.LoadedSparks.CollectionChanged += (a, args) => EventManager.TriggerEvent(CommonEventCatalog.OnSparksLoadedChange, assetCache.LoadedSparks);
+            };
+
+            assetCache.OnSelectedChapterChangeStart += (sender, chapter) =>
+            {
+                EventManager.TriggerEvent(CommonEventCatalog.OnChapterSelectedChangeStart, chapter);
+            };
+
+            assetCache.LoadedChapters.CollectionChanged += (sender, args) =>
+            {
+                EventManager.TriggerEvent(CommonEventCatalog.OnChaptersLoadedChange, assetCache.LoadedChapters);
+            };
+
+            assetCache.LoadedSparks.CollectionChanged += (sender, args) =>
+            {
+                EventManager.TriggerEvent(CommonEventCatalog.OnSparksLoadedChange, assetCache.LoadedSparks);
+            };
+
+            assetCache.SelectedSparks.CollectionChanged += (sender, args) =>
+            {
+                EventManager.TriggerEvent(CommonEventCatalog.OnSparksSelectedChange, assetCache.SelectedSparks);
+            };
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Modalities.Content.HudEditor
+{
+    public enum PanelMode
+    {
+        Move,
+        Scale,
+        Rotate
+    }
+}

@@ -1,0 +1,18 @@
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.Video;
+using UnityEngine.EventSystems;
+
+/// <summary>
+/// Seeks the video back ten seconds per click.
+/// </summary>
+[RequireComponent(typeof(Image))]
+public class ControlsBack : MonoBehaviour, IPointerClickHandler
+{
+    [SerializeField] private VideoPlayer _videoPlayer;
+
+    public void OnPointerClick(PointerEventData eventData)
+    {
+        _videoPlayer.time -= 10;
+    }
+}

@@ -1,0 +1,10 @@
+namespace ValdeDor.Builder.Modals
+{
+    public enum UnsavedBookAction
+    {
+        Quit,
+        StartNewBook,
+        OpenAnotherBook,
+        ReturnHome,
+    }
+}
