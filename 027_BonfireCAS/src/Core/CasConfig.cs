@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 
 namespace Bonfire.CAS.Core;
 
@@ -8,6 +9,12 @@ internal static class CasConfig
     /// The environment variable name equals the constant's own name.
     /// </summary>
     internal const string CAS_STORE_SOFT_CAP_BYTES = nameof(CAS_STORE_SOFT_CAP_BYTES);
+
+    /// <summary>
+    /// Replaces the machine store root when set, for runs and tests that cannot write to the
+    /// platform default. The environment variable name equals the constant's own name.
+    /// </summary>
+    internal const string CAS_STORE_ROOT = nameof(CAS_STORE_ROOT);
 
     private static bool _initialized;
     
@@ -46,5 +53,16 @@ internal static class CasConfig
         _initialized = true;
         
         return _storeSoftCapBytes;
+    }
+
+    /// <summary>
+    /// A blank value gives null, so the platform default is used; a relative path is made absolute
+    /// against the current directory.
+    /// </summary>
+    internal static string GetStoreRoot()
+    {
+        var rawValue = Environment.GetEnvironmentVariable(CAS_STORE_ROOT);
+
+        return string.IsNullOrWhiteSpace(rawValue) ? null : Path.GetFullPath(rawValue);
     }
 }

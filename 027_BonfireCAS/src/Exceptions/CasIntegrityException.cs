@@ -37,11 +37,16 @@ public sealed class CasIntegrityException : Exception
     {
         Uri = uri;
     }
+
+    public CasIntegrityException(CasUri uri, CasIntegrityErrorCode errorCode) : base($"CAS integrity verification failed for '{uri}': {errorCode}.")
+    {
+        Uri = uri;
+        ErrorCode = errorCode;
+    }
     
     public CasUri? Uri { get; }
     /// <summary>
-    /// Only a private setter exists and no constructor sets it, so the code always reads as
-    /// Unknown.
+    /// Set by the constructor that takes an error code; the other constructors leave it Unknown.
     /// </summary>
     public CasIntegrityErrorCode ErrorCode { get; private set; }
 }

@@ -59,10 +59,12 @@ public class CasIndexRebuilder : ICasIndexRebuilder
                         if (string.IsNullOrWhiteSpace(fileName))
                             continue;
 
-                        // Stripping the extension makes "hash.tmp" index as "hash", so an
-                        // unfinished write is recorded under the final blob's key with the temp
-                        // file's size.
-                        var hash = Path.GetFileNameWithoutExtension(fileName); // Normalize to raw hash hex (no .tmp, etc).
+                        // A blob is named by its bare hash, so "hash.tmp" (an unfinished write)
+                        // and any other name with an extension is skipped, not indexed as "hash".
+                        if (Path.HasExtension(fileName))
+                            continue;
+
+                        var hash = fileName;
                         // Names shorter than two characters are skipped, matching the
                         // two-character prefix layout.
                         if (string.IsNullOrWhiteSpace(hash) || hash.Length < 2)

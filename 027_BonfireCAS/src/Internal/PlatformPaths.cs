@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using Bonfire.CAS.Core;
 
 namespace Bonfire.CAS.Internal
 {
@@ -12,6 +13,11 @@ namespace Bonfire.CAS.Internal
         // Return the root path for the machine store
         public static string GetMachineStoreRoot(string product = PRODUCT, string store = STORE)
         {
+            // CAS_STORE_ROOT, when set, takes the place of the platform default on every platform.
+            var configuredRoot = CasConfig.GetStoreRoot();
+            if (configuredRoot != null)
+                return configuredRoot;
+
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
                 // On Windows the store is shared by every user under the common application data

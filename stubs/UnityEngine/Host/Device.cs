@@ -1,0 +1,73 @@
+// Stand-in for the screen, mouse and keyboard of the machine the player runs on (no display here):
+// between frames it reads typed commands, one a line, and writes what the screen would show.
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine.Host
+{
+    public static class Device
+    {
+        /// <summary>Reads commands until quit or the end of input, which quits as the window's close does.</summary>
+        public static void Run(TextReader input, TextWriter output)
+        {
+            string line;
+            while (!Player.HasQuit && (line = input.ReadLine()) != null)
+            {
+                if (line.Trim().Length == 0)
+                    continue;
+                output.Write(Execute(line));
+                output.Flush();
+            }
+
+            if (!Player.HasQuit)
+                Player.Quit();
+        }
+
+        /// <summary>Runs one command and returns what it prints.</summary>
+        public static string Execute(string line)
+        {
+            string[] parts = line.Trim().Split(' ', 2);
+            string arg = parts.Length > 1 ? parts[1].Trim() : "";
+            switch (parts[0])
+            {
+                case "frames":
+                    Player.Frames(int.TryParse(arg, out int n) ? n : 1);
+                    return "";
+                case "screen":
+                    return Screen();
+                case "quit":
+                    Player.Quit();
+                    return Player.HasQuit ? "" : "quit refused\n";
+                default:
+                    return $"unknown command: {parts[0]}\n";
+            }
+        }
+
+        /// <summary>Each active object's path, with what its components show.</summary>
+        public static string Screen()
+        {
+            var sb = new StringBuilder();
+            foreach (GameObject root in SceneManager.AllRoots())
+                Describe(root, root.name, sb);
+            return sb.ToString();
+        }
+
+        static void Describe(GameObject go, string path, StringBuilder sb)
+        {
+            if (!go.activeInHierarchy)
+                return;
+            string shown = string.Join(" ", go.GetComponentsList().Select(c => c.DeviceText).Where(t => !string.IsNullOrEmpty(t)));
+            sb.Append(path).Append(shown.Length > 0 ? " " + shown : "").Append('\n');
+            foreach (Transform child in go.transform)
+                Describe(child.gameObject, path + "/" + child.name, sb);
+        }
+
+        /// <summary>Finds an active object by name or by a path of names.</summary>
+        public static GameObject Find(string path) =>
+            SceneManager.AllRoots().SelectMany(r => r.GetComponentsInChildren<Transform>())
+                .FirstOrDefault(t => t.gameObject.name == path || t.HasPath(path))?.gameObject;
+    }
+}
