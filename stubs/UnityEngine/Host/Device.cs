@@ -1,6 +1,7 @@
 // Stand-in for the screen, mouse and keyboard of the machine the player runs on (no display here):
 // between frames it reads typed commands, one a line, and writes what the screen would show.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -8,8 +9,23 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine.Host
 {
-    public static class Device
+    public static partial class Device
     {
+        /// <summary>The commands beside frames, screen and quit; each part of the stand-in adds its own.</summary>
+        static readonly Dictionary<string, Func<string, string>> s_Commands = new Dictionary<string, Func<string, string>>();
+
+        static Device()
+        {
+            AddPointerCommands(s_Commands);
+            AddKeyCommands(s_Commands);
+        }
+
+        /// <summary>click, type, submit, select, drag, scroll, file (UGUI and the native file dialog).</summary>
+        static partial void AddPointerCommands(Dictionary<string, Func<string, string>> commands);
+
+        /// <summary>key (the Input System's keyboard).</summary>
+        static partial void AddKeyCommands(Dictionary<string, Func<string, string>> commands);
+
         /// <summary>Reads commands until quit or the end of input, which quits as the window's close does.</summary>
         public static void Run(TextReader input, TextWriter output)
         {
@@ -42,7 +58,9 @@ namespace UnityEngine.Host
                     Player.Quit();
                     return Player.HasQuit ? "" : "quit refused\n";
                 default:
-                    return $"unknown command: {parts[0]}\n";
+                    return s_Commands.TryGetValue(parts[0], out Func<string, string> command)
+                        ? command(arg)
+                        : $"unknown command: {parts[0]}\n";
             }
         }
 
