@@ -33,7 +33,7 @@ namespace ValdeDor.Common.Framework.Browsers
 
 			// In the limited edition the button is disabled in Awake; subclasses that re-enable it
 			// must repeat this version check.
-			if (Singleton<StateData>.Instance.CurrentVersion == Constants.SystemVersion.Browser)
+			if (Singleton<StateData>.Instance.CurrentVersion == Constants.SystemVersion.Lite)
 			{
 				button.interactable = false;
 

@@ -572,13 +572,13 @@ namespace ValdeDor.Common.Framework.Browsers
             // The kind of asset is taken from the file extension: scene extensions win over image
             // ones, and anything else counts as a plain file.
             AssetFinder.AssetType fileAssetType = AssetFinder.AssetType.File;
-            if (Constants.FileExtensions.HasAny(preview.FilePath, Constants.FileExtensions.FileExtensionKind.Scene))
+            if (Constants.FileExtensions.HasAny(preview.FilePath, Constants.FileExtensions.FileExtensionKind.Map))
             {
-                fileAssetType = AssetFinder.AssetType.SceneFile;
+                fileAssetType = AssetFinder.AssetType.Map;
             }
-            else if (Constants.FileExtensions.HasAny(preview.FilePath, Constants.FileExtensions.FileExtensionKind.Image))
+            else if (Constants.FileExtensions.HasAny(preview.FilePath, Constants.FileExtensions.FileExtensionKind.Spark))
             {
-                fileAssetType = AssetFinder.AssetType.ImageFile;
+                fileAssetType = AssetFinder.AssetType.Spark;
             }
 
             AssetFinder.OnFileMoved(fileAssetType, preview.Metadata.Guid.ToString(), preview.FilePath, newFilePath);

@@ -22,7 +22,7 @@ namespace ValdeDor.Common.Framework.Browsers
 			{
 				button.interactable =
 					_browser.SelectedDisplays.Count > 0
-					&& Singleton<StateData>.Instance.CurrentVersion != Constants.SystemVersion.Browser;
+					&& Singleton<StateData>.Instance.CurrentVersion != Constants.SystemVersion.Lite;
 			};
 
 			button.onClick.AddListener(OpenExportFileBrowser);

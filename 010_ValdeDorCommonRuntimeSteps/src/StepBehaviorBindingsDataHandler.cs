@@ -42,7 +42,7 @@ namespace ValdeDor.Common.Runtime.Steps
             {
                 ActionOnSuccess = Instance.HandleBookChanged,
             };
-            EventManager.AddListener(CommonEventCatalog.Book, Instance._responderBookChanged);
+            EventManager.AddListener(CommonEventCatalog.OnBookLoadedChange, Instance._responderBookChanged);
             Instance._isInitialized = true;
         }
 

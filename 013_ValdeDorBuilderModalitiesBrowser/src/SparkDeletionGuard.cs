@@ -28,7 +28,7 @@ namespace ValdeDor.Builder.Modalities.Browsers
 
         private static Action PrepareItemDeletion(string path, bool isFolder)
         {
-            if (Singleton<StateData>.Instance.CurrentState != Constants.SystemState.Progetto) return null;
+            if (Singleton<StateData>.Instance.CurrentState != Constants.SystemState.Authoring) return null;
             bool containsSpark = isFolder
                 ? Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories).Any(IsSparkFile)
                 : IsSparkFile(path);
@@ -53,7 +53,7 @@ namespace ValdeDor.Builder.Modalities.Browsers
 
         private static string GetBlockReason(object displayedObject, string path)
         {
-            if (Singleton<StateData>.Instance.CurrentState != Constants.SystemState.Progetto) return null;
+            if (Singleton<StateData>.Instance.CurrentState != Constants.SystemState.Authoring) return null;
             bool isDirectory = Directory.Exists(path);
             if (!isDirectory && !HasAny(path, FileExtensionKind.Spark)) return null;
             // Usage data may be stale while the book is loading, changing play mode or importing,

@@ -3,8 +3,8 @@ namespace ValdeDor.Builder.Modals
     public enum UnsavedBookAction
     {
         Quit,
-        StartNewBook,
+        CreateNewBook,
         OpenAnotherBook,
-        ReturnHome,
+        LeaveForHome,
     }
 }

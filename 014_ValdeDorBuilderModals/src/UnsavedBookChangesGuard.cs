@@ -95,7 +95,7 @@ namespace ValdeDor.Builder.Modals
             }
             // The save handler must call OnSaved or OnCanceled. If it calls neither, the pending
             // flag stays set.
-            EventManager.TriggerEvent(ValdeDor.Common.Manager.Event.CommonEventCatalog.SaveBook, new BookSaveRequest(() => Continue(continueAction), Cancel));
+            EventManager.TriggerEvent(ValdeDor.Common.Manager.Event.CommonEventCatalog.BookSaveRequested, new BookSaveRequest(() => Continue(continueAction), Cancel));
         }
 
         private static async Task<bool> RestoreAuthoringState()
@@ -127,9 +127,9 @@ namespace ValdeDor.Builder.Modals
         private static string GetActionDescription(UnsavedBookAction action) => action switch
         {
             UnsavedBookAction.Quit => "quitting",
-            UnsavedBookAction.StartNewBook => "starting a new book",
+            UnsavedBookAction.CreateNewBook => "starting a new book",
             UnsavedBookAction.OpenAnotherBook => "opening another book",
-            UnsavedBookAction.ReturnHome => "returning Home",
+            UnsavedBookAction.LeaveForHome => "returning Home",
             _ => "continuing"
         };
 

@@ -1202,8 +1202,8 @@ public partial class SparkifyDialog : ModalDialog
 
         // Listeners get the whole list, not just the new spark, and the package path is announced
         // after that.
-        EventManager.TriggerEvent(CommonEventCatalog.LoadSparks, loadedSparks);
-        EventManager.TriggerEvent(CommonEventCatalog.BuildSpark, packageResult.PackagePath);
+        EventManager.TriggerEvent(CommonEventCatalog.SparksLoaded, loadedSparks);
+        EventManager.TriggerEvent(CommonEventCatalog.FileCreated, packageResult.PackagePath);
 
         if (loadingDialog != null)
         {

@@ -62,12 +62,12 @@ namespace ValdeDor.Builder.UI
 
             // Removing the previous responder before adding a new one keeps repeated
             // initialisation to a single listener.
-            EventManager.RemoveListener(CommonEventCatalog.EDITORBLUEPRINT_BOOK_CHANGED, _responderBookChanged);
+            EventManager.RemoveListener(CommonEventCatalog.OnBookLoadedChange, _responderBookChanged);
             _responderBookChanged = new EventListenerResponder
             {
                 ActionOnSuccess = HandleBookChanged
             };
-            EventManager.AddListener(CommonEventCatalog.EDITORBLUEPRINT_BOOK_CHANGED, _responderBookChanged);
+            EventManager.AddListener(CommonEventCatalog.OnBookLoadedChange, _responderBookChanged);
         }
 
         static void HandleBookNotesChanged(string key, string val)

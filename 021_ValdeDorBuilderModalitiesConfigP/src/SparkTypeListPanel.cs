@@ -276,7 +276,7 @@ namespace ValdeDor.Builder.Modalities.ConfigPanel
 
         internal void OnDestroy()
         {
-            EventManager.RemoveListener(CommonEventCatalog.Chapter, _chapterChangeResponder);
+            EventManager.RemoveListener(CommonEventCatalog.OnChapterSelectedChangeDone, _chapterChangeResponder);
             AssetCache.Instance.PropertyChanged -= OnChapterChanged;
             AssetCache.Instance.SelectedSparks.CollectionChanged -= OnSelectedSparksChanged;
             AssetCache.Instance.OnSelectedChapterChangeStart -= OnChapterChangeStartSaveItemOrder;
@@ -551,7 +551,7 @@ namespace ValdeDor.Builder.Modalities.ConfigPanel
         public void OnBrowserDrop(object droppedObject)
         {
             var preview = droppedObject as Preview;
-            if (preview == null || !preview.FilePath.HasAny(FileExtensions.FileExtensionKind.PrefabInfo))
+            if (preview == null || !preview.FilePath.HasAny(FileExtensions.FileExtensionKind.Spark))
             {
                 return;
             }

@@ -386,7 +386,7 @@ namespace ValdeDor.Builder.Panels.StepManager
         {
             return ValdeDor.Common.Utilities.Singleton<ValdeDor.Common.Utilities.StateData>.Instance.PlayModeActive
                 && ValdeDor.Common.Utilities.Singleton<ValdeDor.Common.Manager.State.StateManager>.Instance.Data.CurrentState
-                == ValdeDor.Common.Utilities.Constants.SystemState.PlayMode;
+                == ValdeDor.Common.Utilities.Constants.SystemState.Player;
         }
 
         private bool TryGetCurrentStepPlan(out StepPlan plan)

@@ -52,7 +52,7 @@ namespace ValdeDor.Builder.Panels.StepManager
             {
                 ActionOnSuccess = HandleBookChanged
             };
-            EventManager.AddListener(CommonEventCatalog.AtSaveFlow, _responderBookChanged);
+            EventManager.AddListener(CommonEventCatalog.OnBookLoadedChange, _responderBookChanged);
         }
 
         public static StepPlan GetOrCreatePlan(Guid chapterId)

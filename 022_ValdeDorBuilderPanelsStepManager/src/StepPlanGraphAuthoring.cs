@@ -47,7 +47,7 @@ namespace ValdeDor.Builder.Panels.StepManager
         {
             if (UndoManager.IsRecordingSuspended ||
                 StateData.Instance.PlayModeActive ||
-                StateData.Instance.CurrentState != Constants.SystemState.Builder ||
+                StateData.Instance.CurrentState != Constants.SystemState.Authoring ||
                 AssetCache.Instance.IsLoadingChapter)
                 return null;
 

@@ -26,7 +26,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols
                 return false;
             }
             
-            if(Singleton<StateManager>.Instance.Data.CurrentState == Constants.SystemState.Edit && !Singleton<StateData>.Instance.PlayModeActive)
+            if(Singleton<StateManager>.Instance.Data.CurrentState == Constants.SystemState.Authoring && !Singleton<StateData>.Instance.PlayModeActive)
             {
                 return true;
             }
@@ -73,7 +73,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols
                 }
             };
             
-            EventManager.AddListener(CommonEventCatalog.CameraChange, cameraChangeListener);
+            EventManager.AddListener(CommonEventCatalog.ChangeCameraScheme, cameraChangeListener);
             
             Singleton<StateData>.Instance.OnPlayModeChanged += OnPlayModeChanged;
             
@@ -88,7 +88,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols
 
             // Every subscription made in Initialize is undone here so the singletons and event
             // manager do not keep calling a destroyed symbol.
-            EventManager.RemoveListener(CommonEventCatalog.CameraChange,cameraChangeListener);
+            EventManager.RemoveListener(CommonEventCatalog.ChangeCameraScheme,cameraChangeListener);
 
             Singleton<StateData>.Instance.OnPlayModeChanged -= OnPlayModeChanged;
             

@@ -22,7 +22,7 @@ namespace ValdeDor.Common.Utilities
         /// Throws instead of logging, unlike Check. A null obj fails the type test and throws too,
         /// even when T is a reference type.
         /// </summary>
-        public static void CastOrThrow<T>(object obj, out T cast)
+        public static void CastOrThrow<T>(this object obj, out T cast)
         {
             T result;
             if (obj is T)
@@ -38,10 +38,20 @@ namespace ValdeDor.Common.Utilities
         }
 
         /// <summary>
+        /// One object seen as two types at once, for example a list that is both
+        /// INotifyCollectionChanged and IReadOnlyList.
+        /// </summary>
+        public static void CastOrThrow<T1, T2>(this object obj, out T1 cast1, out T2 cast2)
+        {
+            obj.CastOrThrow(out cast1);
+            obj.CastOrThrow(out cast2);
+        }
+
+        /// <summary>
         /// Mirrors one change of source onto destination, converting items with initialize. The
         /// destination must already match the source as it was before the change, index for index.
         /// </summary>
-        public static void PropagateChange<TSourceValue, TDestinationValue>(IReadOnlyList<TSourceValue> source, IList<TDestinationValue> destination, NotifyCollectionChangedEventArgs e, Func<TSourceValue, TDestinationValue> initialize, Action<TDestinationValue> deInitialize = null)
+        public static void PropagateChange<TSourceValue, TDestinationValue>(this IReadOnlyList<TSourceValue> source, IList<TDestinationValue> destination, NotifyCollectionChangedEventArgs e, Func<TSourceValue, TDestinationValue> initialize, Action<TDestinationValue> deInitialize = null)
         {
             switch (e.Action)
             {
@@ -77,13 +87,13 @@ namespace ValdeDor.Common.Utilities
                 }
                 case NotifyCollectionChangedAction.Remove:
                 {
-                    // Each RemoveAt shifts the later items down, so i and the live positions drift
-                    // apart when more than one item is removed. Example: removing 2 items at index
-                    // 3 takes out positions 3 and then 4.
-                    for (int i = e.OldStartingIndex; i < e.OldStartingIndex + e.OldItems.Count; i++)
+                    // Each RemoveAt shifts the later items down, so every removed item is taken
+                    // from the same index. Example: removing 2 items at index 3 takes out positions
+                    // 3 and 4.
+                    for (int n = 0; n < e.OldItems.Count; n++)
                     {
-                        var instance = destination[i];
-                        destination.RemoveAt(i);
+                        var instance = destination[e.OldStartingIndex];
+                        destination.RemoveAt(e.OldStartingIndex);
                         if (deInitialize != null)
                         {
                             deInitialize(instance);
@@ -135,7 +145,7 @@ namespace ValdeDor.Common.Utilities
         /// <summary>
         /// Same-type mirror using an identity conversion and no deinitializer.
         /// </summary>
-        public static void PropagateChange<TValue>(IReadOnlyList<TValue> source, IList<TValue> destination, NotifyCollectionChangedEventArgs e)
+        public static void PropagateChange<TValue>(this IReadOnlyList<TValue> source, IList<TValue> destination, NotifyCollectionChangedEventArgs e)
         {
             PropagateChange(source, destination, e, value => value);
         }
@@ -144,7 +154,7 @@ namespace ValdeDor.Common.Utilities
         /// Remove and Move are ignored. Reset runs initialize on every element that is currently in
         /// the list.
         /// </summary>
-        public static void InitializeElements<TElement>(IReadOnlyList<TElement> list, NotifyCollectionChangedEventArgs e, Action<TElement> initialize)
+        public static void InitializeElements<TElement>(this IReadOnlyList<TElement> list, NotifyCollectionChangedEventArgs e, Action<TElement> initialize)
         {
             switch (e.Action)
             {
@@ -174,7 +184,7 @@ namespace ValdeDor.Common.Utilities
         /// Reads list[i] at the old indexes, so call it before the list has changed, while the old
         /// items are still in place.
         /// </summary>
-        public static void DeInitializeElements<TElement>(IReadOnlyList<TElement> list, NotifyCollectionChangedEventArgs e, Action<TElement> deInitialize)
+        public static void DeInitializeElements<TElement>(this IReadOnlyList<TElement> list, NotifyCollectionChangedEventArgs e, Action<TElement> deInitialize)
         {
             switch (e.Action)
             {
@@ -203,16 +213,18 @@ namespace ValdeDor.Common.Utilities
         /// <summary>
         /// Only Remove and Reset are handled. Add, Move and Replace leave the list unchanged.
         /// </summary>
-        public static void RemoveThenDeInitializeElements<TElement>(IList<TElement> list, NotifyCollectionChangedEventArgs e, Action<TElement> deInitialize)
+        public static void RemoveThenDeInitializeElements<TElement>(this IList<TElement> list, NotifyCollectionChangedEventArgs e, Action<TElement> deInitialize)
         {
             switch (e.Action)
             {
                 case NotifyCollectionChangedAction.Remove:
                 {
-                    for (int i = e.OldStartingIndex; i < e.OldStartingIndex + e.OldItems.Count; i++)
+                    // Each RemoveAt shifts the later items down, so every item is taken from the
+                    // same index.
+                    for (int n = 0; n < e.OldItems.Count; n++)
                     {
-                        var instance = list[i];
-                        list.RemoveAt(i);
+                        var instance = list[e.OldStartingIndex];
+                        list.RemoveAt(e.OldStartingIndex);
                         deInitialize(instance);
                     }
 
@@ -251,7 +263,7 @@ namespace ValdeDor.Common.Utilities
             }
         }
 
-        public static PropertyInfo GetPropertyInfo(object obj, string propertyPath)
+        public static PropertyInfo GetPropertyInfo(this object obj, string propertyPath)
         {
             Type type;
             PropertyInfo property;
@@ -274,7 +286,7 @@ namespace ValdeDor.Common.Utilities
         /// <summary>
         /// Returns null when the property has no public getter. The delegate is bound to obj.
         /// </summary>
-        public static Func<T> GetPropertyGetter<T>(object obj, PropertyInfo propertyInfo)
+        public static Func<T> GetPropertyGetter<T>(this object obj, PropertyInfo propertyInfo)
         {
             var getterMethod = propertyInfo.GetGetMethod();
             if (getterMethod != null)
@@ -285,7 +297,7 @@ namespace ValdeDor.Common.Utilities
             return null;
         }
 
-        public static Action<T> GetPropertySetter<T>(object obj, PropertyInfo propertyInfo)
+        public static Action<T> GetPropertySetter<T>(this object obj, PropertyInfo propertyInfo)
         {
             var setterMethod = propertyInfo.GetSetMethod();
             if (setterMethod != null)

@@ -13,7 +13,7 @@ namespace ValdeDor.Common.Utilities
         /// Uses Unity's overloaded bool test, so a destroyed Unity object counts as missing just
         /// like null. Nothing is logged when the owner itself is null or destroyed.
         /// </summary>
-        public static void Dependency<T>(Object owner, T dependency, string dependencyName, string message = null, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) where T : Object
+        public static void Dependency<T>(Object owner, T dependency, [CallerArgumentExpression(nameof(dependency))] string dependencyName = null, string message = null, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) where T : Object
         {
             if (owner && !(Object) dependency)
             {
@@ -22,10 +22,10 @@ namespace ValdeDor.Common.Utilities
         }
 
         /// <summary>
-        /// The caller attributes let the compiler fill in the calling member, file and line, so
-        /// callers pass only the item, its name and an optional message.
+        /// The caller attributes let the compiler fill in the item's name (the expression passed),
+        /// the calling member, file and line, so callers pass only the item and an optional message.
         /// </summary>
-        public static void NotNull<T>(T item, string itemName, string message = null, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) where T : class
+        public static void NotNull<T>(T item, [CallerArgumentExpression(nameof(item))] string itemName = null, string message = null, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) where T : class
         {
             if (item == null)
             {
@@ -33,7 +33,7 @@ namespace ValdeDor.Common.Utilities
             }
         }
 
-        public static void Null<T>(T item, string itemName, string message = null, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) where T : class
+        public static void Null<T>(T item, [CallerArgumentExpression(nameof(item))] string itemName = null, string message = null, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) where T : class
         {
             if (item != null)
             {

@@ -16,7 +16,7 @@ namespace ValdeDor.Common.Utilities
             public enum FileExtensionKind
             {
                 Book,
-                Chapter,
+                SelfContainedAssetPackage,
                 Map,
                 Player,
                 Spark,
@@ -67,7 +67,7 @@ namespace ValdeDor.Common.Utilities
                 return kind switch
                 {
                     FileExtensionKind.Book => Book,
-                    FileExtensionKind.Chapter => Chapter,
+                    FileExtensionKind.SelfContainedAssetPackage => Chapter,
                     FileExtensionKind.Map => Map,
                     FileExtensionKind.Player => Player,
                     FileExtensionKind.Spark => Spark,
@@ -88,7 +88,7 @@ namespace ValdeDor.Common.Utilities
                 return kind switch
                 {
                     FileExtensionKind.Book => LegacyBook,
-                    FileExtensionKind.Chapter => LegacyChapter,
+                    FileExtensionKind.SelfContainedAssetPackage => LegacyChapter,
                     FileExtensionKind.Map => LegacyMap,
                     FileExtensionKind.Player => LegacyPlayer,
                     FileExtensionKind.Spark => LegacySpark,
@@ -119,7 +119,7 @@ namespace ValdeDor.Common.Utilities
             /// Filter includes the current extension only; legacy extensions are
             /// intentionally excluded so the picker stops surfacing pre-rebrand assets.
             /// </summary>
-            public static string[] Filters(FileExtensionKind kind)
+            public static string[] Filters(FileExtensionKind kind = FileExtensionKind.Book)
             {
                 // Unprefixed for file-browser dialogs; ".pixob" becomes "pixob".
                 return new[] { Current(kind).TrimStart('.') };
@@ -190,7 +190,7 @@ namespace ValdeDor.Common.Utilities
             /// through legacy extensions. If nothing on disk matches, returns the original
             /// <paramref name="path"/> unchanged so callers can branch on <see cref="File.Exists"/>.
             /// </summary>
-            public static string ResolveExistingFile(string path, FileExtensionKind kind)
+            public static string ResolveExistingFile(string path, FileExtensionKind kind = FileExtensionKind.Book)
             {
                 if (string.IsNullOrEmpty(path)) return path;
                 // A path that already exists is returned as given, even if it uses a legacy
@@ -235,6 +235,17 @@ namespace ValdeDor.Common.Utilities
                 if (!trimmed.StartsWith(".")) return "." + trimmed;
                 return trimmed;
             }
+        }
+    }
+
+    public static class FileExtensionsExtensions
+    {
+        /// <summary>
+        /// <see cref="Constants.FileExtensions.HasAny"/> for calls written on the path.
+        /// </summary>
+        public static bool HasAny(this string path, Constants.FileExtensions.FileExtensionKind kind)
+        {
+            return Constants.FileExtensions.HasAny(path, kind);
         }
     }
 }

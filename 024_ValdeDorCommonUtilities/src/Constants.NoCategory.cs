@@ -27,14 +27,19 @@ namespace ValdeDor.Common.Utilities
         public enum SystemState
         {
             External,
-            Builder,
+            Authoring,
             Player
         }
 
         public enum SystemVersion
         {
-            Pro,
+            Stable,
             Lite
+        }
+
+        public enum Packages
+        {
+            Sparkify
         }
 
         public class PlayerPrefNames

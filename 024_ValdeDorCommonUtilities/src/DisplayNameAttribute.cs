@@ -75,7 +75,7 @@ namespace ValdeDor.Common.Utilities
             return SplitCamelCase(typeName);
         }
 
-        public static string SplitCamelCase(string str)
+        public static string SplitCamelCase(this string str)
         {
             // The first pass splits an acronym from the next word ("XMLFile" becomes "XML File"),
             // and the second splits a lower-to-upper change ("soundLevel" becomes "sound Level").

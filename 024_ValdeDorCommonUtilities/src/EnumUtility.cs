@@ -18,7 +18,7 @@ namespace ValdeDor.Common.Utilities
             return GetLabel(enumValue as Enum);
         }
         
-        public static string GetLabel(Enum value)
+        public static string GetLabel(this Enum value)
         {
             if (value == null)
             {

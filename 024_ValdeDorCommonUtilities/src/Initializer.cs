@@ -19,7 +19,7 @@ namespace ValdeDor.Common.Utilities
         // A second instance only logs the error; it still creates instances and replaces s_self.
         Debug.LogError("Encountered multiple instances of " + nameof(Initializer));
       }
-      foreach (Type type in AppDomain.CurrentDomain.GetAssemblies().SelectMany(x => x.GetTypes()).Where(x => x.IsAssignableFrom(typeof(IInitialize)) && !x.IsInterface))
+      foreach (Type type in AppDomain.CurrentDomain.GetAssemblies().SelectMany(x => x.GetTypes()).Where(x => typeof(IInitialize).IsAssignableFrom(x) && !x.IsInterface))
       {
         // Instances are held in _types for the lifetime of this component.
         _types.Add(Activator.CreateInstance(type));

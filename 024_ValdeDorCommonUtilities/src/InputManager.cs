@@ -131,7 +131,7 @@ namespace ValdeDor.Common.Utilities
     {
       // Only builder state raises the delete event; other states ignore the key entirely, so
       // listeners never see a delete press outside build mode.
-      if (Singleton<StateData>.Instance.CurrentState != Constants.SystemState.Builder)
+      if (Singleton<StateData>.Instance.CurrentState != Constants.SystemState.Authoring)
       {
         return;
       }

@@ -105,9 +105,9 @@ namespace ValdeDor.Common.Utilities {
         }
 
         /// <summary>
-        /// Value-type key compared field by field. Download never sets useCase, so its keys always
-        /// carry the default Upload value, and the up-to-date flag written after a download only
-        /// matches IsUpToDate calls made with AssetUseCase.Upload.
+        /// Value-type key compared field by field. Download sets useCase to Download, so the
+        /// up-to-date flag written after a download matches IsUpToDate calls made with
+        /// AssetUseCase.Download.
         /// </summary>
         private struct CacheKey {
             public string path;
@@ -204,7 +204,8 @@ namespace ValdeDor.Common.Utilities {
                 path = path,
                 guid = guid,
                 shareCode = shareCode,
-                isRelease = isRelease
+                isRelease = isRelease,
+                useCase = AssetUseCase.Download
             };
 
             // A completed entry is served only if it succeeded and the file still exists on disk;

@@ -190,7 +190,7 @@ namespace ValdeDor.Common.Utilities
           // A pro login clears any user token left over from a guest session.
           NetworkManager.UserToken = string.Empty;
 
-          Singleton<StateData>.Instance.CurrentVersion = Constants.SystemVersion.Pro;
+          Singleton<StateData>.Instance.CurrentVersion = Constants.SystemVersion.Stable;
 
           // The server list is replaced only when the result carries domains; because
           // ParseApexLoginResponse fills domains from the current URLs, this rewrites the same
@@ -219,7 +219,7 @@ namespace ValdeDor.Common.Utilities
       NetworkManager.Username = user.User.First + " " + user.User.Last;
       NetworkManager.AuthToken = user.User.Token;
 
-      Singleton<StateData>.Instance.CurrentVersion = Constants.SystemVersion.Pro;
+      Singleton<StateData>.Instance.CurrentVersion = Constants.SystemVersion.Stable;
 
       // Domains are rebuilt from the current URL list, because the platform user carries no server
       // list.

@@ -22,9 +22,10 @@ namespace ValdeDor.Common.Utilities
         public T Value { get => getter(); set => setter(value); }
 
         /// <summary>
-        /// Reads box value types on every access.
+        /// Reads box value types on every access. An object of the wrong type throws
+        /// InvalidCastException, as in Param.
         /// </summary>
-        public object ValueObject { get => Value; set => this.SetValue<T, object>(value); }
+        public object ValueObject { get => Value; set => Value = (T)value; }
 
         /// <summary>
         /// Constructor for manually supplying getter and setter delegates.
@@ -35,6 +36,14 @@ namespace ValdeDor.Common.Utilities
         {
             this.getter = getter;
             this.setter = setter;
+        }
+
+        /// <summary>
+        /// Constructor for a read-only value: writing Value fails, as with any null setter.
+        /// </summary>
+        /// <param name="getter">The getter to get the property from an object.</param>
+        public PropertyWrapper(Func<T> getter) : this(getter, null)
+        {
         }
 
         /// <summary>

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using ValdeDor.Common.Utilities.ExtensionMethods;
-using TallaVan.Dim;
 using UnityEngine;
 using UnityEngine.SubsystemsImplementation;
 using UnityEngine.XR;

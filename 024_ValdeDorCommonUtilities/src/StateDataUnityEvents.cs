@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using TallaVan.Dim;
 using UnityEngine;
 using UnityEngine.Events;
 

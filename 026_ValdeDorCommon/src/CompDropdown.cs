@@ -142,7 +142,7 @@ namespace ValdeDor.Common
 
                 // the method EventSystem.current.currentSelectedGameObject returns the go of the "item or button" that was clicked
                 // therefore adding the check so make sure the item is showing the active sparks
-                if (StateData.Instance.CurrentState == Constants.SystemState.MapExplorer && activeGO.name.Contains("MapExplorer"))
+                if (StateData.Instance.CurrentState == Constants.SystemState.Authoring && activeGO.name.Contains("MapExplorer"))
                 {
                     yield return null;
                 } 

@@ -238,7 +238,7 @@ namespace ValdeDor.Builder.Manager
                                     return;
                                 }
                                 _saveBeforePlayInProgress = true;
-                                EventManager.TriggerEvent(CommonEventCatalog.B13_SaveBookRequest, new BookSaveRequest(
+                                EventManager.TriggerEvent(CommonEventCatalog.BookSaveRequested, new BookSaveRequest(
                                     () =>
                                     {
                                         _saveBeforePlayInProgress = false;

@@ -28,7 +28,6 @@ namespace UnityEngine
         internal void Attach(GameObject go)
         {
             m_GameObject = go;
-            name = go.name;
         }
 
         public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);

@@ -106,6 +106,8 @@ namespace UnityEngine
 
         public Component AddComponent(Type componentType)
         {
+            if (typeof(Transform).IsAssignableFrom(componentType))
+                return ReplaceTransform(componentType);
             Component c = AddComponentNoMessages(componentType);
             foreach (RequireComponent require in componentType.GetCustomAttributes(typeof(RequireComponent), true))
             {
@@ -117,10 +119,23 @@ namespace UnityEngine
             }
 
             if (s_DeferAwake > 0)
-                s_Pending.Add(c);
+                QueueWake(c);
             else if (activeInHierarchy)
                 c.Wake();
             return c;
+        }
+
+        /// <summary>Adding a RectTransform (or a UI component that requires one) swaps the object's Transform, as in Unity.</summary>
+        Transform ReplaceTransform(Type transformType)
+        {
+            Transform old = transform;
+            if (transformType.IsInstanceOfType(old))
+                return old;
+            var t = (Transform)Activator.CreateInstance(transformType, true);
+            t.Attach(this);
+            t.TakeOver(old);
+            m_Components[0] = t;
+            return t;
         }
 
         internal Component AddComponentNoMessages(Type componentType)
@@ -269,6 +284,8 @@ namespace UnityEngine
 
         #region find
 
+        public static GameObject CreatePrimitive(PrimitiveType type) => Mesh.CreatePrimitiveObject(type);
+
         public static GameObject Find(string name)
         {
             foreach (Object o in LiveObjects())
@@ -298,6 +315,8 @@ namespace UnityEngine
 
         /// <summary>While deferred (a scene or prefab is being built), new components wait for their Awake.</summary>
         internal static void BeginDeferAwake() => s_DeferAwake++;
+
+        internal static void QueueWake(Component c) => s_Pending.Add(c);
 
         internal static void EndDeferAwake()
         {

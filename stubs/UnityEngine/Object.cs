@@ -43,10 +43,17 @@ namespace UnityEngine
                 s_Live.Add(this);
         }
 
+        /// <summary>A component's name is its GameObject's.</summary>
         public string name
         {
-            get => m_Name;
-            set => m_Name = value ?? "";
+            get => this is Component c && c.gameObject is GameObject go ? go.name : m_Name;
+            set
+            {
+                if (this is Component c && c.gameObject is GameObject go)
+                    go.name = value;
+                else
+                    m_Name = value ?? "";
+            }
         }
 
         public HideFlags hideFlags { get; set; }
@@ -235,6 +242,7 @@ namespace UnityEngine
                 if (c is Behaviour b)
                     ((Behaviour)copy).SetEnabledNoMessages(b.enabled);
                 map[c] = copy;
+                GameObject.QueueWake(copy);
             }
 
             foreach (Transform child in st)

@@ -104,6 +104,21 @@ namespace UnityEngine
         {
         }
 
+        /// <summary>Takes the place of another transform of the same object: its values, parent and children.</summary>
+        internal void TakeOver(Transform old)
+        {
+            old.CopyTransformTo(this);
+            m_Parent = old.m_Parent;
+            if (m_Parent != null)
+                m_Parent.m_Children[m_Parent.m_Children.IndexOf(old)] = this;
+            m_Children.AddRange(old.m_Children);
+            foreach (Transform child in m_Children)
+                child.m_Parent = this;
+            old.m_Children.Clear();
+            old.m_Parent = null;
+            old.m_Destroyed = true;
+        }
+
         internal virtual void CopyTransformTo(Transform target)
         {
             target.m_LocalPosition = m_LocalPosition;

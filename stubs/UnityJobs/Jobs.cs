@@ -1,4 +1,6 @@
 // Stand-in for Unity.Jobs (Unity is not available here): jobs run at once on the calling thread.
+using Unity.Collections;
+
 namespace Unity.Jobs
 {
     public interface IJob
@@ -18,6 +20,8 @@ namespace Unity.Jobs
         public void Complete()
         {
         }
+
+        public static JobHandle CombineDependencies(NativeArray<JobHandle> jobs) => default;
     }
 
     public static class IJobExtensions

@@ -117,7 +117,7 @@ namespace ValdeDor.Builder.Utilities
             }
 
             EventManager.TriggerEvent(
-                UtilityEventCatalog.SPAWN_SPARK,
+                UtilityEventCatalog.GlueElements,
                 clonedSparks);
 
             if (_wasCut)

@@ -68,10 +68,10 @@ namespace ValdeDor.Builder.UI.NodeGraph
                 () => Singleton<StateManager>.Instance.Assets.SelectedSparks);
             
             // Each event only re-pulls its own list. The listener ignores the event payload.
-            SubscribeToEventManager(CommonEventCatalog.BookLoaded, LoadedBooks.Poll);
+            SubscribeToEventManager(CommonEventCatalog.OnBookLoadedChange, LoadedBooks.Poll);
             SubscribeToEventManager(CommonEventCatalog.MapLoaded, LoadedMaps.Poll);
             SubscribeToEventManager(CommonEventCatalog.SparksLoaded, LoadedSparks.Poll);
-            SubscribeToEventManager(CommonEventCatalog.SelectSpark, SelectedSparks.Poll);
+            SubscribeToEventManager(CommonEventCatalog.OnSelectionChanged, SelectedSparks.Poll);
         }
 
         public static BindableBook GetBindableBook(Book sourceAsset)

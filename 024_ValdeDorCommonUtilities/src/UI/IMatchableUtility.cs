@@ -8,7 +8,7 @@ namespace ValdeDor.Common.Utilities.UI
 		/// Yields obj itself if matchable, then recurses into it when it also enumerates
 		/// matchables.
 		/// </summary>
-		public static IEnumerable<IMatchable> GetMatchablesRecursive(System.Object obj)
+		public static IEnumerable<IMatchable> GetMatchablesRecursive(this System.Object obj)
 		{
 			if (obj == null)
 				yield break;
@@ -26,6 +26,24 @@ namespace ValdeDor.Common.Utilities.UI
 					yield return child;
 				}
 			}
+		}
+
+		/// <summary>
+		/// An empty search matches everything; otherwise some keyword must contain the search
+		/// text, ignoring case.
+		/// </summary>
+		public static bool Matches(this IMatchable matchable, string search)
+		{
+			if (string.IsNullOrEmpty(search))
+				return true;
+
+			foreach (var keyword in matchable.GetKeywords())
+			{
+				if (keyword != null && keyword.Contains(search, System.StringComparison.OrdinalIgnoreCase))
+					return true;
+			}
+
+			return false;
 		}
 	}
 }

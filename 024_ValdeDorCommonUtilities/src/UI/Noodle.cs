@@ -200,7 +200,7 @@ namespace ValdeDor.Common.Utilities.UI
 					width = smoothedWidth;
 					Dirty();
 				},
-				epsilon:0.001f
+				delta:0.001f
 			);
 		}
 		public void OnBeginDrag(PointerEventData eventData)

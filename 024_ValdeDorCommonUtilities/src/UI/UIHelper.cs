@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using ValdeDor.Common.Apex;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -212,7 +211,7 @@ namespace ValdeDor.Common.Utilities.UI
             rt.SetParentSpaceRect(rectSpace);
         }
 
-        public static void Resize(this RectTransform rt, Vector2 size, Corner2D corner)
+        public static void Resize(this RectTransform rt, Vector2 size, Corner2D corner = Corner2D.LeftTop)
         {
             Rectangle rectSpace = rt.GetParentSpaceRect();
             rectSpace = Rectangle.CornerSize(rectSpace, size, corner);

@@ -10,13 +10,13 @@ namespace ValdeDor.Common.Utilities.UI
         /// <summary>
         /// Fill the parent object with this rect
         /// </summary>
-        public static void FillParentWithRect(GameObject obj)
+        public static void FillParentWithRect(this GameObject obj)
         {
             // Anchors (0,0) to (1,1) span the whole parent.
             ResizeObjectToAnchors(obj, Vector2.zero, Vector2.one);
         }
 
-        public static RectTransform ResizeObjectToAnchors(GameObject obj, Vector2 min, Vector2 max)
+        public static RectTransform ResizeObjectToAnchors(this GameObject obj, Vector2 min, Vector2 max)
         {
             RectTransform rectTransform = obj.transform.GetComponent<RectTransform>();
             rectTransform.anchorMin = min;
@@ -30,7 +30,7 @@ namespace ValdeDor.Common.Utilities.UI
             return rectTransform;
         }
 
-        public static void ShowUIObjectOnTop(GameObject obj, bool onTop)
+        public static void ShowUIObjectOnTop(this GameObject obj, bool onTop)
         {
             if (onTop)
             {
@@ -63,7 +63,7 @@ namespace ValdeDor.Common.Utilities.UI
             }
         }
 
-        public static void ReparentTransformAndResetPosition(Transform selected, Transform newParent)
+        public static void ReparentTransformAndResetPosition(this Transform selected, Transform newParent)
         {
             selected.SetParent(newParent);
             selected.localRotation = Quaternion.identity;
@@ -132,7 +132,7 @@ namespace ValdeDor.Common.Utilities.UI
         /// <param name="child">The potential child</param>
         /// <param name="expectedParent">The expected parent</param>
         /// <param name="pathFromChildToParent">Out debug path</param>
-        public static bool EnsureObjectIsChild(Transform child, Transform expectedParent, out string pathFromChildToParent, bool includeSelf = true)
+        public static bool EnsureObjectIsChild(this Transform child, Transform expectedParent, out string pathFromChildToParent, bool includeSelf = true)
         {
             const int maxIterations = 50;
             pathFromChildToParent = child.name;

@@ -5,9 +5,13 @@ namespace ValdeDor.Builder.Manager.Event
     /// </summary>
     public enum BuilderEventCatalog
     {
-        OnDropBrowserMap,
-        OnDropBrowserSpark,
-        OnDropBrowserPreset,
-        OnEnsureBookSaved,
+        MapDrop,
+        SparkDrop,
+        PresetDrop,
+        BookEnsureSaveRequested,
+        DropEntityForPlacing,
+        DropMapForPlacing,
+        HUD_CanvasDrop,
+        OnDropBrowserObject,
     }
 }

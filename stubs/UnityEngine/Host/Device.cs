@@ -64,23 +64,32 @@ namespace UnityEngine.Host
             }
         }
 
-        /// <summary>Each active object's path, with what its components show.</summary>
+        /// <summary>The active scene's name, then the active UI: each object under a canvas, with what its components show.</summary>
         public static string Screen()
         {
             var sb = new StringBuilder();
+            sb.Append("scene ").Append(SceneManager.GetActiveScene().name).Append('\n');
             foreach (GameObject root in SceneManager.AllRoots())
-                Describe(root, root.name, sb);
+                Describe(root, root.name, false, sb);
             return sb.ToString();
         }
 
-        static void Describe(GameObject go, string path, StringBuilder sb)
+        static void Describe(GameObject go, string path, bool ui, StringBuilder sb)
         {
             if (!go.activeInHierarchy)
                 return;
+            ui |= go.GetComponent<Canvas>() != null;
+            if (!ui)
+            {
+                foreach (Transform child in go.transform)
+                    Describe(child.gameObject, path + "/" + child.name, false, sb);
+                return;
+            }
+
             string shown = string.Join(" ", go.GetComponentsList().Select(c => c.DeviceText).Where(t => !string.IsNullOrEmpty(t)));
             sb.Append(path).Append(shown.Length > 0 ? " " + shown : "").Append('\n');
             foreach (Transform child in go.transform)
-                Describe(child.gameObject, path + "/" + child.name, sb);
+                Describe(child.gameObject, path + "/" + child.name, true, sb);
         }
 
         /// <summary>Finds an active object by name or by a path of names.</summary>

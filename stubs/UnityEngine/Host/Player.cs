@@ -101,10 +101,14 @@ namespace UnityEngine.Host
                 Frame();
         }
 
+        /// <summary>Runs at the start of each frame, before Start and Update (the Input System's update).</summary>
+        internal static event Action BeforeFrame;
+
         public static void Frame()
         {
             float frameStart = Realtime;
             Time.BeginFrame();
+            BeforeFrame?.Invoke();
             s_Context.Drain();
             foreach (MonoBehaviour mb in Live())
             {
@@ -121,6 +125,7 @@ namespace UnityEngine.Host
             RunInvokes();
             RunTimed();
             Call("LateUpdate");
+            Rendering.RenderPipelineManager.RenderFrame();
             s_Context.Drain();
             Coroutines.Tick(true);
             while (s_EndOfFrame.Count > 0)

@@ -44,7 +44,7 @@ namespace ValdeDor.Common.Manager.Event
         /// Informs that the map has changed from the file within the chapter
         /// <para> Payload Type(Placeholder): </para>
         /// </summary>
-        OnMapChange,
+        MapLoaded,
 
         /// <summary>
         /// Informs that the player has loaded
@@ -62,13 +62,13 @@ namespace ValdeDor.Common.Manager.Event
         /// Informs that sparks has loaded from the stash
         /// <para> Payload Type(Placeholder): </para>
         /// </summary>
-        OnSparksLoadedChange,
+        SparksLoaded,
 
         /// <summary>
-        /// Informs that you would like to load the selected spark from the stash 
-        /// <para> Payload Type(NG.Core.Hierarchy<ISpark>): Contains the resource container of the spark file that should be loaded.</para>
+        /// Informs that the selected sparks have changed
+        /// <para> Payload Type(ObservableCollection<Spark>): The selected sparks.</para>
         /// </summary>
-        OnSparksSelectedChange,
+        OnSelectionChanged,
 
 
         /// <summary>
@@ -100,23 +100,23 @@ namespace ValdeDor.Common.Manager.Event
         ResetPlayer,
         
         // Layout Events
-        OnResetLayout,
+        ResetLayout,
         /// <summary>
         /// LayoutEventCaller raises members like these by name, ignoring case and always with a
         /// null payload. Renaming one breaks any UI binding that still passes the old string, and
         /// nothing is logged. These listeners must accept a null payload.
         /// </summary>
-        OnSaveLayout,
-        OnOpenLayout,
+        SaveLayout,
+        OpenLayoutDialog,
         OnReloadLayoutComplete,
         
         /// <summary>
         /// Raised when the active book should be persisted to disk. Subscribed by
         /// listeners that own or can capture dirty editor-side state and write it
-        /// back through the journey/book hierarchy.
-        /// <para>Payload Type(NG.Core.Journey or NG.Core.Book): The item to save.</para>
+        /// back through the journey/book hierarchy. RibbonMenuLeft performs the save.
+        /// <para>Payload Type(BookSaveRequest or Action): the callbacks to run once saved or canceled.</para>
         /// </summary>
-        OnRequestBookSave,
+        BookSaveRequested,
 
         /// <summary>
         /// Raised after a new asset file has been created and the project tree has
@@ -124,6 +124,12 @@ namespace ValdeDor.Common.Manager.Event
         /// pending inline-rename intent for the freshly-generated file.
         /// <para>Payload Type(string): Full path of the newly-created file.</para>
         /// </summary>
-        OnAssetBrowserFileCreated
+        FileCreated,
+
+        /// <summary>
+        /// Raised by MapExplorer when its focus changes.
+        /// <para>Payload Type(bool): true when the movement help should be shown (no focus).</para>
+        /// </summary>
+        MoveHelpNotification
     }
 }

@@ -270,7 +270,7 @@ namespace ValdeDor.Common.Manager.Player
             };
             EventManager.AddListener(CommonEventCatalog.OnPlayerLoadedChange, _playerLoadedResponder);
 
-            EventManager.AddListener(Manager.Utilities.UtilityEventCatalog.MouseSensitivityChanged, new EventListenerResponder()
+            EventManager.AddListener(Manager.Utilities.UtilityEventCatalog.SettingsMouseSensitivityUpdated, new EventListenerResponder()
             {
                 ActionOnSuccess = (obj) =>
                 {

@@ -70,10 +70,10 @@ namespace ValdeDor.Common.Manager.State
                         EventManager.TriggerEvent(CommonEventCatalog.OnChaptersLoadedChange, assetCache.LoadedChapters);
                         break;
                     case "Map":
-                        EventManager.TriggerEvent(CommonEventCatalog.OnMapChange, assetCache.Map);
+                        EventManager.TriggerEvent(CommonEventCatalog.MapLoaded, assetCache.Map);
                         break;
                     case "LoadedSparks":
-                        EventManager.TriggerEvent(CommonEventCatalog.OnSparksLoadedChange, assetCache.LoadedSparks);
+                        EventManager.TriggerEvent(CommonEventCatalog.SparksLoaded, assetCache.LoadedSparks);
                         break;
                     case "SelectedBook":
                         EventManager.TriggerEvent(CommonEventCatalog.OnBookSelectedChange, assetCache.SelectedBook);
@@ -85,7 +85,7 @@ namespace ValdeDor.Common.Manager.State
                         EventManager.TriggerEvent(CommonEventCatalog.OnPlayerSelectedChange, assetCache.SelectedPlayer);
                         break;
                     case "SelectedSparks":
-                        EventManager.TriggerEvent(CommonEventCatalog.OnSparksSelectedChange, assetCache.SelectedSparks);
+                        EventManager.TriggerEvent(CommonEventCatalog.OnSelectionChanged, assetCache.SelectedSparks);
                         break;
                     default:
                         break;
@@ -97,7 +97,7 @@ namespace ValdeDor.Common.Manager.State
                 EventManager.TriggerEvent(CommonEventCatalog.OnChapterSelectedChangeDone, chapter);
                 // Adds a LoadedSparks handler on every chapter change without removing older ones,
                 // so each change adds one more trigger for the same event.
-                assetCache.LoadedSparks.CollectionChanged += (a, args) => EventManager.TriggerEvent(CommonEventCatalog.OnSparksLoadedChange, assetCache.LoadedSparks);
+                assetCache.LoadedSparks.CollectionChanged += (a, args) => EventManager.TriggerEvent(CommonEventCatalog.SparksLoaded, assetCache.LoadedSparks);
             };
 
             assetCache.OnSelectedChapterChangeStart += (sender, chapter) =>
@@ -112,12 +112,12 @@ namespace ValdeDor.Common.Manager.State
 
             assetCache.LoadedSparks.CollectionChanged += (sender, args) =>
             {
-                EventManager.TriggerEvent(CommonEventCatalog.OnSparksLoadedChange, assetCache.LoadedSparks);
+                EventManager.TriggerEvent(CommonEventCatalog.SparksLoaded, assetCache.LoadedSparks);
             };
 
             assetCache.SelectedSparks.CollectionChanged += (sender, args) =>
             {
-                EventManager.TriggerEvent(CommonEventCatalog.OnSparksSelectedChange, assetCache.SelectedSparks);
+                EventManager.TriggerEvent(CommonEventCatalog.OnSelectionChanged, assetCache.SelectedSparks);
             };
         }
     }

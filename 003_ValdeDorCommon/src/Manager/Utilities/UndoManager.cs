@@ -396,7 +396,7 @@ namespace ValdeDor.Common.Manager.Utilities
 
         static void NotifyUnsavedChangesChanged()
         {
-            EventManager.TriggerEvent(UtilityEventCatalog.UnsavedChangesChanged, HasUnsavedChanges);
+            EventManager.TriggerEvent(UtilityEventCatalog.UndoManagerUnsavedChangesState, HasUnsavedChanges);
         }
 
         private struct CommandStackObject

@@ -16,12 +16,14 @@ namespace ValdeDor.Common.Manager.Utilities
         Redo,
 
         /// <summary>
-        /// The undo stack was empty when an undo-able action was attempted.
+        /// The undo stack changed.
+        /// <para>Payload Type(StackUpdatedPayload): whether it is empty and its latest action name.</para>
         /// </summary>
         UndoStackEmpty,
 
         /// <summary>
-        /// The redo stack was empty when a re-do action was attempted.
+        /// The redo stack changed.
+        /// <para>Payload Type(StackUpdatedPayload): whether it is empty and its latest action name.</para>
         /// </summary>
         RedoStackEmpty,
 
@@ -41,23 +43,25 @@ namespace ValdeDor.Common.Manager.Utilities
         Paste,
 
         /// <summary>
-        /// The most recently duplicated object was retrieved.
+        /// Pasted sparks were spawned.
+        /// <para>Payload Type(List&lt;Spark&gt;): the sparks created by the paste.</para>
         /// </summary>
-        PastedValues,
+        GlueElements,
 
         /// <summary>
-        /// The clipboard capacity was changed.
+        /// The clipboard was filled or emptied.
+        /// <para>Payload Type(bool): true while the clipboard holds sparks.</para>
         /// </summary>
-        ClipboardPopulated,
+        CLIPBOARD_SPARK_ADDED,
 
         /// <summary>
         /// The sensitivity of mouse movement was changed.
         /// </summary>
-        MouseSensitivityChanged,
+        SettingsMouseSensitivityUpdated,
 
         /// <summary>
         /// The unsaved changes flag was updated.
         /// </summary>
-        UnsavedChangesChanged
+        UndoManagerUnsavedChangesState
     }
 }

@@ -279,7 +279,7 @@ namespace ValdeDor.Common.Framework.Windowing.Utilities.Unity
 		{
 			yield return LoadLayout(path, transform);
 			// Fired after the load finishes, including a fallback or failed load.
-			EventManager.TriggerEvent(CommonEventCatalog.LayoutLoaded, null);
+			EventManager.TriggerEvent(CommonEventCatalog.OnReloadLayoutComplete, null);
 		}
 	}
 }

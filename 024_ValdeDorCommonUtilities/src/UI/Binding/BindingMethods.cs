@@ -12,7 +12,7 @@ namespace ValdeDor.Common.Utilities.UI.Binding
         /// <summary>
         /// Creates a <see cref="ParamSync{T}"/> to get and set the value of the given target
         /// </summary>
-        public static IBindableParam CreateParamSync(IValueWrapper target)
+        public static IBindableParam CreateParamSync(this IValueWrapper target)
         {
             // The generic type is closed over the target's wrapped type at runtime, so untyped
             // wrappers still get a typed sync.
@@ -24,7 +24,7 @@ namespace ValdeDor.Common.Utilities.UI.Binding
         /// <summary>
         /// Creates a corresponding ParamSync for each settable in the collection of settables
         /// </summary>
-        public static void CopyToParamSyncs<T>(IEnumerable<T> source, BindableList<IBindableParam> paramSyncs, Action<T, IBuilderAxisMappingOptions> configure = null)
+        public static void CopyToParamSyncs<T>(this IEnumerable<T> source, BindableList<IBindableParam> paramSyncs, Action<T, IBuilderAxisMappingOptions> configure = null)
             where T : IValueWrapper
         {
             foreach (var setting in source)
@@ -42,7 +42,7 @@ namespace ValdeDor.Common.Utilities.UI.Binding
         /// <summary>
         /// Polls every item that implements IPoll and skips the rest. A null collection is a no-op.
         /// </summary>
-        public static void PullElements(IEnumerable collection)
+        public static void PullElements(this IEnumerable collection)
         {
             if (collection == null)
             {

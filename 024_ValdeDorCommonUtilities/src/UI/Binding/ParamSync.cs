@@ -42,6 +42,21 @@ namespace ValdeDor.Common.Utilities.UI.Binding
 
         public ParamSync() { }
 
+        /// <summary>
+        /// Bound at once; the value is read from the target on the first Poll.
+        /// BindingMethods.CreateParamSync creates syncs through this constructor.
+        /// </summary>
+        public ParamSync(IValueWrapper<T> target)
+        {
+            Bind(target);
+        }
+
+        /// <summary>
+        /// The bound target's label when it has one, so a control bound to this sync shows the
+        /// wrapped value's name.
+        /// </summary>
+        public override string Label => (Target as ILabel)?.Label ?? base.Label;
+
         public void Bind(IValueWrapper<T> target)
         {
             Unbind();

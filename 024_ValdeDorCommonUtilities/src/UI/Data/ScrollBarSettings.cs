@@ -1,4 +1,3 @@
-using ValdeDor.Common.Thirdparty.Kindling.Extensions;
 using System;
 using UnityEngine;
 using UnityEngine.UI;

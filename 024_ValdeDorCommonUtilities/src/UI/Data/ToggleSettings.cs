@@ -19,7 +19,7 @@ namespace ValdeDor.Common.Utilities.UI.Data
             this.isOn = toggle.isOn;
             this.toggleTransition = toggle.toggleTransition;
 
-            if(toggle.graphic != null && UnityUtilities.EnsureObjectIsChild(toggle.graphic.transform, toggle.transform, out var path, warn: false))
+            if(toggle.graphic != null && UnityUtilities.EnsureObjectIsChild(toggle.graphic.transform, toggle.transform, out var path, includeSelf: false))
             {
                 this.pathToGraphic = path;
             }

@@ -71,7 +71,7 @@ namespace ValdeDor.Common.Utilities.UI.Layout
 		/// <returns>
 		///   The stack length.
 		/// </returns>
-		public static float GetGUIStackLength(ICollection<RectTransform> elements, float spacing, Axis axis)
+		public static float GetGUIStackLength(ICollection<RectTransform> elements, float spacing, Axis axis = Axis.Y)
     {
       int coordinate = (int)axis;
       float sum = 0;
@@ -97,7 +97,7 @@ namespace ValdeDor.Common.Utilities.UI.Layout
 		/// <returns>
 		///   The bounding box of the given siblings rect transform.
 		/// </returns>
-		public static Rectangle GetBounds(IList<RectTransform> siblings)
+		public static Rectangle GetBounds(this IList<RectTransform> siblings)
     {
       if (siblings.Count == 0)
       {
@@ -118,7 +118,7 @@ namespace ValdeDor.Common.Utilities.UI.Layout
     ///  would stretch all children to match the Y size of the desired layout pinned
     ///  to the top left corner of each child.
     /// </summary>
-    public static void Stretch(IEnumerable<RectTransform> siblings, float length, Axis axis, Corner2D pinnedCorner)
+    public static void Stretch(this IEnumerable<RectTransform> siblings, float length, Axis axis = Axis.X, Corner2D pinnedCorner = Corner2D.LeftTop)
     {
       foreach (RectTransform rt in siblings)
       {
@@ -131,44 +131,44 @@ namespace ValdeDor.Common.Utilities.UI.Layout
       }
     }
 
-    public static void LineUpTopToBottom(IEnumerable<RectTransform> siblings, float top, float spacing)
+    public static void LineUpTopToBottom(this IEnumerable<RectTransform> siblings, float top, float spacing = 0)
     {
       foreach (RectTransform rectTransform in siblings)
       {
         // Each element keeps its size and has its top set to the cursor; the next top is that
         // element's bottom minus spacing. With top 0, heights 20 and 30 and spacing 5, the tops
         // are 0 and -25.
-        Rectangle rect = UIHelper.GetParentSpaceRect(rectTransform).WithTop(top);
+        Rectangle rect = ((Rectangle)UIHelper.GetParentSpaceRect(rectTransform)).WithTop(top);
         UIHelper.SetParentSpaceRect(rectTransform, rect);
         top = rect.Min.y - spacing;
       }
     }
 
-    public static void LineUpLeftToRight(IEnumerable<RectTransform> siblings, float left, float spacing)
+    public static void LineUpLeftToRight(this IEnumerable<RectTransform> siblings, float left, float spacing = 0)
     {
       foreach (RectTransform rectTransform in siblings)
       {
         // With left 0, widths 10 and 20 and spacing 4, the lefts are 0 and 14.
-        Rectangle rect = UIHelper.GetParentSpaceRect(rectTransform).WithLeft(left);
+        Rectangle rect = ((Rectangle)UIHelper.GetParentSpaceRect(rectTransform)).WithLeft(left);
         UIHelper.SetParentSpaceRect(rectTransform, rect);
         left = rect.Max.x + spacing;
       }
     }
 
-    public static void JustifyLeft(IEnumerable<RectTransform> siblings, float left)
+    public static void JustifyLeft(this IEnumerable<RectTransform> siblings, float left)
     {
       foreach (RectTransform rectTransform in siblings)
       {
-        Rectangle rect = UIHelper.GetParentSpaceRect(rectTransform).WithLeft(left);
+        Rectangle rect = ((Rectangle)UIHelper.GetParentSpaceRect(rectTransform)).WithLeft(left);
         UIHelper.SetParentSpaceRect(rectTransform, rect);
       }
     }
 
-    public static void JustifyTop(IEnumerable<RectTransform> siblings, float top)
+    public static void JustifyTop(this IEnumerable<RectTransform> siblings, float top)
     {
       foreach (RectTransform rectTransform in siblings)
       {
-        Rectangle rect = UIHelper.GetParentSpaceRect(rectTransform).WithTop(top);
+        Rectangle rect = ((Rectangle)UIHelper.GetParentSpaceRect(rectTransform)).WithTop(top);
         UIHelper.SetParentSpaceRect(rectTransform, rect);
       }
     }
@@ -184,7 +184,7 @@ namespace ValdeDor.Common.Utilities.UI.Layout
     /// <param name="offset">
     ///   X and Y position you wish the elements array to be offset by.
     /// </param>
-    public static void Offset(IEnumerable<RectTransform> elements, Vector2 offset)
+    public static void Offset(this IEnumerable<RectTransform> elements, Vector2 offset)
     {
       foreach (RectTransform element in elements)
       {

@@ -354,7 +354,7 @@ namespace ValdeDor.Common.Utilities.UI.Layout
 		/// <returns>
 		///   The "bounding box" (encapsulating rectangle) of the given rectangles.
 		/// </returns>
-		public static Rectangle GetBounds(NativeArray<Rectangle> rectangles)
+		public static Rectangle GetBounds(this NativeArray<Rectangle> rectangles)
     {
       // An empty array gives the default rectangle.
       Rectangle bounds = rectangles.Length > 0 ? rectangles[0] : default;

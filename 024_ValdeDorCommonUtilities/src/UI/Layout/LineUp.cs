@@ -54,14 +54,14 @@ namespace ValdeDor.Common.Utilities.UI.Layout
 			UIHelper.GetActiveChildren(RT, children, ignoreChildren);
 
 			layout.childrenRectangles =
-				LayoutUtility.GetParentSpaceRectanglesOfChildren(children, Space.Self, Allocator.TempJob);
+				LayoutUtility.GetParentSpaceRectanglesOfChildren(children, 1, Allocator.TempJob);
 			// Completed at once, so the layout is applied in the same frame and the job struct's
 			// arrays can be read back here.
 			var job = layout.Schedule();
 			job.Complete();
 
 			UIHelper.SetParentSpaceRect(RT, layout.parentResult[0]);
-			LayoutUtility.SetParentSpaceRectOfChildren(children, layout.childrenRectangles, Space.Self);
+			LayoutUtility.SetParentSpaceRectOfChildren(children, layout.childrenRectangles, 1);
 
 			layout.Dispose();
 

@@ -63,14 +63,14 @@ namespace ValdeDor.Common.Utilities.UI.Layout
 			UIHelper.GetActiveChildren(rt, activeChildren, ignoreChildren);
 
 			childrenRectangles =
-				LayoutUtility.GetParentSpaceRectanglesOfChildren(activeChildren, Space.Self, Allocator.TempJob);
+				LayoutUtility.GetParentSpaceRectanglesOfChildren(activeChildren, 1, Allocator.TempJob);
 			// Schedules a copy of this struct; the copy shares the native arrays, so results are
 			// read through parentResult after Complete.
 			var job = this.Schedule();
 			job.Complete();
 
 			UIHelper.SetParentSpaceRect(rt, parentResult[0]);
-			LayoutUtility.SetParentSpaceRectOfChildren(activeChildren, childrenRectangles, Space.Self);
+			LayoutUtility.SetParentSpaceRectOfChildren(activeChildren, childrenRectangles, 1);
 
 			// Disposed on every call, so Apply must run again before Execute can be used.
 			Dispose();

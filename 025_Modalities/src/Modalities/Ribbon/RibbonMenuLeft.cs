@@ -134,7 +134,7 @@ namespace Modalities.Ribbon
             Singleton<AssetCache>.Instance.SelectedSparks.CollectionChanged +=
                 (_, _) => RefreshPlayModeAvailability();
 
-            EventManager.AddListener(UtilityEventCatalog.ClipboardContentsState, new EventListenerResponder
+            EventManager.AddListener(UtilityEventCatalog.CLIPBOARD_SPARK_ADDED, new EventListenerResponder
             {
                 ActionOnSuccess = payload =>
                 {

@@ -620,7 +620,7 @@ namespace Modalities.Ribbon
                     ShowDetailsNotSaved();
                     return;
                 }
-                EventManager.TriggerEvent(CommonEventCatalog.SaveBookSessionRequest, new BookSaveRequest(OnBookSaved, ShowDetailsNotSaved));
+                EventManager.TriggerEvent(CommonEventCatalog.BookSaveRequested, new BookSaveRequest(OnBookSaved, ShowDetailsNotSaved));
             }
 
             void OnBookSaved()
@@ -892,7 +892,7 @@ namespace Modalities.Ribbon
             // PrepareAndPublish sets it again, and a failed save or Book switch stops publication.
             _publicationBusy = true;
             SetPublicationValidation("Saving Book before publication...");
-            EventManager.TriggerEvent(BuilderEventCatalog.EnsureBookSaved, new EnsureBookSavedPayload(result =>
+            EventManager.TriggerEvent(BuilderEventCatalog.BookEnsureSaveRequested, new EnsureBookSavedPayload(result =>
             {
                 _publicationBusy = false;
                 if (!result || book != StateManager.Instance.Assets.LoadedBook) { ValidatePublicationInput(); return; }

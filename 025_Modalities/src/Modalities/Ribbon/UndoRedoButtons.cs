@@ -50,7 +50,7 @@ namespace Modalities.Ribbon
                                                             _tooltipTriggerUndo.UpdateTooltip("Undo " + e.LatestActionName);
                                                         }
                                   };
-            EventManager.AddListener(UtilityEventCatalog.UndoStackUpdated, _undoEmptyResponder);
+            EventManager.AddListener(UtilityEventCatalog.UndoStackEmpty, _undoEmptyResponder);
 
             _redoEmptyResponder = new EventListenerResponder
                                   {
@@ -69,14 +69,14 @@ namespace Modalities.Ribbon
                                                             _tooltipTriggerRedo.UpdateTooltip("Redo " + m.LatestActionName);
                                                         }
                                   };
-            EventManager.AddListener(UtilityEventCatalog.RedoStackUpdated, _redoEmptyResponder);
+            EventManager.AddListener(UtilityEventCatalog.RedoStackEmpty, _redoEmptyResponder);
         }
 
         private void OnDestroy()
         {
             // Unsubscribes with the same responder instances that were registered in Start.
-            EventManager.RemoveListener(UtilityEventCatalog.UndoStackUpdated, _undoEmptyResponder);
-            EventManager.RemoveListener(UtilityEventCatalog.RedoStackUpdated, _redoEmptyResponder);
+            EventManager.RemoveListener(UtilityEventCatalog.UndoStackEmpty, _undoEmptyResponder);
+            EventManager.RemoveListener(UtilityEventCatalog.RedoStackEmpty, _redoEmptyResponder);
         }
     }
 }

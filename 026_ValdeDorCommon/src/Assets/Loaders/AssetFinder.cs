@@ -24,7 +24,11 @@ namespace ValdeDor.Common.Assets.Loaders
             Spark,
             Map,
             Chapter,
-            Book
+            Book,
+            /// <summary>
+            /// Any other file; no listing is kept for it.
+            /// </summary>
+            File
         }
 
         private static readonly Dictionary<string, List<Action<string, string>>> _cache = new();
@@ -479,7 +483,7 @@ namespace ValdeDor.Common.Assets.Loaders
             var files = type switch
             {
                 AssetType.Book => GetFilesLocal(Constants.FileLocations.Book, FileExtensionKind.Book),
-                AssetType.Chapter => GetFilesLocal(Constants.FileLocations.Chapter, FileExtensionKind.Chapter),
+                AssetType.Chapter => GetFilesLocal(Constants.FileLocations.Chapter, FileExtensionKind.SelfContainedAssetPackage),
                 AssetType.Map => GetFilesLocal(Constants.FileLocations.Map, FileExtensionKind.Map),
                 AssetType.Spark => GetFilesLocal(Constants.FileLocations.Spark, FileExtensionKind.Spark),
                 _ => Array.Empty<string>()

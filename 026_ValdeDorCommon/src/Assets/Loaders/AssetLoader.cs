@@ -13,7 +13,7 @@ using ValdeDor.Common.Assets.Types.Maps;
 using ValdeDor.Common.Assets.Types.Players;
 using ValdeDor.Common.Assets.Types.Sparks;
 using ValdeDor.Common.Framework.Assets.Gameplay;
-using ValdeDor.Common.Utilities.Constants;
+using static ValdeDor.Common.Utilities.Constants;
 using UnityEngine;
 using Object = UnityEngine.Object;
 

@@ -12,7 +12,7 @@ using ValdeDor.Common.Assets.Types.Sparks.Configs.Persona;
 using ValdeDor.Common.Assets.Types.Sparks.Hierarchy.UIContainer;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Utilities;
-using ValdeDor.Common.Utilities.StateData;
+using static ValdeDor.Common.Utilities.StateData;
 using UnityEngine;
 using Object = UnityEngine.Object;
 

@@ -16,6 +16,10 @@ namespace ValdeDor.Common.Assets.Packages
         /// <summary>
         /// Recovery is the phase that follows a failed replacement.
         /// </summary>
-        Recovery
+        Recovery,
+        /// <summary>
+        /// The exporters' name for Preparation: staging the files that are then packed.
+        /// </summary>
+        Staging = Preparation
     }
 }

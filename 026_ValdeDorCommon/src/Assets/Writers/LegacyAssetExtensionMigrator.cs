@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using ValdeDor.Common.Assets.Types.Books;
 using ValdeDor.Common.Utilities;
-using ValdeDor.Common.Utilities.Constants;
+using static ValdeDor.Common.Utilities.Constants;
 
 namespace ValdeDor.Common.Assets.Writers
 {

@@ -317,7 +317,7 @@ namespace Modalities.Content.HudEditor
                 }
             };
             EventManager.AddListener(BuilderEventCatalog.HUD_CanvasDrop, sparkDropResponder);
-            EventManager.AddListener(CommonEventCatalog.OnChapterLoaded,
+            EventManager.AddListener(CommonEventCatalog.OnChapterSelectedChangeDone,
                 new EventListenerResponder()
                 {
                     ActionOnSuccess = (x) =>

@@ -4,9 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ValdeDor.Common.Assets.Loaders.Common;
-using ValdeDor.Common.Assets.Loaders.Common.Caches;
 using ValdeDor.Common.Assets.Packages;
-using ValdeDor.Common.Assets.Types.Sparks.Spark;
+using static ValdeDor.Common.Assets.Types.Sparks.Spark;
 using ValdeDor.Common.Utilities;
 using GLTFast;
 using GLTFast.Materials;
@@ -195,8 +194,8 @@ namespace ValdeDor.Common.Assets.Loaders.FileTypes
             {
                 throw new BookContentException(
                     reason: "ActorLoadFailed",
-                    message: $"Could not reconstruct actor '{assetPath}'.",
-                    assetPath: assetPath,
+                    diagnostic: $"Could not reconstruct actor '{assetPath}'.",
+                    member: assetPath,
                     outcome: BookLoadOutcome.Failed);
             }
             return _defaultActor;

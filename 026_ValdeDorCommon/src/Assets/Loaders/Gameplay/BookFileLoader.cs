@@ -11,7 +11,7 @@ using ValdeDor.Common.Assets.Types.Maps;
 using ValdeDor.Common.Assets.Types.Sparks;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Utilities;
-using ValdeDor.Common.Utilities.Constants;
+using static ValdeDor.Common.Utilities.Constants;
 using UnityEngine;
 using Json = ValdeDor.Common.Utilities.Json;
 

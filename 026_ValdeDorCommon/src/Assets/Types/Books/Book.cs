@@ -108,6 +108,18 @@ namespace ValdeDor.Common.Assets.Types.Books
 		#endregion
 
 		#region Fields 
+		/// <summary>
+		/// A new book starts with one empty start chapter; loaders replace it with the chapters
+		/// they read.
+		/// </summary>
+		public Book()
+		{
+			Metadata.Name = "New Book";
+			Metadata.Type = typeof(Book).ToString();
+			Chapters = new ObservableCollection<Chapter> { new Chapter() };
+			ChaptersEnd = new ObservableCollection<Chapter>();
+		}
+
 		public ObservableCollection<Chapter> Chapters { get; }
 		/// <summary>
 		/// Throws when Chapters is empty. The setter also throws if the value is not in Chapters,
@@ -220,9 +232,13 @@ namespace ValdeDor.Common.Assets.Types.Books
 					cloned.Metadata.KeyVals[key] = val;
 				}
 
+				// The clone's placeholder start chapter gives way to the cloned chapters.
+				var placeholder = cloned.ChapterStart;
+				cloned.Chapters.Clear();
+				placeholder.Destroy();
 				for(var i = 0; i < Chapters.Count; i++)
 				{
-					cloned.Chapters[i] = Chapters[i].Clone();
+					cloned.Chapters.Add(Chapters[i].Clone());
 				}
 
 				// End chapters are mapped by their index in Chapters, so the clone's ends point at
@@ -230,7 +246,7 @@ namespace ValdeDor.Common.Assets.Types.Books
 				for (var i = 0; i < ChaptersEnd.Count; i++)
 				{
 					var index = Chapters.IndexOf(ChaptersEnd[i]);
-					cloned.ChaptersEnd[i] = cloned.Chapters[index];
+					cloned.ChaptersEnd.Add(cloned.Chapters[index]);
 				}
 
 				return cloned;

@@ -1347,7 +1347,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks
                 // Type.GetType with a name that is not assembly-qualified searches only the
                 // calling assembly and the core library. Names that do not resolve are skipped
                 // without a log.
-                var type = Type.GetType(causeString);
+                var type = System.Type.GetType(causeString);
                 if (type != null)
                 {
                     AddCauseDefinition(type);
@@ -1356,7 +1356,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks
 
             foreach (var effectString in Metadata.Effects)
             {
-                var type = Type.GetType(effectString);
+                var type = System.Type.GetType(effectString);
                 if (type != null)
                 {
                     AddEffectDefinition(type);
@@ -1367,7 +1367,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks
             {
                 // Traits receive this spark as their constructor argument; any that fail to
                 // instantiate are skipped.
-                var trait = Instantiate.FromString<Trait>(traitString, new object[]{this});
+                var trait = ValdeDor.Common.Utilities.Instantiate.FromString<Trait>(traitString, new object[]{this});
                 if (trait != null)
                 {
                     AddTrait(typeof(Spark), trait);

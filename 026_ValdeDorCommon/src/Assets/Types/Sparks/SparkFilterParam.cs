@@ -2,10 +2,6 @@ using System;
 using UnityEngine;
 using UnityEngine.Events;
 using ValdeDor.Common.Utilities;
-using ValdeDor.Common.Utilities.Attributes;
-using ValdeDor.Common.Utilities.Collections;
-using ValdeDor.Common.Assets.Types.Utilities.Validation;
-using ValdeDor.Common.Assets.Types.Common.StartupEvents;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects;
 
 
@@ -31,7 +27,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks
             Filter = filter;
         }
 
-        public SparkFilterParam(string displayName, SparkPtr initialValue, string tooltip, Predicate<Spark> filter) : base(displayName, initialValue, tooltip)
+        public SparkFilterParam(string displayName, SparkPtr initialValue, string tooltip, Predicate<Spark> filter = null) : base(displayName, initialValue, tooltip)
         {
             Filter = filter;
         }

@@ -1,7 +1,7 @@
 using System;
 using ValdeDor.Common.Assets.Types.Common;
 using ValdeDor.Common.Utilities;
-using ValdeDor.Common.Utilities.Constants;
+using static ValdeDor.Common.Utilities.Constants;
 
 namespace ValdeDor.Common.Assets.Types.Sparks
 {

@@ -1,5 +1,4 @@
 using UnityEngine;
-using ValdeDor.Common.Utilities.Attributes;
 using ValdeDor.Common.Assets.Types.Common;
 
 namespace ValdeDor.Common.Assets.Types.Sparks

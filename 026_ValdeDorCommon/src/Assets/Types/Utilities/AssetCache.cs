@@ -113,7 +113,7 @@ namespace ValdeDor.Common.Assets.Types.Utilities
             Chapter previousChapter = _selectedChapter;
             BookPackageLoadResult rejected(string reason, string diagnostic) =>
                 BookPackageLoadResult.Rejected(
-                    BookLoadOutcome.LoadFailed,
+                    BookLoadOutcome.Failed,
                     new BookLoadFailure(
                         reason,
                         diagnostic,
@@ -171,12 +171,17 @@ namespace ValdeDor.Common.Assets.Types.Utilities
                 reloadFreeze = ReloadFreeze.Acquire(reload
                     ? ReloadFreezeReason.ChapterReload
                     : ReloadFreezeReason.ChapterChange);
-                preparation = new ChapterPreparation(
-                    book,
-                    chapter,
-                    changeBook,
-                    commitHandoffArmed: true,
-                    sessionState: sessionState);
+                // A book opened through BookFileLoader.Prepare already holds its prepared start
+                // chapter, which is taken over instead of being prepared a second time.
+                if (book.PreparedChapter?.Source == chapter)
+                {
+                    preparation = book.PreparedChapter;
+                    book.PreparedChapter = null;
+                }
+                else
+                {
+                    preparation = await ChapterPreparation.Prepare(chapter, book);
+                }
 
                 // The loading dialog appears only for books with more than one chapter, and only
                 // when a dialog manager exists.
@@ -196,25 +201,19 @@ namespace ValdeDor.Common.Assets.Types.Utilities
                     }
                 }
 
-                // Order matters: shell first, then content, then a staged book built from the
-                // still-committed _loadedBook.
+                // Order matters: shell first, then content. The staged book is the book the
+                // preparation was made for; chapters keep their identity, since the prepared
+                // content is handed to the chapter itself at the commit point.
                 await ChapterSessionRuntime.ApplyShellAsync(preparation);
                 await ChapterSessionRuntime.MaterializeContentAsync(preparation);
-                stagedBook = ChapterSessionRuntime.BuildStagedBook(
-                    _loadedBook,
-                    preparation.Runtime,
-                    reload);
-
-                _selectedBook = preparation.LoadedBook;
-
-                if (!changeBook)
-                    _selectedPlayer = preparation.LoadedPlayer;
+                stagedBook = preparation.Book;
 
                 // Session states are only reserved here. They are committed after the module
                 // transition succeeds, so a failed transition leaves them uncommitted.
                 stagedSessionStates = SessionStateCache.ReserveForBookTransition(
                     _loadedBook,
-                    stagedBook);
+                    stagedBook,
+                    sessionState);
 
                 await ModuleStack.TransitionSessionAsync(
                     _loadedBook,
@@ -227,30 +226,39 @@ namespace ValdeDor.Common.Assets.Types.Utilities
                     _loadedBook,
                     stagedBook,
                     stagedSessionStates);
-                // The old map and sparks JSON are captured after the handoff. The previous chapter
-                // is released with them once the new chapter is selected.
-                preparation.TakeCommitHandoff();
-                Map.Json oldMapJson = preparation.OldMapJson;
-                List<Spark.Json> oldSparksJson = preparation.OldSparksJson;
+                // The chapter takes over the completed preparation, which from here on lives and
+                // is disposed with the chapter's content, not with this switch. The old map and
+                // sparks JSON are captured after the handoff. The previous chapter is released
+                // with them once the new chapter is selected.
+                preparation.Complete();
+                chapter.TakeCommitHandoff(preparation);
+                preparation = null;
+                Map.Json oldMapJson = previousChapter.IsSelected
+                    ? new Map.Json(previousChapter.Map)
+                    : previousChapter.MapJson;
+                List<Spark.Json> oldSparksJson = previousChapter.IsSelected
+                    ? previousChapter.Sparks.Select(spark => new Spark.Json(spark)).ToList()
+                    : previousChapter.SparksJson;
+
+                // Raised with the incoming book while _loadedBook still holds the previous one.
+                if (changeBook)
+                    OnLoadedBookChangeStart?.InvokeSafely(this, stagedBook);
 
                 // Commit point. Before this line, _loadedBook and _selectedChapter still hold the
                 // previous content.
                 _loadedBook = stagedBook;
 
-                OnLoadedBookChangeDone?.Invoke(this, _loadedBook);
+                if (changeBook)
+                    OnLoadedBookChangeDone?.Invoke(this, _loadedBook);
 
-                _loadedPlayer = preparation.LoadedPlayer;
                 _selectedBehaviors.Clear();
                 _selectedSparks.Clear();
 
                 // Raised while _selectedChapter still holds the previous chapter.
-                OnSelectedChapterChangeStart?.InvokeSafely(this, preparation.Chapter);
-                _selectedChapter = preparation.Chapter;
+                OnSelectedChapterChangeStart?.InvokeSafely(this, chapter);
+                _selectedChapter = chapter;
 
-                if (preparation.PlayerSelected && preparation.Player != null)
-                    await preparation.Player.SetSelected(true);
-
-                await preparation.Chapter.SetSelected(
+                await chapter.SetSelected(
                     true,
                     () => previousChapter.ReleaseAfterSwitch(oldMapJson, oldSparksJson),
                     reload);
@@ -259,8 +267,12 @@ namespace ValdeDor.Common.Assets.Types.Utilities
                 NotifyPropertyChangedSafely(nameof(SelectedChapter));
                 NotifyPropertyChangedSafely(nameof(SelectedSparks));
 
-                // Keeps LoadedSparks change notifications flowing for the newly selected chapter.
-                preparation.Chapter.Sparks.CollectionChanged += OnLoadedSparksChange;
+                // Keeps LoadedSparks change notifications and the selection clean-up flowing for
+                // the newly selected chapter only.
+                previousChapter.Sparks.CollectionChanged -= OnLoadedSparksChange;
+                previousChapter.Sparks.CollectionChanged -= SelectedSparksUpdated;
+                chapter.Sparks.CollectionChanged += OnLoadedSparksChange;
+                chapter.Sparks.CollectionChanged += SelectedSparksUpdated;
 
                 // Iterates a snapshot, so a delegate may register others while it is awaited.
                 // Those are removed by the Clear below without running.
@@ -274,15 +286,15 @@ namespace ValdeDor.Common.Assets.Types.Utilities
                 // Cleared before the Done event, so Done handlers can use the SelectedChapter
                 // setter, which ignores requests while this flag is set.
                 IsLoadingChapter = false;
-                OnSelectedChapterChangeDone?.InvokeSafely(this, preparation.Chapter);
+                OnSelectedChapterChangeDone?.InvokeSafely(this, chapter);
                 return BookPackageLoadResult.Complete(stagedBook);
             }
             catch (Exception exception) when (
                 reload &&
-                !moduleSwitchStarted &&
-                preparation is {CommitHandoffArmed: true})
+                !moduleSwitchStarted)
             {
-                preparation?.UnloadPreparedAssets();
+                // The prepared assets are unloaded by the finally block, which disposes the
+                // preparation.
 
                 return rejected(
                     "chapter-reload-failed",
@@ -302,7 +314,7 @@ namespace ValdeDor.Common.Assets.Types.Utilities
                 // outcome. deniedResult is assigned only by the generic catch above.
                 try
                 {
-                    dialog?.HideDialog();
+                    dialog?.CloseDialog();
                     IsLoadingChapter = false;
                     reloadFreeze?.Dispose();
                     preparation?.Dispose();
@@ -407,6 +419,7 @@ namespace ValdeDor.Common.Assets.Types.Utilities
                 await Task.Delay(25);
 
             _selectedChapter.Sparks.CollectionChanged -= OnLoadedSparksChange;
+            _selectedChapter.Sparks.CollectionChanged -= SelectedSparksUpdated;
             OnSelectedChapterChangeAboutDoneDels.Clear();
             await _selectedChapter.SetSelected(false, reload: true);
         }
@@ -442,6 +455,7 @@ namespace ValdeDor.Common.Assets.Types.Utilities
                 OnPropertyChanged(nameof(SelectedSparks));
 
                 chapter.Sparks.CollectionChanged += OnLoadedSparksChange;
+                chapter.Sparks.CollectionChanged += SelectedSparksUpdated;
 
                 foreach (OnSelectedChapterChangeAboutDone del in OnSelectedChapterChangeAboutDoneDels.ToArray())
                 {
@@ -667,24 +681,26 @@ namespace ValdeDor.Common.Assets.Types.Utilities
 
             _chaptersSelectedInUI = new ClearableObservableCollection<Chapter>();
 
-            // Drops sparks removed from the chapter out of the selection. This subscription is
-            // made once, on the starting chapter's Sparks.
-            void SelectedSparksUpdated(object sender, NotifyCollectionChangedEventArgs args)
-            {
-                if (args.Action == NotifyCollectionChangedAction.Remove)
-                {
-                    foreach (Spark loadedSpark in args.OldItems)
-                    {
-                        _selectedSparks.Remove(loadedSpark);
-                    }
-                }
-            }
-
+            // The subscription moves to each newly selected chapter's Sparks.
             _selectedChapter.Sparks.CollectionChanged += SelectedSparksUpdated;
         }
         #endregion
 
         #region Utility
+
+        /// <summary>
+        /// Drops sparks removed from the selected chapter out of the selection.
+        /// </summary>
+        private void SelectedSparksUpdated(object sender, NotifyCollectionChangedEventArgs args)
+        {
+            if (args.Action == NotifyCollectionChangedAction.Remove)
+            {
+                foreach (Spark loadedSpark in args.OldItems)
+                {
+                    _selectedSparks.Remove(loadedSpark);
+                }
+            }
+        }
 
         /// <summary>
         /// Any change to the selected chapter's sparks is reported as a LoadedSparks change.

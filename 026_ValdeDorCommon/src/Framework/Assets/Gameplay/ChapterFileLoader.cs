@@ -55,7 +55,7 @@ namespace ValdeDor.Common.Framework.Assets.Gameplay
             {
                 var resolvedPath = Constants.FileExtensions.ResolveExistingFile(
                     fileInfoPath.Path,
-                    Constants.FileExtensions.FileExtensionKind.Chapter
+                    Constants.FileExtensions.FileExtensionKind.SelfContainedAssetPackage
                 );
                 var admissionResult = PackageAdmissionService.Admit(resolvedPath);
                 if (!admissionResult.IsSuccess)

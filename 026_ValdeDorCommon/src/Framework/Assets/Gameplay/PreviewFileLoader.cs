@@ -13,7 +13,7 @@ using ValdeDor.Common.Assets.Packages;
 using ValdeDor.Common.Assets.Types.Common;
 using ValdeDor.Common.Assets.Types.Sparks;
 using ValdeDor.Common.Utilities;
-using ValdeDor.Common.Utilities.Constants;
+using static ValdeDor.Common.Utilities.Constants;
 
 namespace ValdeDor.Common.Framework.Assets.Gameplay
 {

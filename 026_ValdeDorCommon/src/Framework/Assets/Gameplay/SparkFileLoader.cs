@@ -284,7 +284,7 @@ namespace ValdeDor.Common.Framework.Assets.Gameplay
 
         private async Task<Texture2D> GetAndInitPreview(Spark.BundledAssetInfo fileInfoPath)
         {
-            if (Singleton<StateData>.Instance.CurrentState == Constants.SystemState.Reader)
+            if (Singleton<StateData>.Instance.CurrentState == Constants.SystemState.Authoring)
             {
                 var original = await ImageFileLoader.Instance.Load(fileInfoPath);
                 return original != null ? UnityEngine.Object.Instantiate(original) : null;

@@ -1,6 +1,4 @@
 using ValdeDor.Common.Architecture.Entities;
-using ValdeDor.Common.Assets.Types.Sparks.Causes;
-using ValdeDor.Common.Assets.Types.Sparks.Effects;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Common;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits;
 using ValdeDor.Common.Utilities;

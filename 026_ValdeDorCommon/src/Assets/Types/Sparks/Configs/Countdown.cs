@@ -1,5 +1,3 @@
-using ValdeDor.Common.Assets.Types.Sparks.Causes;
-using ValdeDor.Common.Assets.Types.Sparks.Effects;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Common;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits;
 using ValdeDor.Common.Utilities;

@@ -4,11 +4,9 @@ using ValdeDor.Common.Assets.Types.Sparks.Elements.Common;
 using ValdeDor.Common.Utilities;
 using System.Collections.Generic;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects;
-using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.NoCauses;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits;
 using UnityEngine;
 using ValdeDor.Common.Architecture.Entities;
-using Guid = ValdeDor.Common.Utilities.GuidAttribute;
 using Param = ValdeDor.Common.Utilities.Param;
 using ValdeDor.Common.Assets.Types.Utilities;
 

@@ -39,8 +39,8 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Configs
             // LibraryTrait
             //
             AddTrait(typeof(Inventory), new TraitAnonymous<int>("Maximum Items",
-                get: () => max,
-                set: val => { max = val; }, 0));
+                delGet: () => max,
+                delSet: val => { max = val; }, 0));
         }
 
         protected override void DeInitialize()

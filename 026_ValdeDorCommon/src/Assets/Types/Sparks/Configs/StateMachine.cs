@@ -1,7 +1,6 @@
 using System;
 using ValdeDor.Common.Architecture.Entities;
 using ValdeDor.Common.Assets.Types.Chapters;
-using ValdeDor.Common.Assets.Types.Conditions;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Common;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects;
 using ValdeDor.Common.Assets.Types.Utilities;

@@ -5,7 +5,6 @@ using System.Linq;
 using ValdeDor.Common.Architecture.Entities;
 using ValdeDor.Common.Assets.Types.Chapters;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Common;
-using ValdeDor.Common.Assets.Types.Sparks.Elements.Common.Behavior;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits;
 using ValdeDor.Common.Assets.Types.Utilities;

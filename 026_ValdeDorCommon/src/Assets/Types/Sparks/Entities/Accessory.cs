@@ -12,6 +12,9 @@ using Object = UnityEngine.Object;
 
 namespace ValdeDor.Common.Assets.Types.Sparks.Entities
 {
+    // Utilities.X here means ValdeDor.Common.Assets.Types.Utilities, not ...Sparks.Utilities.
+    using Utilities = ValdeDor.Common.Assets.Types.Utilities;
+
     public class Accessory : Entity
     {
         private Player _player;

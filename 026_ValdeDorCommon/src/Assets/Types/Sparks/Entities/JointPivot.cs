@@ -5,6 +5,7 @@ using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Utilities;
 using UnityEngine;
+using Joint = ValdeDor.Common.Architecture.Entities.Joint;
 using UnityEngine.UI.Extensions;
 
 namespace ValdeDor.Common.Assets.Types.Sparks.Entities
@@ -73,7 +74,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Entities
 
             // In the editor the anchor follows every transform change; at runtime it is set once,
             // after the selected chapter has finished loading.
-            if (StateData.Instance.CurrentState == Constants.SystemState.Editor)
+            if (StateData.Instance.CurrentState == Constants.SystemState.Authoring)
             {
                 OnTransformUpdated += SetWorldJointPosition;
             }

@@ -2,6 +2,7 @@ using ValdeDor.Common.Architecture.Entities;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits;
 using ValdeDor.Common.Utilities;
 using UnityEngine;
+using Joint = ValdeDor.Common.Architecture.Entities.Joint;
 using UnityEngine.UI.Extensions;
 
 namespace ValdeDor.Common.Assets.Types.Sparks.Entities

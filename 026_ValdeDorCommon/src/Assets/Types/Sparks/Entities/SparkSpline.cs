@@ -1,6 +1,5 @@
 using ValdeDor.Common.Architecture.Components;
 using ValdeDor.Common.Architecture.Entities;
-using ValdeDor.Common.Architecture.Utilities;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits;
 using ValdeDor.Common.Utilities;
 using Unity.Mathematics;

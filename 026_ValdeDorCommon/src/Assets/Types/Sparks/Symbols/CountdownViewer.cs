@@ -3,7 +3,6 @@ using ValdeDor.Common.Architecture.Entities;
 using ValdeDor.Common.Assets.Types.Chapters;
 using ValdeDor.Common.Assets.Types.Sparks.Configs;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Common;
-using ValdeDor.Common.Assets.Types.Sparks.Logic;
 using ValdeDor.Common.Utilities;
 using UnityEngine;
 

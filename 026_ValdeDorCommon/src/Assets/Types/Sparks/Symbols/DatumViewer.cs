@@ -4,7 +4,6 @@ using ValdeDor.Common.Assets.Types.Chapters;
 using ValdeDor.Common.Assets.Types.Sparks.Configs;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Common;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits;
-using ValdeDor.Common.Assets.Types.Sparks.Logic;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Utilities;
 using Debug = UnityEngine.Debug;

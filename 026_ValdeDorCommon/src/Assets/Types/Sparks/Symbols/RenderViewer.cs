@@ -18,7 +18,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols
             // The new actor is built from the old actor's name and parent, so it must be created
             // before the old one is destroyed.
             var transformedActor = ConstructNewActor();
-            Destroy(Actor);
+            UnityEngine.Object.Destroy(Actor);
             Actor = transformedActor;
             // The spark is re-attached because the actor it referred to has just been replaced.
             AssetRef<Spark, SparkRef>.Attach(this, Actor);

@@ -1,3 +1,4 @@
+using ValdeDor.Common.Architecture.Entities;
 using ValdeDor.Common.Assets.Types.Common;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Common;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects;

@@ -6,7 +6,6 @@ using ValdeDor.Common.Assets.Types.Sparks.Elements.Common;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits;
 using ValdeDor.Common.Assets.Types.Sparks.Entities;
 using ValdeDor.Common.Assets.Types.Sparks.Hierarchy.UIContainer;
-using ValdeDor.Common.Assets.Types.Sparks.Logic;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Utilities;
 using ValdeDor.Common.Utilities.UI;

@@ -33,7 +33,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols
 
             // Only in Experience state does an object with no renderers get a faint placeholder
             // graphic.
-            if (renderers.Length == 0 && Singleton<StateData>.Instance.CurrentState == Constants.SystemState.Experience)
+            if (renderers.Length == 0 && Singleton<StateData>.Instance.CurrentState == Constants.SystemState.Authoring)
             {
                 var graphic = go.GetCandidateComponentInChildren<UnityEngine.UI.Graphic>();
                 if (graphic != null)

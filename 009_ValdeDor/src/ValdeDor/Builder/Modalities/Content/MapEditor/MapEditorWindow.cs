@@ -210,7 +210,7 @@ namespace ValdeDor.Builder.Modalities.Content.MapEditor
                     }
                 }
             };
-            EventManager.AddListener(UtilityEventCatalog.OnHistoryRedone, _pasteResponder);
+            EventManager.AddListener(UtilityEventCatalog.GlueElements, _pasteResponder);
             if (_inputActionDelete)
             {
                 _inputActionDelete.action.Enable();
@@ -224,7 +224,7 @@ namespace ValdeDor.Builder.Modalities.Content.MapEditor
         private void OnDisable()
         {
             OnPanelFocus(false);
-            EventManager.RemoveListener(UtilityEventCatalog.OnHistoryRedone, _pasteResponder);
+            EventManager.RemoveListener(UtilityEventCatalog.GlueElements, _pasteResponder);
             if ((bool)_inputActionDelete)
             {
                 _inputActionDelete.action.performed -= DeleteSparks;

@@ -3,12 +3,22 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
+using System.Security.Cryptography;
+using System.Text;
+using ValdeDor.Common.Assets.Types.Sparks.Elements.Common;
+using ValdeDor.Common.Utilities;
 
-namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Common
+namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits
 {
-	public sealed class TraitList<T> : Trait<ObservableCollection<T>>, IList<T>, INotifyCollectionChanged, IListDisplayFormatter<T>
+	public sealed class TraitList<T> : Trait<ObservableCollection<T>>, IList<T>, INotifyCollectionChanged, IListDisplayFormatter<T>, IHaveBackupGuid
 	{
-		public override Guid Guid => new Guid("b67635c1-d356-4431-b17a-d4e649fbb1ec");
+		/// <summary>
+		/// Derived from the label, so two lists on one spark keep apart; saves from when every list
+		/// shared one GUID still match through the backup GUID.
+		/// </summary>
+		public override Guid Guid => _guid == Guid.Empty ? _guid = new Guid(MD5.HashData(Encoding.UTF8.GetBytes(Label))) : _guid;
+		private Guid _guid;
+		public Guid? BackupGuid => new Guid("b67635c1-d356-4431-b17a-d4e649fbb1ec");
 
 		public event NotifyCollectionChangedEventHandler? CollectionChanged;
 		public event Action? OnCollectionChanged;

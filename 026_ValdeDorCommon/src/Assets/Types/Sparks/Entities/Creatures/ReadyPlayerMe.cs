@@ -13,6 +13,9 @@ using Effects = ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects;
 
 namespace ValdeDor.Common.Assets.Types.Sparks.Entities.Creatures
 {
+    // Utilities.X here means ValdeDor.Common.Utilities, not the enclosing ...Sparks.Utilities.
+    using Utilities = ValdeDor.Common.Utilities;
+
     /// <summary>
     /// Creature that shows an avatar downloaded by id or URL, cached under the avatars folder, and
     /// adds animation and walk effects on top of a spawned Player prefab.
@@ -305,7 +308,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Entities.Creatures
                 {                    
                     // Destroy is deferred to the end of the frame, so the old children still exist
                     // while the new avatar is being built.
-                    Destroy(child.gameObject);
+                    UnityEngine.Object.Destroy(child.gameObject);
                 }
                 
 
@@ -387,7 +390,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Entities.Creatures
         private void InitializeAvatar(GameObject go)
         {
             //Note: modified to include Player prefab to spawn rather than Avatar prefab itself due to a dependency on the Player prefab (i.e. Nav Mesh)
-            var playerMeshGo = Instantiate(Resources.Load<GameObject>("Player/Player"), Actor.transform);
+            var playerMeshGo = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Player/Player"), Actor.transform);
             // Disabled so that it does not collide or move until WalkToPoint turns it on.
             playerMeshGo.GetCandidateComponentInChildren<CharacterController>().enabled = false;
             var avatarParentGo = playerMeshGo.transform.Find("Avatar").transform;
@@ -396,7 +399,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Entities.Creatures
             {
                 // DestroyImmediate is used because the avatar is reparented into this same parent
                 // right after, and a deferred destroy would leave the old child in place.
-                DestroyImmediate(child.gameObject);
+                UnityEngine.Object.DestroyImmediate(child.gameObject);
             }
             go.transform.SetParent(avatarParentGo, false);
             var line = playerMeshGo.GetCandidateComponentInChildren<LineRenderer>();
@@ -422,12 +425,12 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Entities.Creatures
             // Rigidbodies are removed so that they do not fight the CharacterController.
             if (playerMeshGo.TryGetComponent( out Rigidbody rb ))
             {
-                Destroy( rb );
+                UnityEngine.Object.Destroy( rb );
             }
             
             if (go.TryGetComponent( out Rigidbody goRb ))
             {
-                Destroy( goRb );
+                UnityEngine.Object.Destroy( goRb );
             }
 
             var physicsTrait = GetTrait<Traits.TraitPhysics>();

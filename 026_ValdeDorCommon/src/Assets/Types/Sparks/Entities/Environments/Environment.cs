@@ -36,7 +36,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Entities.Environments
                 renderer.shadowCastingMode = ShadowCastingMode.Off;
                 // Renderers are shown only when the system state is Active, so fixtures stay
                 // hidden in any other state.
-                renderer.enabled = Singleton<StateData>.Instance.CurrentState == Constants.SystemState.Active;
+                renderer.enabled = Singleton<StateData>.Instance.CurrentState == Constants.SystemState.Authoring;
             }
         }
     }

@@ -1,10 +1,8 @@
 using System;
 using ValdeDor.Common.Utilities;
 using ValdeDor.Common.Utilities.UI;
-using ValdeDor.Common.Utilities.Attributes;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits;
-using ValdeDor.Common.Assets.Types.Sparks.Libraries.UIElements.Text;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.UI.Extensions;
@@ -83,7 +81,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Hierarchy.UIContainer
             // aspect ratio.
             _scaler.screenMatchMode = CanvasScaler.ScreenMatchMode.Expand;
 
-            this.EnforceMutualExclusivity();
+            this.EnforceMutualExclusivity<ScreenSpaceUISpark>();
             
             // The container must exist before CanvasResolution is built, because the trait's
             // getter and setter go through Container.

@@ -48,7 +48,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols.Interactive
             // text shows no text settings.
             if (Label != null)
             {
-                AddTrait(typeof(ButtonSymbol), new TraitAnonymous<string>(traitName: "Label Text", getDelegate: () => { return Label.text; }, setDelegate: (string val) => { Label.text = val; }));
+                AddTrait(typeof(ButtonSymbol), new TraitAnonymous<string>(label: "Label Text", delGet: () => { return Label.text; }, delSet: (string val) => { Label.text = val; }));
             }
 
 
@@ -66,15 +66,15 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols.Interactive
             AddTrait(typeof(ButtonSymbol), new TraitFontSize(this, Label));
             AddTrait(typeof(ButtonSymbol), new TraitFontSizeAuto(this, Label));
 
-            AddTrait(typeof(ButtonSymbol), new TraitAnonymous<bool>(traitName: "Is Interactable", getDelegate: () => { return _button.interactable; }, setDelegate: (bool val) => { _button.interactable = val; }));
+            AddTrait(typeof(ButtonSymbol), new TraitAnonymous<bool>(label: "Is Interactable", delGet: () => { return _button.interactable; }, delSet: (bool val) => { _button.interactable = val; }));
 
             // Each colour trait writes through its own setter because ColorBlock is a struct and
             // must be reassigned to take effect.
-            _traitNormalColor = new TraitAnonymous<Color32>(traitName: "Background Color", getDelegate: () => { return _button.colors.normalColor; }, setDelegate: SetNormalColor);
-            _traitHighlightColor = new TraitAnonymous<Color32>(traitName: "Highlight Color", getDelegate: () => { return _button.colors.highlightedColor; }, setDelegate: SetHighlightColor);
-            _traitPressedColor = new TraitAnonymous<Color32>(traitName: "Pressed Color", getDelegate: () => { return _button.colors.pressedColor; }, setDelegate: SetPressedColor);
-            _traitSelectedColor = new TraitAnonymous<Color32>(traitName: "Selected Color", getDelegate: () => { return _button.colors.selectedColor; }, setDelegate: SetSelectedColor);
-            _traitDisabledColor = new TraitAnonymous<Color32>(traitName: "Disabled Color", getDelegate: () => { return _button.colors.disabledColor; }, setDelegate: SetDisabledColor);
+            _traitNormalColor = new TraitAnonymous<Color32>(label: "Background Color", delGet: () => { return _button.colors.normalColor; }, delSet: SetNormalColor);
+            _traitHighlightColor = new TraitAnonymous<Color32>(label: "Highlight Color", delGet: () => { return _button.colors.highlightedColor; }, delSet: SetHighlightColor);
+            _traitPressedColor = new TraitAnonymous<Color32>(label: "Pressed Color", delGet: () => { return _button.colors.pressedColor; }, delSet: SetPressedColor);
+            _traitSelectedColor = new TraitAnonymous<Color32>(label: "Selected Color", delGet: () => { return _button.colors.selectedColor; }, delSet: SetSelectedColor);
+            _traitDisabledColor = new TraitAnonymous<Color32>(label: "Disabled Color", delGet: () => { return _button.colors.disabledColor; }, delSet: SetDisabledColor);
             AddTrait(typeof(ButtonSymbol), _traitNormalColor);
             AddTrait(typeof(ButtonSymbol), _traitHighlightColor);
             AddTrait(typeof(ButtonSymbol), _traitPressedColor);
@@ -83,7 +83,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols.Interactive
 
             if (Label != null)
             {
-                AddTrait(typeof(ButtonSymbol), new TraitAnonymous<Color32>(traitName: "Text Color", getDelegate: () => { return Label.color; }, setDelegate: (Color32 val) => { Label.color = val; }, defaultValue: Color.black));
+                AddTrait(typeof(ButtonSymbol), new TraitAnonymous<Color32>(label: "Text Color", delGet: () => { return Label.color; }, delSet: (Color32 val) => { Label.color = val; }, initialValue: Color.black));
             }
 
 

@@ -56,7 +56,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols.Interactive
         {
             base.Initialize();
 
-            _traitOptions = new TraitList<string>(traitName: "Options");
+            _traitOptions = new TraitList<string>(label: "Options");
             _traitOptions.CaptureItemUndoState = CaptureOptionUndoState;
             _traitOptions.RestoreItemUndoState = RestoreOptionUndoState;
             _traitOptions.ResolveItemUndoIndex = ResolveOptionUndoIndex;
@@ -68,9 +68,9 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols.Interactive
 
             AddTrait(typeof(DropdownSymbol), _traitOptions);
             AddTrait(typeof(DropdownSymbol), new TraitAnonymous<DynamicEnum>(
-                traitName: "Selected Option",
-                getDelegate: () => _selectedOption,
-                setDelegate: SetSelectedOption
+                label: "Selected Option",
+                delGet: () => _selectedOption,
+                delSet: SetSelectedOption
             ));
 
             var fontComps = _compDropdown.FontTextComponents;
@@ -298,7 +298,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols.Interactive
             }
             OptionChosen = index < 0 ? string.Empty : _traitOptions[index];
             _currentOptionGuid = _selectedOption.CurrentGuid;
-            _compDropdown.SelectOption(index, synchronize: true);
+            _compDropdown.SelectOption(index, invokeWithoutNotify: true);
 
             // Listeners fire only when the selected Guid actually changes, so reselecting the same
             // option is silent.

@@ -53,8 +53,8 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects
                 new Param<AnimateType>("Animation"),
                 new Param<DynamicEnum>("Object Name"),
                 new Param<DynamicEnum>("Material Name"),
-                new Param<DirectionType2D>("Direction Obj."),
-                new Param<DirectionType3D>("Direction Mat."),
+                new Param<DirectionType2D>("Direction Mat."),
+                new Param<DirectionType3D>("Direction Obj."),
                 new Param<float>("Speed")
             )
         {

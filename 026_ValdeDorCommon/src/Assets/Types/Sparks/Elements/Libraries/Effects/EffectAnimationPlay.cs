@@ -35,6 +35,28 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects
             return spark.Actor.GetCandidateComponentsInChildren<Animation>().Any();
         }
 
+        public EffectAnimationPlay(Spark spark)
+            : base(spark, 1, new Param<bool>("Loop"), new Param<DynamicEnum>("Clip", new DynamicEnum()))
+        {
+            _animation = spark.Actor.GetCandidateComponentsInChildren<Animation>().FirstOrDefault();
+            if (_animation)
+            {
+                // Imported clips are often named "Armature|Walk"; the list shows the part after
+                // the last '|' and plays the full name.
+                _animClipNameShortToFull = new Dictionary<string, string>();
+                foreach (AnimationState state in _animation)
+                {
+                    var fullName = state.clip.name;
+                    _animClipNameShortToFull.TryAdd(fullName.Substring(fullName.LastIndexOf('|') + 1), fullName);
+                }
+
+                _animClipNames = _animClipNameShortToFull.Keys.ToList();
+                GetParams()[1].GetValue<DynamicEnum>().DisplayNames.AddRange(_animClipNames);
+            }
+
+            Lifecycle.OnUpdate(PollForStop);
+        }
+
         protected override void OnEffect(Param[] @params, ISpark invoker)
         {
             _executionToken = BehaviorExecutionSession.CaptureToken();

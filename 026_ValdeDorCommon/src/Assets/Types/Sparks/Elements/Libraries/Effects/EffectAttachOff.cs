@@ -71,9 +71,9 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects
         public static GameObject GetActor(EffectAttachOn.AttachType type, GameObject actor)
         {
             var attachedActor = actor;
-            // Any type other than CurrentObjectOnly resolves to the top of the hierarchy; an
-            // object with no parent is its own root.
-            if (type != EffectAttachOn.AttachType.CurrentObjectOnly)
+            // A spark is held by its own actor; the player's head and hands resolve to the top of
+            // their hierarchy, the player. An object with no parent is its own root.
+            if (type != EffectAttachOn.AttachType.Spark)
             {
                 attachedActor = actor.transform.root.gameObject;
             }

@@ -20,7 +20,20 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects
     [GuidAttribute("7b3997e2-294d-429f-bf4a-f3e230caa856")]
     public class EffectAudio : Effect
     {
-        private int ParamClip => ((IValueWrapperRO)GetParams()[0]).GetValue<DynamicEnum>().CurrentIndex;
+        /// <summary>
+        /// Index into the audio sources of the chosen clip. The clip names are listed sorted while
+        /// the sources keep load order, so the chosen name is looked up among the sources; -1 when
+        /// none matches.
+        /// </summary>
+        private int ParamClip
+        {
+            get
+            {
+                var clip = ((IValueWrapperRO)GetParams()[0]).GetValue<DynamicEnum>();
+                var name = clip.CurrentIndex >= 0 && clip.CurrentIndex < (clip.DisplayNames?.Count ?? 0) ? clip.DisplayNames[clip.CurrentIndex] : null;
+                return _audioSources.Select((source, index) => source != null && source.clip != null && source.clip.name == name ? index : -1).FirstOrDefault(index => index >= 0, -1);
+            }
+        }
         private AudioState ParamState => ((IValueWrapperRO)GetParams()[1]).GetValue<AudioState>();
         private float ParamVolume => ((IValueWrapperRO)GetParams()[2]).GetValue<float>();
         private bool ParamSolo => ((IValueWrapperRO)GetParams()[3]).GetValue<bool>();
@@ -86,8 +99,8 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects
                 
                 if (clipParam?.DisplayNames != null)
                 {
-                    // Names are sorted alphabetically; the chosen index is later used directly as
-                    // an index into the audio sources.
+                    // Names are sorted alphabetically; ParamClip finds the chosen one among the
+                    // sources by name.
                     var orderedClipNames = audioClips.Select(x => x.name).OrderBy(x => x);
                     clipParam.DisplayNames.AddRange(orderedClipNames);
                 }

@@ -15,7 +15,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects
 
 		public EffectDeprecatedModify(Spark spark) : base(spark, 1,
 			new Param<bool>("Is Grabbable"),
-			new Param<bool>("Blocks Movement", true, "Is Collidable"))
+			new Param<bool>("Blocks Movement", true, new string[] { "Is Collidable" }))
 		{
 			_spark = spark;
 		}

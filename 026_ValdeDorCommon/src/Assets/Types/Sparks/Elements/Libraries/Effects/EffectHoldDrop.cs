@@ -13,6 +13,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects
     public class EffectHoldDrop : Effect {
         private readonly Collider[] _colliders;
         private readonly ParentConstraint _constraint;
+        private int _sourceIndex = -1;
 
         public EffectHoldDrop(Spark spark) : base(spark, 1, new Param<ActionType>("Action"),
             new Param<AttachType>("Attach to")) {
@@ -63,9 +64,16 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects
                     break;
             }
 
-            // Source index 1 is replaced, which requires that the constraint already has at least
-            // two sources.
-            _constraint.SetSource(1, constraintSource);
+            // The first hold adds this effect's source at full weight; later holds replace it.
+            constraintSource.weight = 1;
+            if (_sourceIndex < 0)
+            {
+                _sourceIndex = _constraint.AddSource(constraintSource);
+            }
+            else
+            {
+                _constraint.SetSource(_sourceIndex, constraintSource);
+            }
             _constraint.constraintActive = true;
 
             foreach (var col in _colliders) {

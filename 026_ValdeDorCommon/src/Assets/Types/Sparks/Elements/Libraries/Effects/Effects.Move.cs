@@ -146,7 +146,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects
 		private void OnSpeedValidationChanged() => SpeedValidationChanged?.Invoke();
 
 		// OnEffect was called
-		protected override void OnEffect(Utilities.Param[] @params, ISpark invoker)
+		protected override void OnEffect(Param[] @params, ISpark invoker)
 		{
 			if (_isDestroyed) return;
 

@@ -24,7 +24,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects
 			_particles = spark.Actor.GetCandidateComponentsInChildren<ParticleSystem>();
 		}
 
-		protected override void OnEffect(Utilities.Param[] @params, ISpark invoker)
+		protected override void OnEffect(Param[] @params, ISpark invoker)
 		{
 			var executionToken = BehaviorExecutionSession.CaptureToken();
 			if (executionToken.IsCancellationRequested) return;

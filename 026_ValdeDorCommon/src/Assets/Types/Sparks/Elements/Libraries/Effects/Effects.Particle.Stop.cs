@@ -21,7 +21,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects
 			_particles = spark.Actor.GetCandidateComponentsInChildren<ParticleSystem>();
 		}
 
-		protected override void OnEffect(Utilities.Param[] @params, ISpark invoker)
+		protected override void OnEffect(Param[] @params, ISpark invoker)
 		{
 			// The default Stop stops emitting, so particles already alive can play out. Completed
 			// fires at once, without waiting for them.

@@ -73,7 +73,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects
 			base.Destroy();
 		}
 
-		protected override void OnEffect(Utilities.Param[] @params, ISpark invoker)
+		protected override void OnEffect(Param[] @params, ISpark invoker)
 		{
 			if (_isDestroyed) return;
 

@@ -8,6 +8,7 @@ using ValdeDor.Common.Assets.Types.Common;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Utilities;
 using UnityEngine;
+using Constants = ValdeDor.Common.Utilities.Constants;
 
 namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Modifiers
 {

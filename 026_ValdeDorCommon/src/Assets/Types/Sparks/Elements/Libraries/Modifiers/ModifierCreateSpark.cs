@@ -2,7 +2,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using ValdeDor.Common.Architecture.Behaviors;
 using ValdeDor.Common.Architecture.Entities;
-using ValdeDor.Common.Assets.Obderex;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Common;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits;
 using ValdeDor.Common.Assets.Types.Utilities;

@@ -11,7 +11,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits
     /// Trait whose value is passed through a bundled Ember script function named after the trait
     /// label.
     /// </summary>
-    public class TraitEmber<T> : Common.Trait<T>
+    public class TraitEmber<T> : Common.Trait<T>, Common.IHaveBackupGuid
     {
         private readonly EmberParser _emberParser;
         private readonly Spark _spark;
@@ -25,7 +25,13 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits
             _emberParser.OnRunComplete += OnRunComplete;
         }
 
-        public override Guid Guid => new Guid("262dbeec-1a99-4947-a7a5-73fde51619a8");
+        /// <summary>
+        /// Derived from the label, so two ember traits on one spark keep apart; saves from when
+        /// every ember trait shared one GUID still match through the backup GUID.
+        /// </summary>
+        public override Guid Guid => _guid == Guid.Empty ? _guid = new Guid(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(Label))) : _guid;
+        private Guid _guid;
+        public Guid? BackupGuid => new Guid("262dbeec-1a99-4947-a7a5-73fde51619a8");
 
         protected override T OnGet()
         {

@@ -19,8 +19,6 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits
         {
             _compAudio = audioComp;
         }
-        
-        public override Guid Guid { get; }
 
         protected override void OnSet(bool value)
         {

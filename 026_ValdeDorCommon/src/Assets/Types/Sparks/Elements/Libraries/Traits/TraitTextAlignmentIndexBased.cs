@@ -35,9 +35,9 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits
         {
             var choices = Enum.GetValues(typeof(TextAlignmentOptions));
             TextAlignmentOptions enumValue;
-            // Values above the count are taken as raw enum values, which lets stored raw
-            // alignments pass through. An index equal to the count reaches GetValue and throws.
-            if ((int)index > choices.Length ) {
+            // Values from the count up are taken as raw enum values, which lets stored raw
+            // alignments pass through.
+            if ((int)index >= choices.Length ) {
                 enumValue = index;
             } else {
                 enumValue = (TextAlignmentOptions) choices.GetValue((int) index);

@@ -1,0 +1,7 @@
+namespace ValdeDor.Common.Utilities
+{
+    public interface IDeletable
+    {
+        bool IsDeletable { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace ValdeDor.Common.Utilities
+{
+    public interface IGuid
+    {
+        Guid Guid { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace ValdeDor.Common.Utilities
+{
+    public interface IName
+    {
+        string Name { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace ValdeDor.Common.Utilities
+{
+    public interface IValueWrapperRO<T> : IValueWrapperRO
+    {
+        T Value { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace ValdeDor.Common.Utilities.UI.Binding
+{
+    public interface IEnabled
+    {
+        bool Enabled { get; set; }
+    }
+}

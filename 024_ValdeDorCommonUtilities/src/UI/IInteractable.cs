@@ -1,0 +1,7 @@
+namespace ValdeDor.Common.Utilities.UI
+{
+    public interface IInteractable
+    {
+        bool IsInteractable { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace ValdeDor.Common.Utilities.UI
+{
+    public interface IRectTransform
+    {
+        RectTransform RT { get; }
+    }
+}
