@@ -15,7 +15,7 @@ using ValdeDor.Common.Assets.Types.Common;
 using ValdeDor.Common.Assets.Types.Chapters;
 using ValdeDor.Common.Assets.Types.Sparks;
 using ValdeDor.Common.Utilities;
-using ValdeDor.Common.Utilities.Constants;
+using static ValdeDor.Common.Utilities.Constants;
 using ValdeDor.Common.Utilities.Files;
 using ValdeDor.Common.Utilities.UI;
 using ValdeDor.Common.Framework.Browsers;

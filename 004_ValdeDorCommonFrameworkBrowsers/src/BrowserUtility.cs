@@ -15,6 +15,7 @@ using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Manager.State;
 using ValdeDor.Common.Manager.Utilities;
 using ValdeDor.Common.Utilities;
+using Constants = ValdeDor.Common.Utilities.Constants;
 using ValdeDor.Common.Utilities.UI.ModalDialogs;
 using UnityEngine;
 
@@ -96,7 +97,7 @@ namespace ValdeDor.Common.Framework.Browsers
             }
         }
 
-        public static bool TryLoadSpark<T>(DropArgs args, Action<Spark> sparkCreatedCallback = null) where T : Spark
+        public static bool TryLoadSpark<T>(this DropArgs args, Action<Spark> sparkCreatedCallback = null) where T : Spark
         {
             if (AuthoringDropsBlocked)
                 return true;
@@ -159,7 +160,7 @@ namespace ValdeDor.Common.Framework.Browsers
                 cache.LoadedSparks.Add(spark);
                 sparkCreatedCallback?.Invoke(spark);
                 installed = true;
-                UndoManager.RecordChange("Spawn Object", new SparkCreateCommand(spark, isContained: true));
+                UndoManager.RecordChange("Spawn Object", new SparkCreateCommand(spark, isDone: true));
             }
             catch (Exception caught)
             {

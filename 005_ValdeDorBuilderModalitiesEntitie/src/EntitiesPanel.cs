@@ -860,7 +860,7 @@ namespace ValdeDor.Builder.Modalities.EntitiesPanel
 
       // A saved order is used only if it covers exactly the entities now loaded; otherwise the
       // current load order is shown as is.
-      if (chapter.Guid == Guid.Empty || !_chapterToEntityOrder.TryGetValue(chapter.Guid, out var entityOrder) || entityOrder.Count != _entities.Count || !_entities.All(ent => entityOrder.Contains(ent.GuidInstance)))
+      if (chapter.Guid == Guid.Empty || !_chapterToEntityOrder.TryGetValue(chapter.Guid, out var entityOrder) || entityOrder.Count != _entities.Count || !_entities.All(ent => Enumerable.Contains(entityOrder, ent.GuidInstance)))
       {
         RefreshDisplay();
         return;
@@ -1198,7 +1198,7 @@ namespace ValdeDor.Builder.Modalities.EntitiesPanel
     /// </summary>
     private void ApplyEntityOrder(IReadOnlyList<Guid> entityOrder)
     {
-      if (entityOrder == null || entityOrder.Count != _entities.Count || !_entities.All(ent => entityOrder.Contains(ent.GuidInstance)))
+      if (entityOrder == null || entityOrder.Count != _entities.Count || !_entities.All(ent => Enumerable.Contains(entityOrder, ent.GuidInstance)))
       {
         return;
       }

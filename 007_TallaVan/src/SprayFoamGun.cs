@@ -8,8 +8,8 @@ namespace TallaVan
 		ParticleSystem ps;
 
 		protected override void Initialize() {
-			Instantiate(Resources.Load<GameObject>("Spray Foam Manager"));
-			Instantiate(Resources.Load<GameObject>("Spray Foam Emitter"), Actor.transform);
+			Object.Instantiate(Resources.Load<GameObject>("Spray Foam Manager"));
+			Object.Instantiate(Resources.Load<GameObject>("Spray Foam Emitter"), Actor.transform);
 			// GetComponentInChildren takes the first ParticleSystem under Actor, so this depends
 			// on the emitter being the only or first one there.
 			ps = Actor.GetComponentInChildren<ParticleSystem>();

@@ -7,6 +7,7 @@ using Unity.Services.Core;
 using UnityEngine;
 using UnityEngine.Analytics;
 
+namespace Analytics;
 
 /// <summary>
 /// Starts the game services once at launch; SendLoginEvent links the player's id, turns on data

@@ -7,7 +7,6 @@ using ValdeDor.Common.Assets.Types.Sparks;
 using ValdeDor.Common.Architecture.Behaviors;
 using ValdeDor.Common.Architecture.Entities;
 using ValdeDor.Common.Utilities;
-using ValdeDor.Common.ThirdParty.Json;
 
 namespace ValdeDor.Common.Runtime.Steps
 {

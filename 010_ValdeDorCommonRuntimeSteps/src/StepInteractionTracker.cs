@@ -309,11 +309,11 @@ namespace ValdeDor.Common.Runtime.Steps
             _observedCollisionSources.Clear();
         }
 
-        private static bool RequiresCollisionTracking(System.Collections.Generic.List<Assets.Types.Sparks.Configs.ConditionDefinition> conditions)
+        private static bool RequiresCollisionTracking(System.Collections.Generic.List<ConditionDefinition> conditions)
         {
             for (var i = 0; i < conditions.Count; i++)
             {
-                if (conditions[i].ConditionType == Assets.Types.Sparks.Configs.ConditionTypes.Collided)
+                if (conditions[i].ConditionType == ConditionTypes.Collided)
                 {
                     return true;
                 }

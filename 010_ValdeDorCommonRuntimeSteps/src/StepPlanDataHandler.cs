@@ -1,10 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
+using ValdeDor.Builder.UI.NodeGraph;
+using ValdeDor.Common.Assets;
 using ValdeDor.Common.Assets.Loaders.Gameplay;
+using ValdeDor.Common.Assets.Packages;
 using ValdeDor.Common.Assets.Types.Books;
 using ValdeDor.Common.Assets.Types.Chapters;
+using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Utilities;
 using UnityEngine;
 using Object = System.Object;
@@ -30,6 +35,12 @@ namespace ValdeDor.Common.Runtime.Steps
             new();
 
         internal static StepPlanChapterRepository Repository => _repository;
+
+        /// <summary>
+        /// Raised with the chapter id and the ids of the steps whose graph edges were changed
+        /// outside the Step Manager (behaviour delete, move or flatten), so editors can redraw them.
+        /// </summary>
+        public static event Action<Guid, IReadOnlyList<Guid>> GraphEdgesChanged;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         public static void Initialize()
@@ -60,6 +71,10 @@ namespace ValdeDor.Common.Runtime.Steps
                 ChapterWriter.RegisterAuxWriter(HandleWriteAux);
                 _auxWriterRegistered = true;
             }
+
+            // Removing first keeps a repeated Initialize from subscribing twice.
+            ChapterExporter.ChapterImporting -= HandleChapterImport;
+            ChapterExporter.ChapterImporting += HandleChapterImport;
         }
 
         public static StepPlan GetOrCreatePlan(Guid chapterId)
@@ -70,6 +85,71 @@ namespace ValdeDor.Common.Runtime.Steps
         public static void SetPlan(Guid chapterId, StepPlan plan, bool markDirty)
         {
             _repository.SetPlan(chapterId, plan, markDirty);
+        }
+
+        public static void NotifyGraphEdgesChanged(Guid chapterId, Guid[] stepIds)
+        {
+            GraphEdgesChanged?.Invoke(chapterId, stepIds ?? Array.Empty<Guid>());
+        }
+
+        private static void HandleChapterImport(string packagePath, Chapter original, Chapter imported, Dictionary<Guid, Guid> guidReplacements)
+        {
+            ImportChapterPlan(
+                packagePath,
+                original.Guid,
+                imported.Guid,
+                guidReplacements);
+        }
+
+        /// <summary>
+        /// Throws InvalidDataException when the package fails admission or the plan cannot be read;
+        /// a package without a plan member is accepted and leaves nothing behind.
+        /// </summary>
+        internal static void ImportChapterPlan(
+            string packagePath,
+            Guid originalChapterId,
+            Guid importedChapterId,
+            Dictionary<Guid, Guid> guidReplacements)
+        {
+            PackageAdmissionResult admission = PackageAdmissionService.Admit(packagePath);
+            if (!admission.IsSuccess)
+            {
+                throw new InvalidDataException(admission.DeveloperDiagnostic);
+            }
+
+            string originalPath = $"{originalChapterId}{FILE_SUFFIX_STEP_PLAN}";
+            PackageMemberDeclaration member = admission.Manifest.Members.FirstOrDefault(
+                candidate => string.Equals(candidate.Path, originalPath, StringComparison.OrdinalIgnoreCase));
+            if (member == null)
+            {
+                return; // backward-compatible chapter packages
+            }
+
+            if (!PackageAdmissionService.TryReadMemberText(
+                    packagePath,
+                    member.Path,
+                    out string json,
+                    out string error))
+            {
+                throw new InvalidDataException(error);
+            }
+
+            // Replaces old asset ids with their imported counterparts directly in the JSON text,
+            // so references in the plan point at the copied assets.
+            foreach ((Guid oldReference, Guid newReference) in guidReplacements)
+            {
+                AssetCloneUtilities.ReplaceGuid(
+                    oldReference,
+                    newReference,
+                    ref json);
+            }
+
+            if (!StepPlanJsonSerializer.TryDeserialize(json, out _))
+            {
+                throw new InvalidDataException("Imported chapter StepPlan could not be read.");
+            }
+
+            _repository.SetRawJson(importedChapterId, json);
         }
 
         static void HandleBookChangeStarted(Object sender, Book book)

@@ -256,7 +256,7 @@ namespace ValdeDor.Common.Runtime.Steps {
                 return true;
             }
 
-            if (edge.TargetType != StepPlanGraphEdgeTargetType.Node || step.GraphNodes == null) return false;
+            if (edge.TargetType != StepPlanGraphEdgeTargetType.AllInputsInput || step.GraphNodes == null) return false;
             for (var i = 0; i < step.GraphNodes.Count; i++) {
                 var n = step.GraphNodes[i];
                 // An AllInputs node fires at most once per step entry. Nodes without input ports,
@@ -461,9 +461,9 @@ namespace ValdeDor.Common.Runtime.Steps {
                 var completion = node?.LegacyCompletion;
                 // A node with no legacy outcomes never completes.
                 if (node == null || node.Type != StepPlanGraphNodeType.LegacyCompletion || completion?.LegacyOutcomes == null || completion.LegacyOutcomes.Count == 0) continue;
-                if (completion.CompletionMode == CompletionModes.AnyCan) {
+                if (completion.CompletionMode == CompletionModes.AnyOutcome) {
                     for (var j = 0; j < completion.LegacyOutcomes.Count; j++) {
-                        // In AnyCan mode, outcomes are checked in list order, and only those wired
+                        // In AnyOutcome mode, outcomes are checked in list order, and only those wired
                         // to an edge count. At most one output is dispatched per frame across all
                         // nodes.
                         if (!HasConnectedLegacyOutput(node.NodeId, j) || !_conditionEvaluator.IsOutcomeSatisfied(completion.LegacyOutcomes[j])) continue;

@@ -1,5 +1,5 @@
 using System;
-using ValdeDor.Builder.Panels.StepManager;
+using System.Collections.Generic;
 using ValdeDor.Builder.UI;
 using ValdeDor.Builder.UI.NodeGraph;
 using ValdeDor.Common.Architecture.Behaviors;
@@ -13,15 +13,14 @@ using UnityEngine;
 namespace ValdeDor.Common.Bridges
 {
     /// <summary>
-    /// Static bridge between the step runtime and the behaviour graph, holding at most one
-    /// StepRunnerService subscription at a time.
+    /// Static bridge between the step runtime and the behaviour graph: it hands the runtime the
+    /// live step bindings of the Builder's node graph (which behaviours sit in which step sub-graph,
+    /// which effects hang on a step's enter and exit outputs). The runtime's StepRunnerService
+    /// runs the enter/exit effects and the behaviour gate from them, once.
     /// </summary>
     public static class StepBehaviorGraphBridge
     {
-        private const int OUTPUT_INDEX_ON_ENTER = 0;
-        private const int OUTPUT_INDEX_ON_EXIT = 1;
-
-        private static StepRunnerService _service;
+        private static readonly LiveStepBindings _bindings = new LiveStepBindings();
 
         [RuntimeInitializeOnLoadMethod]
         private static void InitializeOnRuntimeLoad()
@@ -32,86 +31,41 @@ namespace ValdeDor.Common.Bridges
         public static void Initialize()
         {
             StepRuntimeBootstrap.Initialize();
-            // The resolver is set before the service null check, so the execution gate is
-            // installed even when no service exists yet.
-            BehaviorExecutionGate.SetCanExecuteResolver(CanExecuteBehavior);
-
-            StepRunnerService service = StepRuntimeBootstrap.Service;
-            if (service == null)
-                return;
-
-            // Calling Initialize again with the same service returns here, so handlers are never
-            // subscribed twice.
-            if (ReferenceEquals(_service, service))
-                return;
-
-            // Detaches from any earlier service first, so a replaced service no longer drives step
-            // events.
-            Unsubscribe();
-            _service = service;
-            _service.StepEntered += HandleStepEntered;
-            _service.StepExited += HandleStepExited;
-        }
-
-        private static void Unsubscribe()
-        {
-            if (_service == null)
-                return;
-
-            _service.StepEntered -= HandleStepEntered;
-            _service.StepExited -= HandleStepExited;
-            _service = null;
+            // Setting the same provider again is harmless, so Initialize may run more than once.
+            StepRuntimeBootstrap.SetBindingsProvider(_bindings);
         }
 
         public static void Shutdown()
         {
-            Unsubscribe();
-            // After this the gate has no resolver from this bridge; Initialize must run again to
-            // restore it.
-            BehaviorExecutionGate.ClearCanExecuteResolver();
+            // After this the runtime falls back to the bindings read from the book's UIData.json;
+            // Initialize must run again to restore the live ones.
+            StepRuntimeBootstrap.SetBindingsProvider(null);
         }
 
-        private static void HandleStepEntered(StepDefinition step)
+        /// <summary>
+        /// Output index 0 picks the effects wired to the step node's enter output, index 1 those on
+        /// its exit output. Empty or unset connections and targets that are not effects with a
+        /// spark are skipped; one bad link does not stop the rest.
+        /// </summary>
+        private static IEnumerable<Guid> GetBoundaryEffectIds(Guid stepId, int outputIndex)
         {
-            DispatchStepBoundary(step, OUTPUT_INDEX_ON_ENTER);
-        }
-
-        private static void HandleStepExited(StepDefinition step)
-        {
-            DispatchStepBoundary(step, OUTPUT_INDEX_ON_EXIT);
-        }
-
-        private static void DispatchStepBoundary(StepDefinition step, int outputIndex)
-        {
-            if (step == null)
-                return;
-
             if (!TryResolveSelectedChapterData(out var chapter, out var chapterUI))
-                return;
+                yield break;
 
-            if (!TryFindStepSubGraphGuid(chapterUI, step.StepId, out var stepSubGraphGuid))
-                return;
+            if (!TryFindStepSubGraphGuid(chapterUI, stepId, out var stepSubGraphGuid))
+                yield break;
 
-            // Output index 0 picks the connections wired to the step node's enter output, index 1
-            // those on its exit output.
             var connections = chapterUI.GetStepBoundaryConnections(stepSubGraphGuid, outputIndex);
             foreach (StepBoundaryConnectionDefinition connection in connections)
             {
-                // Empty or unset connections are skipped, and so are targets that are not effects
-                // or have no spark; one bad link does not stop the rest.
                 if (connection == null || connection.EffectGuid == Guid.Empty)
                     continue;
 
                 IBehavior behavior = BuilderUIUtility.FindBehavior(chapter, connection.EffectGuid);
-                if (!(behavior is IEffect targetEffect))
+                if (!(behavior is IEffect targetEffect) || targetEffect.Spark == null)
                     continue;
 
-                ISpark spark = targetEffect.Spark;
-                if (spark == null)
-                    continue;
-
-                // Each linked effect is fired with its own spark as input.
-                targetEffect.InvokeInput(spark);
+                yield return connection.EffectGuid;
             }
         }
 
@@ -150,33 +104,15 @@ namespace ValdeDor.Common.Bridges
             return false;
         }
 
-        private static bool CanExecuteBehavior(IBehavior behavior)
-        {
-            if (behavior == null)
-                return false;
-
-            // Behaviours that belong to no step subgraph are never restricted here.
-            if (!TryResolveBehaviorStepId(behavior, out var behaviorStepId))
-                return true;
-
-            StepRunner runner = StepRuntimeBootstrap.CurrentRunner;
-            // With no runner, or no active step, every behaviour may run; the rule applies only
-            // while a step is active.
-            if (runner == null)
-                return true;
-
-            StepRunnerState state = runner.State;
-            if (state == null || !state.HasActiveStep)
-                return true;
-
-            // A step behaviour runs only when its step is the active one.
-            return state.ActiveStepId == behaviorStepId;
-        }
-
-        private static bool TryResolveBehaviorStepId(IBehavior behavior, out Guid stepId)
+        /// <summary>
+        /// A behaviour belongs to a step when its BehaviorUI sits in that step's sub-graph;
+        /// behaviours in no step sub-graph are unrestricted.
+        /// </summary>
+        private static bool TryResolveBehaviorStepId(Chapter chapter, Guid behaviorId, out Guid stepId)
         {
             stepId = Guid.Empty;
 
+            IBehavior behavior = chapter == null ? null : BuilderUIUtility.FindBehavior(chapter, behaviorId);
             if (behavior == null)
                 return false;
 
@@ -200,6 +136,19 @@ namespace ValdeDor.Common.Bridges
 
             stepId = subGraph.StepId;
             return true;
+        }
+
+        private sealed class LiveStepBindings : IStepBehaviorBindingsProvider
+        {
+            public IEnumerable<Guid> GetBoundaryEffectIds(Chapter chapter, Guid stepId, int outputIndex)
+            {
+                return StepBehaviorGraphBridge.GetBoundaryEffectIds(stepId, outputIndex);
+            }
+
+            public bool TryGetBehaviorStepId(Chapter chapter, Guid behaviorId, out Guid stepId)
+            {
+                return TryResolveBehaviorStepId(chapter, behaviorId, out stepId);
+            }
         }
     }
 }

@@ -21,7 +21,6 @@ using ValdeDor.SparkCreationUtility.Sections;
 using ValdeDor.SparkCreationUtility.Building;
 using ValdeDor.SparkCreationUtility.Data;
 using ValdeDor.SparkCreationUtility.Settings;
-using ValdeDor.SparkCreationUtility.Transport;
 using ValdeDor.SparkCreationUtility.Utilities;
 using Newtonsoft.Json;
 using TMPro;
@@ -30,7 +29,6 @@ using UnityEngine.UI.Extensions;
 using ValdeDor.SparkCreationUtility.Controls;
 using UnityEngine.UI;
 using ValdeDor.Common.Utilities;
-using ValdeDor.Common.Utilities.Extensions;
 
 public partial class SparkifyDialog : ModalDialog
 {
@@ -393,7 +391,10 @@ public partial class SparkifyDialog : ModalDialog
     {
         _selectedTemplateName = templateName;
         _selectedSparkType = baseType;
-        SparkBaseType = TemplateManager.GetSparkType(templateName);
+        // The base type is the nearest template base type at or above the selected type (Audio
+        // before Config, which it derives from).
+        SparkBaseType = new[] { typeof(Audio), typeof(Entity), typeof(Config), typeof(Symbol) }
+            .FirstOrDefault(type => type.IsAssignableFrom(baseType));
         SetSparkType(baseType);
 
         var templateSourcePath = GetBuiltInTemplatePath(templateName);

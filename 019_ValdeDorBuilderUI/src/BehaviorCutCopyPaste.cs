@@ -378,6 +378,32 @@ namespace ValdeDor.Builder.UI
 				UndoManager.RecordChange("Create Comment", new CommentCreateCommand(clone));
 			}
 
+			// A cut removes its originals when it is pasted, in the same undo group, as the spark
+			// clipboard does. They are gone afterwards, so a cut is pasted only once.
+			if (_wasCut)
+			{
+				foreach (ICause source in _behaviorSources.Distinct())
+				{
+					source.QueueDestroy();
+					UIData.Instance.NotifyDeletedAsset(source.GuidInstance);
+				}
+
+				foreach (SubGraph source in _subGraphSources)
+				{
+					source.QueueDestroy();
+					UIData.Instance.NotifyDeletedAsset(source.Guid);
+				}
+
+				foreach (Comment source in _commentSources)
+				{
+					var command = new CommentDestroyCommand(source);
+					command.Do();
+					UndoManager.RecordChange("Destroy Comment", command);
+				}
+
+				ClearSources();
+			}
+
 			// SubmitGroup is reached on every path after StartGroup, so the undo group is always
 			// closed.
 			UndoManager.SubmitGroup();

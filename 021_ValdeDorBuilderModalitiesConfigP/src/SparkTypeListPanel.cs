@@ -5,7 +5,9 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
+using ValdeDor.Builder.Manager;
 using ValdeDor.Builder.Manager.Event;
+using ValdeDor.Builder.Manager.Event.BrowserDrop;
 using ValdeDor.Builder.Modalities.EntitiesPanel;
 using ValdeDor.Common.Assets.Loaders;
 using ValdeDor.Common.Assets.Loaders.Gameplay;
@@ -21,9 +23,8 @@ using ValdeDor.Common.Manager.Event;
 using ValdeDor.Common.Manager.State;
 using ValdeDor.Common.Manager.Utilities;
 using ValdeDor.Common.Utilities;
-using ValdeDor.Common.Utilities.Constants;
+using static ValdeDor.Common.Utilities.Constants;
 using ValdeDor.Common.Utilities.UI.ModalDialogs;
-using ValdeDor.Common.Utilities.UI.ModalDialogs.Utilities;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.Events;
@@ -60,8 +61,12 @@ namespace ValdeDor.Builder.Modalities.ConfigPanel
         internal List<SparkTypeListPanelInstance> _items = new();
 
         private readonly Dictionary<Guid, SparkTypeListPanelInstance> _guidToInstanceMapper = new();
-        private Dictionary<Guid, List<Guid>> _chapterToItemOrder = new();
-        private readonly Dictionary<string, bool> _groupExpandedStates = new(StringComparer.OrdinalIgnoreCase);
+        private Dictionary<Guid, List<Guid>> _chapterToItemOrder
+        {
+            get => BookState.ItemOrder;
+            set => BookState.ItemOrder = value;
+        }
+        private Dictionary<string, bool> _groupExpandedStates => BookState.GroupStates;
         private readonly Dictionary<Spark, UIContainer> _observedContainers = new();
         private readonly Dictionary<Spark, Action<string>> _containerNameChangedHandlers = new();
         private readonly List<EntitiesPanelGroupInstance> _activeGroupDisplays = new();
@@ -71,7 +76,11 @@ namespace ValdeDor.Builder.Modalities.ConfigPanel
         private Chapter _subscribedChapter;
         private ObjectPool<EntitiesPanelGroupInstance> _groupDisplayPool;
         private Transform _groupPoolHolder;
-        private bool _isBookLoading;
+        private bool _isBookLoading
+        {
+            get => BookState.IsBookLoading;
+            set => BookState.IsBookLoading = value;
+        }
         private bool? _activeGroupSortAscending;
         private bool _sortAscendingOnNextClick = true;
         private bool _hasPendingStableRefresh;
@@ -80,6 +89,11 @@ namespace ValdeDor.Builder.Modalities.ConfigPanel
 
         protected virtual string KEY_ITEM_ORDER => "UIItemOrder.json";
         protected virtual string KEY_GROUP_STATE => "UIItemGroupState.json";
+        /// <summary>
+        /// The shared state that reads and writes this panel's order and group members in the
+        /// book (the one whose order member is KEY_ITEM_ORDER), so that one writer owns each member.
+        /// </summary>
+        private PanelBookState BookState => KEY_ITEM_ORDER == PanelBookState.Config.OrderMember ? PanelBookState.Config : PanelBookState.Symbols;
         protected virtual string GroupFilterIdentifier => "Type: ";
         protected virtual string GroupReorderRejectedMessage => "Items can only be reordered within the same type group.";
         private bool HasActiveFilter => !string.IsNullOrEmpty(_currentFilter);
@@ -133,15 +147,14 @@ namespace ValdeDor.Builder.Modalities.ConfigPanel
             OnChapterChanged();
 
             AssetCache.Instance.PropertyChanged += OnChapterChanged;
-            BookReader.Instance.RegisterReadMisc(OnBookChangeLoadItemOrder);
-            BookReader.Instance.RegisterReadMisc(OnBookChangeLoadGroupState);
+            PanelBookState.EnsureInitialized();
+            // The current chapter's order is copied into the shared map right before the book is
+            // written.
+            BookState.BeforeWrite += CaptureItemOrder;
 
             AssetCache.Instance.OnSelectedChapterChangeStart += OnChapterChangeStartSaveItemOrder;
             AssetCache.Instance.OnSelectedChapterChangeDone += OnChapterChangeEndLoadItemOrder;
             AssetCache.Instance.OnLoadedBookChangeDone += OnLoadedBookChangeDone;
-
-            BookWriter.Instance.RegisterWriteMisc(() => (KEY_ITEM_ORDER, OnSaveItemOrder()));
-            BookWriter.Instance.RegisterWriteMisc(() => (KEY_GROUP_STATE, OnSaveGroupState()));
 
             AssetCache.Instance.SelectedSparks.CollectionChanged += OnSelectedSparksChanged;
         }
@@ -149,22 +162,6 @@ namespace ValdeDor.Builder.Modalities.ConfigPanel
         private void Start()
         {
             ResetSortToAscending();
-        }
-
-        private void OnBookChangeLoadItemOrder(string key, string value)
-        {
-            if (key != KEY_ITEM_ORDER)
-            {
-                return;
-            }
-
-            // Marks a book load in progress so that the chapter-change start handler does not
-            // overwrite the freshly loaded orders with the previous book's items. The flag is
-            // cleared when the chapter change is done.
-            _isBookLoading = true;
-            _chapterToItemOrder.Clear();
-            var loadedOrder = JsonConvert.DeserializeObject<Dictionary<Guid, List<Guid>>>(value);
-            _chapterToItemOrder = loadedOrder ?? new Dictionary<Guid, List<Guid>>();
         }
 
         private void OnChapterChangeStartSaveItemOrder(object sender, Chapter e)
@@ -208,37 +205,11 @@ namespace ValdeDor.Builder.Modalities.ConfigPanel
             ApplyItemOrder(itemOrder);
         }
 
-        private string OnSaveItemOrder()
+        private void CaptureItemOrder()
         {
             // The current chapter's live order is captured at save time, because it is otherwise
             // stored only on a chapter switch.
             _chapterToItemOrder[AssetCache.Instance.SelectedChapter.Guid] = _items.Select(x => x.SparkShown.GuidInstance).ToList();
-            return JsonConvert.SerializeObject(_chapterToItemOrder);
-        }
-
-        private void OnBookChangeLoadGroupState(string key, string value)
-        {
-            if (key != KEY_GROUP_STATE)
-            {
-                return;
-            }
-
-            _groupExpandedStates.Clear();
-            var loadedStates = JsonConvert.DeserializeObject<Dictionary<string, bool>>(value);
-            if (loadedStates == null)
-            {
-                return;
-            }
-
-            foreach (var state in loadedStates)
-            {
-                _groupExpandedStates[state.Key] = state.Value;
-            }
-        }
-
-        private string OnSaveGroupState()
-        {
-            return JsonConvert.SerializeObject(_groupExpandedStates);
         }
 
         /// <summary>
@@ -278,6 +249,7 @@ namespace ValdeDor.Builder.Modalities.ConfigPanel
         {
             EventManager.RemoveListener(CommonEventCatalog.OnChapterSelectedChangeDone, _chapterChangeResponder);
             AssetCache.Instance.PropertyChanged -= OnChapterChanged;
+            BookState.BeforeWrite -= CaptureItemOrder;
             AssetCache.Instance.SelectedSparks.CollectionChanged -= OnSelectedSparksChanged;
             AssetCache.Instance.OnSelectedChapterChangeStart -= OnChapterChangeStartSaveItemOrder;
             AssetCache.Instance.OnSelectedChapterChangeDone -= OnChapterChangeEndLoadItemOrder;
@@ -763,7 +735,7 @@ namespace ValdeDor.Builder.Modalities.ConfigPanel
             // or foreign guids. A duplicated guid also fails, because some current item is then
             // missing from the order.
             if (itemOrder == null || _items?.Count == 0 || itemOrder.Count != _items.Count ||
-                !_items.All(item => itemOrder.Contains(item.SparkShown.GuidInstance)))
+                !_items.All(item => Enumerable.Contains(itemOrder, item.SparkShown.GuidInstance)))
             {
                 return;
             }
@@ -1208,9 +1180,7 @@ namespace ValdeDor.Builder.Modalities.ConfigPanel
 
         private void MoveItemInList(int fromIndex, int toIndex)
         {
-            // The bounds check uses > rather than >=, so an index equal to Count is not rejected
-            // here.
-            if (fromIndex > _items.Count || toIndex > _items.Count)
+            if (fromIndex >= _items.Count || toIndex >= _items.Count)
             {
                 return;
             }
@@ -1222,13 +1192,16 @@ namespace ValdeDor.Builder.Modalities.ConfigPanel
 
         private void MoveItemInListAndReorder(int fromIndex, int toIndex)
         {
-            if (fromIndex > _items.Count || toIndex > _items.Count)
+            if (fromIndex >= _items.Count || toIndex >= _items.Count)
             {
                 return;
             }
 
-            var item = _items[fromIndex];
             MoveItemInList(fromIndex, toIndex);
+            // Undo and redo have no drag that moved the visual, so the display is rebuilt from
+            // the new list order.
+            UpdateDropdownItems();
+            RefreshDisplay();
         }
         
         /// <summary>

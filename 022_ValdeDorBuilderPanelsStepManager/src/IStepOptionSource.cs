@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using ValdeDor.Common.Runtime.Steps;
 
 namespace ValdeDor.Builder.Panels.StepManager
 {

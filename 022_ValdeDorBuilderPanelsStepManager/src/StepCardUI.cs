@@ -4,6 +4,7 @@ using ValdeDor.Common.Utilities.UI.Layout;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using ValdeDor.Common.Runtime.Steps;
 
 namespace ValdeDor.Builder.Panels.StepManager
 {

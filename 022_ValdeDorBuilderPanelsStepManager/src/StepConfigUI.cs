@@ -10,6 +10,8 @@ using System.Reflection;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits;
+using ValdeDor.Common.Runtime.Steps;
 
 namespace ValdeDor.Builder.Panels.StepManager
 {
@@ -203,16 +205,17 @@ namespace ValdeDor.Builder.Panels.StepManager
         /// </summary>
         internal void Init(
             StepOutcomeDefinition outcome,
+            LegacyOutcomeData legacyOutcome,
             IStepOptionSource optionSource,
             int index)
         {
             _boundOutcomeId = outcome.OutcomeId;
             SetOptionSource(optionSource);
             BindDisplayName(outcome.Label);
-            BindObject(outcome.Target.GuidId == Guid.Empty ? string.Empty : outcome.Target.GuidId.ToString());
-            BindObjectGuid(outcome.Target.RefType.ToString());
+            BindObject(legacyOutcome.Target.GuidId == Guid.Empty ? string.Empty : legacyOutcome.Target.GuidId.ToString());
+            BindObjectGuid(legacyOutcome.Target.RefType.ToString());
 
-            if (TryGetPrimaryCondition(outcome, out ConditionDefinition condition))
+            if (TryGetPrimaryCondition(legacyOutcome, out ConditionDefinition condition))
             {
                 BindCondition(condition.ConditionType.ToString());
                 BindEvaluation(condition.Operator.ToString());
@@ -247,11 +250,12 @@ namespace ValdeDor.Builder.Panels.StepManager
                 return;
             }
 
+            LegacyOutcomeData legacyOutcome = StepManagerHelpers.GetLegacyOutcome(stepDefinition, _boundOutcomeId, false);
             BindDisplayName(outcome.Label);
-            BindObject(outcome.Target.GuidId == Guid.Empty ? string.Empty : outcome.Target.GuidId.ToString());
-            BindObjectGuid(outcome.Target.RefType.ToString());
+            BindObject(legacyOutcome.Target.GuidId == Guid.Empty ? string.Empty : legacyOutcome.Target.GuidId.ToString());
+            BindObjectGuid(legacyOutcome.Target.RefType.ToString());
 
-            if (TryGetPrimaryCondition(outcome, out ConditionDefinition condition))
+            if (TryGetPrimaryCondition(legacyOutcome, out ConditionDefinition condition))
             {
                 BindCondition(condition.ConditionType.ToString());
                 BindEvaluation(condition.Operator.ToString());
@@ -1150,9 +1154,9 @@ namespace ValdeDor.Builder.Panels.StepManager
             Guid parsedGuid = Guid.TryParse(missingValue, out Guid guid) ? guid : Guid.Empty;
             int refType = TryGetBoundRefType(out RefTypes boundRefType) ? (int)boundRefType : (int)RefTypes.Instance;
 
-            // A parsed Guid counts as the spark Guid under Definition and as the instance Guid
-            // under Instance. Under Guid it is stored as neither.
-            Guid sparkGuid = refType == (int)RefTypes.Definition ? parsedGuid : Guid.Empty;
+            // A parsed Guid counts as the spark Guid under Guid (a spark definition) and as the
+            // instance Guid under Instance.
+            Guid sparkGuid = refType == (int)RefTypes.Guid ? parsedGuid : Guid.Empty;
             Guid instanceGuid = refType == (int)RefTypes.Instance ? parsedGuid : Guid.Empty;
             _objectOptions.Add(new StepObjectOption(optionText, missingValue, sparkGuid, instanceGuid));
 
@@ -1163,7 +1167,7 @@ namespace ValdeDor.Builder.Panels.StepManager
         /// Only the first condition of the group is edited by this row. An empty or null group
         /// binds empty values.
         /// </summary>
-        private static bool TryGetPrimaryCondition(StepOutcomeDefinition outcome, out ConditionDefinition condition)
+        private static bool TryGetPrimaryCondition(LegacyOutcomeData outcome, out ConditionDefinition condition)
         {
             condition = default;
             if (outcome.ConditionGroup == null || outcome.ConditionGroup.Count == 0)
@@ -1324,8 +1328,8 @@ namespace ValdeDor.Builder.Panels.StepManager
 
         /// <summary>
         /// Tries to keep the user's target when the ref type changes. A value that also exists
-        /// under the new ref type is kept. Going from Instance to Definition maps the instance to
-        /// its spark Guid. Going from Definition to Instance picks the first instance whose spark
+        /// under the new ref type is kept. Going from Instance to Guid maps the instance to
+        /// its spark Guid. Going from Guid to Instance picks the first instance whose spark
         /// Guid matches. Every other case returns empty, so the object falls back to "(None)".
         /// </summary>
         private string ResolveObjectSelectionForRefType(
@@ -1347,7 +1351,7 @@ namespace ValdeDor.Builder.Panels.StepManager
                 }
             }
 
-            if (previousRefType == RefTypes.Instance && newRefType == RefTypes.Definition)
+            if (previousRefType == RefTypes.Instance && newRefType == RefTypes.Guid)
             {
                 foreach (StepObjectOption option in _optionSource.GetObjectOptions(RefTypes.Instance, conditionType))
                 {
@@ -1362,7 +1366,7 @@ namespace ValdeDor.Builder.Panels.StepManager
                 return string.Empty;
             }
 
-            if (previousRefType == RefTypes.Definition && newRefType == RefTypes.Instance)
+            if (previousRefType == RefTypes.Guid && newRefType == RefTypes.Instance)
             {
                 foreach (StepObjectOption option in _optionSource.GetObjectOptions(RefTypes.Instance, conditionType))
                 {
@@ -1441,7 +1445,7 @@ namespace ValdeDor.Builder.Panels.StepManager
 
         /// <summary>
         /// A value that parses as a Guid also matches an option by instance or spark Guid. So a
-        /// definition Guid left over from the Definition ref type resolves to the first instance of
+        /// definition Guid left over from the Guid ref type resolves to the first instance of
         /// that definition. With no match, or no option source, the result is empty, which selects
         /// "(None)".
         /// </summary>
@@ -1679,7 +1683,7 @@ namespace ValdeDor.Builder.Panels.StepManager
         /// <summary>
         /// Looks for the spark behind the bound object, preferring the option's SourceSpark.
         /// Failing that, the bound value is parsed as a Guid and the selected chapter is searched.
-        /// Under Definition it matches the spark Guid, otherwise the instance Guid, and the first
+        /// Under Guid it matches the spark Guid, otherwise the instance Guid, and the first
         /// match wins.
         /// </summary>
         private bool TryResolveSelectedObjectSpark(out ValdeDor.Common.Assets.Types.Sparks.Spark spark)
@@ -1718,7 +1722,7 @@ namespace ValdeDor.Builder.Panels.StepManager
                     continue;
                 }
 
-                bool isMatch = refType == RefTypes.Definition
+                bool isMatch = refType == RefTypes.Guid
                     ? candidate.Guid == targetGuid
                     : candidate.GuidInstance == targetGuid;
                 if (!isMatch)

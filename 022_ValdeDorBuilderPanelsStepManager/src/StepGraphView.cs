@@ -5,6 +5,7 @@ using ValdeDor.Common.Utilities.UI;
 using ValdeDor.Common.Utilities.UI.Layout;
 using UnityEngine;
 using UnityEngine.UI;
+using ValdeDor.Common.Runtime.Steps;
 
 namespace ValdeDor.Builder.Panels.StepManager
 {
@@ -333,11 +334,11 @@ namespace ValdeDor.Builder.Panels.StepManager
 
                 // AllMust steps draw a single line from the step to NextStepId, and their outcomes
                 // are ignored. Other modes draw one line per outcome that has a next step.
-                if (step.CompletionMode == CompletionModes.AllMust)
+                if (StepManagerHelpers.GetCompletionMode(step) == CompletionModes.AllMust)
                 {
-                    if (step.NextStepId != Guid.Empty)
+                    if (StepManagerHelpers.GetNextStepId(step) != Guid.Empty)
                     {
-                        yield return new GraphConnectionRoute(step.StepId, step.NextStepId);
+                        yield return new GraphConnectionRoute(step.StepId, StepManagerHelpers.GetNextStepId(step));
                     }
                     continue;
                 }

@@ -5,10 +5,9 @@ using System.ComponentModel;
 using System.Linq;
 using TMPro;
 using ValdeDor.Common.Assets.Types.Utilities;
-using ValdeDor.Common.Projects;
+using ValdeDor.Common.Runtime.Steps;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.UI.Extensions.ReorderableList;
 
 namespace ValdeDor.Builder.Panels.StepManager
 {
@@ -272,16 +271,16 @@ namespace ValdeDor.Builder.Panels.StepManager
 
             _optionSource?.NotifyOptionsChanged();
             ApplyOutcomes(definition);
-            BindCompletionMode(definition.CompletionMode.ToString());
+            BindCompletionMode(StepManagerHelpers.GetCompletionMode(definition).ToString());
 
             // An open dropdown is not repopulated so its list does not change under the user.
             if (_dropdownNextStep != null && !StepManagerHelpers.IsDropdownExpanded(_dropdownNextStep))
             {
                 PopulateNextStepDropdownOptions();
-                BindNextStepId(definition.NextStepId);
+                BindNextStepId(StepManagerHelpers.GetNextStepId(definition));
             }
 
-            ApplyRoutingControlVisibility(definition.CompletionMode);
+            ApplyRoutingControlVisibility(StepManagerHelpers.GetCompletionMode(definition));
 
             if (_layoutConfigPanel != null)
                 _layoutConfigPanel.gameObject.SetActive(true);
@@ -332,10 +331,10 @@ namespace ValdeDor.Builder.Panels.StepManager
                 StepOutcomeDefinition outcome = stepDefinition.Outcomes[i];
                 StepConfigUI configVisual = Instantiate(_stepListConfigPrefab, _stepConfigContent);
                 // The outcome's index is passed to each config.
-                configVisual.Init(outcome, _optionSource, i);
+                configVisual.Init(outcome, StepManagerHelpers.GetLegacyOutcome(stepDefinition, outcome.OutcomeId, false), _optionSource, i);
             }
 
-            ApplyRoutingControlVisibility(stepDefinition.CompletionMode);
+            ApplyRoutingControlVisibility(StepManagerHelpers.GetCompletionMode(stepDefinition));
 
             if (_layoutConfigPanel != null)
                 _layoutConfigPanel.gameObject.SetActive(true);
@@ -354,7 +353,7 @@ namespace ValdeDor.Builder.Panels.StepManager
                 stepConfig.ApplyStepContent(stepDefinition);
             }
 
-            ApplyRoutingControlVisibility(stepDefinition.CompletionMode);
+            ApplyRoutingControlVisibility(StepManagerHelpers.GetCompletionMode(stepDefinition));
         }
 
         /// <summary>
@@ -382,9 +381,9 @@ namespace ValdeDor.Builder.Panels.StepManager
 
             PopulateCompletionModeDropdownOptions();
             PopulateNextStepDropdownOptions();
-            BindCompletionMode(stepDefinition.CompletionMode.ToString());
-            BindNextStepId(stepDefinition.NextStepId);
-            ApplyRoutingControlVisibility(stepDefinition.CompletionMode);
+            BindCompletionMode(StepManagerHelpers.GetCompletionMode(stepDefinition).ToString());
+            BindNextStepId(StepManagerHelpers.GetNextStepId(stepDefinition));
+            ApplyRoutingControlVisibility(StepManagerHelpers.GetCompletionMode(stepDefinition));
         }
 
         private void PopulateCompletionModeDropdownOptions()

@@ -2,6 +2,7 @@ using System;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using ValdeDor.Common.Runtime.Steps;
 
 namespace ValdeDor.Builder.Panels.StepManager
 {

@@ -5,6 +5,7 @@ using System.Linq;
 using ValdeDor.Common.Assets.Types.Chapters;
 using ValdeDor.Common.Assets.Types.Common;
 using ValdeDor.Common.Manager.Utilities;
+using ValdeDor.Common.Runtime.Steps;
 using ValdeDor.Common.Utilities;
 using UnityEngine;
 
@@ -21,8 +22,8 @@ namespace ValdeDor.Builder.Panels.StepManager
         private const string DEFAULT_NEW_STEP_NAME = "New Step";
         private const string DEFAULT_NEW_OUTCOME_NAME = "New Outcome";
         /// <summary>
-        /// New outcomes start with an empty target, one default condition, no next step and a new
-        /// card colour.
+        /// New outcomes start with no next step and a new card colour; their object and conditions
+        /// (empty target, one default condition) are read as defaults until first edited.
         /// </summary>
         private static StepOutcomeDefinition GetNewStepOutcome()
         {
@@ -35,8 +36,6 @@ namespace ValdeDor.Builder.Panels.StepManager
             {
                 OutcomeId = newOutcomeId,
                 Label = DEFAULT_NEW_OUTCOME_NAME,
-                Target = new TargetRef { GuidId = Guid.Empty, RefType = RefTypes.Instance },
-                ConditionGroup = new List<ConditionDefinition> { new() },
                 NextStepId = Guid.Empty,
                 Color = StepManagerHelpers.CreateOutcomeCardColor()
             };
@@ -81,6 +80,8 @@ namespace ValdeDor.Builder.Panels.StepManager
             _ui.Init(this);
 
             _data.OnPlanStepsChanged += HandlePlanStepsChanged;
+            StepPlanDataHandler.GraphEdgesChanged += HandleGraphEdgesChanged;
+            StepPlanGraphAuthoring.Initialize();
         }
 
         private void OnEnable()
@@ -122,6 +123,7 @@ namespace ValdeDor.Builder.Panels.StepManager
                 _data.OnPlanStepsChanged -= HandlePlanStepsChanged;
             }
 
+            StepPlanDataHandler.GraphEdgesChanged -= HandleGraphEdgesChanged;
             UnsubscribeValidationAssetCache();
         }
 
@@ -432,10 +434,14 @@ namespace ValdeDor.Builder.Panels.StepManager
                 StepId = Guid.NewGuid(),
                 DisplayName = DEFAULT_NEW_STEP_NAME,
                 Description = string.Empty,
-                CompletionMode = CompletionModes.AnyOutcome,
-                NextStepId = Guid.Empty,
-                Outcomes = new List<StepOutcomeDefinition> { GetNewStepOutcome() }
+                Outcomes = new List<StepOutcomeDefinition> { GetNewStepOutcome() },
+                GraphNodes = new List<StepPlanGraphNode>(),
+                GraphEdges = new List<StepPlanGraphEdge>()
             };
+            // The completion settings (AnyOutcome, no step-level next step) sit on the step's
+            // LegacyCompletion node, wired to the first outcome.
+            StepManagerHelpers.GetLegacyOutcome(step, step.Outcomes[0].OutcomeId, true);
+            StepManagerHelpers.SyncLegacyCompletionEdges(step);
             // The index is the end of the list at the time of the call. Redo puts the same step
             // object back at that position, clamped if the list has since shrunk.
             var originalIndex = _data.StepPlan.Steps.Count;
@@ -599,12 +605,12 @@ namespace ValdeDor.Builder.Panels.StepManager
                 return;
             }
 
-            if (step.CompletionMode == completionMode)
+            if (StepManagerHelpers.GetCompletionMode(step) == completionMode)
             {
                 return;
             }
 
-            var oldValue = step.CompletionMode;
+            var oldValue = StepManagerHelpers.GetCompletionMode(step);
             var newValue = completionMode;
             ExecuteUndoCommand(
                 "Edit Step Completion Mode",
@@ -615,7 +621,7 @@ namespace ValdeDor.Builder.Panels.StepManager
                         return;
                     }
 
-                    target.CompletionMode = value;
+                    StepManagerHelpers.GetLegacyCompletion(target, true).CompletionMode = value;
                     QueueStepChangedNotification(stepId);
                 }));
         }
@@ -636,12 +642,12 @@ namespace ValdeDor.Builder.Panels.StepManager
                 nextStepId = Guid.Empty;
             }
 
-            if (step.NextStepId == nextStepId)
+            if (StepManagerHelpers.GetNextStepId(step) == nextStepId)
             {
                 return;
             }
 
-            var oldValue = step.NextStepId;
+            var oldValue = StepManagerHelpers.GetNextStepId(step);
             var newValue = nextStepId;
             ExecuteUndoCommand(
                 "Edit Step Next Step",
@@ -652,7 +658,7 @@ namespace ValdeDor.Builder.Panels.StepManager
                         return;
                     }
 
-                    target.NextStepId = value;
+                    StepManagerHelpers.GetLegacyCompletion(target, true).NextStepId = value;
                     QueueStepChangedNotification(stepId);
                 }));
         }
@@ -747,10 +753,17 @@ namespace ValdeDor.Builder.Panels.StepManager
             {
                 OutcomeId = newOutcomeId,
                 Label = sourceOutcome.Label ?? string.Empty,
-                Target = CloneTarget(sourceOutcome.Target),
-                ConditionGroup = CloneConditionGroup(sourceOutcome.ConditionGroup),
                 NextStepId = sourceOutcome.NextStepId,
                 Color = StepManagerHelpers.CreateOutcomeCardColor()
+            };
+            var sourceLegacyOutcome = StepManagerHelpers.GetLegacyOutcome(step, outcomeId, false);
+            var duplicatedLegacyOutcome = new LegacyOutcomeData
+            {
+                OutcomeId = newOutcomeId,
+                Label = duplicatedOutcome.Label,
+                Target = CloneTarget(sourceLegacyOutcome.Target),
+                ConditionGroup = CloneConditionGroup(sourceLegacyOutcome.ConditionGroup),
+                NextStepId = duplicatedOutcome.NextStepId
             };
 
             ExecuteUndoCommand(
@@ -763,6 +776,7 @@ namespace ValdeDor.Builder.Panels.StepManager
                     }
 
                     targetStep.Outcomes.Add(duplicatedOutcome);
+                    StepManagerHelpers.GetLegacyCompletion(targetStep, true).LegacyOutcomes.Add(duplicatedLegacyOutcome);
                     QueueStepChangedNotification(stepId);
                 },
                 () =>
@@ -790,6 +804,7 @@ namespace ValdeDor.Builder.Panels.StepManager
                     }
 
                     targetStep.Outcomes.RemoveAt(index);
+                    StepManagerHelpers.GetLegacyCompletion(targetStep, true).LegacyOutcomes.Remove(duplicatedLegacyOutcome);
                     QueueStepChangedNotification(stepId);
                 }));
         }
@@ -813,6 +828,9 @@ namespace ValdeDor.Builder.Panels.StepManager
             }
 
             var removedOutcome = step.Outcomes[originalIndex];
+            // The outcome's object and conditions are removed and restored with it.
+            var removedLegacyOutcome = StepManagerHelpers.GetLegacyCompletion(step, false)?.LegacyOutcomes?.Find(legacyOutcome => legacyOutcome != null && legacyOutcome.OutcomeId == outcomeId);
+            var removedLegacyIndex = removedLegacyOutcome == null ? 0 : StepManagerHelpers.GetLegacyCompletion(step, false).LegacyOutcomes.IndexOf(removedLegacyOutcome);
 
             ExecuteUndoCommand(
                 "Remove Outcome",
@@ -843,6 +861,7 @@ namespace ValdeDor.Builder.Panels.StepManager
                     }
 
                     targetStep.Outcomes.RemoveAt(index);
+                    StepManagerHelpers.GetLegacyCompletion(targetStep, false)?.LegacyOutcomes?.Remove(removedLegacyOutcome);
                     QueueStepChangedNotification(stepId);
                 },
                 () =>
@@ -866,6 +885,12 @@ namespace ValdeDor.Builder.Panels.StepManager
                     }
 
                     targetStep.Outcomes.Insert(insertIndex, removedOutcome);
+                    var legacyOutcomes = removedLegacyOutcome == null ? null : StepManagerHelpers.GetLegacyCompletion(targetStep, true).LegacyOutcomes;
+                    if (legacyOutcomes != null && !legacyOutcomes.Contains(removedLegacyOutcome))
+                    {
+                        legacyOutcomes.Insert(Math.Min(removedLegacyIndex, legacyOutcomes.Count), removedLegacyOutcome);
+                    }
+
                     QueueStepChangedNotification(stepId);
                 }));
         }
@@ -919,7 +944,7 @@ namespace ValdeDor.Builder.Panels.StepManager
                 return;
             }
 
-            var target = outcome.Target;
+            var target = GetLegacyOutcome(outcomeId, false).Target;
 
             if (target.GuidId == parsedTargetGuid)
             {
@@ -932,16 +957,16 @@ namespace ValdeDor.Builder.Panels.StepManager
                 "Edit Outcome Target Guid",
                 new ModifyValueCommand<Guid>(oldValue, newValue, guidValue =>
                 {
-                    if (!TryGetOutcome(outcomeId, out var stepGuid, out var outcomeTarget))
+                    if (!TryGetOutcome(outcomeId, out var stepGuid, out _))
                     {
                         return;
                     }
 
                     // The target is read, changed and assigned back. If TargetRef is a struct,
                     // changing the local copy alone would not reach the outcome.
-                    var actualTarget = outcomeTarget.Target;
+                    var actualTarget = GetLegacyOutcome(outcomeId, true).Target;
                     actualTarget.GuidId = guidValue;
-                    outcomeTarget.Target = actualTarget;
+                    GetLegacyOutcome(outcomeId, true).Target = actualTarget;
                     QueueStepChangedNotification(stepGuid);
                 }));
         }
@@ -960,7 +985,7 @@ namespace ValdeDor.Builder.Panels.StepManager
                 return;
             }
 
-            var target = outcome.Target;
+            var target = GetLegacyOutcome(outcomeId, false).Target;
 
             if (target.RefType == refType)
             {
@@ -973,14 +998,14 @@ namespace ValdeDor.Builder.Panels.StepManager
                 "Edit Outcome Ref Type",
                 new ModifyValueCommand<RefTypes>(oldValue, newValue, value =>
                 {
-                    if (!TryGetOutcome(outcomeId, out var stepGuid, out var outcomeTarget))
+                    if (!TryGetOutcome(outcomeId, out var stepGuid, out _))
                     {
                         return;
                     }
 
-                    var actualTarget = outcomeTarget.Target;
+                    var actualTarget = GetLegacyOutcome(outcomeId, true).Target;
                     actualTarget.RefType = value;
-                    outcomeTarget.Target = actualTarget;
+                    GetLegacyOutcome(outcomeId, true).Target = actualTarget;
                     QueueStepChangedNotification(stepGuid);
                 }));
         }
@@ -1038,8 +1063,9 @@ namespace ValdeDor.Builder.Panels.StepManager
 
             // Guarantees that ConditionGroup[0] exists before it is read below. This may create a
             // default condition on the live outcome even when no edit follows.
-            StepManagerHelpers.EnsurePrimaryCondition(outcome);
-            var condition = outcome.ConditionGroup[0];
+            var legacyOutcome = GetLegacyOutcome(outcomeId, false);
+            StepManagerHelpers.EnsurePrimaryCondition(legacyOutcome);
+            var condition = legacyOutcome.ConditionGroup[0];
 
             if (condition.ConditionType == conditionType)
             {
@@ -1052,7 +1078,7 @@ namespace ValdeDor.Builder.Panels.StepManager
                 "Edit Outcome Condition Type",
                 new ModifyValueCommand<ConditionTypes>(oldValue, newValue, value =>
                 {
-                    if (!TryGetOutcome(outcomeId, out var stepGuid, out var outcomeCondition))
+                    if (!TryGetOutcome(outcomeId, out var stepGuid, out _))
                     {
                         return;
                     }
@@ -1060,6 +1086,7 @@ namespace ValdeDor.Builder.Panels.StepManager
                     // Makes sure ConditionGroup has an entry at index 0 before it is indexed,
                     // because the outcome may have been replaced or emptied since the command was
                     // created.
+                    var outcomeCondition = GetLegacyOutcome(outcomeId, true);
                     StepManagerHelpers.EnsurePrimaryCondition(outcomeCondition);
                     var actualCondition = outcomeCondition.ConditionGroup[0];
                     actualCondition.ConditionType = value;
@@ -1084,8 +1111,9 @@ namespace ValdeDor.Builder.Panels.StepManager
                 return;
             }
 
-            StepManagerHelpers.EnsurePrimaryCondition(outcome);
-            var condition = outcome.ConditionGroup[0];
+            var legacyOutcome = GetLegacyOutcome(outcomeId, false);
+            StepManagerHelpers.EnsurePrimaryCondition(legacyOutcome);
+            var condition = legacyOutcome.ConditionGroup[0];
 
             if (condition.Operator == operatorType)
             {
@@ -1098,11 +1126,12 @@ namespace ValdeDor.Builder.Panels.StepManager
                 "Edit Outcome Operator",
                 new ModifyValueCommand<Operators>(oldValue, newValue, value =>
                 {
-                    if (!TryGetOutcome(outcomeId, out var stepGuid, out var outcomeCondition))
+                    if (!TryGetOutcome(outcomeId, out var stepGuid, out _))
                     {
                         return;
                     }
 
+                    var outcomeCondition = GetLegacyOutcome(outcomeId, true);
                     StepManagerHelpers.EnsurePrimaryCondition(outcomeCondition);
                     var actualCondition = outcomeCondition.ConditionGroup[0];
                     actualCondition.Operator = value;
@@ -1119,10 +1148,11 @@ namespace ValdeDor.Builder.Panels.StepManager
                 return;
             }
 
-            StepManagerHelpers.EnsurePrimaryCondition(outcome);
+            var legacyOutcome = GetLegacyOutcome(outcomeId, false);
+            StepManagerHelpers.EnsurePrimaryCondition(legacyOutcome);
             // A null value is stored as an empty string, so comparison and storage never see null.
             var normalizedValue = value ?? string.Empty;
-            var condition = outcome.ConditionGroup[0];
+            var condition = legacyOutcome.ConditionGroup[0];
 
             if (string.Equals(condition.Value, normalizedValue, StringComparison.Ordinal))
             {
@@ -1135,11 +1165,12 @@ namespace ValdeDor.Builder.Panels.StepManager
                 "Edit Outcome Value",
                 new ModifyValueCommand<string>(oldValue, newValue, conditionValue =>
                 {
-                    if (!TryGetOutcome(outcomeId, out var stepGuid, out var outcomeCondition))
+                    if (!TryGetOutcome(outcomeId, out var stepGuid, out _))
                     {
                         return;
                     }
 
+                    var outcomeCondition = GetLegacyOutcome(outcomeId, true);
                     StepManagerHelpers.EnsurePrimaryCondition(outcomeCondition);
                     var actualCondition = outcomeCondition.ConditionGroup[0];
                     actualCondition.Value = conditionValue;
@@ -1187,6 +1218,190 @@ namespace ValdeDor.Builder.Panels.StepManager
                 }));
         }
 
+        /// <summary>
+        /// Adds an All Inputs join with the minimum of two input ports to a step's graph.
+        /// </summary>
+        internal void AddAllInputsNode(Guid stepId)
+        {
+            ExecuteStepGraphCommand("Add All Inputs Node", stepId, step => step.GraphNodes.Add(new StepPlanGraphNode
+            {
+                NodeId = Guid.NewGuid(),
+                Type = StepPlanGraphNodeType.AllInputs,
+                InputPortIds = new List<Guid> { Guid.NewGuid(), Guid.NewGuid() },
+                LegacyCompletion = null
+            }));
+        }
+
+        /// <summary>
+        /// Removes an All Inputs join and every edge into or out of it.
+        /// </summary>
+        internal void RemoveAllInputsNode(Guid stepId, Guid nodeId)
+        {
+            if (!TryGetStep(stepId, out var step) || step.GraphNodes == null ||
+                !step.GraphNodes.Exists(node => node != null && node.NodeId == nodeId && node.Type == StepPlanGraphNodeType.AllInputs))
+            {
+                return;
+            }
+
+            ExecuteStepGraphCommand("Remove All Inputs Node", stepId, target =>
+            {
+                target.GraphNodes.RemoveAll(node => node != null && node.NodeId == nodeId);
+                target.GraphEdges.RemoveAll(edge => edge != null &&
+                    ((edge.SourceType == StepPlanGraphEdgeSourceType.AllInputsOutput && edge.SourceNodeId == nodeId) ||
+                     (edge.TargetType == StepPlanGraphEdgeTargetType.AllInputsInput && edge.TargetNodeId == nodeId)));
+            });
+        }
+
+        /// <summary>
+        /// Sets how many input ports an All Inputs join has (at least two): new ports are appended,
+        /// ports are removed from the end together with the edges into them.
+        /// </summary>
+        internal void SetStepPlanInputPortCount(Guid stepId, Guid nodeId, int count)
+        {
+            count = Math.Max(2, count);
+            if (!TryGetStep(stepId, out var step) || step.GraphNodes == null)
+            {
+                return;
+            }
+
+            var joinNode = step.GraphNodes.Find(node => node != null && node.NodeId == nodeId && node.Type == StepPlanGraphNodeType.AllInputs);
+            if (joinNode == null || (joinNode.InputPortIds?.Count ?? 0) == count)
+            {
+                return;
+            }
+
+            ExecuteStepGraphCommand("Edit All Inputs Count", stepId, target =>
+            {
+                joinNode.InputPortIds ??= new List<Guid>();
+                while (joinNode.InputPortIds.Count < count)
+                {
+                    joinNode.InputPortIds.Add(Guid.NewGuid());
+                }
+
+                var removedPortIds = joinNode.InputPortIds.GetRange(count, joinNode.InputPortIds.Count - count);
+                joinNode.InputPortIds.RemoveRange(count, removedPortIds.Count);
+                target.GraphEdges.RemoveAll(edge => edge != null && edge.TargetType == StepPlanGraphEdgeTargetType.AllInputsInput &&
+                    edge.TargetNodeId == nodeId && removedPortIds.Contains(edge.TargetInputPortId));
+            });
+        }
+
+        /// <summary>
+        /// Stores (connected) or removes a graph edge of a step. An edge is stored only when its
+        /// source is valid for the step; returns whether the plan now matches the request.
+        /// </summary>
+        internal bool SetStepPlanGraphEdge(Guid stepId, StepPlanGraphEdge edge, bool connected)
+        {
+            if (edge == null || !TryGetStep(stepId, out var step))
+            {
+                return false;
+            }
+
+            var existing = step.GraphEdges?.Find(candidate => IsSameGraphEdge(candidate, edge));
+            if (connected)
+            {
+                if (existing != null)
+                {
+                    return true;
+                }
+
+                if (!StepPlanGraphSource.IsValid(step, edge))
+                {
+                    return false;
+                }
+
+                ExecuteStepGraphCommand("Connect Step Graph", stepId, target => target.GraphEdges.Add(edge));
+                return true;
+            }
+
+            if (existing == null)
+            {
+                return false;
+            }
+
+            ExecuteStepGraphCommand("Disconnect Step Graph", stepId, target => target.GraphEdges.Remove(existing));
+            return true;
+        }
+
+        private static bool IsSameGraphEdge(StepPlanGraphEdge a, StepPlanGraphEdge b)
+        {
+            return a != null && b != null &&
+                a.SourceType == b.SourceType &&
+                a.SourceBehaviorGuidInstance == b.SourceBehaviorGuidInstance &&
+                a.SourceNodeId == b.SourceNodeId &&
+                a.SourceOutputIndex == b.SourceOutputIndex &&
+                a.TargetType == b.TargetType &&
+                a.TargetNodeId == b.TargetNodeId &&
+                a.TargetInputPortId == b.TargetInputPortId &&
+                a.TargetOutcomeId == b.TargetOutcomeId;
+        }
+
+        /// <summary>
+        /// Applies a change to a step's graph nodes, ports and edges as one undoable command: the
+        /// graph is captured before and after, and undo or redo puts the captured lists back.
+        /// </summary>
+        private void ExecuteStepGraphCommand(string actionName, Guid stepId, Action<StepDefinition> change)
+        {
+            if (!TryGetStep(stepId, out var step))
+            {
+                return;
+            }
+
+            step.GraphNodes ??= new List<StepPlanGraphNode>();
+            step.GraphEdges ??= new List<StepPlanGraphEdge>();
+            var before = CaptureStepGraph(step);
+            change(step);
+            var after = CaptureStepGraph(step);
+            ExecuteUndoCommand(actionName, new Command(() => RestoreStepGraph(stepId, after), () => RestoreStepGraph(stepId, before)));
+        }
+
+        private static (StepPlanGraphNode[] Nodes, Guid[][] Ports, StepPlanGraphEdge[] Edges) CaptureStepGraph(StepDefinition step)
+        {
+            var nodes = step.GraphNodes.ToArray();
+            return (nodes, nodes.Select(node => node?.InputPortIds?.ToArray()).ToArray(), step.GraphEdges.ToArray());
+        }
+
+        private void RestoreStepGraph(Guid stepId, (StepPlanGraphNode[] Nodes, Guid[][] Ports, StepPlanGraphEdge[] Edges) graph)
+        {
+            if (!TryGetStep(stepId, out var step))
+            {
+                return;
+            }
+
+            step.GraphNodes ??= new List<StepPlanGraphNode>();
+            step.GraphEdges ??= new List<StepPlanGraphEdge>();
+            step.GraphNodes.Clear();
+            step.GraphNodes.AddRange(graph.Nodes);
+            for (var i = 0; i < graph.Nodes.Length; i++)
+            {
+                if (graph.Nodes[i] != null && graph.Ports[i] != null)
+                {
+                    graph.Nodes[i].InputPortIds = new List<Guid>(graph.Ports[i]);
+                }
+            }
+
+            step.GraphEdges.Clear();
+            step.GraphEdges.AddRange(graph.Edges);
+            QueueStepChangedNotification(stepId);
+        }
+
+        /// <summary>
+        /// Edges removed or restored outside the panel (behaviour delete, move, flatten) are
+        /// published as step changes of the selected chapter, so its step graphs redraw them.
+        /// </summary>
+        private void HandleGraphEdgesChanged(Guid chapterId, IReadOnlyList<Guid> stepIds)
+        {
+            var chapter = Singleton<global::ValdeDor.Common.Assets.Types.Utilities.AssetCache>.Instance?.SelectedChapter;
+            if (chapter == null || chapter.Guid != chapterId || !isActiveAndEnabled)
+            {
+                return;
+            }
+
+            foreach (var stepId in stepIds)
+            {
+                QueueStepChangedNotification(stepId);
+            }
+        }
+
         private void HandlePlanStepsChanged(StepPlan plan)
         {
             // Selection is resolved in this order: a pending selection from the command that
@@ -1224,6 +1439,13 @@ namespace ValdeDor.Builder.Panels.StepManager
 
         private void QueueStepChangedNotification(Guid stepId)
         {
+            // Every edit and its undo pass through here, so the completion node's wiring follows
+            // the outcomes and mode the panel shows.
+            if (TryGetStep(stepId, out var changedStep))
+            {
+                StepManagerHelpers.SyncLegacyCompletionEdges(changedStep);
+            }
+
             // A notification is already pending for this frame, so only the target step id is
             // replaced; no second coroutine is started.
             if (_isStepChangedQueued)
@@ -1412,6 +1634,20 @@ namespace ValdeDor.Builder.Panels.StepManager
             // command was created.
             QueuePendingSelection(selectionStepId);
             steps.Move(fromIndex, toIndex);
+        }
+
+        /// <summary>
+        /// The object and conditions of an outcome, kept on its step's LegacyCompletion node (see
+        /// StepManagerHelpers.GetLegacyOutcome); null only when no step holds the outcome.
+        /// </summary>
+        private LegacyOutcomeData GetLegacyOutcome(Guid outcomeId, bool create)
+        {
+            if (!TryGetOutcome(outcomeId, out var stepId, out _) || !TryGetStep(stepId, out var step))
+            {
+                return null;
+            }
+
+            return StepManagerHelpers.GetLegacyOutcome(step, outcomeId, create);
         }
 
         private bool TryGetStep(Guid stepId, out StepDefinition step)

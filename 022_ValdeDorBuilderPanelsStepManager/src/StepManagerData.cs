@@ -2,6 +2,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
+using ValdeDor.Common.Runtime.Steps;
 
 namespace ValdeDor.Builder.Panels.StepManager
 {
@@ -30,7 +31,7 @@ namespace ValdeDor.Builder.Panels.StepManager
         public static StepPlan GetBlankStepPlan() => new StepPlan
         {
             PlanId = 0,
-            Version = 1,
+            Version = StepPlanNormalizer.DEFAULT_VERSION,
             Steps = new ObservableCollection<StepDefinition>(),
             Metadata = string.Empty
         };

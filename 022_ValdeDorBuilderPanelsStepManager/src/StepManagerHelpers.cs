@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using TMPro;
 using UnityEngine;
+using ValdeDor.Common.Runtime.Steps;
 
 namespace ValdeDor.Builder.Panels.StepManager
 {
@@ -40,7 +41,7 @@ namespace ValdeDor.Builder.Panels.StepManager
         /// Guarantees an outcome has at least one condition slot so the editor always has a primary
         /// condition to bind; a null outcome is ignored.
         /// </summary>
-        internal static void EnsurePrimaryCondition(StepOutcomeDefinition outcome)
+        internal static void EnsurePrimaryCondition(LegacyOutcomeData outcome)
         {
             if (outcome == null)
             {
@@ -52,6 +53,145 @@ namespace ValdeDor.Builder.Panels.StepManager
             {
                 outcome.ConditionGroup.Add(new ConditionDefinition());
             }
+        }
+
+        /// <summary>
+        /// The panel's completion settings (mode, step-level next step, and each outcome's object
+        /// and conditions) live on the step's LegacyCompletion graph node, where the runtime reads
+        /// them; an outcome's settings are the legacy outcome with the same id. With create false
+        /// nothing is added and null means the step has no such node.
+        /// </summary>
+        internal static LegacyCompletionData GetLegacyCompletion(StepDefinition step, bool create)
+        {
+            StepPlanGraphNode node = step?.GraphNodes?.Find(candidate => candidate != null && candidate.Type == StepPlanGraphNodeType.LegacyCompletion && candidate.LegacyCompletion != null);
+            if (node != null || !create || step == null)
+            {
+                if (create && node != null)
+                {
+                    node.LegacyCompletion.LegacyOutcomes ??= new List<LegacyOutcomeData>();
+                }
+
+                return node?.LegacyCompletion;
+            }
+
+            node = new StepPlanGraphNode
+            {
+                NodeId = Guid.NewGuid(),
+                Type = StepPlanGraphNodeType.LegacyCompletion,
+                InputPortIds = new List<Guid>(),
+                LegacyCompletion = new LegacyCompletionData
+                {
+                    CompletionMode = CompletionModes.AnyOutcome,
+                    NextStepId = Guid.Empty,
+                    LegacyOutcomes = new List<LegacyOutcomeData>()
+                }
+            };
+            step.GraphNodes ??= new List<StepPlanGraphNode>();
+            step.GraphNodes.Add(node);
+            return node.LegacyCompletion;
+        }
+
+        internal static CompletionModes GetCompletionMode(StepDefinition step)
+        {
+            return GetLegacyCompletion(step, false)?.CompletionMode ?? CompletionModes.AnyOutcome;
+        }
+
+        internal static Guid GetNextStepId(StepDefinition step)
+        {
+            return GetLegacyCompletion(step, false)?.NextStepId ?? Guid.Empty;
+        }
+
+        /// <summary>
+        /// Never null for a step. Without create, an outcome that has no settings yet gets a
+        /// detached default (no object, one default condition) that is not stored.
+        /// </summary>
+        internal static LegacyOutcomeData GetLegacyOutcome(StepDefinition step, Guid outcomeId, bool create)
+        {
+            LegacyCompletionData completion = GetLegacyCompletion(step, create);
+            LegacyOutcomeData legacyOutcome = completion?.LegacyOutcomes?.Find(candidate => candidate != null && candidate.OutcomeId == outcomeId);
+            if (legacyOutcome != null)
+            {
+                return legacyOutcome;
+            }
+
+            legacyOutcome = new LegacyOutcomeData
+            {
+                OutcomeId = outcomeId,
+                Target = new TargetRef { GuidId = Guid.Empty, RefType = RefTypes.Instance },
+                ConditionGroup = new List<ConditionDefinition> { new() }
+            };
+            if (create && completion != null)
+            {
+                completion.LegacyOutcomes ??= new List<LegacyOutcomeData>();
+                completion.LegacyOutcomes.Add(legacyOutcome);
+            }
+
+            return legacyOutcome;
+        }
+
+        /// <summary>
+        /// Rewires the LegacyCompletion node's outputs the way the version 1 reading does, so the
+        /// runtime runs what the panel shows: in AnyOutcome output i goes to the outcome of legacy
+        /// outcome i; in AllMust output 0 goes to one outcome (the one it went to before, else the
+        /// first), which takes the step's next step. Other edges are left alone.
+        /// </summary>
+        internal static void SyncLegacyCompletionEdges(StepDefinition step)
+        {
+            StepPlanGraphNode node = step?.GraphNodes?.Find(candidate => candidate != null && candidate.Type == StepPlanGraphNodeType.LegacyCompletion && candidate.LegacyCompletion != null);
+            if (node == null || step.Outcomes == null)
+            {
+                return;
+            }
+
+            LegacyCompletionData completion = node.LegacyCompletion;
+            completion.LegacyOutcomes ??= new List<LegacyOutcomeData>();
+            step.GraphEdges ??= new List<StepPlanGraphEdge>();
+            Guid previousTargetId = step.GraphEdges.Find(edge => edge != null && edge.SourceType == StepPlanGraphEdgeSourceType.LegacyCompletionOutput && edge.SourceNodeId == node.NodeId && edge.SourceOutputIndex == 0)?.TargetOutcomeId ?? Guid.Empty;
+            step.GraphEdges.RemoveAll(edge => edge != null && edge.SourceType == StepPlanGraphEdgeSourceType.LegacyCompletionOutput && edge.SourceNodeId == node.NodeId);
+
+            if (completion.CompletionMode == CompletionModes.AllMust)
+            {
+                StepOutcomeDefinition target = step.Outcomes.Find(outcome => outcome != null && outcome.OutcomeId == previousTargetId)
+                    ?? step.Outcomes.Find(outcome => outcome != null);
+                if (target == null)
+                {
+                    return;
+                }
+
+                target.NextStepId = completion.NextStepId;
+                step.GraphEdges.Add(NewLegacyCompletionEdge(node.NodeId, 0, target.OutcomeId));
+                return;
+            }
+
+            for (int i = 0; i < completion.LegacyOutcomes.Count; i++)
+            {
+                LegacyOutcomeData legacyOutcome = completion.LegacyOutcomes[i];
+                if (legacyOutcome != null && step.Outcomes.Exists(outcome => outcome != null && outcome.OutcomeId == legacyOutcome.OutcomeId))
+                {
+                    step.GraphEdges.Add(NewLegacyCompletionEdge(node.NodeId, i, legacyOutcome.OutcomeId));
+                }
+            }
+        }
+
+        private static StepPlanGraphEdge NewLegacyCompletionEdge(Guid nodeId, int outputIndex, Guid outcomeId)
+        {
+            return new StepPlanGraphEdge
+            {
+                SourceType = StepPlanGraphEdgeSourceType.LegacyCompletionOutput,
+                SourceNodeId = nodeId,
+                SourceOutputIndex = outputIndex,
+                TargetType = StepPlanGraphEdgeTargetType.Outcome,
+                TargetOutcomeId = outcomeId
+            };
+        }
+
+        /// <summary>
+        /// Black or white, whichever reads better on the outcome colour.
+        /// </summary>
+        internal static Color GetOutcomeTextColor(Color background)
+        {
+            float luminance = (0.299f * background.r) + (0.587f * background.g) + (0.114f * background.b);
+            return luminance > 0.5f ? Color.black : Color.white;
         }
 
         /// <summary>

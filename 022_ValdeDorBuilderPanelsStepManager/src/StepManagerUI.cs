@@ -2,6 +2,7 @@ using System;
 using ValdeDor.Builder.UI;
 using UnityEngine;
 using UnityEngine.UI;
+using ValdeDor.Common.Runtime.Steps;
 
 namespace ValdeDor.Builder.Panels.StepManager
 {
@@ -212,12 +213,11 @@ namespace ValdeDor.Builder.Panels.StepManager
         }
 
         /// <summary>
-        /// The argument is passed straight to NewStepOutcome; which id it is depends on the event
-        /// sender.
+        /// The argument is the outcome id of the row whose Duplicate button was pressed.
         /// </summary>
         private void CommitOutcomeDuplicate(Guid guid)
         {
-            _stepManager.NewStepOutcome(guid);
+            _stepManager.DuplicateStepOutcome(guid);
         }
 
         private void CommitOutcomeRemove(Guid guid)

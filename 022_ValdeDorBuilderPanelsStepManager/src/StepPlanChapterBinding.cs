@@ -2,6 +2,7 @@ using ValdeDor.Common.Assets.Types.Chapters;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Utilities;
 using UnityEngine;
+using ValdeDor.Common.Runtime.Steps;
 
 namespace ValdeDor.Builder.Panels.StepManager
 {

@@ -132,7 +132,7 @@ namespace ValdeDor.Builder.Panels.StepManager
                 }
                 // Saves and notifies only the steps that lost edges, after every edge in the batch
                 // has moved.
-                StepPlanDataHandler.Repository.SetPlan(chapterId, plan, retainBackup: true);
+                StepPlanDataHandler.Repository.SetPlan(chapterId, plan, markDirty: true);
                 StepPlanDataHandler.NotifyGraphEdgesChanged(chapterId, changedStepIds);
             }
 

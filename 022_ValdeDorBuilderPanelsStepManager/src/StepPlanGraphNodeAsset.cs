@@ -56,9 +56,9 @@ namespace ValdeDor.Builder.Panels.StepManager
             else
             {
                 var outputCount = legacyOutcomes?.Count ?? 0;
-                // Any-mode legacy completion has a single output, whatever the legacy outcome
-                // count.
-                if (node?.LegacyCompletion?.CompletionMode == CompletionModes.Any) outputCount = 1;
+                // AllMust legacy completion has a single output, whatever the legacy outcome
+                // count, as the runtime reads it.
+                if (node?.LegacyCompletion?.CompletionMode == CompletionModes.AllMust) outputCount = 1;
                 for (var i = 0; i < outputCount; i++) _connections.Add(new Connection(this, AssetType.CommonAsset, false));
             }
         }

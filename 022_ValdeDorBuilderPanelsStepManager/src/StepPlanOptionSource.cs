@@ -9,6 +9,7 @@ using ValdeDor.Common.Assets.Types.Sparks.Configs;
 using ValdeDor.Common.Assets.Types.Sparks.Entities;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Utilities;
+using ValdeDor.Common.Runtime.Steps;
 
 namespace ValdeDor.Builder.Panels.StepManager
 {

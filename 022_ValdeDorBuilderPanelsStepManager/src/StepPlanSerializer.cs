@@ -6,6 +6,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
 using UnityEngine;
+using ValdeDor.Common.Runtime.Steps;
 
 namespace ValdeDor.Builder.Panels.StepManager
 {
@@ -38,14 +39,14 @@ namespace ValdeDor.Builder.Panels.StepManager
     }
     
     /// <summary>
-    /// Throws before normalizing when Version is not 1, so a plan with an unsupported version is
-    /// never written out, and Normalize below still runs on the caller's instance.
+    /// Throws before normalizing when Version is not the current one, so a plan with an unsupported
+    /// version is never written out, and Normalize below still runs on the caller's instance.
     /// </summary>
     public static string Serialize( StepPlan plan )
     {
-      if ( plan.Version != 1 )
+      if ( plan.Version != StepPlanNormalizer.DEFAULT_VERSION )
       {
-        throw new InvalidOperationException( $"StepPlan version {plan.Version} cannot be saved. Only version 1 is supported." );
+        throw new InvalidOperationException( $"StepPlan version {plan.Version} cannot be saved. Only version {StepPlanNormalizer.DEFAULT_VERSION} is supported." );
       }
 
       plan = StepPlanValidator.Normalize( plan );
@@ -71,11 +72,8 @@ namespace ValdeDor.Builder.Panels.StepManager
 
       try
       {
-        // Any exception from deserialization or normalization ends up in the catch below, and plan
-        // may then hold a partly built value while false is returned.
-        plan = JsonConvert.DeserializeObject<StepPlan>( json, _serializerSettings );
-        plan = StepPlanValidator.Normalize( plan );
-        return true;
+        // The runtime's reader binds the plan, so version 1 files are upgraded the same way.
+        return StepPlanJsonSerializer.TryDeserialize( json, out plan );
       }
       catch
       {
@@ -85,8 +83,8 @@ namespace ValdeDor.Builder.Panels.StepManager
     }
 
     /// <summary>
-    /// Returns true only for JSON whose root object declares Version as the integer 1; every
-    /// failure, including malformed JSON, sets error and returns false instead of throwing.
+    /// Returns true only for JSON whose root object declares Version as the integer 1 or the
+    /// current version; every failure, including malformed JSON, sets error and returns false instead of throwing.
     /// </summary>
     internal static bool TryValidatePersistedVersion( string json, out string error )
     {
@@ -121,16 +119,16 @@ namespace ValdeDor.Builder.Panels.StepManager
         if ( !PackageSchema.HasUnambiguousVersionProperty( root, "Version" ) ||
              versionToken?.Type != JTokenType.Integer )
         {
-          error = "StepPlan must explicitly declare integer Version 1 without case-insensitive duplicate version properties.";
+          error = $"StepPlan must explicitly declare integer Version 1 or {StepPlanNormalizer.DEFAULT_VERSION} without case-insensitive duplicate version properties.";
           return false;
         }
 
         // Read as long so that a large integer such as 5000000000 is reported as unsupported and
         // does not overflow.
         var version = versionToken.Value<long>();
-        if ( version != 1 )
+        if ( version != 1 && version != StepPlanNormalizer.DEFAULT_VERSION )
         {
-          error = $"StepPlan version {version} is unsupported; expected 1.";
+          error = $"StepPlan version {version} is unsupported; expected 1 or {StepPlanNormalizer.DEFAULT_VERSION}.";
           return false;
         }
 

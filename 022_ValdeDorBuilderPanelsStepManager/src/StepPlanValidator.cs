@@ -7,6 +7,7 @@ using ValdeDor.Common.Assets.Types.Sparks.Elements.Common;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Utilities;
+using ValdeDor.Common.Runtime.Steps;
 
 namespace ValdeDor.Builder.Panels.StepManager
 {
@@ -40,6 +41,8 @@ namespace ValdeDor.Builder.Panels.StepManager
 
         step.DisplayName ??= string.Empty;
         step.Description ??= string.Empty;
+        step.GraphNodes ??= new List<StepPlanGraphNode>();
+        step.GraphEdges ??= new List<StepPlanGraphEdge>();
 
         // A null outcome list becomes an empty list, and the continue skips straight to the next
         // step.
@@ -59,28 +62,32 @@ namespace ValdeDor.Builder.Panels.StepManager
 
           outcome.Label ??= string.Empty;
           StepManagerHelpers.EnsureOutcomeCardColor( outcome );
-          // The self-assignment goes through the Target property setter; what the setter does is
-          // defined by the type that declares it.
-          outcome.Target = outcome.Target;
+          // The outcome's object and conditions sit on the step's LegacyCompletion node; outcomes
+          // that have none there are left without.
+          var legacyOutcome = StepManagerHelpers.GetLegacyCompletion( step, false )?.LegacyOutcomes?.Find( candidate => candidate != null && candidate.OutcomeId == outcome.OutcomeId );
+          if ( legacyOutcome == null )
+          {
+            continue;
+          }
 
           // An outcome with no conditions is given exactly one default condition, so every outcome
           // comes out of normalization with at least one entry.
-          if ( outcome.ConditionGroup == null || outcome.ConditionGroup.Count == 0 )
+          if ( legacyOutcome.ConditionGroup == null || legacyOutcome.ConditionGroup.Count == 0 )
           {
-            outcome.ConditionGroup = new List<ConditionDefinition>
+            legacyOutcome.ConditionGroup = new List<ConditionDefinition>
                                      {
                                        default
                                      };
             continue;
           }
 
-          for ( int conditionIndex = 0; conditionIndex < outcome.ConditionGroup.Count; conditionIndex++ )
+          for ( int conditionIndex = 0; conditionIndex < legacyOutcome.ConditionGroup.Count; conditionIndex++ )
           {
             // Conditions are copied out and written back, as for a value type; setting Value on
             // the local copy alone would not change the list.
-            var condition = outcome.ConditionGroup[conditionIndex];
+            var condition = legacyOutcome.ConditionGroup[conditionIndex];
             condition.Value ??= string.Empty;
-            outcome.ConditionGroup[conditionIndex] = condition;
+            legacyOutcome.ConditionGroup[conditionIndex] = condition;
           }
         }
       }
@@ -128,19 +135,21 @@ namespace ValdeDor.Builder.Panels.StepManager
         }
 
         string stepName = step.DisplayName ?? string.Empty;
-        if ( step.NextStepId == step.StepId )
+        var completionMode = StepManagerHelpers.GetCompletionMode( step );
+        var stepNextStepId = StepManagerHelpers.GetNextStepId( step );
+        if ( stepNextStepId == step.StepId )
         {
           AddWarning( step.StepId, Guid.Empty, $"Step '{stepName}' Next Step references itself.", warnings );
         }
 
-        if ( step.NextStepId != Guid.Empty && !validStepIds.Contains( step.NextStepId ) )
+        if ( stepNextStepId != Guid.Empty && !validStepIds.Contains( stepNextStepId ) )
         {
           AddWarning( step.StepId, Guid.Empty, $"Step '{stepName}' Next Step references a missing step.", warnings );
         }
 
         // In AllMust mode an unset Next Step is only reported when this step is not the last one,
         // because the last step may end the plan.
-        if ( step.CompletionMode == CompletionModes.AllMust && stepIndex < plan.Steps.Count - 1 && step.NextStepId == Guid.Empty )
+        if ( completionMode == CompletionModes.AllMust && stepIndex < plan.Steps.Count - 1 && stepNextStepId == Guid.Empty )
         {
           AddWarning( step.StepId, Guid.Empty, $"Step '{stepName}' Next Step is not set.", warnings );
         }
@@ -151,9 +160,9 @@ namespace ValdeDor.Builder.Panels.StepManager
           continue;
         }
 
-        // The routing counts exist only in Any mode, where each outcome picks the next step, so
+        // The routing counts exist only in AnyOutcome mode, where each outcome picks the next step, so
         // two outcomes leading to the same step are reported.
-        var outcomeRoutingCounts = step.CompletionMode == CompletionModes.Any ? new Dictionary<Guid, int>() : null;
+        var outcomeRoutingCounts = completionMode == CompletionModes.AnyOutcome ? new Dictionary<Guid, int>() : null;
 
         for ( int outcomeIndex = 0; outcomeIndex < step.Outcomes.Count; outcomeIndex++ )
         {
@@ -164,29 +173,30 @@ namespace ValdeDor.Builder.Panels.StepManager
           }
 
           string outcomeName = outcome.Label ?? string.Empty;
-          if ( outcome.Target.GuidId == Guid.Empty )
+          var legacyOutcome = StepManagerHelpers.GetLegacyOutcome( step, outcome.OutcomeId, false );
+          if ( legacyOutcome.Target.GuidId == Guid.Empty )
           {
             AddWarning( step.StepId, outcome.OutcomeId, $"Step '{stepName}' Outcome '{outcomeName}' Object is not set.", warnings );
           }
-          else if ( !suppressMissingTargetWarnings && !TargetExistsInSelectedChapter( outcome.Target ) )
+          else if ( !suppressMissingTargetWarnings && !TargetExistsInSelectedChapter( legacyOutcome.Target ) )
           {
-            AddWarning( step.StepId, outcome.OutcomeId, $"Step '{stepName}' Outcome '{outcomeName}' Object references a missing {outcome.Target.RefType} target '{outcome.Target.GuidId}'.", warnings );
+            AddWarning( step.StepId, outcome.OutcomeId, $"Step '{stepName}' Outcome '{outcomeName}' Object references a missing {legacyOutcome.Target.RefType} target '{legacyOutcome.Target.GuidId}'.", warnings );
           }
 
-          if ( outcome.ConditionGroup == null || outcome.ConditionGroup.Count == 0 )
+          if ( legacyOutcome.ConditionGroup == null || legacyOutcome.ConditionGroup.Count == 0 )
           {
             AddWarning( step.StepId, outcome.OutcomeId, $"Step '{stepName}' Outcome '{outcomeName}' Condition is not set.", warnings );
           }
           else
           {
             bool interactableWarningAdded = false;
-            for ( int conditionIndex = 0; conditionIndex < outcome.ConditionGroup.Count; conditionIndex++ )
+            for ( int conditionIndex = 0; conditionIndex < legacyOutcome.ConditionGroup.Count; conditionIndex++ )
             {
-              var condition = outcome.ConditionGroup[ conditionIndex ];
+              var condition = legacyOutcome.ConditionGroup[ conditionIndex ];
 
               // This check runs once for each condition, so an outcome with two StateEquals
               // conditions on a non-instance target gets two identical warnings.
-              if ( condition.ConditionType == ConditionTypes.StateEquals && outcome.Target.RefType != RefTypes.Instance )
+              if ( condition.ConditionType == ConditionTypes.StateEquals && legacyOutcome.Target.RefType != RefTypes.Instance )
               {
                 AddWarning( step.StepId, outcome.OutcomeId, $"Step '{stepName}' Outcome '{outcomeName}' State condition must target a specific State Machine instance.", warnings );
               }
@@ -199,10 +209,10 @@ namespace ValdeDor.Builder.Panels.StepManager
                 break;
               }
 
-              if ( outcome.Target.GuidId == Guid.Empty ||
+              if ( legacyOutcome.Target.GuidId == Guid.Empty ||
                    condition.ConditionType != ConditionTypes.Interacted ||
                    interactableWarningAdded ||
-                   !TargetHasDisabledTrait<TraitInteractable>( outcome.Target ) )
+                   !TargetHasDisabledTrait<TraitInteractable>( legacyOutcome.Target ) )
               {
                 continue;
               }
@@ -227,7 +237,7 @@ namespace ValdeDor.Builder.Panels.StepManager
             AddWarning( step.StepId, outcome.OutcomeId, $"Step '{stepName}' Outcome '{outcomeName}' Next Step references a missing step.", warnings );
           }
 
-          if ( step.CompletionMode == CompletionModes.Any && outcome.NextStepId == Guid.Empty )
+          if ( completionMode == CompletionModes.AnyOutcome && outcome.NextStepId == Guid.Empty )
           {
             AddWarning( step.StepId, outcome.OutcomeId, $"Step '{stepName}' Outcome '{outcomeName}' Next Step is not set.", warnings );
           }

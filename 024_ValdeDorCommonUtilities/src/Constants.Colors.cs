@@ -8,16 +8,15 @@ namespace ValdeDor.Common.Utilities
         public static class Colors
         {
             /// <summary>
-            /// Values are on a 0-255 scale while the other colours divide by 255, so channels above
-            /// 1 clamp when the colour is rendered.
+            /// Channels are given on a 0-255 scale and divided by 255, like the other colours.
             /// </summary>
-            public static readonly Color Red = new Color(255, 23, 79);
-            public static readonly Color Green = new Color(23, 255, 144);
-            public static readonly Color Blue = new Color(23, 153, 255);
-            public static readonly Color Black = new Color(8, 9, 11);
-            public static readonly Color White = new Color(255, 255, 255);
-            public static readonly Color GreyDark = new Color(119, 119, 119);
-            public static readonly Color GreyLight = new Color(45, 46, 48);
+            public static readonly Color Red = new Color(255f / 255f, 23f / 255f, 79f / 255f);
+            public static readonly Color Green = new Color(23f / 255f, 255f / 255f, 144f / 255f);
+            public static readonly Color Blue = new Color(23f / 255f, 153f / 255f, 255f / 255f);
+            public static readonly Color Black = new Color(8f / 255f, 9f / 255f, 11f / 255f);
+            public static readonly Color White = new Color(255f / 255f, 255f / 255f, 255f / 255f);
+            public static readonly Color GreyDark = new Color(119f / 255f, 119f / 255f, 119f / 255f);
+            public static readonly Color GreyLight = new Color(45f / 255f, 46f / 255f, 48f / 255f);
 
             /// <summary>
             /// Channels are divided by 255 to give the 0-1 range that Color expects, e.g. 80 gives
@@ -25,7 +24,7 @@ namespace ValdeDor.Common.Utilities
             /// </summary>
             public static readonly Color FontDark = new Color(80f / 255f, 80f / 255f, 80f / 255f);
             public static readonly Color FontLight = new Color(255f / 255f, 255f / 255f, 255f / 255f);
-            public static readonly Color TabFontDark = new Color(230f, 230f, 230f);
+            public static readonly Color TabFontDark = new Color(230f / 255f, 230f / 255f, 230f / 255f);
             public static readonly Color TabFontLight = Color.white;
 
             public static readonly Color BackgroundDark = new Color(39f / 255f, 40f / 255f, 42f / 255f);

@@ -26,7 +26,7 @@ namespace ValdeDor.Common.Utilities
             return GetDisplayName(arg.Item1, arg.Item2);
         }
 
-        public static string GetDisplayName(Type type, string storedName)
+        public static string GetDisplayName(this Type type, string storedName)
         {
             if (type == null || string.IsNullOrEmpty(storedName))
             {
@@ -42,7 +42,7 @@ namespace ValdeDor.Common.Utilities
             return storedName;
         }
 
-        public static string GetDisplayName(string typeName, string storedName)
+        public static string GetDisplayName(this string typeName, string storedName)
         {
             if (string.IsNullOrEmpty(typeName))
             {
@@ -63,7 +63,7 @@ namespace ValdeDor.Common.Utilities
             return attribute == null ? @enum.ToString() : attribute.Value;
         }
 
-        public static string GetDisplayName(Type type)
+        public static string GetDisplayName(this Type type)
         {
             if (ReflectionUtility.TryGetAttribute<DisplayNameAttribute>(type, out var attribute))
             {

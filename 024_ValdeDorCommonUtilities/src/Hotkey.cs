@@ -12,11 +12,13 @@ namespace ValdeDor.Common.Utilities
     {
         public InputActionReference inputActionReference;
         public Action callback;
+        private Action<InputAction.CallbackContext> handler;
 
         public Hotkey(InputActionReference inputActionReference, Action callback)
         {
             this.inputActionReference = inputActionReference;
             this.callback = callback;
+            handler = null;
             
             // Unity's overloaded bool check also rejects a destroyed reference.
             if (!inputActionReference) return;
@@ -24,8 +26,9 @@ namespace ValdeDor.Common.Utilities
             // The action is enabled here, but Dispose only unsubscribes and leaves it enabled.
             this.inputActionReference.action.Enable();
             // Perform is an instance method of this struct, so the handler captures a boxed copy
-            // of the struct.
-            this.inputActionReference.action.performed += Perform;
+            // of the struct; the handler is kept so Dispose removes that same delegate.
+            handler = Perform;
+            this.inputActionReference.action.performed += handler;
         }
 
         public void Dispose()
@@ -35,9 +38,7 @@ namespace ValdeDor.Common.Utilities
                 return;
             }
             
-            // Removal goes through a new delegate built from the current value; it must compare
-            // equal to the one added in the constructor for the unsubscribe to work.
-            inputActionReference.action.performed -= Perform;
+            inputActionReference.action.performed -= handler;
         }
         
         private void Perform(InputAction.CallbackContext context)

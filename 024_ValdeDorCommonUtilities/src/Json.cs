@@ -5,7 +5,7 @@ namespace ValdeDor.Common.Utilities
   /// <summary>
   /// Wrapper for making custom JSON serialization more intuitive.
   /// </summary>
-  public class Json
+  public static class Json
   {
     /// <summary>
     /// Serializes data into JSON text using a public method.
@@ -13,7 +13,7 @@ namespace ValdeDor.Common.Utilities
     /// <typeparam name="T">Data type.</typeparam>
     /// <param name="data">Data to serialize.</param>
     /// <returns>JSON text representation of the given data.</returns>
-    public static string Serialize<T>(T data) where T : class
+    public static string Serialize<T>(this T data) where T : class
     {
       // Loops are skipped rather than throwing, so a self-referencing object serializes with the
       // repeated member left out.
@@ -44,7 +44,7 @@ namespace ValdeDor.Common.Utilities
     /// <typeparam name="T">Data type.</typeparam>
     /// <param name="json">JSON text.</param>
     /// <returns>Deserialized object.</returns>
-    public static T Deserialize<T>(string json) where T : class
+    public static T Deserialize<T>(this string json) where T : class
     {
       // Null or empty text gives null instead of letting the parser run on it.
       if (string.IsNullOrEmpty(value: json))

@@ -73,7 +73,7 @@ namespace ValdeDor.Common.Utilities
 		/// Uses the same priority order as GetColor. A null material, or one with no listed colour
 		/// property, returns false and sets the id to -1.
 		/// </summary>
-		public static bool TryGetMainColorPropertyId(Material material, out int mainColorPropertyId)
+		public static bool TryGetMainColorPropertyId(this Material material, out int mainColorPropertyId)
 		{
 			foreach (var propertyName in _colorPropertyNames)
 			{
@@ -95,7 +95,7 @@ namespace ValdeDor.Common.Utilities
 		/// Prefers the "baseColorTexture" slot when the shader declares it, and otherwise uses
 		/// mainTexture. A null material returns null.
 		/// </summary>
-		public static Texture GetTexture(Material material)
+		public static Texture GetTexture(this Material material)
 		{
 			if (material == null)
 			{

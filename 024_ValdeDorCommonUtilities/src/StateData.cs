@@ -14,13 +14,16 @@ namespace ValdeDor.Common.Utilities
     public enum AssetModeType
     {
       Debug,
-      Release
+      Release,
+      Addressables
     }
 
     public enum AssetSourceType
     {
       Local,
-      Remote
+      Remote,
+      Head,
+      Package
     }
 
     private Constants.SystemVersion _currentVersion = Constants.SystemVersion.Lite;

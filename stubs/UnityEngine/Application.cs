@@ -8,7 +8,7 @@ namespace UnityEngine
     public enum RuntimePlatform
     {
         OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11,
-        LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17
+        LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17, WindowsServer = 46, OSXServer = 47, VisionOS = 55
     }
 
     public static class Application

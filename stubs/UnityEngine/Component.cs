@@ -152,6 +152,12 @@ namespace UnityEngine
 
         public bool useGUILayout { get; set; } = true;
 
+        [NonSerialized] System.Threading.CancellationTokenSource m_DestroyCancellation;
+
+        /// <summary>Cancelled when the behaviour is destroyed.</summary>
+        public System.Threading.CancellationToken destroyCancellationToken =>
+            (m_DestroyCancellation ??= new System.Threading.CancellationTokenSource()).Token;
+
         public static void print(object message) => Debug.Log(message);
 
         internal override void Wake()
@@ -185,6 +191,7 @@ namespace UnityEngine
             Coroutines.StopAll(this);
             if (m_Awoken)
                 Messages.Send(this, "OnDestroy");
+            m_DestroyCancellation?.Cancel();
             base.DestroyComponent(detach);
         }
 

@@ -19,6 +19,7 @@ namespace ValdeDor.Tests
             Assert.Contains("Landing", Device.Execute("screen"));
             Assert.Equal("", Device.Execute("quit"));
             Assert.True(Player.HasQuit);
+            Player.Restart();
         }
     }
 }

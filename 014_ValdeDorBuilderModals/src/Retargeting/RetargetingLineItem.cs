@@ -1,5 +1,4 @@
 using System;
-using ValdeDor.Builder.Utilities.Behaviors;
 using ValdeDor.Common.Assets.Types.Sparks;
 using ValdeDor.Common.Utilities.UI.AssetControls;
 using TMPro;

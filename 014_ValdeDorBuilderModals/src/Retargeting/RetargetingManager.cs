@@ -15,7 +15,7 @@ using ValdeDor.Common.Assets.Types.Sparks.Elements.Common;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Manager.Utilities;
 using ValdeDor.Common.Utilities;
-using ValdeDor.Common.Utilities.Constants;
+using static ValdeDor.Common.Utilities.Constants;
 using ValdeDor.Common.Utilities.Files;
 using ValdeDor.Common.Utilities.UI;
 using ValdeDor.Common.Utilities.UI.ModalDialogs;

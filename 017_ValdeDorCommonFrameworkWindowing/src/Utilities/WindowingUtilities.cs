@@ -25,7 +25,7 @@ namespace ValdeDor.Common.Framework.Windowing.Utilities
             }
         }
         
-        public static RectTransform ResizeUnityObject(GameObject obj, Bounds bounds)
+        public static RectTransform ResizeUnityObject(this GameObject obj, Bounds bounds)
         {
             return UnityUtilities.ResizeObjectToAnchors(obj, bounds.min, bounds.max);
         }
@@ -163,7 +163,7 @@ namespace ValdeDor.Common.Framework.Windowing.Utilities
         /// <param name="direction">Split Direction value specifying how the Container should split. Basically, which side of the Containable being split should the newly split Containable be added.</param>
         /// <param name="splitRatio">The ratio between 0-1 display percentages in a container or container every time a Container is created or demoted to correctly size them</param>
         /// <param name="newContainable">The Container or Containable being used to split the base Container at the given ContainableComponent</param>
-        public static bool SplitContainer(IContainable containableToBeSplit, SplitDirection direction, float splitRatio, IContainable newContainable)
+        public static bool SplitContainer(this IContainable containableToBeSplit, SplitDirection direction, float splitRatio, IContainable newContainable)
         {
             // Nothing to split
             if(containableToBeSplit == null)

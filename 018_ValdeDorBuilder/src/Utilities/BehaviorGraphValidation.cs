@@ -141,7 +141,7 @@ namespace ValdeDor.Builder.Utilities
         /// Yields causes before effects for each spark, skipping null sparks and null entries.
         /// Contained sparks are not walked here, unlike the serialized path.
         /// </summary>
-        public static IEnumerable<IBehavior> GetBehaviors(Chapter chapter)
+        public static IEnumerable<IBehavior> GetBehaviors(this Chapter chapter)
         {
             if (chapter == null)
                 yield break;

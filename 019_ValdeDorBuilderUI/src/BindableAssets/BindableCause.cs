@@ -1,7 +1,5 @@
 using System;
-using ValdeDor.Common.Architecture.Core;
 using ValdeDor.Common.Architecture.Entities;
-using ValdeDor.Common.Architecture.Entities.Elements;
 using ValdeDor.Common.Assets.Types.Sparks;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Causes;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits;

@@ -11,7 +11,7 @@ namespace ValdeDor.Builder.UI.BindableAssets
 
         public Guid Guid { get; private set; }
         public string Label { get; private set; }
-        public AssetType AssetType => AssetType.Book;
+        public AssetType AssetType => AssetType.Map;
 
         /// <summary>
         /// Binding null leaves the map unbound, because the previous target is always released

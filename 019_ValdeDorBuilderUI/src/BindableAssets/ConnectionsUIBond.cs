@@ -82,7 +82,7 @@ namespace ValdeDor.Builder.UI.BindableAssets
 
         private void InitSocketUI(ReadOnlyObservableCollection<IEffect> output)
         {
-            output.CollectionChanged += UpdateConnectionsUI;
+            ((INotifyCollectionChanged)output).CollectionChanged += UpdateConnectionsUI;
 
             // Output - add
             var connection = new Connection(owner, AssetType.Effect, false);
@@ -110,7 +110,7 @@ namespace ValdeDor.Builder.UI.BindableAssets
             // Output - remove
             connections.RemoveAt(oldIndex);
 
-            output.CollectionChanged -= UpdateConnectionsUI;
+            ((INotifyCollectionChanged)output).CollectionChanged -= UpdateConnectionsUI;
         }
 
         private void UpdateConnectionsUI(object sender, NotifyCollectionChangedEventArgs e)

@@ -22,5 +22,7 @@ namespace ValdeDor.Builder.UI.BindableAssets
         Cause = 1 << 4,
         Effect = 1 << 5,
         Behavior = Cause | Effect,
+        CommonAsset = 1 << 6, // Step plan graph nodes
+        BehaviorNodeAssets = Behavior | CommonAsset,
     }
 }

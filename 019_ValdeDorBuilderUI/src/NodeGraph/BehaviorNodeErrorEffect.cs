@@ -87,7 +87,7 @@ namespace ValdeDor.Builder.UI.NodeGraph
         private void SetValidationVisibility(BehaviorValidationSeverity severity)
         {
             bool hasValidationIssue = severity != BehaviorValidationSeverity.None;
-            bool isError = severity == BehaviorValidationSeverity.Error;
+            bool isError = severity is BehaviorValidationSeverity.Error or BehaviorValidationSeverity.Blocking;
 
             if (effectObject != null)
             {

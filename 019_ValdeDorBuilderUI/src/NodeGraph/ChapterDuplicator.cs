@@ -1,5 +1,4 @@
 using System.Linq;
-using ValdeDor.Builder.Iteration;
 using ValdeDor.Common.Assets.Types;
 using ValdeDor.Common.Assets.Types.Chapters;
 using ValdeDor.Common.Assets.Types.Utilities;

@@ -7,7 +7,7 @@ using ValdeDor.Common.Assets.Packages;
 using ValdeDor.Common.Assets.Types.Chapters;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Utilities;
-using ValdeDor.Common.Utilities.Constants;
+using static ValdeDor.Common.Utilities.Constants;
 using ValdeDor.Common.Utilities.Files;
 using System.Collections;
 using System.Collections.Generic;

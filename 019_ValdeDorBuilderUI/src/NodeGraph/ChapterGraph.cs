@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using ValdeDor.Builder.Assets;
 using ValdeDor.Builder.UI.BindableAssets;
 using ValdeDor.Common.Assets.Loaders;
 using ValdeDor.Common.Assets.Types.Books;

@@ -1,15 +1,12 @@
 using ValdeDor.Builder.UI.BindableAssets;
 using ValdeDor.Builder.Utilities;
-using ValdeDor.Common.Assets.Graphics.Behaviors;
 using ValdeDor.Common.Assets.Types.Chapters;
 using ValdeDor.Common.Assets.Types.Sparks;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Architecture.Entities;
-using ValdeDor.Common.Framework.Logging.Utilities;
 using ValdeDor.Common.Manager.Utilities;
 using ValdeDor.Common.Manager.State;
 using ValdeDor.Common.Utilities;
-using ValdeDor.Common.Utilities.Dialog;
 using ValdeDor.Common.Utilities.UI.ModalDialogs;
 using ValdeDor.Common.Utilities.UI.UGUIWrappers;
 using ValdeDor.Common.Framework.Windowing.Utilities;
@@ -25,6 +22,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.Serialization;
 using UnityEngine.UI;
 using UnityEngine.UI.Extensions;
+using Text = ValdeDor.Common.Utilities.UI.UGUIWrappers.Text;
 
 namespace ValdeDor.Builder.UI.NodeGraph
 {
@@ -559,12 +557,12 @@ namespace ValdeDor.Builder.UI.NodeGraph
         }
 
         /// <summary>
-        /// SelectedChapter changes are ignored here; the open-chapter highlight is refreshed by the
-        /// other selection-collection and property events.
+        /// Only SelectedChapter changes matter here: they move the open-chapter highlight. The
+        /// UI selection is followed through its collection event.
         /// </summary>
         void UpdateEffect(object sender, PropertyChangedEventArgs e)
         {
-            if(e.PropertyName == nameof(AssetCache.SelectedChapter))
+            if(e.PropertyName != nameof(AssetCache.SelectedChapter))
                 return;
 
             UpdateEffect();

@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using ValdeDor.Common.Architecture.Entities;
 using ValdeDor.Common.Assets.Types.Sparks;
-using ValdeDor.Common.Assets.Types.Sparks.Axes;
 using ValdeDor.Common.Assets.Types.Sparks.Configs;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Common;
-using ValdeDor.Common.Assets.Types.Sparks.Elements.Standard;
 using ValdeDor.Common.Manager.State;
 using ValdeDor.Common.Manager.Utilities;
 using ValdeDor.Common.Utilities;

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using ValdeDor.Common.Architecture.Entities;
-using ValdeDor.Common.Assets.Types.Sparks.Axes;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Common;
-using ValdeDor.Common.Assets.Types.Sparks.Elements.Standard;
 using ValdeDor.Common.Assets.Types.Sparks.Configs;
 using ValdeDor.Common.Assets.Types.Sparks;
 using ValdeDor.Common.Assets.Types.Utilities;

@@ -67,7 +67,7 @@ namespace ValdeDor.Builder.UI.NodeGraph
             Check.Dependency(this, nodeLayout);
             // Input connections get sockets under inputsParent and outputs under outputsParent;
             // released sockets are unbound before socketCreator disposes of them.
-            connectionBinders = ListBinder.Create(
+            connectionBinders = ListBinder.Create<IConnection, Socket>(
                 connection => socketCreator.Get(connection.IsInput ? nodeLayout.inputsParent : nodeLayout.outputsParent),
                 binder =>
                 {

@@ -124,7 +124,7 @@ namespace ValdeDor.Builder.UI.NodeGraph
                 // stays centred whatever the count.
                 inputs.LineUpLeftToRight(0, spacing);
                 Rectangle boundingRect = inputs.GetBounds();
-                float2 offset = inputsParent.rect.center - boundingRect.Center;
+                float2 offset = (float2)inputsParent.rect.center - boundingRect.Center;
                 inputs.Offset(offset);
             }
 
@@ -132,7 +132,7 @@ namespace ValdeDor.Builder.UI.NodeGraph
             {
                 outputs.LineUpLeftToRight(0, spacing);
                 Rectangle boundingRect = outputs.GetBounds();
-                float2 offset = outputsParent.rect.center - boundingRect.Center;
+                float2 offset = (float2)outputsParent.rect.center - boundingRect.Center;
                 outputs.Offset(offset);
             }
         }
@@ -154,7 +154,7 @@ namespace ValdeDor.Builder.UI.NodeGraph
                 prevYMin -= GetSpacingBefore(content);
                 
                 //Do layout the content
-                Rectangle contentWithYBounds = content.GetParentSpaceRect().WithTop(prevYMin);
+                Rectangle contentWithYBounds = ((Rectangle)content.GetParentSpaceRect()).WithTop(prevYMin);
                 // Only the top edge is set here; each item keeps its own height.
                 content.SetParentSpaceRect(contentWithYBounds);
 

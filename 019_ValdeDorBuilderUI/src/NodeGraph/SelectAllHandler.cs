@@ -3,7 +3,6 @@ using ValdeDor.Common.Utilities;
 using ValdeDor.Builder.UI.BindableAssets;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.Interactions;
 
 namespace ValdeDor.Builder.UI.NodeGraph
 {

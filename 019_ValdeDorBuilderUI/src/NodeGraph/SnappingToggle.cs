@@ -29,7 +29,7 @@ namespace ValdeDor.Builder.UI.NodeGraph {
         }
         private void UpdateUI(object sender, PropertyChangedEventArgs e) {
             // Only IsSnapOn changes matter here; other grid properties are ignored.
-            if (e.PropertyName != nameof(Grid2D.IsSnapOn)) { return; }
+            if (e.PropertyName != nameof(UIGrid.IsSnapOn)) { return; }
             // Updating without notify stops the change from calling SetSnapping and writing the
             // flag back to the grid.
             toggle.SetIsOnWithoutNotify(UIData.Instance.Grid.IsSnapOn);

@@ -4,7 +4,6 @@ using ValdeDor.Common.Utilities;
 using ValdeDor.Common.Utilities.UI.UGUIWrappers;
 using ValdeDor.Builder.UI.BindableAssets;
 using UnityEngine;
-using ValdeDor.Common.Assets.Types.Style;
 
 namespace ValdeDor.Builder.UI.NodeGraph {
 /// <summary>

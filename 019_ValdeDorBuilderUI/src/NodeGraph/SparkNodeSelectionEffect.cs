@@ -1,8 +1,6 @@
 using ValdeDor.Common.Assets.Types.Sparks;
-using ValdeDor.Common.Assets.Types.Style;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Utilities;
-using ValdeDor.Common.Utilities.UI.Extensions;
 using System;
 using System.Collections.Specialized;
 using System.Linq;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using ValdeDor.Common.Architecture;
 using ValdeDor.Common.Assets;
+using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Utilities;
 using ValdeDor.Common.Manager.Utilities;
 using ValdeDor.Common.Utilities.UI;
@@ -40,6 +41,8 @@ namespace ValdeDor.Builder.UI.NodeGraph
         [SerializeField] private TMP_InputField inputField;
         [SerializeField] private Button openButton;
         [SerializeField] private InputActionReference shiftKey;
+        [SerializeField] private InputActionReference deleteKey;
+        [SerializeField] private Button deleteButton;
         [SerializeField] private Image selectionEffect;
 		[SerializeField] private SubGraphErrorEffect errorEffect;
 
@@ -120,6 +123,11 @@ namespace ValdeDor.Builder.UI.NodeGraph
                 shiftKey.action.Enable();
             }
 
+            if (deleteKey)
+            {
+                deleteKey.action.Enable();
+            }
+
             if (openButton)
             {
                 openButton.onClick.AddListener(Open);
@@ -166,6 +174,16 @@ namespace ValdeDor.Builder.UI.NodeGraph
 	            errorEffect.Init(target);
             }
             UIData.Instance.SelectedElements.CollectionChanged += UpdateSelectionEffect;
+            if (deleteButton)
+            {
+                deleteButton.onClick.AddListener(Delete);
+            }
+
+            if (deleteKey)
+            {
+                // Every card hears the key; the guards in Delete(CallbackContext) pick the card.
+                deleteKey.action.performed += Delete;
+            }
 
             if (inputField)
             {
@@ -209,6 +227,15 @@ namespace ValdeDor.Builder.UI.NodeGraph
 	            errorEffect.Unbind();;
             }
             UIData.Instance.SelectedElements.CollectionChanged -= UpdateSelectionEffect;
+            if (deleteButton)
+            {
+                deleteButton.onClick.RemoveListener(Delete);
+            }
+
+            if (deleteKey)
+            {
+                deleteKey.action.performed -= Delete;
+            }
 
 			Target = null;
 			if (inputField)
@@ -310,6 +337,11 @@ namespace ValdeDor.Builder.UI.NodeGraph
 
             bool isSelected = IsSelected;
             selectionEffect.gameObject.SetActive(isSelected);
+            // Like the plain sub-graph card, delete is only offered on a selected card.
+            if (deleteButton)
+            {
+                deleteButton.gameObject.SetActive(isSelected);
+            }
         }
         
         /// <summary>
@@ -539,11 +571,11 @@ namespace ValdeDor.Builder.UI.NodeGraph
 
 	        _bindableStepSubGraph = new BindableStepSubGraph();
 	        _connectionBinders = ListBinder.Create<IConnection, Socket>(
-		        _ => _assetCreator.Get(_outputsParent),
+		        _ => ((IGetReleaseComponent<Socket>)_assetCreator).Get(_outputsParent),
 		        binder =>
 		        {
 			        binder.Unbind();
-			        _assetCreator.Release(binder);
+			        ((IGetRelease<Socket>)_assetCreator).Release(binder);
 		        },
 		        null);
 	        _stepBindingsInitialized = true;

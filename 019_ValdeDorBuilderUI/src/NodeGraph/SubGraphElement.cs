@@ -22,7 +22,7 @@ namespace ValdeDor.Builder.UI.NodeGraph
     /// and deletion, and takes part in keyword matching.
     /// </summary>
     [RequireComponent(typeof(CanvasGroup))]
-    public class SubGraphElement : MonoBehaviour, IBind<SubGraph>, IInitializePotentialDragHandler,
+    public class SubGraphElement : MonoBehaviour, IBind<SubGraph>, IUIElement, IInitializePotentialDragHandler,
         IBeginDragHandler, IDragHandler, IEndDragHandler, IPointerClickHandler, IPointerUpHandler, IPointerDownHandler,
         IScrollHandler, IMatchable, IInteractable, ISelectable
     {

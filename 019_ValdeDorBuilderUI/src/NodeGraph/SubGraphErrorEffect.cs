@@ -12,8 +12,8 @@ using UnityEngine.UI.Extensions;
 namespace ValdeDor.Builder.UI.NodeGraph
 {
     /// <summary>
-    /// Shows an error marker and tooltip while any behavior in the bound sub-graph has Error
-    /// severity.
+    /// Shows an error marker and tooltip while any behavior in the bound sub-graph has Error or
+    /// Blocking severity.
     /// </summary>
     public class SubGraphErrorEffect : UIBehaviour
     {
@@ -136,7 +136,7 @@ namespace ValdeDor.Builder.UI.NodeGraph
                 foreach (var behaviorUI in _subGraph.Behaviors)
                 {
                     var behavior = behaviorUI?.Target;
-                    if (behavior != null && behavior.ValidationSeverity == BehaviorValidationSeverity.Error)
+                    if (behavior != null && behavior.ValidationSeverity is BehaviorValidationSeverity.Error or BehaviorValidationSeverity.Blocking)
                     {
                         errorBehavior = behavior;
                         // The first behavior with an error supplies the tooltip, and the rest are

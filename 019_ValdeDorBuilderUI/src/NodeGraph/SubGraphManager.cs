@@ -324,7 +324,7 @@ namespace ValdeDor.Builder.UI.NodeGraph
             UndoManager.RecordChange("Flatten Sub Graph", flattenSubGraph);
         }
 
-        private static void DisconnectUnselectedBehavior(ICause behavior, IReadOnlyCollection<IBehavior> selectedBehaviors)
+        private static void DisconnectUnselectedBehavior(ICause behavior, ICollection<IBehavior> selectedBehaviors)
         {
             // Links between a selected and an unselected behavior are removed.
             var behaviorSelected = selectedBehaviors.Contains(behavior);

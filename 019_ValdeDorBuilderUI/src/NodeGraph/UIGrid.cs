@@ -65,7 +65,7 @@ namespace ValdeDor.Builder.UI.NodeGraph
             }
         }
 
-        public void TrySnapElement(IRectTransform rt)
+        public void TrySnapElement(IUIElement rt)
         {
             if (IsSnapOn) {
                 Snap(rt.RT, Corner2D.BottomLeft);

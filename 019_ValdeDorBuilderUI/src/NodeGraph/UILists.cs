@@ -68,10 +68,10 @@ namespace ValdeDor.Builder.UI.NodeGraph
                 () => Singleton<StateManager>.Instance.Assets.SelectedSparks);
             
             // Each event only re-pulls its own list. The listener ignores the event payload.
-            SubscribeToEventManager(CommonEventCatalog.OnBookLoadedChange, LoadedBooks.Poll);
-            SubscribeToEventManager(CommonEventCatalog.MapLoaded, LoadedMaps.Poll);
-            SubscribeToEventManager(CommonEventCatalog.SparksLoaded, LoadedSparks.Poll);
-            SubscribeToEventManager(CommonEventCatalog.OnSelectionChanged, SelectedSparks.Poll);
+            SubscribeToEventManager(CommonEventCatalog.OnBookLoadedChange, ((IPoll)LoadedBooks).Poll);
+            SubscribeToEventManager(CommonEventCatalog.MapLoaded, ((IPoll)LoadedMaps).Poll);
+            SubscribeToEventManager(CommonEventCatalog.SparksLoaded, ((IPoll)LoadedSparks).Poll);
+            SubscribeToEventManager(CommonEventCatalog.OnSelectionChanged, ((IPoll)SelectedSparks).Poll);
         }
 
         public static BindableBook GetBindableBook(Book sourceAsset)
@@ -86,10 +86,10 @@ namespace ValdeDor.Builder.UI.NodeGraph
         public static BindableSpark GetBindableSpark(Spark sourceAsset)
             => GetOrCreateBindableAsset<Spark, BindableSpark>(dict, sourceAsset);
 
-        public static BindableCause GetBindableCause(ICause sourceAsset)
+        public static BindableCause GetBindableCause(this ICause sourceAsset)
             => GetOrCreateBindableAsset<ICause, BindableCause>(dict, sourceAsset);
         
-        public static BindableEffect GetBindableEffect(IEffect sourceAsset)
+        public static BindableEffect GetBindableEffect(this IEffect sourceAsset)
             => GetOrCreateBindableAsset<IEffect, BindableEffect>(dict, sourceAsset);
 
         /// <summary>
@@ -149,8 +149,8 @@ namespace ValdeDor.Builder.UI.NodeGraph
             var list = new ListPull<TAsset>(getList);
             
             return new ListBinder<TAsset, TAssetBinder>(
-                getElement: asset => GetOrCreateBindableAsset<TAsset, TAssetBinder>(sourceAssetsToAssetBinders, asset), 
-                deInitializeElement: (_, binder) =>
+                asset => GetOrCreateBindableAsset<TAsset, TAssetBinder>(sourceAssetsToAssetBinders, asset), 
+                (_, binder) =>
                 {
                     if (deInitializeElementOnRemove)
                     {
@@ -176,8 +176,8 @@ namespace ValdeDor.Builder.UI.NodeGraph
             where TAssetBinder : class, IBind<TAsset>, new()
         {
             return new ListBinder<TAsset, TAssetBinder>(
-                getElement: asset => GetOrCreateBindableAsset<TAsset, TAssetBinder>(sourceAssetsToAssetBinders, asset),
-                deInitializeElement: (_, binder) =>
+                asset => GetOrCreateBindableAsset<TAsset, TAssetBinder>(sourceAssetsToAssetBinders, asset),
+                (_, binder) =>
                 {
                     if (deInitializeElementOnRemove)
                     {

@@ -119,12 +119,12 @@ namespace ValdeDor.Builder.UI.NodeGraph
             else if (asset is BindableCause cause)
             {
                 // A behavior whose spark cannot be selected is left unselected entirely.
-                if (!SparkSelectionUtility.IsSelectable(cause.Target.Spark))
+                if (!SparkSelectionUtility.IsSelectable(cause.Target.Spark as Spark))
                     return;
                 // Only one spark stays selected: the behavior's owning spark replaces any other
                 // selected spark.
                 DeselectAll(AssetType.Spark);
-                SparkSelectionUtility.TryAddSelected(cause.Target.Spark);
+                SparkSelectionUtility.TryAddSelected(cause.Target.Spark as Spark);
                 // Membership is checked first so the same behavior is never listed twice.
                 if (!Singleton<StateManager>.Instance.Assets.SelectedBehaviors.Contains(cause.Target))
                     Singleton<StateManager>.Instance.Assets.SelectedBehaviors.Add(cause.Target);
@@ -132,10 +132,10 @@ namespace ValdeDor.Builder.UI.NodeGraph
 
             else if (asset is BindableEffect effect)
             {
-                if (!SparkSelectionUtility.IsSelectable(effect.Target.Spark))
+                if (!SparkSelectionUtility.IsSelectable(effect.Target.Spark as Spark))
                     return;
                 DeselectAll(AssetType.Spark);
-                SparkSelectionUtility.TryAddSelected(effect.Target.Spark);
+                SparkSelectionUtility.TryAddSelected(effect.Target.Spark as Spark);
                 if (!Singleton<StateManager>.Instance.Assets.SelectedBehaviors.Contains(effect.Target))
                     Singleton<StateManager>.Instance.Assets.SelectedBehaviors.Add(effect.Target);
             }
@@ -442,11 +442,13 @@ namespace ValdeDor.Builder.UI.NodeGraph
 
                 BindableChapter xAsChapter = x.Container as BindableChapter;
 
-                // This removes the start connector from the chapter's input connections only; the
-                // book's ChapterStart is not changed here.
+                // A book always starts at its first chapter, so the start link cannot be removed;
+                // it moves only when another chapter is connected to Start. Removing and polling
+                // puts back the link the drag took away, and the request reports that nothing was
+                // disconnected.
                 xAsChapter.Input.Remove(UILists.ChapterStartConnectable.Output);
                 xAsChapter.Poll();
-                return true;
+                return false;
             }
         }
 

@@ -40,10 +40,9 @@ namespace ValdeDor.Common.Utilities
         }
         
         /// <summary>
-        /// Listeners are added in OnEnable but removed only here, so disabling and re-enabling the
-        /// object adds the handlers a second time.
+        /// Listeners are removed on every disable, so re-enabling adds them only once.
         /// </summary>
-        private void OnDestroy()
+        private void OnDisable()
         {
             if (_slider)
             {

@@ -314,7 +314,7 @@ namespace ValdeDor.Common.Utilities.UI
         /// <param name="child">Expected Parent of this Child will be used for point conversion.</param>
         /// <param name="canvas">Expected the screenPoint passing in was calculated using this canvas.</param>
         /// <param name="eventData">Event data of the active point.</param>
-        public static Vector2 ScreenPointToPointInParentSpace(RectTransform child, Canvas canvas, PointerEventData eventData)
+        public static Vector2 ScreenPointToPointInParentSpace(this RectTransform child, Canvas canvas, PointerEventData eventData)
         {
             RectTransform parent = child.parent as RectTransform;
             // Screen Space Overlay canvases need a null camera for this conversion. Other modes

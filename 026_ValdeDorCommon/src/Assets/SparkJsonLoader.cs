@@ -12,7 +12,6 @@ using ValdeDor.Common.Assets.Loaders.FileTypes;
 using ValdeDor.Common.Assets.Packages;
 using ValdeDor.Common.Assets.Types.Sparks;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Common;
-using ValdeDor.Common.Assets.Types.Sparks.Triggers;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Utilities;
 using UnityEngine;
@@ -48,7 +47,7 @@ namespace ValdeDor.Common.Assets
             }
 
             string path = await AssetFinder.FindSpark(json.GuidFile);
-            Spark spark = await AssetLoader.LoadSpark(new(Path.GetFileName(path), path, "Spark"));
+            Spark spark = await AssetLoader.LoadSpark(new Spark.BundledAssetInfo(Path.GetFileName(path), path, "Spark"));
             await ApplyJsonAndGatherEffectsAfterInitialization(json, spark, effects, false, _cts.Token);
             json.ConnectEffects(spark, effects);
             return spark;

@@ -1,4 +1,3 @@
-using ValdeDor.Common.Assets.Types.Organizers;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Common;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits;
 using ValdeDor.Common.Utilities;

@@ -125,15 +125,13 @@ namespace ValdeDor.Common.Ember
 			_executionToken = executionToken;
 			_wasRunning = false;
 			
-			var foundError = SetOutputHandlers(errorCallback, errorMessageCallback);
+			// A compile error is reported to errorCallback (false) by the error handler, once.
+			SetOutputHandlers(errorCallback, errorMessageCallback);
 
 			_interpreter.Reset(code);
 			_interpreter.Compile();
 			
 			SetGlobalSparkRef("player", MinifyPlayer());
-
-			if (foundError)
-				errorCallback?.Invoke(true);
 		}
 
 		private static ValMap MinifyPlayer()
@@ -148,7 +146,7 @@ namespace ValdeDor.Common.Ember
 		/// on the next run. On an error, the handler stops the interpreter, passes false to
 		/// errorCallback, then passes the message.
 		/// </summary>
-		private bool SetOutputHandlers(Action<bool> errorCallback, Action<string> errorMessageCallback, bool foundError = false)
+		private void SetOutputHandlers(Action<bool> errorCallback, Action<string> errorMessageCallback)
 		{
 			_interpreter.standardOutput = s => { LogUtility.LogEmber(s); };
 			_interpreter.implicitOutput = null;
@@ -156,11 +154,9 @@ namespace ValdeDor.Common.Ember
 			{
 				LogUtility.LogEmber($"<color=red>{s}</color>");
 				_interpreter.Stop();
-				foundError = true;
 				errorCallback?.Invoke(false);
 				errorMessageCallback?.Invoke(s);
 			};
-			return foundError;
 		}
 
 		/// <summary>

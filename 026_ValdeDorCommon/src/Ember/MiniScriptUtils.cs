@@ -593,9 +593,9 @@ namespace ValdeDor.Common.Ember
                     {
                         if (visibleVal.IntValue() < 0 || visibleVal.IntValue() > 1)
                         {
-                            throw new MiniscriptException("Trait isVisible must be a value 0 (true) or 1 (false)");
+                            throw new MiniscriptException("Trait isVisible must be a value 1 (true) or 0 (false)");
                         }
-                        trait.IsVisible = visibleVal.IntValue() == 0;
+                        trait.IsVisible = visibleVal.IntValue() == 1;
                         break;
                     }
                     case "value":
@@ -1424,6 +1424,7 @@ namespace ValdeDor.Common.Ember
             _intrinsicsDefined = true;
             
             Intrinsics_Mod();
+            Intrinsics_Physics();
             Intrinsics_InvokeOutput();
             Intrinsics_SparkRef();
             Intrinsics_RestQueryGet();

@@ -128,6 +128,14 @@ namespace UnityEngine
         public bool GetBool(int id) => Get<bool>(id);
         public void SetFloat(string name, float value) => Set(name, value, AnimatorControllerParameterType.Float);
         public void SetFloat(int id, float value) => Set(id, value, AnimatorControllerParameterType.Float);
+
+        /// <summary>Moves the parameter toward the value, reaching it over about dampTime.</summary>
+        public void SetFloat(string name, float value, float dampTime, float deltaTime)
+        {
+            float current = GetFloat(name);
+            float t = dampTime > 0f ? Mathf.Clamp01(deltaTime / dampTime) : 1f;
+            SetFloat(name, current + (value - current) * t);
+        }
         public float GetFloat(string name) => Get<float>(StringToHash(name));
         public float GetFloat(int id) => Get<float>(id);
         public void SetInteger(string name, int value) => Set(name, value, AnimatorControllerParameterType.Int);

@@ -235,6 +235,9 @@ namespace UnityEngine.Host
             HasQuit = true;
         }
 
+        /// <summary>Lets frames run again after a quit, as a new run would (tests share one process).</summary>
+        public static void Restart() => HasQuit = false;
+
         /// <summary>Quits as the window's close does (end of input, the device's quit).</summary>
         public static void Quit()
         {

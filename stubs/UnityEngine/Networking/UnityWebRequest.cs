@@ -97,6 +97,8 @@ namespace UnityEngine.Networking
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
 
+        public static UnityWebRequest Get(Uri uri) => Get(uri.AbsoluteUri);
+
         public static UnityWebRequest Head(string uri) => new UnityWebRequest(uri, kHttpVerbHEAD);
 
         public static UnityWebRequest Put(string uri, byte[] bodyData) =>

@@ -43,6 +43,7 @@ namespace UnityEngine
         NoiseSumXYZ, NoiseImpulseX, NoiseImpulseXY, NoiseImpulseXYZ, MeshIndex, ParticleIndex, ColorPackedAsTwoFloats
     }
 
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public class ParticleSystem : Component
     {
         public struct MinMaxCurve
@@ -1145,6 +1146,12 @@ namespace UnityEngine
             base.Wake();
             if (m_Main.playOnAwake)
                 Play(false);
+        }
+
+        internal override void Sleep()
+        {
+            base.Sleep();
+            Stop(false, ParticleSystemStopBehavior.StopEmittingAndClear);
         }
     }
 

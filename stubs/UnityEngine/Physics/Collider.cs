@@ -162,6 +162,11 @@ namespace UnityEngine
 
         public Collider collider => m_Collider;
 
+        /// <summary>0 when the hit has no collider.</summary>
+        public int colliderInstanceID => m_Collider != null ? m_Collider.GetInstanceID() : 0;
+
+        public int colliderEntityId => colliderInstanceID;
+
         public Transform transform => m_Collider != null ? m_Collider.transform : null;
 
         public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
@@ -185,5 +190,13 @@ namespace UnityEngine
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
 
         public Vector3 relativeVelocity { get; internal set; }
+    }
+}
+
+namespace UnityEngine
+{
+    /// <summary>2D physics is not used by the code beyond recognising the component.</summary>
+    public class Collider2D : Behaviour
+    {
     }
 }

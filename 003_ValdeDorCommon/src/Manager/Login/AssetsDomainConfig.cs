@@ -236,13 +236,13 @@ namespace ValdeDor.Common.Manager.Login
 
         private void OnSelectedSourceChanged(int index)
         {
-            if (index > dataSourceDropdown.options.Count) return;
+            if (index >= dataSourceDropdown.options.Count) return;
             SelectedDataSource = dataSourceDropdown.options[index].text;
         }
 
         private void OnSelectedChannelChanged(int index)
         {
-            if (index > dataChannelDropdown.options.Count) return;
+            if (index >= dataChannelDropdown.options.Count) return;
             SelectedChannelSource = dataChannelDropdown.options[index].text;
         }
 

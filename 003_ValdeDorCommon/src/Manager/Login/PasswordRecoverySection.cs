@@ -184,7 +184,7 @@ namespace ValdeDor.Common.Manager.Login
         {
             SetMessage("Resetting password...", Color.yellow);
 
-            var formattedEmail = emailInput.text.Replace('.', ',');
+            var formattedEmail = emailInput.text.Replace('.', ',').ToLower();
             var password = passwordInput.text;
             var authCode = verificationCodeInput.text;
 

@@ -1,6 +1,4 @@
 using System;
-using ValdeDor.Common.Assets.Types.Application;
-using ValdeDor.Common.Assets.Types.Configs.Utilities;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Assets.Utilities;
 using ValdeDor.Common.Utilities;

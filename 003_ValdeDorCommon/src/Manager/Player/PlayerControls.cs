@@ -2,7 +2,7 @@ using System;
 using ValdeDor.Common.Manager.Event;
 using ValdeDor.Common.Manager.State;
 using ValdeDor.Common.Utilities;
-using ValdeDor.Common.Utilities.Constants;
+using static ValdeDor.Common.Utilities.Constants;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -29,6 +29,7 @@ namespace ValdeDor.Common.Manager.Player
 		
 		private EventListenerResponder _playerLoadedResponder;
 		private EventListenerResponder _freezePlayerResponder;
+		private EventListenerResponder _changeCameraSchemeResponder;
 
 		private bool _isExternallyFrozen;
 		private bool _isPlayModeTransitioning;
@@ -73,14 +74,15 @@ namespace ValdeDor.Common.Manager.Player
 
 			UpdateActionMap();
 
-			EventManager.AddListener(CommonEventCatalog.ChangeCameraScheme, new EventListenerResponder
+			_changeCameraSchemeResponder = new EventListenerResponder
 			{
 				ActionOnSuccess = o =>
 				{
 					if (o is not PlayerCameraScheme cameraScheme) return;
 					ChangeCameraScheme(cameraScheme);
 				}
-			});
+			};
+			EventManager.AddListener(CommonEventCatalog.ChangeCameraScheme, _changeCameraSchemeResponder);
 
 			_playerLoadedResponder = new EventListenerResponder
 			{
@@ -129,6 +131,7 @@ namespace ValdeDor.Common.Manager.Player
 		{
 			playerInput.onControlsChanged -= OnControlsChanged;
 			EventManager.RemoveListener(CommonEventCatalog.FreezePlayer, _freezePlayerResponder);
+			EventManager.RemoveListener(CommonEventCatalog.ChangeCameraScheme, _changeCameraSchemeResponder);
 			Singleton<StateData>.Instance.PropertyChanged -= OnStateDataPropertyChanged;
 
 			EventManager.RemoveListener(CommonEventCatalog.OnPlayerLoadedChange, _playerLoadedResponder);

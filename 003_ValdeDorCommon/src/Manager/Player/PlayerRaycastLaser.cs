@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Manager.Event;
 using ValdeDor.Common.Utilities;
-using ValdeDor.Common.Utilities.Constants;
+using static ValdeDor.Common.Utilities.Constants;
 using UnityEngine;
 
 namespace ValdeDor.Common.Manager.Player
@@ -86,7 +86,7 @@ namespace ValdeDor.Common.Manager.Player
             }
             // Shows the laser only while the player's raycast returns a hit. Because this
             // overwrites the shared flag every tick, it also undoes a manual ToggleLine.
-            SetVisibleLine(AssetCache.Instance.LoadedPlayer?.Actions.Raycast() !=
+            SetVisibleLine(AssetCache.Instance.LoadedPlayer?.Actions.Raycast(true, true) !=
                            null);
         }
     }

@@ -1,3 +1,4 @@
+using System.Collections.Specialized;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Manager.Event;
 using ValdeDor.Common.Manager.Login;
@@ -55,16 +56,19 @@ namespace ValdeDor.Common.Manager.State
             // cannot attach the handlers twice.
             _assetCacheEventHandlersInitialized = true;
 
+            NotifyCollectionChangedEventHandler onChaptersChanged = (_, _) => EventManager.TriggerEvent(CommonEventCatalog.OnChaptersLoadedChange, assetCache.LoadedChapters);
+            NotifyCollectionChangedEventHandler onSparksChanged = (_, _) => EventManager.TriggerEvent(CommonEventCatalog.SparksLoaded, assetCache.LoadedSparks);
+
             assetCache.PropertyChanged += (sender, args) =>
             {
                 switch (args.PropertyName)
                 {
                     case "LoadedBook":
                         EventManager.TriggerEvent(CommonEventCatalog.OnBookLoadedChange, assetCache.LoadedBook);
-                        // Subscribes to the collection current at this moment. Each LoadedBook
-                        // change adds another handler, and earlier ones stay attached, so the
-                        // event can fire more than once per change.
-                        assetCache.LoadedChapters.CollectionChanged += (_, _) => EventManager.TriggerEvent(CommonEventCatalog.OnChaptersLoadedChange, assetCache.LoadedChapters);
+                        // Subscribes to the collection current at this moment. Removing first
+                        // keeps a book loaded again from getting a second handler.
+                        assetCache.LoadedChapters.CollectionChanged -= onChaptersChanged;
+                        assetCache.LoadedChapters.CollectionChanged += onChaptersChanged;
                         break;
                     case "LoadedChapters":
                         EventManager.TriggerEvent(CommonEventCatalog.OnChaptersLoadedChange, assetCache.LoadedChapters);
@@ -95,9 +99,9 @@ namespace ValdeDor.Common.Manager.State
             assetCache.OnSelectedChapterChangeDone += (sender, chapter) =>
             {
                 EventManager.TriggerEvent(CommonEventCatalog.OnChapterSelectedChangeDone, chapter);
-                // Adds a LoadedSparks handler on every chapter change without removing older ones,
-                // so each change adds one more trigger for the same event.
-                assetCache.LoadedSparks.CollectionChanged += (a, args) => EventManager.TriggerEvent(CommonEventCatalog.SparksLoaded, assetCache.LoadedSparks);
+                // Removing first keeps a chapter selected again from getting a second handler.
+                assetCache.LoadedSparks.CollectionChanged -= onSparksChanged;
+                assetCache.LoadedSparks.CollectionChanged += onSparksChanged;
             };
 
             assetCache.OnSelectedChapterChangeStart += (sender, chapter) =>
@@ -105,15 +109,9 @@ namespace ValdeDor.Common.Manager.State
                 EventManager.TriggerEvent(CommonEventCatalog.OnChapterSelectedChangeStart, chapter);
             };
 
-            assetCache.LoadedChapters.CollectionChanged += (sender, args) =>
-            {
-                EventManager.TriggerEvent(CommonEventCatalog.OnChaptersLoadedChange, assetCache.LoadedChapters);
-            };
+            assetCache.LoadedChapters.CollectionChanged += onChaptersChanged;
 
-            assetCache.LoadedSparks.CollectionChanged += (sender, args) =>
-            {
-                EventManager.TriggerEvent(CommonEventCatalog.SparksLoaded, assetCache.LoadedSparks);
-            };
+            assetCache.LoadedSparks.CollectionChanged += onSparksChanged;
 
             assetCache.SelectedSparks.CollectionChanged += (sender, args) =>
             {

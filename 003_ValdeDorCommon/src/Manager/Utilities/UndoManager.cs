@@ -6,7 +6,6 @@ using ValdeDor.Common.Assets.Types.Sparks;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Modifiers;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Manager.Event;
-using ValdeDor.Common.Manager.Localization;
 using ValdeDor.Common.Utilities;
 
 namespace ValdeDor.Common.Manager.Utilities

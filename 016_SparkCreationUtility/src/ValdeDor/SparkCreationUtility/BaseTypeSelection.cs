@@ -116,7 +116,7 @@ namespace ValdeDor.SparkCreationUtility
                 return;
             }
 
-            Singleton<TemplateManager>.Instance.OpenTemplate(templateName, baseTypeName, fromDefaultTypeSelection: true);
+            Singleton<TemplateManager>.Instance.OpenTemplate(templateName, baseTypeName, isBuiltIn: true);
         }
 
         private void OnDropdownTypeChosen(Type type)

@@ -53,7 +53,7 @@ namespace ValdeDor.SparkCreationUtility
                 return;
             }
 
-            Singleton<TemplateManager>.Instance.OpenTemplate(templateName, sparkType, fromDefaultTypeSelection: true);
+            Singleton<TemplateManager>.Instance.OpenTemplate(templateName, sparkType, isBuiltIn: true);
         }
     }
 }

@@ -219,10 +219,6 @@ namespace ValdeDor.Common.Framework.Windowing.Utilities.Unity
 			}
 
 			yield return LoadLayoutFromJson(json, path, parent);
-			
-			// Reached only after a load attempt with non-empty json.
-			PlayerPrefs.SetString(PlayerPrefsLastLayoutKey, path);
-			_currentLoadedLayoutPath = path;
 		}
 
 		protected virtual IEnumerator LoadLayoutFromJson(string layoutJson, string pathToJson, Transform parent)
@@ -243,6 +239,8 @@ namespace ValdeDor.Common.Framework.Windowing.Utilities.Unity
 			if (_currentLayout is null)
 			{
 				Debug.LogError("[Layout Manager] Failed to load last layout successfully. Attempting to load default layout.");
+				// The layout on screen stays the current one, so it can still be saved or replaced.
+				_currentLayout = formerLayout;
 				
 				string defaultPath = GetDefaultLayoutPath();
 				// The check stops a broken default file from retrying itself forever.
@@ -261,6 +259,10 @@ namespace ValdeDor.Common.Framework.Windowing.Utilities.Unity
 			_currentLayout.CreateObjectInstance("Window", parent);
 			UnityUtilities.FillParentWithRect(_currentLayout.Instance.Self);
 			formerLayout?.DestroyInstance();
+
+			// Only a layout that loaded is remembered for the next start.
+			PlayerPrefs.SetString(PlayerPrefsLastLayoutKey, pathToJson);
+			_currentLoadedLayoutPath = pathToJson;
 		}
 		
 		public void ResetLayoutToDefault()

@@ -153,6 +153,7 @@ namespace ValdeDor.Common.Framework.Windowing.Utilities.Unity
 				case PanelLayoutType.Fixed:
 				case PanelLayoutType.Contained:
 				case PanelLayoutType.Overlay:
+				case PanelLayoutType.Expanded:
 					// Create viewport
 					var viewport = getViewport?.Invoke(tabName, panelHolder.transform);
 					// Equal min and max mean no size was given, so the panel fills its holder.
@@ -161,6 +162,16 @@ namespace ValdeDor.Common.Framework.Windowing.Utilities.Unity
 						bounds = new Generic.Bounds(Generic.Vector2.zero, Generic.Vector2.one);
 					}
 					viewport.ResizeObjectToAnchors(bounds.min, bounds.max);
+
+					// Expanded panels scroll their content, which carries the PanelMetadata.
+					if (type == PanelLayoutType.Expanded && viewport.GetComponentInChildren<ScrollRect>(true) is ScrollRect scrollRect && scrollRect.content != null)
+					{
+						return new ScrollRectInstanceData(viewport)
+						{
+							Viewport = scrollRect.viewport != null ? scrollRect.viewport.gameObject : scrollRect.gameObject,
+							Content = scrollRect.content.gameObject
+						};
+					}
 
 					return new BaseInstanceData(viewport);
 				default:

@@ -2,16 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Cas;
 using ValdeDor.Builder.Manager;
 using ValdeDor.Builder.Manager.Event;
 using ValdeDor.Builder.Manager.Main;
 using ValdeDor.Builder.Modals;
 using ValdeDor.Builder.Utilities;
-using ValdeDor.Common.Assets.Common;
 using ValdeDor.Common.Assets.Packages;
-using ValdeDor.Common.Assets.SourceControl;
-using ValdeDor.Common.Assets.Storage;
 using ValdeDor.Common.Assets.Types.Books;
 using ValdeDor.Common.Assets.Types.Common;
 using ValdeDor.Common.Assets.Types.Sparks;
@@ -21,11 +17,10 @@ using ValdeDor.Common.Manager.Event;
 using ValdeDor.Common.Manager.State;
 using ValdeDor.Common.Manager.Utilities;
 using ValdeDor.Common.Utilities;
-using ValdeDor.Common.Utilities.Common;
+using Constants = ValdeDor.Common.Utilities.Constants;
 using ValdeDor.Common.Utilities.Files;
 using ValdeDor.Common.Utilities.UI.ModalDialogs;
 using ValdeDor.Common.UI;
-using ValdeDor.Common.Framework.Utilities;
 using ValdeDor.Common.Framework.Windowing.Utilities;
 using NativeFilePickerNamespace;
 using TMPro;
@@ -577,9 +572,9 @@ namespace Modalities.Ribbon
                     continue;
                 }
 
-                // Behaviors linked to the spark are kept. The change is recorded before Do so that
-                // it lands inside the open group.
-                var cmd = new SparkDestroyCommand(sparkToDestroy, deleteLinkedBehaviors: false);
+                // Not yet done: Do removes the spark with its behaviours, and Undo brings both back.
+                // The change is recorded before Do so that it lands inside the open group.
+                var cmd = new SparkDestroyCommand(sparkToDestroy, isDone: false);
                 UndoManager.RecordChange($"Destroy {sparkToDestroy.NameInstance}", cmd);
                 cmd.Do();
             }

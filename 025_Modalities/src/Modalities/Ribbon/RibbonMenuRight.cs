@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using ValdeDor.Builder.Manager;
-using ValdeDor.Builder.Manager.Assets;
 using ValdeDor.Builder.Manager.Event;
 using ValdeDor.Builder.Modals;
 using ValdeDor.Common.Assets.CAS;
@@ -211,11 +210,11 @@ namespace Modalities.Ribbon
 			{
 				if (!download.isValid)
 				{
-					// A server response that failed API validation is treated as "no published
+					// A download the server answers with "not found" is treated as "no published
 					// Book yet": Exists stays false and Error stays empty, so a first publication
 					// can proceed. Any other failure blocks publishing.
-					if (download.FailureKind != NetworkManagerAsset.RequestFailureKind.ServerResponse
-						|| download.FailureStage != NetworkManagerAsset.RequestFailureStage.ApiValidation)
+					if (download.FailureKind != NetworkManagerAsset.RequestFailureKind.NotFound
+						|| download.FailureStage != NetworkManagerAsset.RequestFailureStage.AssetDownload)
 					{
 						remote.Error = "Cannot verify the published Book. " + download.message + " Reopen Publish to try again.";
 					}
@@ -778,6 +777,8 @@ namespace Modalities.Ribbon
             if (_publishBackdropButton != null) { _publishBackdropButton.onClick.RemoveListener(OnPublishOutsideClicked); }
             StateData.Instance.OnPlayModeChanged -= HandlePlayModeChanged;
             DisposePublication();
+            for (int i = _hotkeys.Count - 1; i >= 0; i--)
+                _hotkeys[i].Dispose();
         }
 
         private void HandlePlayModeChanged(object sender, bool isPlayModeActive)

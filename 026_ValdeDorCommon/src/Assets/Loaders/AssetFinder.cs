@@ -192,11 +192,11 @@ namespace ValdeDor.Common.Assets.Loaders
                                 var msg = msg1 + "\n" + msg2;
                                 if (file is null)
                                 {
-                                    msg.LogError();
+                                    LogUtility.LogError(msg);
                                 }
                                 else
                                 {
-                                    msg1.LogWarning();
+                                    LogUtility.LogWarning(msg1);
                                 }
                                 Recurse(file, msg);
                             });
@@ -205,7 +205,7 @@ namespace ValdeDor.Common.Assets.Loaders
 
                         if (file is null)
                         {
-                            msg1.LogError();
+                            LogUtility.LogError(msg1);
                         }
                         Recurse(file, msg1);
                     });
@@ -220,17 +220,17 @@ namespace ValdeDor.Common.Assets.Loaders
                         {
                             // In remote mode, a remote miss is logged as a warning before the
                             // local fallback is tried.
-                            msg1.LogWarning();
+                            LogUtility.LogWarning(msg1);
                             SearchLocal(guid,type, (file, msg2) =>
                             {
                                 var msg = msg1 + "\n" + msg2;
                                 if (file is null)
                                 {
-                                    msg.LogError();
+                                    LogUtility.LogError(msg);
                                 }
                                 else
                                 {
-                                    msg1.LogWarning();
+                                    LogUtility.LogWarning(msg1);
                                 }
                                 Recurse(file, msg);
                             });
@@ -239,7 +239,7 @@ namespace ValdeDor.Common.Assets.Loaders
 
                         if (file is null)
                         {
-                            msg1.LogError();
+                            LogUtility.LogError(msg1);
                         }
                         Recurse(file, msg1);
                     });
@@ -386,7 +386,7 @@ namespace ValdeDor.Common.Assets.Loaders
         {
             try
             {
-                var preview = await AssetLoader.LoadPreview(new Spark.BundledAssetInfo(Path.GetFileName(validationFile), validationFile, nameof(Book)));
+                var preview = await AssetLoader.LoadPreview(new Spark.BundledAssetInfo(Path.GetFileName(validationFile), validationFile, nameof(Types.Books.Book)));
                 // A book is rejected if it has no preview, has no module id entry, has an id that
                 // is not an integer, or has an id different from the one requested. In every case
                 // the side file is deleted.
@@ -408,7 +408,7 @@ namespace ValdeDor.Common.Assets.Loaders
             catch (Exception e)
             {
                 DeleteValidationFile(validationFile);
-                callback?.Invoke(null, e.Message.ToUserFacing($"Book module {requestedModuleId} could not be validated."));
+                callback?.Invoke(null, ToUserFacing(e.Message, $"Book module {requestedModuleId} could not be validated."));
             }
         }
 

@@ -10,6 +10,10 @@ namespace ValdeDor.Common.Assets.Packages
         /// Kept separate from Failed so that an unsupported file is not reported as an error.
         /// </summary>
         Unsupported,
-        Failed
+        Failed,
+        /// <summary>
+        /// The ribbon's name for Complete.
+        /// </summary>
+        Loaded = Complete
     }
 }

@@ -8,7 +8,6 @@ using ValdeDor.Common.Assets.Types.Books;
 using ValdeDor.Common.Assets.Types.Chapters;
 using ValdeDor.Common.Assets.Types.Maps;
 using ValdeDor.Common.Assets.Types.Sparks;
-using ValdeDor.Common.Assets.Types.Sparks.Configs.Persona;
 using ValdeDor.Common.Assets.Types.Sparks.Hierarchy.UIContainer;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Utilities;

@@ -1,6 +1,7 @@
 using System;
 using ValdeDor.Common.Assets.Packages;
 using ValdeDor.Common.Utilities;
+using Constants = ValdeDor.Common.Utilities.Constants;
 using UnityEngine;
 using System.IO;
 using ValdeDor.Common.Assets.Types.Books;

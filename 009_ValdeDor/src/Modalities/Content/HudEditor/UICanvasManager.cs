@@ -19,7 +19,6 @@ using ValdeDor.Common.Manager.Event;
 using ValdeDor.Common.Manager.Utilities;
 using ValdeDor.Common.Utilities;
 using ValdeDor.Common.Utilities.UI.ModalDialogs;
-using ValdeDor.Common.Utilities.UI.ModalDialogs.Presets;
 
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,5 +1,6 @@
 using ValdeDor.Common.Assets.Types.Sparks;
 using ValdeDor.Common.Assets.Types.Sparks.Hierarchy;
+using UIContainer = ValdeDor.Common.Assets.Types.Sparks.Hierarchy.UIContainer;
 using ValdeDor.Common.Assets.Types.Sparks.Symbols;
 using ValdeDor.Common.Utilities;
 using System.Linq;

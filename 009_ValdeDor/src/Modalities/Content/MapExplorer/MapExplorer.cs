@@ -11,11 +11,13 @@ using UnityEngine.EventSystems;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.UI;
 using UnityEngine.InputSystem;
+using ValdeDor.Builder.Manager;
 using ValdeDor.Builder.Manager.Event;
 using ValdeDor.Builder.Manager.Event.BrowserDrop;
 using ValdeDor.Builder.Modalities.Content;
 using ValdeDor.Builder.Modalities.Content.MapEditor;
 using ValdeDor.Builder.Modalities.Presets;
+using ValdeDor.Common.Architecture.Entities;
 using ValdeDor.Common.Assets;
 using ValdeDor.Common.Assets.Loaders;
 using ValdeDor.Common.Assets.Types.Chapters;
@@ -32,7 +34,7 @@ using ValdeDor.Common.Framework.Browsers;
 using ValdeDor.Common.Manager.Event;
 using ValdeDor.Common.Manager.State;
 using ValdeDor.Common.Utilities;
-using ValdeDor.Common.Utilities.Constants;
+using static ValdeDor.Common.Utilities.Constants;
 using ValdeDor.Common.Utilities.UI.ModalDialogs;
 using TMPro;
 using ValdeDor.Builder.Utilities;
@@ -104,9 +106,9 @@ namespace Modalities.Content.MapExplorer
 
 		private void OnEnable()
 		{
-			// This is called on every enable; whether repeated registration adds duplicates
-			// depends on PlayModeManager.
-			PlayModeManager.RegisterAuthoringImportDrain(
+			// This is called on every enable; each registration replaces the previous drain, so
+			// repeating it adds no duplicates.
+			PlayModeSession.RegisterAuthoringImportDrain(
 				BrowserUtility.DrainAuthoringImportsAsync);
 
 			// Without a controls object, the rest of the setup is skipped, including the selection

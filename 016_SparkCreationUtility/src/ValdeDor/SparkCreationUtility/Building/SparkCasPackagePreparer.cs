@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Bonfire.CAS.Abstractions;
 using Bonfire.CAS.Core;
 using Bonfire.CAS.Storage;
 using ValdeDor.Common.Assets.CAS;
-using ValdeDor.Common.Assets.Interfaces.Common;
 using ValdeDor.Common.Assets.Types.Common;
 using ValdeDor.Common.Assets.Types.Sparks;
 using ValdeDor.Common.Assets.CAS.SparkCreationUtility;
@@ -124,7 +124,7 @@ namespace ValdeDor.SparkCreationUtility.Building
 
                         if (AssetFileExtensionUtility.IsImageExt(ext))
                         {
-                            var normalized = await imageNormalizer.NormalizeAsync(path);
+                            var normalized = await imageNormalizer.NormalizeAsync(path, CancellationToken.None);
                             assetBytes = normalized.Bytes;
                             normalizedExt = normalized.FileExtension;
                             mediaType = normalized.MediaType;
@@ -135,7 +135,7 @@ namespace ValdeDor.SparkCreationUtility.Building
                         }
                         else if (AssetFileExtensionUtility.IsAudioExt(ext))
                         {
-                            var normalized = await audioNormalizer.NormalizeAsync(path);
+                            var normalized = await audioNormalizer.NormalizeAsync(path, CancellationToken.None);
                             assetBytes = normalized.Bytes;
                             normalizedExt = normalized.FileExtension;
                             mediaType = normalized.MediaType;

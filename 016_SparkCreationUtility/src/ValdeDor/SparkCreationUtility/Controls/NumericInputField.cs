@@ -84,11 +84,11 @@ namespace ValdeDor.SparkCreationUtility.Controls
             }
             else if (input.StartsWith("-.") && _allowNegative)
             {
-                input = "-0" + input.Substring(2);
+                input = "-0" + input.Substring(1);
             }
             else if (input.StartsWith("+."))
             {
-                input = "+0" + input.Substring(2);
+                input = "+0" + input.Substring(1);
             }
             
             if (float.TryParse(input, NumberStyles.Float, CultureInfo.InvariantCulture, out float number))

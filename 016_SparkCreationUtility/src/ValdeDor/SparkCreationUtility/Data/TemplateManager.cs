@@ -8,7 +8,6 @@ using ValdeDor.Common.Assets.Types.Common;
 using ValdeDor.Common.Assets.Types.Sparks.Configs;
 using ValdeDor.SparkCreationUtility.Utilities;
 using ValdeDor.Common.Utilities;
-using ValdeDor.Common.Utilities.UI.Loading;
 using ValdeDor.Common.Utilities.UI.ModalDialogs;
 using UnityEngine;
 using Entity = ValdeDor.Common.Assets.Types.Sparks.Entities.Entity;
@@ -60,12 +59,11 @@ namespace ValdeDor.SparkCreationUtility.Data
         }
 
         /// <summary>
-        /// Throws if the user folder does not exist yet, so call GetOrCreateTemplateUserDirectory
-        /// first.
+        /// Creates the user folder first when it does not exist yet.
         /// </summary>
         public string[] GetUserTemplates()
         {
-            return Directory.GetDirectories(_templateUserDirectory);
+            return Directory.GetDirectories(GetOrCreateTemplateUserDirectory());
         }
 
         /// <summary>

@@ -141,7 +141,8 @@ namespace ValdeDor.SparkCreationUtility.Sections {
             else if (!string.IsNullOrEmpty(grabPointAlternatePath.Text)) {
                 Debug.LogWarning("Could not find autocomplete value " + grabPointAlternatePath.Text +
                                  ". Adding alt grab point literally which may not function properly");
-                window.SparkMetadata.KeyVals["GrabPointRight"] = grabPointAlternatePath.Text;
+                grabPointAlt = grabPointAlternatePath.Text;
+                window.SparkMetadata.KeyVals["GrabPointRight"] = grabPointAlt;
             }
 
             if (grabPointPrimaryPath.FetchValidOption(out var grabPoint)) {
@@ -151,8 +152,7 @@ namespace ValdeDor.SparkCreationUtility.Sections {
                 window.SparkMetadata.KeyVals[mainGrabPointKey] = grabPoint;
             }
             else if (!string.IsNullOrEmpty(grabPointPrimaryPath.Text)) {
-                // A literal alternate leaves grabPointAlt empty, so the primary then uses
-                // "GrabPoint" rather than "GrabPointLeft".
+                // A literal alternate also counts, so the primary then uses "GrabPointLeft".
                 var mainGrabPointKey = string.IsNullOrEmpty(grabPointAlt) ? "GrabPoint" : "GrabPointLeft";
                 Debug.LogWarning("Could not find autocomplete value " + grabPointPrimaryPath.Text +
                                  ". Adding " + mainGrabPointKey + " key literally which may not function properly");

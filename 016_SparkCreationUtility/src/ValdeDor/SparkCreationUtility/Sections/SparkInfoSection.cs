@@ -5,7 +5,6 @@ using ValdeDor.Common.Assets.Types.Sparks.Entities;
 using ValdeDor.Common.Assets.Types.Sparks.Symbols;
 using ValdeDor.Common.Utilities;
 using ValdeDor.SparkCreationUtility.Controls;
-using ValdeDor.SparkCreationUtility.Setup;
 using ValdeDor.SparkCreationUtility.Utilities;
 using System;
 using System.Collections.Generic;

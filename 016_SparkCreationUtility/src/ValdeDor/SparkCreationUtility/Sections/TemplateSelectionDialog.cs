@@ -1,11 +1,9 @@
-using ValdeDor.Common.Assets.AssetProviders;
 using ValdeDor.Common.Assets.Types.Common;
 using ValdeDor.Common.Manager;
 using ValdeDor.Common.Utilities;
 using ValdeDor.Common.UI;
 using ValdeDor.Common.Utilities.UI.ModalDialogs;
 using ValdeDor.SparkCreationUtility.Data;
-using ValdeDor.SparkCreationUtility.Setup;
 using ValdeDor.SparkCreationUtility.Utilities;
 using System.IO;
 using System.Linq;

@@ -6,7 +6,7 @@ using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Modifiers;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Framework.Windowing.Generic;
 using ValdeDor.Common.Utilities;
-using ValdeDor.Common.Utilities.Constants;
+using static ValdeDor.Common.Utilities.Constants;
 using ValdeDor.Common.Utilities.Files;
 using ValdeDor.Common.Utilities.UI;
 using ValdeDor.Common.Utilities.UI.ModalDialogs;
@@ -55,7 +55,7 @@ namespace ValdeDor.Common.Ember
             _codeEditor = GetComponent<CodeEditor>();
             _codeEditor.OnLineUpdated += (_, _) => OnCodeUpdated();
             _metadata = GetComponentInParent<PanelMetadata>();
-            AssetCache.Instance.OnSelectedChapterChangeStart += (_, _) => DetachFromNode();
+            AssetCache.Instance.OnSelectedChapterChangeStart += OnSelectedChapterChangeStart;
         }
 
         private void Start()
@@ -75,14 +75,20 @@ namespace ValdeDor.Common.Ember
 
         public void OnDestroy()
         {
-            if(Instance == this)
-                Instance = null;
+            if(Instance != this)
+                return;
+
+            Instance = null;
+            EmberParser.OnLoadFromNode -= LoadFromNode;
+            AssetCache.Instance.OnSelectedChapterChangeStart -= OnSelectedChapterChangeStart;
         }
+
+        private void OnSelectedChapterChangeStart(object sender, Assets.Types.Chapters.Chapter chapter) => DetachFromNode();
 
         public void Run()
         {
-            _ = EmberParser.Instance.SetOutputToUIHandler(output => OnInterpreterOutput?.Invoke(output));
-            EmberParser.Instance.Run(_codeEditor.source, errorMessage: OnRunErrorMessage);
+            EmberParser.Instance.SetOutputToUIHandler(output => OnInterpreterOutput?.Invoke(output));
+            EmberParser.Instance.Run(_codeEditor.source, errorMessageCallback: OnRunErrorMessage);
         }
 
         private void OnRunErrorMessage(string message)

@@ -60,7 +60,7 @@ namespace ValdeDor.Common.Utilities.UI.AssetControls
                 }
 
                 LogUtility.LogInfo($"Unable to find {this.TypeName} in {this.GetType().Name}",
-                    accessedMemberName: nameof(this.Definition));
+                    memberName: nameof(this.Definition));
                 return (null, null);
             }
         }

@@ -62,8 +62,8 @@ namespace ValdeDor.Common.Utilities.UI.AssetControls
                     return result;
                 }
 
-                LogUtility.LogInfo($"Unable to find cause {this.ModifierTypeName} in SelectEffectDropdown",
-                    accessedMemberName: nameof(this.ModifierDefinition));
+                LogUtility.LogInfo($"Unable to find modifier {this.ModifierTypeName} in SelectModifierDropdown",
+                    memberName: nameof(this.ModifierDefinition));
                 return (null, null);
             }
         }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using ValdeDor.Common.Assets.Types.Sparks;
 using ValdeDor.Common.Assets.Types.Utilities;
-using ValdeDor.Common.Assets.Wrappers;
 using ValdeDor.Common.Utilities.UI.Binding;
 using ValdeDor.Common.Utilities.UI.ParamControls;
 using UnityEngine;

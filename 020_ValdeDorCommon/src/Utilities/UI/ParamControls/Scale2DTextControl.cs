@@ -3,6 +3,7 @@ using UnityEngine.UI;
 using UnityEngine.Events;
 using ValdeDor.Common.Utilities;
 using ValdeDor.Common.Utilities.UI.UGUIWrappers;
+using Toggle = UnityEngine.UI.Toggle;
 using ValdeDor.Common.Utilities.UI.Binding;
 using ValdeDor.Common.Architecture.Components;
 using System;

@@ -1,6 +1,7 @@
 using ValdeDor.Common.Manager.Utilities;
 using ValdeDor.Common.Utilities.UI.Binding;
 using ValdeDor.Common.Utilities.UI.Layout;
+using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,5 +1,6 @@
 using System;
 using ValdeDor.Common.Utilities.UI.UGUIWrappers;
+using Toggle = UnityEngine.UI.Toggle;
 using ValdeDor.Common.Utilities.UI.Binding;
 using ValdeDor.Common.Utilities;
 using UnityEngine;

@@ -17,5 +17,9 @@ namespace ValdeDor.Common.Assets.Types.Books
         /// </summary>
         public static readonly string DEFAULTCAMERASETTING = "Default Camera Setting";
         public static readonly string DEPENDENCIES = "Dependencies";
+        /// <summary>
+        /// The characters a generated share code is made of.
+        /// </summary>
+        public static readonly string CODE_CHARS = "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
     }
 }

@@ -157,7 +157,12 @@ namespace ValdeDor.Common.Assets.Types.Chapters
 		/// The clone gets a fresh Guid and fresh spark and behavior instance Guids, and no links
 		/// to other chapters. A selected chapter is cloned from its live state.
 		/// </summary>
-		public Chapter Clone()
+		public Chapter Clone() => Clone(out _);
+
+		/// <summary>
+		/// As Clone, handing out the old-to-new spark instance Guids.
+		/// </summary>
+		public Chapter Clone(out Dictionary<Guid, Guid> guidReplacements)
 		{
 			var cloned = new Chapter();
 			cloned.Metadata.Name = Name;
@@ -172,7 +177,7 @@ namespace ValdeDor.Common.Assets.Types.Chapters
 			// The round trip gives the clone its own copy, sharing no objects with this chapter.
 			cloned.MapJson = ValdeDor.Common.Utilities.Json.Deserialize<Map.Json>(
 				ValdeDor.Common.Utilities.Json.Serialize(mapJson));
-			cloned.SparksJson = AssetCloneUtilities.ReplaceSparkInstanceGuids(sparksJson, out _);
+			cloned.SparksJson = AssetCloneUtilities.ReplaceSparkInstanceGuids(sparksJson, out guidReplacements);
 
 			return cloned;
 		}

@@ -647,7 +647,7 @@ namespace ValdeDor.Common.Assets.Types.Utilities
                     {
                         Debug.LogError($"Encountered Behavior with no Spark in SelectedBehaviors: {behavior?.Name}.");
                     }
-                    else if (!LoadedSparks.Contains(behavior.Spark))
+                    else if (!Enumerable.Contains(LoadedSparks, behavior.Spark))
                     {
                         Debug.LogError($"Encountered non loaded Behavior in SelectedBehaviors: {behavior?.Name}.");
                     }

@@ -7,7 +7,7 @@ namespace ValdeDor.Common.Assets.Types.Utilities
 {
     public static class SparkSelectionUtility
     {
-        public static bool IsSelectable(Spark spark)
+        public static bool IsSelectable(this Spark spark)
         {
             // Reflection probes can be selected only in advanced mode; null is never selectable.
             return spark != null && (Singleton<StateData>.Instance.AdvancedModeEnabled || spark is not ReflectionProbe);
@@ -27,7 +27,7 @@ namespace ValdeDor.Common.Assets.Types.Utilities
             }
         }
 
-        public static bool TryAddSelected(Spark spark)
+        public static bool TryAddSelected(this Spark spark)
         {
             if (!IsSelectable(spark))
             {

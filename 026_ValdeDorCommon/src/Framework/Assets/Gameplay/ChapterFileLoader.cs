@@ -11,6 +11,7 @@ using ValdeDor.Common.Assets.Types.Chapters;
 using ValdeDor.Common.Assets.Types.Maps;
 using ValdeDor.Common.Assets.Types.Sparks;
 using ValdeDor.Common.Utilities;
+using Constants = ValdeDor.Common.Utilities.Constants;
 using Newtonsoft.Json;
 using UnityEngine;
 using File = System.IO.File;
@@ -32,7 +33,7 @@ namespace ValdeDor.Common.Framework.Assets.Gameplay
             StreamingAssetsUtility.EnsureDefaultAssetsRestored();
 
             _defaultBookTask = BookFileLoader.Instance.Load(
-                new(Path.GetFileName(Constants.Files.DefaultBook), Constants.Files.DefaultBook, "Book")
+                new Spark.BundledAssetInfo(Path.GetFileName(Constants.Files.DefaultBook), Constants.Files.DefaultBook, "Book")
             );
             
             //Keep default book customized for the project in memory during a session per avatar per project

@@ -316,7 +316,7 @@ namespace ValdeDor.Common.Framework.Assets.Gameplay
                 {
                     actor = new GameObject("Root");
                     actor.transform.SetParent(Singleton<ActorHierarchy>.Instance.Sparks, false);
-                    AssetBundleUtility.InstantiatePrefabs(fileAssetBundle.FullName, actor.transform, strictRestoration: strictRestoration);
+                    AssetBundleUtility.InstantiatePrefabs(fileAssetBundle.FullName, actor.transform, null, strictRestoration: strictRestoration);
                 }
                 else // Last priority goes to glTF
                 {
@@ -369,7 +369,8 @@ namespace ValdeDor.Common.Framework.Assets.Gameplay
                 }
                 else
                 {
-                    var primaryLoadMode = casAdapter.GetPrimaryAssetLoadMode(out casUri);
+                    // Without readable metadata there is no CAS source, so the packaged actor is used.
+                    var primaryLoadMode = casAdapter?.GetPrimaryAssetLoadMode(out casUri) ?? PrimaryAssetLoadMode.LegacyOnly;
                     if (primaryLoadMode == PrimaryAssetLoadMode.ConfigurationError)
                     {
                         LogUtility.LogError($"[SparkFileLoader] Invalid PrimaryAssetCasUri in Spark: {fileSpark}");
@@ -382,7 +383,7 @@ namespace ValdeDor.Common.Framework.Assets.Gameplay
                         return (null, null);
                     }
 
-                    if (primaryLoadMode == PrimaryAssetLoadMode.PrimaryCas)
+                    if (primaryLoadMode == PrimaryAssetLoadMode.CasOnly)
                     {
                         fileKindling = files?.FirstOrDefault(x => x.Extension == ".kindling");
 
@@ -702,7 +703,7 @@ namespace ValdeDor.Common.Framework.Assets.Gameplay
                             kindlingText,
                             actorChild,
                             kindlingAssetPaths,
-                            savedDataOnlyFlag: false,
+                            createMissingGameObjects: false,
                             strictRestoration: strictRestoration);
                     }
                     else

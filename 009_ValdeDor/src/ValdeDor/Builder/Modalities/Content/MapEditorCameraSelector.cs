@@ -224,9 +224,10 @@ namespace ValdeDor.Builder.Modalities.Content
 
 			if (CurrentMode == MapEditorCameraMode.FlyCam)
 			{
-				// The fly camera starts at the player body plus the shoulder offset.
+				// The fly camera starts at the player body plus the shoulder offset, looking with the
+				// player's pitch and yaw (no roll), as MapEditorFlyCam keeps it.
 				var posOnPlayer = StateManager.Instance.Assets.LoadedPlayer.TransformBody;
-				CurrentCamera.transform.SetPositionAndRotation(posOnPlayer.position + flycamShoulderOffset, Quaternion.Euler(posOnPlayer.forward.x, posOnPlayer.forward.y, 0));
+				CurrentCamera.transform.SetPositionAndRotation(posOnPlayer.position + flycamShoulderOffset, Quaternion.Euler(posOnPlayer.eulerAngles.x, posOnPlayer.eulerAngles.y, 0));
 			}
 
 			// Apply the settings of new cameraSpot

@@ -1,5 +1,3 @@
-using ValdeDor.Common.Architecture.Record;
-using ValdeDor.Common.Architecture.Record.Tokens;
 using UnityEngine;
 using UnityEngine.InputSystem;
 

@@ -26,7 +26,7 @@ namespace ValdeDor.Builder.Modalities.Content
 		/// Each negative or zero component sets one bit of a 0 to 7 index, which picks one flag; a
 		/// direction of (-1, 2, 3) gives index 1 and flag 2.
 		/// </summary>
-		public static Octants GetLookAtOctant(Vector3 direction)
+		public static Octants GetLookAtOctant(this Vector3 direction)
 		{
 			var x = (Mathf.Sign(direction.x) <= 0 ? 1 : 0);
 			var y = (Mathf.Sign(direction.y) <= 0 ? 2 : 0);

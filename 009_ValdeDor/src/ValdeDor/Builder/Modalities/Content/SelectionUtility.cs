@@ -29,7 +29,7 @@ namespace ValdeDor.Builder.Modalities.Content
         /// </summary>
         public static IEnumerable<T> GetLoadedSparks<T>()
         {
-            foreach(var spark in Singleton<AssetCache>.Instance.Sparks)
+            foreach(var spark in Singleton<AssetCache>.Instance.LoadedSparks)
             {
                 if (spark is T typed)
                 {

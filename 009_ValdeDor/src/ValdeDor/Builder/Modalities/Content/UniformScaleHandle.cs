@@ -54,7 +54,7 @@ namespace ValdeDor.Builder.Modalities.Content
             var offset = Vector3.Dot(handle.direction, p2 - p1);
             // Example: with a drag distance of 2, an offset of 1 gives 1.5 and an offset of -1
             // gives 0.5.
-            var multiplier = TransformHandleUtility.ReplaceNonFinite(1.0f + offset / _dragDistance, defaultValue: 1);
+            var multiplier = TransformHandleUtility.ReplaceNonFinite(1.0f + offset / _dragDistance, replacement: 1);
             // Clamped so a long inward drag cannot reach zero or a negative, inverting scale.
             multiplier = Mathf.Max(multiplier, MIN_SCALE_MULTIPLIER);
 

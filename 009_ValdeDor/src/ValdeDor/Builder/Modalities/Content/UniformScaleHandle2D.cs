@@ -4,7 +4,6 @@ using ValdeDor.Builder.Manager;
 using ValdeDor.Common.Architecture.Entities;
 using ValdeDor.Common.Assets.Types.Sparks;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits;
-using ValdeDor.Common.UI.Navigations.RightPanel;
 using ValdeDor.Common.Utilities;
 using ValdeDor.Common.Manager.State;
 using ValdeDor.Common.Utilities.UI;

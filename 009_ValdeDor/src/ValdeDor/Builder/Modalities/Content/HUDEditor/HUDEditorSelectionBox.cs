@@ -5,8 +5,6 @@ using ValdeDor.Common.Assets.Types.Sparks.Symbols;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Utilities;
 using ValdeDor.Common.Utilities.UI;
-using ValdeDor.Common.Utilities.UI.Canvases;
-using ValdeDor.Common.Utilities.UI.CanvasSpaces;
 using Modalities.Content.HudEditor;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel;
-using ValdeDor.Common.Architecture.Managers;
+using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Framework;
 using ValdeDor.Common.Utilities;
 using UnityEngine;

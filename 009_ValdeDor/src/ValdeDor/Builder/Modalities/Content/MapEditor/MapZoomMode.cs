@@ -45,13 +45,18 @@ namespace ValdeDor.Builder.Modalities.Content.MapEditor
             _zoomToSelectedButton = mapEditorWindow.ZoomToFitButton;
             _zoomToPlayerButton = mapEditorWindow.ZoomToPlayerButton;
 
-            _mapEditorCameraSelector.OnCameraChanged += (_, _) =>
-            {
-                // Resyncs the slider to the new camera's current size using the same inverse curve
-                // as SetZoomSize.
-                var lerp = Mathf.InverseLerp(_cameraMaxZoom, _cameraMinZoom, currentSize);
-                _zoomSlider.value = 1f - Mathf.Pow(lerp, 1f / exponential);
-            };
+            // Initialize runs again on every map load, so the handler is removed before it is
+            // added to keep a single subscription.
+            _mapEditorCameraSelector.OnCameraChanged -= ResyncZoomSlider;
+            _mapEditorCameraSelector.OnCameraChanged += ResyncZoomSlider;
+        }
+
+        private void ResyncZoomSlider(object sender, CameraChangedArgs args)
+        {
+            // Resyncs the slider to the new camera's current size using the same inverse curve
+            // as SetZoomSize, over the sorted range.
+            var lerp = Mathf.InverseLerp(Mathf.Min(_cameraMinZoom, _cameraMaxZoom), Mathf.Max(_cameraMinZoom, _cameraMaxZoom), currentSize);
+            _zoomSlider.value = 1f - Mathf.Pow(lerp, 1f / exponential);
         }
 
         private void OnEnable() {

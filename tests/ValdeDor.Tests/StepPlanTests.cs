@@ -1,0 +1,185 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using UnityEngine;
+using UnityEngine.Host;
+using ValdeDor.Builder.Panels.StepManager;
+using ValdeDor.Common;
+using ValdeDor.Common.Assets.Loaders;
+using ValdeDor.Common.Assets.Packages;
+using ValdeDor.Common.Assets.Types.Books;
+using ValdeDor.Common.Assets.Types.Sparks.Entities;
+using ValdeDor.Common.Assets.Types.Utilities;
+using ValdeDor.Common.Assets.Writers;
+using ValdeDor.Common.Runtime.Steps;
+using ValdeDor.Common.Utilities;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace ValdeDor.Tests
+{
+    public class StepPlanTests
+    {
+        [Fact]
+        public async Task APlanEditedInThePanelIsSavedWithTheBookAndReadBackByTheRuntime()
+        {
+            var cache = Singleton<AssetCache>.Instance;
+            var book = new Book { Name = "Steps Book" };
+            Assert.Equal(BookLoadOutcome.Complete, (await cache.CommitBookAsync(book)).Outcome);
+            Guid chapterId = cache.SelectedChapter.Guid;
+            GameObject panel = BuildPanel();
+            try
+            {
+                EditTwoStepPlan(withObjectOption: 0);
+                StepPlan edited = StepPlanDataHandler.GetOrCreatePlan(chapterId);
+
+                string path = await AssetWriter.SaveBookAsync(book, Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".book"));
+                BookPackageLoadResult loaded = await AssetLoader.PrepareBook(path);
+                Assert.Equal(BookLoadOutcome.Complete, (await cache.CommitBookAsync(loaded.Candidate)).Outcome);
+
+                StepPlan readBack = StepPlanDataHandler.GetOrCreatePlan(chapterId);
+                Assert.NotSame(edited.Steps, readBack.Steps);
+                Assert.Equal(edited.Steps.Select(step => step.StepId), readBack.Steps.Select(step => step.StepId));
+                Assert.Equal(readBack.Steps[1].StepId, readBack.Steps[0].Outcomes[0].NextStepId);
+                StepPlanGraphEdge edge = Assert.Single(readBack.Steps[0].GraphEdges);
+                Assert.Equal(StepPlanGraphEdgeSourceType.LegacyCompletionOutput, edge.SourceType);
+                Assert.Equal(readBack.Steps[0].Outcomes[0].OutcomeId, edge.TargetOutcomeId);
+            }
+            finally
+            {
+                Object.DestroyImmediate(panel);
+            }
+        }
+
+        [Fact]
+        public async Task InPlayModeTheRunnerFollowsTheOutcomeAndTheOverlayShowsTheCurrentStep()
+        {
+            var cache = Singleton<AssetCache>.Instance;
+            var state = Singleton<StateData>.Instance;
+            var book = new Book { Name = "Play Book" };
+            Assert.Equal(BookLoadOutcome.Complete, (await cache.CommitBookAsync(book)).Outcome);
+            var crate = new Crate();
+            cache.SelectedChapter.Sparks.Add(crate);
+            GameObject panel = BuildPanel();
+            GameObject overlay = Build<StepPlanSequenceUI>("StepOverlay").gameObject;
+            StepRuntimeBootstrap.Initialize();
+            try
+            {
+                // The first step's outcome waits for something to hit the crate, then leads on.
+                EditTwoStepPlan(withObjectOption: 1);
+                Assert.Equal(crate.GuidInstance, StepPlanDataHandler.GetOrCreatePlan(cache.SelectedChapter.Guid)
+                    .Steps[0].GraphNodes.Single().LegacyCompletion.LegacyOutcomes.Single().Target.GuidId);
+
+                state.CurrentState = ValdeDor.Common.Utilities.Constants.SystemState.Player;
+                Player.Frames(2);
+                Assert.Contains("Current Step: 1", Device.Execute("screen"));
+
+                crate.Actor.GetComponent<CompCollision>().OnTriggerEnter(new GameObject("Ball").AddComponent<BoxCollider>());
+                Player.Frames(2);
+                Assert.Equal(StepPlanDataHandler.GetOrCreatePlan(cache.SelectedChapter.Guid).Steps[1].StepId, StepPlanRuntimeState.ActiveStepId);
+                Assert.Contains("Current Step: 2", Device.Execute("screen"));
+            }
+            finally
+            {
+                state.CurrentState = ValdeDor.Common.Utilities.Constants.SystemState.Authoring;
+                state.PlayModeActive = false;
+                Object.DestroyImmediate(overlay);
+                Object.DestroyImmediate(panel);
+            }
+        }
+
+        /// <summary>
+        /// Two steps added with the panel's Add button; in the first step's outcome row the object
+        /// option is picked (0 is none) and the next step set to the second step.
+        /// </summary>
+        private static void EditTwoStepPlan(int withObjectOption)
+        {
+            Device.Execute("click _buttonStepAdd");
+            Device.Execute("click _buttonStepAdd");
+            Player.Frames(2);
+            Object.FindObjectsByType<StepItemUI>(FindObjectsSortMode.None).OrderBy(item => item.transform.GetSiblingIndex()).First().Select();
+            Player.Frames(2);
+            if (withObjectOption > 0)
+            {
+                Device.Execute($"select _dropdownObject {withObjectOption}");
+                Player.Frames(2);
+            }
+
+            Device.Execute("select _dropdownNextStepName 2");
+            Player.Frames(2);
+        }
+
+        /// <summary>
+        /// The Step Manager panel as its scene holds it: the manager with its views, each
+        /// serialized reference filled with a child object (prefabs kept under an inactive holder).
+        /// </summary>
+        private static GameObject BuildPanel()
+        {
+            var root = new GameObject("StepManagerPanel", typeof(Canvas));
+            root.SetActive(false);
+            Fill(root.AddComponent<StepManagerUI>());
+            root.AddComponent<StepPlanSerializer>();
+            root.AddComponent<StepManager>();
+            // The binding that shows the selected chapter's plan is internal to the panel.
+            root.AddComponent(typeof(StepManager).Assembly.GetType("ValdeDor.Builder.Panels.StepManager.StepPlanChapterBinding"));
+            root.SetActive(true);
+            return root;
+        }
+
+        private static T Build<T>(string name) where T : Component
+        {
+            var root = new GameObject(name, typeof(Canvas));
+            root.SetActive(false);
+            T component = Fill(root.AddComponent<T>());
+            root.SetActive(true);
+            return component;
+        }
+
+        private static T Fill<T>(T component) where T : Component
+        {
+            Transform prefabs = null;
+            for (Type type = component.GetType(); type != typeof(MonoBehaviour); type = type.BaseType)
+            {
+                foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    bool isObject = field.FieldType == typeof(GameObject) || (typeof(Component).IsAssignableFrom(field.FieldType) && !field.FieldType.IsAbstract);
+                    if (field.GetCustomAttribute<SerializeField>() == null || !isObject)
+                        continue;
+
+                    bool isPrefab = field.Name.EndsWith("Prefab", StringComparison.Ordinal);
+                    if (isPrefab && prefabs == null)
+                    {
+                        prefabs = new GameObject("Prefabs").transform;
+                        prefabs.SetParent(component.transform, false);
+                        prefabs.gameObject.SetActive(false);
+                    }
+
+                    var child = new GameObject(field.Name);
+                    child.transform.SetParent(isPrefab ? prefabs : component.transform, false);
+                    if (field.FieldType == typeof(GameObject))
+                    {
+                        field.SetValue(component, child);
+                        continue;
+                    }
+
+                    Component value = field.FieldType == typeof(Transform) ? child.transform : child.AddComponent(field.FieldType);
+                    field.SetValue(component, value);
+                    if (field.FieldType.Namespace == typeof(StepManager).Namespace)
+                        Fill(value);
+                }
+            }
+
+            return component;
+        }
+
+        private sealed class Crate : Entity
+        {
+            public Crate()
+            {
+                Actor = new GameObject("Crate");
+            }
+        }
+    }
+}
