@@ -198,7 +198,7 @@ namespace ValdeDor.Common
             _idleTimer = Mathf.Min(_idleTimer, ShouldIdle ? maxIdleDuration : 0f);
             _moveTimer = Mathf.Min(_moveTimer, maxMoveDuration);
             _stuckTimer = Mathf.Min(_stuckTimer, maxStuckDuration);
-            _targetMoveSpeed = Mathf.Clamp(_moveSpeed, walkSpeed, runSpeed);
+            _targetMoveSpeed = Mathf.Clamp(_targetMoveSpeed, walkSpeed, runSpeed);
             _yawSpeed = Mathf.Min(_yawSpeed, turnSpeed);
         }
 
@@ -217,7 +217,7 @@ namespace ValdeDor.Common
             // Converts an XZ direction into a Unity yaw angle, where 0 is +Z; for example,
             // direction (1,0) gives 90 degrees.
             var targetYaw = -Mathf.Atan2(_goalDirection.y, _goalDirection.x) * Mathf.Rad2Deg + 90f;
-            _yaw = Mathf.SmoothDampAngle(_yaw, targetYaw, ref _yawSpeed, moveSmoothTime, turnSpeed);
+            _yaw = Mathf.SmoothDampAngle(_yaw, targetYaw, ref _yawSpeed, yawSmoothTime, turnSpeed);
             transform.rotation = Quaternion.Euler(0f, _yaw, 0f);
         }
 

@@ -1,5 +1,8 @@
-// The scenes of the build, in build-index order, as Unity's build settings list them.
+// The scenes of the build, in build-index order, as Unity's build settings list them, and what the
+// build's Resources folder holds.
+using UnityEngine;
 using UnityEngine.Host;
+using ValdeDor.Common.Assets.CAS;
 
 namespace ValdeDor.Start.Scenes
 {
@@ -12,7 +15,9 @@ namespace ValdeDor.Start.Scenes
             if (s_Registered)
                 return;
             s_Registered = true;
+            Player.AddResource("CasSettings", () => ScriptableObject.CreateInstance<CasSettings>());
             Player.AddScene("Landing", LandingScene.Build);
+            Player.AddScene("Login", LoginScene.Build);
         }
     }
 }

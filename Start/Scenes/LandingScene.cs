@@ -1,5 +1,9 @@
-// Scene 0, Landing: what the scene file would hold.
+// Scene 0, Landing: what the scene file holds. LandingManager routes to the next scene (or signs in
+// from -u/-p/-d); Common restores the default assets and caps the frame rate; Initializer creates the
+// IInitialize singletons; AnalyticsManager starts the services.
+using Analytics;
 using UnityEngine;
+using ValdeDor.Common.Utilities;
 
 namespace ValdeDor.Start.Scenes
 {
@@ -7,7 +11,10 @@ namespace ValdeDor.Start.Scenes
     {
         public static void Build()
         {
-            new GameObject("Landing");
+            new GameObject("Initializer").AddComponent<Initializer>();
+            new GameObject("Common").AddComponent<ValdeDor.Common.Manager.Main.Common>();
+            new GameObject("AnalyticsManager").AddComponent<AnalyticsManager>();
+            new GameObject("LandingManager").AddComponent<LandingManager>();
         }
     }
 }

@@ -11,6 +11,7 @@ using ValdeDor.Common.Assets.Types.Sparks;
 using ValdeDor.Common.Assets.Types.Sparks.Entities;
 using ValdeDor.SparkCreationUtility.Building;
 using ValdeDor.SparkCreationUtility.Utilities;
+using ValdeDor.Start.Scenes;
 using Xunit;
 
 namespace ValdeDor.Tests
@@ -26,6 +27,7 @@ namespace ValdeDor.Tests
         public async Task ATemplateWithAModelAnImageAndAScriptBuildsASparkThatLoadsAsTheChosenType()
         {
             Player.Paced = false;
+            BuildSettings.Register();
             var templateName = "Probe Lamp " + Guid.NewGuid().ToString("N")[..8];
             var template = Path.Combine(Application.persistentDataPath, "Assets", "Templates", templateName);
             Directory.CreateDirectory(Path.Combine(template, "Assets"));

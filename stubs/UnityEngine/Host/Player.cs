@@ -52,7 +52,7 @@ namespace UnityEngine.Host
         /// <summary>Runs the load hooks of the given assemblies in Unity's order around the load of scene 0.</summary>
         public static void Boot(params Assembly[] assemblies)
         {
-            SynchronizationContext.SetSynchronizationContext(s_Context);
+            Attach();
             MethodInfo[] hooks = assemblies.SelectMany(SafeTypes)
                 .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 .Where(m => m.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute), false)).ToArray();
@@ -67,6 +67,9 @@ namespace UnityEngine.Host
                 SceneManager.LoadNow(0, LoadSceneMode.Single);
             RunHooks(hooks, RuntimeInitializeLoadType.AfterSceneLoad);
         }
+
+        /// <summary>Makes the calling thread the main thread: continuations posted to it run during frames.</summary>
+        public static void Attach() => SynchronizationContext.SetSynchronizationContext(s_Context);
 
         static IEnumerable<Type> SafeTypes(Assembly a)
         {
@@ -238,11 +241,16 @@ namespace UnityEngine.Host
         /// <summary>Lets frames run again after a quit, as a new run would (tests share one process).</summary>
         public static void Restart() => HasQuit = false;
 
-        /// <summary>Quits as the window's close does (end of input, the device's quit).</summary>
+        /// <summary>
+        /// Quits as the window's close does (end of input, the device's quit). A handler that refuses
+        /// may quit again itself once its work is done (closing the platform session), so frames run
+        /// until the player has quit, for up to two seconds of frames.
+        /// </summary>
         public static void Quit()
         {
             RequestQuit();
-            Frame();
+            for (int i = 0; i < 120 && !HasQuit; i++)
+                Frame();
         }
 
         /// <summary>Unity's main-thread synchronization context: posted continuations run during frames.</summary>
