@@ -353,7 +353,7 @@ namespace ValdeDor.Builder.Panels.StepManager
 
         private void Refresh()
         {
-            // Both the play mode flag and the system state must agree before the overlay shows.
+            // The overlay shows only while the Builder is in play mode.
             if (!CanShowInCurrentContext())
             {
                 SetPanelVisible(false);
@@ -384,9 +384,8 @@ namespace ValdeDor.Builder.Panels.StepManager
 
         private bool CanShowInCurrentContext()
         {
-            return ValdeDor.Common.Utilities.Singleton<ValdeDor.Common.Utilities.StateData>.Instance.PlayModeActive
-                && ValdeDor.Common.Utilities.Singleton<ValdeDor.Common.Manager.State.StateManager>.Instance.Data.CurrentState
-                == ValdeDor.Common.Utilities.Constants.SystemState.Player;
+            // The Builder plays with PlayModeActive alone (PlayModeSession); its system state stays Authoring.
+            return ValdeDor.Common.Utilities.Singleton<ValdeDor.Common.Utilities.StateData>.Instance.PlayModeActive;
         }
 
         private bool TryGetCurrentStepPlan(out StepPlan plan)

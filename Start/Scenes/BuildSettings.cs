@@ -18,6 +18,9 @@ namespace ValdeDor.Start.Scenes
             Player.AddResource("CasSettings", () => ScriptableObject.CreateInstance<CasSettings>());
             Player.AddScene("Landing", LandingScene.Build);
             Player.AddScene("Login", LoginScene.Build);
+            Player.AddScene("AssetServer", AssetServerScene.Build);
+            Player.AddScene("Builder", BuilderScene.Build);
+            Prefabs.Prefabs.Register();
         }
     }
 }

@@ -35,6 +35,8 @@ namespace StandInServer
         readonly Dictionary<string, string> m_Tokens = new Dictionary<string, string>();
         int m_NextSession = 1;
 
+        const int MinPasswordLength = 8;
+
         public string Url { get; }
 
         /// <summary>Written for what the server would e-mail or keep in its own log.</summary>
@@ -139,13 +141,16 @@ namespace StandInServer
         /// <summary>The account routes: register, send and check a verification code, reset the password in three steps.</summary>
         object UserRoute(string endpoint, NameValueCollection form)
         {
-            string username = form["username"]?.Trim().ToLowerInvariant();
+            // The client sends e-mail addresses with '.' written as ','; accounts are kept under the address.
+            string username = form["username"]?.Trim().ToLowerInvariant().Replace(',', '.');
             Account account = string.IsNullOrEmpty(username) ? null : Load(username);
             switch (endpoint)
             {
                 case "Register":
                     if (account != null)
                         return Result(false, "An account with this e-mail already exists.");
+                    if ((form["password"] ?? "").Length < MinPasswordLength)
+                        return Result(false, $"The password must be at least {MinPasswordLength} characters long.");
                     Save(new Account { Username = username, PasswordHash = Hash(form["password"]) });
                     return Result(true, "");
                 case "RegisterSend":
@@ -171,6 +176,8 @@ namespace StandInServer
                 case "ResetPasswordUpdate":
                     if (account == null || account.Code == null || account.Code != form["authCode"]?.Trim())
                         return Result(false, "The verification code is not valid.");
+                    if ((form["password"] ?? "").Length < MinPasswordLength)
+                        return Result(false, $"The password must be at least {MinPasswordLength} characters long.");
                     account.PasswordHash = Hash(form["password"]);
                     account.Code = null;
                     Save(account);

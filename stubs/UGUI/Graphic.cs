@@ -109,6 +109,7 @@ namespace UnityEngine.UI
     }
 
     [DisallowMultipleComponent]
+    [RequireComponent(typeof(RectTransform))]
     [RequireComponent(typeof(CanvasRenderer))]
     public abstract class Graphic : UIBehaviour
     {

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.UI.ScrollRect (Unity is not available here): drag and wheel scrolling that
 // moves the content over the viewport, clamped to the content's bounds, normalized positions, the
-// scrollbars, and onValueChanged when the content moves. No inertia or elastic spring: it stops at once.
+// scrollbars (their value follows the content and reports through their onValueChanged), and
+// onValueChanged when the content moves. No inertia or elastic spring: it stops at once.
 using System;
 using UnityEngine.EventSystems;
 using UnityEngine.Events;
@@ -325,13 +326,13 @@ namespace UnityEngine.UI
             if (m_HorizontalScrollbar != null)
             {
                 m_HorizontalScrollbar.size = m_ContentBounds.size.x > 0f ? Mathf.Clamp01(m_ViewBounds.size.x / m_ContentBounds.size.x) : 1f;
-                m_HorizontalScrollbar.SetValueWithoutNotify(horizontalNormalizedPosition);
+                m_HorizontalScrollbar.value = horizontalNormalizedPosition;
             }
 
             if (m_VerticalScrollbar != null)
             {
                 m_VerticalScrollbar.size = m_ContentBounds.size.y > 0f ? Mathf.Clamp01(m_ViewBounds.size.y / m_ContentBounds.size.y) : 1f;
-                m_VerticalScrollbar.SetValueWithoutNotify(verticalNormalizedPosition);
+                m_VerticalScrollbar.value = verticalNormalizedPosition;
             }
         }
 

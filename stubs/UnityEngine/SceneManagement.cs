@@ -130,8 +130,9 @@ namespace UnityEngine.SceneManagement
             s_DontDestroy.AddRoot(root);
         }
 
+        /// <summary>The loaded scenes' roots, with the untitled scene's while no scene has been loaded.</summary>
         internal static IEnumerable<GameObject> AllRoots() =>
-            s_Loaded.Concat(s_DontDestroy != null ? new[] { s_DontDestroy } : new SceneData[0]).SelectMany(s => s.m_Roots.ToArray());
+            (s_Loaded.Contains(s_Active) ? s_Loaded : s_Loaded.Prepend(s_Active)).Concat(s_DontDestroy != null ? new[] { s_DontDestroy } : new SceneData[0]).SelectMany(s => s.m_Roots.ToArray());
 
         public static Scene GetActiveScene() => s_Active.Handle;
 

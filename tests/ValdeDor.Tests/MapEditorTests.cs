@@ -77,7 +77,7 @@ namespace ValdeDor.Tests
                 child.transform.SetParent(component.transform, false);
                 object value = field.FieldType == typeof(GameObject) ? child
                     : typeof(Transform).IsAssignableFrom(field.FieldType) ? child.transform
-                    : child.AddComponent(field.FieldType);
+                    : child.AddComponent(field.FieldType == typeof(TMP_Text) ? typeof(TextMeshProUGUI) : field.FieldType);
                 field.SetValue(component, value);
                 if (value is MonoBehaviour own && own.GetType().Namespace?.StartsWith("ValdeDor") == true)
                     Wire(own);
@@ -210,7 +210,9 @@ namespace ValdeDor.Tests
             Player.Paced = false;
             Player.Frame();
 
-            // Sort A to Z, then collapse the Lamp group by its header.
+            // A book with no saved order opens sorted A to Z, so the sort button's first click sorts
+            // Z to A. Turn on the grouped view, sort, then collapse the Lamp group by its header.
+            Assert.Equal("", Device.Execute("click EntitiesPanel/_toggleGroupedView"));
             Assert.Equal("", Device.Execute("click EntitiesPanel/_buttonSortAlpha"));
             var lampGroup = panel.GetComponentsInChildren<EntitiesPanelGroupInstance>()
                 .Single(groupDisplay => groupDisplay.GroupLabel == nameof(Lamp));
@@ -225,7 +227,7 @@ namespace ValdeDor.Tests
 
             Assert.True(PackageAdmissionService.TryReadMemberText(path, "UIEntitiesOrder.json", out var orderJson, out var error), error);
             var order = JsonConvert.DeserializeObject<Dictionary<Guid, List<Guid>>>(orderJson);
-            Assert.Equal(new[] { crateA.GuidInstance, crateB.GuidInstance, lamp.GuidInstance }, order[chapterGuid]);
+            Assert.Equal(new[] { lamp.GuidInstance, crateB.GuidInstance, crateA.GuidInstance }, order[chapterGuid]);
             Assert.True(PackageAdmissionService.TryReadMemberText(path, "UIEntitiesGroupState.json", out var groupJson, out error), error);
             var groups = JsonConvert.DeserializeObject<Dictionary<string, bool>>(groupJson);
             Assert.False(groups[nameof(Lamp)]);

@@ -12,13 +12,13 @@ using ValdeDor.Common.Architecture.Entities;
 using ValdeDor.Common.Assets.Loaders;
 using ValdeDor.Common.Assets.Packages;
 using ValdeDor.Common.Assets.Types.Books;
-using ValdeDor.Common.Assets.Types.Maps;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Common;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Assets.Writers.Gameplay;
 using ValdeDor.Common.Manager.Utilities;
 using ValdeDor.Common.Runtime.Steps;
 using ValdeDor.Common.Utilities;
+using ValdeDor.Start.Scenes;
 using Xunit;
 using FileExtensions = ValdeDor.Common.Utilities.Constants.FileExtensions;
 
@@ -34,8 +34,9 @@ namespace ValdeDor.Tests
 
         private static async Task<Book> OpenBook(string name)
         {
+            // The build's Resources (the param control prefabs the spark nodes use) are registered.
+            BuildSettings.Register();
             var book = new Book { Name = name };
-            book.ChapterStart.MapJson = new Map.Json { Guid = Guid.NewGuid(), Name = name + " Map" };
             Assert.Equal(BookLoadOutcome.Complete, (await Cache.CommitBookAsync(book)).Outcome);
             return book;
         }
@@ -133,6 +134,7 @@ namespace ValdeDor.Tests
             Assert.Same(subGraph, manager.OpenSubGraph);
             Assert.Equal(2, subGraph.Behaviors.Count);
             Assert.All(subGraph.Behaviors, b => Assert.Same(subGraph, b.SubGraph));
+            UnityEngine.Object.DestroyImmediate(panel);
         }
 
         [Fact]
@@ -142,7 +144,6 @@ namespace ValdeDor.Tests
             StepBehaviorBindingsDataHandler.Initialize();
             var book = new Book { Name = "UI Data Book" };
             var chapter = book.ChapterStart;
-            chapter.MapJson = new Map.Json { Guid = Guid.NewGuid(), Name = "UI Data Map" };
             var stepId = Guid.NewGuid();
             var behaviorId = Guid.NewGuid();
             var effectId = Guid.NewGuid();

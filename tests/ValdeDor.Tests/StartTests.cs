@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -19,7 +21,15 @@ namespace ValdeDor.Tests
         }
 
         /// <summary>Runs the program as its start does, typing the device commands into it.</summary>
-        internal static (string output, int exitCode) RunProgram(string commands, params string[] args)
+        internal static (string output, int exitCode) RunProgram(string commands, params string[] args) =>
+            RunProgram(null, new Func<string>[] { () => commands }, args);
+
+        /// <summary>
+        /// Runs the program with the given environment variables added, typing the commands in parts: each
+        /// part is asked for once the ones before it are typed (so a part may wait for what the program
+        /// has done by then, e.g. a code the server has sent).
+        /// </summary>
+        internal static (string output, int exitCode) RunProgram(IDictionary<string, string> environment, IEnumerable<Func<string>> commands, params string[] args)
         {
             var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "ValdeDor.exe" : "ValdeDor"))
             {
@@ -29,14 +39,25 @@ namespace ValdeDor.Tests
             };
             foreach (string arg in args)
                 start.ArgumentList.Add(arg);
+            if (environment != null)
+            {
+                foreach (KeyValuePair<string, string> variable in environment)
+                    start.Environment[variable.Key] = variable.Value;
+            }
+
             using Process process = Process.Start(start);
             process.ErrorDataReceived += (_, _) => { };
             process.BeginErrorReadLine();
-            process.StandardInput.Write(commands);
+            Task<string> output = process.StandardOutput.ReadToEndAsync();
+            foreach (Func<string> part in commands)
+            {
+                process.StandardInput.Write(part());
+                process.StandardInput.Flush();
+            }
+
             process.StandardInput.Close();
-            string output = process.StandardOutput.ReadToEnd();
             Assert.True(process.WaitForExit(60000), "the program did not quit");
-            return (output, process.ExitCode);
+            return (output.Result, process.ExitCode);
         }
 
         [Fact]

@@ -3,8 +3,10 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using TMPro;
 using UnityEngine;
 using UnityEngine.Host;
+using UnityEngine.UI;
 using ValdeDor.Builder.Panels.StepManager;
 using ValdeDor.Common;
 using ValdeDor.Common.Assets.Loaders;
@@ -35,6 +37,8 @@ namespace ValdeDor.Tests
                 EditTwoStepPlan(withObjectOption: 0);
                 StepPlan edited = StepPlanDataHandler.GetOrCreatePlan(chapterId);
 
+                // Saved as the session controller saves a book it owns.
+                typeof(Book).GetProperty(nameof(Book.HasSerializationAuthority)).SetValue(book, true);
                 string path = await AssetWriter.SaveBookAsync(book, Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".book"));
                 BookPackageLoadResult loaded = await AssetLoader.PrepareBook(path);
                 Assert.Equal(BookLoadOutcome.Complete, (await cache.CommitBookAsync(loaded.Candidate)).Outcome);
@@ -72,7 +76,8 @@ namespace ValdeDor.Tests
                 Assert.Equal(crate.GuidInstance, StepPlanDataHandler.GetOrCreatePlan(cache.SelectedChapter.Guid)
                     .Steps[0].GraphNodes.Single().LegacyCompletion.LegacyOutcomes.Single().Target.GuidId);
 
-                state.CurrentState = ValdeDor.Common.Utilities.Constants.SystemState.Player;
+                // Play mode starts as the Builder's PlayModeSession starts it.
+                state.PlayModeActive = true;
                 Player.Frames(2);
                 Assert.Contains("Current Step: 1", Device.Execute("screen"));
 
@@ -83,7 +88,6 @@ namespace ValdeDor.Tests
             }
             finally
             {
-                state.CurrentState = ValdeDor.Common.Utilities.Constants.SystemState.Authoring;
                 state.PlayModeActive = false;
                 Object.DestroyImmediate(overlay);
                 Object.DestroyImmediate(panel);
@@ -117,11 +121,14 @@ namespace ValdeDor.Tests
         /// </summary>
         private static GameObject BuildPanel()
         {
+            // What the player runs before the scene loads: the plan's package capability and sidecar handler.
+            StepPlanPackageCapabilities.Register();
+            StepPlanDataHandler.Initialize();
+            Player.Paced = false;
             var root = new GameObject("StepManagerPanel", typeof(Canvas));
             root.SetActive(false);
+            // The manager and its serializer come with the UI (RequireComponent).
             Fill(root.AddComponent<StepManagerUI>());
-            root.AddComponent<StepPlanSerializer>();
-            root.AddComponent<StepManager>();
             // The binding that shows the selected chapter's plan is internal to the panel.
             root.AddComponent(typeof(StepManager).Assembly.GetType("ValdeDor.Builder.Panels.StepManager.StepPlanChapterBinding"));
             root.SetActive(true);
@@ -144,7 +151,8 @@ namespace ValdeDor.Tests
             {
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    bool isObject = field.FieldType == typeof(GameObject) || (typeof(Component).IsAssignableFrom(field.FieldType) && !field.FieldType.IsAbstract);
+                    bool isObject = field.FieldType == typeof(GameObject) || field.FieldType == typeof(TMP_Text)
+                        || (typeof(Component).IsAssignableFrom(field.FieldType) && !field.FieldType.IsAbstract);
                     if (field.GetCustomAttribute<SerializeField>() == null || !isObject)
                         continue;
 
@@ -156,16 +164,30 @@ namespace ValdeDor.Tests
                         prefabs.gameObject.SetActive(false);
                     }
 
-                    var child = new GameObject(field.Name);
-                    child.transform.SetParent(isPrefab ? prefabs : component.transform, false);
+                    // Each control sits in a row of its own, as in the scene (the panel hides a control's row).
+                    Transform parent = prefabs;
+                    if (!isPrefab)
+                    {
+                        parent = new GameObject(field.Name + "Row", typeof(RectTransform)).transform;
+                        parent.SetParent(component.transform, false);
+                    }
+
+                    var child = new GameObject(field.Name, typeof(RectTransform));
+                    child.transform.SetParent(parent, false);
                     if (field.FieldType == typeof(GameObject))
                     {
                         field.SetValue(component, child);
                         continue;
                     }
 
-                    Component value = field.FieldType == typeof(Transform) ? child.transform : child.AddComponent(field.FieldType);
+                    Component value = field.FieldType == typeof(Transform) ? child.transform : child.AddComponent(field.FieldType == typeof(TMP_Text) ? typeof(TextMeshProUGUI) : field.FieldType);
                     field.SetValue(component, value);
+                    if (value is ScrollRect scroll)
+                    {
+                        scroll.viewport = new GameObject("Viewport", typeof(RectTransform)).GetComponent<RectTransform>();
+                        scroll.viewport.SetParent(child.transform, false);
+                    }
+
                     if (field.FieldType.Namespace == typeof(StepManager).Namespace)
                         Fill(value);
                 }

@@ -316,6 +316,9 @@ namespace ValdeDor.Common.Manager.Login
         private IEnumerator LoginAsync()
         {
             SetMessage(loginSection.LoginMessageLabel, "Logging in...", Color.yellow);
+            // A reply can come at once (no platform address); waiting a frame first lets Login store
+            // loginRoutine before this routine clears it, so the routine never stays set once done.
+            yield return null;
 
             var password = loginSection.Password.text;
             var username = loginSection.Username.text.ToLower();
@@ -394,6 +397,9 @@ namespace ValdeDor.Common.Manager.Login
 
         public IEnumerator LoginAsGuestAsync()
         {
+            // Guest sign-in fails at once; waiting a frame first lets LoginAsGuest store loginRoutine
+            // before this routine clears it, so account login is not blocked afterwards.
+            yield return null;
             NetworkManagerUser.LoginData result = null;
             NetworkManagerUser.Instance.Login(data => result = data);
 

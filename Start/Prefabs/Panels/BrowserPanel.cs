@@ -1,0 +1,67 @@
+// The asset browser panel, as its prefab holds it: search bar, breadcrumbs, icon size, folder,
+// index, import/export/create buttons, the grid of tiles, the lasso box, and the tile prefab.
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.UI.Extensions;
+using ValdeDor.Common.Framework.Browsers;
+using ValdeDor.Start.Scenes;
+
+namespace ValdeDor.Start.Prefabs.Panels
+{
+    public static class BrowserPanel
+    {
+        public static GameObject Build()
+        {
+            GameObject root = PanelUi.Root(PanelPrefabs.AssetBrowser, "Asset Browser");
+            GameObject bar = Ui.Panel(root.transform, "Toolbar");
+            bar.AddComponent<HorizontalLayoutGroup>();
+            TMP_InputField search = Ui.Input(bar.transform, "Search");
+            TMP_Text placeholder = Ui.Label(search.transform, "Placeholder", "Search...");
+            search.placeholder = placeholder;
+            GameObject crumbs = Ui.Panel(root.transform, "Breadcrumbs");
+            crumbs.AddComponent<HorizontalLayoutGroup>();
+            GameObject crumb = PanelUi.Prefab("Breadcrumb", typeof(TextMeshProUGUI), typeof(Button));
+            ScrollRect scroll = PanelUi.Scroll(root.transform, "Assets");
+            var grid = scroll.content.gameObject.AddComponent<GridLayoutGroup>();
+            GameObject lasso = Ui.Panel(scroll.transform, "Selection Box");
+            lasso.AddComponent<Image>();
+            Slider size = PanelUi.Slider(bar.transform, "Icon Size");
+            size.minValue = 0.5f;
+            size.maxValue = 2f;
+            size.value = 1f;
+            var browser = PanelUi.Wire(root.AddComponent<Browser>(),
+                ("searchBar", search), ("_searchPlaceholderText", placeholder),
+                ("breadcrumbTrail", Ui.Set(crumbs.AddComponent<BreadcrumbTrail>(), "_breadcrumbPrefab", crumb)), ("iconScaleSlider", size),
+                ("addFolderButton", Ui.Button(bar.transform, "Add Folder", "Add Folder")),
+                ("linkFolderButton", Ui.Button(bar.transform, "Link Folder", "Link Folder")),
+                ("refreshIndexButton", Ui.Button(bar.transform, "Refresh Index", "Refresh")),
+                ("layoutGroup", grid), ("content", scroll.content), ("selectionBox", (RectTransform)lasso.transform),
+                ("displayPrefab", Tile()));
+            Tool<ImportAssetBrowserButton>(bar.transform, "Import", browser);
+            Tool<ExportAssetBrowserButton>(bar.transform, "Export", browser);
+            Tool<CreateAssetBrowserButton>(bar.transform, "Create", browser);
+            return root;
+        }
+
+        static void Tool<T>(Transform bar, string name, Browser browser) where T : AssetBrowserButton
+        {
+            Button button = Ui.Button(bar, name, name);
+            button.gameObject.AddComponent<TooltipTrigger>();
+            Ui.Set(button.gameObject.AddComponent<T>(), "_browser", browser);
+        }
+
+        /// <summary>A tile: icon, name (with its rename field), lock, delete, selection background, tooltip.</summary>
+        static GameObject Tile()
+        {
+            GameObject tile = PanelUi.Prefab("Browser Display", typeof(Image), typeof(TooltipTrigger));
+            GameObject selection = Ui.Panel(tile.transform, "Selection Background");
+            selection.AddComponent<Image>();
+            selection.SetActive(false);
+            PanelUi.Wire(tile.AddComponent<BrowserDisplay>(),
+                ("selectionBackground", selection), ("tooltip", tile.GetComponent<TooltipTrigger>()),
+                ("lockedIcon", Ui.Panel(tile.transform, "Locked").AddComponent<Image>()));
+            return tile;
+        }
+    }
+}

@@ -1,0 +1,87 @@
+using System;
+using System.Diagnostics;
+using UnityEngine.Host;
+using UnityEngine.SceneManagement;
+using ValdeDor.Common.Utilities;
+using ValdeDor.Start;
+using ValdeDor.Start.Scenes;
+using Xunit;
+
+namespace ValdeDor.Tests
+{
+    /// <summary>
+    /// Scene 3, the Builder, loaded directly (scene 1's sign-in is the start's other tests' job)
+    /// and driven through the device.
+    /// </summary>
+    public class BuilderSceneTests
+    {
+        static bool s_Booted;
+
+        /// <summary>Boots the player once (load hooks, scene 0), then loads the Builder and lets it start.</summary>
+        static string LoadBuilder()
+        {
+            Player.Paced = false;
+            BuildSettings.Register();
+            if (!s_Booted)
+            {
+                s_Booted = true;
+                Player.Boot(typeof(Program).Assembly);
+                // Landing routes on to Login in its first frames; the Builder is loaded after.
+                Player.Frames(5);
+            }
+
+            Player.Attach();
+            SceneManager.LoadScene(3);
+            Player.Frames(10);
+            return Device.Execute("screen");
+        }
+
+        /// <summary>Runs frames until the condition holds (the session's steps run on the player's thread).</summary>
+        static void FramesUntil(Func<bool> condition)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition() && clock.Elapsed < TimeSpan.FromSeconds(20))
+                Player.Frames(5);
+        }
+
+        [Fact]
+        public void TheBuilderLoadsWithItsRibbonsAndANewBook()
+        {
+            string screen = LoadBuilder();
+
+            Assert.StartsWith("scene Builder", screen);
+            Assert.Contains("Builder/Ribbon/RibbonMenuLeft/New [button]", screen);
+            Assert.Contains("Builder/Ribbon/RibbonMenuLeft/Save As [button]", screen);
+            Assert.Contains("Builder/Ribbon/RibbonMenuRight/Publish [button]", screen);
+            Assert.Contains("Builder/Ribbon/Play Mode/Play [toggle off]", screen);
+            Assert.Contains("Builder/Ribbon/Play Mode/Restart [button disabled]", screen);
+            Assert.Contains("Builder/Layout/Window", screen);
+            Assert.NotNull(Singleton<StateData>.Instance);
+            Assert.NotNull(ValdeDor.Common.Assets.Types.Utilities.AssetCache.Instance.LoadedBook);
+        }
+
+        [Fact]
+        public void PlayEntersAndLeavesPlayMode()
+        {
+            LoadBuilder();
+            StateData state = Singleton<StateData>.Instance;
+            Assert.False(state.PlayModeActive);
+
+            Assert.Equal("", Device.Execute("click Builder/Ribbon/Play Mode/Play"));
+            FramesUntil(() => state.PlayModeActive && !state.PlayModeTransitioning);
+            Assert.True(state.PlayModeActive);
+            string playing = Device.Execute("screen");
+            Assert.Contains("Play Mode/Play [toggle on]", playing);
+            Assert.Contains("Play Mode/Restart [button]", playing);
+
+            // Presses closer than the toggle's debounce are dropped.
+            System.Threading.Thread.Sleep(400);
+            Assert.Equal("", Device.Execute("click Builder/Ribbon/Play Mode/Play"));
+            FramesUntil(() => !state.PlayModeActive && !state.PlayModeTransitioning);
+            Assert.False(state.PlayModeActive);
+            string stopped = Device.Execute("screen");
+            Assert.Contains("Play Mode/Play [toggle off]", stopped);
+            Assert.Contains("Play Mode/Restart [button disabled]", stopped);
+        }
+    }
+}
