@@ -29,10 +29,12 @@ namespace ValdeDor.Common.Framework.Browsers
 				_sparkifyMenu.CloseDialog();
 			}
 
-			// The title is the member name itself, not a display string.
+			// The title is the member name itself, not a display string; the same name picks the
+			// Sparkify dialog style.
 			_sparkifyMenu = ModalDialogManager.Instance.ShowDialog(
 				message: null,
 				buttons: null,
+				customDialogId: nameof(Constants.Packages.Sparkify),
 				dialogTitle: nameof(Constants.Packages.Sparkify));
 		}
 	}

@@ -148,7 +148,7 @@ namespace ValdeDor.Start.Prefabs
             GameObject viewport = Ui.Panel(template.transform, "Viewport");
             GameObject content = Ui.Panel(viewport.transform, "Content");
             Toggle item = Ui.Toggle(content.transform, "Item", "");
-            dropdown.itemText = item.GetComponentInChildren<TextMeshProUGUI>();
+            dropdown.itemText = item.GetComponentInChildren<TextMeshProUGUI>(true);
             dropdown.template = (RectTransform)template.transform;
             template.SetActive(false);
             return dropdown;

@@ -15,7 +15,7 @@ namespace ValdeDor.Start.Scenes
             if (s_Registered)
                 return;
             s_Registered = true;
-            Player.AddResource("CasSettings", () => ScriptableObject.CreateInstance<CasSettings>());
+            Player.AddResource("CasSettings", () => Program.ConnectCas(ScriptableObject.CreateInstance<CasSettings>()));
             Player.AddScene("Landing", LandingScene.Build);
             Player.AddScene("Login", LoginScene.Build);
             Player.AddScene("AssetServer", AssetServerScene.Build);

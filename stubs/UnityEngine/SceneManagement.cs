@@ -134,6 +134,15 @@ namespace UnityEngine.SceneManagement
         internal static IEnumerable<GameObject> AllRoots() =>
             (s_Loaded.Contains(s_Active) ? s_Loaded : s_Loaded.Prepend(s_Active)).Concat(s_DontDestroy != null ? new[] { s_DontDestroy } : new SceneData[0]).SelectMany(s => s.m_Roots.ToArray());
 
+        /// <summary>Destroys every scene object, DontDestroyOnLoad ones too, and leaves an empty untitled scene.</summary>
+        internal static void DestroyAll()
+        {
+            foreach (GameObject go in AllRoots().ToArray())
+                Object.DestroyImmediate(go);
+            s_Loaded.Clear();
+            s_Active = new SceneData("Untitled", -1) { m_Loaded = true };
+        }
+
         public static Scene GetActiveScene() => s_Active.Handle;
 
         public static bool SetActiveScene(Scene scene)

@@ -3,7 +3,16 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Reflection;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
+using ValdeDor.Builder.Panels.StepManager;
+using ValdeDor.Builder.UI.NodeGraph;
+using ValdeDor.Common.Assets.Types.Sparks;
+using ValdeDor.Common.Assets.Types.Sparks.Configs;
+using ValdeDor.Common.Assets.Types.Sparks.Entities;
+using ValdeDor.Common.Assets.Types.Sparks.Symbols;
+using ValdeDor.Common.Utilities.UI.ParamControls;
 using UnityEngine.InputSystem;
 using ValdeDor.Common.Utilities.UI;
 using UnityEngine.Host;
@@ -31,8 +40,12 @@ namespace ValdeDor.Tests
         private static async Task<Book> OpenBook(string name)
         {
             Player.Paced = false;
+            Player.Restart();
             Player.Attach();
             BuildSettings.Register();
+            // A behaviour graph left open by an earlier test would refuse the one opened here.
+            if (BehaviorGraph.Instance)
+                Object.DestroyImmediate(BehaviorGraph.Instance.gameObject);
             var book = new Book { Name = name };
             Assert.Equal(BookLoadOutcome.Complete, (await Cache.CommitBookAsync(book)).Outcome);
             return book;
@@ -108,5 +121,135 @@ namespace ValdeDor.Tests
                 Close(panel);
             }
         }
+
+        /// <summary>A spark as the loader makes it (its actor, preview and metadata), added to the open chapter.</summary>
+        private static T AddSpark<T>(string name) where T : Spark
+        {
+            var actor = new GameObject(name);
+            var metadata = new SparkMetadata { Guid = Guid.NewGuid(), Name = name, Type = typeof(T).FullName };
+            var spark = (T)Spark.Construct(actor, new Texture2D(4, 4), metadata, null, null);
+            Cache.LoadedSparks.Add(spark);
+            return spark;
+        }
+
+        private static IEnumerable<string> Texts(Transform t) => t.GetComponentsInChildren<TMP_Text>(true).Select(x => x.text);
+
+        public class PanelLamp : Entity
+        {
+        }
+
+        /// <summary>Runs a check against a panel opened on a fresh book, then closes it.</summary>
+        private static async Task WithPanel(string realName, Action<GameObject> check)
+        {
+            await OpenBook("Binding " + realName);
+            (GameObject panel, List<string> errors) = Open(realName);
+            try
+            {
+                Assert.True(errors.Count == 0, string.Join("\n\n", errors));
+                check(panel);
+            }
+            finally
+            {
+                Close(panel);
+            }
+        }
+
+        [Fact]
+        public Task TheChapterGraphShowsTheStartAndEachChapterOfTheBook() => WithPanel(PanelPrefabs.ChapterGraph, panel =>
+        {
+            Assert.Equal(Cache.LoadedChapters.Count + 1, panel.transform.Find("Graph View/Scale/Position/Nodes").childCount);
+            Assert.Contains(Cache.SelectedChapter.Name, Texts(panel.transform.Find("Graph View")));
+        });
+
+        [Fact]
+        public Task TheBehaviorGraphFollowsTheSelectedChapter() => WithPanel(PanelPrefabs.BehaviorGraph, panel =>
+        {
+            Assert.Same(panel.GetComponent<BehaviorGraph>(), BehaviorGraph.Instance);
+            Assert.Equal(Cache.SelectedChapter.Name, panel.transform.Find("Toolbar/Chapter Name").GetComponent<TMP_Text>().text);
+        });
+
+        [Fact]
+        public Task TheInspectorShowsTheSelectedSparksTraits() => WithPanel(PanelPrefabs.TraitsInspector, panel =>
+        {
+            var lamp = AddSpark<PanelLamp>("Desk Lamp");
+            Cache.SelectedSparks.Add(lamp);
+            Player.Frames(3);
+            Assert.Contains("Desk Lamp", panel.transform.Find("SelectedSparkControl/SelectedSparkLabel").GetComponent<TMP_Text>().text);
+            Assert.NotEmpty(panel.transform.Find("Traits/Viewport/Content").GetComponentsInChildren<ParamControl>());
+        });
+
+        [Fact]
+        public Task TheEntitiesPanelListsTheChaptersEntities() => WithPanel(PanelPrefabs.Entities, panel =>
+        {
+            AddSpark<PanelLamp>("Floor Lamp");
+            Player.Frames(3);
+            Assert.Contains("Floor Lamp", Texts(panel.transform.Find("Entity List/Viewport/Content")));
+        });
+
+        [Fact]
+        public Task TheSymbolsPanelListsTheChaptersSymbols() => WithPanel(PanelPrefabs.Symbols, panel =>
+        {
+            AddSpark<Symbol>("Score Label");
+            Player.Frames(3);
+            Assert.Contains("Score Label", Texts(panel.transform.Find("Symbols List/Viewport/Content")));
+        });
+
+        [Fact]
+        public Task TheConfigPanelListsTheChaptersConfigs() => WithPanel(PanelPrefabs.Config, panel =>
+        {
+            AddSpark<Music>("Theme Music");
+            Player.Frames(3);
+            Assert.Contains("Theme Music", Texts(panel.transform.Find("Config List/Viewport/Content")));
+        });
+
+        [Fact]
+        public Task TheAssetBrowserShowsTheSparksFolders() => WithPanel(PanelPrefabs.AssetBrowser, panel =>
+        {
+            Player.Frames(3);
+            Assert.Contains("My Sparks", Texts(panel.transform.Find("Assets/Viewport/Content")));
+        });
+
+        [Fact]
+        public Task AddingAStepShowsItInTheStepManager() => WithPanel(PanelPrefabs.StepManager, panel =>
+        {
+            panel.transform.Find("Hierarchy/Toolbar/Add Step").GetComponent<Button>().onClick.Invoke();
+            Player.Frames(3);
+            Assert.Equal(1, panel.transform.Find("Hierarchy/Steps/Viewport/Content").GetComponentsInChildren<StepItemUI>().Length);
+            Assert.Single(panel.transform.Find("Graph/Step Cards/Viewport/Content").GetComponentsInChildren<StepCardUI>());
+        });
+
+        [Fact]
+        public Task ANewNoteIsListedInTheBookNotes() => WithPanel(PanelPrefabs.BookNotes, panel =>
+        {
+            panel.transform.Find("ButtonAdd").GetComponent<Button>().onClick.Invoke();
+            panel.transform.Find("PanelAddNote/InputTextName").GetComponent<TMP_InputField>().text = "Ideas";
+            panel.transform.Find("InputTextNote").GetComponent<TMP_InputField>().text = "A lighthouse level";
+            panel.transform.Find("PanelAddNote/ButtonCreateNote").GetComponent<Button>().onClick.Invoke();
+            Player.Frames(2);
+            Assert.Contains("Ideas", panel.GetComponentInChildren<TMP_Dropdown>(true).options.Select(o => o.text));
+        });
+
+        [Fact]
+        public Task TheMapEditorRendersItsViewAndDeletesTheSelectedSpark() => WithPanel(PanelPrefabs.MapEditor, panel =>
+        {
+            Assert.IsType<RenderTexture>(panel.GetComponent<RawImage>().texture);
+            var lamp = AddSpark<PanelLamp>("Street Lamp");
+            Cache.SelectedSparks.Add(lamp);
+            panel.transform.Find("Toolbar/Delete").GetComponent<Button>().onClick.Invoke();
+            Assert.DoesNotContain(lamp, Cache.LoadedSparks);
+        });
+
+        [Fact]
+        public Task TheHudEditorTakesTheSymbolsUnderItsCanvas() => WithPanel(PanelPrefabs.HudEditor, panel =>
+        {
+            Assert.Same(panel.transform.Find("Scaler/Content"), SymbolSparkReparenter.Instance.Parent);
+        });
+
+        [Fact]
+        public Task TheMapExplorerFollowsTheBooksCameraSetting() => WithPanel(PanelPrefabs.MapExplorer, panel =>
+        {
+            bool firstPerson = Cache.LoadedBook.DefaultCameraSetting == ValdeDor.Common.Utilities.Constants.PlayerCameraScheme.FirstPerson;
+            Assert.Equal(firstPerson, panel.transform.Find("Toolbar/First Person").GetComponent<Toggle>().isOn);
+        });
     }
 }

@@ -89,6 +89,7 @@ namespace ValdeDor.Tests
             finally
             {
                 state.PlayModeActive = false;
+                StepRuntimeBootstrap.Shutdown();
                 Object.DestroyImmediate(overlay);
                 Object.DestroyImmediate(panel);
             }
@@ -151,8 +152,9 @@ namespace ValdeDor.Tests
             {
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    bool isObject = field.FieldType == typeof(GameObject) || field.FieldType == typeof(TMP_Text)
-                        || (typeof(Component).IsAssignableFrom(field.FieldType) && !field.FieldType.IsAbstract);
+                    // A text field holds a TextMeshProUGUI, as in the scene.
+                    Type fieldType = field.FieldType == typeof(TMP_Text) ? typeof(TextMeshProUGUI) : field.FieldType;
+                    bool isObject = fieldType == typeof(GameObject) || (typeof(Component).IsAssignableFrom(fieldType) && !fieldType.IsAbstract);
                     if (field.GetCustomAttribute<SerializeField>() == null || !isObject)
                         continue;
 
@@ -180,7 +182,7 @@ namespace ValdeDor.Tests
                         continue;
                     }
 
-                    Component value = field.FieldType == typeof(Transform) ? child.transform : child.AddComponent(field.FieldType == typeof(TMP_Text) ? typeof(TextMeshProUGUI) : field.FieldType);
+                    Component value = fieldType == typeof(Transform) ? child.transform : child.AddComponent(fieldType);
                     field.SetValue(component, value);
                     if (value is ScrollRect scroll)
                     {

@@ -25,9 +25,10 @@ namespace ValdeDor.Start.Prefabs.Panels
     {
         public static GameObject MapEditor()
         {
+            // The window's own RawImage is the viewport its camera renders into.
             GameObject root = PanelUi.Root(PanelPrefabs.MapEditor, "Map Editor");
-            GameObject viewport = Ui.Panel(root.transform, "Viewport");
-            var image = viewport.AddComponent<RawImage>();
+            Object.DestroyImmediate(root.GetComponent<Image>());
+            var image = root.AddComponent<RawImage>();
             GameObject bar = Ui.Panel(root.transform, "Toolbar");
             bar.AddComponent<HorizontalLayoutGroup>();
             TMP_Dropdown modes = PanelUi.Dropdown(bar.transform, "Camera Mode");
@@ -72,8 +73,8 @@ namespace ValdeDor.Start.Prefabs.Panels
             Ui.Set(root.AddComponent<MapEditorSelectionBox>(), "box", (RectTransform)Box(root.transform).transform);
             PanelUi.Wire(root.AddComponent<TransformHandleGroupMover>(),
                 ("mapEditorWindow", window), ("viewportImage", image), ("transformHandleGroupPrefab", Gizmo()));
-            PanelUi.Wire(Ui.Button(bar.transform, "Delete", "Delete").gameObject.AddComponent<SparkDelete>(),
-                ("inputActionReference", PanelUi.Action("Delete")));
+            Button delete = Ui.Button(bar.transform, "Delete", "Delete");
+            PanelUi.Wire(delete.gameObject.AddComponent<SparkDelete>(), ("button", delete), ("inputActionReference", PanelUi.Action("Delete")));
             Ui.Set(window, "_mapXRayNearClipPadding", 1f);
             return root;
         }

@@ -42,7 +42,7 @@ namespace ValdeDor.Start.Prefabs.Panels
             return header.AddComponent<Text>();
         }
 
-        /// <summary>The notes: a dropdown of the book's notes, the note's text, add/remove, and the add-note row.</summary>
+        /// <summary>The notes: a dropdown of the book's notes, the note's text, new/remove, and the add-note row (name, create, cancel).</summary>
         public static GameObject BookNotes()
         {
             GameObject root = PanelUi.Root(PanelPrefabs.BookNotes, "Book Notes");
@@ -50,9 +50,9 @@ namespace ValdeDor.Start.Prefabs.Panels
             PanelUi.Wire(root.AddComponent<BookNotesManager>(),
                 ("_panelAddNote", add),
                 ("_inputTextName", Ui.Input(add.transform, "InputTextName")),
-                ("_buttonAdd", Ui.Button(add.transform, "ButtonAdd", "Add")),
+                ("_buttonCreateNote", Ui.Button(add.transform, "ButtonCreateNote", "Create")),
                 ("_buttonAddCancel", Ui.Button(add.transform, "ButtonAddCancel", "Cancel")),
-                ("_buttonCreateNote", Ui.Button(root.transform, "ButtonCreateNote", "New Note")),
+                ("_buttonAdd", Ui.Button(root.transform, "ButtonAdd", "New Note")),
                 ("_buttonRemove", Ui.Button(root.transform, "ButtonRemove", "Remove")));
             return root;
         }

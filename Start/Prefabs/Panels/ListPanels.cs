@@ -94,7 +94,7 @@ namespace ValdeDor.Start.Prefabs.Panels
             var list = body.AddComponent<ReorderableList>();
             list.ContentLayout = layout;
             return PanelUi.Wire(group.AddComponent<EntitiesPanelGroupInstance>(),
-                ("_buttonHeader", header), ("_labelTitle", header.GetComponentInChildren<TextMeshProUGUI>()),
+                ("_buttonHeader", header), ("_labelTitle", header.GetComponentInChildren<TextMeshProUGUI>(true)),
                 ("_imageArrowRight", Ui.Panel(header.transform, "Arrow Right").AddComponent<Image>()),
                 ("_imageArrowDown", Ui.Panel(header.transform, "Arrow Down").AddComponent<Image>()),
                 ("_rectContentRoot", (RectTransform)body.transform), ("_reorderableListContent", list));

@@ -242,6 +242,19 @@ namespace UnityEngine.Host
         public static void Restart() => HasQuit = false;
 
         /// <summary>
+        /// Starts a test from an empty world, as a new run of the program would: every scene object is
+        /// destroyed, pending timers and invokes are dropped, and frames may run again.
+        /// </summary>
+        public static void Reset()
+        {
+            SceneManager.DestroyAll();
+            s_Timed.Clear();
+            s_Invokes.Clear();
+            s_EndOfFrame.Clear();
+            HasQuit = false;
+        }
+
+        /// <summary>
         /// Quits as the window's close does (end of input, the device's quit). A handler that refuses
         /// may quit again itself once its work is done (closing the platform session), so frames run
         /// until the player has quit, for up to two seconds of frames.

@@ -387,7 +387,7 @@ namespace Modalities.Ribbon
             
             // With no recorded path there is nowhere to save, so Save falls back to the Save As
             // picker.
-            if (_latestPath == string.Empty)
+            if (string.IsNullOrEmpty(_latestPath))
             {
                 ShowSaveCurrentBookDialog(onSaved, onCanceled, beforePlay);
             }

@@ -1,0 +1,313 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using Bonfire.CAS.Core;
+using ICSharpCode.SharpZipLib.Zip;
+using Bonfire.CAS.Index;
+using Bonfire.CAS.Storage;
+using Bonfire.CAS.Transport;
+using TallaVan.Apex;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.Host;
+using ValdeDor.Common.Assets;
+using ValdeDor.Common.Assets.CAS;
+using ValdeDor.Common.Assets.Types.Sparks;
+using ValdeDor.Common.Assets.Types.Sparks.Configs;
+using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits;
+using ValdeDor.Common.Utilities;
+using ValdeDor.Start;
+using ValdeDor.Start.Prefabs;
+using ValdeDor.Start.Scenes;
+using Xunit;
+
+namespace ValdeDor.Tests
+{
+    /// <summary>
+    /// The content routes through the project's clients against the stand-in server, run in-process on a
+    /// free 127.0.0.1 port with its own folder. In-process tests point the settings at it as the start
+    /// does (<see cref="Program.ConnectServer"/>) and put the platform address back afterwards (the CAS
+    /// settings asset keeps the closed server's address, so a later fetch from the CDN fails at once).
+    /// </summary>
+    public sealed class ServerContentTests : IDisposable
+    {
+        readonly string m_Root = Path.Combine(Path.GetTempPath(), "valdedor-content-" + Guid.NewGuid().ToString("N"));
+        readonly StandInServer.Server m_Server;
+        readonly List<string> m_Log = new List<string>();
+        readonly string[] m_Urls = NetworkManager.URLs;
+        readonly string m_Endpoint = ApexSystem.APIEndpoint;
+        readonly int m_Module = ApexSystem.ModuleID;
+
+        public ServerContentTests()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            m_Server = new StandInServer.Server(Path.Combine(m_Root, "server"), port);
+            m_Server.Log += line =>
+            {
+                lock (m_Log)
+                    m_Log.Add(line);
+            };
+            m_Server.Start();
+        }
+
+        public void Dispose()
+        {
+            NetworkManager.URLs = m_Urls;
+            ApexSystem.APIEndpoint = m_Endpoint;
+            ApexSystem.ModuleID = m_Module;
+            m_Server.Dispose();
+            try
+            {
+                Directory.Delete(m_Root, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+
+        string ServerFile(string relative)
+        {
+            string path = Path.Combine(m_Root, "server", relative);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            return path;
+        }
+
+        /// <summary>Runs frames (the coroutines and the continuations posted to the main thread) until done.</summary>
+        static void Until(Func<bool> done)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done() && clock.Elapsed < TimeSpan.FromSeconds(30))
+            {
+                Player.Frame();
+                Thread.Sleep(1);
+            }
+
+            Assert.True(done(), "timed out");
+        }
+
+        static T Done<T>(Task<T> task)
+        {
+            Until(() => task.IsCompleted);
+            return task.GetAwaiter().GetResult();
+        }
+
+        /// <summary>The program's settings pointed at the server, as the start does with VALDEDOR_SERVER.</summary>
+        void Connect()
+        {
+            Player.Paced = false;
+            Player.Attach();
+            BuildSettings.Register();
+            Program.ConnectServer(m_Server.Url);
+            Program.ConnectCas(CasSettings.Instance);
+        }
+
+        /// <summary>A verified account, made through the server's account routes as the program would.</summary>
+        void CreateAccount(string user, string password)
+        {
+            using var client = new HttpClient();
+            string Post(string route, params (string, string)[] form) =>
+                client.PostAsync(m_Server.Url + "/Utilities/v2.4/User/" + route + ".php",
+                    new FormUrlEncodedContent(form.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)))).Result.Content.ReadAsStringAsync().Result;
+
+            string name = user.Replace('.', ',');
+            Assert.Contains("true", Post("Register", ("username", name), ("password", password)));
+            Assert.Contains("true", Post("RegisterSend", ("username", name)));
+            string code;
+            lock (m_Log)
+                code = m_Log.Select(l => Regex.Match(l, "^verification code for " + Regex.Escape(user) + ": (\\d+)$")).Last(m => m.Success).Groups[1].Value;
+            Assert.Contains("true", Post("RegisterVerify", ("username", name), ("authCode", code)));
+        }
+
+        /// <summary>A new account signed in by the program's client.</summary>
+        void SignIn(string user, string password)
+        {
+            CreateAccount(user, password);
+            NetworkManagerUser.LoginData login = null;
+            NetworkManagerUser.Instance.Login(user, password, result => login = result);
+            Until(() => login != null);
+            Assert.True(login.isValid, login.message);
+        }
+
+        /// <summary>
+        /// A blob written to the local store is published to the organisation's store (a HEAD through
+        /// the CDN finds it missing, the upload stores it) and a resolver with an empty local store
+        /// reads it back through the CDN with the user's signed prefix; a second publish finds it there.
+        /// </summary>
+        [Fact]
+        public void ACasBlobPublishedThroughThePlatformIsReadBackThroughTheCdn()
+        {
+            Connect();
+            typeof(CASBootstrapper).GetMethod("Init", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+            SignIn("cas@example.com", "secret123");
+            byte[] bytes = RandomNumberGenerator.GetBytes(4096);
+            CasUri uri = Done(CASBootstrapper.Resolver.WriteAsync(bytes));
+
+            CasRemoteAssetPublishResult published = Done(CasRemoteAssetPublisher.PublishAsync(uri));
+            var remote = new CasResolver(new FileSystemStore(Path.Combine(m_Root, "empty-store")),
+                new HttpObjectStoreClient(CasHttp.Client, CASBootstrapper.MapUriToCdnUri, new RequestAuthorizerSignedUrl(new UserAuthorizationProviderUrl())),
+                new Sha256IntegrityVerifier(), new InMemoryCasIndex());
+            byte[] read = Done(remote.ResolveBytesAsync(uri));
+            CasRemoteAssetPublishResult again = Done(CasRemoteAssetPublisher.PublishAsync(uri));
+
+            Assert.True(published.IsValid, published.Message);
+            Assert.False(published.AlreadyExists);
+            Assert.Equal(bytes, read);
+            Assert.True(again.IsValid && again.AlreadyExists, again.Message);
+        }
+
+        /// <summary>
+        /// The asset routes take the sign-in token from the form: an upload without a valid one is
+        /// refused; signed in, the same upload is stored and downloads back.
+        /// </summary>
+        [Fact]
+        public void AnAssetUploadIsRefusedWithoutASignInToken()
+        {
+            Connect();
+            string file = Path.Combine(m_Root, "Lesson.pixob");
+            File.WriteAllBytes(file, RandomNumberGenerator.GetBytes(2048));
+            string code = "share-" + Guid.NewGuid().ToString("N");
+            bool release = Singleton<StateData>.Instance.AssetMode == StateData.AssetModeType.Release;
+            NetworkManagerAsset.FileData refused = null, stored = null, downloaded = null;
+
+            NetworkManagerAsset.Instance.Upload(file, code, release, result => refused = result);
+            Until(() => refused != null);
+            SignIn("author@example.com", "secret123");
+            NetworkManagerAsset.Instance.Upload(file, code, release, result => stored = result);
+            Until(() => stored != null);
+            string copy = Path.Combine(m_Root, "Download.pixob");
+            NetworkManagerAsset.Instance.Download(code, code, copy, null, result => downloaded = result);
+            Until(() => downloaded != null);
+
+            Assert.False(refused.isValid);
+            Assert.Equal("Not signed in.", refused.message);
+            Assert.True(stored.isValid, stored.message);
+            Assert.True(downloaded.isValid, downloaded.message);
+            Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(copy));
+        }
+
+        /// <summary>
+        /// From the start: signed in, the Builder's Asset Configuration dialog lists the server's packs;
+        /// the one ticked is downloaded, installed into the program's data folder and its version kept.
+        /// </summary>
+        [Fact]
+        public void AnAssetPackIsListedAndDownloadedByTheAssetConfigurationDialog()
+        {
+            CreateAccount("packs@example.com", "secret123");
+            using (var zip = new ZipOutputStream(File.Create(ServerFile("packs/Nature.zip"))))
+            {
+                // Stored, not deflated: the client takes a download under 1 KB for a failure.
+                zip.SetLevel(0);
+                zip.PutNextEntry(new ZipEntry("Assets/Sparks/Nature/Readme.txt"));
+                byte[] text = System.Text.Encoding.UTF8.GetBytes(string.Concat(Enumerable.Repeat("A pack of trees and rocks. ", 100)));
+                zip.Write(text, 0, text.Length);
+            }
+
+            string data = Path.Combine(m_Root, "program");
+            (string output, _) = StartTests.RunProgram(new Dictionary<string, string>
+            {
+                ["VALDEDOR_SERVER"] = m_Server.Url,
+                ["UNITY_DATA_DIR"] = data,
+                ["CAS_STORE_ROOT"] = Path.Combine(data, "cas")
+            }, new Func<string>[]
+            {
+                () => "frames 10\nscroll LicenseAgreement/Agreement -5000\nframes 2\nclick LicenseAgreement/Accept\nframes 2\n" +
+                      "click SelectAccountType/AccountLogin\nframes 2\ntype Login/Username packs@example.com\ntype Login/Password secret123\n" +
+                      "click Login/LoginButton\nframes 60\nclick AssetServer/Continue\nframes 30\nclick \"Asset Config\"\nframes 90\nscreen\n" +
+                      "click \"Pack(Clone)/Toggle\"\nclick Launch/Download\nframes 120\nquit\n"
+            });
+
+            Assert.Contains("\"Nature\"", output);
+            Assert.True(File.Exists(Path.Combine(data, "persistent", "Assets", "Sparks", "Nature", "Readme.txt")), output);
+            Assert.True(File.Exists(Path.Combine(data, "persistent", "Version", "Nature.txt")));
+        }
+
+        /// <summary>The Help panel builds one card per entry of the server's help data, with its title, text and image.</summary>
+        [Fact]
+        public void TheHelpPanelShowsTheServersCardsWithTheirImages()
+        {
+            Connect();
+            SignIn("help@example.com", "secret123");
+            File.WriteAllBytes(ServerFile("support/Start.png"), new Texture2D(8, 8).EncodeToPNG());
+            File.WriteAllText(ServerFile("support/help.json"),
+                "[{\"title\":\"Getting started\",\"linkImg\":\"Start.png\",\"linkVid\":\"\",\"content\":\"Open a book from the ribbon.\"}," +
+                "{\"title\":\"Publishing\",\"linkImg\":\"\",\"linkVid\":\"\",\"content\":\"Publish sends the book to its module.\"}]");
+            Transform canvas = Ui.Canvas("Help Test");
+            GameObject panel = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Panels/" + PanelPrefabs.Help), canvas);
+
+            Until(() => panel.GetComponentsInChildren<RawImage>().Any(i => i.texture is Texture2D { width: 8 }));
+            string[] texts = panel.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToArray();
+            UnityEngine.Object.Destroy(canvas.gameObject);
+
+            Assert.Equal(2, panel.GetComponentsInChildren<HelpPanelContainer>().Length);
+            Assert.Contains("Getting started", texts);
+            Assert.Contains("Publish sends the book to its module.", texts);
+        }
+
+        /// <summary>
+        /// A Localization Config spark signed in to the translation service lists the module's languages
+        /// from the endpoint; with one chosen, a text's content comes in that language.
+        /// </summary>
+        [Fact]
+        public void TheLocalizationConfigListsTheModulesLanguagesAndFetchesTheChosenOne()
+        {
+            Connect();
+            CreateAccount("translator@example.com", "secret123");
+            File.WriteAllText(ServerFile("localization/languages.json"), "{\"En\":\"English\",\"De\":\"Deutsch\"}");
+            using (var client = new HttpClient())
+            {
+                string login = client.PostAsync(m_Server.Url + "/localization/auth/login",
+                    new StringContent("{\"username\":\"translator@example.com\",\"password\":\"secret123\"}")).Result.Content.ReadAsStringAsync().Result;
+                client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Newtonsoft.Json.Linq.JObject.Parse(login).Value<string>("token"));
+                foreach ((string language, string text) in new[] { ("En", "Welcome"), ("De", "Willkommen") })
+                {
+                    var form = new MultipartFormDataContent { { new StringContent("7"), "moduleId" }, { new StringContent("greeting"), "name" },
+                        { new StringContent("text"), "type" }, { new StringContent(language), "languageCode" }, { new StringContent("release"), "status" } };
+                    var file = new StringContent(text);
+                    file.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("text/plain");
+                    form.Add(file, "file", "text.txt");
+                    Assert.True(client.PostAsync(m_Server.Url + "/localization/assets/", form).Result.IsSuccessStatusCode);
+                }
+            }
+
+            var actor = new GameObject("Localization");
+            var config = (LocalizationConfigObderex)Spark.Construct(actor, new Texture2D(1, 1),
+                new SparkMetadata { Name = "Localization", Type = typeof(LocalizationConfigObderex).FullName }, null, null);
+            TraitAnonymous<string> Text(string label) => config.Traits.OfType<TraitAnonymous<string>>().Single(t => t.Label == label);
+            Text("API Endpoint").Value = m_Server.Url + "/localization";
+            Text("Username").Value = "translator@example.com";
+            Text("Password").Value = "secret123";
+            Text("Module Id").Value = "7";
+            config.Traits.OfType<TraitAnonymous<Action>>().Single(t => t.Label == "Login").Value();
+            Until(() => !string.IsNullOrEmpty(Text("Auth Token").Value));
+            (string, string)[] languages = null;
+            config.GetAvailableLanguages((ok, list) => languages = list);
+            Until(() => languages != null);
+            config.SetSelectedLanguage("De");
+            LocalizationConfig.PublishTargetType target = LocalizationConfig.PublishTarget;
+            LocalizationConfig.PublishTarget = LocalizationConfig.PublishTargetType.release;
+            string link = null;
+            config.GetContent("greeting", (ok, found) => link = found ?? "");
+            Until(() => link != null);
+            LocalizationConfig.PublishTarget = target;
+            UnityEngine.Object.Destroy(actor);
+
+            Assert.Equal(new[] { ("Deutsch", "De"), ("English", "En") }, languages);
+            using var download = new HttpClient();
+            Assert.Equal("Willkommen", download.GetStringAsync(link).GetAwaiter().GetResult());
+        }
+    }
+}
