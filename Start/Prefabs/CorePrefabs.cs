@@ -233,8 +233,10 @@ namespace ValdeDor.Start.Prefabs
             GameObject container = BuilderUi.Rect(window, "Packs");
             ScrollRect list = Ui.Scroll(container.transform, "Pack List", "");
             Object.DestroyImmediate(list.content.GetChild(0).gameObject);
-            Toggle pack = Ui.Toggle(list.content, "Pack", "");
-            BuilderUi.Image(pack.transform, "Image");
+            // A pack item: its download progress bar and the toggle that picks it, with the pack's name.
+            GameObject pack = BuilderUi.Rect(list.content, "Pack");
+            BuilderUi.Image(BuilderUi.Image(pack.transform, "Fill Bar").transform, "Fill").type = Image.Type.Filled;
+            Ui.Toggle(pack.transform, "Toggle", "");
             GameObject launch = BuilderUi.Row(window, "Launch");
             Button download = Ui.Button(launch.transform, "Download", "Download");
             Button reset = Ui.Button(launch.transform, "Reset", "Reset Built-In Assets");
@@ -243,7 +245,7 @@ namespace ValdeDor.Start.Prefabs
             var packs = window.gameObject.AddComponent<ValdeDor.Builder.Modals.AssetPackDialog.AssetPackDialog>();
             BuilderUi.Wire(packs,
                 ("_connectError", error), ("_connectMessage", (RectTransform)message.transform), ("_connectParent", connect),
-                ("_assetParent", list.content), ("_assetPrefab", pack.gameObject), ("_launchButton", download),
+                ("_assetParent", list.content), ("_assetPrefab", pack), ("_launchButton", download),
                 ("_launchParent", launch.transform), ("_assetContainer", container), ("_errorMessageLabel", errorLabel),
                 ("_modalDialog", dialog), ("_resetButton", reset));
             return dialog;

@@ -96,7 +96,7 @@ namespace UnityEngine
             DestroyComponent(true);
         }
 
-        internal override bool IsFindable(bool includeInactive) => includeInactive || m_GameObject.activeInHierarchy;
+        internal override bool IsFindable(bool includeInactive) => m_GameObject.IsFindable(includeInactive);
     }
 
     public class Behaviour : Component

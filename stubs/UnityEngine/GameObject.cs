@@ -304,7 +304,9 @@ namespace UnityEngine
         public static GameObject[] FindGameObjectsWithTag(string tag) =>
             LiveObjects().OfType<GameObject>().Where(go => go.activeInHierarchy && go.m_Tag == tag).ToArray();
 
-        internal override bool IsFindable(bool includeInactive) => includeInactive || activeInHierarchy;
+        // Prefabs (the assets scene) are never found, as Unity finds only objects in scenes.
+        internal override bool IsFindable(bool includeInactive) =>
+            !SceneManagement.SceneManager.IsAsset(m_Scene) && (includeInactive || activeInHierarchy);
 
         #endregion
 

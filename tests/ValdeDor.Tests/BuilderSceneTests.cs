@@ -1,7 +1,11 @@
 using System;
 using System.Diagnostics;
+using System.Threading.Tasks;
 using UnityEngine.Host;
 using UnityEngine.SceneManagement;
+using ValdeDor.Common.Assets.Packages;
+using ValdeDor.Common.Assets.Types.Books;
+using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Utilities;
 using ValdeDor.Start;
 using ValdeDor.Start.Scenes;
@@ -31,6 +35,10 @@ namespace ValdeDor.Tests
             }
 
             Player.Attach();
+            // A run reaches the Builder with a blank book, not the book an earlier test left open.
+            Task<BookPackageLoadResult> blank = AssetCache.Instance.CommitBookAsync(new Book());
+            FramesUntil(() => blank.IsCompleted);
+            Assert.Equal(BookLoadOutcome.Complete, blank.Result.Outcome);
             SceneManager.LoadScene(3);
             Player.Frames(10);
             return Device.Execute("screen");

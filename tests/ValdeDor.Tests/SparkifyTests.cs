@@ -47,7 +47,9 @@ namespace ValdeDor.Tests
             TemplateMetadata loadedTemplate = null;
             dialog.OnTemplateLoaded += metadata => loadedTemplate = metadata;
             Call(dialog, "OnTemplateSelected", templateName, typeof(Entity));
-            for (var frame = 0; frame < 300 && loadedTemplate == null; frame++)
+            // The template's file is read on the thread pool; frames run until it is in (up to ten seconds).
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (loadedTemplate == null && clock.Elapsed < TimeSpan.FromSeconds(10))
                 Player.Frame();
             Assert.NotNull(loadedTemplate);
 

@@ -124,6 +124,9 @@ namespace ValdeDor.Builder.UI.NodeGraph
             where TAsset : class
             where TAssetBinder : class, IBind<TAsset>, new()
         {
+            // A single-element list holds null while its asset is not loaded (a chapter's map
+            // before a book is open); that element has no wrapper.
+            if (asset == null) return null;
             if (!sourceAssetsToAssetBinders.TryGetValue(asset, out var binder))
             {
                 var localBindableAsset = new TAssetBinder();
@@ -179,7 +182,7 @@ namespace ValdeDor.Builder.UI.NodeGraph
                 asset => GetOrCreateBindableAsset<TAsset, TAssetBinder>(sourceAssetsToAssetBinders, asset),
                 (_, binder) =>
                 {
-                    if (deInitializeElementOnRemove)
+                    if (deInitializeElementOnRemove && binder != null)
                     {
                         var element = binder.Target;
                         binder.Unbind();

@@ -61,6 +61,7 @@ namespace ValdeDor.Start.Prefabs.Panels
             PanelUi.Wire(tile.AddComponent<BrowserDisplay>(),
                 ("selectionBackground", selection), ("tooltip", tile.GetComponent<TooltipTrigger>()),
                 ("lockedIcon", Ui.Panel(tile.transform, "Locked").AddComponent<Image>()));
+            tile.AddComponent<BrowserDisplayInput>();
             return tile;
         }
     }

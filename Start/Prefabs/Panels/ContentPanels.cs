@@ -47,6 +47,7 @@ namespace ValdeDor.Start.Prefabs.Panels
             var flyCam = fly.AddComponent<MapEditorFlyCam>();
             flyCam.Mode = MapEditorCameraMode.FlyCam;
             flyCam.Camera = fly.AddComponent<CinemachineVirtualCamera>();
+            flyCam.Camera.enabled = false;
             spots.Add(flyCam);
             var selector = rig.AddComponent<MapEditorCameraSelector>();
             Ui.Set(selector, "cameraSpots", spots);
@@ -87,6 +88,8 @@ namespace ValdeDor.Start.Prefabs.Panels
             var spot = go.AddComponent<MapEditorCameraIdentifier>();
             spot.Mode = mode;
             spot.Camera = go.AddComponent<CinemachineVirtualCamera>();
+            // Off until the selector turns on the chosen mode's camera.
+            spot.Camera.enabled = false;
             return spot;
         }
 
@@ -215,8 +218,11 @@ namespace ValdeDor.Start.Prefabs.Panels
                 ("focusIcon", focus), ("focusIconTooltipTrigger", focus.AddComponent<TooltipTrigger>()),
                 ("onScreenControls", controls), ("jumpButton", jump), ("riseFallButtons", riseFall),
                 ("transformHandleGroupPrefab", Gizmo()), ("_inputActionDelete", PanelUi.Action("Delete")));
+            // The overlay hides its background panel outside play, so the panel sits below the component.
             GameObject sequence = Ui.Panel(root.transform, "Current Step");
-            PanelUi.Wire(sequence.AddComponent<StepPlanSequenceUI>(), ("_panelUIBackground", sequence));
+            GameObject background = Ui.Panel(sequence.transform, "Background");
+            PanelUi.Wire(sequence.AddComponent<StepPlanSequenceUI>(), ("_panelUIBackground", background),
+                ("_labelSequenceText", Ui.Label(background.transform, "Sequence Text")));
             return root;
         }
     }

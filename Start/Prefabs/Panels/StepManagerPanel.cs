@@ -54,7 +54,7 @@ namespace ValdeDor.Start.Prefabs.Panels
                 ("_stepHierarchyView", hierarchyView), ("_stepGraphView", graphView), ("_stepInspectorView", inspectorView),
                 ("_buttonStepAdd", Ui.Button(bar.transform, "Add Step", "+ Step")),
                 ("_buttonStepRemove", Ui.Button(bar.transform, "Remove Step", "- Step")));
-            root.AddComponent<StepManager>();
+            // The StepManager came with the UI (RequireComponent); a second one would hold a plan of its own.
             root.AddComponent<StepPlanChapterBinding>();
             return root;
         }

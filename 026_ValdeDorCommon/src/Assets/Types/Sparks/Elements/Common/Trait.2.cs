@@ -50,7 +50,7 @@ public abstract class Trait<T> : Trait, IValueWrapper<T> {
 	public override object ValueObject
 	{
 		get => Value;
-		set => this.SetValue(value);
+		set => Value = (T)value;
 	}
 
 	public override string ToJson()

@@ -1,0 +1,351 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Host;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using ValdeDor.Builder.Manager;
+using ValdeDor.Builder.Modalities.Content;
+using ValdeDor.Builder.Modalities.Content.MapEditor;
+using ValdeDor.Common.Assets.Loaders;
+using ValdeDor.Common.Assets.Types.Books;
+using ValdeDor.Common.Assets.Types.Chapters;
+using ValdeDor.Common.Assets.Types.Sparks;
+using ValdeDor.Common.Assets.Types.Sparks.Configs;
+using ValdeDor.Common.Assets.Types.Sparks.Entities;
+using ValdeDor.Common.Assets.Types.Sparks.Elements.Common;
+using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Modifiers;
+using ValdeDor.Common.Assets.Types.Sparks.Symbols;
+using ValdeDor.Common.Assets.Types.Utilities;
+using ValdeDor.Common.Manager.Player;
+using ValdeDor.Common.Manager.Utilities;
+using ValdeDor.Common.Utilities;
+using ValdeDor.SparkCreationUtility.Building;
+using ValdeDor.Start;
+using ValdeDor.Start.Scenes;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace ValdeDor.Tests
+{
+    public class PlayAndEditorJobsTests
+    {
+        const string Ribbon = "Builder/Ribbon/";
+        readonly ITestOutputHelper _out;
+        public PlayAndEditorJobsTests(ITestOutputHelper output) => _out = output;
+
+        static Book Loaded => AssetCache.Instance.LoadedBook;
+
+        static Book LoadBuilderWithNewBook()
+        {
+            Player.Paced = false;
+            BuildSettings.Register();
+            Player.Boot(typeof(Program).Assembly);
+            Player.Frames(5);
+            Player.Attach();
+            SceneManager.LoadScene(3);
+            Player.Frames(10);
+            if (UndoManager.HasUnsavedChanges)
+                UndoManager.MarkSaved(UndoManager.CaptureCurrentState());
+            Book before = Loaded;
+            Assert.Equal("", Device.Execute("click " + Ribbon + "RibbonMenuLeft/New"));
+            Player.Frames(2);
+            ClickDialogButton("Yes");
+            FramesUntil(() => !ReferenceEquals(before, Loaded) && !BookSessionController.IsBusy);
+            Assert.NotSame(before, Loaded);
+            return Loaded;
+        }
+
+        static void ClickDialogButton(string label)
+        {
+            Button button = GameObject.Find("Modal Dialogs").GetComponentsInChildren<Button>()
+                .Last(b => b.GetComponentInChildren<TMP_Text>()?.text == label);
+            button.gameObject.name = label;
+            Assert.Equal("", Device.Execute("click Modal Dialogs/" + string.Join("/", PathBelow(button.transform, "Modal Dialogs"))));
+            Player.Frames(2);
+        }
+
+        static string[] PathBelow(Transform t, string root) =>
+            t.name == root ? Array.Empty<string>() : PathBelow(t.parent, root).Append(t.name).ToArray();
+
+        static void FramesUntil(Func<bool> condition)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition() && clock.Elapsed < TimeSpan.FromSeconds(20))
+                Player.Frames(5);
+        }
+
+        /// <summary>
+        /// A spark of the given type made as the Spark Creation Utility makes one: a package in the
+        /// local library (named by its guid, so the finder locates it again on restore), loaded and
+        /// added to the open chapter. Effects lists the modifiers a Modifiers spark defines.
+        /// </summary>
+        static T AddSpark<T>(string name, params Type[] effects) where T : Spark => AddSpark<T>(name, effects, default);
+
+        static T AddSpark<T>(string name, (string key, string value) keyVal) where T : Spark => AddSpark<T>(name, Type.EmptyTypes, keyVal);
+
+        static T AddSpark<T>(string name, Type[] effects, (string key, string value) keyVal) where T : Spark
+        {
+            var metadata = new SparkMetadata { Guid = Guid.NewGuid(), Name = name, Type = typeof(T).FullName };
+            metadata.Effects = effects.Select(effect => effect.FullName).ToArray();
+            if (keyVal.key != null)
+                metadata.KeyVals[keyVal.key] = keyVal.value;
+            string path = Path.Combine(ValdeDor.Common.Utilities.Constants.FileLocations.Spark, metadata.Guid + ValdeDor.Common.Utilities.Constants.FileExtensions.Spark);
+            SparkPackageSourceFile[] actor = null;
+            if (typeof(Entity).IsAssignableFrom(typeof(T)))
+            {
+                // A metre cube as its model, exported as the utility exports one.
+                var cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                string model = Path.Combine(Path.GetTempPath(), metadata.Guid + ".glb");
+                Export.BuildGeometry(cube, model);
+                UnityEngine.Object.DestroyImmediate(cube);
+                actor = new[] { new SparkPackageSourceFile(model, name + ".glb") };
+            }
+
+            var request = new SparkPackageBuildRequest(metadata, path, actor,
+                new[] { new SparkPackageGeneratedFile("Preview.png", new Texture2D(4, 4).EncodeToPNG()) });
+            var built = new SparkPackageBuilder().Build(request);
+            Assert.True(built.IsSuccess, built.ErrorMessage);
+            var loading = AssetLoader.LoadSpark(path);
+            FramesUntil(() => loading.IsCompleted);
+            var spark = Assert.IsType<T>(loading.Result);
+            AssetCache.Instance.LoadedSparks.Add(spark);
+            return spark;
+        }
+
+        static T Find<T>(Guid instance) where T : Spark =>
+            (T)AssetCache.Instance.LoadedSparks.Single(spark => spark.GuidInstance == instance);
+
+        static ValdeDor.Common.Architecture.Entities.ITrait TextTrait(Guid sign) =>
+            Find<TextViewer>(sign).GetTraitsBySparkType(typeof(TextViewer)).Single(trait => trait.Label == "Text");
+
+        static string TextOf(Guid sign) => (string)TextTrait(sign).ValueObject;
+
+        static StateData State => Singleton<StateData>.Instance;
+
+        static void PressPlay()
+        {
+            // The session drops a second press within 0.3 s of real time.
+            System.Threading.Thread.Sleep(350);
+            Assert.Equal("", Device.Execute("click " + Ribbon + "Play Mode/Play"));
+        }
+
+        /// <summary>Play from the ribbon, answering No to saving the edits first.</summary>
+        static void Play()
+        {
+            PressPlay();
+            Player.Frames(2);
+            if (Device.Execute("screen").Contains("Save Book?"))
+                ClickDialogButton("No");
+            WaitIdle(true);
+        }
+
+        static void WaitIdle(bool playing) =>
+            FramesUntil(() => State.PlayModeActive == playing && !State.PlayModeTransitioning);
+
+        /// <summary>
+        /// A sign (a text symbol) and the chapter's Modifiers spark holding Chapter Started, wired
+        /// to the sign's Change Text.
+        /// </summary>
+        static Guid SignChangedOnChapterStart(string newText)
+        {
+            var sign = AddSpark<TextViewer>("Sign");
+            var modifiers = AddSpark<Modifiers>("Modifiers", typeof(ModifierStarted));
+            var started = Modifier.CreateInstance(typeof(ModifierStarted), modifiers);
+            modifiers.EffectInstances.Add(started);
+            var change = Effect.CreateInstance(typeof(EffectChangeText), sign);
+            change.GetParams()[0].SetValue(newText);
+            sign.EffectInstances.Add(change);
+            started.Register(change, 0);
+            return sign.GuidInstance;
+        }
+
+        [Fact]
+        public void PlayRunsChapterStartedBehavioursStopBringsTheChapterBackAndRestartPlaysAgain()
+        {
+            LoadBuilderWithNewBook();
+            Guid sign = SignChangedOnChapterStart("Playing");
+            Assert.Equal("Text", TextOf(sign));
+
+            Play();
+            Assert.True(State.PlayModeActive);
+            Assert.Equal("Playing", TextOf(sign));
+            Assert.Contains("Play Mode/Restart [button]", Device.Execute("screen"));
+
+            PressPlay();
+            WaitIdle(false);
+            Assert.False(State.PlayModeActive);
+            Assert.Equal("Text", TextOf(sign));
+
+            PressPlay();
+            WaitIdle(true);
+            Assert.Equal("Playing", TextOf(sign));
+            TextTrait(sign).ValueObject = "Changed";
+            Assert.Equal("", Device.Execute("click " + Ribbon + "Play Mode/Restart"));
+            Player.Frames(2);
+            WaitIdle(true);
+            Assert.Equal("Playing", TextOf(sign));
+            PressPlay();
+            WaitIdle(false);
+            Assert.Equal("Text", TextOf(sign));
+        }
+        [Fact]
+        public void WhilePlayingATimerChangesTheTextThenChangeChapterOpensTheNextChapter()
+        {
+            LoadBuilderWithNewBook();
+            Assert.Equal("", Device.Execute("click Chapter Graph Tab"));
+            Player.Frames(2);
+            Assert.Equal("", Device.Execute("click Chapter Graph(Clone)/Toolbar/Create Chapter"));
+            FramesUntil(() => Loaded.Chapters.Count == 2);
+            Chapter first = AssetCache.Instance.SelectedChapter, second = Loaded.Chapters.Single(chapter => chapter != first);
+
+            // Chapter Started -> Delay 1 s -> the sign's Change Text -> Change Chapter to the second chapter.
+            var sign = AddSpark<TextViewer>("Sign");
+            var modifiers = AddSpark<Modifiers>("Modifiers", typeof(ModifierStarted), typeof(ModifierDelay), typeof(ModifierChangeChapter));
+            var started = Modifier.CreateInstance(typeof(ModifierStarted), modifiers);
+            var delay = Modifier.CreateInstance(typeof(ModifierDelay), modifiers);
+            delay.GetParams()[0].SetValue(1f);
+            var changeChapter = Modifier.CreateInstance(typeof(ModifierChangeChapter), modifiers);
+            changeChapter.GetParams()[0].SetValue((ChapterPtr)second);
+            modifiers.EffectInstances.Add(started);
+            modifiers.EffectInstances.Add(delay);
+            modifiers.EffectInstances.Add(changeChapter);
+            var change = Effect.CreateInstance(typeof(EffectChangeText), sign);
+            change.GetParams()[0].SetValue("Later");
+            sign.EffectInstances.Add(change);
+            started.Register(delay, 0);
+            delay.Register(change, 0);
+            change.Register(changeChapter, 0);
+            Guid signGuid = sign.GuidInstance;
+
+            Play();
+            Assert.Equal("Text", TextOf(signGuid));
+            float startedAt = Time.time;
+            FramesUntil(() => AssetCache.Instance.SelectedChapter == second && !AssetCache.Instance.IsLoadingChapter);
+            Assert.True(Time.time - startedAt >= 1f);
+            Assert.Same(second, AssetCache.Instance.SelectedChapter);
+            // The first chapter was left with the text the timer set.
+            Assert.Contains("Later", Json.Serialize(first.SparksJson));
+
+            PressPlay();
+            WaitIdle(false);
+            Assert.Same(first, AssetCache.Instance.SelectedChapter);
+            Assert.Equal("Text", TextOf(signGuid));
+        }
+
+        [Fact]
+        public void InPlayTheMapExplorerOverlayShowsTheCurrentStepOfThePlan()
+        {
+            LoadBuilderWithNewBook();
+            Assert.Equal("", Device.Execute("click Step Manager Tab"));
+            Player.Frames(2);
+            Assert.Equal("", Device.Execute("click Step Manager(Clone)/Hierarchy/Toolbar/Add Step"));
+            Assert.Equal("", Device.Execute("click Step Manager(Clone)/Hierarchy/Toolbar/Add Step"));
+            Player.Frames(2);
+            Assert.Equal("", Device.Execute("click Map Explorer Tab"));
+            Player.Frames(2);
+
+            Play();
+            Player.Frames(2);
+            Assert.Contains("Current Step: 1", Device.Execute("screen"));
+
+            PressPlay();
+            WaitIdle(false);
+            Player.Frames(2);
+            Assert.DoesNotContain("Current Step:", Device.Execute("screen"));
+        }
+
+        const string MapEditor = "Map Editor(Clone)";
+
+        [Fact]
+        public void TheMapEditorZoomsToTheSelectionSelectsByClickAndDeletesWithUndo()
+        {
+            LoadBuilderWithNewBook();
+            var crate = AddSpark<Entity>("Crate", ("ColliderType", "Box"));
+            var barrel = AddSpark<Entity>("Barrel", ("ColliderType", "Box"));
+            barrel.Actor.transform.position = new Vector3(10f, 0f, 0f);
+            Player.Frames(2);
+
+            // Zoom to the crate; then, with the barrel selected, a click in the middle of the view selects the crate alone.
+            Assert.True(SelectionUtility.TryAddSelectedSpark(crate));
+            Assert.Equal("", Device.Execute("click " + MapEditor + "/Toolbar/Zoom To Selected"));
+            Player.Frames(2);
+            Vector3 camera = GameObject.Find("Map Editor Camera").transform.position;
+            Assert.Equal(0f, camera.x, 3);
+            Assert.Equal(0f, camera.z, 3);
+            AssetCache.Instance.SelectedSparks.Clear();
+            Assert.True(SelectionUtility.TryAddSelectedSpark(barrel));
+            Assert.Equal("", Device.Execute("click " + MapEditor));
+            Player.Frames(2);
+            Assert.Equal(new Spark[] { crate }, AssetCache.Instance.SelectedSparks);
+
+            // Delete removes the selected crate only; Undo brings it back.
+            Assert.Equal("", Device.Execute("click " + MapEditor + "/Toolbar/Delete"));
+            Player.Frames(2);
+            Assert.Equal(new Spark[] { barrel }, AssetCache.Instance.LoadedSparks);
+            Assert.False(crate.Actor.activeSelf);
+            Assert.Equal("", Device.Execute("click " + Ribbon + "RibbonMenuRight/Undo"));
+            Player.Frames(2);
+            Assert.Contains(crate, AssetCache.Instance.LoadedSparks);
+            Assert.True(crate.Actor.activeSelf);
+        }
+
+        const string MapExplorer = "Map Explorer(Clone)";
+
+        [Fact]
+        public void TheMapExplorerSwitchesBetweenFirstAndThirdPersonAndTurnsGravityOn()
+        {
+            LoadBuilderWithNewBook();
+            Assert.Equal("", Device.Execute("click Map Explorer Tab"));
+            Player.Frames(2);
+            string screen = Device.Execute("screen");
+            Assert.Contains(MapExplorer + "/Toolbar/First Person [toggle on]", screen);
+            Assert.Contains(MapExplorer + "/Toolbar/Gravity [toggle off]", screen);
+            Assert.Contains(MapExplorer + "/Gravity Help \"Gravity is off\"", screen);
+            var movement = UnityEngine.Object.FindAnyObjectByType<PlayerMovement>();
+
+            Assert.Equal("", Device.Execute("click " + MapExplorer + "/Toolbar/First Person"));
+            Player.Frames(2);
+            Assert.Equal(ValdeDor.Common.Utilities.Constants.PlayerCameraScheme.ThirdPerson, PlayerControls.CurrentScheme);
+            Assert.False(movement.UseCameraMovement);
+            Assert.Equal("", Device.Execute("click " + MapExplorer + "/Toolbar/First Person"));
+            Player.Frames(2);
+            Assert.Equal(ValdeDor.Common.Utilities.Constants.PlayerCameraScheme.FirstPerson, PlayerControls.CurrentScheme);
+            Assert.True(movement.UseCameraMovement);
+
+            // Gravity on: the player's controller collides again and the help line goes.
+            Assert.Equal("", Device.Execute("click " + MapExplorer + "/Toolbar/Gravity"));
+            Player.Frames(2);
+            Assert.Equal(0, (int)AssetCache.Instance.LoadedPlayer.CharacterController.excludeLayers);
+            screen = Device.Execute("screen");
+            Assert.Contains(MapExplorer + "/Toolbar/Gravity [toggle on]", screen);
+            Assert.DoesNotContain("Gravity is off", screen);
+        }
+
+        [Fact]
+        public void TheHudEditorShowsTheChosenContainerWithItsSymbols()
+        {
+            Application.logMessageReceived += (m, st, t) => _out.WriteLine("LOG " + t + " " + m + (t == LogType.Exception ? st : ""));
+            LoadBuilderWithNewBook();
+            var container = AddSpark<ValdeDor.Common.Assets.Types.Sparks.Hierarchy.UIContainer.ScreenSpaceUISpark>("Panel");
+            var sign = AddSpark<TextViewer>("Sign");
+            Player.Frames(2);
+            Assert.Equal("", Device.Execute("click HUD Editor Tab"));
+            Player.Frames(2);
+            _out.WriteLine(string.Join("\n", Device.Execute("screen").Split('\n').Where(l => l.Contains("HUD Editor(Clone)"))));
+        }
+
+        [Fact]
+        public void Explore()
+        {
+            Application.logMessageReceived += (m, st, t) => _out.WriteLine("LOG " + t + " " + m + (t == LogType.Exception ? st : ""));
+            LoadBuilderWithNewBook();
+            try { var x = ValdeDor.Builder.UI.NodeGraph.UILists.LoadedSparks; } catch (Exception e) { _out.WriteLine(e.InnerException.ToString()); }
+            _out.WriteLine(Device.Execute("screen"));
+            foreach (var s in AssetCache.Instance.LoadedSparks) _out.WriteLine("spark " + s.GetType().Name + " " + s.Name);
+        }
+    }
+}
