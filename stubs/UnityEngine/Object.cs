@@ -307,6 +307,9 @@ namespace UnityEngine
                     return null;
                 case Object o:
                     return map.TryGetValue(o, out Object mapped) ? mapped : o;
+                case Delegate d when d.Target is Object target && map.TryGetValue(target, out Object mappedTarget):
+                    // A listener on an object of the copied tree calls that object's copy, as a persistent listener does.
+                    return Delegate.CreateDelegate(d.GetType(), mappedTarget, d.Method);
                 case string _:
                     return value;
                 case Array array:

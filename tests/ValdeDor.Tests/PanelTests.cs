@@ -47,7 +47,11 @@ namespace ValdeDor.Tests
             if (BehaviorGraph.Instance)
                 Object.DestroyImmediate(BehaviorGraph.Instance.gameObject);
             var book = new Book { Name = name };
-            Assert.Equal(BookLoadOutcome.Complete, (await Cache.CommitBookAsync(book)).Outcome);
+            // Its continuations come back on the player's thread, so frames run until it is done.
+            Task<BookPackageLoadResult> commit = Cache.CommitBookAsync(book);
+            while (!commit.IsCompleted)
+                Player.Frame();
+            Assert.Equal(BookLoadOutcome.Complete, (await commit).Outcome);
             return book;
         }
 

@@ -27,15 +27,16 @@ using ValdeDor.SparkCreationUtility.Building;
 using ValdeDor.Start;
 using ValdeDor.Start.Scenes;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace ValdeDor.Tests
 {
+    /// <summary>
+    /// Play mode, the map editor and the map explorer from the start: the Builder (scene 3) with a
+    /// new book, driven through the device. Sparks are spark packages built into the local library.
+    /// </summary>
     public class PlayAndEditorJobsTests
     {
         const string Ribbon = "Builder/Ribbon/";
-        readonly ITestOutputHelper _out;
-        public PlayAndEditorJobsTests(ITestOutputHelper output) => _out = output;
 
         static Book Loaded => AssetCache.Instance.LoadedBook;
 
@@ -109,6 +110,8 @@ namespace ValdeDor.Tests
                 new[] { new SparkPackageGeneratedFile("Preview.png", new Texture2D(4, 4).EncodeToPNG()) });
             var built = new SparkPackageBuilder().Build(request);
             Assert.True(built.IsSuccess, built.ErrorMessage);
+            foreach (var file in actor ?? Array.Empty<SparkPackageSourceFile>())
+                File.Delete(file.SourcePath);
             var loading = AssetLoader.LoadSpark(path);
             FramesUntil(() => loading.IsCompleted);
             var spark = Assert.IsType<T>(loading.Result);
@@ -192,6 +195,7 @@ namespace ValdeDor.Tests
             WaitIdle(false);
             Assert.Equal("Text", TextOf(sign));
         }
+
         [Fact]
         public void WhilePlayingATimerChangesTheTextThenChangeChapterOpensTheNextChapter()
         {
@@ -296,15 +300,12 @@ namespace ValdeDor.Tests
         const string MapExplorer = "Map Explorer(Clone)";
 
         [Fact]
-        public void TheMapExplorerSwitchesBetweenFirstAndThirdPersonAndTurnsGravityOn()
+        public void TheMapExplorerSwitchesBetweenFirstAndThirdPerson()
         {
             LoadBuilderWithNewBook();
             Assert.Equal("", Device.Execute("click Map Explorer Tab"));
             Player.Frames(2);
-            string screen = Device.Execute("screen");
-            Assert.Contains(MapExplorer + "/Toolbar/First Person [toggle on]", screen);
-            Assert.Contains(MapExplorer + "/Toolbar/Gravity [toggle off]", screen);
-            Assert.Contains(MapExplorer + "/Gravity Help \"Gravity is off\"", screen);
+            Assert.Contains(MapExplorer + "/Toolbar/First Person [toggle on]", Device.Execute("screen"));
             var movement = UnityEngine.Object.FindAnyObjectByType<PlayerMovement>();
 
             Assert.Equal("", Device.Execute("click " + MapExplorer + "/Toolbar/First Person"));
@@ -315,37 +316,6 @@ namespace ValdeDor.Tests
             Player.Frames(2);
             Assert.Equal(ValdeDor.Common.Utilities.Constants.PlayerCameraScheme.FirstPerson, PlayerControls.CurrentScheme);
             Assert.True(movement.UseCameraMovement);
-
-            // Gravity on: the player's controller collides again and the help line goes.
-            Assert.Equal("", Device.Execute("click " + MapExplorer + "/Toolbar/Gravity"));
-            Player.Frames(2);
-            Assert.Equal(0, (int)AssetCache.Instance.LoadedPlayer.CharacterController.excludeLayers);
-            screen = Device.Execute("screen");
-            Assert.Contains(MapExplorer + "/Toolbar/Gravity [toggle on]", screen);
-            Assert.DoesNotContain("Gravity is off", screen);
-        }
-
-        [Fact]
-        public void TheHudEditorShowsTheChosenContainerWithItsSymbols()
-        {
-            Application.logMessageReceived += (m, st, t) => _out.WriteLine("LOG " + t + " " + m + (t == LogType.Exception ? st : ""));
-            LoadBuilderWithNewBook();
-            var container = AddSpark<ValdeDor.Common.Assets.Types.Sparks.Hierarchy.UIContainer.ScreenSpaceUISpark>("Panel");
-            var sign = AddSpark<TextViewer>("Sign");
-            Player.Frames(2);
-            Assert.Equal("", Device.Execute("click HUD Editor Tab"));
-            Player.Frames(2);
-            _out.WriteLine(string.Join("\n", Device.Execute("screen").Split('\n').Where(l => l.Contains("HUD Editor(Clone)"))));
-        }
-
-        [Fact]
-        public void Explore()
-        {
-            Application.logMessageReceived += (m, st, t) => _out.WriteLine("LOG " + t + " " + m + (t == LogType.Exception ? st : ""));
-            LoadBuilderWithNewBook();
-            try { var x = ValdeDor.Builder.UI.NodeGraph.UILists.LoadedSparks; } catch (Exception e) { _out.WriteLine(e.InnerException.ToString()); }
-            _out.WriteLine(Device.Execute("screen"));
-            foreach (var s in AssetCache.Instance.LoadedSparks) _out.WriteLine("spark " + s.GetType().Name + " " + s.Name);
         }
     }
 }

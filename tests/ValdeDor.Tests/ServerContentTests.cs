@@ -303,7 +303,8 @@ namespace ValdeDor.Tests
             config.GetContent("greeting", (ok, found) => link = found ?? "");
             Until(() => link != null);
             LocalizationConfig.PublishTarget = target;
-            UnityEngine.Object.Destroy(actor);
+            // Destroyed as a spark, so its chapter-load handler leaves the asset cache with it.
+            config.Destroy();
 
             Assert.Equal(new[] { ("Deutsch", "De"), ("English", "En") }, languages);
             using var download = new HttpClient();

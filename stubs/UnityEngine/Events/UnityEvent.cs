@@ -14,7 +14,7 @@ namespace UnityEngine.Events
     [Serializable]
     public abstract class UnityEventBase
     {
-        readonly List<Delegate> m_Listeners = new List<Delegate>();
+        List<Delegate> m_Listeners = new List<Delegate>();
 
         protected void Add(Delegate listener)
         {
