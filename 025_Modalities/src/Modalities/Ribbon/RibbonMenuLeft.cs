@@ -77,6 +77,7 @@ namespace Modalities.Ribbon
         private EventListenerResponder _bookSaveResponder;
         private EventListenerResponder _unsavedChangesResponder;
         private EventListenerResponder _ensureBookSavedResponder;
+        private EventListenerResponder _clipboardResponder;
 
         private string _latestPath
         {
@@ -126,10 +127,9 @@ namespace Modalities.Ribbon
             }};
             EventManager.AddListener(UtilityEventCatalog.UndoManagerUnsavedChangesState, _unsavedChangesResponder);
             
-            Singleton<AssetCache>.Instance.SelectedSparks.CollectionChanged +=
-                (_, _) => RefreshPlayModeAvailability();
+            Singleton<AssetCache>.Instance.SelectedSparks.CollectionChanged += HandleSelectedSparksChanged;
 
-            EventManager.AddListener(UtilityEventCatalog.CLIPBOARD_SPARK_ADDED, new EventListenerResponder
+            _clipboardResponder = new EventListenerResponder
             {
                 ActionOnSuccess = payload =>
                 {
@@ -138,7 +138,8 @@ namespace Modalities.Ribbon
                     _clipboardPopulated = populated;
                     RefreshPlayModeAvailability();
                 }
-            });
+            };
+            EventManager.AddListener(UtilityEventCatalog.CLIPBOARD_SPARK_ADDED, _clipboardResponder);
 
             _bookSaveResponder = new EventListenerResponder
             {
@@ -200,12 +201,19 @@ namespace Modalities.Ribbon
             Singleton<StateData>.Instance.PropertyChanged -= HandleStatePropertyChanged;
             EventManager.RemoveListener(CommonEventCatalog.BookSaveRequested, _bookSaveResponder);
             EventManager.RemoveListener(UtilityEventCatalog.UndoManagerUnsavedChangesState, _unsavedChangesResponder);
+            EventManager.RemoveListener(UtilityEventCatalog.CLIPBOARD_SPARK_ADDED, _clipboardResponder);
+            Singleton<AssetCache>.Instance.SelectedSparks.CollectionChanged -= HandleSelectedSparksChanged;
             // Hotkeys are disposed in reverse order of creation.
             for (int i = _hotkeys.Count - 1; i >= 0; i--)
                 _hotkeys[i].Dispose();
         }
 
         private void HandlePlayModeChanged(object sender, bool isPlayModeActive)
+        {
+            RefreshPlayModeAvailability();
+        }
+
+        private void HandleSelectedSparksChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs eventArgs)
         {
             RefreshPlayModeAvailability();
         }
