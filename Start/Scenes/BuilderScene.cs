@@ -41,6 +41,10 @@ namespace ValdeDor.Start.Scenes
 
             Transform canvas = Ui.Canvas("Builder");
             Ribbon(canvas, actions);
+            // Where symbol sparks are parented while no HUD editor takes them; it stands before the
+            // layout, whose HUD editor asks for it when it opens.
+            GameObject symbols = Ui.Panel(canvas, "Symbols");
+            Ui.Set(symbols.AddComponent<ValdeDor.Common.Utilities.UI.SymbolSparkReparenter>(), "defaultParent", symbols.transform);
             BuilderUi.Rect(canvas, "Layout", 0, 0, 1, 0.95f).AddComponent<BuilderLayoutManager>();
             // The retarget and sub-graph actions are public methods the graph's menus call; the
             // scene's manager has no buttons of its own.
