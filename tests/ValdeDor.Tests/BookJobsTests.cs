@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using TMPro;
@@ -14,6 +13,7 @@ using ValdeDor.Common.Manager.Utilities;
 using ValdeDor.Start;
 using ValdeDor.Start.Scenes;
 using Xunit;
+using static ValdeDor.Tests.BuilderRun;
 
 namespace ValdeDor.Tests
 {
@@ -26,43 +26,6 @@ namespace ValdeDor.Tests
         const string Ribbon = "Builder/Ribbon/RibbonMenuLeft/";
         const string CreateChapter = "Chapter Graph(Clone)/Toolbar/Create Chapter";
         const string Notes = "Book Notes(Clone)/";
-
-        static bool s_Booted;
-
-        static Book Loaded => AssetCache.Instance.LoadedBook;
-
-        /// <summary>Boots the player once, loads the Builder and opens a new book from the ribbon.</summary>
-        static Book LoadBuilderWithNewBook()
-        {
-            Player.Paced = false;
-            BuildSettings.Register();
-            if (!s_Booted)
-            {
-                s_Booted = true;
-                Player.Boot(typeof(Program).Assembly);
-                Player.Frames(5);
-            }
-
-            Player.Attach();
-            SceneManager.LoadScene(3);
-            Player.Frames(10);
-            // The scene starts on a blank book no session committed; the ribbon's New opens the default one.
-            if (UndoManager.HasUnsavedChanges)
-                UndoManager.MarkSaved(UndoManager.CaptureCurrentState());
-            return New();
-        }
-
-        static Book New()
-        {
-            Book before = Loaded;
-            Assert.Equal("", Device.Execute("click " + Ribbon + "New"));
-            Player.Frames(2);
-            Assert.Contains("Do you want to create a new book?", Device.Execute("screen"));
-            ClickDialogButton("Yes");
-            FramesUntil(() => !ReferenceEquals(before, Loaded) && !BookSessionController.IsBusy);
-            Assert.NotSame(before, Loaded);
-            return Loaded;
-        }
 
         /// <summary>Adds a chapter from the chapter graph's toolbar.</summary>
         static void AddChapter()
@@ -87,29 +50,6 @@ namespace ValdeDor.Tests
             Assert.Equal("", Device.Execute("click " + Notes + "PanelAddNote/ButtonCreateNote"));
             Player.Frames(2);
             Assert.True(UndoManager.HasUnsavedChanges);
-        }
-
-        /// <summary>
-        /// Presses the open dialog's button with the given label. The dialog's buttons are clones of one
-        /// prefab and share a name, so the one the user reads is named for the device first.
-        /// </summary>
-        static void ClickDialogButton(string label)
-        {
-            Button button = GameObject.Find("Modal Dialogs").GetComponentsInChildren<Button>()
-                .Last(b => b.GetComponentInChildren<TMP_Text>()?.text == label);
-            button.gameObject.name = label;
-            Assert.Equal("", Device.Execute("click Modal Dialogs/" + string.Join("/", PathBelow(button.transform, "Modal Dialogs"))));
-            Player.Frames(2);
-        }
-
-        static string[] PathBelow(Transform t, string root) =>
-            t.name == root ? Array.Empty<string>() : PathBelow(t.parent, root).Append(t.name).ToArray();
-
-        static void FramesUntil(Func<bool> condition)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!condition() && clock.Elapsed < TimeSpan.FromSeconds(20))
-                Player.Frames(5);
         }
 
         static string NewBookPath() => Path.Combine(Path.GetTempPath(), "book-" + Guid.NewGuid().ToString("N") + ".pixob");

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Threading.Tasks;
 using UnityEngine.Host;
 using UnityEngine.SceneManagement;
@@ -10,6 +9,7 @@ using ValdeDor.Common.Utilities;
 using ValdeDor.Start;
 using ValdeDor.Start.Scenes;
 using Xunit;
+using static ValdeDor.Tests.BuilderRun;
 
 namespace ValdeDor.Tests
 {
@@ -19,39 +19,6 @@ namespace ValdeDor.Tests
     /// </summary>
     public class BuilderSceneTests
     {
-        static bool s_Booted;
-
-        /// <summary>Boots the player once (load hooks, scene 0), then loads the Builder and lets it start.</summary>
-        static string LoadBuilder()
-        {
-            Player.Paced = false;
-            BuildSettings.Register();
-            if (!s_Booted)
-            {
-                s_Booted = true;
-                Player.Boot(typeof(Program).Assembly);
-                // Landing routes on to Login in its first frames; the Builder is loaded after.
-                Player.Frames(5);
-            }
-
-            Player.Attach();
-            // A run reaches the Builder with a blank book, not the book an earlier test left open.
-            Task<BookPackageLoadResult> blank = AssetCache.Instance.CommitBookAsync(new Book());
-            FramesUntil(() => blank.IsCompleted);
-            Assert.Equal(BookLoadOutcome.Complete, blank.Result.Outcome);
-            SceneManager.LoadScene(3);
-            Player.Frames(10);
-            return Device.Execute("screen");
-        }
-
-        /// <summary>Runs frames until the condition holds (the session's steps run on the player's thread).</summary>
-        static void FramesUntil(Func<bool> condition)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!condition() && clock.Elapsed < TimeSpan.FromSeconds(20))
-                Player.Frames(5);
-        }
-
         [Fact]
         public void TheBuilderLoadsWithItsRibbonsAndANewBook()
         {

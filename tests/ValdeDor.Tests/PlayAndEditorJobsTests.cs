@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using TMPro;
@@ -27,6 +26,7 @@ using ValdeDor.SparkCreationUtility.Building;
 using ValdeDor.Start;
 using ValdeDor.Start.Scenes;
 using Xunit;
+using static ValdeDor.Tests.BuilderRun;
 
 namespace ValdeDor.Tests
 {
@@ -37,47 +37,6 @@ namespace ValdeDor.Tests
     public class PlayAndEditorJobsTests
     {
         const string Ribbon = "Builder/Ribbon/";
-
-        static Book Loaded => AssetCache.Instance.LoadedBook;
-
-        static Book LoadBuilderWithNewBook()
-        {
-            Player.Paced = false;
-            BuildSettings.Register();
-            Player.Boot(typeof(Program).Assembly);
-            Player.Frames(5);
-            Player.Attach();
-            SceneManager.LoadScene(3);
-            Player.Frames(10);
-            if (UndoManager.HasUnsavedChanges)
-                UndoManager.MarkSaved(UndoManager.CaptureCurrentState());
-            Book before = Loaded;
-            Assert.Equal("", Device.Execute("click " + Ribbon + "RibbonMenuLeft/New"));
-            Player.Frames(2);
-            ClickDialogButton("Yes");
-            FramesUntil(() => !ReferenceEquals(before, Loaded) && !BookSessionController.IsBusy);
-            Assert.NotSame(before, Loaded);
-            return Loaded;
-        }
-
-        static void ClickDialogButton(string label)
-        {
-            Button button = GameObject.Find("Modal Dialogs").GetComponentsInChildren<Button>()
-                .Last(b => b.GetComponentInChildren<TMP_Text>()?.text == label);
-            button.gameObject.name = label;
-            Assert.Equal("", Device.Execute("click Modal Dialogs/" + string.Join("/", PathBelow(button.transform, "Modal Dialogs"))));
-            Player.Frames(2);
-        }
-
-        static string[] PathBelow(Transform t, string root) =>
-            t.name == root ? Array.Empty<string>() : PathBelow(t.parent, root).Append(t.name).ToArray();
-
-        static void FramesUntil(Func<bool> condition)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!condition() && clock.Elapsed < TimeSpan.FromSeconds(20))
-                Player.Frames(5);
-        }
 
         /// <summary>
         /// A spark of the given type made as the Spark Creation Utility makes one: a package in the

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System;
@@ -21,6 +20,7 @@ using ValdeDor.Common.Manager.Utilities;
 using ValdeDor.Start.Scenes;
 using ValdeDor.Start;
 using Xunit;
+using static ValdeDor.Tests.BuilderRun;
 using Object = UnityEngine.Object;
 using FileExtensions = ValdeDor.Common.Utilities.Constants.FileExtensions;
 
@@ -34,53 +34,6 @@ namespace ValdeDor.Tests
     {
         const string Ribbon = "Builder/Ribbon/RibbonMenuLeft/";
         const string MapEditor = "Builder/Layout/Window/Main/Content/Panel Holder/Map Editor(Clone)";
-        static bool s_Booted;
-        static Book Loaded => AssetCache.Instance.LoadedBook;
-
-        static Book LoadBuilderWithNewBook()
-        {
-            Player.Paced = false;
-            BuildSettings.Register();
-            if (!s_Booted)
-            {
-                s_Booted = true;
-                Player.Boot(typeof(Program).Assembly);
-                Player.Frames(5);
-            }
-
-            Player.Attach();
-            SceneManager.LoadScene(3);
-            Player.Frames(10);
-            if (UndoManager.HasUnsavedChanges)
-                UndoManager.MarkSaved(UndoManager.CaptureCurrentState());
-            Book before = Loaded;
-            Assert.Equal("", Device.Execute("click " + Ribbon + "New"));
-            Player.Frames(2);
-            ClickDialogButton("Yes");
-            FramesUntil(() => !ReferenceEquals(before, Loaded) && !BookSessionController.IsBusy);
-            Assert.NotSame(before, Loaded);
-            return Loaded;
-        }
-
-        static void ClickDialogButton(string label)
-        {
-            Button button = GameObject.Find("Modal Dialogs").GetComponentsInChildren<Button>()
-                .Last(b => b.GetComponentInChildren<TMP_Text>()?.text == label);
-            button.gameObject.name = label;
-            Assert.Equal("", Device.Execute("click Modal Dialogs/" + string.Join("/", PathBelow(button.transform, "Modal Dialogs"))));
-            Player.Frames(2);
-        }
-
-        static string[] PathBelow(Transform t, string root) =>
-            t.name == root ? Array.Empty<string>() : PathBelow(t.parent, root).Append(t.name).ToArray();
-
-        static void FramesUntil(Func<bool> condition)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!condition() && clock.Elapsed < TimeSpan.FromSeconds(20))
-                Player.Frames(5);
-        }
-
         /// <summary>A spark package of an entity in the browser's My Sparks folder, as Import or Create would leave it.</summary>
         static string MakeSparkPackage(string name)
         {
@@ -113,8 +66,6 @@ namespace ValdeDor.Tests
         static BrowserDisplay[] Tiles() => Object.FindObjectsOfType<BrowserDisplay>().Where(d => d.gameObject.activeInHierarchy).ToArray();
 
         static string Label(BrowserDisplay display) => display.GetComponentInChildren<TMP_InputField>()?.text is { Length: > 0 } text ? text : display.Name;
-
-        static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
 
         static Vector2 Centre(GameObject go)
         {

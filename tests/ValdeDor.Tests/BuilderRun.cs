@@ -1,0 +1,98 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Host;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using ValdeDor.Builder.Manager;
+using ValdeDor.Common.Assets.Packages;
+using ValdeDor.Common.Assets.Types.Books;
+using ValdeDor.Common.Assets.Types.Utilities;
+using ValdeDor.Common.Manager.Utilities;
+using ValdeDor.Start;
+using ValdeDor.Start.Scenes;
+using Xunit;
+
+namespace ValdeDor.Tests
+{
+    /// <summary>
+    /// Runs the program's Builder scene (3) as a run of the program reaches it, for the job tests:
+    /// each test boots the player as a new run does (the load hooks reset the statics), loads the scene and drives it through the device.
+    /// </summary>
+    static class BuilderRun
+    {
+        public const string Ribbon = "Builder/Ribbon/";
+
+        public static Book Loaded => AssetCache.Instance.LoadedBook;
+
+        /// <summary>Boots the player (load hooks, scene 0), then loads the Builder on a blank book.</summary>
+        public static string LoadBuilder()
+        {
+            Player.Paced = false;
+            BuildSettings.Register();
+            Player.Boot(typeof(Program).Assembly);
+            // Landing routes on to Login in its first frames; the Builder is loaded after.
+            Player.Frames(5);
+
+            Player.Attach();
+            // A run reaches the Builder with a blank book, not the book an earlier test left open.
+            var blank = AssetCache.Instance.CommitBookAsync(new Book());
+            FramesUntil(() => blank.IsCompleted);
+            Assert.Equal(BookLoadOutcome.Complete, blank.Result.Outcome);
+            SceneManager.LoadScene(3);
+            Player.Frames(10);
+            // The scene starts on a blank book no session committed, so nothing is unsaved yet.
+            if (UndoManager.HasUnsavedChanges)
+                UndoManager.MarkSaved(UndoManager.CaptureCurrentState());
+            return Device.Execute("screen");
+        }
+
+        /// <summary>Loads the Builder and opens a new book from the ribbon.</summary>
+        public static Book LoadBuilderWithNewBook()
+        {
+            LoadBuilder();
+            return New();
+        }
+
+        /// <summary>The ribbon's New, confirmed: the default book opens as a new one.</summary>
+        public static Book New()
+        {
+            Book before = Loaded;
+            Assert.Equal("", Device.Execute("click " + Ribbon + "RibbonMenuLeft/New"));
+            Player.Frames(2);
+            Assert.Contains("Do you want to create a new book?", Device.Execute("screen"));
+            ClickDialogButton("Yes");
+            FramesUntil(() => !ReferenceEquals(before, Loaded) && !BookSessionController.IsBusy);
+            Assert.NotSame(before, Loaded);
+            return Loaded;
+        }
+
+        /// <summary>
+        /// Presses the open dialog's button with the given label. The dialog's buttons are clones of one
+        /// prefab and share a name, so the one the user reads is named for the device first.
+        /// </summary>
+        public static void ClickDialogButton(string label)
+        {
+            Button button = GameObject.Find("Modal Dialogs").GetComponentsInChildren<Button>()
+                .Last(b => b.GetComponentInChildren<TMP_Text>()?.text == label);
+            button.gameObject.name = label;
+            Assert.Equal("", Device.Execute("click Modal Dialogs/" + string.Join("/", PathBelow(button.transform, "Modal Dialogs"))));
+            Player.Frames(2);
+        }
+
+        public static string[] PathBelow(Transform t, string root) =>
+            t.name == root ? Array.Empty<string>() : PathBelow(t.parent, root).Append(t.name).ToArray();
+
+        public static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
+
+        /// <summary>Runs frames until the condition holds (the session's steps run on the player's thread).</summary>
+        public static void FramesUntil(Func<bool> condition)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition() && clock.Elapsed < TimeSpan.FromSeconds(20))
+                Player.Frames(5);
+        }
+    }
+}
