@@ -48,6 +48,10 @@ namespace ValdeDor.Builder.UI
 		[SerializeField]
 		private InputActionReference _inputActionPaste;
 
+		/// The action triggered by the cut key command.
+		[SerializeField]
+		private InputActionReference _inputActionCut;
+
 		/// The list of source behaviors.
 		private readonly List<Cause.Json> _behaviorJsonSources = new List<Cause.Json>();
 
@@ -100,6 +104,12 @@ namespace ValdeDor.Builder.UI
 				_inputActionPaste.action.performed += PasteSelected;
 			}
 
+			if (_inputActionCut)
+			{
+				_inputActionCut.action.Enable();
+				_inputActionCut.action.performed += CutSelected;
+			}
+
 			// When a spark is put on the clipboard, the copied behaviors are dropped, so a later
 			// paste never mixes the two kinds of content.
 			CutCopyPasteManager.OnSparkAddedToClipboard += ClearSourcesAndClones;
@@ -118,6 +128,11 @@ namespace ValdeDor.Builder.UI
 			if (_inputActionPaste)
 			{
 				_inputActionPaste.action.performed -= PasteSelected;
+			}
+
+			if (_inputActionCut)
+			{
+				_inputActionCut.action.performed -= CutSelected;
 			}
 			
 			CutCopyPasteManager.OnSparkAddedToClipboard -= ClearSourcesAndClones;
@@ -143,6 +158,22 @@ namespace ValdeDor.Builder.UI
 			// Clear the sparks in the clip for easier Spark view experience
 			CutCopyPasteManager.ClearClipboard();
 			Copy();
+		}
+
+		/// <summary>
+		/// Cuts the selected behaviors if behaviors are the current selection; they are removed
+		/// when pasted.
+		/// </summary>
+		/// <param name="context">The context of the cut action.</param>
+		private void CutSelected(InputAction.CallbackContext context)
+		{
+			if (StateData.Instance.PlayModeRestorationPending || UIData.Instance.GetSelection().Count() <= 0)
+			{
+				return;
+			}
+
+			CutCopyPasteManager.ClearClipboard();
+			Cut();
 		}
 
 		/// <summary>

@@ -33,6 +33,7 @@ namespace ValdeDor.Start.Prefabs
             Player.AddResource("Framework/Windowing/Modal Window", ModalWindow);
             Player.AddResource(DialogStylesPath, DialogStyles);
             Player.AddResource(SubmitLogsDialogPath, SubmitLogsDialog);
+            SparkifyPrefab.Register();
             Player.AddResource("BoundaryCursorConfig", () =>
             {
                 var config = ScriptableObject.CreateInstance<BoundaryCursorConfigSO>();
@@ -68,7 +69,12 @@ namespace ValdeDor.Start.Prefabs
             tabHolder.AddComponent<Image>();
             tabHolder.AddComponent<ToggleGroup>();
             tabHolder.AddComponent<DropZone_AttachToGroup>();
-            BuilderUi.Rect(root.transform, "Panel Holder");
+            // The tabs run in a strip along the top; the panels fill the rest below it.
+            var strip = (RectTransform)tabHolder.transform;
+            strip.anchorMin = new Vector2(0, 1);
+            strip.pivot = new Vector2(0.5f, 1);
+            strip.sizeDelta = new Vector2(0, 30);
+            ((RectTransform)BuilderUi.Rect(root.transform, "Panel Holder").transform).offsetMax = new Vector2(0, -30);
             return root;
         }
 
@@ -83,6 +89,8 @@ namespace ValdeDor.Start.Prefabs
             toggle.isOn = true;
             root.AddComponent<ConsumesMouseEvents>();
             root.AddComponent<DropZone_RearrangeTabs>();
+            // A dragged tab leaves the strip's layout through it.
+            root.AddComponent<LayoutElement>();
             Ui.Label(root.transform, "Tab Label");
             return root;
         }
@@ -116,6 +124,7 @@ namespace ValdeDor.Start.Prefabs
                 ProgressReport(),
                 Retargeting(),
                 AssetConfig(),
+                SparkifyPrefab.Build(),
             };
             return styles;
         }
@@ -124,7 +133,7 @@ namespace ValdeDor.Start.Prefabs
         /// A dialog of the style: a raycast blocker, and a window with its title, body, row of
         /// buttons and close button; the buttons are made from a dialog button prefab.
         /// </summary>
-        static T Dialog<T>(string style, float minX = 0.3f, float minY = 0.3f, float maxX = 0.7f, float maxY = 0.7f) where T : ModalDialog
+        internal static T Dialog<T>(string style, float minX = 0.3f, float minY = 0.3f, float maxX = 0.7f, float maxY = 0.7f) where T : ModalDialog
         {
             GameObject root = new GameObject(style + " Dialog", typeof(RectTransform));
             Stretch(root);
@@ -193,6 +202,7 @@ namespace ValdeDor.Start.Prefabs
             Object.DestroyImmediate(scroll.content.GetChild(0).gameObject);
             scroll.transform.SetSiblingIndex(dialog.BodyLabel.transform.GetSiblingIndex() + 1);
             Button submit = Ui.Button(window, "Submit", "Submit");
+            submit.onClick.AddListener(dialog.Submit);
 
             var line = new GameObject("Retargeting Line", typeof(RectTransform));
             line.AddComponent<HorizontalLayoutGroup>();

@@ -24,11 +24,13 @@ namespace ValdeDor.Start.Prefabs
         public const string StepManager = "Step Manager";
         public const string BookNotes = "Book Notes";
         public const string Help = "Help";
+        public const string Settings = "Settings";
+        public const string CodeEditor = "Code Editor";
 
         public static readonly string[] RealNames =
         {
             MapEditor, HudEditor, MapExplorer, ChapterGraph, BehaviorGraph, TraitsInspector, Entities, Config, Symbols,
-            AssetBrowser, StepManager, BookNotes, Help
+            AssetBrowser, StepManager, BookNotes, Help, Settings, CodeEditor
         };
 
         public static void Register()
@@ -36,6 +38,8 @@ namespace ValdeDor.Start.Prefabs
             Panel(TraitsInspector, InspectorPanels.TraitsInspector);
             Panel(BookNotes, InspectorPanels.BookNotes);
             Panel(Help, InspectorPanels.Help);
+            Panel(Settings, InspectorPanels.Settings);
+            Panel(CodeEditor, InspectorPanels.CodeEditor);
             Panel(Entities, ListPanels.Entities);
             Panel(Config, ListPanels.Config);
             Panel(Symbols, ListPanels.Symbols);

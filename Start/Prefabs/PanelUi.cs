@@ -225,6 +225,9 @@ namespace ValdeDor.Start.Prefabs
                 action = map.AddAction(key, key == "PointerDelta" ? InputActionType.Value : InputActionType.Button, ctrl == null ? binding ?? DefaultBinding(key) : null);
                 if (ctrl != null)
                     action.AddCompositeBinding("OneModifier").With("Modifier", "<Keyboard>/leftCtrl").With("Binding", "<Keyboard>/" + ctrl);
+                else if (key == "NudgeSelection")
+                    action.AddCompositeBinding("2DVector").With("Up", "<Keyboard>/upArrow").With("Down", "<Keyboard>/downArrow")
+                        .With("Left", "<Keyboard>/leftArrow").With("Right", "<Keyboard>/rightArrow");
             }
 
             action.Enable();
@@ -238,6 +241,7 @@ namespace ValdeDor.Start.Prefabs
             switch (key.ToLowerInvariant())
             {
                 case "copy": return "c";
+                case "cut": return "x";
                 case "paste": return "v";
                 case "selectall": return "a";
                 default: return null;

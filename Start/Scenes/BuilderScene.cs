@@ -40,11 +40,16 @@ namespace ValdeDor.Start.Scenes
             Blackout();
 
             Transform canvas = Ui.Canvas("Builder");
+            // The UI scale the settings panel sets, kept in PlayerPrefs and applied to the canvas at start.
+            // The scale is taken against the canvas's reference resolution, full HD (the scale's own fallback).
+            canvas.GetComponent<CanvasScaler>().referenceResolution = new Vector2(1920, 1080);
+            canvas.gameObject.AddComponent<ValdeDor.Common.Utilities.UI.AutoScaleFactor>();
             Ribbon(canvas, actions);
-            // Where symbol sparks are parented while no HUD editor takes them; it stands before the
-            // layout, whose HUD editor asks for it when it opens.
+            // The symbol reparenter the layout's HUD editor asks for when it opens; it stands before the
+            // layout. Symbols live in their UI containers (UI groups on), so it moves none of them.
             GameObject symbols = Ui.Panel(canvas, "Symbols");
-            Ui.Set(symbols.AddComponent<ValdeDor.Common.Utilities.UI.SymbolSparkReparenter>(), "defaultParent", symbols.transform);
+            var reparenter = symbols.AddComponent<ValdeDor.Common.Utilities.UI.SymbolSparkReparenter>();
+            Ui.Set(Ui.Set(reparenter, "defaultParent", symbols.transform), "useUIGroups", true);
             BuilderUi.Rect(canvas, "Layout", 0, 0, 1, 0.95f).AddComponent<BuilderLayoutManager>();
             // The retarget and sub-graph actions are public methods the graph's menus call; the
             // scene's manager has no buttons of its own.
@@ -109,7 +114,7 @@ namespace ValdeDor.Start.Scenes
         static PlayerInput PlayerRig(InputActionAsset actions)
         {
             var rig = new GameObject("Player Rig");
-            var camera = new GameObject("Player Camera").AddComponent<Camera>();
+            var camera = new GameObject("Player Camera") { tag = "MainCamera" }.AddComponent<Camera>();
             camera.transform.SetParent(rig.transform, false);
             var first = new GameObject("First Person Anchor").AddComponent<ValdeDor.Common.PlayerCameraFirst>();
             first.transform.SetParent(rig.transform, false);
@@ -234,6 +239,14 @@ namespace ValdeDor.Start.Scenes
                 ("_publishDomainLabel", domain), ("_publishAssetTypeLabel", assetType), ("_publishInfoLabel", info),
                 ("_inputActionUndo", Action(actions, BuilderActions, "Undo")), ("_inputActionRedo", Action(actions, BuilderActions, "Redo")));
             BuilderUi.Wire(right.AddComponent<UndoRedoButtons>(), ("undoButton", undo), ("redoButton", redo));
+
+            // The layout buttons raise the layout events by name, as the scene's buttons bind them.
+            var layoutEvents = right.AddComponent<ValdeDor.Common.Scripts.Manager.Event.LayoutEventCaller>();
+            foreach ((string name, string text, string eventName) in new[]
+                     {
+                         ("Reset Layout", "Reset", "ResetLayout"), ("Save Layout", "Save Layout", "SaveLayout"), ("Open Layout", "Open Layout", "OpenLayoutDialog"),
+                     })
+                BuilderUi.Button(right.transform, name, text).onClick.AddListener(() => layoutEvents.FireEvent(eventName));
         }
 
         /// <summary>The support menu's items: report a bug, submit logs (item 1, which the ribbon disables while submitting).</summary>

@@ -1,6 +1,7 @@
 // Scene 0, Landing: what the scene file holds. LandingManager routes to the next scene (or signs in
 // from -u/-p/-d); Common restores the default assets and caps the frame rate; Initializer creates the
-// IInitialize singletons; AnalyticsManager starts the services.
+// IInitialize singletons; AnalyticsManager starts the services; FullscreenManager (kept across scenes)
+// restores the stored screen mode and toggles it on F11.
 using Analytics;
 using UnityEngine;
 using ValdeDor.Common.Utilities;
@@ -15,6 +16,7 @@ namespace ValdeDor.Start.Scenes
             new GameObject("Common").AddComponent<ValdeDor.Common.Manager.Main.Common>();
             new GameObject("AnalyticsManager").AddComponent<AnalyticsManager>();
             new GameObject("LandingManager").AddComponent<LandingManager>();
+            new GameObject("FullscreenManager").AddComponent<FullscreenManager>();
         }
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for the game's servers (not available here): one plain HTTP server on 127.0.0.1 that keeps
 // accounts and files in a folder. It serves the routes the code calls: the /Utilities/v2.4/User/*.php
 // account routes (the verification codes it would e-mail are written to its log), and the platform's
-// sign-in, module access, sessions and log upload (the Apex routes). It refuses what it has no record of:
+// sign-in, module access, sessions and log upload (the Apex routes; POST /v2/logs keeps the form's file as
+// logs/{user}/{its file name} and answers with that location). It refuses what it has no record of:
 // module access is granted only where an account's record lists the module.
 //
 // Content, from files in its folder (authorization by the sign-in token: the form field authToken on the
@@ -198,7 +199,7 @@ namespace StandInServer
             }
 
             if (path == "/v2/logs")
-                return (200, new { Location = SaveLog(request, user) });
+                return SaveLog(ReadForm(request), user);
             return (404, Failure(404, "No such route.", "not_found"));
         }
 
@@ -279,14 +280,16 @@ namespace StandInServer
             HasModuleAccess = module.HasValue && account.Modules.Contains(module.Value)
         };
 
-        string SaveLog(HttpListenerRequest request, string user)
+        /// <summary>An uploaded log (the form's file), kept under the account as logs/{user}/{its file name}.</summary>
+        (int, object) SaveLog(Form form, string user)
         {
-            string folder = Path.Combine(m_Folder, "logs");
-            Directory.CreateDirectory(folder);
-            string name = $"{user}-{DateTime.UtcNow:yyyyMMddHHmmss}-{m_NextSession++}.log";
-            using (FileStream file = File.Create(Path.Combine(folder, name)))
-                request.InputStream.CopyTo(file);
-            return "logs/" + name;
+            if (!form.Files.TryGetValue("file", out var upload) || !IsSafeName(upload.Name))
+                return (400, Failure(400, "A log file is required.", "bad_request"));
+            string location = "logs/" + user + "/" + upload.Name;
+            Directory.CreateDirectory(Path.Combine(m_Folder, "logs", user));
+            File.WriteAllBytes(Path.Combine(m_Folder, location), upload.Data);
+            Log($"log of {user} (module {form.Fields["moduleId"]}): {location}");
+            return (200, new { Location = location });
         }
 
         static object Result(bool valid, string message) => new { isValid = valid, message };

@@ -1,7 +1,9 @@
 // Stand-in for UnityEngine.Debug and logging (Unity is not available here): messages go to the
-// console (standard error, so standard output stays the device's screen) and to
-// Application.logMessageReceived.
+// console (standard error, so standard output stays the device's screen), to the player's log file
+// (Application.consoleLogPath; the run before's log is kept as Player-prev.log, as the player does)
+// and to Application.logMessageReceived.
 using System;
+using System.IO;
 
 namespace UnityEngine
 {
@@ -48,10 +50,39 @@ namespace UnityEngine
         static void Write(LogType type, object message, Object context) =>
             Emit(type, message?.ToString() ?? "Null", type == LogType.Log ? "" : Environment.StackTrace);
 
+        static readonly object s_FileLock = new object();
+        static StreamWriter s_File;
+        static string s_FilePath;
+
         static void Emit(LogType type, string message, string stackTrace)
         {
-            Console.Error.WriteLine(type == LogType.Log ? message : $"{type}: {message}");
+            string line = type == LogType.Log ? message : $"{type}: {message}";
+            // As the player's log does, an exception is followed by its stack trace.
+            if (type == LogType.Exception && stackTrace.Length > 0)
+                line += "\n" + stackTrace;
+            Console.Error.WriteLine(line);
+            WriteFile(line);
             Application.RaiseLog(message, stackTrace, type);
+        }
+
+        /// <summary>Appends to the log file of this run; the first line of a run moves the last run's log to -prev.</summary>
+        static void WriteFile(string line)
+        {
+            lock (s_FileLock)
+            {
+                string path = Application.consoleLogPath;
+                if (path != s_FilePath)
+                {
+                    s_File?.Dispose();
+                    s_FilePath = path;
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    if (File.Exists(path))
+                        File.Move(path, Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path) + "-prev" + Path.GetExtension(path)), true);
+                    s_File = new StreamWriter(new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };
+                }
+
+                s_File.WriteLine(line);
+            }
         }
     }
 }

@@ -310,6 +310,14 @@ namespace UnityEngine
                 case Delegate d when d.Target is Object target && map.TryGetValue(target, out Object mappedTarget):
                     // A listener on an object of the copied tree calls that object's copy, as a persistent listener does.
                     return Delegate.CreateDelegate(d.GetType(), mappedTarget, d.Method);
+                case Delegate d when d.Target != null && d.Target.GetType().IsDefined(typeof(System.Runtime.CompilerServices.CompilerGeneratedAttribute), false):
+                {
+                    // A listener with bound arguments (a persistent listener's argument): the objects it holds become their copies.
+                    object closure = Activator.CreateInstance(d.Target.GetType(), true);
+                    foreach (FieldInfo f in d.Target.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                        f.SetValue(closure, CopyValue(f.GetValue(d.Target), map, depth + 1));
+                    return Delegate.CreateDelegate(d.GetType(), closure, d.Method);
+                }
                 case string _:
                     return value;
                 case Array array:
@@ -331,7 +339,10 @@ namespace UnityEngine
             Type type = value.GetType();
             if (depth > 8 || type.IsPrimitive || type.IsEnum || !type.IsDefined(typeof(SerializableAttribute), false) || typeof(Delegate).IsAssignableFrom(type))
                 return value;
-            object clone = type.IsValueType ? value : Activator.CreateInstance(type, true);
+            // As Unity's serializer, a class without a parameterless constructor is made without one.
+            object clone = type.IsValueType ? value
+                : type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+                    ? Activator.CreateInstance(type, true) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
             foreach (FieldInfo f in SerializedFields(type))
                 f.SetValue(clone, CopyValue(f.GetValue(value), map, depth + 1));
             return clone;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using TMPro;
 using UnityEngine;
@@ -7,9 +8,20 @@ using UnityEngine.Host;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using ValdeDor.Builder.Manager;
+using ValdeDor.Builder.UI.BindableAssets;
+using ValdeDor.Builder.UI.NodeGraph;
+using ValdeDor.Builder.Utilities;
+using ValdeDor.Common.Assets.Loaders;
 using ValdeDor.Common.Assets.Types.Books;
+using ValdeDor.Common.Assets.Types.Chapters;
+using ValdeDor.Common.Assets.Types.Sparks;
+using ValdeDor.Common.Assets.Types.Sparks.Configs;
+using ValdeDor.Common.Assets.Types.Sparks.Elements.Common;
+using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Modifiers;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Manager.Utilities;
+using ValdeDor.Common.Utilities;
+using ValdeDor.SparkCreationUtility.Building;
 using ValdeDor.Start;
 using ValdeDor.Start.Scenes;
 using Xunit;
@@ -19,7 +31,8 @@ namespace ValdeDor.Tests
 {
     /// <summary>
     /// The book jobs of the Builder (scene 3) through the device: New, Save through the file dialog,
-    /// Open, and the unsaved-changes prompt before New and quit.
+    /// Save As, Open, Home, the recent-books list, the unsaved-changes prompt before New, Open, Home and
+    /// quit, book notes, a chapter exported and imported into another book, and a saved book reopened whole.
     /// </summary>
     public class BookJobsTests
     {
@@ -51,6 +64,9 @@ namespace ValdeDor.Tests
             Player.Frames(2);
             Assert.True(UndoManager.HasUnsavedChanges);
         }
+
+        static string NodeOf(Chapter chapter) => PathOf(UnityEngine.Object.FindObjectsOfType<ChapterNode>()
+            .Single(node => (node.Target as BindableChapter)?.Target == chapter).transform);
 
         static string NewBookPath() => Path.Combine(Path.GetTempPath(), "book-" + Guid.NewGuid().ToString("N") + ".pixob");
 
@@ -126,6 +142,227 @@ namespace ValdeDor.Tests
             FramesUntil(() => !ReferenceEquals(book, Loaded) && !BookSessionController.IsBusy);
             Assert.NotSame(book, Loaded);
             Assert.False(UndoManager.HasUnsavedChanges);
+        }
+
+        /// <summary>Saves the open book through the ribbon's Save, answering the file dialog when it asks.</summary>
+        static string Save(string button = "Save")
+        {
+            string path = NewBookPath();
+            Assert.Equal("", Device.Execute("file " + path));
+            Assert.Equal("", Device.Execute("click " + Ribbon + button));
+            FramesUntil(() => BookSessionController.LocalPath == path && !UndoManager.HasUnsavedChanges && !BookSessionController.IsBusy);
+            Assert.Equal(path, BookSessionController.LocalPath);
+            return path;
+        }
+
+        [Fact]
+        public void SaveAsWritesTheBookToANewFileAndLaterSavesGoThere()
+        {
+            LoadBuilderWithNewBook();
+            AddNote();
+            string first = Save();
+            long firstLength = new FileInfo(first).Length;
+
+            AddChapter();
+            string second = Save("Save As");
+            Assert.True(File.Exists(second));
+            Assert.Equal(firstLength, new FileInfo(first).Length);
+
+            AddNote();
+            Assert.Equal("", Device.Execute("click " + Ribbon + "Save"));
+            FramesUntil(() => !UndoManager.HasUnsavedChanges && !BookSessionController.IsBusy);
+            Assert.Equal(second, BookSessionController.LocalPath);
+        }
+
+        [Fact]
+        public void SavedBooksEnterTheRecentBooksListNewestFirstOnceEach()
+        {
+            LoadBuilderWithNewBook();
+            AddNote();
+            string first = Save();
+            New();
+            AddNote();
+            string second = Save();
+
+            var recent = RecentBooksManager.Instance.GetRecentBooks().Select(book => book.BookPath).ToList();
+            Assert.Equal(new[] { second, first }, recent.Take(2));
+            Assert.Contains(second, PlayerPrefs.GetString("RecentBooksList"));
+
+            AddNote();
+            Assert.Equal("", Device.Execute("click " + Ribbon + "Save"));
+            FramesUntil(() => !UndoManager.HasUnsavedChanges && !BookSessionController.IsBusy);
+            Assert.Single(RecentBooksManager.Instance.GetRecentBooks(), book => book.BookPath == second);
+        }
+
+        [Fact]
+        public void OpenWithUnsavedChangesAsksToSaveAndCancelKeepsTheBookAndDontSaveOpensTheFile()
+        {
+            LoadBuilderWithNewBook();
+            AddNote();
+            string path = Save();
+            Book book = New();
+            AddNote();
+
+            Assert.Equal("", Device.Execute("file " + path));
+            Assert.Equal("", Device.Execute("click " + Ribbon + "Open"));
+            Player.Frames(2);
+            Assert.Contains("Save your changes before opening another book?", Device.Execute("screen"));
+            ClickDialogButton("Cancel");
+            Player.Frames(10);
+            Assert.Same(book, Loaded);
+            Assert.True(UndoManager.HasUnsavedChanges);
+
+            Assert.Equal("", Device.Execute("file " + path));
+            Assert.Equal("", Device.Execute("click " + Ribbon + "Open"));
+            Player.Frames(2);
+            ClickDialogButton("Don't Save");
+            FramesUntil(() => BookSessionController.LocalPath == path && !BookSessionController.IsBusy);
+            Assert.NotSame(book, Loaded);
+            Assert.False(UndoManager.HasUnsavedChanges);
+        }
+
+        [Fact]
+        public void HomeWithUnsavedChangesAsksToSaveAndDontSaveLoadsTheNextScene()
+        {
+            LoadBuilderWithNewBook();
+            AddNote();
+            var ribbon = GameObject.Find("RibbonMenuLeft");
+
+            Assert.Equal("", Device.Execute("click " + Ribbon + "Home"));
+            Player.Frames(2);
+            Assert.Contains("Save your changes before returning Home?", Device.Execute("screen"));
+            ClickDialogButton("Cancel");
+            Player.Frames(10);
+            Assert.True(ribbon != null);
+
+            Assert.Equal("", Device.Execute("click " + Ribbon + "Home"));
+            Player.Frames(2);
+            ClickDialogButton("Don't Save");
+            FramesUntil(() => ribbon == null);
+            Assert.True(ribbon == null);
+        }
+
+        [Fact]
+        public void BookNotesAreAddedEditedAndRemovedAndKeptInTheSavedBook()
+        {
+            LoadBuilderWithNewBook();
+            AddNote();
+            Assert.Equal("", Device.Execute("click " + Notes + "ButtonAdd"));
+            Player.Frames(2);
+            Assert.Equal("", Device.Execute("type " + Notes + "PanelAddNote/InputTextName Cast"));
+            Assert.Equal("", Device.Execute("type " + Notes + "InputTextNote A hero"));
+            Assert.Equal("", Device.Execute("click " + Notes + "PanelAddNote/ButtonCreateNote"));
+            Player.Frames(2);
+            Assert.Contains(Notes + "DropdownNotes [dropdown 1 \"Cast\"]", Device.Execute("screen"));
+
+            // Edit the first note, then remove the second.
+            Assert.Equal("", Device.Execute("select " + Notes + "DropdownNotes 0"));
+            Assert.Equal("", Device.Execute("type " + Notes + "InputTextNote Three chapters"));
+            Assert.Equal("", Device.Execute("submit " + Notes + "InputTextNote"));
+            Assert.Equal("", Device.Execute("select " + Notes + "DropdownNotes 1"));
+            Assert.Equal("", Device.Execute("click " + Notes + "ButtonRemove"));
+            Player.Frames(2);
+            Assert.Contains("Remove 'Cast'?", Device.Execute("screen"));
+            ClickDialogButton("Yes");
+
+            string path = Save();
+            New();
+            Player.Frames(2);
+            Assert.Contains(Notes + "DropdownNotes [dropdown 0 \"Add a note...\" disabled]", Device.Execute("screen"));
+            Assert.Equal("", Device.Execute("file " + path));
+            Assert.Equal("", Device.Execute("click " + Ribbon + "Open"));
+            FramesUntil(() => BookSessionController.LocalPath == path && !BookSessionController.IsBusy);
+            Player.Frames(2);
+            string screen = Device.Execute("screen");
+            Assert.Contains(Notes + "DropdownNotes [dropdown 0 \"Plan\"]", screen);
+            Assert.Contains(Notes + "InputTextNote [input \"Three chapters\"]", screen);
+            Assert.DoesNotContain("Cast", screen);
+        }
+
+        [Fact]
+        public void AnExportedChapterImportsIntoAnotherBookAsACopyOfItsOwn()
+        {
+            LoadBuilderWithNewBook();
+            AddChapter();
+            Chapter chapter = Loaded.Chapters.Last();
+            Player.Frames(12);
+            Assert.Equal("", Device.Execute("click " + NodeOf(chapter)));
+            string path = Path.Combine(Path.GetTempPath(), "chapter-" + Guid.NewGuid().ToString("N") + ".pixoc");
+
+            Assert.Equal("", Device.Execute("file " + path));
+            Assert.Equal("", Device.Execute("click Chapter Graph(Clone)/Toolbar/Export Chapter"));
+            FramesUntil(() => File.Exists(path));
+            Assert.True(File.Exists(path));
+
+            New();
+            Assert.Equal("", Device.Execute("click Chapter Graph Tab"));
+            Assert.Equal("", Device.Execute("file " + path));
+            Assert.Equal("", Device.Execute("click Chapter Graph(Clone)/Toolbar/Import Chapter"));
+            FramesUntil(() => Loaded.Chapters.Count == 2);
+            Chapter imported = Loaded.Chapters.Last();
+            Assert.Equal(chapter.Name, imported.Name);
+            Assert.NotEqual(chapter.Guid, imported.Guid);
+            Assert.DoesNotContain("couldn't be imported", Device.Execute("screen"));
+        }
+
+        /// <summary>
+        /// A spark made as the Spark Creation Utility makes one (a package in the local library),
+        /// loaded and added to the open chapter.
+        /// </summary>
+        static T AddSpark<T>(string name, params Type[] effects) where T : Spark
+        {
+            var metadata = new SparkMetadata { Guid = Guid.NewGuid(), Name = name, Type = typeof(T).FullName };
+            metadata.Effects = effects.Select(effect => effect.FullName).ToArray();
+            string path = Path.Combine(ValdeDor.Common.Utilities.Constants.FileLocations.Spark, metadata.Guid + ValdeDor.Common.Utilities.Constants.FileExtensions.Spark);
+            var built = new SparkPackageBuilder().Build(new SparkPackageBuildRequest(metadata, path, null,
+                new[] { new SparkPackageGeneratedFile("Preview.png", new Texture2D(4, 4).EncodeToPNG()) }));
+            Assert.True(built.IsSuccess, built.ErrorMessage);
+            var loading = AssetLoader.LoadSpark(path);
+            FramesUntil(() => loading.IsCompleted);
+            var spark = Assert.IsType<T>(loading.Result);
+            AssetCache.Instance.LoadedSparks.Add(spark);
+            return spark;
+        }
+
+        [Fact]
+        public void ASavedBookReopensWithItsChaptersMapsSparksBehavioursGraphLayoutNotesAndPanelOrder()
+        {
+            LoadBuilderWithNewBook();
+            AddChapter();
+            Player.Frames(12);
+            Assert.Equal("", Device.Execute("drag " + NodeOf(Loaded.Chapters[1]) + " 300 0"));
+            // A spark whose Chapter Started waits two seconds: a spark and a behaviour.
+            var modifiers = AddSpark<Modifiers>("Modifiers", typeof(ModifierStarted), typeof(ModifierDelay));
+            var started = Modifier.CreateInstance(typeof(ModifierStarted), modifiers);
+            var delay = Modifier.CreateInstance(typeof(ModifierDelay), modifiers);
+            delay.GetParams()[0].SetValue(2f);
+            modifiers.EffectInstances.Add(started);
+            modifiers.EffectInstances.Add(delay);
+            started.Register(delay, 0);
+            AddNote();
+            string first = Save();
+
+            New();
+            Assert.Equal("", Device.Execute("file " + first));
+            Assert.Equal("", Device.Execute("click " + Ribbon + "Open"));
+            FramesUntil(() => BookSessionController.LocalPath == first && !BookSessionController.IsBusy);
+            Player.Frames(12);
+            Assert.Equal(2, Loaded.Chapters.Count);
+            Assert.Single(AssetCache.Instance.LoadedSparks);
+            string second = Save("Save As");
+
+            // Written again from the reopened book, every member is as it was.
+            using ZipArchive before = ZipFile.OpenRead(first), after = ZipFile.OpenRead(second);
+            Assert.Equal(before.Entries.Select(entry => entry.FullName).OrderBy(name => name),
+                after.Entries.Select(entry => entry.FullName).OrderBy(name => name));
+            Assert.Subset(before.Entries.Select(entry => entry.FullName).ToHashSet(),
+                new[] { "BookNotes.json", "UIData.json", "UIEntitiesOrder.json", "UIItemOrder.json", "UIConfigOrder.json" }.ToHashSet());
+            foreach (ZipArchiveEntry entry in before.Entries.Where(entry => entry.Name != "Preview.png"))
+            {
+                using var a = new StreamReader(entry.Open());
+                using var b = new StreamReader(after.GetEntry(entry.FullName).Open());
+                Assert.Equal(a.ReadToEnd(), b.ReadToEnd());
+            }
         }
 
         [Fact]

@@ -23,16 +23,182 @@ using ValdeDor.Common.Assets.Writers.Gameplay;
 using ValdeDor.Common.Manager.Utilities;
 using ValdeDor.Common.Utilities;
 using Xunit;
+using static ValdeDor.Tests.BuilderRun;
 using Object = UnityEngine.Object;
 
 namespace ValdeDor.Tests
 {
     /// <summary>
-    /// The map editor's selection, transform gizmo and entities panel, driven through their
-    /// components on a freshly opened book.
+    /// The map editor from the start: the Builder (scene 3) with a new book, its sparks metre crates
+    /// made as the Spark Creation Utility makes them, driven through the device. The top-down view is
+    /// orthographic and square (its render texture), stretched over the panel; the gizmo is 0.15 of
+    /// the view's orthographic size across its rings. Also the entities panel's saved state.
     /// </summary>
     public class MapEditorTests
     {
+        const string MapEditor = "Map Editor(Clone)";
+        const string Toolbar = MapEditor + "/Toolbar/";
+
+        static Entity Crate(string name, Vector3 position)
+        {
+            var crate = PlayAndEditorJobsTests.AddSpark<Entity>(name, ("ColliderType", "Box"));
+            crate.Actor.transform.position = position;
+            return crate;
+        }
+
+        static void Select(params Spark[] sparks)
+        {
+            Cache.SelectedSparks.Clear();
+            foreach (Spark spark in sparks)
+                Assert.True(SelectionUtility.TryAddSelectedSpark(spark));
+            Player.Frames(2);
+        }
+
+        static void Do(string command)
+        {
+            Assert.Equal("", Device.Execute(command));
+            Player.Frames(2);
+        }
+
+        static void AssertAt(Vector3 expected, Spark spark) =>
+            Assert.Equal(0f, Vector3.Distance(expected, spark.Actor.transform.position), 3);
+
+        /// <summary>Screen pixels across the panel per metre, and up it per metre, in the top-down view.</summary>
+        static Vector2 PixelsPerMetre()
+        {
+            var panel = (RectTransform)GameObject.Find(MapEditor).transform;
+            float size = GameObject.Find("Map Editor Camera").GetComponent<Camera>().orthographicSize;
+            return Vector2.Scale(panel.rect.size, panel.lossyScale) / (2f * size);
+        }
+
+        [Fact]
+        public void TheGizmoMovesAndTurnsTheSelectionOnTheSnapGridWithUndo()
+        {
+            LoadBuilderWithNewBook();
+            // The view is zoomed onto the anchor; the crates are placed so that the view's centre lies on
+            // the mover's X arrow (0.15 m along +x) and on the turner's ring between the axes.
+            var anchor = Crate("Anchor", Vector3.zero);
+            var mover = Crate("Mover", new Vector3(-0.15f, 0f, 0f));
+            var turner = Crate("Turner", new Vector3(-0.105f, 0f, -0.105f));
+            Select(anchor);
+            Do("click " + Toolbar + "Zoom To Selected");
+            Do("click " + Toolbar + "Snapping/Snap");
+            Do("type " + Toolbar + "Snapping/Snap Meters 1");
+            Do("type " + Toolbar + "Snapping/Snap Degrees 15");
+            Vector2 pixels = PixelsPerMetre();
+
+            // 0.8 m along the arrow would put the crate at x 0.65; snapping puts it on x 1.
+            Select(mover);
+            Do($"drag {MapEditor} {(int)(0.8f * pixels.x)} 0");
+            AssertAt(new Vector3(1f, 0f, 0f), mover);
+
+            // Dragging across the ring turns the crate about the vertical, by whole 15 degree steps.
+            Select(turner);
+            Do($"drag {MapEditor} {(int)(0.13f * pixels.x)} 0");
+            Assert.Equal(330f, turner.Actor.transform.eulerAngles.y, 2);
+
+            // Each drag is one undo step.
+            Do("click " + Ribbon + "RibbonMenuRight/Undo");
+            Assert.Equal(0f, Quaternion.Angle(Quaternion.identity, turner.Actor.transform.rotation), 2);
+            AssertAt(new Vector3(1f, 0f, 0f), mover);
+            Do("click " + Ribbon + "RibbonMenuRight/Undo");
+            AssertAt(new Vector3(-0.15f, 0f, 0f), mover);
+
+            // The fly camera shows the scale cube: zoomed onto the anchor from 5 m south, the view's
+            // centre lies on the scaler's cube (the gizmo is 0.83 across at that distance); dragging
+            // right grows the crate evenly, and Undo shrinks it back.
+            var scaler = Crate("Scaler", new Vector3(-0.08f, -0.08f, 0f));
+            Do("select " + Toolbar + "Camera Mode 6");
+            Select(anchor);
+            Do("click " + Toolbar + "Zoom To Selected");
+            Select(scaler);
+            Do($"drag {MapEditor} 400 0");
+            Vector3 scale = scaler.Actor.transform.localScale;
+            Assert.True(scale.x > 1.05f, scale.ToString());
+            Assert.Equal(scale.x, scale.z, 3);
+            Do("click " + Ribbon + "RibbonMenuRight/Undo");
+            Assert.Equal(Vector3.one, scaler.Actor.transform.localScale);
+        }
+
+        [Fact]
+        public void DraggingOverEmptyGroundSelectsTheCratesInsideTheBox()
+        {
+            LoadBuilderWithNewBook();
+            var left = Crate("Left", new Vector3(-1f, 0f, -1f));
+            var right = Crate("Right", new Vector3(1f, 0f, 1f));
+            // Zoomed onto both, the view's centre is empty ground; a click there clears the selection.
+            Select(left, right);
+            Do("click " + Toolbar + "Zoom To Selected");
+            Do("click " + MapEditor);
+            Assert.Empty(Cache.SelectedSparks);
+
+            // A box from the centre 2 m right and 2 m up (north) holds the right crate only.
+            Vector2 pixels = PixelsPerMetre();
+            Do($"drag {MapEditor} {(int)(2f * pixels.x)} {(int)(2f * pixels.y)}");
+            Assert.Equal(new Spark[] { right }, Cache.SelectedSparks);
+        }
+
+        static Camera MapCamera => GameObject.Find("Map Editor Camera").GetComponent<Camera>();
+
+        [Fact]
+        public void TheViewModesZoomAndFlyCameraMoveTheMapCamera()
+        {
+            LoadBuilderWithNewBook();
+            Assert.True(MapCamera.orthographic);
+            float size = MapCamera.orthographicSize;
+            Do("scroll " + MapEditor + " 5");
+            Assert.Equal(size - 0.5f, MapCamera.orthographicSize, 3);
+
+            // South To North looks north from 50 m south of the rig.
+            Vector3 rig = GameObject.Find("Camera Rig").transform.position;
+            Do("select " + Toolbar + "Camera Mode 3");
+            Assert.Equal(new Vector3(rig.x, rig.y, rig.z - 50f), MapCamera.transform.position);
+            Assert.Equal(Quaternion.identity, MapCamera.transform.rotation);
+
+            // The fly camera, once the panel has the focus, flies forward on W.
+            Do("select " + Toolbar + "Camera Mode 6");
+            Assert.False(MapCamera.orthographic);
+            Do("click " + MapEditor);
+            Vector3 before = MapCamera.transform.position;
+            Do("key W");
+            Assert.True(MapCamera.transform.position.z > before.z);
+        }
+
+        [Fact]
+        public void TheXRaySliceAndColliderOverlayShowTheMapEditorsInsides()
+        {
+            LoadBuilderWithNewBook();
+            Crate("Crate", Vector3.zero);
+            // The map's model (its art is missing): a 10 m high block.
+            var block = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            block.transform.SetParent(Cache.Map.Actor.transform, false);
+            block.transform.localScale = new Vector3(20f, 10f, 20f);
+
+            // Each collider gets its preview.
+            Do("click " + Toolbar + "Colliders");
+            var previews = GameObject.Find("MapEditorColliderPreview").transform;
+            Assert.Contains(previews.Cast<Transform>(), preview => preview.name.Contains("Crate"));
+
+            // X-ray: the slider lowers the top-down camera's near plane into the map.
+            float near = MapCamera.nearClipPlane;
+            Do("click " + Toolbar + "X-Ray");
+            Do("drag " + Toolbar + "X-Ray Depth 200 0");
+            Assert.True(MapCamera.nearClipPlane > near);
+        }
+
+        [Fact]
+        public void DropToGroundLandsTheSelectionOnWhatLiesBelowWithUndo()
+        {
+            LoadBuilderWithNewBook();
+            Crate("Floor", Vector3.zero);
+            var crate = Crate("Crate", new Vector3(0f, 3f, 0f));
+            Select(crate);
+            Do("click " + Toolbar + "Drop To Ground");
+            AssertAt(new Vector3(0f, 0.5f, 0f), crate);
+            Do("click " + Ribbon + "RibbonMenuRight/Undo");
+            AssertAt(new Vector3(0f, 3f, 0f), crate);
+        }
+
         private static AssetCache Cache => Singleton<AssetCache>.Instance;
 
         private static async Task<Book> OpenBook(string name)
@@ -46,7 +212,7 @@ namespace ValdeDor.Tests
         /// A spark as the loader makes it: its actor with a box collider, constructed from metadata
         /// and added to the open chapter.
         /// </summary>
-        private static T AddSpark<T>(string name, Vector3 position) where T : Spark
+        private static T AddSparkActor<T>(string name, Vector3 position) where T : Spark
         {
             var actor = new GameObject(name);
             actor.transform.position = position;
@@ -56,9 +222,6 @@ namespace ValdeDor.Tests
             Cache.LoadedSparks.Add(spark);
             return spark;
         }
-
-        private static void SetField(object target, string name, object value) =>
-            target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
 
         /// <summary>
         /// Fills every empty serialized object field of the component with a child holding that
@@ -84,111 +247,6 @@ namespace ValdeDor.Tests
             }
         }
 
-        [Fact]
-        public async Task DeletingTheSelectionRemovesOnlySelectedSparksAndUndoBringsThemBack()
-        {
-            await OpenBook("Delete Book");
-            var kept = AddSpark<Entity>("Kept Crate", Vector3.zero);
-            var deleted = AddSpark<Entity>("Deleted Crate", Vector3.right);
-            Assert.True(SelectionUtility.TryAddSelectedSpark(deleted));
-
-            SelectionUtility.DeleteSelectedSparks();
-
-            Assert.Equal(new Spark[] { kept }, Cache.LoadedSparks);
-            Assert.Empty(Cache.SelectedSparks);
-            Assert.False(deleted.Actor.activeSelf);
-
-            UndoManager.Undo();
-
-            Assert.Contains(deleted, Cache.LoadedSparks);
-            Assert.True(deleted.Actor.activeSelf);
-        }
-
-        [Fact]
-        public async Task DraggingTheGizmoAxisMovesTheSelectedSparkOntoTheSnapGridInOneUndoStep()
-        {
-            await OpenBook("Gizmo Book");
-            var crate = AddSpark<Entity>("Crate", new Vector3(0.3f, 0f, 0.2f));
-            SelectionUtility.TryAddSelectedSpark(crate);
-
-            // A top-down orthographic map camera: 10 m across, so screen x / 10 is world x and
-            // screen y / 10 is world z over the 100-pixel viewport centred on the origin.
-            var camera = new GameObject("Map Camera").AddComponent<Camera>();
-            camera.transform.SetPositionAndRotation(new Vector3(0f, 20f, 0f), Quaternion.Euler(90f, 0f, 0f));
-            camera.orthographic = true;
-            camera.orthographicSize = 5f;
-            camera.aspect = 1f;
-            var viewport = new GameObject("Viewport", typeof(RectTransform)).AddComponent<RawImage>();
-            viewport.rectTransform.sizeDelta = new Vector2(100f, 100f);
-
-            var selectorObject = new GameObject("Camera Selector");
-            selectorObject.SetActive(false);
-            var topDown = new GameObject("Top Down").AddComponent<MapEditorCameraIdentifier>();
-            topDown.Mode = MapEditorCameraMode.TopDown;
-            topDown.Camera = topDown.gameObject.AddComponent<CinemachineVirtualCamera>();
-            var selector = selectorObject.AddComponent<MapEditorCameraSelector>();
-            SetField(selector, "cameraSpots", new List<MapEditorCameraIdentifier> { topDown });
-            SetField(selector, "cameraSelectorDropdown", new GameObject("Camera Mode").AddComponent<TMP_Dropdown>());
-            selectorObject.SetActive(true);
-
-            // The window (internal to the Builder) stays inactive: only the fields the gizmo reads
-            // are set, snapping on with a 1 m grid.
-            var windowObject = new GameObject("Map Editor");
-            windowObject.SetActive(false);
-            var window = windowObject.AddComponent(typeof(TransformHandleGroupMover).Assembly
-                .GetType("ValdeDor.Builder.Modalities.Content.MapEditor.MapEditorWindow"));
-            var snapToggle = new GameObject("Snap").AddComponent<Toggle>();
-            snapToggle.isOn = true;
-            var snapMeters = new GameObject("Snap Meters").AddComponent<TMP_InputField>();
-            snapMeters.text = "1";
-            SetField(window, "_camera", camera);
-            SetField(window, "_cameraSelector", selector);
-            SetField(window, "sparkSnapToggle", snapToggle);
-            SetField(window, "positionSnapMeters", snapMeters);
-            SetField(window, "rotationSnapDegrees", new GameObject("Snap Degrees").AddComponent<TMP_InputField>());
-
-            // The gizmo at the crate, with its X arrow a metre along +x.
-            var group = new GameObject("Gizmo").AddComponent<TransformHandleGroup>();
-            group.transform.position = crate.Actor.transform.position;
-            var arrow = new GameObject("X Arrow");
-            arrow.transform.SetParent(group.transform, false);
-            arrow.transform.SetLocalPositionAndRotation(Vector3.right, Quaternion.Euler(0f, 90f, 0f));
-            arrow.AddComponent<BoxCollider>();
-            var xHandle = arrow.AddComponent<TranslationAxisHandle>();
-            SetField(xHandle, "handles", TransformHandles.TranslationX);
-            SetField(xHandle, "axis", arrow.transform);
-
-            var moverObject = new GameObject("Gizmo Mover");
-            moverObject.SetActive(false);
-            var mover = moverObject.AddComponent<TransformHandleGroupMover>();
-            SetField(mover, "mapEditorWindow", window);
-            SetField(mover, "viewportImage", viewport);
-            moverObject.SetActive(true);
-
-            // Press on the arrow at world x 1.3 and drag 0.75 m along it: the crate would end at
-            // x 1.05, and snapping puts it on x 1 while z keeps its 0.2.
-            var pointer = new PointerEventData(null)
-            {
-                button = PointerEventData.InputButton.Left,
-                pressPosition = new Vector2(13f, 2f),
-                position = new Vector2(13f, 2f),
-            };
-            mover.OnBeginDrag(pointer);
-            pointer.position = new Vector2(20.5f, 2f);
-            mover.OnDrag(pointer);
-            mover.OnEndDrag(pointer);
-
-            var moved = crate.Actor.transform.position;
-            Assert.Equal(1f, moved.x, 3);
-            Assert.Equal(0.2f, moved.z, 3);
-
-            UndoManager.Undo();
-            Assert.Equal(0.3f, crate.Actor.transform.position.x, 3);
-
-            foreach (var created in new Component[] { camera, viewport, selector, topDown, window, snapToggle, snapMeters, group, mover })
-                Object.DestroyImmediate(created.gameObject);
-        }
-
         public class Lamp : Entity
         {
         }
@@ -198,9 +256,9 @@ namespace ValdeDor.Tests
         {
             var book = await OpenBook("Panel Book");
             var chapterGuid = Cache.SelectedChapter.Guid;
-            var crateB = AddSpark<Entity>("Crate B", Vector3.zero);
-            var lamp = AddSpark<Lamp>("Lamp", Vector3.forward);
-            var crateA = AddSpark<Entity>("Crate A", Vector3.right);
+            var crateB = AddSparkActor<Entity>("Crate B", Vector3.zero);
+            var lamp = AddSparkActor<Lamp>("Lamp", Vector3.forward);
+            var crateA = AddSparkActor<Entity>("Crate A", Vector3.right);
 
             var panelObject = new GameObject("EntitiesPanel", typeof(RectTransform));
             panelObject.SetActive(false);

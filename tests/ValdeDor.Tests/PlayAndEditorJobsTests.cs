@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Host;
@@ -15,9 +16,11 @@ using ValdeDor.Common.Assets.Types.Chapters;
 using ValdeDor.Common.Assets.Types.Sparks;
 using ValdeDor.Common.Assets.Types.Sparks.Configs;
 using ValdeDor.Common.Assets.Types.Sparks.Entities;
+using ValdeDor.Common.Assets.Types.Sparks.Hierarchy.UIContainer;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Common;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Modifiers;
 using ValdeDor.Common.Assets.Types.Sparks.Symbols;
+using ValdeDor.Common.Assets.Types.Sparks.Symbols.Interactive;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Manager.Player;
 using ValdeDor.Common.Manager.Utilities;
@@ -43,9 +46,9 @@ namespace ValdeDor.Tests
         /// local library (named by its guid, so the finder locates it again on restore), loaded and
         /// added to the open chapter. Effects lists the modifiers a Modifiers spark defines.
         /// </summary>
-        static T AddSpark<T>(string name, params Type[] effects) where T : Spark => AddSpark<T>(name, effects, default);
+        internal static T AddSpark<T>(string name, params Type[] effects) where T : Spark => AddSpark<T>(name, effects, default);
 
-        static T AddSpark<T>(string name, (string key, string value) keyVal) where T : Spark => AddSpark<T>(name, Type.EmptyTypes, keyVal);
+        internal static T AddSpark<T>(string name, (string key, string value) keyVal) where T : Spark => AddSpark<T>(name, Type.EmptyTypes, keyVal);
 
         static T AddSpark<T>(string name, Type[] effects, (string key, string value) keyVal) where T : Spark
         {
@@ -221,6 +224,39 @@ namespace ValdeDor.Tests
             Assert.DoesNotContain("Current Step:", Device.Execute("screen"));
         }
 
+        [Fact]
+        public void WhilePlayingAClickOnTheMapExplorersHudPressesAButtonSymbolWhichRunsItsEffect()
+        {
+            LoadBuilderWithNewBook();
+            // A button in the middle of the HUD, its Pressed cause wired to the sign's Change Text.
+            var hud = AddSpark<ScreenSpaceUISpark>("HUD");
+            var sign = AddSpark<TextViewer>("Sign");
+            var button = AddSpark<ButtonSymbol>("Button");
+            hud.Container.AddSparkToContainer(button);
+            // The image its model would have (the art is not here), for the click to land on.
+            button.Actor.AddComponent<Image>();
+            var pressed = Cause.CreateInstance(typeof(ButtonSymbol).GetNestedType("CauseOnButtonPressed", BindingFlags.NonPublic), button);
+            button.CauseInstances.Add(pressed);
+            var change = Effect.CreateInstance(typeof(EffectChangeText), sign);
+            change.GetParams()[0].SetValue("Pressed");
+            sign.EffectInstances.Add(change);
+            pressed.Register(change, 0);
+            Guid signGuid = sign.GuidInstance;
+            Assert.Equal("", Device.Execute("click Map Explorer Tab"));
+            Player.Frames(2);
+
+            // The explorer shows the HUD over the view while playing and hands clicks on to it.
+            Play();
+            Assert.Equal("Text", TextOf(signGuid));
+            Assert.Equal("", Device.Execute("click " + MapExplorer + "/HUD"));
+            Player.Frames(2);
+            Assert.Equal("Pressed", TextOf(signGuid));
+
+            PressPlay();
+            WaitIdle(false);
+            Assert.Equal("Text", TextOf(signGuid));
+        }
+
         const string MapEditor = "Map Editor(Clone)";
 
         [Fact]
@@ -257,6 +293,34 @@ namespace ValdeDor.Tests
         }
 
         const string MapExplorer = "Map Explorer(Clone)";
+
+        [Fact]
+        public void TheMapExplorerTurnsGravityOffAndOnAndReloadsTheChapter()
+        {
+            LoadBuilderWithNewBook();
+            var crate = AddSpark<Entity>("Crate", ("ColliderType", "Box"));
+            Assert.Equal("", Device.Execute("click Map Explorer Tab"));
+            Player.Frames(2);
+            var player = AssetCache.Instance.LoadedPlayer.CharacterController;
+
+            // Without gravity the player collides with nothing and flies; the help says so.
+            Assert.Equal("", Device.Execute("click " + MapExplorer + "/Toolbar/Gravity"));
+            Player.Frames(2);
+            Assert.Equal(~0, (int)player.excludeLayers);
+            Assert.Contains(MapExplorer + "/Gravity Help \"Gravity is off\"", Device.Execute("screen"));
+            Assert.Equal("", Device.Execute("click " + MapExplorer + "/Toolbar/Gravity"));
+            Player.Frames(2);
+            Assert.Equal(0, (int)player.excludeLayers);
+            Assert.DoesNotContain("Gravity is off", Device.Execute("screen"));
+
+            // Reload builds the chapter's sparks anew.
+            Assert.Equal("", Device.Execute("click " + MapExplorer + "/Toolbar/Reload Chapter"));
+            Player.Frames(2);
+            FramesUntil(() => !AssetCache.Instance.IsLoadingChapter);
+            var reloaded = Find<Entity>(crate.GuidInstance);
+            Assert.NotSame(crate, reloaded);
+            Assert.True(reloaded.Actor.activeInHierarchy);
+        }
 
         [Fact]
         public void TheMapExplorerSwitchesBetweenFirstAndThirdPerson()

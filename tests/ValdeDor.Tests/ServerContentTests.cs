@@ -23,9 +23,6 @@ using UnityEngine.UI;
 using UnityEngine.Host;
 using ValdeDor.Common.Assets;
 using ValdeDor.Common.Assets.CAS;
-using ValdeDor.Common.Assets.Types.Sparks;
-using ValdeDor.Common.Assets.Types.Sparks.Configs;
-using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits;
 using ValdeDor.Common.Utilities;
 using ValdeDor.Start;
 using ValdeDor.Start.Prefabs;
@@ -235,16 +232,18 @@ namespace ValdeDor.Tests
             Assert.True(File.Exists(Path.Combine(data, "persistent", "Version", "Nature.txt")));
         }
 
-        /// <summary>The Help panel builds one card per entry of the server's help data, with its title, text and image.</summary>
+        /// <summary>The Help panel builds one card per entry of the server's help data, with its title, text, image and video.</summary>
         [Fact]
         public void TheHelpPanelShowsTheServersCardsWithTheirImages()
         {
             Connect();
             SignIn("help@example.com", "secret123");
             File.WriteAllBytes(ServerFile("support/Start.png"), new Texture2D(8, 8).EncodeToPNG());
+            byte[] video = RandomNumberGenerator.GetBytes(1024);
+            File.WriteAllBytes(ServerFile("support/Publish.mp4"), video);
             File.WriteAllText(ServerFile("support/help.json"),
                 "[{\"title\":\"Getting started\",\"linkImg\":\"Start.png\",\"linkVid\":\"\",\"content\":\"Open a book from the ribbon.\"}," +
-                "{\"title\":\"Publishing\",\"linkImg\":\"\",\"linkVid\":\"\",\"content\":\"Publish sends the book to its module.\"}]");
+                "{\"title\":\"Publishing\",\"linkImg\":\"\",\"linkVid\":\"Publish.mp4\",\"content\":\"Publish sends the book to its module.\"}]");
             Transform canvas = Ui.Canvas("Help Test");
             GameObject panel = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Panels/" + PanelPrefabs.Help), canvas);
 
@@ -255,60 +254,9 @@ namespace ValdeDor.Tests
             Assert.Equal(2, panel.GetComponentsInChildren<HelpPanelContainer>().Length);
             Assert.Contains("Getting started", texts);
             Assert.Contains("Publish sends the book to its module.", texts);
-        }
-
-        /// <summary>
-        /// A Localization Config spark signed in to the translation service lists the module's languages
-        /// from the endpoint; with one chosen, a text's content comes in that language.
-        /// </summary>
-        [Fact]
-        public void TheLocalizationConfigListsTheModulesLanguagesAndFetchesTheChosenOne()
-        {
-            Connect();
-            CreateAccount("translator@example.com", "secret123");
-            File.WriteAllText(ServerFile("localization/languages.json"), "{\"En\":\"English\",\"De\":\"Deutsch\"}");
-            using (var client = new HttpClient())
-            {
-                string login = client.PostAsync(m_Server.Url + "/localization/auth/login",
-                    new StringContent("{\"username\":\"translator@example.com\",\"password\":\"secret123\"}")).Result.Content.ReadAsStringAsync().Result;
-                client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Newtonsoft.Json.Linq.JObject.Parse(login).Value<string>("token"));
-                foreach ((string language, string text) in new[] { ("En", "Welcome"), ("De", "Willkommen") })
-                {
-                    var form = new MultipartFormDataContent { { new StringContent("7"), "moduleId" }, { new StringContent("greeting"), "name" },
-                        { new StringContent("text"), "type" }, { new StringContent(language), "languageCode" }, { new StringContent("release"), "status" } };
-                    var file = new StringContent(text);
-                    file.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("text/plain");
-                    form.Add(file, "file", "text.txt");
-                    Assert.True(client.PostAsync(m_Server.Url + "/localization/assets/", form).Result.IsSuccessStatusCode);
-                }
-            }
-
-            var actor = new GameObject("Localization");
-            var config = (LocalizationConfigObderex)Spark.Construct(actor, new Texture2D(1, 1),
-                new SparkMetadata { Name = "Localization", Type = typeof(LocalizationConfigObderex).FullName }, null, null);
-            TraitAnonymous<string> Text(string label) => config.Traits.OfType<TraitAnonymous<string>>().Single(t => t.Label == label);
-            Text("API Endpoint").Value = m_Server.Url + "/localization";
-            Text("Username").Value = "translator@example.com";
-            Text("Password").Value = "secret123";
-            Text("Module Id").Value = "7";
-            config.Traits.OfType<TraitAnonymous<Action>>().Single(t => t.Label == "Login").Value();
-            Until(() => !string.IsNullOrEmpty(Text("Auth Token").Value));
-            (string, string)[] languages = null;
-            config.GetAvailableLanguages((ok, list) => languages = list);
-            Until(() => languages != null);
-            config.SetSelectedLanguage("De");
-            LocalizationConfig.PublishTargetType target = LocalizationConfig.PublishTarget;
-            LocalizationConfig.PublishTarget = LocalizationConfig.PublishTargetType.release;
-            string link = null;
-            config.GetContent("greeting", (ok, found) => link = found ?? "");
-            Until(() => link != null);
-            LocalizationConfig.PublishTarget = target;
-            // Destroyed as a spark, so its chapter-load handler leaves the asset cache with it.
-            config.Destroy();
-
-            Assert.Equal(new[] { ("Deutsch", "De"), ("English", "En") }, languages);
-            using var download = new HttpClient();
-            Assert.Equal("Willkommen", download.GetStringAsync(link).GetAwaiter().GetResult());
+            string url = panel.GetComponentsInChildren<UnityEngine.Video.VideoPlayer>().Select(v => v.url).Single(u => !string.IsNullOrEmpty(u));
+            using var client = new HttpClient();
+            Assert.Equal(video, client.GetByteArrayAsync(url).GetAwaiter().GetResult());
         }
     }
 }

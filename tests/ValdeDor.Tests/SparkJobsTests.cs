@@ -9,7 +9,13 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using UnityEngine;
 using ValdeDor.Builder.Manager;
+using ValdeDor.Builder.Modalities.Content;
+using ValdeDor.Common.Assets.Loaders;
+using ValdeDor.SparkCreationUtility.Building;
 using ValdeDor.Builder.Modalities.EntitiesPanel;
+using ValdeDor.Builder.Modalities.ConfigPanel;
+using ValdeDor.Common.Assets.Types.Sparks.Configs;
+using ValdeDor.Common.Assets.Types.Sparks.Symbols;
 using ValdeDor.Common.Assets.Packages;
 using ValdeDor.Common.Assets.Types.Books;
 using ValdeDor.Common.Assets.Types.Sparks.Entities;
@@ -28,7 +34,9 @@ namespace ValdeDor.Tests
 {
     /// <summary>
     /// The spark jobs of the Builder (issue 22), each from a book opened with the ribbon's New and
-    /// driven through the device: drops from the asset browser onto the map editor and entities panel.
+    /// driven through the device: drops from the asset browser onto the map editor, the entities panel
+    /// and the inspector; selection; trait edits; cut, copy, paste and delete; and the entities, config
+    /// and symbols panels, with their order and folded groups saved in the book.
     /// </summary>
     public class SparkJobsTests
     {
@@ -125,6 +133,408 @@ namespace ValdeDor.Tests
             Assert.Contains(AssetCache.Instance.LoadedSparks, s => s.Name == "Listed Lamp");
             Assert.Contains("Listed Lamp", Device.Execute("screen").Split('\n').Where(line => line.Contains("Entities(Clone)")).Aggregate("", string.Concat));
             File.Delete(package);
+        }
+
+        /// <summary>
+        /// An entity with a metre cube as its model (so a click in the map editor hits it), made as the
+        /// Spark Creation Utility makes one and added to the open chapter.
+        /// </summary>
+        static Entity AddEntity(string name, Vector3 position = default)
+        {
+            var metadata = new SparkMetadata { Guid = Guid.NewGuid(), Name = name, Type = typeof(Entity).FullName };
+            metadata.KeyVals["ColliderType"] = "Box";
+            string path = Path.Combine(ValdeDor.Common.Utilities.Constants.FileLocations.Spark, metadata.Guid + FileExtensions.Spark);
+            var cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            string model = Path.Combine(Path.GetTempPath(), metadata.Guid + ".glb");
+            Export.BuildGeometry(cube, model);
+            Object.DestroyImmediate(cube);
+            var request = new SparkPackageBuildRequest(metadata, path, new[] { new SparkPackageSourceFile(model, name + ".glb") },
+                new[] { new SparkPackageGeneratedFile("Preview.png", new Texture2D(4, 4).EncodeToPNG()) });
+            Assert.True(new SparkPackageBuilder().Build(request).IsSuccess);
+            File.Delete(model);
+            var loading = AssetLoader.LoadSpark(path);
+            FramesUntil(() => loading.IsCompleted);
+            var entity = Assert.IsType<Entity>(loading.Result);
+            AssetCache.Instance.LoadedSparks.Add(entity);
+            entity.Actor.transform.position = position;
+            return entity;
+        }
+
+        /// <summary>The entities panel's row showing the entity; rows are clones of one prefab, so it is named for the device first.</summary>
+        static string Row(Spark spark)
+        {
+            EntitiesPanelInstance row = Object.FindObjectsOfType<EntitiesPanelInstance>().Single(r => r.gameObject.activeInHierarchy && r.SparkShown == spark);
+            row.gameObject.name = spark.NameInstance;
+            return PathOf(row.transform);
+        }
+
+        /// <summary>Holds shift (the Input System's keyboard state, as a held key would set it) across a frame.</summary>
+        static void Shift(bool down)
+        {
+            typeof(UnityEngine.InputSystem.InputSystem).GetMethod("Queue", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static,
+                new[] { typeof(UnityEngine.InputSystem.InputControl), typeof(object) })
+                .Invoke(null, new object[] { UnityEngine.InputSystem.Keyboard.current.leftShiftKey, down ? 1f : 0f });
+            Player.Frame();
+        }
+
+        /// <summary>A click on a row of the entities panel selects its spark alone; shift-click in the map editor adds the spark under the pointer.</summary>
+        [Fact]
+        public void SparksAreSelectedByClickInTheEntitiesPanelAndAddedByShiftClickInTheMapEditor()
+        {
+            LoadBuilderWithNewBook();
+            Entity crate = AddEntity("Crate");
+            Entity barrel = AddEntity("Barrel", new Vector3(10f, 0f, 0f));
+            Assert.Equal("", Device.Execute("click Entities Tab"));
+            Player.Frames(2);
+
+            Assert.Equal("", Device.Execute("click " + Row(crate)));
+            Assert.Equal(new Spark[] { crate }, AssetCache.Instance.SelectedSparks);
+            // The map editor's view is brought onto the crate, so a click at its middle hits it.
+            Assert.Equal("", Device.Execute("click " + MapEditor + "/Toolbar/Zoom To Selected"));
+            Player.Frames(2);
+            Assert.Equal("", Device.Execute("click " + Row(barrel)));
+            Assert.Equal(new Spark[] { barrel }, AssetCache.Instance.SelectedSparks);
+
+            Shift(true);
+            Assert.Equal("", Device.Execute("click " + MapEditor));
+            Shift(false);
+            Assert.Equal(new Spark[] { barrel, crate }, AssetCache.Instance.SelectedSparks);
+            Player.Frames(2);
+            Assert.True(Object.FindObjectsOfType<EntitiesPanelInstance>().All(r => !r.gameObject.activeInHierarchy || r.Outline.gameObject.activeSelf));
+        }
+
+        static Entity[] Entities() => AssetCache.Instance.LoadedSparks.OfType<Entity>().ToArray();
+
+        /// <summary>
+        /// Copy (ctrl+c) and the ribbon's Paste add a copy of the selected spark; Cut and Paste put a copy in
+        /// place of the original; the Delete key removes the selection, and Undo brings it back.
+        /// </summary>
+        [Fact]
+        public void SparksAreCopiedCutAndPastedFromTheRibbonAndDeletedWithTheDeleteKey()
+        {
+            LoadBuilderWithNewBook();
+            Entity crate = AddEntity("Crate");
+            Assert.Equal("", Device.Execute("click Entities Tab"));
+            Player.Frames(2);
+            Assert.Equal("", Device.Execute("click " + Row(crate)));
+
+            Assert.Equal("", Device.Execute("key ctrl+c"));
+            Assert.Equal("", Device.Execute("click " + Ribbon + "Paste"));
+            FramesUntil(() => Entities().Length == 2);
+            Entity copy = Assert.Single(Entities(), e => e != crate);
+            Assert.NotEqual(crate.GuidInstance, copy.GuidInstance);
+            Assert.NotEqual(crate.NameInstance, copy.NameInstance);
+
+            Assert.Equal("", Device.Execute("click " + Row(copy)));
+            Assert.Equal("", Device.Execute("click " + Ribbon + "Cut"));
+            Assert.Equal("", Device.Execute("click " + Ribbon + "Paste"));
+            FramesUntil(() => !Entities().Contains(copy));
+            Player.Frames(2);
+            Entity moved = Assert.Single(Entities(), e => e != crate);
+            Assert.NotSame(copy, moved);
+
+            Assert.Equal("", Device.Execute("click " + Row(moved)));
+            Assert.Equal("", Device.Execute("key Delete"));
+            Player.Frames(2);
+            Assert.Equal(new[] { crate }, Entities());
+            Assert.Equal("", Device.Execute("click " + "Builder/Ribbon/RibbonMenuRight/Undo"));
+            Player.Frames(2);
+            Assert.Contains(moved, Entities());
+        }
+
+        const string Traits = "Traits Inspector(Clone)/Traits/Viewport/Content/";
+
+        /// <summary>A trait edited in the inspector changes the selected spark; Undo puts the value back.</summary>
+        [Fact]
+        public void ATraitEditedInTheInspectorChangesTheSparkAndUndoPutsItBack()
+        {
+            LoadBuilderWithNewBook();
+            Entity crate = AddEntity("Crate");
+            Assert.Equal("", Device.Execute("click Entities Tab"));
+            Player.Frames(2);
+            Assert.Equal("", Device.Execute("click " + Row(crate)));
+            Assert.Equal("", Device.Execute("click Traits Inspector Tab"));
+            // The controls take the traits' values when the inspector next polls them.
+            FramesUntil(() => Device.Execute("screen").Contains("StringControl(Clone)/Input [input \"Crate\"]"));
+
+            Assert.Equal("", Device.Execute("type " + Traits + "StringControl(Clone)/Input Lamp"));
+            Assert.Equal("", Device.Execute("submit " + Traits + "StringControl(Clone)/Input"));
+            Assert.Equal("Lamp", crate.NameInstance);
+            Assert.Equal("", Device.Execute("click Builder/Ribbon/RibbonMenuRight/Undo"));
+            Player.Frames(2);
+            Assert.Equal("Crate", crate.NameInstance);
+            FramesUntil(() => Device.Execute("screen").Contains("StringControl(Clone)/Input [input \"Crate\"]"));
+            Assert.Contains("StringControl(Clone)/Input [input \"Crate\"]", Device.Execute("screen"));
+        }
+
+        /// <summary>A spark of the same type dropped from the browser onto the inspector takes the selected spark's place and its instance.</summary>
+        [Fact]
+        public void ASparkDroppedOnTheInspectorReplacesTheSelectedSpark()
+        {
+            string package = MakeSparkPackage("Other Lamp");
+            LoadBuilderWithNewBook();
+            Entity crate = AddEntity("Crate", new Vector3(3f, 0f, 0f));
+            Assert.True(SelectionUtility.TryAddSelectedSpark(crate));
+            Assert.Equal("", Device.Execute("click " + Tile("My Sparks")));
+            string tile = Tile("Other Lamp");
+            Assert.Equal("", Device.Execute("click Traits Inspector Tab"));
+            Player.Frames(2);
+
+            Assert.Equal("", DragOnto(tile, PathOf(Object.FindObjectOfType<ValdeDor.Common.Utilities.UI.ParamControls.TraitsInspector>().transform)));
+            FramesUntil(() => !AssetCache.Instance.LoadedSparks.Contains(crate));
+            Player.Frames(5);
+
+            Spark lamp = Assert.Single(AssetCache.Instance.LoadedSparks, s => s.Name == "Other Lamp");
+            Assert.Equal(crate.GuidInstance, lamp.GuidInstance);
+            Assert.Equal("Crate", lamp.NameInstance);
+            File.Delete(package);
+        }
+
+        const string EntitiesPanelPath = "Entities(Clone)/";
+
+        /// <summary>The names the entities panel lists, top to bottom.</summary>
+        static string[] Listed() => Object.FindObjectsOfType<EntitiesPanelInstance>()
+            .Where(r => r.gameObject.activeInHierarchy)
+            .OrderBy(r => r.transform.parent.GetSiblingIndex()).ThenBy(r => r.transform.GetSiblingIndex())
+            .Select(r => r.SparkShown.NameInstance).ToArray();
+
+        /// <summary>
+        /// The entities panel lists the chapter's entities A-Z, and its Sort button turns the order (undoably);
+        /// typing in its filter lists only the names that match; a name typed into a row renames the entity
+        /// and the row's eye hides it, each undoably.
+        /// </summary>
+        [Fact]
+        public void TheEntitiesPanelSortsFiltersRenamesAndHidesItsEntities()
+        {
+            LoadBuilderWithNewBook();
+            Entity crate = AddEntity("Crate");
+            Entity anvil = AddEntity("Anvil");
+            Entity barrel = AddEntity("Barrel");
+            Assert.Equal("", Device.Execute("click Entities Tab"));
+            Player.Frames(2);
+            Assert.Equal(new[] { "Anvil", "Barrel", "Crate" }, Listed());
+
+            Assert.Equal("", Device.Execute("click " + EntitiesPanelPath + "Sort"));
+            Assert.Equal(new[] { "Crate", "Barrel", "Anvil" }, Listed());
+            Assert.Equal("", Device.Execute("click Builder/Ribbon/RibbonMenuRight/Undo"));
+            Player.Frames(2);
+            Assert.Equal(new[] { "Anvil", "Barrel", "Crate" }, Listed());
+
+            Assert.Equal("", Device.Execute("type " + EntitiesPanelPath + "Filter/Filter Input rr"));
+            Assert.Equal("", Device.Execute("submit " + EntitiesPanelPath + "Filter/Filter Input"));
+            Assert.Equal(new[] { "Barrel" }, Listed());
+            Assert.Equal("", Device.Execute("type " + EntitiesPanelPath + "Filter/Filter Input A"));
+            Assert.Equal(new[] { "Anvil", "Barrel", "Crate" }, Listed());
+
+            Assert.Equal("", Device.Execute("type " + Row(barrel) + "/InstanceInputField Keg"));
+            Assert.Equal("", Device.Execute("submit " + Row(barrel) + "/InstanceInputField"));
+            Assert.Equal("Keg", barrel.NameInstance);
+            Assert.Equal("", Device.Execute("click " + Row(crate) + "/Visible"));
+            Assert.False(crate.GetTrait<ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits.TraitVisible>().Value);
+            Assert.Contains(Row(crate) + "/Visible [toggle off]", Device.Execute("screen"));
+            Assert.Equal("", Device.Execute("click Builder/Ribbon/RibbonMenuRight/Undo"));
+            Assert.Equal("", Device.Execute("click Builder/Ribbon/RibbonMenuRight/Undo"));
+            Player.Frames(2);
+            Assert.True(crate.GetTrait<ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits.TraitVisible>().Value);
+            Assert.Equal("Barrel", barrel.NameInstance);
+            Assert.Contains(Row(barrel) + "/InstanceInputField [input \"Barrel\"]", Device.Execute("screen"));
+        }
+
+        /// <summary>The header of the entities panel's group with that label, named for the device.</summary>
+        static string GroupHeader(string label)
+        {
+            EntitiesPanelGroupInstance group = Object.FindObjectsOfType<EntitiesPanelGroupInstance>()
+                .Single(g => g.gameObject.activeInHierarchy && g.GroupLabel == label && g.GetComponentInParent<EntitiesPanel>() != null);
+            group.gameObject.name = label;
+            return PathOf(group.transform) + "/Header";
+        }
+
+        /// <summary>
+        /// The entities panel's grouped view lists the entities under their type, whose header folds the
+        /// group; the order and the folded groups are saved in the book and come back when it is opened.
+        /// </summary>
+        [Fact]
+        public void TheEntitiesPanelGroupsByTypeAndItsOrderAndFoldedGroupsAreSavedInTheBook()
+        {
+            LoadBuilderWithNewBook();
+            AddEntity("Anvil");
+            AddEntity("Barrel");
+            AddEntity("Crate");
+            Assert.Equal("", Device.Execute("click Entities Tab"));
+            Player.Frames(2);
+            Assert.Equal("", Device.Execute("click " + EntitiesPanelPath + "Grouped View"));
+            Assert.Equal("", Device.Execute("click " + EntitiesPanelPath + "Sort"));
+            Assert.Equal(new[] { "Crate", "Barrel", "Anvil" }, Listed());
+            Assert.Contains("Entity (3)", Device.Execute("screen"));
+            Assert.Equal("", Device.Execute("click " + GroupHeader("Entity")));
+            Assert.Empty(Listed());
+
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + FileExtensions.Book);
+            Assert.Equal("", Device.Execute("file " + path));
+            Assert.Equal("", Device.Execute("click " + Ribbon + "Save"));
+            FramesUntil(() => BookSessionController.LocalPath == path && !UndoManager.HasUnsavedChanges && !BookSessionController.IsBusy);
+            New();
+            Assert.Empty(PanelBookState.Entities.GroupStates);
+            Assert.Equal("", Device.Execute("file " + path));
+            Assert.Equal("", Device.Execute("click " + Ribbon + "Open"));
+            FramesUntil(() => BookSessionController.LocalPath == path && !BookSessionController.IsBusy && Entities().Length == 3);
+            Player.Frames(5);
+
+            Assert.Empty(Listed());
+            Assert.Equal("", Device.Execute("click " + GroupHeader("Entity")));
+            Assert.Equal(new[] { "Crate", "Barrel", "Anvil" }, Listed());
+            File.Delete(path);
+        }
+
+        /// <summary>A spark package of the type in the local library, named by its guid as the finder looks it up.</summary>
+        static string MakeLibrarySpark<T>(string name, Guid guid) where T : Spark
+        {
+            var metadata = new SparkMetadata { Guid = guid, Name = name, Type = typeof(T).FullName };
+            string path = Path.Combine(ValdeDor.Common.Utilities.Constants.FileLocations.Spark, metadata.Guid + FileExtensions.Spark);
+            var request = new SparkPackageBuildRequest(metadata, path, null,
+                new[] { new SparkPackageGeneratedFile("Preview.png", new Texture2D(4, 4).EncodeToPNG()) });
+            Assert.True(new SparkPackageBuilder().Build(request).IsSuccess);
+            return path;
+        }
+
+        /// <summary>A spark of the type, made as the Spark Creation Utility makes one and added to the open chapter.</summary>
+        static T AddSpark<T>(string name) where T : Spark
+        {
+            var loading = AssetLoader.LoadSpark(MakeLibrarySpark<T>(name, Guid.NewGuid()));
+            FramesUntil(() => loading.IsCompleted);
+            var spark = Assert.IsType<T>(loading.Result);
+            AssetCache.Instance.LoadedSparks.Add(spark);
+            return spark;
+        }
+
+        /// <summary>The names the config or symbols panel lists, top to bottom.</summary>
+        static string[] ListedIn(string panel) => ItemRows(panel)
+            .OrderBy(r => r.transform.parent.parent.GetSiblingIndex()).ThenBy(r => r.transform.GetSiblingIndex())
+            .Select(r => r.SparkShown.NameInstance).ToArray();
+
+        static SparkTypeListPanelInstance[] ItemRows(string panel) => Object.FindObjectsOfType<SparkTypeListPanelInstance>()
+            .Where(r => r.gameObject.activeInHierarchy && PathOf(r.transform).Contains("/" + panel + "/")).ToArray();
+
+        /// <summary>The config or symbols panel's row showing the spark, named for the device.</summary>
+        static string ItemRow(string panel, Spark spark)
+        {
+            SparkTypeListPanelInstance row = ItemRows(panel).Single(r => r.SparkShown == spark);
+            row.gameObject.name = spark.NameInstance;
+            return PathOf(row.transform);
+        }
+
+        /// <summary>
+        /// The config panel groups the configs by type; a click on a row selects its config; out of the
+        /// grouped view Sort turns the order and the filter lists the names that match; a name typed into a
+        /// row renames the config, and its close button removes it from the chapter.
+        /// </summary>
+        [Fact]
+        public void TheConfigPanelGroupsSelectsSortsFiltersRenamesAndClosesConfigs()
+        {
+            LoadBuilderWithNewBook();
+            var tune = AddSpark<Music>("Tune");
+            var bell = AddSpark<Audio>("Bell");
+            var drum = AddSpark<Audio>("Drum");
+            Assert.Equal("", Device.Execute("click Config Tab"));
+            Player.Frames(2);
+            string screen = Device.Execute("screen");
+            Assert.Contains("Audio (2)", screen);
+            Assert.Contains("Music (1)", screen);
+
+            Assert.Equal("", Device.Execute("click " + ItemRow("Config(Clone)", tune)));
+            Assert.Equal(new Spark[] { tune }, AssetCache.Instance.SelectedSparks);
+
+            Assert.Equal("", Device.Execute("click Config(Clone)/Grouped View"));
+            Assert.Equal(new[] { "Bell", "Drum", "Tune" }, ListedIn("Config(Clone)"));
+            Assert.Equal("", Device.Execute("click Config(Clone)/Sort"));
+            Assert.Equal(new[] { "Tune", "Drum", "Bell" }, ListedIn("Config(Clone)"));
+            Assert.Equal("", Device.Execute("type Config(Clone)/Filter/Filter Input dr"));
+            Assert.Equal("", Device.Execute("submit Config(Clone)/Filter/Filter Input"));
+            Assert.Equal(new[] { "Drum" }, ListedIn("Config(Clone)"));
+            Assert.Equal("", Device.Execute("type Config(Clone)/Filter/Filter Input U"));
+            Assert.Equal("", Device.Execute("submit Config(Clone)/Filter/Filter Input"));
+            Assert.Equal(new[] { "Tune", "Drum" }, ListedIn("Config(Clone)"));
+
+            Assert.Equal("", Device.Execute("type " + ItemRow("Config(Clone)", drum) + "/NameInput Gong"));
+            Assert.Equal("", Device.Execute("submit " + ItemRow("Config(Clone)", drum) + "/NameInput"));
+            Assert.Equal("Gong", drum.NameInstance);
+            Assert.Equal("", Device.Execute("click " + ItemRow("Config(Clone)", tune) + "/Close"));
+            Player.Frames(2);
+            Assert.DoesNotContain(tune, AssetCache.Instance.LoadedSparks);
+            Assert.DoesNotContain("Tune", ListedIn("Config(Clone)"));
+        }
+
+        /// <summary>
+        /// The symbols panel groups the symbols by their UI container ("Unassigned" without one); its sorted
+        /// order and folded groups are saved in the book and come back when it is opened.
+        /// </summary>
+        [Fact]
+        public void TheSymbolsPanelOrderAndFoldedGroupsAreSavedInTheBook()
+        {
+            LoadBuilderWithNewBook();
+            AddSpark<TextViewer>("Alpha");
+            AddSpark<TextViewer>("Beta");
+            Assert.Equal("", Device.Execute("click Symbols Tab"));
+            Player.Frames(2);
+            Assert.Equal(new[] { "Alpha", "Beta" }, ListedIn("Symbols(Clone)"));
+            Assert.Equal("", Device.Execute("click Symbols(Clone)/Sort"));
+            Assert.Equal(new[] { "Beta", "Alpha" }, ListedIn("Symbols(Clone)"));
+            Assert.Contains("Unassigned (2)", Device.Execute("screen"));
+            Assert.Equal("", Device.Execute("click " + SymbolsGroupHeader("Unassigned")));
+            Assert.Empty(ListedIn("Symbols(Clone)"));
+
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + FileExtensions.Book);
+            Assert.Equal("", Device.Execute("file " + path));
+            Assert.Equal("", Device.Execute("click " + Ribbon + "Save"));
+            FramesUntil(() => BookSessionController.LocalPath == path && !UndoManager.HasUnsavedChanges && !BookSessionController.IsBusy);
+            New();
+            Assert.Empty(PanelBookState.Symbols.GroupStates);
+            Assert.Equal("", Device.Execute("file " + path));
+            Assert.Equal("", Device.Execute("click " + Ribbon + "Open"));
+            FramesUntil(() => BookSessionController.LocalPath == path && !BookSessionController.IsBusy && AssetCache.Instance.LoadedSparks.OfType<TextViewer>().Count() == 2);
+            Player.Frames(5);
+
+            Assert.Empty(ListedIn("Symbols(Clone)"));
+            Assert.Equal("", Device.Execute("click " + SymbolsGroupHeader("Unassigned")));
+            Assert.Equal(new[] { "Beta", "Alpha" }, ListedIn("Symbols(Clone)"));
+            File.Delete(path);
+        }
+
+        static string SymbolsGroupHeader(string label)
+        {
+            EntitiesPanelGroupInstance group = Object.FindObjectsOfType<EntitiesPanelGroupInstance>()
+                .Single(g => g.gameObject.activeInHierarchy && g.GroupLabel == label && g.GetComponentInParent<SymbolsPanel>() != null);
+            group.gameObject.name = label;
+            return PathOf(group.transform) + "/Header";
+        }
+
+        /// <summary>
+        /// In the entities panel's Create Group mode the ticked entities, with a name, become the members of
+        /// a new group spark (the library's group spark) of that name.
+        /// </summary>
+        [Fact]
+        public void TheEntitiesPanelMakesAGroupOfTheTickedEntities()
+        {
+            LoadBuilderWithNewBook();
+            MakeLibrarySpark<ValdeDor.Common.Assets.Types.Sparks.Configs.Group>("Spark Group", Guid.Parse("fd98db91-2cf6-425e-88fd-ceaa6eeb3b79"));
+            Entity anvil = AddEntity("Anvil");
+            Entity barrel = AddEntity("Barrel");
+            AddEntity("Crate");
+            Assert.Equal("", Device.Execute("click Entities Tab"));
+            Player.Frames(2);
+
+            Assert.Equal("", Device.Execute("click " + EntitiesPanelPath + "Create Group"));
+            Assert.Equal("", Device.Execute("click " + Row(anvil) + "/Select"));
+            Assert.Equal("", Device.Execute("click " + Row(barrel) + "/Select"));
+            Assert.Equal("", Device.Execute("type " + EntitiesPanelPath + "CreateGroupControls/NewGroupName Props"));
+            Assert.Equal("", Device.Execute("click " + EntitiesPanelPath + "CreateGroupControls/Create"));
+            FramesUntil(() => AssetCache.Instance.LoadedSparks.OfType<ValdeDor.Common.Assets.Types.Sparks.Configs.Group>().Any());
+
+            var group = Assert.Single(AssetCache.Instance.LoadedSparks.OfType<ValdeDor.Common.Assets.Types.Sparks.Configs.Group>());
+            Assert.Equal("Props", group.NameInstance);
+            Assert.Equal("Props", group.GroupName);
+            Assert.Equal(new[] { anvil, barrel }.Select(e => e.GuidInstance.ToString()).OrderBy(g => g), group.GetGroupedGuids().OrderBy(g => g));
+            Assert.DoesNotContain(EntitiesPanelPath + "CreateGroupControls", Device.Execute("screen"));
         }
     }
 }

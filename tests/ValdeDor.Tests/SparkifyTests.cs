@@ -10,9 +10,17 @@ using ValdeDor.Common.Assets.Loaders;
 using ValdeDor.Common.Assets.Types.Sparks;
 using ValdeDor.Common.Assets.Types.Sparks.Entities;
 using ValdeDor.SparkCreationUtility.Building;
+using ValdeDor.SparkCreationUtility.Controls;
 using ValdeDor.SparkCreationUtility.Utilities;
 using ValdeDor.Start.Scenes;
+using Bonfire.CAS.Core;
+using ValdeDor.Common.Assets.CAS;
+using ValdeDor.Common.Assets.Types.Utilities;
+using ValdeDor.Common.Framework.Browsers;
+using ValdeDor.Common.Utilities;
 using Xunit;
+using Constants = ValdeDor.Common.Utilities.Constants;
+using FileExtensions = ValdeDor.Common.Utilities.Constants.FileExtensions;
 
 namespace ValdeDor.Tests
 {
@@ -74,6 +82,55 @@ namespace ValdeDor.Tests
             File.Delete(built.PackagePath);
             File.Delete(modelPath);
         }
+
+        const string Browser = "Builder/Layout/Window/Main/Lower/Browser/Panel Holder/Asset Browser(Clone)/";
+        const string Dialog = "Builder/Modal Dialogs/Sparkify Dialog(Clone)/Window/";
+
+        /// <summary>
+        /// The browser's Create opens Sparkify; the Entity template, a model chosen in the actor
+        /// viewer and a name make a spark that joins the chapter and shows in My Sparks. Creation is
+        /// CAS-backed by default: the model goes into the content store, named in the spark's metadata.
+        /// </summary>
+        [Fact]
+        public void CreateMakesASparkFromATemplateThatJoinsTheChapterAndTheBrowserWithItsModelInTheContentStore()
+        {
+            var model = ModelRoot.CreateModel();
+            model.UseScene("Scene").CreateNode("Lantern");
+            var modelPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".glb");
+            model.SaveGLB(modelPath);
+            // A signed-in Pro user, the edition the browser's Create asks for.
+            Singleton<StateData>.Instance.CurrentVersion = Constants.SystemVersion.Stable;
+            BuilderRun.LoadBuilderWithNewBook();
+            BrowserDisplay mySparks = null;
+            BuilderRun.FramesUntil(() => (mySparks = UnityEngine.Object.FindObjectsOfType<BrowserDisplay>().FirstOrDefault(d => d.DisplayedObject?.ToString() == "My Sparks")) != null);
+            mySparks.gameObject.name = "My Sparks";
+            Assert.Equal("", Device.Execute("click " + PathOf(mySparks.transform)));
+
+            Assert.Equal("", Device.Execute("click " + Browser + "Toolbar/Create"));
+            Player.Frames(2);
+            Assert.Equal("", Device.Execute("click " + Dialog + "Simple Types/Entity"));
+            BuilderRun.FramesUntil(() => Device.Find(Dialog + "Creation") != null);
+            Assert.Equal("", Device.Execute("file " + modelPath));
+            Assert.Equal("", Device.Execute("click " + Dialog + "Creation/Actor Viewer/Browse"));
+            // The model loads in the background; the viewer shows it once it is in.
+            BuilderRun.FramesUntil(() => UnityEngine.Object.FindObjectOfType<ModelViewerControl>().HasLoadedActor);
+            Assert.Equal("", Device.Execute("type " + Dialog + "Creation/Name Probe Lantern"));
+            Assert.Equal("", Device.Execute("click " + Dialog + "Create"));
+            BuilderRun.FramesUntil(() => AssetCache.Instance.LoadedSparks.Any(s => s.Name == "Probe Lantern"));
+
+            Spark spark = Assert.Single(AssetCache.Instance.LoadedSparks, s => s.Name == "Probe Lantern");
+            Assert.IsType<Entity>(spark);
+            Assert.Null(Device.Find("Builder/Modal Dialogs/Sparkify Dialog(Clone)"));
+            BuilderRun.FramesUntil(() => UnityEngine.Object.FindObjectsOfType<BrowserDisplay>().Any(d => d.Name == "Probe Lantern" || d.GetComponentInChildren<TMPro.TMP_InputField>()?.text == "Probe Lantern"));
+            Assert.Contains(UnityEngine.Object.FindObjectsOfType<BrowserDisplay>(), d => d.GetComponentInChildren<TMPro.TMP_InputField>()?.text == "Probe Lantern");
+            Assert.True(CasUri.TryParse(spark.Metadata.KeyVals["PrimaryAssetCasUri"], out CasUri stored));
+            // Read off the player's thread, whose continuations run only in frames.
+            Assert.Equal(File.ReadAllBytes(modelPath), Task.Run(() => CASBootstrapper.Resolver.ResolveBytesAsync(stored)).Result);
+            File.Delete(Path.Combine(Application.persistentDataPath, "Assets", "Sparks", "My Sparks", "Probe Lantern" + FileExtensions.Spark));
+            File.Delete(modelPath);
+        }
+
+        static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
 
         private static object Call(SparkifyDialog dialog, string method, params object[] arguments)
             => typeof(SparkifyDialog).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)

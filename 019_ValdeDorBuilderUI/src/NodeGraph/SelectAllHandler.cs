@@ -51,12 +51,12 @@ namespace ValdeDor.Builder.UI.NodeGraph
                     case BehaviorNode behaviorNode:
                         if (behaviorNode.Target is BindableCause bindableCause)
                         {
-                            AssetCache.Instance.SelectedBehaviors.Add(bindableCause.Target);
+                            AssetCache.Instance.SelectedBehaviors.TryAdd(bindableCause.Target);
                             continue;
                         }
                         if (behaviorNode.Target is BindableEffect bindableEffect)
                         {
-                            AssetCache.Instance.SelectedBehaviors.Add(bindableEffect.Target);
+                            AssetCache.Instance.SelectedBehaviors.TryAdd(bindableEffect.Target);
                             continue;
                         }
                         break;

@@ -14,6 +14,7 @@ namespace ValdeDor.Builder.UI.NodeGraph {
         protected override void Awake() {
             base.Awake();
             toggle = GetComponent<Toggle>();
+            toggle.SetIsOnWithoutNotify(UIData.Instance.Grid.IsSnapOn);
             toggle.onValueChanged.AddListener(SetSnapping);
             // Subscribed in Awake and removed in OnDestroy, so the toggle stays in sync even while
             // disabled.

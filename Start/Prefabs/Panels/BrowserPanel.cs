@@ -5,6 +5,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.UI.Extensions;
 using ValdeDor.Common.Framework.Browsers;
+using ValdeDor.Common.Utilities;
 using ValdeDor.Start.Scenes;
 
 namespace ValdeDor.Start.Prefabs.Panels
@@ -30,14 +31,21 @@ namespace ValdeDor.Start.Prefabs.Panels
             size.minValue = 0.5f;
             size.maxValue = 2f;
             size.value = 1f;
+            Button addFolder = Ui.Button(bar.transform, "Add Folder", "Add Folder");
+            Button linkFolder = Ui.Button(bar.transform, "Link Folder", "Link Folder");
             var browser = PanelUi.Wire(root.AddComponent<Browser>(),
                 ("searchBar", search), ("_searchPlaceholderText", placeholder),
                 ("breadcrumbTrail", Ui.Set(crumbs.AddComponent<BreadcrumbTrail>(), "_breadcrumbPrefab", crumb)), ("iconScaleSlider", size),
-                ("addFolderButton", Ui.Button(bar.transform, "Add Folder", "Add Folder")),
-                ("linkFolderButton", Ui.Button(bar.transform, "Link Folder", "Link Folder")),
+                ("addFolderButton", addFolder), ("linkFolderButton", linkFolder),
                 ("refreshIndexButton", Ui.Button(bar.transform, "Refresh Index", "Refresh")),
                 ("layoutGroup", grid), ("content", scroll.content), ("selectionBox", (RectTransform)lasso.transform),
-                ("displayPrefab", Tile()));
+                ("displayPrefab", Tile()), ("importableFileTypes", new[] { Constants.FileExtensions.Spark }));
+            // The prefab's event bindings: the search runs on the entered text, the buttons add
+            // and link folders, the slider sizes the tiles.
+            search.onEndEdit.AddListener(browser.SearchBrowser);
+            addFolder.onClick.AddListener(browser.AddFolder);
+            linkFolder.onClick.AddListener(browser.LinkFolder);
+            size.onValueChanged.AddListener(browser.SetIconSize);
             Tool<ImportAssetBrowserButton>(bar.transform, "Import", browser);
             Tool<ExportAssetBrowserButton>(bar.transform, "Export", browser);
             Tool<CreateAssetBrowserButton>(bar.transform, "Create", browser);

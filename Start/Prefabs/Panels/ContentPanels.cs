@@ -71,6 +71,7 @@ namespace ValdeDor.Start.Prefabs.Panels
                 ("_inputActionDelete", PanelUi.Action("Delete")),
                 ("focusIcon", focus), ("focusIconTooltipTrigger", focus.AddComponent<TooltipTrigger>()),
                 ("CustomBlends", ScriptableObject.CreateInstance<CinemachineBlenderSettings>()));
+            Focus(root, window.OnPanelFocus);
             Ui.Set(root.AddComponent<MapEditorSelectionBox>(), "box", (RectTransform)Box(root.transform).transform);
             PanelUi.Wire(root.AddComponent<TransformHandleGroupMover>(),
                 ("mapEditorWindow", window), ("viewportImage", image), ("transformHandleGroupPrefab", Gizmo()));
@@ -78,6 +79,14 @@ namespace ValdeDor.Start.Prefabs.Panels
             PanelUi.Wire(delete.gameObject.AddComponent<SparkDelete>(), ("button", delete), ("inputActionReference", PanelUi.Action("Delete")));
             Ui.Set(window, "_mapXRayNearClipPadding", 1f);
             return root;
+        }
+
+        /// <summary>The panel takes the focus when pressed, and tells the panel when it gains and loses it.</summary>
+        static void Focus(GameObject root, System.Action<bool> onFocus)
+        {
+            var focus = root.AddComponent<OnPanelFocus>();
+            focus.OnSelectPanel.AddListener(() => onFocus(true));
+            focus.OnDeselectPanel.AddListener(() => onFocus(false));
         }
 
         static MapEditorCameraIdentifier Spot(Transform rig, MapEditorCameraMode mode, Vector3 position, Vector3 euler)
@@ -88,6 +97,8 @@ namespace ValdeDor.Start.Prefabs.Panels
             var spot = go.AddComponent<MapEditorCameraIdentifier>();
             spot.Mode = mode;
             spot.Camera = go.AddComponent<CinemachineVirtualCamera>();
+            // The fixed views look straight along an axis, orthographically.
+            spot.Camera.m_Lens.Orthographic = true;
             // Off until the selector turns on the chosen mode's camera.
             spot.Camera.enabled = false;
             return spot;
@@ -124,7 +135,11 @@ namespace ValdeDor.Start.Prefabs.Panels
             return visual;
         }
 
-        /// <summary>The transform gizmo: arrows and planes per axis, rings per axis with their angle wedge, and the uniform scale cube.</summary>
+        /// <summary>
+        /// The transform gizmo: per axis an arrow along it, a plane square between the other two axes and a
+        /// flat ring across it with its angle wedge, and the uniform scale cube at the centre; each handle
+        /// faces (forward) along its axis.
+        /// </summary>
         static TransformHandleGroup Gizmo()
         {
             GameObject group = new GameObject("Transform Handle Group");
@@ -136,11 +151,11 @@ namespace ValdeDor.Start.Prefabs.Panels
             };
             foreach (var a in axes)
             {
-                GameObject arrow = Handle(group.transform, a.axis + " Arrow", PrimitiveType.Cylinder, a.dir, a.euler);
+                GameObject arrow = Handle(group.transform, a.axis + " Arrow", PrimitiveType.Cylinder, a.dir, a.euler, new Vector3(0.1f, 0.1f, 0.8f));
                 Ui.Set(Ui.Set(arrow.AddComponent<TranslationAxisHandle>(), "handles", a.move), "axis", arrow.transform);
-                GameObject plane = Handle(group.transform, a.axis + " Plane", PrimitiveType.Quad, a.dir * 0.3f, a.euler);
+                GameObject plane = Handle(group.transform, a.axis + " Plane", PrimitiveType.Quad, (Vector3.one - a.dir) * 0.3f + a.dir * 0.05f, a.euler, Vector3.one * 0.3f);
                 Ui.Set(Ui.Set(plane.AddComponent<TranslationPlaneHandle>(), "handles", a.plane), "axis", plane.transform);
-                GameObject ring = Handle(group.transform, a.axis + " Ring", PrimitiveType.Cylinder, Vector3.zero, a.euler);
+                GameObject ring = Handle(group.transform, a.axis + " Ring", PrimitiveType.Cylinder, Vector3.zero, a.euler, new Vector3(2f, 1f, 0.02f));
                 var rotation = ring.AddComponent<RotationAxisHandle>();
                 Ui.Set(Ui.Set(rotation, "handles", a.turn), "axis", ring.transform);
                 GameObject wedge = new GameObject("Angle Feedback", typeof(MeshFilter), typeof(MeshRenderer));
@@ -149,17 +164,24 @@ namespace ValdeDor.Start.Prefabs.Panels
                 Ui.Set(rotation, "_angleFeedback", wedge.AddComponent<RotationAngleFeedback>());
             }
 
-            GameObject cube = Handle(group.transform, "Uniform Scale", PrimitiveType.Cube, Vector3.zero, Vector3.zero);
+            GameObject cube = Handle(group.transform, "Uniform Scale", PrimitiveType.Cube, Vector3.zero, Vector3.zero, Vector3.one * 0.3f);
             Ui.Set(Ui.Set(cube.AddComponent<UniformScaleHandle>(), "handles", TransformHandles.ScaleUniform), "origin", group.transform);
+            // Every handle is shown from every side of the camera.
+            foreach (ITransformHandle handle in group.GetComponentsInChildren<ITransformHandle>(true))
+                Ui.Set(handle, "octants", (Octants)255);
             return group.AddComponent<TransformHandleGroup>();
         }
 
-        static GameObject Handle(Transform group, string name, PrimitiveType shape, Vector3 position, Vector3 euler)
+        /// <summary>A handle in its own container, which the movers show or hide for the camera's view.</summary>
+        static GameObject Handle(Transform group, string name, PrimitiveType shape, Vector3 position, Vector3 euler, Vector3 scale)
         {
+            var container = new GameObject(name + " Container", typeof(TransformHandleContainer));
+            container.transform.SetParent(group, false);
             GameObject handle = GameObject.CreatePrimitive(shape);
             handle.name = name;
-            handle.transform.SetParent(group, false);
+            handle.transform.SetParent(container.transform, false);
             handle.transform.SetLocalPositionAndRotation(position, Quaternion.Euler(euler));
+            handle.transform.localScale = scale;
             return handle;
         }
 
@@ -179,18 +201,32 @@ namespace ValdeDor.Start.Prefabs.Panels
             Ui.Label(hidden.transform, "Label", "This container is hidden");
             Ui.Toggle(hidden.transform, "Show", "Visible");
             Toggle snap = Ui.Toggle(bar.transform, "Snap To Grid", "Snap");
+            // The canvas and its manager refer to each other: both are added before either is wired.
+            var canvas = root.AddComponent<HUDCanvas>();
             var manager = PanelUi.Wire(root.AddComponent<UICanvasManager>(),
                 ("uiContainerDropdown", PanelUi.Dropdown(bar.transform, "UI Container")), ("contentParent", content.transform),
-                ("backgroundImage", backgroundImage), ("gridImage", gridImage), ("_isVisibleContainer", hidden));
-            var canvas = PanelUi.Wire(root.AddComponent<HUDCanvas>(),
+                ("hudCanvas", canvas), ("backgroundImage", backgroundImage), ("gridImage", gridImage), ("_isVisibleContainer", hidden));
+            PanelUi.Wire(canvas,
                 ("zoomSlider", PanelUi.Slider(bar.transform, "Zoom")), ("scalerTransform", (RectTransform)scaler.transform),
                 ("contentTransform", (RectTransform)content.transform), ("backgroundTransform", (RectTransform)background.transform),
                 ("uiCanvasManager", manager), ("_editorRenderImage", render), ("_snapToggle", snap),
                 ("_snapClickRelay", snap.gameObject.AddComponent<Clickable>()), ("_focusPanel", root.GetComponent<PanelMetadata>()));
-            Ui.Set(manager, "hudCanvas", canvas);
+            // Snapping starts on; the toggle flips it.
+            snap.isOn = true;
+            UnityEditor.Events.UnityEventTools.AddVoidPersistentListener(snap.onValueChanged, canvas.ToggleSnapToGrid);
             Ui.Set(root.AddComponent<SymbolSparkReparenter_HUDEditor>(), "parent", content.transform);
-            Ui.Set(Ui.Set(root.AddComponent<HUDEditorSelectionBox>(), "box", (RectTransform)Box(root.transform).transform), "hudCanvas", canvas);
-            PanelUi.Wire(root.AddComponent<MoveHandle2D>(), ("hudCanvas", canvas), ("nudgeSelectionActionReference", PanelUi.Action("NudgeSelection")));
+            GameObject box = Box(root.transform);
+            Ui.Set(Ui.Set(root.AddComponent<HUDEditorSelectionBox>(), "box", (RectTransform)box.transform), "hudCanvas", canvas);
+            // The frame around the selection moves it when dragged, scales it from its corner and turns it from its top.
+            PanelUi.Wire(box.AddComponent<MoveHandle2D>(), ("hudCanvas", canvas), ("nudgeSelectionActionReference", PanelUi.Action("NudgeSelection")));
+            Ui.Set(BuilderUi.Rect(box.transform, "Scale", 1, 1, 1, 1).AddComponent<UniformScaleHandle2D>(), "worldToScreenPointHandler", root);
+            var rotate = BuilderUi.Rect(box.transform, "Rotate", 0.5f, 1, 0.5f, 1).AddComponent<RotatePivotHandleFlat>();
+            Ui.Set(Ui.Set(rotate, "transformationPanelGameObject", root), "sparkType", 1);
+            foreach (Transform handle in box.transform)
+            {
+                handle.gameObject.AddComponent<Image>();
+                ((RectTransform)handle).sizeDelta = new Vector2(16, 16);
+            }
             return root;
         }
 
@@ -208,16 +244,24 @@ namespace ValdeDor.Start.Prefabs.Panels
             GameObject jump = Ui.Panel(controls.transform, "Jump");
             GameObject riseFall = Ui.Panel(controls.transform, "Rise Fall");
             controls.SetActive(false);
-            PanelUi.Wire(root.AddComponent<MapExplorerPanel>(),
+            Toggle gravity = Ui.Toggle(bar.transform, "Gravity", "Gravity");
+            gravity.isOn = true;
+            Button reload = Ui.Button(bar.transform, "Reload Chapter", "Reload");
+            TMP_Text gravityHelp = Ui.Label(root.transform, "Gravity Help", "Gravity is off");
+            gravityHelp.gameObject.SetActive(false);
+            var explorer = PanelUi.Wire(root.AddComponent<MapExplorerPanel>(),
                 ("viewportImage", view), ("hudImage", hud),
-                ("gravityToggle", Ui.Toggle(bar.transform, "Gravity", "Gravity")),
+                ("gravityToggle", gravity),
                 ("cameraToggle", Ui.Toggle(bar.transform, "First Person", "First Person")),
                 ("_colliderOverlay", ColliderOverlay(bar.transform, "MapExplorerColliderPreview")),
                 ("generalHelpText", Ui.Label(root.transform, "Help", "Click to focus; WASD to move")),
-                ("gravityHelpText", Ui.Label(root.transform, "Gravity Help", "Gravity is off")),
+                ("gravityHelpText", gravityHelp),
                 ("focusIcon", focus), ("focusIconTooltipTrigger", focus.AddComponent<TooltipTrigger>()),
                 ("onScreenControls", controls), ("jumpButton", jump), ("riseFallButtons", riseFall),
                 ("transformHandleGroupPrefab", Gizmo()), ("_inputActionDelete", PanelUi.Action("Delete")));
+            Focus(root, explorer.OnPanelFocus);
+            gravity.onValueChanged.AddListener(explorer.ToggleGravity);
+            reload.onClick.AddListener(explorer.ReloadChapter);
             // The overlay hides its background panel outside play, so the panel sits below the component.
             GameObject sequence = Ui.Panel(root.transform, "Current Step");
             GameObject background = Ui.Panel(sequence.transform, "Background");

@@ -75,7 +75,8 @@ namespace ValdeDor.Start.Prefabs.Panels
         {
             PanelUi.Wire(root.AddComponent<ZooomToFit>(),
                 ("staticView", view.Mask), ("scale", view.Scale), ("position", view.Position), ("content", view.Nodes));
-            PanelUi.Wire(root.AddComponent<SelectAllHandler>(), ("content", (RectTransform)view.Nodes));
+            // Select all takes every element of the graph: nodes, comments and sub-graphs.
+            PanelUi.Wire(root.AddComponent<SelectAllHandler>(), ("content", view.Position));
             Toggle snap = Ui.Toggle(toolbar, "Snap To Grid", "Snap");
             snap.gameObject.AddComponent<SnappingToggle>();
         }
@@ -123,6 +124,8 @@ namespace ValdeDor.Start.Prefabs.Panels
             NodeGraphAssetCreator creator = Creator(view, BehaviorNode());
 
             GameObject subGraphs = Ui.Panel(root.transform, "Sub Graphs");
+            // The list of sub-graphs is a column at the panel's left, beside the graph.
+            ((RectTransform)subGraphs.transform).anchorMax = new Vector2(0.2f, 1f);
             ScrollRect list = PanelUi.Scroll(subGraphs.transform, "Sub Graph List");
             list.content.gameObject.AddComponent<VerticalLayoutGroup>();
             GameObject close = Ui.Panel(bar.transform, "Close Sub Graph");
@@ -154,8 +157,39 @@ namespace ValdeDor.Start.Prefabs.Panels
             Ui.Set(graph, "_rerouteManager", reroutes);
             PanelUi.Wire(root.AddComponent<BehaviorCutCopyPaste>(),
                 ("_behaviorGraph", graph), ("_graphView", view.Graph), ("_subGraphManager", subGraphManager));
+            // The retarget and export buttons and the behaviour menu (retarget, export, import: item 1
+            // follows the export button), with the manager they call.
+            var retargeting = root.AddComponent<ValdeDor.Builder.Modals.Retargeting.RetargetingManager>();
+            Button retarget = Ui.Button(bar.transform, "Retarget", "Retarget");
+            Button export = Ui.Button(bar.transform, "Export Sub Graph", "Export");
+            retarget.onClick.AddListener(retargeting.RetargetSelected);
+            export.onClick.AddListener(retargeting.ExportSelectedSubgraph);
+            var menu = BuilderUi.Dropdown<ValdeDor.Common.UI.DropdownMenu>(bar.transform, "Behavior Menu");
+            Ui.Set(menu.gameObject.AddComponent<ValdeDor.Common.UI.DropdownMenuItems>(), "_menuItems", MenuItems(
+                ("Retarget", retargeting.RetargetSelected), ("Export Sub-Graph", retargeting.ExportSelectedSubgraph),
+                ("Import Sub-Graph", retargeting.ImportSubgraph)));
+            Ui.Set(retargeting, "retargetButton", retarget);
+            Ui.Set(retargeting, "subgraphExportButton", export);
+            Ui.Set(retargeting, "behaviorDropdownMenu", menu);
+            Ui.Set(retargeting, "subGraphManager", subGraphManager);
+            Ui.Set(retargeting, "behaviorGraph", graph);
             Helpers(root, bar.transform, view);
             return root;
+        }
+
+        /// <summary>A dropdown menu's items, each calling its action.</summary>
+        static object MenuItems(params (string text, UnityEngine.Events.UnityAction call)[] entries)
+        {
+            System.Type itemType = typeof(ValdeDor.Common.UI.DropdownMenuItems).Assembly.GetType("ValdeDor.Common.UI.DropdownMenuItem");
+            var items = (System.Collections.IList)System.Activator.CreateInstance(typeof(List<>).MakeGenericType(itemType));
+            foreach ((string text, UnityEngine.Events.UnityAction call) in entries)
+            {
+                var action = new UnityEngine.Events.UnityEvent();
+                action.AddListener(call);
+                items.Add(System.Activator.CreateInstance(itemType, text, action, false, false));
+            }
+
+            return items;
         }
 
         /// <summary>A create button with the dropdown of definitions it creates from.</summary>
@@ -193,12 +227,19 @@ namespace ValdeDor.Start.Prefabs.Panels
         static ChapterNode ChapterNode()
         {
             GameObject node = NodeFrame("Chapter Node", out NodeLayout layout);
-            GameObject effect = Ui.Panel(node.transform, "Selection");
-            GameObject selected = Ui.Panel(node.transform, "Open");
+            // Socket bands above and below the name, so the sockets lie clear of the node's buttons.
+            layout.socketWidth = 20;
+            layout.socketCellWidth = 30;
+            // The effect marks the open chapter, the selected effect the chapters selected in the graph.
+            GameObject effect = Ui.Panel(node.transform, "Open");
+            GameObject selected = Ui.Panel(node.transform, "Selection");
+            effect.SetActive(false);
+            selected.SetActive(false);
             Ui.Set(node.AddComponent<ChapterNodeSelectionEffect>(), "effectObject", effect);
             Ui.Set(node.GetComponent<ChapterNodeSelectionEffect>(), "selectedEffectObject", selected);
             GameObject error = Ui.Panel(node.transform, "Error");
             GameObject errorIcon = Ui.Panel(error.transform, "Error Icon");
+            errorIcon.SetActive(false);
             var errorEffect = error.AddComponent<ChapterNodeErrorEffect>();
             Ui.Set(errorEffect, "_effectObject", errorIcon);
             Ui.Set(errorEffect, "_effectGraphics", new List<Graphic> { errorIcon.AddComponent<Image>() });
@@ -216,15 +257,26 @@ namespace ValdeDor.Start.Prefabs.Panels
         static BehaviorNode BehaviorNode()
         {
             GameObject node = NodeFrame("Behavior Node", out NodeLayout layout);
+            // Socket bands above and below the contents; the labels take no pointer and the delete
+            // button sits in the top corner, so the sockets lie clear of them.
+            layout.socketWidth = 20;
+            layout.socketCellWidth = 30;
+            layout.nodeMinSize = new Vector2(200, 0);
             GameObject effect = Ui.Panel(node.transform, "Selection");
             var selection = Ui.Set(node.AddComponent<BehaviorNodeSelectionEffect>(), "effectObject", effect);
             GameObject error = Ui.Panel(node.transform, "Error");
             var errorEffect = PanelUi.Wire(error.AddComponent<BehaviorNodeErrorEffect>(),
                 ("effectObject", error), ("effectTooltip", Tooltip(error)));
+            Text spark = TextOf(node.transform, "Spark"), behavior = TextOf(node.transform, "Behavior");
+            spark.GetComponent<TMP_Text>().raycastTarget = behavior.GetComponent<TMP_Text>().raycastTarget = false;
+            Button delete = Ui.Button(node.transform, "Delete", "x");
+            var deleteRect = (RectTransform)delete.transform;
+            deleteRect.anchorMin = deleteRect.anchorMax = Vector2.one;
+            deleteRect.sizeDelta = new Vector2(20, 20);
             return PanelUi.Wire(node.AddComponent<BehaviorNode>(),
-                ("nodeLayout", layout), ("sparkLabel", TextOf(node.transform, "Spark")), ("behaviorLabel", TextOf(node.transform, "Behavior")),
+                ("nodeLayout", layout), ("sparkLabel", spark), ("behaviorLabel", behavior),
                 ("selectionEffect", selection), ("errorEffect", errorEffect),
-                ("deleteButton", Ui.Button(node.transform, "Delete", "x")), ("deleteActionRef", PanelUi.Action("Delete")));
+                ("deleteButton", delete), ("deleteActionRef", PanelUi.Action("Delete")));
         }
 
         static StepPlanGraphNodeUI StepNode(string name)
@@ -237,6 +289,8 @@ namespace ValdeDor.Start.Prefabs.Panels
         static Socket Socket()
         {
             GameObject socket = PanelUi.Prefab("Socket", typeof(Image), typeof(PositionNotifier), typeof(TooltipTrigger));
+            // A 20 x 20 square at its place in the node's socket band, not stretched over the band.
+            ((RectTransform)socket.transform).anchorMin = ((RectTransform)socket.transform).anchorMax = new Vector2(0.5f, 0.5f);
             ((RectTransform)socket.transform).sizeDelta = new Vector2(20, 20);
             Ui.Set(socket.AddComponent<HoverEffect>(), "targetTransform", socket.transform);
             return socket.AddComponent<Socket>();

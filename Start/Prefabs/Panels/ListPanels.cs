@@ -2,10 +2,12 @@
 // grouping controls, the reorderable list of rows, and the row and group prefabs.
 using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.UI;
 using UnityEngine.UI.Extensions;
 using ValdeDor.Builder.Modalities.ConfigPanel;
 using ValdeDor.Builder.Modalities.EntitiesPanel;
+using ValdeDor.Common.Utilities.UI;
 using ValdeDor.Start.Scenes;
 
 namespace ValdeDor.Start.Prefabs.Panels
@@ -15,15 +17,17 @@ namespace ValdeDor.Start.Prefabs.Panels
         public static GameObject Entities()
         {
             GameObject root = PanelUi.Root(PanelPrefabs.Entities, "Entities");
-            GameObject filter = Ui.Panel(root.transform, "Filter");
-            filter.AddComponent<AutoCompleteComboBox>();
+            GameObject filter = Filter(root.transform);
             GameObject createGroup = Ui.Panel(root.transform, "CreateGroupControls");
             TMP_InputField groupName = Ui.Input(createGroup.transform, "NewGroupName");
+            Button submitGroup = Ui.Button(createGroup.transform, "Create", "Create");
             createGroup.SetActive(false);
             (ReorderableList list, RectTransform content) = List(root.transform, "Entity List");
             GameObject pool = Ui.Panel(root.transform, "Pool");
             pool.SetActive(false);
-            PanelUi.Wire(root.AddComponent<EntitiesPanel>(),
+            var panel = root.AddComponent<EntitiesPanel>();
+            submitGroup.onClick.AddListener(panel.OnSubmitGroup);
+            PanelUi.Wire(panel,
                 ("entitiesAndGroupsCombobox", filter.GetComponent<AutoCompleteComboBox>()),
                 ("reorderableList", list), ("content", content), ("poolHolder", pool.transform),
                 ("createGroupControls", createGroup), ("newGroupNameIF", groupName),
@@ -41,8 +45,7 @@ namespace ValdeDor.Start.Prefabs.Panels
         static GameObject TypeList<T>(string realName, string displayName) where T : Component
         {
             GameObject root = PanelUi.Root(realName, displayName);
-            GameObject filter = Ui.Panel(root.transform, "Filter");
-            filter.AddComponent<AutoCompleteComboBox>();
+            GameObject filter = Filter(root.transform);
             (ReorderableList list, RectTransform content) = List(root.transform, displayName + " List");
             PanelUi.Wire(root.AddComponent<T>(),
                 ("_itemsComboBox", filter.GetComponent<AutoCompleteComboBox>()),
@@ -51,6 +54,14 @@ namespace ValdeDor.Start.Prefabs.Panels
                 ("_toggleGroupedView", Ui.Toggle(root.transform, "Grouped View", "Grouped")),
                 ("_sparkDisplayPrefab", TypeRow()), ("_instanceGroupPrefab", Group()));
             return root;
+        }
+
+        /// <summary>The filter: a combo box over its input, which typing filters the list by.</summary>
+        static GameObject Filter(Transform parent)
+        {
+            GameObject filter = Ui.Panel(parent, "Filter");
+            Ui.Set(filter.AddComponent<AutoCompleteComboBox>(), "_mainInput", Ui.Input(filter.transform, "Filter Input"));
+            return filter;
         }
 
         /// <summary>A scroll view whose content is a reorderable vertical list.</summary>
@@ -69,7 +80,12 @@ namespace ValdeDor.Start.Prefabs.Panels
         {
             GameObject row = PanelUi.Prefab("Entity", typeof(HorizontalLayoutGroup));
             var outline = Ui.Panel(row.transform, "Outline").AddComponent<Image>();
-            return PanelUi.Wire(row.AddComponent<EntitiesPanelInstance>(),
+            // A click on the row (not a selectable control, so the Delete key still reaches the selection) selects its spark.
+            var instance = row.AddComponent<EntitiesPanelInstance>();
+            var clicked = new UnityEvent();
+            clicked.AddListener(instance.OnEntityClicked);
+            Ui.Set(row.AddComponent<Clickable>(), "clicked", clicked);
+            return PanelUi.Wire(instance,
                 ("Outline", outline), ("SelectedToggle", Ui.Toggle(row.transform, "Select", "")),
                 ("_visibilityToggle", Ui.Toggle(row.transform, "Visible", "")),
                 ("GroupsTooltip", row.AddComponent<TooltipTrigger>()));
@@ -79,8 +95,15 @@ namespace ValdeDor.Start.Prefabs.Panels
         {
             GameObject row = PanelUi.Prefab("Item", typeof(HorizontalLayoutGroup));
             var outline = Ui.Panel(row.transform, "Outline").AddComponent<Image>();
-            return PanelUi.Wire(row.AddComponent<SparkTypeListPanelInstance>(),
-                ("Outline", outline), ("closeButton", Ui.Button(row.transform, "Close", "x")),
+            // A click on the row selects its spark; its close button removes the spark.
+            var instance = row.AddComponent<SparkTypeListPanelInstance>();
+            var clicked = new UnityEvent();
+            clicked.AddListener(instance.OnClick);
+            Ui.Set(row.AddComponent<Clickable>(), "clicked", clicked);
+            Button close = Ui.Button(row.transform, "Close", "x");
+            close.onClick.AddListener(instance.OnCloseTriggered);
+            return PanelUi.Wire(instance,
+                ("Outline", outline), ("closeButton", close),
                 ("_visibilityToggle", Ui.Toggle(row.transform, "Visible", "")));
         }
 

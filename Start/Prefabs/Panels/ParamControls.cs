@@ -62,7 +62,11 @@ namespace ValdeDor.Start.Prefabs.Panels
         static T Control<T>(params (string field, object value)[] given) where T : ParamControl
         {
             GameObject go = Frame(typeof(T).Name);
-            return PanelUi.Wire(go.AddComponent<T>(), given);
+            T control = PanelUi.Wire(go.AddComponent<T>(), given);
+            // The dropdown controls' TextDropdown (their RequireComponent) wraps a dropdown of its own.
+            if (go.GetComponent<TextDropdown>() is TextDropdown dropdown)
+                PanelUi.Wire(dropdown);
+            return control;
         }
 
         /// <summary>A converter over the control of the other type on the same object, sharing its label.</summary>

@@ -24,6 +24,9 @@ namespace UnityEngine.Events
 
         protected void Remove(Delegate listener) => m_Listeners.Remove(listener);
 
+        /// <summary>A persistent listener of a void method: called without the event's arguments.</summary>
+        internal void AddVoid(UnityAction listener) => Add(listener);
+
         public void RemoveAllListeners() => m_Listeners.Clear();
 
         public int GetPersistentEventCount() => 0;
@@ -35,7 +38,7 @@ namespace UnityEngine.Events
             {
                 try
                 {
-                    d.DynamicInvoke(args);
+                    d.DynamicInvoke(d.Method.GetParameters().Length == 0 ? null : args);
                 }
                 catch (System.Reflection.TargetInvocationException e)
                 {

@@ -1,5 +1,6 @@
 // Stand-in for the keyboard of the machine the player runs on (no keyboard here): the device's key
-// command presses keys of the Input System's keyboard for one frame.
+// command presses keys of the Input System's keyboard, and the legacy Input's keys of the same name,
+// for one frame.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -44,7 +45,12 @@ namespace UnityEngine.Host
             if (keys.Count == 0)
                 return "key: no key given\n";
             foreach (KeyControl control in keys)
+            {
                 UnityEngine.InputSystem.InputSystem.Queue(control, 1f);
+                if (Enum.TryParse(control.keyCode.ToString(), out KeyCode legacy))
+                    Input.PressKey(legacy);
+            }
+
             Player.Frame();
             foreach (KeyControl control in keys)
                 UnityEngine.InputSystem.InputSystem.Queue(control, 0f);

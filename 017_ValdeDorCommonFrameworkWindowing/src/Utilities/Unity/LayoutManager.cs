@@ -48,9 +48,11 @@ namespace ValdeDor.Common.Framework.Windowing.Utilities.Unity
 			return Path.Combine(GetDefaultLayoutDirectory(), GetDefaultLayoutFileName());
 		}
 
+		private EventListenerResponder _resetResponder, _saveResponder, _openResponder;
+
 		protected virtual IEnumerator Start()
 		{
-			EventManager.AddListener(CommonEventCatalog.ResetLayout, new EventListenerResponder
+			EventManager.AddListener(CommonEventCatalog.ResetLayout, _resetResponder = new EventListenerResponder
 			{
 				ActionOnSuccess = _ =>
 				{
@@ -58,11 +60,11 @@ namespace ValdeDor.Common.Framework.Windowing.Utilities.Unity
 					_currentLoadedLayoutPath = null;
 				}
 			});
-			EventManager.AddListener(CommonEventCatalog.SaveLayout, new EventListenerResponder
+			EventManager.AddListener(CommonEventCatalog.SaveLayout, _saveResponder = new EventListenerResponder
 			{
 				ActionOnSuccess = OnSaveLayoutRequested
 			});
-			EventManager.AddListener(CommonEventCatalog.OpenLayoutDialog, new EventListenerResponder
+			EventManager.AddListener(CommonEventCatalog.OpenLayoutDialog, _openResponder = new EventListenerResponder
 			{
 				ActionOnSuccess = OnOpenLayoutRequested
 			});
@@ -76,6 +78,14 @@ namespace ValdeDor.Common.Framework.Windowing.Utilities.Unity
 				path = GetDefaultLayoutPath();
 			}
 			yield return LoadLayout(path, transform);
+		}
+
+		// The listeners outlive the scene otherwise, and a later scene's requests would reach this destroyed manager.
+		private void OnDestroy()
+		{
+			EventManager.RemoveListener(CommonEventCatalog.ResetLayout, _resetResponder);
+			EventManager.RemoveListener(CommonEventCatalog.SaveLayout, _saveResponder);
+			EventManager.RemoveListener(CommonEventCatalog.OpenLayoutDialog, _openResponder);
 		}
 
 		private void OnSaveLayoutRequested(object o)

@@ -71,8 +71,8 @@ namespace Modalities.Content.HudEditor
 			if (_isVisibleContainer)
 			{
 				_isVisibleContainer.SetActive(false);
-				_isVisibleContainerToggle = _isVisibleContainer.GetComponentInChildren<Toggle>();
-				_isVisibleContainerLabel = _isVisibleContainer.GetComponentInChildren<TMPro.TMP_Text>();
+				_isVisibleContainerToggle = _isVisibleContainer.GetComponentInChildren<Toggle>(true);
+				_isVisibleContainerLabel = _isVisibleContainer.GetComponentInChildren<TMPro.TMP_Text>(true);
 			}
 		}
 

@@ -1369,7 +1369,7 @@ namespace Modalities.Content.MapExplorer
 			if (!SelectedSparks().Any()) transformHandleGroup.gameObject.SetActive(false);
 			// The handle list is read once here. Handles added to the group after this point are
 			// never shown or hidden by UpdateTransformHandleGroupVisibility.
-			transformHandles = transformHandleGroup.GetComponentsInChildren<ITransformHandle>();
+			transformHandles = transformHandleGroup.GetComponentsInChildren<ITransformHandle>(true);
 			if (_camera) transformHandleGroup.SetCamera(_camera);
 		}
 

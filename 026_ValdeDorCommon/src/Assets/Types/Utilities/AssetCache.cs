@@ -263,6 +263,8 @@ namespace ValdeDor.Common.Assets.Types.Utilities
                     () => previousChapter.ReleaseAfterSwitch(oldMapJson, oldSparksJson),
                     reload);
 
+                if (changeBook)
+                    NotifyPropertyChangedSafely(nameof(LoadedBook));
                 NotifyPropertyChangedSafely(nameof(Map));
                 NotifyPropertyChangedSafely(nameof(SelectedChapter));
                 NotifyPropertyChangedSafely(nameof(SelectedSparks));

@@ -12,7 +12,7 @@ using Rectangle = ValdeDor.Common.Utilities.Rectangle;
 namespace ValdeDor.Builder.Modalities.Content.MapEditor
 {
     [RequireComponent(typeof(MapEditorWindow))]
-    public class MapEditorSelectionBox : MonoBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IPointerClickHandler
+    public class MapEditorSelectionBox : MonoBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler, IEndDragHandler
     {
         private const float MIN_TRANSFORM_FRAME_SIZE = 40;
 
@@ -102,31 +102,6 @@ namespace ValdeDor.Builder.Modalities.Content.MapEditor
 
             Bounds selectionBounds = GetSelectionBounds(dragMin, dragMax);
             SelectEntitiesInBounds(selectionBounds);
-        }
-
-        public void OnPointerClick(PointerEventData eventData)
-        {
-            if (eventData.button != inputButton)
-                return;
-
-            // A release after a drag also raises a click. Skipping it keeps the box selection from
-            // being cleared.
-            if (eventData.dragging)
-                return;
-
-            // Clearing happens before the raycast, so a click on empty space without Shift
-            // deselects everything.
-            if (!InputManager.IsShiftHeld)
-                AssetCache.Instance.SelectedSparks.Clear();
-
-            if (!mapEditorWindow.GetRaycastHit(eventData.position, out RaycastHit hit))
-                return;
-
-            SparkRef sparkRef = hit.collider.gameObject.GetComponentInParent<SparkRef>();
-            if (sparkRef == null)
-                return;
-
-            SelectionUtility.TryToggleSelectedSpark(sparkRef.Spark);
         }
 
         public void OnEndDrag(PointerEventData eventData)

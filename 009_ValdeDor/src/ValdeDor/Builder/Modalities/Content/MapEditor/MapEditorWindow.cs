@@ -532,6 +532,10 @@ namespace ValdeDor.Builder.Modalities.Content.MapEditor
             _rawImage = gameObject.GetOrAddComponent<RawImage>();
 
             _camera = cameraGO.AddComponent<Camera>();
+            if (TryGetComponent(out TransformHandleGroupMover mover))
+            {
+                mover.SetCamera(_camera);
+            }
             CinemachineBrain cameraBrain = cameraGO.AddComponent<CinemachineBrain>();
             cameraBrain.m_CustomBlends = CustomBlends;
 

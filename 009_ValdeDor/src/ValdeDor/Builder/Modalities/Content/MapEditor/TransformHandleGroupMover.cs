@@ -206,7 +206,7 @@ namespace ValdeDor.Builder.Modalities.Content.MapEditor
             }
 
             // Handle components are cached once; handles added to the group later are not seen.
-            transformHandles = transformHandleGroup.GetComponentsInChildren<ITransformHandle>();
+            transformHandles = transformHandleGroup.GetComponentsInChildren<ITransformHandle>(true);
         }
 
         private void UpdateFollowSparks(object sender, NotifyCollectionChangedEventArgs eventArgs)

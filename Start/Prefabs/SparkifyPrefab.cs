@@ -1,0 +1,136 @@
+// The "Sparkify" dialog style the asset browser's Create button opens (ModalDialogManager style
+// "Sparkify"), built in code as its prefab holds it: the built-in template grid (advanced mode), the
+// fixed template buttons (simple mode), and the creation form with the spark's name and type, the
+// actor viewer (a model or an image, with its collider) and the Create button; and the built-in
+// template list (TemplateDataSO) the grid reads from Resources.
+using System.Collections.Generic;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Host;
+using UnityEngine.UI;
+using UnityEngine.UI.Extensions;
+using ValdeDor.SparkCreationUtility;
+using ValdeDor.SparkCreationUtility.Controls;
+using ValdeDor.SparkCreationUtility.Sections;
+using ValdeDor.Start.Scenes;
+
+namespace ValdeDor.Start.Prefabs
+{
+    public static class SparkifyPrefab
+    {
+        /// <summary>The built-in templates, one per spark base type; each has its folder under StreamingAssets/Assets/Templates.</summary>
+        static readonly string[] Templates = { "Entity", "Config", "Symbol", "Audio" };
+
+        public static void Register()
+        {
+            Player.AddResource("Spark Built-in Templates", () =>
+            {
+                var data = ScriptableObject.CreateInstance<TemplateDataSO>();
+                data.name = "Spark Built-in Templates";
+                var items = new List<object>();
+                foreach (string template in Templates)
+                    items.Add(new { TemplateName = template, Description = "A new " + template + " Spark.", SparkBaseType = template });
+                string json = Newtonsoft.Json.JsonConvert.SerializeObject(new { Templates = items });
+                return Ui.Set(data, "_jsonTemplateData", new TextAsset(json));
+            });
+        }
+
+        public static SparkifyDialog Build()
+        {
+            var dialog = CorePrefabs.Dialog<SparkifyDialog>("Sparkify", 0.15f, 0.1f, 0.85f, 0.9f);
+            Transform window = dialog.BodyLabel.transform.parent;
+
+            GameObject templates = BuilderUi.Rect(window, "Templates");
+            GameObject grid = BuilderUi.Rect(templates.transform, "Grid");
+            grid.AddComponent<GridLayoutGroup>();
+            var baseTypes = templates.AddComponent<BaseTypeSelection>();
+            Ui.Set(baseTypes, "_buttonTypePrefab", TemplateTile());
+            Ui.Set(baseTypes, "_parentButtons", grid.transform);
+            Ui.Set(baseTypes, "_buttonBackGameObject", Ui.Button(PanelUi.Prefab("Back Prefab").transform, "Back", "Back"));
+
+            GameObject simple = BuilderUi.Row(window, "Simple Types");
+            var simpleTypes = simple.AddComponent<SimpleTypeSelection>();
+            var buttons = new List<object>();
+            foreach (string template in Templates)
+                buttons.Add(Ui.Section(typeof(SimpleTypeSelection), "ButtonTypeData",
+                    ("ButtonReference", Ui.Button(simple.transform, template, template)), ("TemplateName", template)));
+            Ui.Set(simpleTypes, "_buttonTypes", Array(typeof(SimpleTypeSelection), "ButtonTypeData", buttons));
+
+            GameObject creation = BuilderUi.Rect(window, "Creation");
+            creation.AddComponent<VerticalLayoutGroup>();
+            TMP_InputField name = Ui.Input(creation.transform, "Name");
+            TMP_Dropdown type = PanelUi.Dropdown(creation.transform, "Type");
+            type.captionText.gameObject.AddComponent<TooltipTrigger>();
+            Button changeType = Ui.Button(creation.transform, "Change Type", "Change Type");
+            ModelViewerControl viewer = Viewer(creation.transform);
+            Button create = Ui.Button(window, "Create", "Create");
+
+            Info(creation.transform, dialog, name);
+            PanelUi.Wire(BuilderUi.Rect(creation.transform, "Actor").AddComponent<ActorViewerSection>(), ("_window", dialog), ("tabToggle", null),
+                ("modelViewerControl", viewer), ("batchModeContainerGO", null), ("batchDropdownColliderType", null),
+                ("batchModeFileControl", null), ("colliderVisualMaterial", null));
+
+            BuilderUi.Wire(dialog, ("_templateContainer", templates), ("_simpleModeContainer", simple), ("_creationContainer", creation),
+                ("_baseTypeSelection", baseTypes), ("_simpleTypeSelection", simpleTypes), ("_buttonCreate", create),
+                ("_inputName", name), ("_inputType", type), ("_buttonType", changeType), ("_viewerActor", viewer),
+                ("_iconLibrary", null), ("_buttonName", null), ("_inputVisual", null), ("_inputPreview", null),
+                ("_previewImageLoader", null), ("_sectionSupplemental", null));
+            return dialog;
+        }
+
+        /// <summary>A template tile of the grid: its button, name, description and the mark of a template with subtypes.</summary>
+        static BuiltInTemplateButton TemplateTile()
+        {
+            GameObject tile = PanelUi.Prefab("Template Tile", typeof(Image), typeof(Button));
+            var button = tile.AddComponent<BuiltInTemplateButton>();
+            Ui.Set(button, "_labelButton", Ui.Label(tile.transform, "Name"));
+            Ui.Set(button, "_labelDescription", Ui.Label(tile.transform, "Description"));
+            Ui.Set(button, "_imageIncludesSubtypes", BuilderUi.Image(tile.transform, "Has Subtypes"));
+            return button;
+        }
+
+        /// <summary>The actor viewer: the browse button, the output image, the 3D handler's camera and holder, the 2D handler.</summary>
+        static ModelViewerControl Viewer(Transform parent)
+        {
+            GameObject go = BuilderUi.Rect(parent, "Actor Viewer");
+            var display = BuilderUi.Rect(go.transform, "Display").AddComponent<RawImage>();
+            var camera = new GameObject("Actor Camera").AddComponent<Camera>();
+            camera.transform.SetParent(go.transform, false);
+            var holder = new GameObject("Actor Holder").transform;
+            holder.SetParent(go.transform, false);
+            var viewer = go.AddComponent<ModelViewerControl>();
+            Ui.Set(viewer, "threeDimensionalModelHandler", BuilderUi.New(typeof(ThreeDimensionalModelHandler), ("actorCamera", camera), ("actorHolder", holder)));
+            Ui.Set(viewer, "twoDimensionalModelHandler", new TwoDimensionalModelHandler());
+            return PanelUi.Wire(viewer, ("displayOutput", display), ("browseButton", Ui.Button(go.transform, "Browse", "Browse...")),
+                ("browseButtonSecondary", null), ("_imageLoader", null), ("optionalTextField", null), ("rotateIcon", null));
+        }
+
+        /// <summary>The info section: the name, the type picker over every spark type, the preview image.</summary>
+        static void Info(Transform parent, SparkifyDialog dialog, TMP_InputField name)
+        {
+            GameObject go = BuilderUi.Rect(parent, "Info");
+            var combo = BuilderUi.Rect(go.transform, "Spark Type").AddComponent<AutoCompleteComboBox>();
+            TMP_InputField input = Ui.Input(combo.transform, "Input");
+            ScrollRect scroll = Ui.Scroll(combo.transform, "Scroll Panel", "");
+            Object.DestroyImmediate(scroll.content.GetChild(0).gameObject);
+            Button item = Ui.Button(scroll.content, "Item", "");
+            BuilderUi.Wire(combo, ("_mainInput", input), ("_scrollPanel", (RectTransform)scroll.transform),
+                ("_itemsPanel", scroll.content), ("_itemTemplate", item.gameObject), ("_toggleButton", Ui.Button(combo.transform, "Toggle", "v")));
+            var section = go.AddComponent<SparkInfoSection>();
+            PanelUi.Wire(section, ("_window", dialog), ("tabToggle", null), ("sparkNameControlGameObject", name.gameObject),
+                ("sparkNameField", name), ("autoCompleteComboBox", combo), ("autoCompleteComboBoxOutline", input.GetComponent<Image>()),
+                ("previewImageControl", PanelUi.Wire(BuilderUi.Rect(go.transform, "Preview").AddComponent<ImageLoaderControl>(),
+                    ("browseButtonSecondary", null))));
+        }
+
+        /// <summary>An array of the nested serialized class, as the prefab's list holds it.</summary>
+        static System.Array Array(System.Type owner, string typeName, List<object> items)
+        {
+            System.Type type = owner.GetNestedType(typeName, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
+            System.Array array = System.Array.CreateInstance(type, items.Count);
+            for (int i = 0; i < items.Count; i++)
+                array.SetValue(items[i], i);
+            return array;
+        }
+    }
+}
