@@ -2,8 +2,8 @@
 // player's PlayerInput and the Builder's input actions, the player rig (controls, movement, the three
 // camera anchors, the raycast laser) and its CameraBlackout, and the Builder canvas: the ribbon (left
 // menu, the Play control, right menu with undo/redo and publish), the BuilderLayoutManager that docks
-// the panels of the default "Builder" layout (Resources/Layouts/Builder.json), the RetargetingManager
-// and the ModalDialogManager with the dialog styles. StateManager, AssetCache and StateData are
+// the panels of the default "Builder" layout (Resources/Layouts/Builder.json; the behaviour graph's
+// panel holds the RetargetingManager) and the ModalDialogManager with the dialog styles. StateManager, AssetCache and StateData are
 // plain singletons the code creates on first use; the scene holds nothing for them.
 using System.Collections.Generic;
 using Modalities.Ribbon;
@@ -14,7 +14,6 @@ using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using ValdeDor.Builder.Manager;
 using ValdeDor.Builder.Modals;
-using ValdeDor.Builder.Modals.Retargeting;
 using ValdeDor.Builder.Utilities;
 using ValdeDor.Common.Manager.Event;
 using ValdeDor.Common.Manager.Player;
@@ -51,9 +50,6 @@ namespace ValdeDor.Start.Scenes
             var reparenter = symbols.AddComponent<ValdeDor.Common.Utilities.UI.SymbolSparkReparenter>();
             Ui.Set(Ui.Set(reparenter, "defaultParent", symbols.transform), "useUIGroups", true);
             BuilderUi.Rect(canvas, "Layout", 0, 0, 1, 0.95f).AddComponent<BuilderLayoutManager>();
-            // The retarget and sub-graph actions are public methods the graph's menus call; the
-            // scene's manager has no buttons of its own.
-            BuilderUi.Rect(canvas, "RetargetingManager").AddComponent<RetargetingManager>();
             GameObject dialogs = Ui.Panel(canvas, "Modal Dialogs");
             var manager = dialogs.AddComponent<ModalDialogManager>();
             var styles = Resources.Load<ModalDialogStyles>(CorePrefabs.DialogStylesPath);

@@ -25,8 +25,12 @@ namespace ValdeDor.Tests
     /// user, driven through the device: folders and breadcrumbs, the search index, rename, move by
     /// drop, delete, linked folders, import and export, and a refused import.
     /// </summary>
-    public class AssetBrowserJobsTests
+    public class AssetBrowserJobsTests : ServerRun
     {
+        public AssetBrowserJobsTests() : base("browser")
+        {
+        }
+
         const string Browser = "Builder/Layout/Window/Main/Lower/Browser/Panel Holder/Asset Browser(Clone)/";
         static string MySparks => Path.Combine(Application.persistentDataPath, "Assets", "Sparks", "My Sparks");
 
@@ -49,10 +53,10 @@ namespace ValdeDor.Tests
             return path;
         }
 
-        /// <summary>The Builder as a signed-in Pro user reaches it (the edition the browser's tools ask for), on a new book.</summary>
-        static void LoadAsProUser()
+        /// <summary>The Builder as a user signed in with an account reaches it (the edition the browser's Export asks for), on a new book.</summary>
+        void LoadAsProUser()
         {
-            Singleton<StateData>.Instance.CurrentVersion = Constants.SystemVersion.Stable;
+            SignIn("browser@example.com");
             LoadBuilderWithNewBook();
         }
 

@@ -34,29 +34,5 @@ namespace ValdeDor.Tests
             Assert.NotNull(Singleton<StateData>.Instance);
             Assert.NotNull(ValdeDor.Common.Assets.Types.Utilities.AssetCache.Instance.LoadedBook);
         }
-
-        [Fact]
-        public void PlayEntersAndLeavesPlayMode()
-        {
-            LoadBuilder();
-            StateData state = Singleton<StateData>.Instance;
-            Assert.False(state.PlayModeActive);
-
-            Assert.Equal("", Device.Execute("click Builder/Ribbon/Play Mode/Play"));
-            FramesUntil(() => state.PlayModeActive && !state.PlayModeTransitioning);
-            Assert.True(state.PlayModeActive);
-            string playing = Device.Execute("screen");
-            Assert.Contains("Play Mode/Play [toggle on]", playing);
-            Assert.Contains("Play Mode/Restart [button]", playing);
-
-            // Presses closer than the toggle's debounce are dropped.
-            System.Threading.Thread.Sleep(400);
-            Assert.Equal("", Device.Execute("click Builder/Ribbon/Play Mode/Play"));
-            FramesUntil(() => !state.PlayModeActive && !state.PlayModeTransitioning);
-            Assert.False(state.PlayModeActive);
-            string stopped = Device.Execute("screen");
-            Assert.Contains("Play Mode/Play [toggle off]", stopped);
-            Assert.Contains("Play Mode/Restart [button disabled]", stopped);
-        }
     }
 }

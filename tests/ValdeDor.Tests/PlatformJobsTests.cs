@@ -37,90 +37,16 @@ using FileExtensions = ValdeDor.Common.Utilities.Constants.FileExtensions;
 namespace ValdeDor.Tests
 {
     /// <summary>
-    /// The platform jobs of the Builder (issue 24) from the Builder scene against the stand-in server, run
-    /// in-process on a free 127.0.0.1 port with its own folder, the settings pointed at it as the start does
-    /// and put back afterwards (as in <see cref="ServerContentTests"/>).
+    /// The platform jobs of the Builder (issue 24) from the Builder scene against the stand-in server.
     /// </summary>
-    public sealed class PlatformJobsTests : IDisposable
+    public sealed class PlatformJobsTests : ServerRun
     {
+        public PlatformJobsTests() : base("platform")
+        {
+        }
+
         const string Right = "Builder/Ribbon/RibbonMenuRight/";
         const string MapEditor = "Builder/Layout/Window/Main/Content/Panel Holder/Map Editor(Clone)";
-        readonly string m_Root = Path.Combine(Path.GetTempPath(), "valdedor-platform-" + Guid.NewGuid().ToString("N"));
-        readonly StandInServer.Server m_Server;
-        readonly List<string> m_Log = new List<string>();
-        readonly string[] m_Urls = NetworkManager.URLs;
-        readonly string m_Endpoint = ApexSystem.APIEndpoint;
-        readonly int m_Module = ApexSystem.ModuleID;
-
-        public PlatformJobsTests()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            m_Server = new StandInServer.Server(Path.Combine(m_Root, "server"), port);
-            m_Server.Log += line =>
-            {
-                lock (m_Log)
-                    m_Log.Add(line);
-            };
-            m_Server.Start();
-            BuildSettings.Register();
-            Program.ConnectServer(m_Server.Url);
-            // The CAS settings asset is loaded once; an earlier test's may hold a closed server's address.
-            Program.ConnectCas(CasSettings.Instance);
-        }
-
-        public void Dispose()
-        {
-            NetworkManager.URLs = m_Urls;
-            ApexSystem.APIEndpoint = m_Endpoint;
-            ApexSystem.ModuleID = m_Module;
-            m_Server.Dispose();
-            try
-            {
-                Directory.Delete(m_Root, true);
-            }
-            catch (IOException)
-            {
-            }
-        }
-
-        /// <summary>A verified account with access to the modules given, signed in by the program's client.</summary>
-        void SignIn(string user, params int[] modules)
-        {
-            CreateAccount(user, modules);
-            NetworkManagerUser.LoginData login = null;
-            NetworkManagerUser.Instance.Login(user, "secret123", result => login = result);
-            FramesUntil(() => login != null);
-            Assert.True(login.isValid, login.message);
-        }
-
-        /// <summary>A verified account (password secret123), made through the server's account routes, with its record's modules.</summary>
-        void CreateAccount(string user, params int[] modules)
-        {
-            using (var client = new HttpClient())
-            {
-                string Post(string route, params (string, string)[] form) =>
-                    client.PostAsync(m_Server.Url + "/Utilities/v2.4/User/" + route + ".php",
-                        new FormUrlEncodedContent(form.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)))).Result.Content.ReadAsStringAsync().Result;
-
-                string name = user.Replace('.', ',');
-                Assert.Contains("true", Post("Register", ("username", name), ("password", "secret123")));
-                Assert.Contains("true", Post("RegisterSend", ("username", name)));
-                string code;
-                lock (m_Log)
-                    code = m_Log.Select(l => Regex.Match(l, "^verification code for " + Regex.Escape(user) + ": (\\d+)$")).Last(m => m.Success).Groups[1].Value;
-                Assert.Contains("true", Post("RegisterVerify", ("username", name), ("authCode", code)));
-            }
-
-            // The platform's record of the modules the account may use.
-            string record = Directory.GetFiles(Path.Combine(m_Root, "server", "accounts")).Single(f => File.ReadAllText(f).Contains(user));
-            JObject account = JObject.Parse(File.ReadAllText(record));
-            account["Modules"] = new JArray(modules);
-            File.WriteAllText(record, account.ToString());
-        }
-
         /// <summary>
         /// A spark package whose model is kept in the content store, in the browser's My Sparks folder,
         /// as CAS-backed creation leaves it.
@@ -237,7 +163,7 @@ namespace ValdeDor.Tests
         [Fact]
         public void SettingsAreKeptAcrossStarts()
         {
-            CreateAccount("settings@example.com");
+            CreateAccount("settings@example.com", "secret123");
             string data = Path.Combine(m_Root, "program");
             const string Panel = "\"Settings(Clone)/";
             RunBuilder("settings@example.com", data, "click \"Settings Tab\"\nframes 2\n" +
@@ -322,7 +248,7 @@ namespace ValdeDor.Tests
         [Fact]
         public void ResetInTheAssetConfigurationDialogRemovesInstalledPacksAndKeepsMySparks()
         {
-            CreateAccount("reset@example.com");
+            CreateAccount("reset@example.com", "secret123");
             string data = Path.Combine(m_Root, "program");
             string sparks = Path.Combine(data, "persistent", "Assets", "Sparks");
             string pack = Path.Combine(sparks, "Nature", "Readme.txt"), mine = Path.Combine(sparks, "My Sparks", "Lamp.txt");
@@ -350,7 +276,7 @@ namespace ValdeDor.Tests
         [Fact]
         public void TheLanguageSymbolListsTheModulesLanguagesAndAppliesTheOneChosen()
         {
-            CreateAccount("translator@example.com");
+            CreateAccount("translator@example.com", "secret123");
             Directory.CreateDirectory(Path.Combine(m_Root, "server", "localization"));
             File.WriteAllText(Path.Combine(m_Root, "server", "localization", "languages.json"), "{\"En\":\"English\",\"De\":\"Deutsch\"}");
             using (var client = new HttpClient())

@@ -28,52 +28,17 @@ using ValdeDor.Start;
 using ValdeDor.Start.Prefabs;
 using ValdeDor.Start.Scenes;
 using Xunit;
+using static ValdeDor.Tests.BuilderRun;
 
 namespace ValdeDor.Tests
 {
     /// <summary>
-    /// The content routes through the project's clients against the stand-in server, run in-process on a
-    /// free 127.0.0.1 port with its own folder. In-process tests point the settings at it as the start
-    /// does (<see cref="Program.ConnectServer"/>) and put the platform address back afterwards (the CAS
-    /// settings asset keeps the closed server's address, so a later fetch from the CDN fails at once).
+    /// The content routes through the project's clients against the stand-in server.
     /// </summary>
-    public sealed class ServerContentTests : IDisposable
+    public sealed class ServerContentTests : ServerRun
     {
-        readonly string m_Root = Path.Combine(Path.GetTempPath(), "valdedor-content-" + Guid.NewGuid().ToString("N"));
-        readonly StandInServer.Server m_Server;
-        readonly List<string> m_Log = new List<string>();
-        readonly string[] m_Urls = NetworkManager.URLs;
-        readonly string m_Endpoint = ApexSystem.APIEndpoint;
-        readonly int m_Module = ApexSystem.ModuleID;
-
-        public ServerContentTests()
+        public ServerContentTests() : base("content")
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            m_Server = new StandInServer.Server(Path.Combine(m_Root, "server"), port);
-            m_Server.Log += line =>
-            {
-                lock (m_Log)
-                    m_Log.Add(line);
-            };
-            m_Server.Start();
-        }
-
-        public void Dispose()
-        {
-            NetworkManager.URLs = m_Urls;
-            ApexSystem.APIEndpoint = m_Endpoint;
-            ApexSystem.ModuleID = m_Module;
-            m_Server.Dispose();
-            try
-            {
-                Directory.Delete(m_Root, true);
-            }
-            catch (IOException)
-            {
-            }
         }
 
         string ServerFile(string relative)
@@ -112,33 +77,6 @@ namespace ValdeDor.Tests
             Program.ConnectCas(CasSettings.Instance);
         }
 
-        /// <summary>A verified account, made through the server's account routes as the program would.</summary>
-        void CreateAccount(string user, string password)
-        {
-            using var client = new HttpClient();
-            string Post(string route, params (string, string)[] form) =>
-                client.PostAsync(m_Server.Url + "/Utilities/v2.4/User/" + route + ".php",
-                    new FormUrlEncodedContent(form.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)))).Result.Content.ReadAsStringAsync().Result;
-
-            string name = user.Replace('.', ',');
-            Assert.Contains("true", Post("Register", ("username", name), ("password", password)));
-            Assert.Contains("true", Post("RegisterSend", ("username", name)));
-            string code;
-            lock (m_Log)
-                code = m_Log.Select(l => Regex.Match(l, "^verification code for " + Regex.Escape(user) + ": (\\d+)$")).Last(m => m.Success).Groups[1].Value;
-            Assert.Contains("true", Post("RegisterVerify", ("username", name), ("authCode", code)));
-        }
-
-        /// <summary>A new account signed in by the program's client.</summary>
-        void SignIn(string user, string password)
-        {
-            CreateAccount(user, password);
-            NetworkManagerUser.LoginData login = null;
-            NetworkManagerUser.Instance.Login(user, password, result => login = result);
-            Until(() => login != null);
-            Assert.True(login.isValid, login.message);
-        }
-
         /// <summary>
         /// A blob written to the local store is published to the organisation's store (a HEAD through
         /// the CDN finds it missing, the upload stores it) and a resolver with an empty local store
@@ -149,7 +87,7 @@ namespace ValdeDor.Tests
         {
             Connect();
             typeof(CASBootstrapper).GetMethod("Init", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
-            SignIn("cas@example.com", "secret123");
+            SignIn("cas@example.com");
             byte[] bytes = RandomNumberGenerator.GetBytes(4096);
             CasUri uri = Done(CASBootstrapper.Resolver.WriteAsync(bytes));
 
@@ -182,7 +120,7 @@ namespace ValdeDor.Tests
 
             NetworkManagerAsset.Instance.Upload(file, code, release, result => refused = result);
             Until(() => refused != null);
-            SignIn("author@example.com", "secret123");
+            SignIn("author@example.com");
             NetworkManagerAsset.Instance.Upload(file, code, release, result => stored = result);
             Until(() => stored != null);
             string copy = Path.Combine(m_Root, "Download.pixob");
@@ -237,7 +175,7 @@ namespace ValdeDor.Tests
         public void TheHelpPanelShowsTheServersCardsWithTheirImages()
         {
             Connect();
-            SignIn("help@example.com", "secret123");
+            SignIn("help@example.com");
             File.WriteAllBytes(ServerFile("support/Start.png"), new Texture2D(8, 8).EncodeToPNG());
             byte[] video = RandomNumberGenerator.GetBytes(1024);
             File.WriteAllBytes(ServerFile("support/Publish.mp4"), video);

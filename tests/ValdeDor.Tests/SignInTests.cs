@@ -28,17 +28,7 @@ namespace ValdeDor.Tests
 
         public SignInTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            m_Server = new StandInServer.Server(Path.Combine(m_Root, "server"), port);
-            m_Server.Log += line =>
-            {
-                lock (m_Log)
-                    m_Log.Add(line);
-            };
-            m_Server.Start();
+            m_Server = ServerRun.StartServer(Path.Combine(m_Root, "server"), m_Log);
         }
 
         public void Dispose()

@@ -24,8 +24,12 @@ using FileExtensions = ValdeDor.Common.Utilities.Constants.FileExtensions;
 
 namespace ValdeDor.Tests
 {
-    public class SparkifyTests
+    public class SparkifyTests : ServerRun
     {
+        public SparkifyTests() : base("sparkify")
+        {
+        }
+
         /// <summary>
         /// The dialog is driven as its tiles and sections drive it: a template is chosen, the
         /// actor section gives the model and the info section the preview; the Create button's
@@ -98,8 +102,8 @@ namespace ValdeDor.Tests
             model.UseScene("Scene").CreateNode("Lantern");
             var modelPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".glb");
             model.SaveGLB(modelPath);
-            // A signed-in Pro user, the edition the browser's Create asks for.
-            Singleton<StateData>.Instance.CurrentVersion = Constants.SystemVersion.Stable;
+            // A user signed in with an account, the edition the browser's Create asks for.
+            SignIn("creator@example.com");
             BuilderRun.LoadBuilderWithNewBook();
             BrowserDisplay mySparks = null;
             BuilderRun.FramesUntil(() => (mySparks = UnityEngine.Object.FindObjectsOfType<BrowserDisplay>().FirstOrDefault(d => d.DisplayedObject?.ToString() == "My Sparks")) != null);

@@ -39,6 +39,8 @@ namespace ValdeDor.Tests
             };
             foreach (string arg in args)
                 start.ArgumentList.Add(arg);
+            // A run has a data folder of its own: the log file of the test process stays its own.
+            start.Environment["UNITY_DATA_DIR"] = Path.Combine(Path.GetTempPath(), "valdedor-run-" + Guid.NewGuid().ToString("N"));
             if (environment != null)
             {
                 foreach (KeyValuePair<string, string> variable in environment)

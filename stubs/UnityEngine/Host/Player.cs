@@ -248,6 +248,7 @@ namespace UnityEngine.Host
         public static void Reset()
         {
             SceneManager.DestroyAll();
+            Time.timeScale = 1f;
             s_Timed.Clear();
             s_Invokes.Clear();
             s_EndOfFrame.Clear();
