@@ -32,46 +32,12 @@ namespace ValdeDor.Tests
         }
 
         const string Browser = "Builder/Layout/Window/Main/Lower/Browser/Panel Holder/Asset Browser(Clone)/";
-        static string MySparks => Path.Combine(Application.persistentDataPath, "Assets", "Sparks", "My Sparks");
-
-        /// <summary>A spark package of an entity, written to the folder.</summary>
-        static string MakeSparkPackage(string name, string folder)
-        {
-            string staging = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-            File.WriteAllBytes(Path.Combine(staging, "Preview.png"), new Texture2D(8, 8).EncodeToPNG());
-            File.WriteAllText(Path.Combine(staging, "Metadata.txt"), JsonConvert.SerializeObject(new
-            {
-                Guid = Guid.NewGuid(),
-                Name = name,
-                Type = typeof(Entity).FullName,
-                KeyVals = new Dictionary<string, string> { ["ColliderType"] = "Box" },
-            }));
-            Directory.CreateDirectory(folder);
-            string path = Path.Combine(folder, Guid.NewGuid() + FileExtensions.Spark);
-            Assert.True(PackageArchiveWriter.Write(staging, path).IsSuccess);
-            Directory.Delete(staging, true);
-            return path;
-        }
-
         /// <summary>The Builder as a user signed in with an account reaches it (the edition the browser's Export asks for), on a new book.</summary>
         void LoadAsProUser()
         {
             SignIn("browser@example.com");
             LoadBuilderWithNewBook();
         }
-
-        /// <summary>The browser tile showing the label; tiles are clones of one prefab, so it is named for the device first.</summary>
-        static string Tile(string label)
-        {
-            FramesUntil(() => Tiles().Any(d => Label(d) == label));
-            BrowserDisplay display = Tiles().First(d => Label(d) == label);
-            display.gameObject.name = label;
-            return PathOf(display.transform);
-        }
-
-        static BrowserDisplay[] Tiles() => Object.FindObjectsOfType<BrowserDisplay>().Where(d => d.gameObject.activeInHierarchy).ToArray();
-
-        static string Label(BrowserDisplay display) => display.GetComponentInChildren<TMP_InputField>()?.text is { Length: > 0 } text ? text : display.Name;
 
         static string Screen() => Device.Execute("screen");
 
@@ -192,18 +158,6 @@ namespace ValdeDor.Tests
                 rect.anchoredPosition = new Vector2(index % columns * grid.cellSize.x, -(index / columns) * grid.cellSize.y);
                 index++;
             }
-        }
-
-        static Vector2 Centre(GameObject go)
-        {
-            var rect = (RectTransform)go.transform;
-            return RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center));
-        }
-
-        static string DragOnto(string path, string target)
-        {
-            Vector2 delta = Centre(Device.Find(target)) - Centre(Device.Find(path));
-            return Device.Execute(FormattableString.Invariant($"drag {path} {delta.x} {delta.y}"));
         }
 
         /// <summary>Delete asks first, then removes the package and its tile.</summary>

@@ -1,6 +1,10 @@
 using System;
+using System.IO;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using Newtonsoft.Json;
+using ValdeDor.Common.Assets.Types.Sparks.Entities;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Host;
@@ -10,10 +14,13 @@ using ValdeDor.Builder.Manager;
 using ValdeDor.Common.Assets.Packages;
 using ValdeDor.Common.Assets.Types.Books;
 using ValdeDor.Common.Assets.Types.Utilities;
+using ValdeDor.Common.Framework.Browsers;
 using ValdeDor.Common.Manager.Utilities;
 using ValdeDor.Start;
 using ValdeDor.Start.Scenes;
 using Xunit;
+using Object = UnityEngine.Object;
+using FileExtensions = ValdeDor.Common.Utilities.Constants.FileExtensions;
 
 namespace ValdeDor.Tests
 {
@@ -86,6 +93,53 @@ namespace ValdeDor.Tests
             t.name == root ? Array.Empty<string>() : PathBelow(t.parent, root).Append(t.name).ToArray();
 
         public static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
+
+        public static string MySparks => Path.Combine(Application.persistentDataPath, "Assets", "Sparks", "My Sparks");
+
+        /// <summary>A spark package of an entity, written to the folder.</summary>
+        public static string MakeSparkPackage(string name, string folder)
+        {
+            string staging = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            File.WriteAllBytes(Path.Combine(staging, "Preview.png"), new Texture2D(8, 8).EncodeToPNG());
+            File.WriteAllText(Path.Combine(staging, "Metadata.txt"), JsonConvert.SerializeObject(new
+            {
+                Guid = Guid.NewGuid(),
+                Name = name,
+                Type = typeof(Entity).FullName,
+                KeyVals = new Dictionary<string, string> { ["ColliderType"] = "Box" },
+            }));
+            Directory.CreateDirectory(folder);
+            string path = Path.Combine(folder, Guid.NewGuid() + FileExtensions.Spark);
+            Assert.True(PackageArchiveWriter.Write(staging, path).IsSuccess);
+            Directory.Delete(staging, true);
+            return path;
+        }
+
+        /// <summary>The browser tile showing the label; tiles are clones of one prefab, so it is named for the device first.</summary>
+        public static string Tile(string label)
+        {
+            FramesUntil(() => Tiles().Any(d => Label(d) == label));
+            BrowserDisplay display = Tiles().First(d => Label(d) == label);
+            display.gameObject.name = label;
+            return PathOf(display.transform);
+        }
+
+        public static BrowserDisplay[] Tiles() => Object.FindObjectsOfType<BrowserDisplay>().Where(d => d.gameObject.activeInHierarchy).ToArray();
+
+        public static string Label(BrowserDisplay display) => display.GetComponentInChildren<TMP_InputField>()?.text is { Length: > 0 } text ? text : display.Name;
+
+        public static Vector2 Centre(GameObject go)
+        {
+            var rect = (RectTransform)go.transform;
+            return RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center));
+        }
+
+        /// <summary>Drags the object at the path onto the centre of the target, with the device's drag.</summary>
+        public static string DragOnto(string path, string target)
+        {
+            Vector2 delta = Centre(Device.Find(target)) - Centre(Device.Find(path));
+            return Device.Execute(FormattableString.Invariant($"drag {path} {delta.x} {delta.y}"));
+        }
 
         /// <summary>Runs frames until the condition holds (the session's steps run on the player's thread).</summary>
         public static void FramesUntil(Func<bool> condition)

@@ -60,25 +60,6 @@ namespace ValdeDor.Tests
             Player.Frames(2);
         }
 
-        /// <summary>The browser tile showing the label; tiles are clones of one prefab, so it is named for the device first.</summary>
-        static string Tile(string label)
-        {
-            FramesUntil(() => Tiles().Any(d => Label(d) == label));
-            BrowserDisplay display = Tiles().First(d => Label(d) == label);
-            display.gameObject.name = label;
-            return PathOf(display.transform);
-        }
-
-        static BrowserDisplay[] Tiles() => Object.FindObjectsOfType<BrowserDisplay>().Where(d => d.gameObject.activeInHierarchy).ToArray();
-
-        static string Label(BrowserDisplay display) => display.GetComponentInChildren<TMP_InputField>()?.text is { Length: > 0 } text ? text : display.Name;
-
-        static Vector2 Centre(GameObject go)
-        {
-            var rect = (RectTransform)go.transform;
-            return RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center));
-        }
-
         /// <summary>A text symbol dragged from the browser's My Sparks folder onto the middle of the HUD editor.</summary>
         static TextViewer DropText(string name)
         {

@@ -42,52 +42,6 @@ namespace ValdeDor.Tests
     {
         const string Ribbon = "Builder/Ribbon/RibbonMenuLeft/";
         const string MapEditor = "Builder/Layout/Window/Main/Content/Panel Holder/Map Editor(Clone)";
-        /// <summary>A spark package of an entity in the browser's My Sparks folder, as Import or Create would leave it.</summary>
-        static string MakeSparkPackage(string name)
-        {
-            string staging = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-            File.WriteAllBytes(Path.Combine(staging, "Preview.png"), new Texture2D(8, 8).EncodeToPNG());
-            File.WriteAllText(Path.Combine(staging, "Metadata.txt"), JsonConvert.SerializeObject(new
-            {
-                Guid = Guid.NewGuid(),
-                Name = name,
-                Type = typeof(Entity).FullName,
-                KeyVals = new Dictionary<string, string> { ["ColliderType"] = "Box" },
-            }));
-            string folder = Path.Combine(Application.persistentDataPath, "Assets", "Sparks", "My Sparks");
-            Directory.CreateDirectory(folder);
-            string path = Path.Combine(folder, Guid.NewGuid() + FileExtensions.Spark);
-            Assert.True(PackageArchiveWriter.Write(staging, path).IsSuccess);
-            Directory.Delete(staging, true);
-            return path;
-        }
-
-        /// <summary>The browser tile showing the label; tiles are clones of one prefab, so it is named for the device first.</summary>
-        static string Tile(string label)
-        {
-            FramesUntil(() => Tiles().Any(d => Label(d) == label));
-            BrowserDisplay display = Tiles().First(d => Label(d) == label);
-            display.gameObject.name = label;
-            return PathOf(display.transform);
-        }
-
-        static BrowserDisplay[] Tiles() => Object.FindObjectsOfType<BrowserDisplay>().Where(d => d.gameObject.activeInHierarchy).ToArray();
-
-        static string Label(BrowserDisplay display) => display.GetComponentInChildren<TMP_InputField>()?.text is { Length: > 0 } text ? text : display.Name;
-
-        static Vector2 Centre(GameObject go)
-        {
-            var rect = (RectTransform)go.transform;
-            return RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center));
-        }
-
-        /// <summary>Drags the object at the path onto the centre of the target, with the device's drag.</summary>
-        static string DragOnto(string path, string target)
-        {
-            Vector2 delta = Centre(Device.Find(target)) - Centre(Device.Find(path));
-            return Device.Execute(FormattableString.Invariant($"drag {path} {delta.x} {delta.y}"));
-        }
-
         /// <summary>The ground of the map, which a drop places the spark on.</summary>
         static void Ground()
         {
@@ -100,7 +54,7 @@ namespace ValdeDor.Tests
         [Fact]
         public void ASparkDroppedFromTheBrowserOnTheMapEditorIsPlacedAndSelected()
         {
-            string package = MakeSparkPackage("Drop Lamp");
+            string package = MakeSparkPackage("Drop Lamp", MySparks);
             LoadBuilderWithNewBook();
             Ground();
             Assert.Equal("", Device.Execute("click " + Tile("My Sparks")));
@@ -119,7 +73,7 @@ namespace ValdeDor.Tests
         [Fact]
         public void ASparkDroppedFromTheBrowserOnTheEntitiesPanelJoinsTheChapter()
         {
-            string package = MakeSparkPackage("Listed Lamp");
+            string package = MakeSparkPackage("Listed Lamp", MySparks);
             LoadBuilderWithNewBook();
             Assert.Equal("", Device.Execute("click " + Tile("My Sparks")));
             string tile = Tile("Listed Lamp");
@@ -271,7 +225,7 @@ namespace ValdeDor.Tests
         [Fact]
         public void ASparkDroppedOnTheInspectorReplacesTheSelectedSpark()
         {
-            string package = MakeSparkPackage("Other Lamp");
+            string package = MakeSparkPackage("Other Lamp", MySparks);
             LoadBuilderWithNewBook();
             Entity crate = AddEntity("Crate", new Vector3(3f, 0f, 0f));
             Assert.True(SelectionUtility.TryAddSelectedSpark(crate));
