@@ -187,9 +187,10 @@ namespace ValdeDor.Tests
             change.Register(changeChapter, 0);
             Guid signGuid = sign.GuidInstance;
 
+            // The timer starts with the chapter, while Play's transition still runs.
+            float startedAt = Time.time;
             Play();
             Assert.Equal("Text", TextOf(signGuid));
-            float startedAt = Time.time;
             FramesUntil(() => AssetCache.Instance.SelectedChapter == second && !AssetCache.Instance.IsLoadingChapter);
             Assert.True(Time.time - startedAt >= 1f);
             Assert.Same(second, AssetCache.Instance.SelectedChapter);
