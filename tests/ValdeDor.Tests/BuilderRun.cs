@@ -16,6 +16,7 @@ using ValdeDor.Common.Assets.Types.Books;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Framework.Browsers;
 using ValdeDor.Common.Manager.Utilities;
+using ValdeDor.Common.Utilities;
 using ValdeDor.Start;
 using ValdeDor.Start.Scenes;
 using Xunit;
@@ -39,6 +40,12 @@ namespace ValdeDor.Tests
         {
             Player.Paced = false;
             BuildSettings.Register();
+            // A run starts out of play mode: StateData lives for the test process, and a test that ended
+            // while playing or stopping would leave the next one's Play locked.
+            StateData state = Singleton<StateData>.Instance;
+            state.PlayModeRestorationPending = false;
+            state.PlayModeTransitioning = false;
+            state.PlayModeActive = false;
             Player.Boot(typeof(Program).Assembly);
             // Landing routes on to Login in its first frames; the Builder is loaded after.
             Player.Frames(5);
