@@ -36,22 +36,6 @@ namespace ValdeDor.Tests
 
         static AssetCache Cache => AssetCache.Instance;
 
-        /// <summary>A spark package of the given type in the local library, loaded into the open chapter.</summary>
-        static T AddSpark<T>(string name, params Type[] effects) where T : Spark
-        {
-            var metadata = new SparkMetadata { Guid = Guid.NewGuid(), Name = name, Type = typeof(T).FullName };
-            metadata.Effects = effects.Select(effect => effect.FullName).ToArray();
-            string path = Path.Combine(FileLocations.Spark, metadata.Guid + FileExtensions.Spark);
-            var built = new SparkPackageBuilder().Build(new SparkPackageBuildRequest(metadata, path, null,
-                new[] { new SparkPackageGeneratedFile("Preview.png", new Texture2D(4, 4).EncodeToPNG()) }));
-            Assert.True(built.IsSuccess, built.ErrorMessage);
-            var loading = AssetLoader.LoadSpark(path);
-            FramesUntil(() => loading.IsCompleted);
-            var spark = Assert.IsType<T>(loading.Result);
-            Cache.LoadedSparks.Add(spark);
-            return spark;
-        }
-
         /// <summary>The new book, a Crate spark selected and the Behaviors tab open.</summary>
         static Entity OpenGraphOnCrate()
         {

@@ -305,25 +305,6 @@ namespace ValdeDor.Tests
             Assert.DoesNotContain("couldn't be imported", Device.Execute("screen"));
         }
 
-        /// <summary>
-        /// A spark made as the Spark Creation Utility makes one (a package in the local library),
-        /// loaded and added to the open chapter.
-        /// </summary>
-        static T AddSpark<T>(string name, params Type[] effects) where T : Spark
-        {
-            var metadata = new SparkMetadata { Guid = Guid.NewGuid(), Name = name, Type = typeof(T).FullName };
-            metadata.Effects = effects.Select(effect => effect.FullName).ToArray();
-            string path = Path.Combine(ValdeDor.Common.Utilities.Constants.FileLocations.Spark, metadata.Guid + ValdeDor.Common.Utilities.Constants.FileExtensions.Spark);
-            var built = new SparkPackageBuilder().Build(new SparkPackageBuildRequest(metadata, path, null,
-                new[] { new SparkPackageGeneratedFile("Preview.png", new Texture2D(4, 4).EncodeToPNG()) }));
-            Assert.True(built.IsSuccess, built.ErrorMessage);
-            var loading = AssetLoader.LoadSpark(path);
-            FramesUntil(() => loading.IsCompleted);
-            var spark = Assert.IsType<T>(loading.Result);
-            AssetCache.Instance.LoadedSparks.Add(spark);
-            return spark;
-        }
-
         [Fact]
         public void ASavedBookReopensWithItsChaptersMapsSparksBehavioursGraphLayoutNotesAndPanelOrder()
         {

@@ -19,6 +19,20 @@ using ValdeDor.Common.Manager.Utilities;
 using ValdeDor.Common.Utilities;
 using ValdeDor.Start;
 using ValdeDor.Start.Scenes;
+using System.Reflection;
+using ValdeDor.Builder.Modalities.Content;
+using ValdeDor.Builder.Modalities.Content.MapEditor;
+using ValdeDor.Common.Assets.Loaders;
+using ValdeDor.Common.Assets.Types.Chapters;
+using ValdeDor.Common.Assets.Types.Sparks;
+using ValdeDor.Common.Assets.Types.Sparks.Configs;
+using ValdeDor.Common.Assets.Types.Sparks.Hierarchy.UIContainer;
+using ValdeDor.Common.Assets.Types.Sparks.Elements.Common;
+using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Modifiers;
+using ValdeDor.Common.Assets.Types.Sparks.Symbols;
+using ValdeDor.Common.Assets.Types.Sparks.Symbols.Interactive;
+using ValdeDor.Common.Manager.Player;
+using ValdeDor.SparkCreationUtility.Building;
 using Xunit;
 using Object = UnityEngine.Object;
 using FileExtensions = ValdeDor.Common.Utilities.Constants.FileExtensions;
@@ -100,6 +114,46 @@ namespace ValdeDor.Tests
             t.name == root ? Array.Empty<string>() : PathBelow(t.parent, root).Append(t.name).ToArray();
 
         public static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
+
+        /// <summary>
+        /// A spark of the given type made as the Spark Creation Utility makes one: a package in the
+        /// local library (named by its guid, so the finder locates it again on restore), loaded and
+        /// added to the open chapter. Effects lists the modifiers a Modifiers spark defines.
+        /// </summary>
+        public static T AddSpark<T>(string name, params Type[] effects) where T : Spark => AddSpark<T>(name, effects, default);
+
+        public static T AddSpark<T>(string name, (string key, string value) keyVal) where T : Spark => AddSpark<T>(name, Type.EmptyTypes, keyVal);
+
+        static T AddSpark<T>(string name, Type[] effects, (string key, string value) keyVal) where T : Spark
+        {
+            var metadata = new SparkMetadata { Guid = Guid.NewGuid(), Name = name, Type = typeof(T).FullName };
+            metadata.Effects = effects.Select(effect => effect.FullName).ToArray();
+            if (keyVal.key != null)
+                metadata.KeyVals[keyVal.key] = keyVal.value;
+            string path = Path.Combine(ValdeDor.Common.Utilities.Constants.FileLocations.Spark, metadata.Guid + ValdeDor.Common.Utilities.Constants.FileExtensions.Spark);
+            SparkPackageSourceFile[] actor = null;
+            if (typeof(Entity).IsAssignableFrom(typeof(T)))
+            {
+                // A metre cube as its model, exported as the utility exports one.
+                var cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                string model = Path.Combine(Path.GetTempPath(), metadata.Guid + ".glb");
+                Export.BuildGeometry(cube, model);
+                UnityEngine.Object.DestroyImmediate(cube);
+                actor = new[] { new SparkPackageSourceFile(model, name + ".glb") };
+            }
+
+            var request = new SparkPackageBuildRequest(metadata, path, actor,
+                new[] { new SparkPackageGeneratedFile("Preview.png", new Texture2D(4, 4).EncodeToPNG()) });
+            var built = new SparkPackageBuilder().Build(request);
+            Assert.True(built.IsSuccess, built.ErrorMessage);
+            foreach (var file in actor ?? Array.Empty<SparkPackageSourceFile>())
+                File.Delete(file.SourcePath);
+            var loading = AssetLoader.LoadSpark(path);
+            FramesUntil(() => loading.IsCompleted);
+            var spark = Assert.IsType<T>(loading.Result);
+            AssetCache.Instance.LoadedSparks.Add(spark);
+            return spark;
+        }
 
         public static string MySparks => Path.Combine(Application.persistentDataPath, "Assets", "Sparks", "My Sparks");
 

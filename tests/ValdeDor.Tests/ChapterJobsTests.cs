@@ -222,7 +222,7 @@ namespace ValdeDor.Tests
 
             // Paste waits for a copied spark: a row of the entities panel selects one for Copy.
             Assert.Contains(Left + "Paste [button disabled]", screen);
-            Entity crate = PlayAndEditorJobsTests.AddSpark<Entity>("Crate");
+            Entity crate = AddSpark<Entity>("Crate");
             Assert.Equal("", Device.Execute("click Entities Tab"));
             Player.Frames(2);
             EntitiesPanelInstance row = Object.FindObjectsOfType<EntitiesPanelInstance>().Single(r => r.gameObject.activeInHierarchy && r.SparkShown == crate);

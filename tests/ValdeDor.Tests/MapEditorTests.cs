@@ -41,7 +41,7 @@ namespace ValdeDor.Tests
 
         static Entity Crate(string name, Vector3 position)
         {
-            var crate = PlayAndEditorJobsTests.AddSpark<Entity>(name, ("ColliderType", "Box"));
+            var crate = AddSpark<Entity>(name, ("ColliderType", "Box"));
             crate.Actor.transform.position = position;
             return crate;
         }

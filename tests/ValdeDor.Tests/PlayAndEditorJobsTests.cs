@@ -39,48 +39,6 @@ namespace ValdeDor.Tests
     /// </summary>
     public class PlayAndEditorJobsTests
     {
-        const string Ribbon = "Builder/Ribbon/";
-
-        /// <summary>
-        /// A spark of the given type made as the Spark Creation Utility makes one: a package in the
-        /// local library (named by its guid, so the finder locates it again on restore), loaded and
-        /// added to the open chapter. Effects lists the modifiers a Modifiers spark defines.
-        /// </summary>
-        internal static T AddSpark<T>(string name, params Type[] effects) where T : Spark => AddSpark<T>(name, effects, default);
-
-        internal static T AddSpark<T>(string name, (string key, string value) keyVal) where T : Spark => AddSpark<T>(name, Type.EmptyTypes, keyVal);
-
-        static T AddSpark<T>(string name, Type[] effects, (string key, string value) keyVal) where T : Spark
-        {
-            var metadata = new SparkMetadata { Guid = Guid.NewGuid(), Name = name, Type = typeof(T).FullName };
-            metadata.Effects = effects.Select(effect => effect.FullName).ToArray();
-            if (keyVal.key != null)
-                metadata.KeyVals[keyVal.key] = keyVal.value;
-            string path = Path.Combine(ValdeDor.Common.Utilities.Constants.FileLocations.Spark, metadata.Guid + ValdeDor.Common.Utilities.Constants.FileExtensions.Spark);
-            SparkPackageSourceFile[] actor = null;
-            if (typeof(Entity).IsAssignableFrom(typeof(T)))
-            {
-                // A metre cube as its model, exported as the utility exports one.
-                var cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                string model = Path.Combine(Path.GetTempPath(), metadata.Guid + ".glb");
-                Export.BuildGeometry(cube, model);
-                UnityEngine.Object.DestroyImmediate(cube);
-                actor = new[] { new SparkPackageSourceFile(model, name + ".glb") };
-            }
-
-            var request = new SparkPackageBuildRequest(metadata, path, actor,
-                new[] { new SparkPackageGeneratedFile("Preview.png", new Texture2D(4, 4).EncodeToPNG()) });
-            var built = new SparkPackageBuilder().Build(request);
-            Assert.True(built.IsSuccess, built.ErrorMessage);
-            foreach (var file in actor ?? Array.Empty<SparkPackageSourceFile>())
-                File.Delete(file.SourcePath);
-            var loading = AssetLoader.LoadSpark(path);
-            FramesUntil(() => loading.IsCompleted);
-            var spark = Assert.IsType<T>(loading.Result);
-            AssetCache.Instance.LoadedSparks.Add(spark);
-            return spark;
-        }
-
         static T Find<T>(Guid instance) where T : Spark =>
             (T)AssetCache.Instance.LoadedSparks.Single(spark => spark.GuidInstance == instance);
 
