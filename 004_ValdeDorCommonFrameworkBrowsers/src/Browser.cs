@@ -1397,11 +1397,11 @@ namespace ValdeDor.Common.Framework.Browsers
                 yield break;
             }
 
-            // When nothing was indexed, onComplete is not called, so the search bar stays locked
-            // with its "Building index..." message.
+            // An empty library still completes the index, so the search bar does not stay locked.
             if (task.Result == 0)
             {
                 Debug.LogWarning("No indexable files found.");
+                onComplete?.Invoke(true);
                 yield break;
             }
 

@@ -18,6 +18,7 @@ using ValdeDor.Builder.Utilities;
 using ValdeDor.Common.Manager.Event;
 using ValdeDor.Common.Manager.Player;
 using ValdeDor.Common.UI;
+using ValdeDor.Common.Utilities;
 using ValdeDor.Common.Utilities.UI.ModalDialogs;
 using ValdeDor.Start.Prefabs;
 
@@ -31,6 +32,8 @@ namespace ValdeDor.Start.Scenes
 
         public static void Build()
         {
+            // Nothing in the repo sets the system state; the Builder scene is the authoring state.
+            Singleton<StateData>.Instance.CurrentState = Constants.SystemState.Authoring;
             new GameObject("Common").AddComponent<ValdeDor.Common.Manager.Main.Common>();
 
             InputActionAsset actions = InputActions();

@@ -102,6 +102,25 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         bool m_Enabled = true;
+        // OnEnable and OnDisable alternate: a behaviour an OnEnable has just enabled (an object
+        // activated from inside another's OnEnable) is not enabled again by the activation under way.
+        bool m_EnableSent;
+
+        internal void SendEnabled()
+        {
+            if (m_EnableSent)
+                return;
+            m_EnableSent = true;
+            OnBecameEnabled();
+        }
+
+        internal void SendDisabled()
+        {
+            if (!m_EnableSent)
+                return;
+            m_EnableSent = false;
+            OnBecameDisabled();
+        }
 
         public bool enabled
         {
@@ -114,9 +133,9 @@ namespace UnityEngine
                 if (!m_Awoken || !gameObject.activeInHierarchy)
                     return;
                 if (value)
-                    OnBecameEnabled();
+                    SendEnabled();
                 else
-                    OnBecameDisabled();
+                    SendDisabled();
             }
         }
 
@@ -136,13 +155,13 @@ namespace UnityEngine
         {
             base.Wake();
             if (m_Enabled)
-                OnBecameEnabled();
+                SendEnabled();
         }
 
         internal override void Sleep()
         {
             if (m_Enabled && m_Awoken)
-                OnBecameDisabled();
+                SendDisabled();
         }
     }
 
@@ -172,7 +191,7 @@ namespace UnityEngine
             }
 
             if (enabled)
-                OnBecameEnabled();
+                SendEnabled();
         }
 
         internal override void OnBecameEnabled() => Messages.Send(this, "OnEnable");

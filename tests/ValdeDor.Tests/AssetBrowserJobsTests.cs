@@ -23,7 +23,7 @@ namespace ValdeDor.Tests
     /// <summary>
     /// The asset browser's jobs (issue 24), each from the Builder on a new book as a signed-in Pro
     /// user, driven through the device: folders and breadcrumbs, the search index, rename, move by
-    /// drop, delete, linked folders, import and export, and a refused import.
+    /// drop, delete (refused for a spark the open book uses), linked folders, import and export, and a refused import.
     /// </summary>
     public class AssetBrowserJobsTests : ServerRun
     {
@@ -92,6 +92,36 @@ namespace ValdeDor.Tests
             Tile("Harbour Beacon");
             Assert.DoesNotContain(Tiles(), d => Label(d) == "My Sparks");
             Directory.Delete(Path.Combine(MySparks, "Lights"), true);
+        }
+
+        /// <summary>With nothing in the library to index, the rebuilt index still frees the search bar.</summary>
+        [Fact]
+        public void AnEmptyLibrarysIndexFreesTheSearchBar()
+        {
+            LoadAsProUser();
+            string[] library = { Constants.FileLocations.Spark, Constants.FileLocations.Map };
+            foreach (string folder in library)
+            {
+                Directory.Move(folder, folder + ".aside");
+                Directory.CreateDirectory(folder);
+            }
+
+            try
+            {
+                Assert.Equal("", Device.Execute("click " + Browser + "Toolbar/Refresh Index"));
+                var search = Device.Find(Browser + "Toolbar/Search").GetComponent<TMP_InputField>();
+                FramesUntil(() => search.interactable);
+                Assert.True(search.interactable);
+                Assert.Equal("Search...", ((TMP_Text)search.placeholder).text);
+            }
+            finally
+            {
+                foreach (string folder in library)
+                {
+                    Directory.Delete(folder, true);
+                    Directory.Move(folder + ".aside", folder);
+                }
+            }
         }
 
         /// <summary>A spark's name edited on its tile is written into its package.</summary>
@@ -176,6 +206,24 @@ namespace ValdeDor.Tests
             Assert.False(File.Exists(spare));
             FramesUntil(() => !Tiles().Any(d => Label(d) == "Spare Lamp"));
             Assert.DoesNotContain(Tiles(), d => Label(d) == "Spare Lamp");
+        }
+
+        /// <summary>Delete of a spark the open book uses is refused with the reason, and the package stays.</summary>
+        [Fact]
+        public void DeletingASparkTheOpenBookUsesIsRefused()
+        {
+            string package = MakeSparkPackage("Used Lamp", MySparks);
+            LoadAsProUser();
+            Open("My Sparks");
+            Assert.Equal("", DragOnto(Tile("Used Lamp"), "Builder/Layout/Window/Main/Content/Panel Holder/Map Editor(Clone)"));
+            FramesUntil(() => AssetCache.Instance.LoadedSparks.Any(s => s.Name == "Used Lamp") && !BrowserUtility.HasPendingAuthoringImports);
+
+            Assert.Equal("", Device.Execute("click " + Tile("Used Lamp") + "/DeleteButton"));
+            Player.Frames(2);
+            Assert.Contains("This Spark is used in the open book and cannot be deleted.", Screen());
+            Assert.DoesNotContain("Are you sure you want to delete", Screen());
+            Assert.True(File.Exists(package));
+            File.Delete(package);
         }
 
         /// <summary>Link Folder brings an outside folder in as a linked folder holding its sparks.</summary>

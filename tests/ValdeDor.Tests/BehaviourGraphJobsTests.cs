@@ -79,6 +79,19 @@ namespace ValdeDor.Tests
             return (crate.CauseInstances.Single(), crate.EffectInstances.Single());
         }
 
+        /// <summary>The graph on a Crate whose cause is wired to its effect, both nodes selected, and a Barrel in the chapter.</summary>
+        static Entity WiredCrateSelectedBesideABarrel(out Entity barrel, out ICause cause)
+        {
+            Entity crate = OpenGraphOnCrate();
+            barrel = AddSpark<Entity>("Barrel");
+            IEffect effect;
+            (cause, effect) = CauseAndEffect(crate);
+            cause.Register(effect, 0);
+            Click(PathOf(NodeOf(cause).transform));
+            Key("ctrl+a");
+            return crate;
+        }
+
         static void Key(string keys)
         {
             Assert.Equal("", Device.Execute("key " + keys));
@@ -298,13 +311,7 @@ namespace ValdeDor.Tests
         [Fact]
         public void RetargetingMovesTheSelectedBehavioursToAnotherSpark()
         {
-            Entity crate = OpenGraphOnCrate();
-            var barrel = AddSpark<Entity>("Barrel");
-            (ICause cause, IEffect effect) = CauseAndEffect(crate);
-            cause.Register(effect, 0);
-
-            Click(PathOf(NodeOf(cause).transform));
-            Key("ctrl+a");
+            Entity crate = WiredCrateSelectedBesideABarrel(out Entity barrel, out _);
             Click(Toolbar + "Retarget");
             Assert.Contains("Retarget Behaviors", Device.Execute("screen"));
             Retarget("Crate", "Barrel");
@@ -318,12 +325,7 @@ namespace ValdeDor.Tests
         [Fact]
         public void ASubGraphIsExportedAndImportedOntoTheSparksItsPlaceholdersAreMappedTo()
         {
-            Entity crate = OpenGraphOnCrate();
-            var barrel = AddSpark<Entity>("Barrel");
-            (ICause cause, IEffect effect) = CauseAndEffect(crate);
-            cause.Register(effect, 0);
-            Click(PathOf(NodeOf(cause).transform));
-            Key("ctrl+a");
+            Entity crate = WiredCrateSelectedBesideABarrel(out Entity barrel, out ICause cause);
             Click(Toolbar + "Create Sub Graph");
             SubGraph subGraph = Assert.Single(UIData.Instance.GetOrCreateSelectedChapterUI().SubGraphs);
 

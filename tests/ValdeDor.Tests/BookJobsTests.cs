@@ -324,6 +324,7 @@ namespace ValdeDor.Tests
             string first = Save();
 
             New();
+            LetTheFinderSeeNewFiles();
             Assert.Equal("", Device.Execute("file " + first));
             Assert.Equal("", Device.Execute("click " + Ribbon + "Open"));
             FramesUntil(() => BookSessionController.LocalPath == first && !BookSessionController.IsBusy);

@@ -54,12 +54,6 @@ namespace ValdeDor.Tests
         {
             Player.Paced = false;
             BuildSettings.Register();
-            // A run starts out of play mode: StateData lives for the test process, and a test that ended
-            // while playing or stopping would leave the next one's Play locked.
-            StateData state = Singleton<StateData>.Instance;
-            state.PlayModeRestorationPending = false;
-            state.PlayModeTransitioning = false;
-            state.PlayModeActive = false;
             Player.Boot(typeof(Program).Assembly);
             // Landing routes on to Login in its first frames; the Builder is loaded after.
             Player.Frames(5);
@@ -154,6 +148,9 @@ namespace ValdeDor.Tests
             AssetCache.Instance.LoadedSparks.Add(spark);
             return spark;
         }
+
+        /// <summary>The asset finder reuses its file listing for a second: waiting that out lets it see the packages just made.</summary>
+        public static void LetTheFinderSeeNewFiles() => System.Threading.Thread.Sleep(1100);
 
         public static string MySparks => Path.Combine(Application.persistentDataPath, "Assets", "Sparks", "My Sparks");
 

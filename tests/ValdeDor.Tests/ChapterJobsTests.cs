@@ -16,7 +16,7 @@ namespace ValdeDor.Tests
 {
     /// <summary>
     /// The chapter jobs of the Builder through the device, on the chapter graph: create, rename,
-    /// connect (chapters and Start), open, delete and duplicate, with undo and redo from the ribbon
+    /// connect (chapters, Start and End), open, delete and duplicate, with undo and redo from the ribbon
     /// and the hotkeys, and the ribbon buttons that follow the history and the clipboard.
     /// </summary>
     public class ChapterJobsTests
@@ -42,6 +42,8 @@ namespace ValdeDor.Tests
             .Single(node => (node.Target as BindableChapter)?.Target == chapter).transform);
 
         static string StartNode() => PathOf(Object.FindObjectsOfType<ChapterNode>().Single(node => node.Target is ChapterStart).transform);
+
+        static string EndNode() => PathOf(Object.FindObjectsOfType<ChapterNode>().Single(node => node.Target is ChapterEnd).transform);
 
         static Transform Socket(string node, string side) => GameObject.Find(node + "/" + side).transform.GetChild(0);
 
@@ -120,6 +122,19 @@ namespace ValdeDor.Tests
 
             Assert.Same(second, Loaded.ChapterStart);
             Assert.Equal(new[] { second, first }, Loaded.Chapters);
+        }
+
+        [Fact]
+        public void ConnectingAChapterToEndMakesItOneOfTheBooksLastChaptersAndUndoTakesItBack()
+        {
+            (_, Chapter second) = TwoChapters();
+
+            Connect(Socket(NodeOf(second), "Outputs"), Socket(EndNode(), "Inputs"));
+
+            Assert.Equal(new[] { second }, Loaded.ChaptersEnd);
+            // Undo disconnects it again.
+            Assert.Equal("", Device.Execute("click " + Right + "Undo"));
+            Assert.Empty(Loaded.ChaptersEnd);
         }
 
         [Fact]

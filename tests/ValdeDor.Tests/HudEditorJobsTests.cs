@@ -34,7 +34,7 @@ namespace ValdeDor.Tests
         const string Undo = "Builder/Ribbon/RibbonMenuRight/Undo";
 
         /// <summary>A spark package of the type in the local library (under the folder given), as the Spark Creation Utility leaves one.</summary>
-        static string MakePackage<T>(string name, string folder = "") where T : Spark
+        static string MakePackage<T>(string name, string folder) where T : Spark
         {
             var metadata = new SparkMetadata { Guid = Guid.NewGuid(), Name = name, Type = typeof(T).FullName };
             string path = Path.Combine(Directory.CreateDirectory(Path.Combine(FileLocations.Spark, folder)).FullName, metadata.Guid + FileExtensions.Spark);
@@ -42,16 +42,6 @@ namespace ValdeDor.Tests
                 new[] { new SparkPackageGeneratedFile("Preview.png", new Texture2D(4, 4).EncodeToPNG()) }));
             Assert.True(built.IsSuccess, built.ErrorMessage);
             return path;
-        }
-
-        /// <summary>A spark of the type loaded from its package and added to the open chapter.</summary>
-        static T AddSpark<T>(string name) where T : Spark
-        {
-            var loading = AssetLoader.LoadSpark(MakePackage<T>(name));
-            FramesUntil(() => loading.IsCompleted);
-            var spark = Assert.IsType<T>(loading.Result);
-            AssetCache.Instance.LoadedSparks.Add(spark);
-            return spark;
         }
 
         static void OpenHudEditor()

@@ -165,6 +165,24 @@ namespace ValdeDor.Tests
         }
 
         [Fact]
+        public void DraggingWithTheRightButtonPansTheMapCameraAgainstTheDrag()
+        {
+            LoadBuilderWithNewBook();
+            Transform rig = Object.FindObjectOfType<MapEditorCameraSelector>().transform;
+            Vector3 start = rig.position;
+
+            // Top-down, a drag right and up moves the camera west and south, so the map follows the pointer.
+            Do($"drag {MapEditor} 100 50 right");
+            Assert.True(rig.position.x < start.x && rig.position.z < start.z, rig.position.ToString());
+            Assert.Equal(start.y, rig.position.y);
+
+            // A left drag over empty ground draws the selection box and leaves the camera where it is.
+            Vector3 panned = rig.position;
+            Do($"drag {MapEditor} 100 50");
+            Assert.Equal(panned, rig.position);
+        }
+
+        [Fact]
         public void TheXRaySliceAndColliderOverlayShowTheMapEditorsInsides()
         {
             LoadBuilderWithNewBook();

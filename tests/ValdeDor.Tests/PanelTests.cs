@@ -159,9 +159,9 @@ namespace ValdeDor.Tests
         }
 
         [Fact]
-        public Task TheChapterGraphShowsTheStartAndEachChapterOfTheBook() => WithPanel(PanelPrefabs.ChapterGraph, panel =>
+        public Task TheChapterGraphShowsTheStartTheEndAndEachChapterOfTheBook() => WithPanel(PanelPrefabs.ChapterGraph, panel =>
         {
-            Assert.Equal(Cache.LoadedChapters.Count + 1, panel.transform.Find("Graph View/Scale/Position/Nodes").childCount);
+            Assert.Equal(Cache.LoadedChapters.Count + 2, panel.transform.Find("Graph View/Scale/Position/Nodes").childCount);
             Assert.Contains(Cache.SelectedChapter.Name, Texts(panel.transform.Find("Graph View")));
         });
 

@@ -443,6 +443,7 @@ namespace ValdeDor.Tests
             FramesUntil(() => BookSessionController.LocalPath == path && !UndoManager.HasUnsavedChanges && !BookSessionController.IsBusy);
             New();
             Assert.Empty(PanelBookState.Symbols.GroupStates);
+            LetTheFinderSeeNewFiles();
             Assert.Equal("", Device.Execute("file " + path));
             Assert.Equal("", Device.Execute("click " + Ribbon + "Open"));
             FramesUntil(() => BookSessionController.LocalPath == path && !BookSessionController.IsBusy && AssetCache.Instance.LoadedSparks.OfType<TextViewer>().Count() == 2);
@@ -471,6 +472,7 @@ namespace ValdeDor.Tests
         {
             LoadBuilderWithNewBook();
             MakeLibrarySpark<ValdeDor.Common.Assets.Types.Sparks.Configs.Group>("Spark Group", Guid.Parse("fd98db91-2cf6-425e-88fd-ceaa6eeb3b79"));
+            LetTheFinderSeeNewFiles();
             Entity anvil = AddEntity("Anvil");
             Entity barrel = AddEntity("Barrel");
             AddEntity("Crate");

@@ -18,8 +18,8 @@ using Rectangle = ValdeDor.Common.Utilities.Rectangle;
 namespace ValdeDor.Builder.UI.NodeGraph
 {
     /// <summary>
-    /// The graph holds one node per loaded chapter plus a start node at index 0, and it is rebuilt
-    /// only when the book or its chapter list changes.
+    /// The graph holds one node per loaded chapter plus a start node at index 0 and an end node last,
+    /// and it is rebuilt only when the book or its chapter list changes.
     /// </summary>
     public class ChapterGraph : MonoBehaviour, IReadOnlyList<Node>, IPoll
     {
@@ -110,6 +110,7 @@ namespace ValdeDor.Builder.UI.NodeGraph
             AddStartNode();
             foreach (Common.Assets.Types.Chapters.Chapter chapter in Singleton<StateManager>.Instance.Assets.LoadedChapters)
                 nodes.Add(ToNode(chapter));
+            AddEndNode();
 
             // Positions are applied only after all nodes exist; elements without a saved position
             // are placed from the view's spawn point.
@@ -160,6 +161,20 @@ namespace ValdeDor.Builder.UI.NodeGraph
             if (!UIData.Instance.Positions.TryLoadPosition(n))
             {
                 MoveNodeToTopOrBottom(n, top: true);
+                UIData.Instance.Positions.SavePosition(n);
+            }
+        }
+
+        private void AddEndNode()
+        {
+            Node n = NodeCreator.Get();
+            n.Bind(UILists.ChapterEndConnectable);
+            nodes.Add(n);
+
+            // Likewise the end node is placed at the bottom edge only when it has no stored position.
+            if (!UIData.Instance.Positions.TryLoadPosition(n))
+            {
+                MoveNodeToTopOrBottom(n, top: false);
                 UIData.Instance.Positions.SavePosition(n);
             }
         }

@@ -413,11 +413,21 @@ namespace UnityEngine.Host
             return "";
         }
 
-        /// <summary>drag PATH DX DY: presses at the object's centre, moves by DX,DY screen pixels in steps, releases there.</summary>
+        /// <summary>
+        /// drag PATH DX DY [left|right|middle]: presses the button (left if none is named) at the object's centre,
+        /// moves by DX,DY screen pixels in steps, releases there.
+        /// </summary>
         static string Drag(string arg)
         {
+            arg = arg.TrimEnd();
+            int space = arg.LastIndexOf(' ');
+            string name = space < 0 ? "" : arg.Substring(space + 1).ToLowerInvariant();
+            PointerEventData.InputButton button = name == "right" ? PointerEventData.InputButton.Right
+                : name == "middle" ? PointerEventData.InputButton.Middle : PointerEventData.InputButton.Left;
+            if (name == "left" || name == "right" || name == "middle")
+                arg = arg.Substring(0, space);
             if (!SplitNumbers(arg, 2, out string path, out float[] d))
-                return "drag: usage: drag PATH DX DY\n";
+                return "drag: usage: drag PATH DX DY [left|right|middle]\n";
             GameObject go = Find(path);
             string error = Check("drag", go, path);
             if (error != null)
@@ -425,6 +435,7 @@ namespace UnityEngine.Host
             if (ExecuteEvents.GetEventHandler<IDragHandler>(go) == null && ExecuteEvents.GetEventHandler<IBeginDragHandler>(go) == null)
                 return $"drag: {path} takes no drag\n";
             PointerEventData ped = Pointer();
+            ped.button = button;
             Vector2 start = ScreenCentre(go), delta = new Vector2(d[0], d[1]);
             MoveTo(ped, start, go);
             Press(ped, go);
