@@ -274,7 +274,7 @@ namespace ValdeDor.Start.Prefabs
             window.AddComponent<Image>();
             TextMeshProUGUI title = Ui.Label(window.transform, "Title", "Submit Logs");
             GameObject picker = BuilderUi.Rect(window.transform, "Picker");
-            var sessions = BuilderUi.Dropdown<LogSessionDropdown>(picker.transform, "Session");
+            var sessions = Ui.Dropdown<LogSessionDropdown>(picker.transform, "Session");
             sessions.options = new List<TMP_Dropdown.OptionData> { new("Current session"), new("Previous session") };
             GameObject receipt = BuilderUi.Rect(window.transform, "Receipt");
             receipt.SetActive(false);

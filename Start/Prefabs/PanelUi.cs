@@ -105,9 +105,9 @@ namespace ValdeDor.Start.Prefabs
             if (type == typeof(InputActionReference))
                 return Action(name);
             if (type == typeof(Sprite))
-                return Blank(name);
+                return BuilderUi.BlankSprite(name);
             if (type == typeof(Texture2D) || type == typeof(Texture))
-                return Blank(name).texture;
+                return BuilderUi.Blank(name);
             if (!typeof(Component).IsAssignableFrom(type))
                 return null;
             if (type == typeof(Button))
@@ -117,7 +117,7 @@ namespace ValdeDor.Start.Prefabs
             if (type == typeof(TMP_InputField))
                 return Ui.Input(parent, name);
             if (type == typeof(TMP_Dropdown))
-                return Dropdown(parent, name);
+                return Ui.Dropdown(parent, name);
             if (type == typeof(Slider))
                 return Slider(parent, name);
             if (type == typeof(TMP_Text) || type == typeof(TextMeshProUGUI))
@@ -135,23 +135,6 @@ namespace ValdeDor.Start.Prefabs
             if (type.Assembly != typeof(MonoBehaviour).Assembly)
                 Wire(component, depth + 1, Array.Empty<(string, object)>());
             return component;
-        }
-
-        public static TMP_Dropdown Dropdown(Transform parent, string name)
-        {
-            var go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            go.AddComponent<Image>();
-            var dropdown = go.AddComponent<TMP_Dropdown>();
-            dropdown.captionText = Ui.Label(go.transform, "Label");
-            GameObject template = Ui.Panel(go.transform, "Template");
-            GameObject viewport = Ui.Panel(template.transform, "Viewport");
-            GameObject content = Ui.Panel(viewport.transform, "Content");
-            Toggle item = Ui.Toggle(content.transform, "Item", "");
-            dropdown.itemText = item.GetComponentInChildren<TextMeshProUGUI>(true);
-            dropdown.template = (RectTransform)template.transform;
-            template.SetActive(false);
-            return dropdown;
         }
 
         public static Slider Slider(Transform parent, string name)
@@ -182,20 +165,6 @@ namespace ValdeDor.Start.Prefabs
             scroll.viewport = (RectTransform)viewport.transform;
             scroll.content = (RectTransform)content.transform;
             return scroll;
-        }
-
-        /// <summary>Art the repo lacks: a blank white placeholder.</summary>
-        public static Sprite Blank(string name)
-        {
-            var texture = new Texture2D(4, 4) { name = name };
-            var pixels = new Color32[16];
-            for (int i = 0; i < pixels.Length; i++)
-                pixels[i] = new Color32(255, 255, 255, 255);
-            texture.SetPixels32(pixels);
-            texture.Apply();
-            Sprite sprite = Sprite.Create(texture, new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f));
-            sprite.name = name;
-            return sprite;
         }
 
         static readonly Dictionary<string, InputActionReference> s_Actions = new Dictionary<string, InputActionReference>();

@@ -59,7 +59,7 @@ namespace ValdeDor.Start.Prefabs
             GameObject creation = BuilderUi.Rect(window, "Creation");
             creation.AddComponent<VerticalLayoutGroup>();
             TMP_InputField name = Ui.Input(creation.transform, "Name");
-            TMP_Dropdown type = PanelUi.Dropdown(creation.transform, "Type");
+            TMP_Dropdown type = Ui.Dropdown(creation.transform, "Type");
             type.captionText.gameObject.AddComponent<TooltipTrigger>();
             Button changeType = Ui.Button(creation.transform, "Change Type", "Change Type");
             ModelViewerControl viewer = Viewer(creation.transform);

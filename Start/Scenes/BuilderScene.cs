@@ -195,7 +195,7 @@ namespace ValdeDor.Start.Scenes
             Button paste = BuilderUi.Button(left.transform, "Paste", "Paste");
             Button assetConfig = BuilderUi.Button(left.transform, "Asset Config", "Assets", "Asset Configuration");
             Button support = BuilderUi.Button(left.transform, "Support", "Support");
-            var supportMenu = BuilderUi.Dropdown<DropdownMenu>(left.transform, "Support Menu");
+            var supportMenu = Ui.Dropdown<DropdownMenu>(left.transform, "Support Menu");
             var menuLeft = left.AddComponent<RibbonMenuLeft>();
             var supportItems = supportMenu.gameObject.AddComponent<DropdownMenuItems>();
             BuilderUi.Wire(supportItems, ("_menuItems", SupportItems(menuLeft)));

@@ -1,5 +1,5 @@
 // Builds the further UI objects the Builder scene and the core prefabs hold, as the scene and prefab
-// files would: rects placed by anchors, images, dropdowns, tooltips, and the Builder's input action
+// files would: rects placed by anchors, images, tooltips, blank art, and the Builder's input action
 // asset with its maps and actions.
 using System;
 using TMPro;
@@ -44,24 +44,6 @@ namespace ValdeDor.Start.Scenes
             Button button = Ui.Button(parent, name, text);
             button.gameObject.AddComponent<TooltipTrigger>().text = tooltip ?? text;
             return button;
-        }
-
-        /// <summary>A dropdown of the given kind with its caption and item template.</summary>
-        public static T Dropdown<T>(Transform parent, string name) where T : TMP_Dropdown
-        {
-            var go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            go.AddComponent<Image>();
-            var dropdown = go.AddComponent<T>();
-            dropdown.captionText = Ui.Label(go.transform, "Label");
-            GameObject template = Ui.Panel(go.transform, "Template");
-            GameObject viewport = Ui.Panel(template.transform, "Viewport");
-            GameObject content = Ui.Panel(viewport.transform, "Content");
-            Toggle item = Ui.Toggle(content.transform, "Item", "");
-            dropdown.itemText = item.GetComponentInChildren<TextMeshProUGUI>();
-            dropdown.template = (RectTransform)template.transform;
-            template.SetActive(false);
-            return dropdown;
         }
 
         /// <summary>An input action asset built from maps of (action, type, binding).</summary>

@@ -31,7 +31,7 @@ namespace ValdeDor.Start.Prefabs.Panels
             var image = root.AddComponent<RawImage>();
             GameObject bar = Ui.Panel(root.transform, "Toolbar");
             bar.AddComponent<HorizontalLayoutGroup>();
-            TMP_Dropdown modes = PanelUi.Dropdown(bar.transform, "Camera Mode");
+            TMP_Dropdown modes = Ui.Dropdown(bar.transform, "Camera Mode");
             GameObject rig = Ui.Panel(root.transform, "Camera Rig");
             var spots = new List<MapEditorCameraIdentifier>
             {
@@ -204,7 +204,7 @@ namespace ValdeDor.Start.Prefabs.Panels
             // The canvas and its manager refer to each other: both are added before either is wired.
             var canvas = root.AddComponent<HUDCanvas>();
             var manager = PanelUi.Wire(root.AddComponent<UICanvasManager>(),
-                ("uiContainerDropdown", PanelUi.Dropdown(bar.transform, "UI Container")), ("contentParent", content.transform),
+                ("uiContainerDropdown", Ui.Dropdown(bar.transform, "UI Container")), ("contentParent", content.transform),
                 ("hudCanvas", canvas), ("backgroundImage", backgroundImage), ("gridImage", gridImage), ("_isVisibleContainer", hidden));
             PanelUi.Wire(canvas,
                 ("zoomSlider", PanelUi.Slider(bar.transform, "Zoom")), ("scalerTransform", (RectTransform)scaler.transform),

@@ -164,7 +164,7 @@ namespace ValdeDor.Start.Prefabs.Panels
             Button export = Ui.Button(bar.transform, "Export Sub Graph", "Export");
             retarget.onClick.AddListener(retargeting.RetargetSelected);
             export.onClick.AddListener(retargeting.ExportSelectedSubgraph);
-            var menu = BuilderUi.Dropdown<ValdeDor.Common.UI.DropdownMenu>(bar.transform, "Behavior Menu");
+            var menu = Ui.Dropdown<ValdeDor.Common.UI.DropdownMenu>(bar.transform, "Behavior Menu");
             Ui.Set(menu.gameObject.AddComponent<ValdeDor.Common.UI.DropdownMenuItems>(), "_menuItems", MenuItems(
                 ("Retarget", retargeting.RetargetSelected), ("Export Sub-Graph", retargeting.ExportSelectedSubgraph),
                 ("Import Sub-Graph", retargeting.ImportSubgraph)));
@@ -195,7 +195,7 @@ namespace ValdeDor.Start.Prefabs.Panels
         /// <summary>A create button with the dropdown of definitions it creates from.</summary>
         static void CreateButton<TButton, TDropdown>(Transform bar, string kind) where TButton : Component where TDropdown : Component
         {
-            TMP_Dropdown dropdown = PanelUi.Dropdown(bar, kind + " Type");
+            TMP_Dropdown dropdown = Ui.Dropdown(bar, kind + " Type");
             Ui.Set(dropdown.gameObject.AddComponent<TextDropdown>(), "dropdown", dropdown);
             var select = dropdown.gameObject.AddComponent<TDropdown>();
             Button button = Ui.Button(bar, "Create " + kind, "+ " + kind);

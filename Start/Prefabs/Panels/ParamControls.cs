@@ -84,7 +84,7 @@ namespace ValdeDor.Start.Prefabs.Panels
         static SparkGroupKeyValueInput SparkGroupRow()
         {
             GameObject row = PanelUi.Prefab("Spark Group Input", typeof(HorizontalLayoutGroup));
-            TMP_Dropdown template = PanelUi.Dropdown(row.transform, "Dropdown Template");
+            TMP_Dropdown template = Ui.Dropdown(row.transform, "Dropdown Template");
             template.gameObject.SetActive(false);
             return PanelUi.Wire(row.AddComponent<SparkGroupKeyValueInput>(),
                 ("ValueInputs", new List<TMP_Dropdown>()), ("_dropdownTemplate", template.gameObject));
@@ -93,7 +93,7 @@ namespace ValdeDor.Start.Prefabs.Panels
         static SparkGroupControl SparkGroup()
         {
             GameObject go = Frame(nameof(SparkGroupControl));
-            TMP_Dropdown template = PanelUi.Dropdown(go.transform, "Dropdown Template");
+            TMP_Dropdown template = Ui.Dropdown(go.transform, "Dropdown Template");
             template.gameObject.SetActive(false);
             return PanelUi.Wire(go.AddComponent<SparkGroupControl>(), ("_dropDownTemplate", template.gameObject));
         }

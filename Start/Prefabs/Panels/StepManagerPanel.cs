@@ -46,8 +46,8 @@ namespace ValdeDor.Start.Prefabs.Panels
             outcomes.content.gameObject.AddComponent<VerticalLayoutGroup>();
             var inspectorView = PanelUi.Wire(inspector.AddComponent<StepInspectorView>(),
                 ("_layoutConfigPanel", config.AddComponent<LayoutElement>()),
-                ("_dropdownCompletionMode", PanelUi.Dropdown(config.transform, "Completion Mode")),
-                ("_dropdownNextStep", PanelUi.Dropdown(config.transform, "Next Step")),
+                ("_dropdownCompletionMode", Ui.Dropdown(config.transform, "Completion Mode")),
+                ("_dropdownNextStep", Ui.Dropdown(config.transform, "Next Step")),
                 ("_stepListConfigPrefab", OutcomeConfig()), ("_stepsScrollView", outcomes), ("_stepConfigContent", outcomes.content));
 
             PanelUi.Wire(ui,
