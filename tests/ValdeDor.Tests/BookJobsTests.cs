@@ -70,6 +70,16 @@ namespace ValdeDor.Tests
 
         static string NewBookPath() => Path.Combine(Path.GetTempPath(), "book-" + Guid.NewGuid().ToString("N") + ".pixob");
 
+        /// <summary>The ribbon's button asks the question about the unsaved changes, and Cancel answers it.</summary>
+        static void CancelTheQuestion(string button, string question)
+        {
+            Assert.Equal("", Device.Execute("click " + Ribbon + button));
+            Player.Frames(2);
+            Assert.Contains(question, Device.Execute("screen"));
+            ClickDialogButton("Cancel");
+            Player.Frames(10);
+        }
+
         [Fact]
         public void NewOpensACopyOfTheDefaultBook()
         {
@@ -114,11 +124,7 @@ namespace ValdeDor.Tests
             AddNote();
 
             // Cancel keeps the book and its changes.
-            Assert.Equal("", Device.Execute("click " + Ribbon + "New"));
-            Player.Frames(2);
-            Assert.Contains("Save your changes before starting a new book?", Device.Execute("screen"));
-            ClickDialogButton("Cancel");
-            Player.Frames(10);
+            CancelTheQuestion("New", "Save your changes before starting a new book?");
             Assert.Same(book, Loaded);
             Assert.True(UndoManager.HasUnsavedChanges);
 
@@ -204,11 +210,7 @@ namespace ValdeDor.Tests
             AddNote();
 
             Assert.Equal("", Device.Execute("file " + path));
-            Assert.Equal("", Device.Execute("click " + Ribbon + "Open"));
-            Player.Frames(2);
-            Assert.Contains("Save your changes before opening another book?", Device.Execute("screen"));
-            ClickDialogButton("Cancel");
-            Player.Frames(10);
+            CancelTheQuestion("Open", "Save your changes before opening another book?");
             Assert.Same(book, Loaded);
             Assert.True(UndoManager.HasUnsavedChanges);
 
@@ -228,11 +230,7 @@ namespace ValdeDor.Tests
             AddNote();
             var ribbon = GameObject.Find("RibbonMenuLeft");
 
-            Assert.Equal("", Device.Execute("click " + Ribbon + "Home"));
-            Player.Frames(2);
-            Assert.Contains("Save your changes before returning Home?", Device.Execute("screen"));
-            ClickDialogButton("Cancel");
-            Player.Frames(10);
+            CancelTheQuestion("Home", "Save your changes before returning Home?");
             Assert.True(ribbon != null);
 
             Assert.Equal("", Device.Execute("click " + Ribbon + "Home"));
