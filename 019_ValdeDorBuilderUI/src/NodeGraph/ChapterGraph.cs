@@ -107,10 +107,10 @@ namespace ValdeDor.Builder.UI.NodeGraph
             // Refresh releases every node before it builds them again, so the lookup in ToNode
             // finds nothing and each chapter gets a new node.
             Clear();
-            AddStartNode();
+            AddEdgeNode(UILists.ChapterStartConnectable, top: true);
             foreach (Common.Assets.Types.Chapters.Chapter chapter in Singleton<StateManager>.Instance.Assets.LoadedChapters)
                 nodes.Add(ToNode(chapter));
-            AddEndNode();
+            AddEdgeNode(UILists.ChapterEndConnectable, top: false);
 
             // Positions are applied only after all nodes exist; elements without a saved position
             // are placed from the view's spawn point.
@@ -150,31 +150,18 @@ namespace ValdeDor.Builder.UI.NodeGraph
             return n;
         }
 
-        private void AddStartNode()
+        /// <summary>The start node (first, at the top edge) or the end node (last, at the bottom edge).</summary>
+        private void AddEdgeNode(IAsset target, bool top)
         {
             Node n = NodeCreator.Get();
-            n.Bind(UILists.ChapterStartConnectable);
-            nodes.Insert(0, n);
+            n.Bind(target);
+            nodes.Insert(top ? 0 : nodes.Count, n);
 
-            // The start node is placed at the top edge and saved only when it has no stored
-            // position, so a position the user chose is kept.
+            // The node is placed at its edge and saved only when it has no stored position, so a
+            // position the user chose is kept.
             if (!UIData.Instance.Positions.TryLoadPosition(n))
             {
-                MoveNodeToTopOrBottom(n, top: true);
-                UIData.Instance.Positions.SavePosition(n);
-            }
-        }
-
-        private void AddEndNode()
-        {
-            Node n = NodeCreator.Get();
-            n.Bind(UILists.ChapterEndConnectable);
-            nodes.Add(n);
-
-            // Likewise the end node is placed at the bottom edge only when it has no stored position.
-            if (!UIData.Instance.Positions.TryLoadPosition(n))
-            {
-                MoveNodeToTopOrBottom(n, top: false);
+                MoveNodeToTopOrBottom(n, top);
                 UIData.Instance.Positions.SavePosition(n);
             }
         }
