@@ -59,12 +59,6 @@ namespace ValdeDor.Tests
         static Socket SocketOf(IBehavior behavior, bool input) =>
             NodeOf(behavior).GetComponentsInChildren<Socket>().First(socket => socket.IsInput == input);
 
-        static Vector2 Centre(Component c)
-        {
-            var rect = (RectTransform)c.transform;
-            return RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center));
-        }
-
         static void Drag(Component from, Vector2 delta)
         {
             Assert.Equal("", Device.Execute(FormattableString.Invariant($"drag {PathOf(from.transform)} {delta.x} {delta.y}")));
@@ -128,7 +122,7 @@ namespace ValdeDor.Tests
             // New nodes spawn at the top of the view; the effect is moved off the cause first.
             Drag(NodeOf(effect), new Vector2(300, 0));
             Socket output = SocketOf(cause, false), input = SocketOf(effect, true);
-            Drag(output, Centre(input) - Centre(output));
+            Drag(output, Centre(input.gameObject) - Centre(output.gameObject));
             Assert.Same(effect, Assert.Single(cause.Outputs[0]));
             // The noodle's end dragged off the input into the empty graph cuts the link.
             Noodle noodle = Assert.Single(UnityEngine.Object.FindObjectsOfType<Noodle>(), n => n.Source != null);
@@ -150,7 +144,7 @@ namespace ValdeDor.Tests
             Assert.Equal(new IBehavior[] { cause }, Cache.SelectedBehaviors);
             // A box dragged from the middle of the view to the nodes takes both.
             GameObject view = GameObject.Find(Graph + "/Graph View");
-            Drag(view.transform, Centre(NodeOf(cause)) - Centre(view.transform));
+            Drag(view.transform, Centre(NodeOf(cause).gameObject) - Centre(view.gameObject));
             Assert.Equal(new IBehavior[] { cause, effect }.OrderBy(b => b.Name), Cache.SelectedBehaviors.OrderBy(b => b.Name));
 
             Click(PathOf(NodeOf(cause).transform) + "/Delete");

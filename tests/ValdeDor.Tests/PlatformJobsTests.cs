@@ -82,26 +82,8 @@ namespace ValdeDor.Tests
             ground.AddComponent<BoxCollider>().size = new Vector3(100000f, 1f, 100000f);
             ground.transform.position = new Vector3(0f, -0.5f, 0f);
             Assert.Equal("", Device.Execute("click " + Tile("My Sparks")));
-            string tile = Tile(label);
-            Vector2 delta = Centre(Device.Find(MapEditor)) - Centre(Device.Find(tile));
-            Assert.Equal("", Device.Execute(FormattableString.Invariant($"drag {tile} {delta.x} {delta.y}")));
+            Assert.Equal("", DragOnto(Tile(label), MapEditor));
             FramesUntil(() => AssetCache.Instance.LoadedSparks.Any(s => s.Name == label));
-
-            static string Tile(string name)
-            {
-                BrowserDisplay[] Tiles() => UnityEngine.Object.FindObjectsOfType<BrowserDisplay>().Where(d => d.gameObject.activeInHierarchy).ToArray();
-                string Label(BrowserDisplay d) => d.GetComponentInChildren<TMP_InputField>()?.text is { Length: > 0 } text ? text : d.Name;
-                FramesUntil(() => Tiles().Any(d => Label(d) == name));
-                BrowserDisplay display = Tiles().First(d => Label(d) == name);
-                display.gameObject.name = name;
-                return PathOf(display.transform);
-            }
-
-            static Vector2 Centre(GameObject go)
-            {
-                var rect = (RectTransform)go.transform;
-                return RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center));
-            }
         }
 
         /// <summary>
