@@ -73,17 +73,15 @@ namespace ValdeDor.Tests
             return (crate.CauseInstances.Single(), crate.EffectInstances.Single());
         }
 
-        /// <summary>The graph on a Crate whose cause is wired to its effect, both nodes selected, and a Barrel in the chapter.</summary>
-        static Entity WiredCrateSelectedBesideABarrel(out Entity barrel, out ICause cause)
+        /// <summary>The crate's cause wired to its effect, both nodes selected.</summary>
+        static (ICause cause, IEffect effect) WiredAndSelected(Entity crate)
         {
-            Entity crate = OpenGraphOnCrate();
-            barrel = AddSpark<Entity>("Barrel");
-            IEffect effect;
-            (cause, effect) = CauseAndEffect(crate);
+            (ICause cause, IEffect effect) = CauseAndEffect(crate);
             cause.Register(effect, 0);
+            // A click in the graph takes the keyboard focus off the toolbar's buttons.
             Click(PathOf(NodeOf(cause).transform));
             Key("ctrl+a");
-            return crate;
+            return (cause, effect);
         }
 
         static void Key(string keys)
@@ -186,12 +184,7 @@ namespace ValdeDor.Tests
         public void SelectedBehavioursAreCopiedAndPastedWithTheirLinks()
         {
             Entity crate = OpenGraphOnCrate();
-            (ICause cause, IEffect effect) = CauseAndEffect(crate);
-            cause.Register(effect, 0);
-
-            // A click in the graph takes the keyboard focus off the toolbar's buttons.
-            Click(PathOf(NodeOf(cause).transform));
-            Key("ctrl+a");
+            (ICause cause, IEffect effect) = WiredAndSelected(crate);
             Assert.Equal(2, Cache.SelectedBehaviors.Count);
             Key("ctrl+c");
             Key("ctrl+v");
@@ -211,11 +204,7 @@ namespace ValdeDor.Tests
         public void CutBehavioursLeaveTheirSparkWhenPasted()
         {
             Entity crate = OpenGraphOnCrate();
-            (ICause cause, IEffect effect) = CauseAndEffect(crate);
-            cause.Register(effect, 0);
-
-            Click(PathOf(NodeOf(cause).transform));
-            Key("ctrl+a");
+            (ICause cause, IEffect effect) = WiredAndSelected(crate);
             Key("ctrl+x");
             Assert.Same(cause, Assert.Single(crate.CauseInstances));
             Key("ctrl+v");
@@ -305,7 +294,9 @@ namespace ValdeDor.Tests
         [Fact]
         public void RetargetingMovesTheSelectedBehavioursToAnotherSpark()
         {
-            Entity crate = WiredCrateSelectedBesideABarrel(out Entity barrel, out _);
+            Entity crate = OpenGraphOnCrate();
+            var barrel = AddSpark<Entity>("Barrel");
+            WiredAndSelected(crate);
             Click(Toolbar + "Retarget");
             Assert.Contains("Retarget Behaviors", Device.Execute("screen"));
             Retarget("Crate", "Barrel");
@@ -319,7 +310,9 @@ namespace ValdeDor.Tests
         [Fact]
         public void ASubGraphIsExportedAndImportedOntoTheSparksItsPlaceholdersAreMappedTo()
         {
-            Entity crate = WiredCrateSelectedBesideABarrel(out Entity barrel, out ICause cause);
+            Entity crate = OpenGraphOnCrate();
+            var barrel = AddSpark<Entity>("Barrel");
+            (ICause cause, _) = WiredAndSelected(crate);
             Click(Toolbar + "Create Sub Graph");
             SubGraph subGraph = Assert.Single(UIData.Instance.GetOrCreateSelectedChapterUI().SubGraphs);
 
