@@ -17,8 +17,9 @@ namespace ValdeDor.Start
 
         public static int Main(string[] args)
         {
+            // The store lies beside persistent/ and cache/, outside what Asset Config's Reset purges.
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("CAS_STORE_ROOT")))
-                Environment.SetEnvironmentVariable("CAS_STORE_ROOT", System.IO.Path.Combine(UnityEngine.Application.persistentDataPath, "cas"));
+                Environment.SetEnvironmentVariable("CAS_STORE_ROOT", System.IO.Path.Combine(System.IO.Path.GetDirectoryName(UnityEngine.Application.persistentDataPath), "cas"));
             ConnectServer(Environment.GetEnvironmentVariable("VALDEDOR_SERVER"));
             BuildSettings.Register();
             Player.Boot(typeof(Program).Assembly);

@@ -41,11 +41,10 @@ namespace ValdeDor.Tests
 
         static string Screen() => Device.Execute("screen");
 
-        /// <summary>The breadcrumb showing the folder's name, named for the device.</summary>
+        /// <summary>The breadcrumb showing the folder's name.</summary>
         static string Crumb(string name)
         {
             TMP_Text crumb = Device.Find(Browser + "Breadcrumbs").GetComponentsInChildren<TMP_Text>().Last(t => t.text == name);
-            crumb.gameObject.name = "Crumb " + name;
             return PathOf(crumb.transform);
         }
 

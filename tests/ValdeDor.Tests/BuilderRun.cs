@@ -93,21 +93,18 @@ namespace ValdeDor.Tests
 
         /// <summary>
         /// Presses the open dialog's button with the given label. The dialog's buttons are clones of one
-        /// prefab and share a name, so the one the user reads is named for the device first.
+        /// prefab and share a name: the device tells them apart by their index (`Dialog Button(Clone)#2`).
         /// </summary>
         public static void ClickDialogButton(string label)
         {
             Button button = GameObject.Find("Modal Dialogs").GetComponentsInChildren<Button>()
                 .Last(b => b.GetComponentInChildren<TMP_Text>()?.text == label);
-            button.gameObject.name = label;
-            Assert.Equal("", Device.Execute("click Modal Dialogs/" + string.Join("/", PathBelow(button.transform, "Modal Dialogs"))));
+            Assert.Equal("", Device.Execute("click " + PathOf(button.transform)));
             Player.Frames(2);
         }
 
-        public static string[] PathBelow(Transform t, string root) =>
-            t.name == root ? Array.Empty<string>() : PathBelow(t.parent, root).Append(t.name).ToArray();
-
-        public static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
+        /// <summary>The object's path as the device's screen shows it.</summary>
+        public static string PathOf(Transform t) => Device.PathOf(t.gameObject);
 
         /// <summary>
         /// A spark of the given type made as the Spark Creation Utility makes one: a package in the
@@ -173,12 +170,11 @@ namespace ValdeDor.Tests
             return path;
         }
 
-        /// <summary>The browser tile showing the label; tiles are clones of one prefab, so it is named for the device first.</summary>
+        /// <summary>The browser tile showing the label (tiles are clones of one prefab, told apart by the device's index).</summary>
         public static string Tile(string label)
         {
             FramesUntil(() => Tiles().Any(d => Label(d) == label));
             BrowserDisplay display = Tiles().First(d => Label(d) == label);
-            display.gameObject.name = label;
             return PathOf(display.transform);
         }
 

@@ -241,7 +241,6 @@ namespace ValdeDor.Tests
             Assert.Equal("", Device.Execute("click Entities Tab"));
             Player.Frames(2);
             EntitiesPanelInstance row = Object.FindObjectsOfType<EntitiesPanelInstance>().Single(r => r.gameObject.activeInHierarchy && r.SparkShown == crate);
-            row.gameObject.name = "Crate";
             Assert.Equal("", Device.Execute("click " + PathOf(row.transform)));
             Assert.Equal("", Device.Execute("click " + Left + "Copy"));
             Assert.Contains(Left + "Paste [button]", Screen());

@@ -130,7 +130,8 @@ namespace ValdeDor.Tests
         {
             ["VALDEDOR_SERVER"] = m_Server.Url,
             ["UNITY_DATA_DIR"] = data,
-            ["CAS_STORE_ROOT"] = Path.Combine(data, "cas")
+            // Unset: the start puts the content store in the data folder.
+            ["CAS_STORE_ROOT"] = ""
         }, new Func<string>[]
         {
             () => "frames 10\nscroll LicenseAgreement/Agreement -5000\nframes 2\nclick LicenseAgreement/Accept\nframes 2\n" +
@@ -225,7 +226,7 @@ namespace ValdeDor.Tests
 
         /// <summary>
         /// Reset Built-In Assets in the Asset Configuration dialog, confirmed: the installed content pack
-        /// and its version are removed, the user's own sparks in My Sparks are kept.
+        /// and its version are removed, the user's own sparks in My Sparks and the content store their models are in are kept.
         /// </summary>
         [Fact]
         public void ResetInTheAssetConfigurationDialogRemovesInstalledPacksAndKeepsMySparks()
@@ -235,7 +236,8 @@ namespace ValdeDor.Tests
             string sparks = Path.Combine(data, "persistent", "Assets", "Sparks");
             string pack = Path.Combine(sparks, "Nature", "Readme.txt"), mine = Path.Combine(sparks, "My Sparks", "Lamp.txt");
             string version = Path.Combine(data, "persistent", "Version", "Nature.txt");
-            foreach (string file in new[] { pack, mine, version })
+            string model = Path.Combine(data, "cas", "objects", "model");
+            foreach (string file in new[] { pack, mine, version, model })
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(file));
                 File.WriteAllText(file, "installed");
@@ -248,6 +250,7 @@ namespace ValdeDor.Tests
             Assert.False(File.Exists(pack));
             Assert.False(File.Exists(version));
             Assert.True(File.Exists(mine));
+            Assert.True(File.Exists(model));
         }
 
         /// <summary>

@@ -114,11 +114,10 @@ namespace ValdeDor.Tests
             return entity;
         }
 
-        /// <summary>The entities panel's row showing the entity; rows are clones of one prefab, so it is named for the device first.</summary>
+        /// <summary>The entities panel's row showing the entity (rows are clones of one prefab, told apart by the device's index).</summary>
         static string Row(Spark spark)
         {
             EntitiesPanelInstance row = Object.FindObjectsOfType<EntitiesPanelInstance>().Single(r => r.gameObject.activeInHierarchy && r.SparkShown == spark);
-            row.gameObject.name = spark.NameInstance;
             return PathOf(row.transform);
         }
 
@@ -294,12 +293,11 @@ namespace ValdeDor.Tests
             Assert.Contains(Row(barrel) + "/InstanceInputField [input \"Barrel\"]", Device.Execute("screen"));
         }
 
-        /// <summary>The header of the entities panel's group with that label, named for the device.</summary>
+        /// <summary>The header of the entities panel's group with that label.</summary>
         static string GroupHeader(string label)
         {
             EntitiesPanelGroupInstance group = Object.FindObjectsOfType<EntitiesPanelGroupInstance>()
                 .Single(g => g.gameObject.activeInHierarchy && g.GroupLabel == label && g.GetComponentInParent<EntitiesPanel>() != null);
-            group.gameObject.name = label;
             return PathOf(group.transform) + "/Header";
         }
 
@@ -369,11 +367,10 @@ namespace ValdeDor.Tests
         static SparkTypeListPanelInstance[] ItemRows(string panel) => Object.FindObjectsOfType<SparkTypeListPanelInstance>()
             .Where(r => r.gameObject.activeInHierarchy && PathOf(r.transform).Contains("/" + panel + "/")).ToArray();
 
-        /// <summary>The config or symbols panel's row showing the spark, named for the device.</summary>
+        /// <summary>The config or symbols panel's row showing the spark.</summary>
         static string ItemRow(string panel, Spark spark)
         {
             SparkTypeListPanelInstance row = ItemRows(panel).Single(r => r.SparkShown == spark);
-            row.gameObject.name = spark.NameInstance;
             return PathOf(row.transform);
         }
 
@@ -459,7 +456,6 @@ namespace ValdeDor.Tests
         {
             EntitiesPanelGroupInstance group = Object.FindObjectsOfType<EntitiesPanelGroupInstance>()
                 .Single(g => g.gameObject.activeInHierarchy && g.GroupLabel == label && g.GetComponentInParent<SymbolsPanel>() != null);
-            group.gameObject.name = label;
             return PathOf(group.transform) + "/Header";
         }
 

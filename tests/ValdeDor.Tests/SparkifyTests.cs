@@ -107,7 +107,6 @@ namespace ValdeDor.Tests
             BuilderRun.LoadBuilderWithNewBook();
             BrowserDisplay mySparks = null;
             BuilderRun.FramesUntil(() => (mySparks = UnityEngine.Object.FindObjectsOfType<BrowserDisplay>().FirstOrDefault(d => d.DisplayedObject?.ToString() == "My Sparks")) != null);
-            mySparks.gameObject.name = "My Sparks";
             Assert.Equal("", Device.Execute("click " + PathOf(mySparks.transform)));
 
             Assert.Equal("", Device.Execute("click " + Browser + "Toolbar/Create"));

@@ -70,7 +70,7 @@ namespace UnityEngine.Host
             var sb = new StringBuilder();
             sb.Append("scene ").Append(SceneManager.GetActiveScene().name).Append('\n');
             foreach (GameObject root in SceneManager.AllRoots())
-                Describe(root, root.name, false, sb);
+                Describe(root, NameOf(root.transform), false, sb);
             return sb.ToString();
         }
 
@@ -82,19 +82,48 @@ namespace UnityEngine.Host
             if (!ui)
             {
                 foreach (Transform child in go.transform)
-                    Describe(child.gameObject, path + "/" + child.name, false, sb);
+                    Describe(child.gameObject, path + "/" + NameOf(child), false, sb);
                 return;
             }
 
             string shown = string.Join(" ", go.GetComponentsList().Select(c => c.DeviceText).Where(t => !string.IsNullOrEmpty(t)));
             sb.Append(path).Append(shown.Length > 0 ? " " + shown : "").Append('\n');
             foreach (Transform child in go.transform)
-                Describe(child.gameObject, path + "/" + child.name, true, sb);
+                Describe(child.gameObject, path + "/" + NameOf(child), true, sb);
         }
 
-        /// <summary>Finds an active object by name or by a path of names.</summary>
+        /// <summary>
+        /// The name the device shows and finds an active object by: its name, with `#N` added for the
+        /// Nth active sibling of that name from the second on (`Dialog Button(Clone)#2`).
+        /// </summary>
+        static string NameOf(Transform t)
+        {
+            IEnumerable<Transform> siblings = t.parent != null
+                ? t.parent.Cast<Transform>()
+                : SceneManager.AllRoots().Select(r => r.transform);
+            int index = siblings.Where(s => s.gameObject.activeInHierarchy && s.name == t.name).ToList().IndexOf(t) + 1;
+            return index > 1 ? t.name + "#" + index : t.name;
+        }
+
+        /// <summary>The path of the object's names as <see cref="Screen"/> shows it.</summary>
+        public static string PathOf(GameObject go) =>
+            go.transform.parent == null ? NameOf(go.transform) : PathOf(go.transform.parent.gameObject) + "/" + NameOf(go.transform);
+
+        /// <summary>Finds an active object by name or by a path of names; a name without `#N` is the first of its siblings.</summary>
         public static GameObject Find(string path) =>
             SceneManager.AllRoots().SelectMany(r => r.GetComponentsInChildren<Transform>())
-                .FirstOrDefault(t => t.gameObject.name == path || t.HasPath(path))?.gameObject;
+                .FirstOrDefault(t => HasPath(t, path))?.gameObject;
+
+        static bool HasPath(Transform t, string path)
+        {
+            string[] parts = path.TrimStart('/').Split('/');
+            for (int i = parts.Length - 1; i >= 0; i--, t = t.parent)
+            {
+                if (t == null || t.name != parts[i] && NameOf(t) != parts[i])
+                    return false;
+            }
+
+            return !path.StartsWith("/") || t == null;
+        }
     }
 }
