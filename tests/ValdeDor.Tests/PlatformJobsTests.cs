@@ -302,5 +302,62 @@ namespace ValdeDor.Tests
             using var download = new HttpClient();
             Assert.Equal("Willkommen", download.GetStringAsync(link).GetAwaiter().GetResult());
         }
+
+        /// <summary>
+        /// Two texts marked "Do Localization" are published in "En"; with a "De" text for one of them on
+        /// the server, Localize in Deutsch changes that text only, and the saved book reopened in
+        /// Deutsch shows the translation.
+        /// </summary>
+        [Fact]
+        public void PublishSendsTheMarkedTextsAndLocalizeAndAReopenedChapterShowTheTranslation()
+        {
+            CreateAccount("translator@example.com", "secret123");
+            LoadBuilderWithNewBook();
+            var config = AddSpark<LocalizationConfigObderex>("Localization");
+            T Trait<T>(Spark spark, string label) where T : ValdeDor.Common.Assets.Types.Sparks.Elements.Common.Trait => spark.Traits.OfType<T>().Single(t => t.Label == label);
+            Trait<TraitAnonymous<string>>(config, "API Endpoint").Value = m_Server.Url + "/localization";
+            Trait<TraitAnonymous<string>>(config, "Username").Value = "translator@example.com";
+            Trait<TraitAnonymous<string>>(config, "Password").Value = "secret123";
+            Trait<TraitAnonymous<string>>(config, "Module Id").Value = "7";
+            Trait<TraitAnonymous<string>>(config, "Language Code").Value = "En";
+            Trait<TraitAnonymous<Action>>(config, "Login").Value();
+            FramesUntil(() => !string.IsNullOrEmpty(Trait<TraitAnonymous<string>>(config, "Auth Token").Value));
+            var texts = new[] { AddSpark<TextViewer>("Greeting"), AddSpark<TextViewer>("Farewell") };
+            Guid[] ids = texts.Select(t => t.GuidInstance).ToArray();
+            Trait<TraitAnonymous<string>>(texts[0], "Text").Value = "Welcome";
+            Trait<TraitAnonymous<string>>(texts[1], "Text").Value = "Goodbye";
+            foreach (var text in texts)
+                text.GetTrait<ValdeDor.Common.Assets.TraitLocalization>().Value = true;
+            string book = Path.Combine(m_Root, "book.pixob");
+            Assert.Equal("", Device.Execute("file " + book));
+            Assert.Equal("", Device.Execute("click " + Ribbon + "RibbonMenuLeft/Save As"));
+            FramesUntil(() => File.Exists(book));
+
+            Trait<TraitAnonymous<Action>>(config, "Publish").Value();
+            Player.Frames(2);
+            ClickDialogButton("Publish");
+            string published = Path.Combine(m_Root, "server", "localization", "7", "release", "En");
+            FramesUntil(() => ids.All(id => File.Exists(Path.Combine(published, id.ToString()))));
+            Assert.Equal("Goodbye", File.ReadAllText(Path.Combine(published, ids[1].ToString())));
+            using (var client = new HttpClient())
+            {
+                client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", LocalizationConfigObderex.AuthToken);
+                var form = new MultipartFormDataContent { { new StringContent("7"), "moduleId" }, { new StringContent(ids[0].ToString()), "name" },
+                    { new StringContent("text"), "type" }, { new StringContent("De"), "languageCode" }, { new StringContent(LocalizationConfig.PublishTarget.ToString()), "status" } };
+                form.Add(new StringContent("Willkommen"), "file", "text.txt");
+                Assert.True(client.PostAsync(m_Server.Url + "/localization/assets/", form).Result.IsSuccessStatusCode);
+            }
+
+            Trait<TraitAnonymous<string>>(config, "Language Code").Value = "De";
+            var localize = config.LocalizeSparksAsync();
+            FramesUntil(() => localize.IsCompleted);
+            Assert.Equal(new[] { "Willkommen", "Goodbye" }, texts.Select(t => Trait<TraitAnonymous<string>>(t, "Text").Value));
+
+            Assert.Equal("", Device.Execute("file " + book));
+            Assert.Equal("", Device.Execute("click " + Ribbon + "RibbonMenuLeft/Open"));
+            FramesUntil(() => AssetCache.Instance.LoadedSparks.Any(s => s.GuidInstance == ids[0]) && !ValdeDor.Builder.Manager.BookSessionController.IsBusy);
+            Player.Frames(10);
+            Assert.Equal("Willkommen", Trait<TraitAnonymous<string>>(AssetCache.Instance.LoadedSparks.Single(s => s.GuidInstance == ids[0]), "Text").Value);
+        }
     }
 }

@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using ValdeDor.Common.Assets.Packages;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits;
 using ValdeDor.Common.Assets.Types.Sparks.Symbols;
+using ValdeDor.Common.Assets.Types.Sparks.Symbols.Interactive;
 using ValdeDor.Common.Assets.Types.Sparks.Utilities;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Utilities;
@@ -306,11 +307,40 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Configs
 
     public async Task LocalizeSparksAsync()
     {
-      await Task.CompletedTask;
+      var localized = new List<Task>();
+      foreach (var spark in MarkedSparks())
+      {
+        var done = new TaskCompletionSource<bool>();
+        spark.GetTrait<TraitLocalization>().ProcessLocalization(() => done.TrySetResult(true));
+        localized.Add(done.Task);
+      }
+
+      await Task.WhenAll(localized);
     }
 
     protected override void OnPublish()
     {
+      var sparks = MarkedSparks();
+      foreach (var text in sparks.OfType<TextViewer>())
+      {
+        PublishText(text.GuidInstance.ToString(), text._textTrait.Value);
+      }
+
+      foreach (var button in sparks.OfType<ButtonSymbol>())
+      {
+        PublishText(button.GuidInstance.ToString(), button.GetText());
+      }
+
+      PublishImages(sparks.OfType<ImageViewer>().ToArray());
+      PublishAudio(sparks.OfType<Audio>().ToArray());
+    }
+
+    /// <summary>
+    /// The loaded sparks whose "Do Localization" trait is on.
+    /// </summary>
+    private Spark[] MarkedSparks()
+    {
+      return Singleton<AssetCache>.Instance.LoadedSparks.Where(s => s.GetTrait<TraitLocalization>()?.Value == true).ToArray();
     }
 
     private void PublishImages(ImageViewer[] images)

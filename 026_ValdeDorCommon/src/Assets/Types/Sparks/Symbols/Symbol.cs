@@ -65,6 +65,8 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols
             
             AddTrait(typeof(ImageViewer), new TraitImageColor(this));
             AddTrait(typeof(ImageViewer), _traitImageSelected);
+            AddTrait(typeof(ImageViewer), new TraitLocalization(this));
+            AddTrait(typeof(ImageViewer), new TraitLocalizationRequiresUpdate());
 
             // This is not awaited; errors are logged inside CompleteInitialization rather than
             // thrown here.

@@ -51,6 +51,8 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols
             AddTrait(typeof(TextViewer), _fontSizeTrait);
             AddTrait(typeof(TextViewer), _colorTrait);
             AddTrait(typeof(TextViewer), _alignmentTrait);
+            AddTrait(typeof(TextViewer), new TraitLocalization(this));
+            AddTrait(typeof(TextViewer), new TraitLocalizationRequiresUpdate());
 
             AddEffectDefinition<EffectChangeText>();
             AddEffectDefinition<EffectAddValueToTextNumber>();

@@ -80,6 +80,8 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols.Interactive
             AddTrait(typeof(ButtonSymbol), _traitPressedColor);
             AddTrait(typeof(ButtonSymbol), _traitSelectedColor);
             AddTrait(typeof(ButtonSymbol), _traitDisabledColor);
+            AddTrait(typeof(ButtonSymbol), new TraitLocalization(this));
+            AddTrait(typeof(ButtonSymbol), new TraitLocalizationRequiresUpdate());
 
             if (Label != null)
             {
