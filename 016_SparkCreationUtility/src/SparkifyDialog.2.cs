@@ -14,7 +14,8 @@ public partial class SparkifyDialog
     /// Gathers everything the package needs, on the main thread, into plain request data: the
     /// metadata the sections filled, the exported actor, the preview, the Ember scripts under
     /// Scripts, the supplemental files under Assets (DLLs at the root) and the DLLs the spark type
-    /// depends on. The package goes to "My Sparks" under the sparks folder, named after the spark.
+    /// depends on. The package goes to "My Sparks" under the sparks folder, named by the spark's
+    /// guid, as the asset finder locates a spark again.
     /// </summary>
     private bool TryCreatePackageRequest(
         SparkMetadata metadata,
@@ -97,16 +98,10 @@ public partial class SparkifyDialog
             return false;
         }
 
-        var packageName = string.IsNullOrWhiteSpace(metadata.Name) ? "Spark" : metadata.Name;
-        foreach (var invalidCharacter in Path.GetInvalidFileNameChars())
-        {
-            packageName = packageName.Replace(invalidCharacter, '_');
-        }
-
         var outputPath = Path.Combine(
             Constants.FileLocations.Spark,
             MY_SPARKS_DIRECTORY_NAME,
-            packageName + Constants.FileExtensions.Current(Constants.FileExtensions.FileExtensionKind.Spark));
+            metadata.Guid + Constants.FileExtensions.Current(Constants.FileExtensions.FileExtensionKind.Spark));
 
         request = new SparkPackageBuildRequest(metadata, outputPath, sourceFiles, generatedFiles);
         return true;

@@ -1,17 +1,22 @@
 // The "Sparkify" dialog style the asset browser's Create button opens (ModalDialogManager style
 // "Sparkify"), built in code as its prefab holds it: the built-in template grid (advanced mode), the
 // fixed template buttons (simple mode), and the creation form with the spark's name and type, the
-// actor viewer (a model or an image, with its collider) and the Create button; and the built-in
+// actor viewer (a model or an image, with its collider), the Ember script and audio file sections,
+// the icon library (a blank default preview), the Create button and the content store setting
+// (advanced mode); and the built-in
 // template list (TemplateDataSO) the grid reads from Resources.
 using System.Collections.Generic;
+using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Host;
 using UnityEngine.UI;
 using UnityEngine.UI.Extensions;
+using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.SparkCreationUtility;
 using ValdeDor.SparkCreationUtility.Controls;
 using ValdeDor.SparkCreationUtility.Sections;
+using ValdeDor.SparkCreationUtility.Settings;
 using ValdeDor.Start.Scenes;
 
 namespace ValdeDor.Start.Prefabs
@@ -64,17 +69,42 @@ namespace ValdeDor.Start.Prefabs
             Button changeType = Ui.Button(creation.transform, "Change Type", "Change Type");
             ModelViewerControl viewer = Viewer(creation.transform);
             Button create = Ui.Button(window, "Create", "Create");
+            // Advanced mode's setting: whether Create stores the spark's assets in the content store.
+            GameObject settings = BuilderUi.Rect(window, "Settings");
+            GameObject casRow = BuilderUi.Row(settings.transform, "CAS");
+            PanelUi.Wire(settings.AddComponent<SparkCreationSettingsController>(), ("_casSettingsRow", casRow),
+                ("_toggle", Ui.Toggle(casRow.transform, "CAS Backed", "Create CAS-backed Sparks")));
 
-            Info(creation.transform, dialog, name);
+            ImageLoaderControl preview = Info(creation.transform, dialog, name);
+            Ui.Set(viewer, "_imageLoader", preview);
             PanelUi.Wire(BuilderUi.Rect(creation.transform, "Actor").AddComponent<ActorViewerSection>(), ("_window", dialog), ("tabToggle", null),
                 ("modelViewerControl", viewer), ("batchModeContainerGO", null), ("batchDropdownColliderType", null),
                 ("batchModeFileControl", null), ("colliderVisualMaterial", null));
+            // The Ember sections serve every template, the audio section the Audio template alone.
+            var ember = new List<GameObject>();
+            foreach (EmberDataRow.EmberScriptTypeEnum kind in System.Enum.GetValues(typeof(EmberDataRow.EmberScriptTypeEnum)))
+                ember.Add(Ember(creation.transform, dialog, kind));
+            GameObject audio = Audio(creation.transform, dialog);
+            var rules = new List<object>();
+            foreach (string template in Templates)
+            {
+                var allowed = new List<object>();
+                foreach (GameObject section in template == "Audio" ? ember.Append(audio) : ember)
+                    allowed.Add(Ui.Section(typeof(SparkifyDialog), "SparkDataSection", ("Section", section)));
+                rules.Add(Ui.Section(typeof(SparkifyDialog), "BaseSparkTypeAllowedSections", ("SparkBaseType", template),
+                    ("SectionsAllowed", Array(typeof(SparkifyDialog), "SparkDataSection", allowed))));
+            }
+
+            var icons = ScriptableObject.CreateInstance<SparkIconLibrary>();
+            icons.DefaultIcon = BuilderUi.Blank("Spark");
+            icons.Icons = new List<Texture2D>();
 
             BuilderUi.Wire(dialog, ("_templateContainer", templates), ("_simpleModeContainer", simple), ("_creationContainer", creation),
                 ("_baseTypeSelection", baseTypes), ("_simpleTypeSelection", simpleTypes), ("_buttonCreate", create),
                 ("_inputName", name), ("_inputType", type), ("_buttonType", changeType), ("_viewerActor", viewer),
-                ("_iconLibrary", null), ("_buttonName", null), ("_inputVisual", null), ("_inputPreview", null),
-                ("_previewImageLoader", null), ("_sectionSupplemental", null));
+                ("_iconLibrary", icons), ("_buttonName", null), ("_inputVisual", null), ("_inputPreview", null),
+                ("_previewImageLoader", preview), ("_sectionSupplemental", null), ("_sectionsAll", ember.Append(audio).ToArray()),
+                ("_sectionsBaseSparkTypeAllowed", Array(typeof(SparkifyDialog), "BaseSparkTypeAllowedSections", rules)));
             return dialog;
         }
 
@@ -89,7 +119,10 @@ namespace ValdeDor.Start.Prefabs
             return button;
         }
 
-        /// <summary>The actor viewer: the browse button, the output image, the 3D handler's camera and holder, the 2D handler.</summary>
+        /// <summary>
+        /// The actor viewer: the browse button, the output image, the 3D handler's camera and holder, the 2D handler;
+        /// its image loader, where the model's snapshot or the image shows, is the info section's preview.
+        /// </summary>
         static ModelViewerControl Viewer(Transform parent)
         {
             GameObject go = BuilderUi.Rect(parent, "Actor Viewer");
@@ -106,7 +139,7 @@ namespace ValdeDor.Start.Prefabs
         }
 
         /// <summary>The info section: the name, the type picker over every spark type, the preview image.</summary>
-        static void Info(Transform parent, SparkifyDialog dialog, TMP_InputField name)
+        static ImageLoaderControl Info(Transform parent, SparkifyDialog dialog, TMP_InputField name)
         {
             GameObject go = BuilderUi.Rect(parent, "Info");
             var combo = BuilderUi.Rect(go.transform, "Spark Type").AddComponent<AutoCompleteComboBox>();
@@ -117,10 +150,41 @@ namespace ValdeDor.Start.Prefabs
             BuilderUi.Wire(combo, ("_mainInput", input), ("_scrollPanel", (RectTransform)scroll.transform),
                 ("_itemsPanel", scroll.content), ("_itemTemplate", item.gameObject), ("_toggleButton", Ui.Button(combo.transform, "Toggle", "v")));
             var section = go.AddComponent<SparkInfoSection>();
+            var preview = PanelUi.Wire(BuilderUi.Rect(go.transform, "Preview").AddComponent<ImageLoaderControl>(), ("browseButtonSecondary", null));
             PanelUi.Wire(section, ("_window", dialog), ("tabToggle", null), ("sparkNameControlGameObject", name.gameObject),
                 ("sparkNameField", name), ("autoCompleteComboBox", combo), ("autoCompleteComboBoxOutline", input.GetComponent<Image>()),
-                ("previewImageControl", PanelUi.Wire(BuilderUi.Rect(go.transform, "Preview").AddComponent<ImageLoaderControl>(),
-                    ("browseButtonSecondary", null))));
+                ("previewImageControl", preview));
+            return preview;
+        }
+
+        /// <summary>An Ember section of one script kind: its rows (a script's name, its select toggle, its browse button), add and remove.</summary>
+        static GameObject Ember(Transform parent, SparkifyDialog dialog, EmberDataRow.EmberScriptTypeEnum kind)
+        {
+            var row = PanelUi.Prefab("Ember Row").AddComponent<EmberDataRow>();
+            row.EmberScriptType = kind;
+            PanelUi.Wire(row, ("browseButton", Browse(row.transform, false, "ember")));
+            GameObject go = BuilderUi.Rect(parent, "Ember " + kind + "s");
+            PanelUi.Wire(go.AddComponent<EmberDataSection>(), ("_window", dialog), ("tabToggle", null), ("overrideRowPrefab", row));
+            return go;
+        }
+
+        /// <summary>The audio section: its title and the list of sound files, added several at a time.</summary>
+        static GameObject Audio(Transform parent, SparkifyDialog dialog)
+        {
+            GameObject go = BuilderUi.Rect(parent, "Audio");
+            var files = PanelUi.Wire(BuilderUi.Rect(go.transform, "Files").AddComponent<BatchFileContainerControl>(),
+                ("addButton", Browse(go.transform, true, "wav", "ogg", "mp3")), ("addFolderButton", null),
+                ("overrideRowPrefab", PanelUi.Wire(PanelUi.Prefab("File Row").AddComponent<ToggleableSelectText>())));
+            PanelUi.Wire(go.AddComponent<AudioFileSection>(), ("_window", dialog), ("tabToggle", null), ("fileContainerControl", files));
+            return go;
+        }
+
+        /// <summary>A Browse button that opens the file dialog for the extensions given.</summary>
+        static FileBrowserButton Browse(Transform parent, bool multiSelect, params string[] filters)
+        {
+            Button button = Ui.Button(parent, "Browse", "Browse...");
+            return BuilderUi.Wire(button.gameObject.AddComponent<FileBrowserButton>(), ("browseButton", button),
+                ("browseButtonSecondary", null), ("fileBrowserFilters", filters), ("multiSelect", multiSelect));
         }
 
         /// <summary>An array of the nested serialized class, as the prefab's list holds it.</summary>

@@ -73,12 +73,15 @@ namespace ValdeDor.SparkCreationUtility.Building
                 };
 
                 // An image plus a UI element packages both the image and the generated Kindling
-                // files; the image source is dropped if Kindling export fails.
+                // files; the image source is dropped if Kindling export fails. A PNG's texture,
+                // named after the file, is the image itself and is written once.
                 if (actorModel != null && actorModel.transform is RectTransform)
                 {
                     var kindlingExport = ExportKindling(actorModel);
                     return kindlingExport.IsSuccess
-                        ? SparkActorExportResult.Successful(sourceFiles, kindlingExport.GeneratedFiles)
+                        ? SparkActorExportResult.Successful(sourceFiles, kindlingExport.GeneratedFiles
+                            .Where(file => !string.Equals(file.RelativePath, sourceFiles[0].RelativePath, StringComparison.OrdinalIgnoreCase))
+                            .ToArray())
                         : kindlingExport;
                 }
 

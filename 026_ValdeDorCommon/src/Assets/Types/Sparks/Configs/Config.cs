@@ -7,7 +7,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Configs
     /// Configs are invisible settings holders, so colliders and renderers are turned off on every
     /// child.
     /// </summary>
-    public abstract class Config : Spark
+    public class Config : Spark
     {
         protected override void Initialize()
         {
