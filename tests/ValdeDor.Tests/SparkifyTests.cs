@@ -12,6 +12,8 @@ using ValdeDor.Common.Assets.Types.Sparks.Entities;
 using ValdeDor.SparkCreationUtility.Building;
 using ValdeDor.SparkCreationUtility.Controls;
 using ValdeDor.SparkCreationUtility.Utilities;
+using ValdeDor.SparkCreationUtility.Settings;
+using ValdeDor.Builder.Manager;
 using ValdeDor.Start.Scenes;
 using Bonfire.CAS.Core;
 using ValdeDor.Common.Assets.CAS;
@@ -91,17 +93,25 @@ namespace ValdeDor.Tests
         const string Dialog = "Builder/Modal Dialogs/Sparkify Dialog(Clone)/Window/";
 
         /// <summary>
-        /// The browser's Create opens Sparkify; the Entity template, a model chosen in the actor
-        /// viewer and a name make a spark that joins the chapter and shows in My Sparks. Creation is
-        /// CAS-backed by default: the model goes into the content store, named in the spark's metadata.
+        /// The browser's Create opens Sparkify; each built-in template makes a spark from the files
+        /// the user picks (an Entity from a model, a Symbol from a PNG, a Config from an Ember script,
+        /// an Audio from a sound file) that joins the chapter and My Sparks. Creation is CAS-backed by
+        /// default: the model goes into the content store, named in the spark's metadata. The book
+        /// saved with them opens in a new run of the program with all of them.
         /// </summary>
         [Fact]
-        public void CreateMakesASparkFromATemplateThatJoinsTheChapterAndTheBrowserWithItsModelInTheContentStore()
+        public void CreateMakesASparkOfEachTemplateThatJoinsMySparksAndOpensWithTheSavedBookInANewRun()
         {
+            string folder = Directory.CreateDirectory(Path.Combine(m_Root, "files")).FullName;
             var model = ModelRoot.CreateModel();
             model.UseScene("Scene").CreateNode("Lantern");
-            var modelPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".glb");
+            string modelPath = Path.Combine(folder, "Lantern.glb");
             model.SaveGLB(modelPath);
+            string image = Path.Combine(folder, "Flag.png"), script = Path.Combine(folder, "Wave.ember"), sound = Path.Combine(folder, "Pluck.wav");
+            File.WriteAllBytes(image, new Texture2D(4, 4).EncodeToPNG());
+            File.WriteAllText(script, "// Name: Wave\nprint \"wave\"\n");
+            // A mono 16-bit PCM WAV of four silent samples.
+            File.WriteAllBytes(sound, Convert.FromBase64String("UklGRiwAAABXQVZFZm10IBAAAAABAAEAQB8AAIA+AAACABAAZGF0YQgAAAAAAAAAAAAAAA=="));
             // A user signed in with an account, the edition the browser's Create asks for.
             SignIn("creator@example.com");
             BuilderRun.LoadBuilderWithNewBook();
@@ -110,28 +120,54 @@ namespace ValdeDor.Tests
             mySparks.gameObject.name = "My Sparks";
             Assert.Equal("", Device.Execute("click " + PathOf(mySparks.transform)));
 
-            Assert.Equal("", Device.Execute("click " + Browser + "Toolbar/Create"));
-            Player.Frames(2);
-            Assert.Equal("", Device.Execute("click " + Dialog + "Simple Types/Entity"));
-            BuilderRun.FramesUntil(() => Device.Find(Dialog + "Creation") != null);
-            Assert.Equal("", Device.Execute("file " + modelPath));
-            Assert.Equal("", Device.Execute("click " + Dialog + "Creation/Actor Viewer/Browse"));
-            // The model loads in the background; the viewer shows it once it is in.
-            BuilderRun.FramesUntil(() => UnityEngine.Object.FindObjectOfType<ModelViewerControl>().HasLoadedActor);
-            Assert.Equal("", Device.Execute("type " + Dialog + "Creation/Name Probe Lantern"));
-            Assert.Equal("", Device.Execute("click " + Dialog + "Create"));
-            BuilderRun.FramesUntil(() => AssetCache.Instance.LoadedSparks.Any(s => s.Name == "Probe Lantern"));
+            Create("Entity", "Probe Lantern", "Creation/Actor Viewer/Browse", modelPath);
+            Create("Symbol", "Probe Flag", "Creation/Actor Viewer/Browse", image);
+            Create("Config", "Probe Wave", "Creation/Ember Effects/RowHolderTransform/Ember Row(Clone)/Browse", script);
+            // The content store keeps sound as Ogg Vorbis, whose encoder is not served: this one is packaged as it is.
+            SparkCreationSettings.CreateCasBackedSparks = false;
+            Create("Audio", "Probe Pluck", "Creation/Audio/Browse", sound);
+            SparkCreationSettings.CreateCasBackedSparks = true;
 
-            Spark spark = Assert.Single(AssetCache.Instance.LoadedSparks, s => s.Name == "Probe Lantern");
-            Assert.IsType<Entity>(spark);
-            Assert.Null(Device.Find("Builder/Modal Dialogs/Sparkify Dialog(Clone)"));
-            BuilderRun.FramesUntil(() => UnityEngine.Object.FindObjectsOfType<BrowserDisplay>().Any(d => d.Name == "Probe Lantern" || d.GetComponentInChildren<TMPro.TMP_InputField>()?.text == "Probe Lantern"));
+            Spark lantern = Assert.Single(AssetCache.Instance.LoadedSparks, s => s.Name == "Probe Lantern");
+            Assert.IsType<Entity>(lantern);
             Assert.Contains(UnityEngine.Object.FindObjectsOfType<BrowserDisplay>(), d => d.GetComponentInChildren<TMPro.TMP_InputField>()?.text == "Probe Lantern");
-            Assert.True(CasUri.TryParse(spark.Metadata.KeyVals["PrimaryAssetCasUri"], out CasUri stored));
+            Assert.True(CasUri.TryParse(lantern.Metadata.KeyVals["PrimaryAssetCasUri"], out CasUri stored));
             // Read off the player's thread, whose continuations run only in frames.
             Assert.Equal(File.ReadAllBytes(modelPath), Task.Run(() => CASBootstrapper.Resolver.ResolveBytesAsync(stored)).Result);
-            File.Delete(Path.Combine(Application.persistentDataPath, "Assets", "Sparks", "My Sparks", "Probe Lantern" + FileExtensions.Spark));
-            File.Delete(modelPath);
+            var made = AssetCache.Instance.LoadedSparks.ToDictionary(s => s.Name, s => s.GetType());
+            string book = Path.Combine(folder, "Book.pixob");
+            Assert.Equal("", Device.Execute("file " + book));
+            Assert.Equal("", Device.Execute("click " + BuilderRun.Ribbon + "RibbonMenuLeft/Save As"));
+            BuilderRun.FramesUntil(() => BookSessionController.LocalPath == book && !BookSessionController.IsBusy);
+
+            BuilderRun.LoadBuilder();
+            Assert.Equal("", Device.Execute("file " + book));
+            Assert.Equal("", Device.Execute("click " + BuilderRun.Ribbon + "RibbonMenuLeft/Open"));
+            BuilderRun.FramesUntil(() => BookSessionController.LocalPath == book && !BookSessionController.IsBusy);
+            Assert.Equal(book, BookSessionController.LocalPath);
+            Assert.Equal(made.OrderBy(s => s.Key), AssetCache.Instance.LoadedSparks.ToDictionary(s => s.Name, s => s.GetType()).OrderBy(s => s.Key));
+            foreach (Spark spark in AssetCache.Instance.LoadedSparks)
+                File.Delete(Path.Combine(BuilderRun.MySparks, spark.Metadata.Guid + FileExtensions.Spark));
+        }
+
+        /// <summary>Create, the template, the file picked with the browse button at the path, the name, and Create again.</summary>
+        static void Create(string template, string name, string browse, string file)
+        {
+            Assert.Equal("", Device.Execute("click " + Browser + "Toolbar/Create"));
+            Player.Frames(2);
+            Assert.Equal("", Device.Execute("click " + Dialog + "Simple Types/" + template));
+            BuilderRun.FramesUntil(() => Device.Find(Dialog + "Creation") != null);
+            if (template == "Config")
+                Assert.Equal("", Device.Execute("click " + Dialog + "Creation/Ember Effects/AddRowButton"));
+            Player.Frames(2);
+            Assert.Equal("", Device.Execute("file " + file));
+            Assert.Equal("", Device.Execute("click " + Dialog + browse));
+            // A model or an image loads in the background; the viewer shows it once it is in.
+            BuilderRun.FramesUntil(() => template is "Config" or "Audio" || UnityEngine.Object.FindObjectOfType<ModelViewerControl>().HasLoadedActor);
+            Assert.Equal("", Device.Execute("type " + Dialog + "Creation/Name " + name));
+            Assert.Equal("", Device.Execute("click " + Dialog + "Create"));
+            BuilderRun.FramesUntil(() => AssetCache.Instance.LoadedSparks.Any(s => s.Name == name));
+            Assert.Null(Device.Find("Builder/Modal Dialogs/Sparkify Dialog(Clone)"));
         }
 
         static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
