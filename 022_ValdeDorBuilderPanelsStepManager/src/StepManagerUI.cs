@@ -393,16 +393,16 @@ namespace ValdeDor.Builder.Panels.StepManager
             // Looks the manager up again on every refresh, so a manager created or replaced later
             // is picked up and rebound.
             BindStepManager();
-            if (_stepManager != null)
+            if (_stepManager != null && _stepManager.isActiveAndEnabled)
             {
-                // When a manager exists, its plan is used even if null; the caller then hides the
-                // panel.
+                // When a shown manager exists, its plan is used even if null; the caller then hides
+                // the panel.
                 plan = _stepManager.CurrentPlan;
                 return true;
             }
 
-            // Without a manager, falls back to the plan of the selected chapter in the asset
-            // cache.
+            // Without a shown manager (a hidden panel stops following the selected chapter), falls
+            // back to the plan of the selected chapter in the asset cache.
             ValdeDor.Common.Assets.Types.Chapters.Chapter chapter
                 = ValdeDor.Common.Utilities.Singleton<ValdeDor.Common.Assets.Types.Utilities.AssetCache>.Instance
                     .SelectedChapter;
@@ -468,7 +468,7 @@ namespace ValdeDor.Builder.Panels.StepManager
 
         private void BindStepManager()
         {
-            // Includes inactive objects, so a disabled StepManager still supplies the plan.
+            // Includes inactive objects, so a hidden StepManager is bound already when it is shown.
             StepManager foundManager = FindAnyObjectByType<StepManager>(FindObjectsInactive.Include);
             // Keeps the existing subscription when the same manager is found, so OnPlanChanged is
             // not subscribed twice.

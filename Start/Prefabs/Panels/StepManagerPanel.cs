@@ -2,6 +2,7 @@
 // and warnings), the graph of step cards, the inspector of the selected step's outcomes, and the
 // step item, warning, card, outcome card and outcome config prefabs. The noodle prefab is loaded
 // from Resources by the graph view itself.
+using System.Reflection;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -47,7 +48,7 @@ namespace ValdeDor.Start.Prefabs.Panels
             var inspectorView = PanelUi.Wire(inspector.AddComponent<StepInspectorView>(),
                 ("_layoutConfigPanel", config.AddComponent<LayoutElement>()),
                 ("_dropdownCompletionMode", Ui.Dropdown(config.transform, "Completion Mode")),
-                ("_dropdownNextStep", Ui.Dropdown(config.transform, "Next Step")),
+                ("_dropdownNextStep", Ui.Dropdown(Ui.Panel(config.transform, "Next Step Field").transform, "Next Step")),
                 ("_stepListConfigPrefab", OutcomeConfig()), ("_stepsScrollView", outcomes), ("_stepConfigContent", outcomes.content));
 
             PanelUi.Wire(ui,
@@ -62,7 +63,7 @@ namespace ValdeDor.Start.Prefabs.Panels
         static StepItemUI StepItem()
         {
             GameObject item = PanelUi.Prefab("Step Item", typeof(Button));
-            return PanelUi.Wire(item.AddComponent<StepItemUI>(), ("_outlineImage", item.AddComponent<Image>()));
+            return PanelUi.Wire(item.AddComponent<StepItemUI>(), ("_outlineImage", Ui.Panel(item.transform, "Outline").AddComponent<Image>()));
         }
 
         static StepWarningItemUI Warning()
@@ -90,11 +91,23 @@ namespace ValdeDor.Start.Prefabs.Panels
             return PanelUi.Wire(card.AddComponent<StepCardOutcomeUI>(), ("_imageCardBackground", card.GetComponent<Image>()));
         }
 
-        /// <summary>An outcome's config: name, condition, evaluation, object and next step, duplicate and remove.</summary>
+        /// <summary>
+        /// An outcome's config: name, condition, evaluation, object and next step, duplicate and remove. The
+        /// row hides the evaluation, its value and the next step by their container, so each sits in its own.
+        /// </summary>
         static StepConfigUI OutcomeConfig()
         {
             GameObject config = PanelUi.Prefab("Outcome Config", typeof(Image), typeof(VerticalLayoutGroup));
-            return PanelUi.Wire(config.AddComponent<StepConfigUI>());
+            var ui = PanelUi.Wire(config.AddComponent<StepConfigUI>());
+            foreach (string field in new[] { "_dropdownEvaluation", "_dropdownEvaluationValueBool", "_dropdownNextStepName" })
+            {
+                Transform control = ((Component)typeof(StepConfigUI).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ui)).transform;
+                Transform container = Ui.Panel(config.transform, control.name + " Field").transform;
+                container.SetSiblingIndex(control.GetSiblingIndex());
+                control.SetParent(container, false);
+            }
+
+            return ui;
         }
     }
 }
