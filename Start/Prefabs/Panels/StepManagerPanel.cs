@@ -63,7 +63,9 @@ namespace ValdeDor.Start.Prefabs.Panels
         static StepItemUI StepItem()
         {
             GameObject item = PanelUi.Prefab("Step Item", typeof(Button));
-            return PanelUi.Wire(item.AddComponent<StepItemUI>(), ("_outlineImage", Ui.Panel(item.transform, "Outline").AddComponent<Image>()));
+            var ui = PanelUi.Wire(item.AddComponent<StepItemUI>(), ("_outlineImage", Ui.Panel(item.transform, "Outline").AddComponent<Image>()));
+            UnityEditor.Events.UnityEventTools.AddVoidPersistentListener(item.GetComponent<Button>().onClick, ui.Select);
+            return ui;
         }
 
         static StepWarningItemUI Warning()
@@ -88,7 +90,9 @@ namespace ValdeDor.Start.Prefabs.Panels
         static StepCardOutcomeUI OutcomeCard()
         {
             GameObject card = PanelUi.Prefab("Outcome Card", typeof(Image), typeof(Button));
-            return PanelUi.Wire(card.AddComponent<StepCardOutcomeUI>(), ("_imageCardBackground", card.GetComponent<Image>()));
+            var ui = PanelUi.Wire(card.AddComponent<StepCardOutcomeUI>(), ("_imageCardBackground", card.GetComponent<Image>()));
+            UnityEditor.Events.UnityEventTools.AddVoidPersistentListener(card.GetComponent<Button>().onClick, ui.Select);
+            return ui;
         }
 
         /// <summary>
