@@ -14,16 +14,57 @@ using ValdeDor.Common.Assets.Packages;
 using ValdeDor.Common.Assets.Types.Books;
 using ValdeDor.Common.Assets.Types.Sparks.Entities;
 using ValdeDor.Common.Assets.Types.Utilities;
+using ValdeDor.Builder.Manager;
+using ValdeDor.Common.Manager.Utilities;
 using ValdeDor.Common.Assets.Writers;
 using ValdeDor.Common.Runtime.Steps;
 using ValdeDor.Common.Utilities;
 using Xunit;
+using static ValdeDor.Tests.BuilderRun;
 using Object = UnityEngine.Object;
 
 namespace ValdeDor.Tests
 {
     public class StepPlanTests
     {
+        /// <summary>
+        /// In the Builder: three steps added are all listed, the first's outcome row leads to the second;
+        /// the book saved and opened again in a new run shows its first step in play, the Step Manager unopened.
+        /// </summary>
+        [Fact]
+        public void StepsAreListedAndAReopenedBooksPlanShowsInPlayWithTheStepManagerUnopened()
+        {
+            LoadBuilderWithNewBook();
+            Assert.Equal("", Device.Execute("click Step Manager Tab"));
+            for (int i = 0; i < 3; i++)
+                Assert.Equal("", Device.Execute("click Add Step"));
+            Player.Frames(2);
+            Assert.Equal(3, Device.Execute("screen").Split('\n').Count(line => line.EndsWith("Step Item(Clone) [button]")));
+            Assert.Equal("", Device.Execute("click Step Item(Clone)"));
+            Player.Frames(2);
+            Assert.Equal("", Device.Execute("select DropdownNextStepName 2"));
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pixob");
+            Assert.Equal("", Device.Execute("file " + path));
+            Assert.Equal("", Device.Execute("click " + Ribbon + "RibbonMenuLeft/Save"));
+            FramesUntil(() => File.Exists(path) && !BookSessionController.IsBusy);
+
+            LoadBuilder();
+            Assert.Equal("", Device.Execute("file " + path));
+            Assert.Equal("", Device.Execute("click " + Ribbon + "RibbonMenuLeft/Open"));
+            FramesUntil(() => BookSessionController.LocalPath == path && !BookSessionController.IsBusy);
+            StepPlan plan = StepPlanDataHandler.GetOrCreatePlan(Loaded.Chapters.Single().Guid);
+            Assert.Equal(plan.Steps[1].StepId, plan.Steps[0].Outcomes.Single().NextStepId);
+            Assert.Equal("", Device.Execute("click " + Ribbon + "Play Mode/Play"));
+            Player.Frames(2);
+            if (Device.Execute("screen").Contains("Save Book?"))
+                ClickDialogButton("No");
+            FramesUntil(() => Singleton<StateData>.Instance.PlayModeActive);
+            Assert.Equal("", Device.Execute("click Map Explorer Tab"));
+            Assert.Contains("Sequence Text \"Current Step: 1\"", Device.Execute("screen"));
+            Assert.DoesNotContain("Step Manager(Clone)/", Device.Execute("screen"));
+            File.Delete(path);
+        }
+
         [Fact]
         public async Task APlanEditedInThePanelIsSavedWithTheBookAndReadBackByTheRuntime()
         {
