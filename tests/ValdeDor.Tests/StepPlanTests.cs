@@ -62,6 +62,10 @@ namespace ValdeDor.Tests
             Assert.Equal("", Device.Execute("click Map Explorer Tab"));
             Assert.Contains("Sequence Text \"Current Step: 1\"", Device.Execute("screen"));
             Assert.DoesNotContain("Step Manager(Clone)/", Device.Execute("screen"));
+            // Play stops as it started (a second press within 0.3 s is dropped).
+            System.Threading.Thread.Sleep(350);
+            Assert.Equal("", Device.Execute("click " + Ribbon + "Play Mode/Play"));
+            FramesUntil(() => !Singleton<StateData>.Instance.PlayModeActive);
             File.Delete(path);
         }
 
