@@ -39,7 +39,7 @@ namespace ValdeDor.Tests
             for (int i = 0; i < 3; i++)
                 Assert.Equal("", Device.Execute("click Add Step"));
             Player.Frames(2);
-            Assert.Equal(3, Device.Execute("screen").Split('\n').Count(line => line.EndsWith("Step Item(Clone) [button]")));
+            Assert.Equal(3, Device.Execute("screen").Split('\n').Count(line => System.Text.RegularExpressions.Regex.IsMatch(line, @"/Step Item\(Clone\)(#\d)? \[button\]$")));
             Assert.Equal("", Device.Execute("click Step Item(Clone)"));
             Player.Frames(2);
             Assert.Equal("", Device.Execute("select DropdownNextStepName 2"));
