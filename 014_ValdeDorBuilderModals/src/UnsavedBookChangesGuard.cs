@@ -49,8 +49,8 @@ namespace ValdeDor.Builder.Modals
             // continuation, there is nothing to resume.
             if (_requestPending || continueAction == null || Singleton<StateData>.Instance.PlayModeRestorationPending)
                 return;
-            // Cleared only by Continue or Cancel. Any path that skips both leaves every later
-            // request blocked.
+            // Cleared only by Continue or Cancel; closing the prompt with its close button counts
+            // as Cancel.
             _requestPending = true;
             if (!UndoManager.HasUnsavedChanges)
             {
@@ -60,12 +60,13 @@ namespace ValdeDor.Builder.Modals
             string message = "Save your changes before " + GetActionDescription(action) + "?";
             if (Singleton<StateData>.Instance.PlayModeActive)
                 message += "\n\nChanges made during Play mode (layout, Spark placement, etc.) are always discarded when Play mode ends. Saving will exit Play mode first, then store the book as it was just before you entered.";
-            ModalDialogManager.Instance.ShowDialog("Unsaved Changes", message, new()
+            ModalDialog prompt = ModalDialogManager.Instance.ShowDialog("Unsaved Changes", message, new()
             {
                 new() { Text = "Save", OnButtonPressed = () => SaveAndContinue(continueAction) },
                 new() { Text = "Don't Save", OnButtonPressed = () => ContinueWithoutSaving(action, continueAction) },
                 new() { Text = "Cancel", OnButtonPressed = Cancel }
             });
+            prompt.CloseButton.onClick.AddListener(Cancel);
         }
 
         public static void QuitWithoutSaving()

@@ -4,7 +4,8 @@
 // menu, the Play control, right menu with undo/redo and publish), the BuilderLayoutManager that docks
 // the panels of the default "Builder" layout (Resources/Layouts/Builder.json; the behaviour graph's
 // panel holds the RetargetingManager) and the ModalDialogManager with the dialog styles. StateManager, AssetCache and StateData are
-// plain singletons the code creates on first use; the scene holds nothing for them.
+// plain singletons the code creates on first use; the scene holds nothing for them. The book the
+// Builder opens on is the default one, opened through the book session (OpenBook).
 using System.Collections.Generic;
 using Modalities.Ribbon;
 using TMPro;
@@ -15,6 +16,7 @@ using UnityEngine.UI;
 using ValdeDor.Builder.Manager;
 using ValdeDor.Builder.Modals;
 using ValdeDor.Builder.Utilities;
+using ValdeDor.Common.Assets.Packages;
 using ValdeDor.Common.Manager.Event;
 using ValdeDor.Common.Manager.Player;
 using ValdeDor.Common.UI;
@@ -57,6 +59,18 @@ namespace ValdeDor.Start.Scenes
             var manager = dialogs.AddComponent<ModalDialogManager>();
             var styles = Resources.Load<ModalDialogStyles>(CorePrefabs.DialogStylesPath);
             BuilderUi.Wire(manager, ("dialogStyles", styles), ("defaultDialog", styles.ModalDialogStylesList[0]));
+            OpenBook();
+        }
+
+        /// <summary>
+        /// The scene that chose a book before the Builder is not in the build: the Builder opens the
+        /// default book through the book session, as the ribbon's New opens it.
+        /// </summary>
+        static async void OpenBook()
+        {
+            BookPackageLoadResult result = await BookSessionController.NewBook();
+            if (result.Outcome != BookLoadOutcome.Complete)
+                LogUtility.LogError(result.Failure.DeveloperDiagnostic);
         }
 
         /// <summary>

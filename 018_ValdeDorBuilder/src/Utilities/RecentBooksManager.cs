@@ -16,6 +16,12 @@ namespace ValdeDor.Builder.Utilities
 
         private List<RecentBookItem> _recentBooks = new List<RecentBookItem>();
 
+        /// <summary>The manager starts with the list the last run saved.</summary>
+        private RecentBooksManager()
+        {
+            LoadRecentBooks();
+        }
+
         public void AddRecentBook(string bookName, string bookPath, bool isRemote, int moduleId = 0)
         {
             // The default book and demo books are never recorded as recent.

@@ -244,19 +244,19 @@ namespace ValdeDor.Common.Assets.Types.Utilities
                 if (changeBook)
                     OnLoadedBookChangeStart?.InvokeSafely(this, stagedBook);
 
-                // Commit point. Before this line, _loadedBook and _selectedChapter still hold the
-                // previous content.
-                _loadedBook = stagedBook;
-
-                if (changeBook)
-                    OnLoadedBookChangeDone?.Invoke(this, _loadedBook);
-
                 _selectedBehaviors.Clear();
                 _selectedSparks.Clear();
 
-                // Raised while _selectedChapter still holds the previous chapter.
+                // Raised while _loadedBook and _selectedChapter still hold the previous book and chapter.
                 OnSelectedChapterChangeStart?.InvokeSafely(this, chapter);
+
+                // Commit point. Before these lines, _loadedBook and _selectedChapter still hold the
+                // previous content.
+                _loadedBook = stagedBook;
                 _selectedChapter = chapter;
+
+                if (changeBook)
+                    OnLoadedBookChangeDone?.Invoke(this, _loadedBook);
 
                 await chapter.SetSelected(
                     true,
