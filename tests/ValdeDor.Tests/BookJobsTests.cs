@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -83,7 +84,18 @@ namespace ValdeDor.Tests
         [Fact]
         public void NewOpensACopyOfTheDefaultBook()
         {
-            Book book = LoadBuilderWithNewBook();
+            LoadBuilder();
+            var errors = new List<string>();
+            Application.LogCallback log = (message, _, type) =>
+            {
+                if (type == LogType.Error)
+                    errors.Add(message);
+            };
+            Application.logMessageReceived += log;
+            Book book = New();
+            Application.logMessageReceived -= log;
+
+            Assert.Empty(errors);
 
             Assert.Equal("New Book", book.Name);
             Assert.Single(book.Chapters);
@@ -162,6 +174,14 @@ namespace ValdeDor.Tests
         }
 
         [Fact]
+        public void SaveAsWritesTheBookTheBuilderOpensOn()
+        {
+            LoadBuilder();
+
+            Assert.True(File.Exists(Save("Save As")));
+        }
+
+        [Fact]
         public void SaveAsWritesTheBookToANewFileAndLaterSavesGoThere()
         {
             LoadBuilderWithNewBook();
@@ -198,6 +218,25 @@ namespace ValdeDor.Tests
             Assert.Equal("", Device.Execute("click " + Ribbon + "Save"));
             FramesUntil(() => !UndoManager.HasUnsavedChanges && !BookSessionController.IsBusy);
             Assert.Single(RecentBooksManager.Instance.GetRecentBooks(), book => book.BookPath == second);
+
+            // The next run's manager starts with the list this one saved.
+            var next = (RecentBooksManager)Activator.CreateInstance(typeof(RecentBooksManager), true);
+            Assert.Equal(new[] { second, first }, next.GetRecentBooks().Select(book => book.BookPath).Take(2));
+        }
+
+        [Fact]
+        public void ClosingTheUnsavedChangesQuestionCountsAsCancel()
+        {
+            Book book = LoadBuilderWithNewBook();
+            AddNote();
+            Assert.Equal("", Device.Execute("click " + Ribbon + "New"));
+            Player.Frames(2);
+            Assert.Equal("", Device.Execute("click Modal Dialogs/Default Dialog(Clone)/Window/Close"));
+            Player.Frames(10);
+            Assert.Same(book, Loaded);
+            Assert.True(UndoManager.HasUnsavedChanges);
+
+            CancelTheQuestion("New", "Save your changes before starting a new book?");
         }
 
         [Fact]

@@ -49,7 +49,7 @@ namespace ValdeDor.Tests
 
         public static Book Loaded => AssetCache.Instance.LoadedBook;
 
-        /// <summary>Boots the player (load hooks, scene 0), then loads the Builder on a blank book.</summary>
+        /// <summary>Boots the player (load hooks, scene 0), then loads the Builder, which opens on a new book.</summary>
         public static string LoadBuilder()
         {
             Player.Paced = false;
@@ -59,15 +59,11 @@ namespace ValdeDor.Tests
             Player.Frames(5);
 
             Player.Attach();
-            // A run reaches the Builder with a blank book, not the book an earlier test left open.
-            var blank = AssetCache.Instance.CommitBookAsync(new Book());
-            FramesUntil(() => blank.IsCompleted);
-            Assert.Equal(BookLoadOutcome.Complete, blank.Result.Outcome);
+            Book before = Loaded;
             SceneManager.LoadScene(3);
+            FramesUntil(() => !ReferenceEquals(before, Loaded) && !BookSessionController.IsBusy);
+            Assert.True(Loaded.HasSerializationAuthority);
             Player.Frames(10);
-            // The scene starts on a blank book no session committed, so nothing is unsaved yet.
-            if (UndoManager.HasUnsavedChanges)
-                UndoManager.MarkSaved(UndoManager.CaptureCurrentState());
             return Device.Execute("screen");
         }
 
@@ -154,8 +150,8 @@ namespace ValdeDor.Tests
 
         public static string MySparks => Path.Combine(Application.persistentDataPath, "Assets", "Sparks", "My Sparks");
 
-        /// <summary>A spark package of an entity, written to the folder.</summary>
-        public static string MakeSparkPackage(string name, string folder)
+        /// <summary>A spark package of an entity (or of the given type), written to the folder.</summary>
+        public static string MakeSparkPackage(string name, string folder, Type type = null)
         {
             string staging = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
             File.WriteAllBytes(Path.Combine(staging, "Preview.png"), new Texture2D(8, 8).EncodeToPNG());
@@ -163,7 +159,7 @@ namespace ValdeDor.Tests
             {
                 Guid = Guid.NewGuid(),
                 Name = name,
-                Type = typeof(Entity).FullName,
+                Type = (type ?? typeof(Entity)).FullName,
                 KeyVals = new Dictionary<string, string> { ["ColliderType"] = "Box" },
             }));
             Directory.CreateDirectory(folder);

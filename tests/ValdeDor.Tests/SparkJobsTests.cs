@@ -89,6 +89,24 @@ namespace ValdeDor.Tests
             File.Delete(package);
         }
 
+        /// <summary>A config dragged from the browser onto the config panel of the book the Builder opens on joins the chapter and is listed.</summary>
+        [Fact]
+        public void AConfigDroppedOnTheConfigPanelOfTheBookTheBuilderOpensOnIsListed()
+        {
+            string package = MakeSparkPackage("Drop Rules", MySparks, typeof(Modifiers));
+            LoadBuilder();
+            Assert.Equal("", Device.Execute("click " + Tile("My Sparks")));
+            string tile = Tile("Drop Rules");
+            Assert.Equal("", Device.Execute("click Config Tab"));
+            Player.Frames(2);
+
+            Assert.Equal("", DragOnto(tile, PathOf(Object.FindObjectOfType<ConfigPanel>().transform)));
+            FramesUntil(() => ListedIn("Config(Clone)").Contains("Drop Rules"));
+
+            Assert.Contains("Drop Rules", ListedIn("Config(Clone)"));
+            File.Delete(package);
+        }
+
         /// <summary>
         /// An entity with a metre cube as its model (so a click in the map editor hits it), made as the
         /// Spark Creation Utility makes one and added to the open chapter.
