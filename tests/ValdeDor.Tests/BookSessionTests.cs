@@ -46,8 +46,8 @@ namespace ValdeDor.Tests
 
             Assert.Equal(new[]
             {
-                "book start Session Book", "book done Session Book",
-                "chapter start First", "chapter done First",
+                "book start Session Book", "chapter start First",
+                "book done Session Book", "chapter done First",
                 "chapter start Second", "chapter done Second",
             }, events);
             Assert.Same(book, cache.LoadedBook);
