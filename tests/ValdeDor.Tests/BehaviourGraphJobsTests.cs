@@ -3,11 +3,14 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Host;
+using ValdeDor.Builder.Manager;
 using ValdeDor.Builder.Modalities.Content;
 using ValdeDor.Builder.UI;
 using ValdeDor.Builder.UI.NodeGraph;
 using ValdeDor.Common.Architecture.Entities;
 using ValdeDor.Common.Assets.Loaders;
+using ValdeDor.Common.Assets.Packages;
+using ValdeDor.Common.Manager.Utilities;
 using ValdeDor.Common.Assets.Types.Chapters;
 using ValdeDor.Common.Assets.Types.Sparks;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Common;
@@ -351,8 +354,18 @@ namespace ValdeDor.Tests
             RerouteRoute route = Assert.Single(chapterUI.RerouteRoutes);
             Assert.Equal(new[] { reroute.Guid }, route.RerouteGuids);
             Assert.Single(UnityEngine.Object.FindObjectsOfType<RerouteNode>());
-            // The link itself stays; the route only draws it through the point.
+            // The link itself stays; the route draws it through the point, in two noodles.
             Assert.Same(effect, Assert.Single(cause.Outputs[0]));
+            Assert.Equal(2, UnityEngine.Object.FindObjectsOfType<Noodle>().Count(n => n.Source != null && n.Destination != null));
+
+            // The saved book keeps the route.
+            string book = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pixob");
+            Assert.Equal("", Device.Execute("file " + book));
+            Click(Ribbon + "RibbonMenuLeft/Save");
+            FramesUntil(() => !UndoManager.HasUnsavedChanges && !BookSessionController.IsBusy);
+            Assert.True(PackageAdmissionService.TryReadMemberText(book, "UIData.json", out string saved, out string error), error);
+            Assert.Contains(reroute.Guid.ToString(), saved);
+            File.Delete(book);
         }
     }
 }

@@ -348,6 +348,18 @@ namespace ValdeDor.Start.Prefabs.Panels
         static GameObject RerouteNode()
         {
             GameObject reroute = PanelUi.Prefab("Reroute", typeof(Image));
+            // A point the size the manager places it at (35 x 45), its input socket at the top and its
+            // output at the bottom: the routed noodles end on them.
+            var rect = (RectTransform)reroute.transform;
+            rect.anchorMin = rect.anchorMax = new Vector2(0.5f, 0.5f);
+            rect.sizeDelta = new Vector2(35, 45);
+            foreach ((string band, float y) in new[] { ("Inputs", 1f), ("Outputs", 0f) })
+            {
+                var socket = (RectTransform)Ui.Panel(Ui.Panel(reroute.transform, band).transform, "Socket").transform;
+                socket.anchorMin = socket.anchorMax = new Vector2(0.5f, y);
+                socket.gameObject.AddComponent<PositionNotifier>();
+            }
+
             PanelUi.Wire(reroute.AddComponent<RerouteNode>());
             return reroute;
         }
