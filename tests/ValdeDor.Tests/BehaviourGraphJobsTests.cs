@@ -68,6 +68,14 @@ namespace ValdeDor.Tests
             Player.Frames(10);
         }
 
+        /// <summary>A link dragged from the one's output onto the other's input; new nodes spawn at the top of the view, so the other is moved off first.</summary>
+        static void Link(ICause from, IEffect to)
+        {
+            Drag(NodeOf(to), new Vector2(300, 0));
+            Socket output = SocketOf(from, false), input = SocketOf(to, true);
+            Drag(output, Centre(input.gameObject) - Centre(output.gameObject));
+        }
+
         /// <summary>A cause and an effect made on the crate from the toolbar.</summary>
         static (ICause cause, IEffect effect) CauseAndEffect(Entity crate)
         {
@@ -120,10 +128,7 @@ namespace ValdeDor.Tests
             IEffect effect = Assert.Single(crate.EffectInstances);
             Assert.Equal(2, BehaviorGraph.Instance.Count);
 
-            // New nodes spawn at the top of the view; the effect is moved off the cause first.
-            Drag(NodeOf(effect), new Vector2(300, 0));
-            Socket output = SocketOf(cause, false), input = SocketOf(effect, true);
-            Drag(output, Centre(input.gameObject) - Centre(output.gameObject));
+            Link(cause, effect);
             Assert.Same(effect, Assert.Single(cause.Outputs[0]));
             // The noodle's end dragged off the input into the empty graph cuts the link.
             Noodle noodle = Assert.Single(UnityEngine.Object.FindObjectsOfType<Noodle>(), n => n.Source != null);
@@ -276,9 +281,10 @@ namespace ValdeDor.Tests
             change.GetParams()[0].SetValue((ChapterPtr)Cache.SelectedChapter);
             modifiers.EffectInstances.Add(started);
             modifiers.EffectInstances.Add(change);
-            started.Register(change, 0);
             Assert.Equal("", Device.Execute("click Behavior Graph Tab"));
             Player.Frames(10);
+            Link(started, change);
+            Assert.Same(change, Assert.Single(started.Outputs[0]));
 
             Assert.Equal(BehaviorValidationSeverity.Blocking, change.ValidationSeverity);
             Transform error = NodeOf(change).transform.Find("Error");

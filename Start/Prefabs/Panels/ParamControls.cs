@@ -66,6 +66,15 @@ namespace ValdeDor.Start.Prefabs.Panels
             // The dropdown controls' TextDropdown (their RequireComponent) wraps a dropdown of its own.
             if (go.GetComponent<TextDropdown>() is TextDropdown dropdown)
                 PanelUi.Wire(dropdown);
+            return Fit(control);
+        }
+
+        /// <summary>The control's parts take the size of its row, so none lies over the sockets above and below it in a node.</summary>
+        static T Fit<T>(T control) where T : ParamControl
+        {
+            foreach (RectTransform part in control.GetComponentsInChildren<RectTransform>(true))
+                if (part != control.transform)
+                    PanelUi.Stretch(part.gameObject);
             return control;
         }
 
@@ -76,7 +85,7 @@ namespace ValdeDor.Start.Prefabs.Panels
             var inner = PanelUi.Wire(go.AddComponent<TInner>());
             object label = typeof(ParamControl).Assembly.GetType(typeof(TInner).FullName)
                 .GetField("displayNameComponent", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.FlattenHierarchy)?.GetValue(inner);
-            return label == null ? PanelUi.Wire(go.AddComponent<TConverter>()) : PanelUi.Wire(go.AddComponent<TConverter>(), ("displayNameComponent", label));
+            return Fit(label == null ? PanelUi.Wire(go.AddComponent<TConverter>()) : PanelUi.Wire(go.AddComponent<TConverter>(), ("displayNameComponent", label)));
         }
 
         static T Row<T>(string name) where T : Component => PanelUi.Wire(PanelUi.Prefab(name, typeof(HorizontalLayoutGroup)).AddComponent<T>());
