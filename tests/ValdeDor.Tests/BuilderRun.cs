@@ -155,19 +155,24 @@ namespace ValdeDor.Tests
         public static string MySparks => Path.Combine(Application.persistentDataPath, "Assets", "Sparks", "My Sparks");
 
         /// <summary>A spark package of an entity, written to the folder.</summary>
-        public static string MakeSparkPackage(string name, string folder)
+        public static string MakeSparkPackage(string name, string folder) => MakePackage(folder, FileExtensions.Spark, new
+        {
+            Guid = Guid.NewGuid(),
+            Name = name,
+            Type = typeof(Entity).FullName,
+            KeyVals = new Dictionary<string, string> { ["ColliderType"] = "Box" },
+        });
+
+        /// <summary>A package of the metadata, a preview and the files (name, bytes), written to the folder.</summary>
+        public static string MakePackage(string folder, string extension, object metadata, params (string name, byte[] bytes)[] files)
         {
             string staging = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
             File.WriteAllBytes(Path.Combine(staging, "Preview.png"), new Texture2D(8, 8).EncodeToPNG());
-            File.WriteAllText(Path.Combine(staging, "Metadata.txt"), JsonConvert.SerializeObject(new
-            {
-                Guid = Guid.NewGuid(),
-                Name = name,
-                Type = typeof(Entity).FullName,
-                KeyVals = new Dictionary<string, string> { ["ColliderType"] = "Box" },
-            }));
+            File.WriteAllText(Path.Combine(staging, "Metadata.txt"), JsonConvert.SerializeObject(metadata));
+            foreach ((string name, byte[] bytes) in files)
+                File.WriteAllBytes(Path.Combine(staging, name), bytes);
             Directory.CreateDirectory(folder);
-            string path = Path.Combine(folder, Guid.NewGuid() + FileExtensions.Spark);
+            string path = Path.Combine(folder, Guid.NewGuid() + extension);
             Assert.True(PackageArchiveWriter.Write(staging, path).IsSuccess);
             Directory.Delete(staging, true);
             return path;

@@ -16,6 +16,8 @@ using ValdeDor.Builder.Modalities.EntitiesPanel;
 using ValdeDor.Builder.Modalities.ConfigPanel;
 using ValdeDor.Common.Assets.Types.Sparks.Configs;
 using ValdeDor.Common.Assets.Types.Sparks.Symbols;
+using ValdeDor.Common.Assets.Types.Maps;
+using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits;
 using ValdeDor.Common.Assets.Packages;
 using ValdeDor.Common.Assets.Types.Books;
 using ValdeDor.Common.Assets.Types.Sparks.Entities;
@@ -29,6 +31,7 @@ using Xunit;
 using static ValdeDor.Tests.BuilderRun;
 using Object = UnityEngine.Object;
 using FileExtensions = ValdeDor.Common.Utilities.Constants.FileExtensions;
+using FileLocations = ValdeDor.Common.Utilities.Constants.FileLocations;
 
 namespace ValdeDor.Tests
 {
@@ -42,31 +45,53 @@ namespace ValdeDor.Tests
     {
         const string Ribbon = "Builder/Ribbon/RibbonMenuLeft/";
         const string MapEditor = "Builder/Layout/Window/Main/Content/Panel Holder/Map Editor(Clone)";
-        /// <summary>The ground of the map, which a drop places the spark on.</summary>
-        static void Ground()
+        /// <summary>A map package as the map loader reads one: its metadata and its ground, a wide flat box, as a model.</summary>
+        static string MakeMapPackage(string name)
         {
-            var ground = new GameObject("Ground");
-            ground.AddComponent<BoxCollider>().size = new Vector3(100000f, 1f, 100000f);
+            var ground = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            ground.transform.localScale = new Vector3(1000f, 1f, 1000f);
             ground.transform.position = new Vector3(0f, -0.5f, 0f);
+            string model = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".glb");
+            Export.BuildGeometry(ground, model);
+            Object.DestroyImmediate(ground);
+            byte[] bytes = File.ReadAllBytes(model);
+            File.Delete(model);
+            return MakePackage(Path.Combine(FileLocations.Map, "My Maps"), FileExtensions.Map,
+                new { Guid = Guid.NewGuid(), Name = name, Type = typeof(Map).FullName }, ("Ground.glb", bytes));
         }
 
-        /// <summary>A spark dragged from the browser onto the map editor lands on the ground under the pointer and becomes the selection.</summary>
+        /// <summary>
+        /// A map dropped on the map editor shows its ground; a spark dragged from the browser onto it
+        /// lands on the ground under the pointer and becomes the selection.
+        /// </summary>
         [Fact]
         public void ASparkDroppedFromTheBrowserOnTheMapEditorIsPlacedAndSelected()
         {
+            string map = MakeMapPackage("Drop Field");
             string package = MakeSparkPackage("Drop Lamp", MySparks);
             LoadBuilderWithNewBook();
-            Ground();
-            Assert.Equal("", Device.Execute("click " + Tile("My Sparks")));
+            // The Builder's browser lists sparks only (Assets/Sparks, *.pixos), so the map is handed to
+            // the map editor as the browser hands on a dropped tile: its preview, at the editor's centre.
+            var preview = AssetLoader.LoadPreview(new Spark.BundledAssetInfo(Path.GetFileName(map), map, "File"));
+            FramesUntil(() => preview.IsCompleted);
+            var editor = Device.Find(MapEditor).GetComponentInChildren<IHandleBrowserDrop>();
+            editor.OnBrowserDrop(new DropArgs(preview.Result, (Component)editor, Centre(Device.Find(MapEditor))));
+            FramesUntil(() => AssetCache.Instance.Map.Name == "Drop Field");
+            Assert.NotNull(AssetCache.Instance.Map.Actor.GetComponentInChildren<MeshCollider>());
 
+            Assert.Equal("", Device.Execute("click " + Tile("My Sparks")));
             Assert.Equal("", DragOnto(Tile("Drop Lamp"), MapEditor));
             FramesUntil(() => AssetCache.Instance.SelectedSparks.Any(s => s.Name == "Drop Lamp"));
 
             Spark spark = Assert.Single(AssetCache.Instance.SelectedSparks);
             Assert.Equal("Drop Lamp", spark.Name);
             Assert.Contains(spark, AssetCache.Instance.LoadedSparks);
+            // On the ground's top (y 0), raised by its altitude.
+            Assert.True(spark.TryGetTrait<TraitAltitude>(out var altitude));
+            Assert.Equal(altitude.Value, spark.Actor.transform.position.y, 3);
             Assert.True(UndoManager.HasUnsavedChanges);
             File.Delete(package);
+            File.Delete(map);
         }
 
         /// <summary>A spark dragged from the browser onto the entities panel joins the open chapter and is listed there.</summary>

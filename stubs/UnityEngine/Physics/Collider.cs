@@ -82,7 +82,19 @@ namespace UnityEngine
 
     public class MeshCollider : Collider
     {
-        public Mesh sharedMesh { get; set; }
+        Mesh m_Mesh;
+        bool m_MeshSet;
+
+        /// <summary>Until set, the mesh of the object's MeshFilter, which Unity gives a MeshCollider when it is added.</summary>
+        public Mesh sharedMesh
+        {
+            get => m_MeshSet ? m_Mesh : GetComponent<MeshFilter>()?.sharedMesh;
+            set
+            {
+                m_Mesh = value;
+                m_MeshSet = true;
+            }
+        }
 
         public bool convex { get; set; }
 
