@@ -64,10 +64,12 @@ namespace ValdeDor.Tests
         }
 
         /// <summary>A HUD with a text symbol dropped on it, then selected with a click on it in the editor.</summary>
-        static TextViewer SelectedTextOnTheHud()
+        static TextViewer SelectedTextOnTheHud() => SelectedTextOn<ScreenSpaceUISpark>();
+
+        static TextViewer SelectedTextOn<T>() where T : Spark
         {
             LoadBuilderWithNewBook();
-            AddSpark<ScreenSpaceUISpark>("HUD");
+            AddSpark<T>("HUD");
             OpenHudEditor();
             TextViewer text = DropText("Score");
             Assert.Equal("", Device.Execute("click " + Hud));
@@ -186,6 +188,38 @@ namespace ValdeDor.Tests
             Player.Frames(2);
             // Without the grid a nudge is a tenth of a cell.
             Assert.Equal(6f, Position(text).x % 60f, 3);
+        }
+
+        [Fact]
+        public void OnAWorldSpaceContainerTheFrameHandlesAndArrowsMoveByTheAmountsDraggedEachUndone()
+        {
+            TextViewer text = SelectedTextOn<WorldSpaceUIContainer>();
+            Vector2 start = Position(text);
+            Vector2 size = Rect(text).rect.size;
+            void Act(string command)
+            {
+                Assert.Equal("", Device.Execute(command));
+                Player.Frames(2);
+            }
+
+            // The editor shows the 1920 wide container 1920 px wide: 120 px are 120 of its units, two cells.
+            Act("drag " + Frame + " 120 0");
+            Assert.Equal(120f, Position(text).x, 0.5f);
+            Act("key right");
+            Assert.Equal(180f, Position(text).x, 0.5f);
+            Act("drag " + Frame + "/Scale 40 40");
+            Assert.True(Rect(text).rect.size.x > size.x * 1.5f);
+            Act("drag " + Frame + "/Rotate 100 -60");
+            Assert.NotEqual(0f, text.GetTrait<TraitRotation1D>().Value);
+
+            Act("click " + Undo);
+            Assert.Equal(0f, text.GetTrait<TraitRotation1D>().Value);
+            Act("click " + Undo);
+            Assert.Equal(size, Rect(text).rect.size);
+            Act("click " + Undo);
+            Assert.Equal(120f, Position(text).x, 0.5f);
+            Act("click " + Undo);
+            Assert.Equal(start.x, Position(text).x, 0.5f);
         }
 
         [Fact]

@@ -369,6 +369,8 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Hierarchy.UIContainer
             }
 
             _canvas = containerParent.gameObject.GetOrAddComponent<Canvas>();
+            // A Canvas needs a RectTransform, which replaces a plain Transform: the new one is used from here on.
+            containerParent = _canvas.transform;
             _canvas.renderMode = RenderMode.WorldSpace;
             containerParent.gameObject.AddComponent<GraphicRaycaster>();	//Needed for Buttons
             _backgroundImage = containerParent.gameObject.GetOrAddComponent<RawImage>();
