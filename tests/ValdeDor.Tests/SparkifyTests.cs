@@ -117,7 +117,7 @@ namespace ValdeDor.Tests
             BuilderRun.LoadBuilderWithNewBook();
             BrowserDisplay mySparks = null;
             BuilderRun.FramesUntil(() => (mySparks = UnityEngine.Object.FindObjectsOfType<BrowserDisplay>().FirstOrDefault(d => d.DisplayedObject?.ToString() == "My Sparks")) != null);
-            Assert.Equal("", Device.Execute("click " + PathOf(mySparks.transform)));
+            Assert.Equal("", Device.Execute("click " + BuilderRun.PathOf(mySparks.transform)));
 
             Create("Entity", "Probe Lantern", "Creation/Actor Viewer/Browse", modelPath);
             Create("Symbol", "Probe Flag", "Creation/Actor Viewer/Browse", image);
@@ -168,8 +168,6 @@ namespace ValdeDor.Tests
             BuilderRun.FramesUntil(() => AssetCache.Instance.LoadedSparks.Any(s => s.Name == name));
             Assert.Null(Device.Find("Builder/Modal Dialogs/Sparkify Dialog(Clone)"));
         }
-
-        static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
 
         private static object Call(SparkifyDialog dialog, string method, params object[] arguments)
             => typeof(SparkifyDialog).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)
