@@ -258,6 +258,9 @@ public partial class SparkifyDialog : ModalDialog
             _buttonCreate.onClick.AddListener(OnButtonCreate);
         }
 
+        TemplateManager.Instance.OnSaveTemplate += TemplateSaveHandler;
+        TemplateManager.Instance.OnOpenTemplate += TemplateOpenHandler;
+
         ShowTemplateSelection();
     }
 
@@ -282,6 +285,9 @@ public partial class SparkifyDialog : ModalDialog
         {
             _buttonCreate.onClick.RemoveListener(OnButtonCreate);
         }
+
+        TemplateManager.Instance.OnSaveTemplate -= TemplateSaveHandler;
+        TemplateManager.Instance.OnOpenTemplate -= TemplateOpenHandler;
     }
 
     #endregion
@@ -389,13 +395,7 @@ public partial class SparkifyDialog : ModalDialog
 
     private void OnTemplateSelected(string templateName, Type baseType)
     {
-        _selectedTemplateName = templateName;
-        _selectedSparkType = baseType;
-        // The base type is the nearest template base type at or above the selected type (Audio
-        // before Config, which it derives from).
-        SparkBaseType = new[] { typeof(Audio), typeof(Entity), typeof(Config), typeof(Symbol) }
-            .FirstOrDefault(type => type.IsAssignableFrom(baseType));
-        SetSparkType(baseType);
+        SelectTemplate(templateName, baseType);
 
         var templateSourcePath = GetBuiltInTemplatePath(templateName);
         if (string.IsNullOrEmpty(templateSourcePath))
@@ -405,6 +405,17 @@ public partial class SparkifyDialog : ModalDialog
         }
 
         TemplateManager.LoadTemplate(templateSourcePath, TemplateLoadedHandler);
+    }
+
+    private void SelectTemplate(string templateName, Type baseType)
+    {
+        _selectedTemplateName = templateName;
+        _selectedSparkType = baseType;
+        // The base type is the nearest template base type at or above the selected type (Audio
+        // before Config, which it derives from).
+        SparkBaseType = new[] { typeof(Audio), typeof(Entity), typeof(Config), typeof(Symbol) }
+            .FirstOrDefault(type => type.IsAssignableFrom(baseType));
+        SetSparkType(baseType);
     }
 
     private void TemplateLoadedHandler(TemplateMetadata metadata)

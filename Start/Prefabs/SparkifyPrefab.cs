@@ -70,6 +70,9 @@ namespace ValdeDor.Start.Prefabs
                 ("modelViewerControl", viewer), ("batchModeContainerGO", null), ("batchDropdownColliderType", null),
                 ("batchModeFileControl", null), ("colliderVisualMaterial", null));
 
+            Ember(creation.transform, dialog);
+            UserTemplates(window);
+
             BuilderUi.Wire(dialog, ("_templateContainer", templates), ("_simpleModeContainer", simple), ("_creationContainer", creation),
                 ("_baseTypeSelection", baseTypes), ("_simpleTypeSelection", simpleTypes), ("_buttonCreate", create),
                 ("_inputName", name), ("_inputType", type), ("_buttonType", changeType), ("_viewerActor", viewer),
@@ -121,6 +124,32 @@ namespace ValdeDor.Start.Prefabs
                 ("sparkNameField", name), ("autoCompleteComboBox", combo), ("autoCompleteComboBoxOutline", input.GetComponent<Image>()),
                 ("previewImageControl", PanelUi.Wire(BuilderUi.Rect(go.transform, "Preview").AddComponent<ImageLoaderControl>(),
                     ("browseButtonSecondary", null))));
+        }
+
+        /// <summary>The Ember section a Config spark needs: a row per .ember script, its file chosen with Browse.</summary>
+        static void Ember(Transform parent, SparkifyDialog dialog)
+        {
+            var row = PanelUi.Prefab("Ember Row").AddComponent<EmberDataRow>();
+            row.EmberScriptType = EmberDataRow.EmberScriptTypeEnum.Effect;
+            PanelUi.Wire(row, ("browseButton", PanelUi.Child<FileBrowserButton>(row.transform, "Browse", ("browseButtonSecondary", null),
+                ("fileBrowserFilters", new[] { "ember" }))));
+            GameObject go = BuilderUi.Rect(parent, "Ember");
+            PanelUi.Wire(go.AddComponent<EmberDataSection>(), ("_window", dialog), ("tabToggle", null), ("overrideRowPrefab", row),
+                ("rowHolderTransform", BuilderUi.Row(go.transform, "Rows").transform));
+        }
+
+        /// <summary>
+        /// The user templates dialog (save, overwrite, open, delete), hidden and kept when it closes, and
+        /// the Templates button that shows it.
+        /// </summary>
+        static void UserTemplates(Transform window)
+        {
+            var dialog = PanelUi.Child<TemplateSelectionDialog>(window, "Template Selection", ("DestroyOnClose", false),
+                ("TitleLabel", null), ("BodyLabel", null), ("ButtonsSection", null), ("RaycastBlocker", null));
+            UnityEditor.Events.UnityEventTools.AddVoidPersistentListener(dialog.CloseButton.onClick, dialog.CloseDialog);
+            dialog.gameObject.SetActive(false);
+            UnityEditor.Events.UnityEventTools.AddVoidPersistentListener(Ui.Button(window, "Templates", "Templates").onClick,
+                () => dialog.gameObject.SetActive(true));
         }
 
         /// <summary>An array of the nested serialized class, as the prefab's list holds it.</summary>

@@ -134,6 +134,94 @@ namespace ValdeDor.Tests
             File.Delete(modelPath);
         }
 
+        const string Templates = Dialog + "Template Selection/";
+
+        /// <summary>
+        /// An Entity set up with a model and an .ember script is saved as a user template, and a second
+        /// one too; after a restart both are listed, one opens with its script and Create makes a spark
+        /// from it, and the other is deleted. Opening with none saved, and saving under a name taken, are refused.
+        /// </summary>
+        [Fact]
+        public void UserTemplatesAreSavedListedOpenedAndDeletedThroughTheTemplatesDialog()
+        {
+            string folder = Path.Combine(Application.persistentDataPath, "Templates");
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, true);
+            Directory.CreateDirectory(m_Root);
+            string script = Path.Combine(m_Root, "OpenDoor.ember"), modelPath = Path.Combine(m_Root, "Door.glb");
+            File.WriteAllText(script, "// Name: OpenDoor\nprint \"open\"\n");
+            var model = ModelRoot.CreateModel();
+            model.UseScene("Scene").CreateNode("Door");
+            model.SaveGLB(modelPath);
+            void LoadModel()
+            {
+                Assert.Equal("", Device.Execute("file " + modelPath));
+                Assert.Equal("", Device.Execute("click " + Dialog + "Creation/Actor Viewer/Browse"));
+                BuilderRun.FramesUntil(() => UnityEngine.Object.FindObjectOfType<ModelViewerControl>().HasLoadedActor);
+            }
+
+            string Save(string name)
+            {
+                Assert.Equal("", Device.Execute("click " + Dialog + "Templates"));
+                Assert.Equal("", Device.Execute("type " + Templates + "SaveTemplateNameInputField " + name));
+                Assert.Equal("", Device.Execute("click " + Templates + "SaveTemplateButton"));
+                return Device.Execute("screen");
+            }
+
+            SignIn("templates@example.com");
+            OpenSparkify();
+            Assert.Equal("", Device.Execute("click " + Dialog + "Templates"));
+            Assert.Equal("", Device.Execute("click " + Templates + "OpenTemplateButton"));
+            Assert.Contains("Save a template before trying to load one.", Device.Execute("screen"));
+            Assert.Equal("", Device.Execute("click " + Templates + "CloseButton"));
+            Assert.Equal("", Device.Execute("click " + Dialog + "Simple Types/Entity"));
+            BuilderRun.FramesUntil(() => Device.Find(Dialog + "Creation") != null);
+            LoadModel();
+            Assert.Equal("", Device.Execute("click " + Dialog + "Creation/Ember/AddRowButton"));
+            Player.Frames(1);
+            Assert.Equal("", Device.Execute("file " + script));
+            Assert.Equal("", Device.Execute("click " + Dialog + "Creation/Ember/Rows/Ember Row(Clone)/Browse/BrowseButton"));
+            Assert.Equal("", Device.Execute("type " + Dialog + "Creation/Name Front Door"));
+            Assert.DoesNotContain("Template Selection", Save("Door Logic"));
+            Assert.Contains("This template with this name already exists.", Save("Door Logic"));
+            Assert.DoesNotContain("Template Selection", Save("Gate Logic"));
+
+            OpenSparkify();
+            Assert.Equal("", Device.Execute("click " + Dialog + "Templates"));
+            var listed = Device.Find(Templates + "OpenTemplateDropdown").GetComponent<TMPro.TMP_Dropdown>().options.Select(o => o.text).ToList();
+            Assert.Equal(new[] { "Door Logic", "Gate Logic" }, listed.OrderBy(n => n));
+            Assert.Equal("", Device.Execute("select " + Templates + "OpenTemplateDropdown " + listed.IndexOf("Door Logic")));
+            Assert.Equal("", Device.Execute("click " + Templates + "OpenTemplateButton"));
+            BuilderRun.FramesUntil(() => Device.Find(Dialog + "Creation") != null);
+            Assert.Contains("TextField [input \"OpenDoor.ember\"]", Device.Execute("screen"));
+            LoadModel();
+            Assert.Equal("", Device.Execute("click " + Dialog + "Create"));
+            BuilderRun.FramesUntil(() => AssetCache.Instance.LoadedSparks.Any(s => s.Name == "Front Door"));
+            Spark spark = AssetCache.Instance.LoadedSparks.Single(s => s.Name == "Front Door");
+            Assert.Equal(new[] { "OpenDoor" }, spark.Metadata.EmberEffects);
+            Assert.Contains("OpenDoor.ember", spark.BundledScripts.Select(Path.GetFileName));
+
+            Assert.Equal("", Device.Execute("click " + Browser + "Toolbar/Create"));
+            Player.Frames(2);
+            Assert.Equal("", Device.Execute("click " + Dialog + "Templates"));
+            Assert.Equal("", Device.Execute("select " + Templates + "OpenTemplateDropdown " + listed.IndexOf("Gate Logic")));
+            Assert.Equal("", Device.Execute("click " + Templates + "DeleteTemplateButton"));
+            Player.Frames(2);
+            BuilderRun.ClickDialogButton("Confirm");
+            Assert.Equal(new[] { "Door Logic" }, Directory.GetDirectories(folder).Select(Path.GetFileName));
+            Directory.Delete(folder, true);
+            foreach (string stem in new[] { spark.Name, spark.Metadata.Guid.ToString() })
+                File.Delete(Path.Combine(BuilderRun.MySparks, stem + FileExtensions.Spark));
+        }
+
+        /// <summary>A run of the program to the Builder, on whose browser Create opens Sparkify.</summary>
+        static void OpenSparkify()
+        {
+            BuilderRun.LoadBuilderWithNewBook();
+            Assert.Equal("", Device.Execute("click " + Browser + "Toolbar/Create"));
+            Player.Frames(2);
+        }
+
         static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
 
         private static object Call(SparkifyDialog dialog, string method, params object[] arguments)

@@ -55,6 +55,12 @@ namespace ValdeDor.SparkCreationUtility.Sections {
             });
 
             PopulateOpenTemplateDropdown();
+        }
+
+        /// <summary>
+        /// The dialog is kept when it closes, so the current template is shown anew each time it opens.
+        /// </summary>
+        private void OnEnable() {
             UpdateCurrentTemplateLabel();
         }
 
@@ -81,10 +87,10 @@ namespace ValdeDor.SparkCreationUtility.Sections {
         }
 
         /// <summary>
-        /// The save errors, the error label is hidden again and the dialog closes right after the
-        /// save call, so an error shown by a callback that runs during the call is hidden at once.
+        /// A refused save keeps the dialog open with the manager's message shown.
         /// </summary>
         private void SaveTemplate(string templateName, bool allowDuplicate) {
+            saveTemplateErrorMessage.gameObject.SetActive(false);
             TemplateManager.Instance.SaveTemplate(templateName, 
                 allowDuplicate, 
                 error => {
@@ -92,9 +98,10 @@ namespace ValdeDor.SparkCreationUtility.Sections {
                 saveTemplateErrorMessage.gameObject.SetActive(true);
             });
             
-            saveTemplateErrorMessage.gameObject.SetActive(false);
             PopulateOpenTemplateDropdown();
-            CloseDialog();
+            if (!saveTemplateErrorMessage.gameObject.activeSelf) {
+                CloseDialog();
+            }
         }
 
         private void OpenTemplate() {
