@@ -99,6 +99,8 @@ namespace ValdeDor.Start.Prefabs
             icons.DefaultIcon = BuilderUi.Blank("Spark");
             icons.Icons = new List<Texture2D>();
 
+            UserTemplates(window);
+
             BuilderUi.Wire(dialog, ("_templateContainer", templates), ("_simpleModeContainer", simple), ("_creationContainer", creation),
                 ("_baseTypeSelection", baseTypes), ("_simpleTypeSelection", simpleTypes), ("_buttonCreate", create),
                 ("_inputName", name), ("_inputType", type), ("_buttonType", changeType), ("_viewerActor", viewer),
@@ -185,6 +187,20 @@ namespace ValdeDor.Start.Prefabs
             Button button = Ui.Button(parent, "Browse", "Browse...");
             return BuilderUi.Wire(button.gameObject.AddComponent<FileBrowserButton>(), ("browseButton", button),
                 ("browseButtonSecondary", null), ("fileBrowserFilters", filters), ("multiSelect", multiSelect));
+        }
+
+        /// <summary>
+        /// The user templates dialog (save, overwrite, open, delete), hidden and kept when it closes, and
+        /// the Templates button that shows it.
+        /// </summary>
+        static void UserTemplates(Transform window)
+        {
+            var dialog = PanelUi.Child<TemplateSelectionDialog>(window, "Template Selection", ("DestroyOnClose", false),
+                ("TitleLabel", null), ("BodyLabel", null), ("ButtonsSection", null), ("RaycastBlocker", null));
+            UnityEditor.Events.UnityEventTools.AddVoidPersistentListener(dialog.CloseButton.onClick, dialog.CloseDialog);
+            dialog.gameObject.SetActive(false);
+            UnityEditor.Events.UnityEventTools.AddVoidPersistentListener(Ui.Button(window, "Templates", "Templates").onClick,
+                () => dialog.gameObject.SetActive(true));
         }
 
         /// <summary>An array of the nested serialized class, as the prefab's list holds it.</summary>
