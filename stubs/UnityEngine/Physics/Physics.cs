@@ -85,19 +85,27 @@ namespace UnityEngine
 
         #region box casts
 
-        /// <summary>Sweeps the box (its rotated extents as an axis-aligned box) along the direction; the nearest hit.</summary>
+        /// <summary>Sweeps the box (its rotated extents as an axis-aligned box) along the direction; the nearest hit, not one the box overlaps at the start.</summary>
         public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, out RaycastHit hitInfo, Quaternion orientation,
             float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            RaycastHit[] hits = BoxCastAll(center, halfExtents, direction, orientation, maxDistance, layerMask, queryTriggerInteraction);
+            RaycastHit[] hits = Sweep(center, halfExtents, direction, orientation, maxDistance, layerMask, queryTriggerInteraction, false);
             hitInfo = hits.Length > 0 ? hits[0] : default;
             return hits.Length > 0;
         }
 
+        /// <summary>
+        /// Every hit, nearest first; as in Unity, a collider the box overlaps at the start is hit at
+        /// distance 0, its normal against the sweep and its point zero.
+        /// </summary>
         public static RaycastHit[] BoxCastAll(Vector3 center, Vector3 halfExtents, Vector3 direction, Quaternion orientation,
             float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Sweep(center, halfExtents, direction, orientation, maxDistance, layerMask, queryTriggerInteraction, true);
+
+        static RaycastHit[] Sweep(Vector3 center, Vector3 halfExtents, Vector3 direction, Quaternion orientation,
+            float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction, bool startOverlaps)
         {
             Bounds box = Renderer.WorldBounds(new Bounds(Vector3.zero, halfExtents * 2f), Matrix4x4.TRS(Vector3.zero, orientation, Vector3.one));
             var ray = new Ray(center, direction);
@@ -107,8 +115,14 @@ namespace UnityEngine
                 // The swept box meets the collider's box where the ray from its center meets the box grown by its extents.
                 Bounds grown = c.bounds;
                 grown.extents += box.extents;
-                if (!grown.IntersectRay(ray, out float distance) || distance < 0f || distance > maxDistance)
+                if (!grown.IntersectRay(ray, out float distance) || distance < 0f && !startOverlaps || distance > maxDistance)
                     continue;
+                if (distance < 0f)
+                {
+                    hits.Add(new RaycastHit { m_Collider = c, distance = 0f, normal = -ray.direction });
+                    continue;
+                }
+
                 Vector3 at = ray.GetPoint(distance);
                 hits.Add(new RaycastHit
                 {
