@@ -12,6 +12,7 @@ using ValdeDor.Common;
 using ValdeDor.Common.Assets.Loaders;
 using ValdeDor.Common.Assets.Packages;
 using ValdeDor.Common.Assets.Types.Books;
+using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits;
 using ValdeDor.Common.Assets.Types.Sparks.Entities;
 using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Builder.Manager;
@@ -39,7 +40,7 @@ namespace ValdeDor.Tests
             for (int i = 0; i < 3; i++)
                 Assert.Equal("", Device.Execute("click Add Step"));
             Player.Frames(2);
-            Assert.Equal(3, Device.Execute("screen").Split('\n').Count(line => line.EndsWith("Step Item(Clone) [button]")));
+            Assert.Equal(3, Device.Execute("screen").Split('\n').Count(line => line.Contains("/Step Item(Clone)") && line.EndsWith(" [button]")));
             Assert.Equal("", Device.Execute("click Step Item(Clone)"));
             Player.Frames(2);
             Assert.Equal("", Device.Execute("select DropdownNextStepName 2"));
@@ -54,19 +55,63 @@ namespace ValdeDor.Tests
             FramesUntil(() => BookSessionController.LocalPath == path && !BookSessionController.IsBusy);
             StepPlan plan = StepPlanDataHandler.GetOrCreatePlan(Loaded.Chapters.Single().Guid);
             Assert.Equal(plan.Steps[1].StepId, plan.Steps[0].Outcomes.Single().NextStepId);
+            Play();
+            Assert.Equal("", Device.Execute("click Map Explorer Tab"));
+            Assert.Contains("Sequence Text \"Current Step: 1\"", Device.Execute("screen"));
+            Assert.DoesNotContain("Step Manager(Clone)/", Device.Execute("screen"));
+            Stop();
+            File.Delete(path);
+        }
+
+        /// <summary>
+        /// In play, the interact key pressed at an interactable crate on the ground in front of the
+        /// player meets the first step's Interacted outcome, which leads to the second step.
+        /// </summary>
+        [Fact]
+        public void InPlayTheInteractKeyAtTheCrateInFrontMovesToTheOutcomesNextStep()
+        {
+            LoadBuilderWithNewBook();
+            var crate = AddSpark<Entity>("Crate", ("ColliderType", "Box"));
+            // As the inspector sets them: Is Interactable on, one metre ahead of where the player spawns.
+            crate.GetTrait<TraitInteractable>().Value = true;
+            crate.GetTrait<TraitPosition>().Value = new Vector2(0f, 1f);
+            Assert.Equal("", Device.Execute("click Step Manager Tab"));
+            Assert.Equal("", Device.Execute("click Add Step"));
+            Assert.Equal("", Device.Execute("click Add Step"));
+            Player.Frames(2);
+            Assert.Equal("", Device.Execute("click Step Item(Clone)"));
+            Player.Frames(2);
+            Assert.Equal("", Device.Execute("select DropdownCondition 2"));
+            Assert.Equal("", Device.Execute("select DropdownObject 1"));
+            Assert.Equal("", Device.Execute("select DropdownNextStepName 2"));
+            // A new book has no ground: with gravity off the player stays where it spawns.
+            Assert.Equal("", Device.Execute("click Map Explorer Tab"));
+            Assert.Equal("", Device.Execute("click Map Explorer(Clone)/Toolbar/Gravity"));
+            Play();
+            Assert.Contains("Sequence Text \"Current Step: 1\"", Device.Execute("screen"));
+
+            Assert.Equal("", Device.Execute("key e"));
+            Player.Frames(2);
+            Assert.Contains("Sequence Text \"Current Step: 2\"", Device.Execute("screen"));
+            Stop();
+        }
+
+        /// <summary>Play from the ribbon, answering No to saving the edits first.</summary>
+        private static void Play()
+        {
             Assert.Equal("", Device.Execute("click " + Ribbon + "Play Mode/Play"));
             Player.Frames(2);
             if (Device.Execute("screen").Contains("Save Book?"))
                 ClickDialogButton("No");
             FramesUntil(() => Singleton<StateData>.Instance.PlayModeActive);
-            Assert.Equal("", Device.Execute("click Map Explorer Tab"));
-            Assert.Contains("Sequence Text \"Current Step: 1\"", Device.Execute("screen"));
-            Assert.DoesNotContain("Step Manager(Clone)/", Device.Execute("screen"));
-            // Play stops as it started (a second press within 0.3 s is dropped).
+        }
+
+        /// <summary>Play stops as it started (a second press within 0.3 s is dropped).</summary>
+        private static void Stop()
+        {
             System.Threading.Thread.Sleep(350);
             Assert.Equal("", Device.Execute("click " + Ribbon + "Play Mode/Play"));
-            FramesUntil(() => !Singleton<StateData>.Instance.PlayModeActive);
-            File.Delete(path);
+            FramesUntil(() => !Singleton<StateData>.Instance.PlayModeActive && !Singleton<StateData>.Instance.PlayModeTransitioning);
         }
 
         [Fact]
