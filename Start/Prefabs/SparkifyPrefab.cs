@@ -75,13 +75,15 @@ namespace ValdeDor.Start.Prefabs
             PanelUi.Wire(settings.AddComponent<SparkCreationSettingsController>(), ("_casSettingsRow", casRow),
                 ("_toggle", Ui.Toggle(casRow.transform, "CAS Backed", "Create CAS-backed Sparks")));
 
-            ImageLoaderControl preview = Info(creation.transform, dialog, name);
+            // The info section sits beside the creation form, awake from the dialog's opening, so it hears the template chosen.
+            ImageLoaderControl preview = Info(window, dialog, name);
+            GameObject info = preview.transform.parent.gameObject;
             Ui.Set(viewer, "_imageLoader", preview);
             PanelUi.Wire(BuilderUi.Rect(creation.transform, "Actor").AddComponent<ActorViewerSection>(), ("_window", dialog), ("tabToggle", null),
                 ("modelViewerControl", viewer), ("batchModeContainerGO", null), ("batchDropdownColliderType", null),
                 ("batchModeFileControl", null), ("colliderVisualMaterial", null));
-            // The Ember sections serve every template, the audio section the Audio template alone.
-            var ember = new List<GameObject>();
+            // The info and Ember sections serve every template, the audio section the Audio template alone.
+            var ember = new List<GameObject> { info };
             foreach (EmberDataRow.EmberScriptTypeEnum kind in System.Enum.GetValues(typeof(EmberDataRow.EmberScriptTypeEnum)))
                 ember.Add(Ember(creation.transform, dialog, kind));
             GameObject audio = Audio(creation.transform, dialog);
