@@ -9,6 +9,7 @@ using UnityEngine.Host;
 using ValdeDor.Common.Assets.Loaders;
 using ValdeDor.Common.Assets.Types.Sparks;
 using ValdeDor.Common.Assets.Types.Sparks.Entities;
+using ValdeDor.Common.Assets.Types.Sparks.Symbols;
 using ValdeDor.SparkCreationUtility.Building;
 using ValdeDor.SparkCreationUtility.Controls;
 using ValdeDor.SparkCreationUtility.Utilities;
@@ -120,7 +121,7 @@ namespace ValdeDor.Tests
             Assert.Equal("", Device.Execute("click " + BuilderRun.PathOf(mySparks.transform)));
 
             Create("Entity", "Probe Lantern", "Creation/Actor Viewer/Browse", modelPath);
-            Create("Symbol", "Probe Flag", "Creation/Actor Viewer/Browse", image);
+            Create("Symbol", "Probe Flag", "Creation/Actor Viewer/Browse", image, "Sparks.Symbols.Text Viewer");
             Create("Config", "Probe Wave", "Creation/Ember Effects/RowHolderTransform/Ember Row(Clone)/Browse", script);
             // The content store keeps sound as Ogg Vorbis, whose encoder is not served: this one is packaged as it is.
             SparkCreationSettings.CreateCasBackedSparks = false;
@@ -129,6 +130,7 @@ namespace ValdeDor.Tests
 
             Spark lantern = Assert.Single(AssetCache.Instance.LoadedSparks, s => s.Name == "Probe Lantern");
             Assert.IsType<Entity>(lantern);
+            Assert.IsType<TextViewer>(Assert.Single(AssetCache.Instance.LoadedSparks, s => s.Name == "Probe Flag"));
             Assert.Contains(UnityEngine.Object.FindObjectsOfType<BrowserDisplay>(), d => d.GetComponentInChildren<TMPro.TMP_InputField>()?.text == "Probe Lantern");
             Assert.True(CasUri.TryParse(lantern.Metadata.KeyVals["PrimaryAssetCasUri"], out CasUri stored));
             // Read off the player's thread, whose continuations run only in frames.
@@ -149,8 +151,8 @@ namespace ValdeDor.Tests
                 File.Delete(Path.Combine(BuilderRun.MySparks, spark.Metadata.Guid + FileExtensions.Spark));
         }
 
-        /// <summary>Create, the template, the file picked with the browse button at the path, the name, and Create again.</summary>
-        static void Create(string template, string name, string browse, string file)
+        /// <summary>Create, the template, the type picked in the Spark Type box if given, the file picked with the browse button at the path, the name, and Create again.</summary>
+        static void Create(string template, string name, string browse, string file, string type = null)
         {
             Assert.Equal("", Device.Execute("click " + Browser + "Toolbar/Create"));
             Player.Frames(2);
@@ -159,6 +161,11 @@ namespace ValdeDor.Tests
             if (template == "Config")
                 Assert.Equal("", Device.Execute("click " + Dialog + "Creation/Ember Effects/AddRowButton"));
             Player.Frames(2);
+            if (type != null)
+            {
+                Assert.Equal("", Device.Execute("click " + Dialog + "Info/Spark Type/Toggle"));
+                Assert.Equal("", Device.Execute("click " + Dialog + "Info/Spark Type/Scroll Panel/Viewport/Content/" + type));
+            }
             Assert.Equal("", Device.Execute("file " + file));
             Assert.Equal("", Device.Execute("click " + Dialog + browse));
             // A model or an image loads in the background; the viewer shows it once it is in.
