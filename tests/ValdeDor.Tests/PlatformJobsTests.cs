@@ -15,6 +15,7 @@ using TallaVan.Apex;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Host;
+using ValdeDor.Builder.Modalities.Content;
 using ValdeDor.Common.Assets.CAS;
 using ValdeDor.Common.Assets.Loaders;
 using ValdeDor.Common.Assets.Packages;
@@ -307,9 +308,9 @@ namespace ValdeDor.Tests
         }
 
         /// <summary>
-        /// Two texts marked "Do Localization" are published in "En"; with a "De" text for one of them on
-        /// the server, Localize in Deutsch changes that text only, and the saved book reopened in
-        /// Deutsch shows the translation.
+        /// Set up and pressed in the inspector as the user does: two texts marked "Do Localization" are
+        /// published in "En"; with a "De" text for one of them on the server, Localize in Deutsch changes
+        /// that text only, and the saved book reopened in Deutsch shows the translation.
         /// </summary>
         [Fact]
         public void PublishSendsTheMarkedTextsAndLocalizeAndAReopenedChapterShowTheTranslation()
@@ -317,27 +318,19 @@ namespace ValdeDor.Tests
             CreateAccount("translator@example.com", "secret123");
             LoadBuilderWithNewBook();
             var config = AddSpark<LocalizationConfigObderex>("Localization");
-            T Trait<T>(Spark spark, string label) where T : ValdeDor.Common.Assets.Types.Sparks.Elements.Common.Trait => spark.Traits.OfType<T>().Single(t => t.Label == label);
-            Trait<TraitAnonymous<string>>(config, "API Endpoint").Value = m_Server.Url + "/localization";
-            Trait<TraitAnonymous<string>>(config, "Username").Value = "translator@example.com";
-            Trait<TraitAnonymous<string>>(config, "Password").Value = "secret123";
-            Trait<TraitAnonymous<string>>(config, "Module Id").Value = "7";
-            Trait<TraitAnonymous<string>>(config, "Language Code").Value = "En";
-            Trait<TraitAnonymous<Action>>(config, "Login").Value();
-            FramesUntil(() => !string.IsNullOrEmpty(Trait<TraitAnonymous<string>>(config, "Auth Token").Value));
             var texts = new[] { AddSpark<TextViewer>("Greeting"), AddSpark<TextViewer>("Farewell") };
             Guid[] ids = texts.Select(t => t.GuidInstance).ToArray();
-            Trait<TraitAnonymous<string>>(texts[0], "Text").Value = "Welcome";
-            Trait<TraitAnonymous<string>>(texts[1], "Text").Value = "Goodbye";
-            foreach (var text in texts)
-                text.GetTrait<ValdeDor.Common.Assets.TraitLocalization>().Value = true;
+            Inspect(config, ("API Endpoint", m_Server.Url + "/localization"), ("Username", "translator@example.com"), ("Password", "secret123"), ("Login", null),
+                ("Module Id", "7"), ("Language Code", "En"));
+            Inspect(texts[0], ("Text", "Welcome"), ("Do Localization", null));
+            Inspect(texts[1], ("Text", "Goodbye"), ("Do Localization", null));
+            string Text(Spark text) => text.Traits.OfType<TraitAnonymous<string>>().Single(t => t.Label == "Text").Value;
             string book = Path.Combine(m_Root, "book.pixob");
             Assert.Equal("", Device.Execute("file " + book));
             Assert.Equal("", Device.Execute("click " + Ribbon + "RibbonMenuLeft/Save As"));
             FramesUntil(() => File.Exists(book));
 
-            Trait<TraitAnonymous<Action>>(config, "Publish").Value();
-            Player.Frames(2);
+            Inspect(config, ("Publish", null));
             ClickDialogButton("Publish");
             string published = Path.Combine(m_Root, "server", "localization", "7", "release", "En");
             FramesUntil(() => ids.All(id => File.Exists(Path.Combine(published, id.ToString()))));
@@ -351,16 +344,37 @@ namespace ValdeDor.Tests
                 Assert.True(client.PostAsync(m_Server.Url + "/localization/assets/", form).Result.IsSuccessStatusCode);
             }
 
-            Trait<TraitAnonymous<string>>(config, "Language Code").Value = "De";
-            var localize = config.LocalizeSparksAsync();
-            FramesUntil(() => localize.IsCompleted);
-            Assert.Equal(new[] { "Willkommen", "Goodbye" }, texts.Select(t => Trait<TraitAnonymous<string>>(t, "Text").Value));
+            Inspect(config, ("Language Code", "De"), ("Localize", null));
+            FramesUntil(() => Text(texts[0]) == "Willkommen");
+            Assert.Equal(new[] { "Willkommen", "Goodbye" }, texts.Select(Text));
 
             Assert.Equal("", Device.Execute("file " + book));
             Assert.Equal("", Device.Execute("click " + Ribbon + "RibbonMenuLeft/Open"));
-            FramesUntil(() => AssetCache.Instance.LoadedSparks.Any(s => s.GuidInstance == ids[0]) && !ValdeDor.Builder.Manager.BookSessionController.IsBusy);
+            Player.Frames(2);
+            ClickDialogButton("Don't Save");
+            FramesUntil(() => AssetCache.Instance.LoadedSparks.Any(s => s.GuidInstance == ids[0] && s != texts[0]) && !ValdeDor.Builder.Manager.BookSessionController.IsBusy);
             Player.Frames(10);
-            Assert.Equal("Willkommen", Trait<TraitAnonymous<string>>(AssetCache.Instance.LoadedSparks.Single(s => s.GuidInstance == ids[0]), "Text").Value);
+            Assert.Equal("Willkommen", Text(AssetCache.Instance.LoadedSparks.Single(s => s.GuidInstance == ids[0] && s != texts[0])));
+        }
+
+        /// <summary>
+        /// The spark selected and, in the inspector, each text typed into the control of its label, or
+        /// (with none) the control's button or toggle pressed, once the inspector has polled the traits.
+        /// </summary>
+        static void Inspect(Spark spark, params (string Label, string Text)[] uses)
+        {
+            SelectionUtility.ClearSelectedSparks<Spark>();
+            Assert.True(SelectionUtility.TryAddSelectedSpark(spark));
+            Assert.Equal("", Device.Execute("click Traits Inspector Tab"));
+            foreach ((string label, string text) in uses)
+            {
+                Match Control() => Regex.Match(Device.Execute("screen"), "^(.*)/DisplayNameComponent \"" + label + "\"$", RegexOptions.Multiline);
+                FramesUntil(() => Control().Success);
+                Player.Frames(10);
+                string path = Control().Groups[1].Value;
+                Assert.Equal("", text != null ? Device.Execute($"type {path}/Input {text}")
+                    : Device.Execute("click " + path + (Device.Find(path + "/Button") != null ? "/Button" : "/Toggle")));
+            }
         }
     }
 }
