@@ -67,7 +67,7 @@ namespace ValdeDor.Tests
         }
 
         static void WaitIdle(bool playing) =>
-            FramesUntil(() => State.PlayModeActive == playing && !State.PlayModeTransitioning);
+            FramesUntil(() => State.PlayModeActive == playing && !State.PlayModeTransitioning && !State.PlayModeRestorationPending);
 
         /// <summary>
         /// A sign (a text symbol) and the chapter's Modifiers spark holding Chapter Started, wired

@@ -111,7 +111,8 @@ namespace ValdeDor.Tests
         {
             System.Threading.Thread.Sleep(350);
             Assert.Equal("", Device.Execute("click " + Ribbon + "Play Mode/Play"));
-            FramesUntil(() => !Singleton<StateData>.Instance.PlayModeActive && !Singleton<StateData>.Instance.PlayModeTransitioning);
+            FramesUntil(() => !Singleton<StateData>.Instance.PlayModeActive && !Singleton<StateData>.Instance.PlayModeTransitioning
+                && !Singleton<StateData>.Instance.PlayModeRestorationPending);
         }
 
         [Fact]
