@@ -100,12 +100,8 @@ namespace ValdeDor.Tests
         {
             string package = MakeSparkPackage("Listed Lamp", MySparks);
             LoadBuilderWithNewBook();
-            Assert.Equal("", Device.Execute("click " + Tile("My Sparks")));
-            string tile = Tile("Listed Lamp");
-            Assert.Equal("", Device.Execute("click Entities Tab"));
-            Player.Frames(2);
 
-            Assert.Equal("", DragOnto(tile, PathOf(Object.FindObjectOfType<EntitiesPanel>().transform)));
+            DropFromMySparks<EntitiesPanel>("Listed Lamp", "Entities Tab");
             FramesUntil(() => AssetCache.Instance.LoadedSparks.Any(s => s.Name == "Listed Lamp"));
             Player.Frames(5);
 
@@ -120,16 +116,22 @@ namespace ValdeDor.Tests
         {
             string package = MakeSparkPackage("Drop Rules", MySparks, typeof(Modifiers));
             LoadBuilder();
-            Assert.Equal("", Device.Execute("click " + Tile("My Sparks")));
-            string tile = Tile("Drop Rules");
-            Assert.Equal("", Device.Execute("click Config Tab"));
-            Player.Frames(2);
 
-            Assert.Equal("", DragOnto(tile, PathOf(Object.FindObjectOfType<ConfigPanel>().transform)));
+            DropFromMySparks<ConfigPanel>("Drop Rules", "Config Tab");
             FramesUntil(() => ListedIn("Config(Clone)").Contains("Drop Rules"));
 
             Assert.Contains("Drop Rules", ListedIn("Config(Clone)"));
             File.Delete(package);
+        }
+
+        /// <summary>Opens My Sparks in the browser and the panel's tab, then drags the spark's tile onto the panel.</summary>
+        static void DropFromMySparks<TPanel>(string spark, string tab) where TPanel : Component
+        {
+            Assert.Equal("", Device.Execute("click " + Tile("My Sparks")));
+            string tile = Tile(spark);
+            Assert.Equal("", Device.Execute("click " + tab));
+            Player.Frames(2);
+            Assert.Equal("", DragOnto(tile, PathOf(Object.FindObjectOfType<TPanel>().transform)));
         }
 
         /// <summary>
