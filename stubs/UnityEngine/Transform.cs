@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.Transform (Unity is not available here): the hierarchy with real
 // local/world position, rotation and scale math.
+using System;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -188,13 +189,14 @@ namespace UnityEngine
 
         public Transform FindChild(string n) => Find(n);
 
-        internal bool HasPath(string path)
+        /// <summary>Whether the path of names ends at this transform; a name may also match the one <paramref name="shownName"/> gives.</summary>
+        internal bool HasPath(string path, Func<Transform, string> shownName = null)
         {
             string[] parts = path.TrimStart('/').Split('/');
             Transform t = this;
             for (int i = parts.Length - 1; i >= 0; i--, t = t.m_Parent)
             {
-                if (t == null || t.gameObject.name != parts[i])
+                if (t == null || t.gameObject.name != parts[i] && shownName?.Invoke(t) != parts[i])
                     return false;
             }
 

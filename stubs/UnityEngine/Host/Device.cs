@@ -112,18 +112,6 @@ namespace UnityEngine.Host
         /// <summary>Finds an active object by name or by a path of names; a name without `#N` is the first of its siblings.</summary>
         public static GameObject Find(string path) =>
             SceneManager.AllRoots().SelectMany(r => r.GetComponentsInChildren<Transform>())
-                .FirstOrDefault(t => HasPath(t, path))?.gameObject;
-
-        static bool HasPath(Transform t, string path)
-        {
-            string[] parts = path.TrimStart('/').Split('/');
-            for (int i = parts.Length - 1; i >= 0; i--, t = t.parent)
-            {
-                if (t == null || t.name != parts[i] && NameOf(t) != parts[i])
-                    return false;
-            }
-
-            return !path.StartsWith("/") || t == null;
-        }
+                .FirstOrDefault(t => t.HasPath(path, NameOf))?.gameObject;
     }
 }
