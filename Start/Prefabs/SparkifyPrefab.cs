@@ -83,15 +83,15 @@ namespace ValdeDor.Start.Prefabs
                 ("modelViewerControl", viewer), ("batchModeContainerGO", null), ("batchDropdownColliderType", null),
                 ("batchModeFileControl", null), ("colliderVisualMaterial", null));
             // The info and Ember sections serve every template, the audio section the Audio template alone.
-            var ember = new List<GameObject> { info };
+            var sections = new List<GameObject> { info };
             foreach (EmberDataRow.EmberScriptTypeEnum kind in System.Enum.GetValues(typeof(EmberDataRow.EmberScriptTypeEnum)))
-                ember.Add(Ember(creation.transform, dialog, kind));
+                sections.Add(Ember(creation.transform, dialog, kind));
             GameObject audio = Audio(creation.transform, dialog);
             var rules = new List<object>();
             foreach (string template in Templates)
             {
                 var allowed = new List<object>();
-                foreach (GameObject section in template == "Audio" ? ember.Append(audio) : ember)
+                foreach (GameObject section in template == "Audio" ? sections.Append(audio) : sections)
                     allowed.Add(Ui.Section(typeof(SparkifyDialog), "SparkDataSection", ("Section", section)));
                 rules.Add(Ui.Section(typeof(SparkifyDialog), "BaseSparkTypeAllowedSections", ("SparkBaseType", template),
                     ("SectionsAllowed", Array(typeof(SparkifyDialog), "SparkDataSection", allowed))));
@@ -107,7 +107,7 @@ namespace ValdeDor.Start.Prefabs
                 ("_baseTypeSelection", baseTypes), ("_simpleTypeSelection", simpleTypes), ("_buttonCreate", create),
                 ("_inputName", name), ("_inputType", type), ("_buttonType", changeType), ("_viewerActor", viewer),
                 ("_iconLibrary", icons), ("_buttonName", null), ("_inputVisual", null), ("_inputPreview", null),
-                ("_previewImageLoader", preview), ("_sectionSupplemental", null), ("_sectionsAll", ember.Append(audio).ToArray()),
+                ("_previewImageLoader", preview), ("_sectionSupplemental", null), ("_sectionsAll", sections.Append(audio).ToArray()),
                 ("_sectionsBaseSparkTypeAllowed", Array(typeof(SparkifyDialog), "BaseSparkTypeAllowedSections", rules)));
             return dialog;
         }
