@@ -196,6 +196,31 @@ namespace ValdeDor.Tests
             return Device.Execute(FormattableString.Invariant($"drag {path} {delta.x} {delta.y}"));
         }
 
+        /// <summary>The ribbon's Play, which starts play and stops it.</summary>
+        public static void PressPlay()
+        {
+            // The session drops a second press within 0.3 s of real time.
+            System.Threading.Thread.Sleep(350);
+            Assert.Equal("", Device.Execute("click " + Ribbon + "Play Mode/Play"));
+        }
+
+        /// <summary>Play from the ribbon, answering No to saving the edits first.</summary>
+        public static void Play()
+        {
+            PressPlay();
+            Player.Frames(2);
+            if (Device.Execute("screen").Contains("Save Book?"))
+                ClickDialogButton("No");
+            WaitIdle(true);
+        }
+
+        /// <summary>Frames until play has started or stopped, its transition and restore done.</summary>
+        public static void WaitIdle(bool playing)
+        {
+            StateData state = Singleton<StateData>.Instance;
+            FramesUntil(() => state.PlayModeActive == playing && !state.PlayModeTransitioning && !state.PlayModeRestorationPending);
+        }
+
         /// <summary>Runs frames until the condition holds (the session's steps run on the player's thread).</summary>
         public static void FramesUntil(Func<bool> condition)
         {

@@ -49,26 +49,6 @@ namespace ValdeDor.Tests
 
         static StateData State => Singleton<StateData>.Instance;
 
-        static void PressPlay()
-        {
-            // The session drops a second press within 0.3 s of real time.
-            System.Threading.Thread.Sleep(350);
-            Assert.Equal("", Device.Execute("click " + Ribbon + "Play Mode/Play"));
-        }
-
-        /// <summary>Play from the ribbon, answering No to saving the edits first.</summary>
-        static void Play()
-        {
-            PressPlay();
-            Player.Frames(2);
-            if (Device.Execute("screen").Contains("Save Book?"))
-                ClickDialogButton("No");
-            WaitIdle(true);
-        }
-
-        static void WaitIdle(bool playing) =>
-            FramesUntil(() => State.PlayModeActive == playing && !State.PlayModeTransitioning && !State.PlayModeRestorationPending);
-
         /// <summary>
         /// A sign (a text symbol) and the chapter's Modifiers spark holding Chapter Started, wired
         /// to the sign's Change Text.

@@ -59,7 +59,8 @@ namespace ValdeDor.Tests
             Assert.Equal("", Device.Execute("click Map Explorer Tab"));
             Assert.Contains("Sequence Text \"Current Step: 1\"", Device.Execute("screen"));
             Assert.DoesNotContain("Step Manager(Clone)/", Device.Execute("screen"));
-            Stop();
+            PressPlay();
+            WaitIdle(false);
             File.Delete(path);
         }
 
@@ -93,26 +94,8 @@ namespace ValdeDor.Tests
             Assert.Equal("", Device.Execute("key e"));
             Player.Frames(2);
             Assert.Contains("Sequence Text \"Current Step: 2\"", Device.Execute("screen"));
-            Stop();
-        }
-
-        /// <summary>Play from the ribbon, answering No to saving the edits first.</summary>
-        private static void Play()
-        {
-            Assert.Equal("", Device.Execute("click " + Ribbon + "Play Mode/Play"));
-            Player.Frames(2);
-            if (Device.Execute("screen").Contains("Save Book?"))
-                ClickDialogButton("No");
-            FramesUntil(() => Singleton<StateData>.Instance.PlayModeActive);
-        }
-
-        /// <summary>Play stops as it started (a second press within 0.3 s is dropped).</summary>
-        private static void Stop()
-        {
-            System.Threading.Thread.Sleep(350);
-            Assert.Equal("", Device.Execute("click " + Ribbon + "Play Mode/Play"));
-            FramesUntil(() => !Singleton<StateData>.Instance.PlayModeActive && !Singleton<StateData>.Instance.PlayModeTransitioning
-                && !Singleton<StateData>.Instance.PlayModeRestorationPending);
+            PressPlay();
+            WaitIdle(false);
         }
 
         [Fact]
