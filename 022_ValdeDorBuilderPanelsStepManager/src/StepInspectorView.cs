@@ -61,6 +61,7 @@ namespace ValdeDor.Builder.Panels.StepManager
         private void OnEnable()
         {
             PopulateCompletionModeDropdownOptions();
+            BindCompletionMode(_boundCompletionMode);
             _dropdownCompletionMode.onValueChanged.AddListener(OnCompletionModeDropdownValueChanged);
             _dropdownNextStep.onValueChanged.AddListener(OnNextStepDropdownValueChanged);
         }

@@ -111,7 +111,10 @@ namespace ValdeDor.Tests
 
         public static T AddSpark<T>(string name, (string key, string value) keyVal) where T : Spark => AddSpark<T>(name, Type.EmptyTypes, keyVal);
 
-        static T AddSpark<T>(string name, Type[] effects, (string key, string value) keyVal) where T : Spark
+        /// <summary>A spark whose package bundles the asset (e.g. an image viewer's image under Assets/).</summary>
+        public static T AddSpark<T>(string name, SparkPackageGeneratedFile asset) where T : Spark => AddSpark<T>(name, Type.EmptyTypes, default, asset);
+
+        static T AddSpark<T>(string name, Type[] effects, (string key, string value) keyVal, params SparkPackageGeneratedFile[] assets) where T : Spark
         {
             var metadata = new SparkMetadata { Guid = Guid.NewGuid(), Name = name, Type = typeof(T).FullName };
             metadata.Effects = effects.Select(effect => effect.FullName).ToArray();
@@ -130,7 +133,7 @@ namespace ValdeDor.Tests
             }
 
             var request = new SparkPackageBuildRequest(metadata, path, actor,
-                new[] { new SparkPackageGeneratedFile("Preview.png", new Texture2D(4, 4).EncodeToPNG()) });
+                assets.Prepend(new SparkPackageGeneratedFile("Preview.png", new Texture2D(4, 4).EncodeToPNG())).ToArray());
             var built = new SparkPackageBuilder().Build(request);
             Assert.True(built.IsSuccess, built.ErrorMessage);
             foreach (var file in actor ?? Array.Empty<SparkPackageSourceFile>())

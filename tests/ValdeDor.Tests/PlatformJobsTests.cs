@@ -29,6 +29,7 @@ using ValdeDor.Common.Assets.Types.Sparks.Entities;
 using ValdeDor.Common.Assets.Types.Sparks.Symbols;
 using ValdeDor.Common.Framework.Browsers;
 using ValdeDor.Common.Utilities;
+using ValdeDor.SparkCreationUtility.Building;
 using ValdeDor.Start;
 using ValdeDor.Start.Scenes;
 using Xunit;
@@ -308,9 +309,10 @@ namespace ValdeDor.Tests
         }
 
         /// <summary>
-        /// Set up and pressed in the inspector as the user does: two texts marked "Do Localization" are
-        /// published in "En"; with a "De" text for one of them on the server, Localize in Deutsch changes
-        /// that text only, and the saved book reopened in Deutsch shows the translation.
+        /// Set up and pressed in the inspector as the user does: two texts and an image marked "Do
+        /// Localization" are published in "En"; with a "De" text for one text and a "De" image on the
+        /// server, Localize in Deutsch changes that text and the image only, and the saved book reopened
+        /// in Deutsch shows the translation.
         /// </summary>
         [Fact]
         public void PublishSendsTheMarkedTextsAndLocalizeAndAReopenedChapterShowTheTranslation()
@@ -319,11 +321,13 @@ namespace ValdeDor.Tests
             LoadBuilderWithNewBook();
             var config = AddSpark<LocalizationConfigObderex>("Localization");
             var texts = new[] { AddSpark<TextViewer>("Greeting"), AddSpark<TextViewer>("Farewell") };
+            var sign = AddSpark<ImageViewer>("Sign", new SparkPackageGeneratedFile("Assets/Sign.png", new Texture2D(8, 8).EncodeToPNG()));
             Guid[] ids = texts.Select(t => t.GuidInstance).ToArray();
             Inspect(config, ("API Endpoint", m_Server.Url + "/localization"), ("Username", "translator@example.com"), ("Password", "secret123"), ("Login", null),
                 ("Module Id", "7"), ("Language Code", "En"));
             Inspect(texts[0], ("Text", "Welcome"), ("Do Localization", null));
             Inspect(texts[1], ("Text", "Goodbye"), ("Do Localization", null));
+            Inspect(sign, ("Do Localization", null));
             string Text(Spark text) => text.Traits.OfType<TraitAnonymous<string>>().Single(t => t.Label == "Text").Value;
             string book = Path.Combine(m_Root, "book.pixob");
             Assert.Equal("", Device.Execute("file " + book));
@@ -333,8 +337,10 @@ namespace ValdeDor.Tests
             Inspect(config, ("Publish", null));
             ClickDialogButton("Publish");
             string published = Path.Combine(m_Root, "server", "localization", "7", "release", "En");
-            FramesUntil(() => ids.All(id => File.Exists(Path.Combine(published, id.ToString()))));
+            FramesUntil(() => ids.Append(sign.GuidInstance).All(id => File.Exists(Path.Combine(published, id.ToString()))));
             Assert.Equal("Goodbye", File.ReadAllText(Path.Combine(published, ids[1].ToString())));
+            Assert.Equal("image/png", (string)JArray.Parse(File.ReadAllText(Path.Combine(m_Root, "server", "localization", "7", "index.json")))
+                .Single(e => (string)e["name"] == sign.GuidInstance.ToString())["contentType"]);
             using (var client = new HttpClient())
             {
                 client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", LocalizationConfigObderex.AuthToken);
@@ -342,11 +348,19 @@ namespace ValdeDor.Tests
                     { new StringContent("text"), "type" }, { new StringContent("De"), "languageCode" }, { new StringContent(LocalizationConfig.PublishTarget.ToString()), "status" } };
                 form.Add(new StringContent("Willkommen"), "file", "text.txt");
                 Assert.True(client.PostAsync(m_Server.Url + "/localization/assets/", form).Result.IsSuccessStatusCode);
+                var image = new ByteArrayContent(new Texture2D(6, 3).EncodeToPNG());
+                image.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("image/png");
+                form = new MultipartFormDataContent { { new StringContent("7"), "moduleId" }, { new StringContent(sign.GuidInstance.ToString()), "name" },
+                    { new StringContent("image"), "type" }, { new StringContent("De"), "languageCode" }, { new StringContent(LocalizationConfig.PublishTarget.ToString()), "status" } };
+                form.Add(image, "file", "Schild.png");
+                Assert.True(client.PostAsync(m_Server.Url + "/localization/assets/", form).Result.IsSuccessStatusCode);
             }
 
             Inspect(config, ("Language Code", "De"), ("Localize", null));
-            FramesUntil(() => Text(texts[0]) == "Willkommen");
+            Texture Shown() => sign.GetTrait<TraitImageSelected>().MainGraphic.mainTexture;
+            FramesUntil(() => Text(texts[0]) == "Willkommen" && Shown().width == 6);
             Assert.Equal(new[] { "Willkommen", "Goodbye" }, texts.Select(Text));
+            Assert.Equal(3, Shown().height);
 
             Assert.Equal("", Device.Execute("file " + book));
             Assert.Equal("", Device.Execute("click " + Ribbon + "RibbonMenuLeft/Open"));

@@ -44,15 +44,7 @@ namespace ValdeDor.Tests
             Assert.Equal("", Device.Execute("click Step Item(Clone)"));
             Player.Frames(2);
             Assert.Equal("", Device.Execute("select DropdownNextStepName 2"));
-            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pixob");
-            Assert.Equal("", Device.Execute("file " + path));
-            Assert.Equal("", Device.Execute("click " + Ribbon + "RibbonMenuLeft/Save"));
-            FramesUntil(() => File.Exists(path) && !BookSessionController.IsBusy);
-
-            LoadBuilder();
-            Assert.Equal("", Device.Execute("file " + path));
-            Assert.Equal("", Device.Execute("click " + Ribbon + "RibbonMenuLeft/Open"));
-            FramesUntil(() => BookSessionController.LocalPath == path && !BookSessionController.IsBusy);
+            string path = SaveAndOpenInANewRun();
             StepPlan plan = StepPlanDataHandler.GetOrCreatePlan(Loaded.Chapters.Single().Guid);
             Assert.Equal(plan.Steps[1].StepId, plan.Steps[0].Outcomes.Single().NextStepId);
             Play();
@@ -61,6 +53,28 @@ namespace ValdeDor.Tests
             Assert.DoesNotContain("Step Manager(Clone)/", Device.Execute("screen"));
             PressPlay();
             WaitIdle(false);
+            File.Delete(path);
+        }
+
+        /// <summary>
+        /// A step set to AllMust with a next step and saved: after Open, the Step Manager shown for the
+        /// first time reads AllMust, and AnyOutcome chosen there changes the step.
+        /// </summary>
+        [Fact]
+        public void AReopenedStepShowsItsSavedCompletionModeWhenTheStepManagerIsFirstShown()
+        {
+            LoadBuilderWithNewBook();
+            AddTwoStepsAndSelectTheFirst();
+            Assert.Equal("", Device.Execute("select Completion Mode 1"));
+            Assert.Equal("", Device.Execute("select Next Step 2"));
+            string path = SaveAndOpenInANewRun();
+            Assert.Equal("", Device.Execute("click Step Manager Tab"));
+            Player.Frames(2);
+            Assert.Contains("Completion Mode [dropdown 1 \"AllMust\"", Device.Execute("screen"));
+            Assert.Equal("", Device.Execute("select Completion Mode 0"));
+            Player.Frames(2);
+            Assert.Equal(CompletionModes.AnyOutcome, StepPlanDataHandler.GetOrCreatePlan(Loaded.Chapters.Single().Guid)
+                .Steps[0].GraphNodes.Single().LegacyCompletion.CompletionMode);
             File.Delete(path);
         }
 
@@ -76,12 +90,7 @@ namespace ValdeDor.Tests
             // As the inspector sets them: Is Interactable on, one metre ahead of where the player spawns.
             crate.GetTrait<TraitInteractable>().Value = true;
             crate.GetTrait<TraitPosition>().Value = new Vector2(0f, 1f);
-            Assert.Equal("", Device.Execute("click Step Manager Tab"));
-            Assert.Equal("", Device.Execute("click Add Step"));
-            Assert.Equal("", Device.Execute("click Add Step"));
-            Player.Frames(2);
-            Assert.Equal("", Device.Execute("click Step Item(Clone)"));
-            Player.Frames(2);
+            AddTwoStepsAndSelectTheFirst();
             Assert.Equal("", Device.Execute("select DropdownCondition 2"));
             Assert.Equal("", Device.Execute("select DropdownObject 1"));
             Assert.Equal("", Device.Execute("select DropdownNextStepName 2"));
@@ -167,6 +176,32 @@ namespace ValdeDor.Tests
                 Object.DestroyImmediate(overlay);
                 Object.DestroyImmediate(panel);
             }
+        }
+
+        /// <summary>The Step Manager shown, two steps added with its Add button, and the first selected.</summary>
+        private static void AddTwoStepsAndSelectTheFirst()
+        {
+                Assert.Equal("", Device.Execute("click Step Manager Tab"));
+                Assert.Equal("", Device.Execute("click Add Step"));
+                Assert.Equal("", Device.Execute("click Add Step"));
+                Player.Frames(2);
+                Assert.Equal("", Device.Execute("click Step Item(Clone)"));
+                Player.Frames(2);
+        }
+
+        /// <summary>The book saved with the ribbon's Save to a new file, and opened with Open in a new run of the Builder.</summary>
+        private static string SaveAndOpenInANewRun()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pixob");
+            Assert.Equal("", Device.Execute("file " + path));
+            Assert.Equal("", Device.Execute("click " + Ribbon + "RibbonMenuLeft/Save"));
+            FramesUntil(() => File.Exists(path) && !BookSessionController.IsBusy);
+
+            LoadBuilder();
+            Assert.Equal("", Device.Execute("file " + path));
+            Assert.Equal("", Device.Execute("click " + Ribbon + "RibbonMenuLeft/Open"));
+            FramesUntil(() => BookSessionController.LocalPath == path && !BookSessionController.IsBusy);
+            return path;
         }
 
         /// <summary>

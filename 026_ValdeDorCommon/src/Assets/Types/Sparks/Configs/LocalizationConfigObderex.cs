@@ -361,8 +361,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Configs
         var path = bundleInfo.Path;
 
         var bytes = new ByteArrayContent(File.ReadAllBytes(path));
-        // GetExtension keeps the dot, so "a.png" gives "image/.png".
-        bytes.Headers.ContentType = new MediaTypeHeaderValue("image/" + Path.GetExtension(path));
+        bytes.Headers.ContentType = new MediaTypeHeaderValue("image/" + Path.GetExtension(path).TrimStart('.'));
 
         var form = GenerateFormContent(image.GuidInstance.ToString(), "image", bytes, Path.GetFileName(path));
 

@@ -109,7 +109,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols
         
         public async void SetImage(string filePath, bool fromTemp = false)
         {
-            var spriteFiles = new[] { new Spark.BundledAssetInfo(null, filePath, "Image") };
+            var spriteFiles = new[] { new Spark.BundledAssetInfo(System.IO.Path.GetFileName(filePath), filePath, "Image") };
             await _traitImageSelected.FetchImages(spriteFiles);
             if(fromTemp)
             {
