@@ -21,6 +21,7 @@ namespace ValdeDor.Start.Prefabs
         public const string Config = "Config";
         public const string Symbols = "Symbols";
         public const string AssetBrowser = "Asset Browser";
+        public const string MapBrowser = "Map Browser";
         public const string StepManager = "Step Manager";
         public const string BookNotes = "Book Notes";
         public const string Help = "Help";
@@ -30,7 +31,7 @@ namespace ValdeDor.Start.Prefabs
         public static readonly string[] RealNames =
         {
             MapEditor, HudEditor, MapExplorer, ChapterGraph, BehaviorGraph, TraitsInspector, Entities, Config, Symbols,
-            AssetBrowser, StepManager, BookNotes, Help, Settings, CodeEditor
+            AssetBrowser, MapBrowser, StepManager, BookNotes, Help, Settings, CodeEditor
         };
 
         public static void Register()
@@ -44,6 +45,7 @@ namespace ValdeDor.Start.Prefabs
             Panel(Config, ListPanels.Config);
             Panel(Symbols, ListPanels.Symbols);
             Panel(AssetBrowser, BrowserPanel.Build);
+            Panel(MapBrowser, BrowserPanel.Maps);
             Panel(ChapterGraph, GraphPanels.ChapterGraph);
             Panel(BehaviorGraph, GraphPanels.BehaviorGraph);
             Panel(StepManager, StepManagerPanel.Build);

@@ -61,8 +61,9 @@ namespace ValdeDor.Tests
         }
 
         /// <summary>
-        /// A map dropped on the map editor shows its ground; a spark dragged from the browser onto it
-        /// lands on the ground under the pointer and becomes the selection.
+        /// A map dragged from the Maps browser onto the map editor shows its ground; a spark dragged from
+        /// the asset browser onto it lands on the ground under the pointer and becomes the selection; the
+        /// map dragged onto the map explorer loads there too.
         /// </summary>
         [Fact]
         public void ASparkDroppedFromTheBrowserOnTheMapEditorIsPlacedAndSelected()
@@ -70,15 +71,13 @@ namespace ValdeDor.Tests
             string map = MakeMapPackage("Drop Field");
             string package = MakeSparkPackage("Drop Lamp", MySparks);
             LoadBuilderWithNewBook();
-            // The Builder's browser lists sparks only (Assets/Sparks, *.pixos), so the map is handed to
-            // the map editor as the browser hands on a dropped tile: its preview, at the editor's centre.
-            var preview = AssetLoader.LoadPreview(new Spark.BundledAssetInfo(Path.GetFileName(map), map, "File"));
-            FramesUntil(() => preview.IsCompleted);
-            var editor = Device.Find(MapEditor).GetComponentInChildren<IHandleBrowserDrop>();
-            editor.OnBrowserDrop(new DropArgs(preview.Result, (Component)editor, Centre(Device.Find(MapEditor))));
+            Assert.Equal("", Device.Execute("click Map Browser Tab"));
+            Assert.Equal("", Device.Execute("click " + Tile("My Maps")));
+            Assert.Equal("", DragOnto(Tile("Drop Field"), MapEditor));
             FramesUntil(() => AssetCache.Instance.Map.Name == "Drop Field");
             Assert.NotNull(AssetCache.Instance.Map.Actor.GetComponentInChildren<MeshCollider>());
 
+            Assert.Equal("", Device.Execute("click Asset Browser Tab"));
             Assert.Equal("", Device.Execute("click " + Tile("My Sparks")));
             Assert.Equal("", DragOnto(Tile("Drop Lamp"), MapEditor));
             FramesUntil(() => AssetCache.Instance.SelectedSparks.Any(s => s.Name == "Drop Lamp"));
@@ -90,6 +89,14 @@ namespace ValdeDor.Tests
             Assert.True(spark.TryGetTrait<TraitAltitude>(out var altitude));
             Assert.Equal(altitude.Value, spark.Actor.transform.position.y, 3);
             Assert.True(UndoManager.HasUnsavedChanges);
+
+            Map loaded = AssetCache.Instance.Map;
+            Assert.Equal("", Device.Execute("click Map Browser Tab"));
+            Assert.Equal("", Device.Execute("click Map Explorer Tab"));
+            Assert.Equal("", DragOnto(Tile("Drop Field"), "Map Explorer(Clone)"));
+            FramesUntil(() => AssetCache.Instance.Map != loaded);
+            Assert.NotSame(loaded, AssetCache.Instance.Map);
+            Assert.Equal("Drop Field", AssetCache.Instance.Map.Name);
             File.Delete(package);
             File.Delete(map);
         }

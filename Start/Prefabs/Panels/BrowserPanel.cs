@@ -1,5 +1,6 @@
 // The asset browser panel, as its prefab holds it: search bar, breadcrumbs, icon size, folder,
-// index, import/export/create buttons, the grid of tiles, the lasso box, and the tile prefab.
+// index, import/export/create buttons, the grid of tiles, the lasso box, and the tile prefab; one
+// panel per kind of asset, its folder under Assets and its file extension set (sparks, maps).
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -12,9 +13,13 @@ namespace ValdeDor.Start.Prefabs.Panels
 {
     public static class BrowserPanel
     {
-        public static GameObject Build()
+        public static GameObject Build() => Build(PanelPrefabs.AssetBrowser, "Sparks", Constants.FileExtensions.Spark);
+
+        public static GameObject Maps() => Build(PanelPrefabs.MapBrowser, "Maps", Constants.FileExtensions.Map);
+
+        static GameObject Build(string realName, string additionalPath, string extension)
         {
-            GameObject root = PanelUi.Root(PanelPrefabs.AssetBrowser, "Asset Browser");
+            GameObject root = PanelUi.Root(realName, realName);
             GameObject bar = Ui.Panel(root.transform, "Toolbar");
             bar.AddComponent<HorizontalLayoutGroup>();
             TMP_InputField search = Ui.Input(bar.transform, "Search");
@@ -39,24 +44,25 @@ namespace ValdeDor.Start.Prefabs.Panels
                 ("addFolderButton", addFolder), ("linkFolderButton", linkFolder),
                 ("refreshIndexButton", Ui.Button(bar.transform, "Refresh Index", "Refresh")),
                 ("layoutGroup", grid), ("content", scroll.content), ("selectionBox", (RectTransform)lasso.transform),
-                ("displayPrefab", Tile()), ("importableFileTypes", new[] { Constants.FileExtensions.Spark }));
+                ("displayPrefab", Tile()), ("importableFileTypes", new[] { extension }),
+                ("additionalPath", additionalPath), ("searchPattern", "*" + extension));
             // The prefab's event bindings: the search runs on the entered text, the buttons add
             // and link folders, the slider sizes the tiles.
             search.onEndEdit.AddListener(browser.SearchBrowser);
             addFolder.onClick.AddListener(browser.AddFolder);
             linkFolder.onClick.AddListener(browser.LinkFolder);
             size.onValueChanged.AddListener(browser.SetIconSize);
-            Tool<ImportAssetBrowserButton>(bar.transform, "Import", browser);
-            Tool<ExportAssetBrowserButton>(bar.transform, "Export", browser);
+            Ui.Set(Tool<ImportAssetBrowserButton>(bar.transform, "Import", browser), "_fileExt", extension.TrimStart('.'));
+            Ui.Set(Tool<ExportAssetBrowserButton>(bar.transform, "Export", browser), "_fileExt", extension.TrimStart('.'));
             Tool<CreateAssetBrowserButton>(bar.transform, "Create", browser);
             return root;
         }
 
-        static void Tool<T>(Transform bar, string name, Browser browser) where T : AssetBrowserButton
+        static T Tool<T>(Transform bar, string name, Browser browser) where T : AssetBrowserButton
         {
             Button button = Ui.Button(bar, name, name);
             button.gameObject.AddComponent<TooltipTrigger>();
-            Ui.Set(button.gameObject.AddComponent<T>(), "_browser", browser);
+            return Ui.Set(button.gameObject.AddComponent<T>(), "_browser", browser);
         }
 
         /// <summary>A tile: icon, name (with its rename field), lock, delete, selection background, tooltip.</summary>
