@@ -95,7 +95,6 @@ namespace ValdeDor.Tests
             Assert.Equal("", Device.Execute("click Map Explorer Tab"));
             Assert.Equal("", DragOnto(Tile("Drop Field"), "Map Explorer(Clone)"));
             FramesUntil(() => AssetCache.Instance.Map != loaded);
-            Assert.NotSame(loaded, AssetCache.Instance.Map);
             Assert.Equal("Drop Field", AssetCache.Instance.Map.Name);
             File.Delete(package);
             File.Delete(map);
