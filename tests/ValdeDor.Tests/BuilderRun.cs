@@ -224,6 +224,13 @@ namespace ValdeDor.Tests
             FramesUntil(() => state.PlayModeActive == playing && !state.PlayModeTransitioning && !state.PlayModeRestorationPending);
         }
 
+        /// <summary>A device command that must succeed, then two frames for its effects.</summary>
+        public static void Do(string command)
+        {
+            Assert.Equal("", Device.Execute(command));
+            Player.Frames(2);
+        }
+
         /// <summary>Runs frames until the condition holds (the session's steps run on the player's thread).</summary>
         public static void FramesUntil(Func<bool> condition)
         {

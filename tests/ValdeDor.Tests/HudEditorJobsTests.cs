@@ -196,29 +196,23 @@ namespace ValdeDor.Tests
             TextViewer text = SelectedTextOn<WorldSpaceUIContainer>();
             Vector2 start = Position(text);
             Vector2 size = Rect(text).rect.size;
-            void Act(string command)
-            {
-                Assert.Equal("", Device.Execute(command));
-                Player.Frames(2);
-            }
-
             // The editor shows the 1920 wide container 1920 px wide: 120 px are 120 of its units, two cells.
-            Act("drag " + Frame + " 120 0");
+            Do("drag " + Frame + " 120 0");
             Assert.Equal(120f, Position(text).x, 0.5f);
-            Act("key right");
+            Do("key right");
             Assert.Equal(180f, Position(text).x, 0.5f);
-            Act("drag " + Frame + "/Scale 40 40");
+            Do("drag " + Frame + "/Scale 40 40");
             Assert.True(Rect(text).rect.size.x > size.x * 1.5f);
-            Act("drag " + Frame + "/Rotate 100 -60");
+            Do("drag " + Frame + "/Rotate 100 -60");
             Assert.NotEqual(0f, text.GetTrait<TraitRotation1D>().Value);
 
-            Act("click " + Undo);
+            Do("click " + Undo);
             Assert.Equal(0f, text.GetTrait<TraitRotation1D>().Value);
-            Act("click " + Undo);
+            Do("click " + Undo);
             Assert.Equal(size, Rect(text).rect.size);
-            Act("click " + Undo);
+            Do("click " + Undo);
             Assert.Equal(120f, Position(text).x, 0.5f);
-            Act("click " + Undo);
+            Do("click " + Undo);
             Assert.Equal(start.x, Position(text).x, 0.5f);
         }
 

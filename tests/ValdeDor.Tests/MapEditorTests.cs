@@ -54,12 +54,6 @@ namespace ValdeDor.Tests
             Player.Frames(2);
         }
 
-        static void Do(string command)
-        {
-            Assert.Equal("", Device.Execute(command));
-            Player.Frames(2);
-        }
-
         static void AssertAt(Vector3 expected, Spark spark) =>
             Assert.Equal(0f, Vector3.Distance(expected, spark.Actor.transform.position), 3);
 

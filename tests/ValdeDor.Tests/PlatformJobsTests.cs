@@ -344,16 +344,19 @@ namespace ValdeDor.Tests
             using (var client = new HttpClient())
             {
                 client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", LocalizationConfigObderex.AuthToken);
-                var form = new MultipartFormDataContent { { new StringContent("7"), "moduleId" }, { new StringContent(ids[0].ToString()), "name" },
-                    { new StringContent("text"), "type" }, { new StringContent("De"), "languageCode" }, { new StringContent(LocalizationConfig.PublishTarget.ToString()), "status" } };
-                form.Add(new StringContent("Willkommen"), "file", "text.txt");
-                Assert.True(client.PostAsync(m_Server.Url + "/localization/assets/", form).Result.IsSuccessStatusCode);
+                // A "De" translation put where Localize reads it (PublishTarget).
+                void PostDe(Guid id, string type, HttpContent file, string fileName)
+                {
+                    var form = new MultipartFormDataContent { { new StringContent("7"), "moduleId" }, { new StringContent(id.ToString()), "name" },
+                        { new StringContent(type), "type" }, { new StringContent("De"), "languageCode" }, { new StringContent(LocalizationConfig.PublishTarget.ToString()), "status" } };
+                    form.Add(file, "file", fileName);
+                    Assert.True(client.PostAsync(m_Server.Url + "/localization/assets/", form).Result.IsSuccessStatusCode);
+                }
+
+                PostDe(ids[0], "text", new StringContent("Willkommen"), "text.txt");
                 var image = new ByteArrayContent(new Texture2D(6, 3).EncodeToPNG());
                 image.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("image/png");
-                form = new MultipartFormDataContent { { new StringContent("7"), "moduleId" }, { new StringContent(sign.GuidInstance.ToString()), "name" },
-                    { new StringContent("image"), "type" }, { new StringContent("De"), "languageCode" }, { new StringContent(LocalizationConfig.PublishTarget.ToString()), "status" } };
-                form.Add(image, "file", "Schild.png");
-                Assert.True(client.PostAsync(m_Server.Url + "/localization/assets/", form).Result.IsSuccessStatusCode);
+                PostDe(sign.GuidInstance, "image", image, "Schild.png");
             }
 
             Inspect(config, ("Language Code", "De"), ("Localize", null));

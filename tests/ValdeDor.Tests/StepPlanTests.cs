@@ -181,12 +181,12 @@ namespace ValdeDor.Tests
         /// <summary>The Step Manager shown, two steps added with its Add button, and the first selected.</summary>
         private static void AddTwoStepsAndSelectTheFirst()
         {
-                Assert.Equal("", Device.Execute("click Step Manager Tab"));
-                Assert.Equal("", Device.Execute("click Add Step"));
-                Assert.Equal("", Device.Execute("click Add Step"));
-                Player.Frames(2);
-                Assert.Equal("", Device.Execute("click Step Item(Clone)"));
-                Player.Frames(2);
+            Assert.Equal("", Device.Execute("click Step Manager Tab"));
+            Assert.Equal("", Device.Execute("click Add Step"));
+            Assert.Equal("", Device.Execute("click Add Step"));
+            Player.Frames(2);
+            Assert.Equal("", Device.Execute("click Step Item(Clone)"));
+            Player.Frames(2);
         }
 
         /// <summary>The book saved with the ribbon's Save to a new file, and opened with Open in a new run of the Builder.</summary>
