@@ -34,12 +34,12 @@ namespace ValdeDor.Tests
         const string Undo = "Builder/Ribbon/RibbonMenuRight/Undo";
 
         /// <summary>A spark package of the type in the local library (under the folder given), as the Spark Creation Utility leaves one.</summary>
-        static string MakePackage<T>(string name, string folder) where T : Spark
+        static string MakePackage<T>(string name, string folder, params SparkPackageGeneratedFile[] assets) where T : Spark
         {
             var metadata = new SparkMetadata { Guid = Guid.NewGuid(), Name = name, Type = typeof(T).FullName };
             string path = Path.Combine(Directory.CreateDirectory(Path.Combine(FileLocations.Spark, folder)).FullName, metadata.Guid + FileExtensions.Spark);
             var built = new SparkPackageBuilder().Build(new SparkPackageBuildRequest(metadata, path, null,
-                new[] { new SparkPackageGeneratedFile("Preview.png", new Texture2D(4, 4).EncodeToPNG()) }));
+                assets.Prepend(new SparkPackageGeneratedFile("Preview.png", new Texture2D(4, 4).EncodeToPNG())).ToArray()));
             Assert.True(built.IsSuccess, built.ErrorMessage);
             return path;
         }
@@ -51,16 +51,18 @@ namespace ValdeDor.Tests
         }
 
         /// <summary>A text symbol dragged from the browser's My Sparks folder onto the middle of the HUD editor.</summary>
-        static TextViewer DropText(string name)
+        static TextViewer DropText(string name) => Drop<TextViewer>(name);
+
+        static T Drop<T>(string name, params SparkPackageGeneratedFile[] assets) where T : Symbol
         {
-            MakePackage<TextViewer>(name, "My Sparks");
+            MakePackage<T>(name, "My Sparks", assets);
             Assert.Equal("", Device.Execute("click " + Tile("My Sparks")));
             string tile = Tile(name);
             Vector2 delta = Centre(Device.Find(Hud)) - Centre(Device.Find(tile));
             Assert.Equal("", Device.Execute(FormattableString.Invariant($"drag {tile} {delta.x} {delta.y}")));
             FramesUntil(() => AssetCache.Instance.LoadedSparks.Any(s => s.Name == name));
             Player.Frames(2);
-            return (TextViewer)AssetCache.Instance.LoadedSparks.Single(s => s.Name == name);
+            return (T)AssetCache.Instance.LoadedSparks.Single(s => s.Name == name);
         }
 
         /// <summary>A HUD with a text symbol dropped on it, then selected with a click on it in the editor.</summary>
@@ -118,6 +120,32 @@ namespace ValdeDor.Tests
             Assert.Equal("", Device.Execute("click Map Editor Tab"));
             OpenHudEditor();
             Assert.Same(hud.Container.ContainerTransform, text.Actor.transform.parent);
+        }
+
+        [Fact]
+        public void ASelectedImageSymbolListsItsImagesInTheInspectorAndTheOneChosenIsShown()
+        {
+            LoadBuilderWithNewBook();
+            AddSpark<ScreenSpaceUISpark>("HUD");
+            OpenHudEditor();
+            ImageViewer sign = Drop<ImageViewer>("Sign",
+                new SparkPackageGeneratedFile("Assets/A.png", new Texture2D(4, 4).EncodeToPNG()),
+                new SparkPackageGeneratedFile("Assets/B.png", new Texture2D(6, 3).EncodeToPNG()));
+            FramesUntil(() => sign.IsInitialized == true);
+            Assert.Equal("", Device.Execute("click " + Hud));
+            Player.Frames(2);
+            Assert.Same(sign, Assert.Single(AssetCache.Instance.SelectedSparks));
+            const string ImageSelected = "Traits Inspector(Clone)/Traits/Viewport/Content/DynamicEnumControl(Clone)/Dropdown";
+            Assert.Contains(ImageSelected + " [dropdown 0 \"A\"]", Device.Execute("screen"));
+
+            Assert.Equal("", Device.Execute("select " + ImageSelected + " 1"));
+            Player.Frames(2);
+
+            var image = sign.GetTrait<TraitImageSelected>();
+            Assert.Equal(1, image.Value.CurrentIndex);
+            Assert.Equal(2, image.Value.DisplayNames.Count);
+            Assert.Equal(6, image.MainGraphic.mainTexture.width);
+            Assert.Contains(ImageSelected + " [dropdown 1 \"B\"]", Device.Execute("screen"));
         }
 
         [Fact]

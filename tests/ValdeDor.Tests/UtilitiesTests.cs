@@ -107,9 +107,12 @@ namespace ValdeDor.Tests
             int mutations = 0;
             sync.Mutated += (_, _) => mutations++;
 
-            ((IPoll)sync).Poll();
             Assert.Equal("Volume", sync.Label);
             Assert.Equal(0.5f, sync.GetValue<float>());
+
+            volume.Value = 0.3f;
+            ((IPoll)sync).Poll();
+            Assert.Equal(0.3f, sync.GetValue<float>());
 
             Assert.True(sync.SetValue(0.8f));
             Assert.Equal(0.8f, volume.Value);

@@ -43,12 +43,14 @@ namespace ValdeDor.Common.Utilities.UI.Binding
         public ParamSync() { }
 
         /// <summary>
-        /// Bound at once; the value is read from the target on the first Poll.
+        /// Bound at once and holding the target's value, taken as Poll takes it (not pushed back),
+        /// so a control bound to the new sync reads the target's value.
         /// BindingMethods.CreateParamSync creates syncs through this constructor.
         /// </summary>
         public ParamSync(IValueWrapper<T> target)
         {
             Bind(target);
+            Poll();
         }
 
         /// <summary>
