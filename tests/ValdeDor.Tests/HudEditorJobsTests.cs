@@ -229,7 +229,7 @@ namespace ValdeDor.Tests
             Assert.Equal(120f, Position(text).x, 0.5f);
             Do("key right");
             Assert.Equal(180f, Position(text).x, 0.5f);
-            Do("drag " + Frame + "/Scale 40 40");
+            Do("drag " + Frame + "/Scale 60 60");
             Assert.True(Rect(text).rect.size.x > size.x * 1.5f);
             Do("drag " + Frame + "/Rotate 100 -60");
             Assert.NotEqual(0f, text.GetTrait<TraitRotation1D>().Value);

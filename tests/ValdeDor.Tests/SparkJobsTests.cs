@@ -16,6 +16,7 @@ using ValdeDor.Builder.Modalities.EntitiesPanel;
 using ValdeDor.Builder.Modalities.ConfigPanel;
 using ValdeDor.Common.Assets.Types.Sparks.Configs;
 using ValdeDor.Common.Assets.Types.Sparks.Symbols;
+using ValdeDor.Common.Assets.Types.Sparks.Hierarchy.UIContainer;
 using ValdeDor.Common.Assets.Types.Maps;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits;
 using ValdeDor.Common.Assets.Packages;
@@ -96,6 +97,41 @@ namespace ValdeDor.Tests
             Assert.Equal("", DragOnto(Tile("Drop Field"), "Map Explorer(Clone)"));
             FramesUntil(() => AssetCache.Instance.Map != loaded);
             Assert.Equal("Drop Field", AssetCache.Instance.Map.Name);
+            File.Delete(package);
+            File.Delete(map);
+        }
+
+        /// <summary>
+        /// A World Space UI container's canvas sits on its actor (no CanvasParent): its Canvas Size sizes
+        /// it alone, and a spark placed before it and one dropped beside it keep their metre size.
+        /// </summary>
+        [Fact]
+        public void AContainersCanvasSizeLeavesTheOtherSparksTheirSize()
+        {
+            string map = MakeMapPackage("Board Field");
+            string package = MakeSparkPackage("Crate", MySparks);
+            LoadBuilderWithNewBook();
+            Assert.Equal("", Device.Execute("click Map Browser Tab"));
+            Assert.Equal("", Device.Execute("click " + Tile("My Maps")));
+            Assert.Equal("", DragOnto(Tile("Board Field"), MapEditor));
+            FramesUntil(() => AssetCache.Instance.Map.Name == "Board Field");
+            Spark early = AddSpark<Entity>("Early Crate");
+            var board = AddSpark<WorldSpaceUIContainer>("Board");
+            Assert.Equal("", Device.Execute("click Asset Browser Tab"));
+            Assert.Equal("", Device.Execute("click " + Tile("My Sparks")));
+            Assert.Equal("", DragOnto(Tile("Crate"), MapEditor));
+            FramesUntil(() => AssetCache.Instance.SelectedSparks.Any(s => s.Name == "Crate"));
+            Spark crate = Assert.Single(AssetCache.Instance.SelectedSparks);
+
+            board.CanvasResolution.Value = new Vector2(1000f, 562.5f);
+
+            var canvas = (RectTransform)board.Actor.GetComponentInChildren<Canvas>().transform;
+            Assert.Equal(1000f / 540f, canvas.rect.width * canvas.lossyScale.x, 3);
+            foreach (Spark spark in new[] { early, crate })
+            {
+                Assert.Equal(Vector3.one, spark.Actor.transform.localScale);
+                Assert.Equal(Vector3.one, spark.Actor.transform.lossyScale);
+            }
             File.Delete(package);
             File.Delete(map);
         }

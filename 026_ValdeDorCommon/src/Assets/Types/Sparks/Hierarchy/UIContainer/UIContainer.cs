@@ -417,7 +417,9 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Hierarchy.UIContainer
 				}
 
 				(_canvas.transform as RectTransform).sizeDelta = value;
-				var parent = _canvas.transform.parent;
+				// A canvas on the actor itself has no parent of its own: the actor's parent is the
+				// root that every spark's actor shares.
+				var parent = _canvas.transform != Actor.transform ? _canvas.transform.parent : null;
 				if (parent != null)
 				{
 					// The canvas keeps one unit per pixel, and the parent carries the world size,
