@@ -61,6 +61,15 @@ namespace ValdeDor.Tests
                 new { Guid = Guid.NewGuid(), Name = name, Type = typeof(Map).FullName }, ("Ground.glb", bytes));
         }
 
+        /// <summary>The map's tile dragged from the Map Browser's My Maps onto the map editor, which loads it.</summary>
+        static void DropMap(string name)
+        {
+            Assert.Equal("", Device.Execute("click Map Browser Tab"));
+            Assert.Equal("", Device.Execute("click " + Tile("My Maps")));
+            Assert.Equal("", DragOnto(Tile(name), MapEditor));
+            FramesUntil(() => AssetCache.Instance.Map.Name == name);
+        }
+
         /// <summary>
         /// A map dragged from the Maps browser onto the map editor shows its ground; a spark dragged from
         /// the asset browser onto it lands on the ground under the pointer and becomes the selection; the
@@ -72,10 +81,7 @@ namespace ValdeDor.Tests
             string map = MakeMapPackage("Drop Field");
             string package = MakeSparkPackage("Drop Lamp", MySparks);
             LoadBuilderWithNewBook();
-            Assert.Equal("", Device.Execute("click Map Browser Tab"));
-            Assert.Equal("", Device.Execute("click " + Tile("My Maps")));
-            Assert.Equal("", DragOnto(Tile("Drop Field"), MapEditor));
-            FramesUntil(() => AssetCache.Instance.Map.Name == "Drop Field");
+            DropMap("Drop Field");
             Assert.NotNull(AssetCache.Instance.Map.Actor.GetComponentInChildren<MeshCollider>());
 
             Assert.Equal("", Device.Execute("click Asset Browser Tab"));
@@ -111,10 +117,7 @@ namespace ValdeDor.Tests
             string map = MakeMapPackage("Board Field");
             string package = MakeSparkPackage("Crate", MySparks);
             LoadBuilderWithNewBook();
-            Assert.Equal("", Device.Execute("click Map Browser Tab"));
-            Assert.Equal("", Device.Execute("click " + Tile("My Maps")));
-            Assert.Equal("", DragOnto(Tile("Board Field"), MapEditor));
-            FramesUntil(() => AssetCache.Instance.Map.Name == "Board Field");
+            DropMap("Board Field");
             Spark early = AddSpark<Entity>("Early Crate");
             var board = AddSpark<WorldSpaceUIContainer>("Board");
             Assert.Equal("", Device.Execute("click Asset Browser Tab"));
