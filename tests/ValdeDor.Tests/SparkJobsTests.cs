@@ -70,6 +70,16 @@ namespace ValdeDor.Tests
             FramesUntil(() => AssetCache.Instance.Map.Name == name);
         }
 
+        /// <summary>The spark's tile dragged from the Asset Browser's My Sparks onto the map editor: the spark placed is the one selected.</summary>
+        static Spark DropOnTheMapEditor(string name)
+        {
+            Assert.Equal("", Device.Execute("click Asset Browser Tab"));
+            Assert.Equal("", Device.Execute("click " + Tile("My Sparks")));
+            Assert.Equal("", DragOnto(Tile(name), MapEditor));
+            FramesUntil(() => AssetCache.Instance.SelectedSparks.Any(s => s.Name == name));
+            return Assert.Single(AssetCache.Instance.SelectedSparks);
+        }
+
         /// <summary>
         /// A map dragged from the Maps browser onto the map editor shows its ground; a spark dragged from
         /// the asset browser onto it lands on the ground under the pointer and becomes the selection; the
@@ -84,12 +94,7 @@ namespace ValdeDor.Tests
             DropMap("Drop Field");
             Assert.NotNull(AssetCache.Instance.Map.Actor.GetComponentInChildren<MeshCollider>());
 
-            Assert.Equal("", Device.Execute("click Asset Browser Tab"));
-            Assert.Equal("", Device.Execute("click " + Tile("My Sparks")));
-            Assert.Equal("", DragOnto(Tile("Drop Lamp"), MapEditor));
-            FramesUntil(() => AssetCache.Instance.SelectedSparks.Any(s => s.Name == "Drop Lamp"));
-
-            Spark spark = Assert.Single(AssetCache.Instance.SelectedSparks);
+            Spark spark = DropOnTheMapEditor("Drop Lamp");
             Assert.Equal("Drop Lamp", spark.Name);
             Assert.Contains(spark, AssetCache.Instance.LoadedSparks);
             // On the ground's top (y 0), raised by its altitude.
@@ -120,11 +125,7 @@ namespace ValdeDor.Tests
             DropMap("Board Field");
             Spark early = AddSpark<Entity>("Early Crate");
             var board = AddSpark<WorldSpaceUIContainer>("Board");
-            Assert.Equal("", Device.Execute("click Asset Browser Tab"));
-            Assert.Equal("", Device.Execute("click " + Tile("My Sparks")));
-            Assert.Equal("", DragOnto(Tile("Crate"), MapEditor));
-            FramesUntil(() => AssetCache.Instance.SelectedSparks.Any(s => s.Name == "Crate"));
-            Spark crate = Assert.Single(AssetCache.Instance.SelectedSparks);
+            Spark crate = DropOnTheMapEditor("Crate");
 
             board.CanvasResolution.Value = new Vector2(1000f, 562.5f);
 
