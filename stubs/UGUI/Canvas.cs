@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.Canvas, CanvasGroup, CanvasRenderer and UnityEngine.UI.CanvasScaler (Unity is
 // not available here): a root screen-space canvas spans the screen, one canvas unit a pixel over the
-// scale factor, so screen points are world points; nothing is drawn.
+// scale factor, so screen points are world points (one turned World Space gets back the place and turn it
+// had before); nothing is drawn.
 using System;
 using UnityEngine.EventSystems;
 
@@ -26,6 +27,11 @@ namespace UnityEngine
         [SerializeField] int m_SortingOrder;
         [SerializeField] float m_ScaleFactor = 1f;
 
+        // Where the transform stood before its first screen fit, given back when the canvas turns World Space.
+        Vector3 m_UnfitPosition;
+        Quaternion m_UnfitRotation;
+        bool m_Fitted;
+
         public delegate void WillRenderCanvases();
 
         public static event WillRenderCanvases willRenderCanvases;
@@ -40,6 +46,13 @@ namespace UnityEngine
             set
             {
                 m_RenderMode = value;
+                if (value == RenderMode.WorldSpace && m_Fitted)
+                {
+                    m_Fitted = false;
+                    transform.localPosition = m_UnfitPosition;
+                    transform.localRotation = m_UnfitRotation;
+                }
+
                 FitScreen();
             }
         }
@@ -135,6 +148,13 @@ namespace UnityEngine
             var screen = new Vector2(Screen.width, Screen.height);
             if (rt.sizeDelta == screen / m_ScaleFactor && rt.localScale.x == m_ScaleFactor && rt.anchoredPosition == screen / 2f)
                 return;
+            if (!m_Fitted)
+            {
+                m_Fitted = true;
+                m_UnfitPosition = rt.localPosition;
+                m_UnfitRotation = rt.localRotation;
+            }
+
             rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(0.5f, 0.5f);
             rt.localScale = new Vector3(m_ScaleFactor, m_ScaleFactor, m_ScaleFactor);
             rt.sizeDelta = screen / m_ScaleFactor;

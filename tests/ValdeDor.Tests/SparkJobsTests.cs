@@ -70,14 +70,17 @@ namespace ValdeDor.Tests
             FramesUntil(() => AssetCache.Instance.Map.Name == name);
         }
 
-        /// <summary>The spark's tile dragged from the Asset Browser's My Sparks onto the map editor: the spark placed is the one selected.</summary>
-        static Spark DropOnTheMapEditor(string name)
+        /// <summary>Each spark's tile dragged in turn from the Asset Browser's My Sparks onto the map editor: each spark placed is the one then selected.</summary>
+        static Spark[] DropOnTheMapEditor(params string[] names)
         {
             Assert.Equal("", Device.Execute("click Asset Browser Tab"));
             Assert.Equal("", Device.Execute("click " + Tile("My Sparks")));
-            Assert.Equal("", DragOnto(Tile(name), MapEditor));
-            FramesUntil(() => AssetCache.Instance.SelectedSparks.Any(s => s.Name == name));
-            return Assert.Single(AssetCache.Instance.SelectedSparks);
+            return names.Select(name =>
+            {
+                Assert.Equal("", DragOnto(Tile(name), MapEditor));
+                FramesUntil(() => AssetCache.Instance.SelectedSparks.Any(s => s.Name == name));
+                return Assert.Single(AssetCache.Instance.SelectedSparks);
+            }).ToArray();
         }
 
         /// <summary>
@@ -94,7 +97,7 @@ namespace ValdeDor.Tests
             DropMap("Drop Field");
             Assert.NotNull(AssetCache.Instance.Map.Actor.GetComponentInChildren<MeshCollider>());
 
-            Spark spark = DropOnTheMapEditor("Drop Lamp");
+            Spark spark = Assert.Single(DropOnTheMapEditor("Drop Lamp"));
             Assert.Equal("Drop Lamp", spark.Name);
             Assert.Contains(spark, AssetCache.Instance.LoadedSparks);
             // On the ground's top (y 0), raised by its altitude.
@@ -113,19 +116,27 @@ namespace ValdeDor.Tests
         }
 
         /// <summary>
-        /// A World Space UI container's canvas sits on its actor (no CanvasParent): its Canvas Size sizes
-        /// it alone, and a spark placed before it and one dropped beside it keep their metre size.
+        /// A World Space UI container's canvas sits on its actor (no CanvasParent): dropped on the map it
+        /// lands on the ground where a crate dropped there lands; its Canvas Size sizes it alone, and a
+        /// spark placed before it and the one dropped beside it keep their metre size.
         /// </summary>
         [Fact]
-        public void AContainersCanvasSizeLeavesTheOtherSparksTheirSize()
+        public void AContainerDroppedOnTheMapLandsThereAndItsCanvasSizeLeavesTheOtherSparksTheirSize()
         {
             string map = MakeMapPackage("Board Field");
             string package = MakeSparkPackage("Crate", MySparks);
+            string boardPackage = MakeSparkPackage("Board", MySparks, typeof(WorldSpaceUIContainer));
             LoadBuilderWithNewBook();
             DropMap("Board Field");
             Spark early = AddSpark<Entity>("Early Crate");
-            var board = AddSpark<WorldSpaceUIContainer>("Board");
-            Spark crate = DropOnTheMapEditor("Crate");
+            Spark[] dropped = DropOnTheMapEditor("Board", "Crate");
+            var board = Assert.IsType<WorldSpaceUIContainer>(dropped[0]);
+            Spark crate = dropped[1];
+
+            Assert.True(board.TryGetTrait<TraitAltitude>(out var altitude));
+            Assert.Equal(0f, altitude.Value, 3);
+            Assert.Equal(crate.Actor.transform.position.x, board.Actor.transform.position.x, 3);
+            Assert.Equal(crate.Actor.transform.position.z, board.Actor.transform.position.z, 3);
 
             board.CanvasResolution.Value = new Vector2(1000f, 562.5f);
 
@@ -136,6 +147,7 @@ namespace ValdeDor.Tests
                 Assert.Equal(Vector3.one, spark.Actor.transform.localScale);
                 Assert.Equal(Vector3.one, spark.Actor.transform.lossyScale);
             }
+            File.Delete(boardPackage);
             File.Delete(package);
             File.Delete(map);
         }
@@ -261,6 +273,9 @@ namespace ValdeDor.Tests
             Assert.Equal("", Device.Execute("click Entities Tab"));
             Player.Frames(2);
             Assert.Equal("", Device.Execute("click " + Row(crate)));
+            // Paste finds the crate's package by its guid in the finder's listing of spark files, which
+            // is reused for a second: one listed before the package was written doesn't hold it yet.
+            System.Threading.Thread.Sleep(1000);
 
             Assert.Equal("", Device.Execute("key ctrl+c"));
             Assert.Equal("", Device.Execute("click " + Ribbon + "Paste"));
