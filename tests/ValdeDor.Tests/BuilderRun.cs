@@ -132,10 +132,7 @@ namespace ValdeDor.Tests
                 actor = new[] { new SparkPackageSourceFile(model, name + ".glb") };
             }
 
-            var request = new SparkPackageBuildRequest(metadata, path, actor,
-                assets.Prepend(new SparkPackageGeneratedFile("Preview.png", new Texture2D(4, 4).EncodeToPNG())).ToArray());
-            var built = new SparkPackageBuilder().Build(request);
-            Assert.True(built.IsSuccess, built.ErrorMessage);
+            BuildSparkPackage(metadata, path, actor, assets);
             foreach (var file in actor ?? Array.Empty<SparkPackageSourceFile>())
                 File.Delete(file.SourcePath);
             var loading = AssetLoader.LoadSpark(path);
@@ -222,6 +219,14 @@ namespace ValdeDor.Tests
         {
             StateData state = Singleton<StateData>.Instance;
             FramesUntil(() => state.PlayModeActive == playing && !state.PlayModeTransitioning && !state.PlayModeRestorationPending);
+        }
+
+        /// <summary>A spark package built as the Spark Creation Utility builds one: the actor's files (if any), a preview and the assets.</summary>
+        public static void BuildSparkPackage(SparkMetadata metadata, string path, SparkPackageSourceFile[] actor, params SparkPackageGeneratedFile[] assets)
+        {
+            var built = new SparkPackageBuilder().Build(new SparkPackageBuildRequest(metadata, path, actor,
+                assets.Prepend(new SparkPackageGeneratedFile("Preview.png", new Texture2D(4, 4).EncodeToPNG())).ToArray()));
+            Assert.True(built.IsSuccess, built.ErrorMessage);
         }
 
         /// <summary>A device command that must succeed, then two frames for its effects.</summary>

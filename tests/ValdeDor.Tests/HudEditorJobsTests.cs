@@ -38,9 +38,7 @@ namespace ValdeDor.Tests
         {
             var metadata = new SparkMetadata { Guid = Guid.NewGuid(), Name = name, Type = typeof(T).FullName };
             string path = Path.Combine(Directory.CreateDirectory(Path.Combine(FileLocations.Spark, folder)).FullName, metadata.Guid + FileExtensions.Spark);
-            var built = new SparkPackageBuilder().Build(new SparkPackageBuildRequest(metadata, path, null,
-                assets.Prepend(new SparkPackageGeneratedFile("Preview.png", new Texture2D(4, 4).EncodeToPNG())).ToArray()));
-            Assert.True(built.IsSuccess, built.ErrorMessage);
+            BuildSparkPackage(metadata, path, null, assets);
             return path;
         }
 
@@ -58,8 +56,7 @@ namespace ValdeDor.Tests
             MakePackage<T>(name, "My Sparks", assets);
             Assert.Equal("", Device.Execute("click " + Tile("My Sparks")));
             string tile = Tile(name);
-            Vector2 delta = Centre(Device.Find(Hud)) - Centre(Device.Find(tile));
-            Assert.Equal("", Device.Execute(FormattableString.Invariant($"drag {tile} {delta.x} {delta.y}")));
+            Assert.Equal("", DragOnto(tile, Hud));
             FramesUntil(() => AssetCache.Instance.LoadedSparks.Any(s => s.Name == name));
             Player.Frames(2);
             return (T)AssetCache.Instance.LoadedSparks.Single(s => s.Name == name);

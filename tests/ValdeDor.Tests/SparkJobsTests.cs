@@ -205,9 +205,7 @@ namespace ValdeDor.Tests
             string model = Path.Combine(Path.GetTempPath(), metadata.Guid + ".glb");
             Export.BuildGeometry(cube, model);
             Object.DestroyImmediate(cube);
-            var request = new SparkPackageBuildRequest(metadata, path, new[] { new SparkPackageSourceFile(model, name + ".glb") },
-                new[] { new SparkPackageGeneratedFile("Preview.png", new Texture2D(4, 4).EncodeToPNG()) });
-            Assert.True(new SparkPackageBuilder().Build(request).IsSuccess);
+            BuildSparkPackage(metadata, path, new[] { new SparkPackageSourceFile(model, name + ".glb") });
             File.Delete(model);
             var loading = AssetLoader.LoadSpark(path);
             FramesUntil(() => loading.IsCompleted);
@@ -449,9 +447,7 @@ namespace ValdeDor.Tests
         {
             var metadata = new SparkMetadata { Guid = guid, Name = name, Type = typeof(T).FullName };
             string path = Path.Combine(ValdeDor.Common.Utilities.Constants.FileLocations.Spark, metadata.Guid + FileExtensions.Spark);
-            var request = new SparkPackageBuildRequest(metadata, path, null,
-                new[] { new SparkPackageGeneratedFile("Preview.png", new Texture2D(4, 4).EncodeToPNG()) });
-            Assert.True(new SparkPackageBuilder().Build(request).IsSuccess);
+            BuildSparkPackage(metadata, path, null);
             return path;
         }
 
