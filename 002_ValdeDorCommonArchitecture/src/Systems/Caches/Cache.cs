@@ -74,7 +74,7 @@ namespace ValdeDor.Common.Architecture.Systems.Caches
         {
             // An index is returned on each add, and it stays valid only until a later insert or
             // remove shifts the items.
-            List<T> values = new List<T>(_values.ToArray());
+            List<T> values = new List<T>(_values.IsCreated ? _values.ToArray() : Array.Empty<T>());
             values.Add(val);
             int index = values.Count - 1;
             if (_values.IsCreated)
@@ -85,7 +85,7 @@ namespace ValdeDor.Common.Architecture.Systems.Caches
 
         public bool SetValue(T val, int index)
         {
-            List<T> values = new List<T>(_values.ToArray());
+            List<T> values = new List<T>(_values.IsCreated ? _values.ToArray() : Array.Empty<T>());
             // An index of -1 appends; any other value inserts and shifts later items up, e.g.
             // inserting at 1 into [a, b] gives [a, val, b].
             if (index == -1)
@@ -113,7 +113,8 @@ namespace ValdeDor.Common.Architecture.Systems.Caches
         {
             List<int> outOfRange = new List<int>();
             List<T> values = new List<T>();
-            values.AddRange(_values.ToArray());
+            if (_values.IsCreated)
+                values.AddRange(_values.ToArray());
             if (indices == null)
             {
                 values.AddRange(vals);
