@@ -251,7 +251,9 @@ namespace ValdeDor.Common.Manager.Event
             // the same delegates and validators it registered.
             if (!registeredEvents.TryGetValue(eventName, out HashSet<EventListenerResponder> eventResponders)) return;
 
-            registeredEvents[eventName].Remove(responder);
+            var remainingResponders = new HashSet<EventListenerResponder>(eventResponders, eventResponders.Comparer);
+            remainingResponders.Remove(responder);
+            registeredEvents[eventName] = remainingResponders;
 
             if (registeredEvents[eventName].Count == 0)
             {
