@@ -87,6 +87,8 @@ namespace ValdeDor.Common.Manager.Utilities
             if (Target is ICause cause)
             {
                 // Cache all outputs.
+                outputs.Clear();
+                inputs.Clear();
                 for (int i = 0; i < cause.Outputs.Length; i++)
                 {
                     // Output indices are cached with each effect so Undo re-registers on the same
@@ -187,8 +189,8 @@ namespace ValdeDor.Common.Manager.Utilities
                     // Re-register causes to us.
                     foreach ((ICause inCause, int outIndex) in inputs)
                     {
-                        // The caches are never cleared, so a repeated Do appends to them before
-                        // the next Undo.
+                        // The caches are cleared at the start of each Do, so they hold only the
+                        // links from the latest Do.
                         inCause?.Register(effect, outIndex);
                     }
                 }
