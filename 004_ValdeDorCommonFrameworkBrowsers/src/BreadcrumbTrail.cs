@@ -108,7 +108,7 @@ namespace ValdeDor.Common.Framework.Browsers
             currentTrail = currentTrail.GetRange(0, sharedElements);
 
             // The trail entries are joined through ToString, which returns the folder name.
-            string joinedPath = $"{string.Join(Path.AltDirectorySeparatorChar, currentTrail)}{Path.AltDirectorySeparatorChar}";
+            string joinedPath = currentTrail.Count == 0 ? string.Empty : $"{string.Join(Path.AltDirectorySeparatorChar, currentTrail)}{Path.AltDirectorySeparatorChar}";
 
             // Update all other crumbs
             for (int i = 0; i < pathChain.Length; i++)
@@ -191,6 +191,7 @@ namespace ValdeDor.Common.Framework.Browsers
                 button.enabled = false;
                 return text;
             }
+            button.enabled = true;
             return text;
         }
 
