@@ -1643,7 +1643,10 @@ namespace ValdeDor.Common.Framework.Browsers
             _syncWatchdog?.Dispose();
             _syncWatchdog = null;
 
-            _assetIndexUpdateList.Clear();
+            lock (_assetIndexUpdateList)
+            {
+                _assetIndexUpdateList.Clear();
+            }
         }
 
         private bool ResumeAssetWatchingAfterReset(bool rebuildIndex)
@@ -1708,16 +1711,19 @@ namespace ValdeDor.Common.Framework.Browsers
         {
             // Watcher events arrive on worker threads; they are only collected here, and Update
             // applies them on the main thread.
-            if (_assetIndexUpdateList.TryGetValue(e.ChangeType, out var files))
+            lock (_assetIndexUpdateList)
             {
-                files.Add(e.FullPath.NormalizePath());
-            }
-            else
-            {
-                _assetIndexUpdateList[e.ChangeType] = new List<string>()
+                if (_assetIndexUpdateList.TryGetValue(e.ChangeType, out var files))
                 {
-                    e.FullPath.NormalizePath()
-                };
+                    files.Add(e.FullPath.NormalizePath());
+                }
+                else
+                {
+                    _assetIndexUpdateList[e.ChangeType] = new List<string>()
+                    {
+                        e.FullPath.NormalizePath()
+                    };
+                }
             }
         }
 
@@ -1728,70 +1734,73 @@ namespace ValdeDor.Common.Framework.Browsers
                 return;
             }
 
-            if (_assetIndexUpdateList.Count == 0 || AssetCache.Instance.IsLoadingChapter)
+            lock (_assetIndexUpdateList)
             {
-                return;
-            }
-
-            // New events wait while an update is still running, so at most one update of the
-            // created files is in progress.
-            if (updateAssetIndexTask != null && !updateAssetIndexTask.IsCompleted)
-            {
-                return;
-            }
-
-            if (_assetIndexUpdateList.TryGetValue(WatcherChangeTypes.Created, out var createdAssets))
-            {
-                var generation = PurgeCacheUtils.PurgeGeneration;
-                SetSearchBarMessageAndInteractivity(false, "Updating index...");
-                // The continuation runs on the Unity main thread, because it touches UI and the
-                // browser.
-                updateAssetIndexTask = UpdateAssetIndexWithSpecificAssets(createdAssets.ToArray()).ContinueWith(task =>
+                if (_assetIndexUpdateList.Count == 0 || AssetCache.Instance.IsLoadingChapter)
                 {
-                    if (generation != PurgeCacheUtils.PurgeGeneration)
+                    return;
+                }
+
+                // New events wait while an update is still running, so at most one update of the
+                // created files is in progress.
+                if (updateAssetIndexTask != null && !updateAssetIndexTask.IsCompleted)
+                {
+                    return;
+                }
+
+                if (_assetIndexUpdateList.TryGetValue(WatcherChangeTypes.Created, out var createdAssets))
+                {
+                    var generation = PurgeCacheUtils.PurgeGeneration;
+                    SetSearchBarMessageAndInteractivity(false, "Updating index...");
+                    // The continuation runs on the Unity main thread, because it touches UI and the
+                    // browser.
+                    updateAssetIndexTask = UpdateAssetIndexWithSpecificAssets(createdAssets.ToArray()).ContinueWith(task =>
                     {
+                        if (generation != PurgeCacheUtils.PurgeGeneration)
+                        {
+                            updateAssetIndexTask = null;
+                            return;
+                        }
+
+                        if (task.IsFaulted)
+                        {
+                            LogUtility.LogException(task.Exception);
+                            updateAssetIndexTask = null;
+                            return;
+                        }
+
+                        if (createdAssets.Any(x => _currentPath.Contains(Path.GetDirectoryName(x))))
+                        {
+                            PopulateCurrentPath(null, null);
+                        }
+
+                        SetSearchBarMessageAndInteractivity(true);
                         updateAssetIndexTask = null;
-                        return;
+                    }, TaskScheduler.FromCurrentSynchronizationContext());
+                }
+
+                if (_assetIndexUpdateList.TryGetValue(WatcherChangeTypes.Deleted, out var deletedAssets))
+                {
+                    foreach (var deletedAsset in deletedAssets)
+                    {
+                        // A path is only removed from the index once it no longer exists on disk, so a
+                        // file that was deleted and then recreated keeps its entry.
+                        if (!File.Exists(deletedAsset) && !Directory.Exists(deletedAsset) && AssetIndex.ContainsKey(deletedAsset))
+                        {
+                            AssetIndex.Remove(deletedAsset);
+                        }
                     }
 
-                    if (task.IsFaulted)
-                    {
-                        LogUtility.LogException(task.Exception);
-                        updateAssetIndexTask = null;
-                        return;
-                    }
-
-                    if (createdAssets.Any(x => _currentPath.Contains(Path.GetDirectoryName(x))))
+                    if (deletedAssets.Any(x => _currentPath.Contains(Path.GetDirectoryName(x))))
                     {
                         PopulateCurrentPath(null, null);
                     }
-
-                    SetSearchBarMessageAndInteractivity(true);
-                    updateAssetIndexTask = null;
-                }, TaskScheduler.FromCurrentSynchronizationContext());
-            }
-
-            if (_assetIndexUpdateList.TryGetValue(WatcherChangeTypes.Deleted, out var deletedAssets))
-            {
-                foreach (var deletedAsset in deletedAssets)
-                {
-                    // A path is only removed from the index once it no longer exists on disk, so a
-                    // file that was deleted and then recreated keeps its entry.
-                    if (!File.Exists(deletedAsset) && !Directory.Exists(deletedAsset) && AssetIndex.ContainsKey(deletedAsset))
-                    {
-                        AssetIndex.Remove(deletedAsset);
-                    }
                 }
 
-                if (deletedAssets.Any(x => _currentPath.Contains(Path.GetDirectoryName(x))))
-                {
-                    PopulateCurrentPath(null, null);
-                }
+                // All queued changes are dropped here; the created list was copied with ToArray above,
+                // so the running update does not depend on it.
+                _assetIndexUpdateList.Clear();
             }
-
-            // All queued changes are dropped here; the created list was copied with ToArray above,
-            // so the running update does not depend on it.
-            _assetIndexUpdateList.Clear();
         }
 
         private void SetSearchBarMessageAndInteractivity(bool isInteractive, string message = "Search...")
