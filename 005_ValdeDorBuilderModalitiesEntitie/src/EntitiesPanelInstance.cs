@@ -74,9 +74,10 @@ namespace ValdeDor.Builder.Modalities.EntitiesPanel
             }
 
             // Do runs before recording so the undo entry only holds an applied change; the setter
-            // closes over SparkShown, so it targets whichever entity the row shows when undo runs.
+            // closes over the entity captured here, so it targets that entity even after the row is rebound.
+            var entity = SparkShown;
             ICommand command =
-                new ModifyValueCommand<string>(before, after, s => SparkShown.NameInstance = s);
+                new ModifyValueCommand<string>(before, after, s => entity.NameInstance = s);
             command.Do();
             UndoManager.RecordChange("Edit " + SparkShown.GetType().Name + " Name", command);
             InstanceInputField.characterLimit = ValdeDor.Builder.Manager.SparkInstanceNameInputPolicy.GetCharacterLimit(after);
