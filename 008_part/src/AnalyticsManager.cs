@@ -36,12 +36,12 @@ public class AnalyticsManager : MonoBehaviour
         }
     }
 
-    public static void SendLoginEvent(string username)
+    public static async void SendLoginEvent(string username)
     {
         // The user id is set before the initialization call below so it is linked from the start.
         UnityServices.ExternalUserId = username;
-        if (UnityServices.State == ServicesInitializationState.Uninitialized)
-            UnityServices.InitializeAsync();
+        if (UnityServices.State != ServicesInitializationState.Initialized)
+            await UnityServices.InitializeAsync();
 
         AnalyticsService.Instance.StartDataCollection();
 
@@ -62,7 +62,7 @@ public class AnalyticsManager : MonoBehaviour
     /// <param name="flush"></param>
     static void SendEvent(string eventName, Dictionary<string, object> parameters, bool flush)
     {
-        UnityEngine.Analytics.Analytics.CustomEvent(eventName, parameters);
+        AnalyticsService.Instance.CustomData(eventName, parameters);
         if (flush)
             AnalyticsService.Instance.Flush();
     }

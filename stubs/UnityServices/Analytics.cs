@@ -9,6 +9,7 @@ namespace Unity.Services.Analytics
     public interface IAnalyticsService
     {
         void StartDataCollection();
+        void CustomData(string eventName, IDictionary<string, object> eventParams);
         void Flush();
     }
 
@@ -21,6 +22,11 @@ namespace Unity.Services.Analytics
             public void StartDataCollection()
             {
                 UnityEngine.Debug.Log($"[Analytics] Data collection started for user '{UnityServices.ExternalUserId}'.");
+            }
+
+            public void CustomData(string eventName, IDictionary<string, object> eventParams)
+            {
+                UnityEngine.Analytics.Analytics.CustomEvent(eventName, eventParams);
             }
 
             public void Flush()
