@@ -814,6 +814,8 @@ namespace Modalities.Content.HudEditor
             else
             {
                 _hiddenBillboardPreviewProxy.Destroy();
+                ActiveCanvas = null;
+                HandleActiveUIChanged(_activeUI);
             }
         }
 
