@@ -656,19 +656,20 @@ namespace Modalities.Content.HudEditor
         {
             // Falls back to the literal "Text" when no string trait with that label exists.
             string text = GetTraitValue (symbol, "Text", "Text");
-            // Any image on the root is turned off, so only the text is drawn in the copy.
+            // Any image on the root is removed at once, so a text component can take its place
+            // and only the text is drawn in the copy.
             Image image = root.GetComponent<Image> ();
 
             if (image != null)
             {
-                image.enabled = false;
+                UnityEngine.Object.DestroyImmediate (image);
             }
 
             RawImage rawImage = root.GetComponent<RawImage> ();
 
             if (rawImage != null)
             {
-                rawImage.enabled = false;
+                UnityEngine.Object.DestroyImmediate (rawImage);
             }
 
             TextMeshProUGUI textComponent = root.GetComponent<TextMeshProUGUI> ();
