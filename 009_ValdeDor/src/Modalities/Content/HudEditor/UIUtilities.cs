@@ -32,11 +32,11 @@ namespace Modalities.Content.HudEditor {
             var halfX = localRect.rect.width / 2;
             var halfY = localRect.rect.height / 2;
 
-            var minX = position.x - halfX; 
-            var maxX = position.x + halfX;
+            var minX = worldCorners[0].x + halfX; 
+            var maxX = worldCorners[2].x - halfX;
             
-            var minY = position.y - halfY;
-            var maxY = position.y + halfY;
+            var minY = worldCorners[0].y + halfY;
+            var maxY = worldCorners[2].y - halfY;
             
             position.x = Mathf.Clamp(position.x,minX, maxX);
             position.y = Mathf.Clamp(position.y, minY, maxY);
