@@ -88,6 +88,7 @@ namespace Modalities.Content.MapExplorer
 		private bool _hasTransformed;
 		private GameObject _hoveredUI;
 		private bool _buttonDown;
+		private RenderTexture _viewportTexture;
 
 		public void OnControlsChanged(PlayerInput input)
 		{
@@ -398,6 +399,7 @@ namespace Modalities.Content.MapExplorer
 				antiAliasing = 2
 			};
 			texture.Create();
+			_viewportTexture = texture;
 
 			// Without a main camera at startup, no mirror is created and _camera stays null. Rays
 			// then come from Camera.main, and viewportImage shows a texture nothing renders into.
@@ -739,9 +741,6 @@ namespace Modalities.Content.MapExplorer
 		{
 			if (!TryGetScreenSpaceRaycasterCanvas(out var uiComponents))
 			{
-				if (_hoveredUI != null)
-					ExecuteHeirarchy<IPointerExitHandler>(_hoveredUI, eventData,
-						ExecuteEvents.pointerExitHandler);
 				return false;
 			}
 
@@ -789,6 +788,7 @@ namespace Modalities.Content.MapExplorer
 			
 			ExecuteHeirarchy<IPointerExitHandler>(_hoveredUI, data,
 				ExecuteEvents.pointerExitHandler);
+			_hoveredUI = null;
 		}
 
 		private bool MoveOnWorldSpaceUI(PointerEventData data)
@@ -1383,6 +1383,7 @@ namespace Modalities.Content.MapExplorer
 			UpdateHUDCanvasSizeSubscription(null);
 			// The mirror camera is destroyed unless it has become the main camera.
 			if (_camera != null && _camera != Camera.main) Destroy(_camera.gameObject);
+			if (_viewportTexture != null) Destroy(_viewportTexture);
 		}
 
 		public void OnBrowserDrop(object droppedObject)
