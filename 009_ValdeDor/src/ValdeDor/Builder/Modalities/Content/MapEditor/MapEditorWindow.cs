@@ -237,6 +237,10 @@ namespace ValdeDor.Builder.Modalities.Content.MapEditor
             EventManager.RemoveListener(CommonEventCatalog.MapLoaded, _responder);
             EventManager.RemoveListener(CommonEventCatalog.SparksLoaded, _sparksLoadedResponder);
             UntrackSparks();
+            if (_camera != null)
+            {
+                Destroy(_camera.gameObject);
+            }
             // The texture is released here, since it was created at runtime with Create.
             if (_renderTexture.IsCreated())
             {
