@@ -13,6 +13,7 @@ namespace ValdeDor.Builder.Modalities.Content.MapEditor
         protected MapEditorWindow MapEditorWindow { get; private set; }
         protected Vector3 StartPosition { get; private set; }
         protected Vector3 EndPosition { get; private set; }
+        private bool _hasStartPosition;
 
         public virtual void Initialize(MapEditorWindow mapEditorWindow)
         {
@@ -24,9 +25,11 @@ namespace ValdeDor.Builder.Modalities.Content.MapEditor
         public virtual void OnBeginDrag(PointerEventData eventData)
         {
             if (eventData.button != PointerEventData.InputButton.Left) return;
+            _hasStartPosition = false;
             if (!MapEditorWindow.GetRaycastHit(eventData.position, out var hit)) return;
             // Height is set to zero so that drag deltas stay on the XZ plane.
             StartPosition = new Vector3(hit.point.x, 0, hit.point.z);
+            _hasStartPosition = true;
         }
 
         public void OnDrag(PointerEventData eventData)
@@ -34,6 +37,12 @@ namespace ValdeDor.Builder.Modalities.Content.MapEditor
             if (eventData.button != PointerEventData.InputButton.Left) return;
             if (!MapEditorWindow.GetRaycastHit(eventData.position, out var hit)) return;
             EndPosition = new Vector3(hit.point.x, 0, hit.point.z);
+            if (!_hasStartPosition)
+            {
+                StartPosition = EndPosition;
+                _hasStartPosition = true;
+                return;
+            }
             // Subclasses see the movement since the previous drag event, not since the drag began.
             DoOnDrag(eventData);
             // Each step starts from the end of the previous one, so deltas are incremental. If the
