@@ -41,7 +41,7 @@ namespace ValdeDor.Builder.Modalities.Content
 		protected void OnEnable()
 		{
 			// Look angles start from the current rotation so enabling the camera causes no jump.
-			xRot = transform.rotation.eulerAngles.x;
+			xRot = Mathf.DeltaAngle(0f, transform.rotation.eulerAngles.x);
 			yRot = transform.rotation.eulerAngles.y;
 			ApplyInputState();
 		}
