@@ -54,9 +54,8 @@ namespace ValdeDor.Common.Runtime.Steps
 
         internal void SetPlan(Guid chapterId, StepPlan plan, bool markDirty)
         {
-            // The saved JSON is left null here, so save paths return nothing for this chapter
-            // until something serializes it again.
-            _entriesByChapterId[chapterId] = StepPlanStorageEntry.FromPlan(chapterId, plan, null, markDirty);
+            // The plan is serialized here so save paths return its current JSON for this chapter.
+            _entriesByChapterId[chapterId] = StepPlanStorageEntry.FromPlan(chapterId, plan, StepPlanJsonSerializer.Serialize(plan), markDirty);
         }
 
         internal void SetRawJson(Guid chapterId, string json)
@@ -112,7 +111,7 @@ namespace ValdeDor.Common.Runtime.Steps
         {
             if (_entriesByChapterId.TryGetValue(chapterId, out StepPlanStorageEntry entry) && !entry.AssetExportDirty)
             {
-                json = entry.SaveJson;
+                json = entry.SaveJson ?? entry.LoadJson;
                 return json != null;
             }
 
