@@ -78,9 +78,11 @@ namespace ValdeDor.Common.Runtime.Steps
                     }
 
                     LogUtility.LogWarning($"[{nameof(StepPlanChapterRepository)}] Failed to deserialize StepPlan JSON for chapter '{chapterId}'. Falling back to blank plan.");
+                    // The blank plan is not cached, so the unreadable raw JSON is still saved as is.
+                    return StepPlanNormalizer.CreateBlankPlan();
                 }
 
-                // Invalid JSON is replaced by a blank plan and cached. It stays not dirty, so
+                // Missing JSON is replaced by a blank plan and cached. It stays not dirty, so
                 // TryGetSaveJson reports nothing to save for it.
                 entry.Plan = StepPlanNormalizer.CreateBlankPlan();
                 entry.HasPlan = true;
