@@ -131,23 +131,38 @@ namespace ValdeDor.Builder.Modals.AssetPackDialog
                 if (isSuccess)
                 {
                     string folderZipExtract;
+                    string extractError = null;
 
-                    var zipReader = new ZipReader(fileDownload);
-                    zipReader.Extract(out folderZipExtract, null);
-
-                    foreach (var file in Directory.EnumerateFiles(folderZipExtract, "*.*", SearchOption.AllDirectories))
+                    try
                     {
-                        var fileRelative = file.Replace(folderZipExtract, "");
-                        var fileDestination = Path.Combine(PathRoot, fileRelative.TrimStart(Path.DirectorySeparatorChar));
+                        var zipReader = new ZipReader(fileDownload);
+                        zipReader.Extract(out folderZipExtract, null);
 
-                        Directory.CreateDirectory(Path.GetDirectoryName(fileDestination));
-                        File.Copy(file, fileDestination, true);
+                        foreach (var file in Directory.EnumerateFiles(folderZipExtract, "*.*", SearchOption.AllDirectories))
+                        {
+                            var fileRelative = file.Replace(folderZipExtract, "");
+                            var fileDestination = Path.Combine(PathRoot, fileRelative.TrimStart(Path.DirectorySeparatorChar));
+
+                            Directory.CreateDirectory(Path.GetDirectoryName(fileDestination));
+                            File.Copy(file, fileDestination, true);
+                        }
+
+                        // Cleanup.
+
+                        Directory.Delete(folderZipExtract, true);
+                        File.Delete(fileDownload);
+                    }
+                    catch (Exception exception)
+                    {
+                        extractError = exception.Message;
                     }
 
-                    // Cleanup.
-
-                    Directory.Delete(folderZipExtract, true);
-                    File.Delete(fileDownload);
+                    if (extractError != null)
+                    {
+                        Debug.LogWarning($"Failed to extract asset pack: {data.name}, {extractError}");
+                        OnDownloadCompleteSingle();
+                        yield break;
+                    }
 
                     var dataText = dateTimeNew.ToString();
                     var taskWrite = File.WriteAllTextAsync(fileVersion, dataText);
