@@ -35,7 +35,7 @@ namespace ValdeDor.Builder.Modals.Retargeting {
             var paramSparks = behaviorsRetargeted.SelectMany(x =>
                 x.GetParams().Where(y =>
                     y.WrappedType == typeof(SparkPtr) &&
-                    y.GetValue<SparkPtr>().Guid != Guid.Empty).Select(z => Singleton<AssetCache>.Instance.LoadedSparks.FirstOrDefault(a => a.GuidInstance.ToString() == z.ValueObject.ToString())));
+                    y.GetValue<SparkPtr>().Guid != Guid.Empty).Select(z => Singleton<AssetCache>.Instance.LoadedSparks.FirstOrDefault(a => a.GuidInstance == z.GetValue<SparkPtr>().Guid)).Where(s => s != null));
             // And add all behaviors' sparks and add them to the dialog
             foreach (var spark in behaviorsRetargeted.Select(x => x.Spark as Spark).Concat(paramSparks).Distinct()) {
                 // Distinct collapses a spark that is both a behaviour's own spark and a param
