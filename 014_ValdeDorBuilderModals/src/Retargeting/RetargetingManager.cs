@@ -246,7 +246,7 @@ namespace ValdeDor.Builder.Modals.Retargeting
                             ptrParamContained.PlaceholderMarker = placeholderMarker;
                             ptrParamContained.Json = ptrParamContained.Json.Replace(ptrParam.Value.Guid.ToString(), ptrParamContained.PlaceholderMarker);
                             containedSubgraph.Placeholders.Add(
-                                new SparkPlaceholder(placeholderMarker, spark.NameInstance, behavior.Target.GetType()));
+                                new SparkPlaceholder(placeholderMarker, spark.NameInstance, spark.GetType()));
                             sparkGuidToPlaceholderMarker[ptrParam.Value.Guid] = placeholderMarker;
                         }
                     }
@@ -494,7 +494,7 @@ namespace ValdeDor.Builder.Modals.Retargeting
             {
                 var newComment = new Comment
                 {
-                    Guid = comment.Guid,
+                    Guid = Guid.NewGuid(),
                     Position = comment.Position,
                     Value = comment.Value
                 };
