@@ -199,7 +199,7 @@ namespace ValdeDor.Builder.Utilities.Retargeting
             }
 
             // register all new outputs
-            for (int j = 0; j < oldBehavior.Outputs.Count; j++)
+            for (int j = 0; j < oldBehavior.Outputs.Length; j++)
             {
                 // Copied with ToList because registering elsewhere may change this collection
                 // during iteration.
@@ -212,7 +212,7 @@ namespace ValdeDor.Builder.Utilities.Retargeting
             }
 
             // unregister all old outputs
-            for (int j = 0; j < oldBehavior.Outputs.Count; j++)
+            for (int j = 0; j < oldBehavior.Outputs.Length; j++)
             {
                 ReadOnlyObservableCollection<IEffect> behaviorOutput = oldBehavior.Outputs[j];
                 // Walks backwards because each unregister removes an item from this same
