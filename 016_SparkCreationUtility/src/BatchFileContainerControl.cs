@@ -152,7 +152,7 @@ public class BatchFileContainerControl : MonoBehaviour
                 {
                     RecurseSubdirectories = true
                 }).Where(file =>
-                    filters.Any(file.EndsWith)));
+                    filters is not { Length: > 0 } || filters.Any(file.EndsWith)));
             }
         }
         // Distinct drops paths found through overlapping folders; AddNewRows still skips any path
