@@ -87,6 +87,7 @@ public class CustomSparkTypeSelector : MonoBehaviour
         // Each archive goes into a folder named after the zip file, overwriting existing files;
         // for "Fire.zip" that is "<user dir>/Fire".
         ZipFile.ExtractToDirectory(path, Path.Combine(templateUserDirectory, Path.GetFileNameWithoutExtension(zipfile)), true);
+        _loadedTemplates.Remove(Path.Combine(templateUserDirectory, Path.GetFileNameWithoutExtension(zipfile)));
 
         // If successful, refresh list.
         FetchUserSuppliedTypes();
@@ -122,8 +123,8 @@ public class CustomSparkTypeSelector : MonoBehaviour
 
     private void ShowSelectedType(string directory)
     {
-        // Loaded metadata is cached per folder, so a template re-imported into the same folder
-        // keeps showing the old copy.
+        // Loaded metadata is cached per folder; importing into a folder drops that folder's
+        // cached entry.
         if (_loadedTemplates.TryGetValue(directory, out var loadedTemplate))
         {
             OnTemplateFinishedLoading(loadedTemplate);
