@@ -266,10 +266,11 @@ public class SparkElementOverrideSection : SparkCreationUtilitySection
             });
         }
 
-        // ToDictionary throws if two types truncate to the same short name, for example the same
-        // class name in two namespaces.
+        // Types that truncate to the same short name, for example the same class name in two
+        // namespaces, share one entry; the first one met wins.
         _shortenedNamesToTypeNames = output.Zip(y, (key, val) => new { key, val })
-            .ToDictionary(kvp => kvp.key, kvp => kvp.val);
+            .GroupBy(kvp => kvp.key)
+            .ToDictionary(g => g.Key, g => g.First().val);
         
         return output.ToHashSet();
     }
