@@ -43,8 +43,8 @@ public class SparkifyDialogSupplementalSection : MonoBehaviour
         foreach (var filepath in _filesDisplayed)
         {
             // Files are copied flat by name, so two sources with the same file name collide, and
-            // File.Copy throws if the target already exists.
-            File.Copy(filepath, Path.Combine(assetsDir.FullName, Path.GetFileName(filepath)));
+            // an existing target is overwritten by the later copy.
+            File.Copy(filepath, Path.Combine(assetsDir.FullName, Path.GetFileName(filepath)), true);
         }
     }
     
