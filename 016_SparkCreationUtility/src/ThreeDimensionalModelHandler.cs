@@ -98,6 +98,10 @@ public class ThreeDimensionalModelHandler : ModelHandler
         if (actor == null)
         {
             LoadedModel = null;
+            if (_actorPreviewSnapshot != null)
+            {
+                GameObject.Destroy(_actorPreviewSnapshot);
+            }
             _actorPreviewSnapshot = null;
             OnLoadedModelChanged?.Invoke(null);
             return;
@@ -118,6 +122,10 @@ public class ThreeDimensionalModelHandler : ModelHandler
         LoadedModel = actor;
         // The cached preview belongs to the previous model, so it is dropped here and rebuilt on
         // the next request.
+        if (_actorPreviewSnapshot != null)
+        {
+            GameObject.Destroy(_actorPreviewSnapshot);
+        }
         _actorPreviewSnapshot = null;
         ColliderUtility.RefreshColliderVisuals(LoadedModel);
         OnLoadedModelChanged?.Invoke(actor);
@@ -324,6 +332,10 @@ public class ThreeDimensionalModelHandler : ModelHandler
         }
 
         // The snapshot is cached even when there is no image loader to show it in.
+        if (_actorPreviewSnapshot != null && _actorPreviewSnapshot != snapshot)
+        {
+            GameObject.Destroy(_actorPreviewSnapshot);
+        }
         _actorPreviewSnapshot = snapshot;
 
         if (ImageLoader == null)
