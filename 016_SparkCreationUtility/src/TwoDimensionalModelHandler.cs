@@ -41,6 +41,11 @@ public class TwoDimensionalModelHandler : ModelHandler
         {
             rectTransform.SetParent(OutputImage.rectTransform, false);
 
+            if (LoadedModel != null && LoadedModel != actor)
+            {
+                GameObject.Destroy(LoadedModel);
+            }
+
             LoadedModel = actor;
             OnLoadedModelChanged?.Invoke(actor);
         }
