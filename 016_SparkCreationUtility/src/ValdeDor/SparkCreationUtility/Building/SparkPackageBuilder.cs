@@ -30,11 +30,11 @@ namespace ValdeDor.SparkCreationUtility.Building
             // Read before anything is written so the archive writer knows whether it is replacing
             // an existing file.
             bool outputFileExisted = File.Exists(request.OutputPath);
-            // Staging sits beside the output, named after it without extension; for
-            // "out/Pkg.spark" it is "out/Pkg".
+            // Staging sits beside the output, named after it without extension plus a unique
+            // suffix; for "out/Pkg.spark" it is "out/Pkg_<guid>".
             string stagingPath = Path.Combine(
                 Path.GetDirectoryName(request.OutputPath),
-                Path.GetFileNameWithoutExtension(request.OutputPath));
+                Path.GetFileNameWithoutExtension(request.OutputPath) + "_" + Guid.NewGuid().ToString("N"));
 
             try
             {
