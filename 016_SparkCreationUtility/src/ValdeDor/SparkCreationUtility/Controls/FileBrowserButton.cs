@@ -43,10 +43,12 @@ namespace ValdeDor.SparkCreationUtility.Controls
         protected string _lastDirectoryOpened;
 
         /// <summary>
-        /// Once set, the enable and disable hooks stop managing OpenFileBrowser and leave the
-        /// override listeners to the caller.
+        /// Once set, the enable and disable hooks stop managing OpenFileBrowser and manage the
+        /// override listener instead.
         /// </summary>
         private bool _useOverride;
+
+        private UnityAction _overrideListener;
 
         /// <summary>
         /// On enable adds listener to open the file browser on click, if no override is in place
@@ -55,6 +57,17 @@ namespace ValdeDor.SparkCreationUtility.Controls
         {
             if (_useOverride)
             {
+                if (_overrideListener != null)
+                {
+                    browseButton.onClick.RemoveListener(_overrideListener);
+                    browseButton.onClick.AddListener(_overrideListener);
+                    if (browseButtonSecondary != null)
+                    {
+                        browseButtonSecondary.onClick.RemoveListener(_overrideListener);
+                        browseButtonSecondary.onClick.AddListener(_overrideListener);
+                    }
+                }
+
                 return;
             }
 
@@ -72,7 +85,7 @@ namespace ValdeDor.SparkCreationUtility.Controls
         private void OnDisable()
         {
             // With an override, disabling removes every listener, including the override, and
-            // OnEnable does not add them back.
+            // OnEnable adds the override back.
             if (_useOverride)
             {
                 browseButton.onClick.RemoveAllListeners();
@@ -107,9 +120,10 @@ namespace ValdeDor.SparkCreationUtility.Controls
         /// occurred </param>
         public void OverrideBrowserButtonOnClick(UnityAction onClickListener)
         {
-            // Set before listeners are replaced so later enable and disable calls leave the
-            // override alone.
+            // Set before listeners are replaced so later enable and disable calls manage the
+            // override instead of OpenFileBrowser.
             _useOverride = true;
+            _overrideListener = onClickListener;
             browseButton.onClick.RemoveAllListeners();
 
             if (onClickListener != null)
