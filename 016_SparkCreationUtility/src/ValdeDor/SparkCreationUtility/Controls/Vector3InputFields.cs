@@ -132,7 +132,7 @@ namespace ValdeDor.SparkCreationUtility.Controls
         /// </summary>
         private float ParseFloat(string text)
         {
-            if (float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float value))
+            if (float.TryParse(text?.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out float value))
             {
                 return value;
             }
