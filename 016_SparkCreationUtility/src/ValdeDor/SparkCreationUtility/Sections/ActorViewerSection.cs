@@ -640,6 +640,10 @@ namespace ValdeDor.SparkCreationUtility.Sections
 
                 _window.BatchedFiles = files;
                 _window.BatchedActorLoaders = actorLoaders;
+                ColliderUtility.ColliderTypes batchColliderType = batchDropdownColliderType != null ? (ColliderUtility.ColliderTypes)batchDropdownColliderType.value : DEFAULT_COLLIDER_TYPE;
+                _window.SparkMetadata.KeyVals["ColliderType"] = batchColliderType.ToString();
+                _window.SparkMetadata.KeyVals["ColliderCenter"] = Vector3.zero.ToString();
+                _window.SparkMetadata.KeyVals["ColliderSize"] = Vector3.one.ToString();
             }
             else
             {
