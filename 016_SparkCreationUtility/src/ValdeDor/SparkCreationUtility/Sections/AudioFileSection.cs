@@ -53,11 +53,15 @@ namespace ValdeDor.SparkCreationUtility.Sections
                 return SparkBuildResult.Successful;
             }
 
-            // An empty list is not rejected in batch mode; the check below applies only to
-            // single-Spark creation.
+            // An empty list is rejected in both batch mode and single-Spark creation.
             if (window.IsBatchMode)
             {
                 List<string> files = fileContainerControl.GetFiles();
+                if (files.Count == 0)
+                {
+                    return SparkBuildResult.Failed(NoAudioFilesWereProvidedErrorMessage);
+                }
+
                 _window.BatchedFiles = files;
             }
             else
@@ -96,9 +100,9 @@ namespace ValdeDor.SparkCreationUtility.Sections
 
         private bool IsAudioFile(string path)
         {
-            // The match is a case-sensitive suffix test with no dot, so "file.WAV" is not matched
-            // and any name ending in "mp3" is.
-            return AUDIO_FILE_EXTENSIONS.Any(path.EndsWith);
+            // The file extension is compared to the known audio extensions, ignoring case.
+            string extension = System.IO.Path.GetExtension(path).TrimStart('.');
+            return AUDIO_FILE_EXTENSIONS.Any(ext => string.Equals(ext, extension, StringComparison.OrdinalIgnoreCase));
         }
     }
 }
