@@ -15,6 +15,8 @@ namespace ValdeDor.SparkCreationUtility.Sections {
         [SerializeField]
         private AutoCompleteComboBox grabPointAlternatePath;
 
+        private System.Type _loadedSparkType;
+
         protected override void Awake() {
             base.Awake();
 
@@ -30,6 +32,7 @@ namespace ValdeDor.SparkCreationUtility.Sections {
         }
 
         protected override void OnSparkTypeLoaded(System.Type typeLoaded) {
+            _loadedSparkType = typeLoaded;
             // Non-entity types and batch mode both hide the section, so neither condition can show
             // it alone.
             if (!typeof(ValdeDor.Common.Assets.Types.Sparks.Entities.Entity).IsAssignableFrom(typeLoaded) || _window.IsBatchMode) {
@@ -41,7 +44,7 @@ namespace ValdeDor.SparkCreationUtility.Sections {
         }
 
         protected override void OnBatchModeChanged(bool isBatchMode) {
-            if (isBatchMode) {
+            if (isBatchMode || (_loadedSparkType != null && !typeof(ValdeDor.Common.Assets.Types.Sparks.Entities.Entity).IsAssignableFrom(_loadedSparkType))) {
                 Disable();
                 return;
             }
@@ -116,11 +119,11 @@ namespace ValdeDor.SparkCreationUtility.Sections {
         }
         
         /// <summary>
-        /// Paths use the platform separator from Path.Combine, e.g. root "Model" with child "Hand"
-        /// gives "Model/Hand" on Unity's usual platforms and "Model\Hand" on Windows.
+        /// Paths use a forward slash separator on every platform, e.g. root "Model" with child
+        /// "Hand" gives "Model/Hand".
         /// </summary>
         private void GatherDescendentNames(System.Collections.Generic.List<string> names, Transform obj, string pathSoFar = "") {
-            pathSoFar = System.IO.Path.Combine(pathSoFar, obj.name);
+            pathSoFar = string.IsNullOrEmpty(pathSoFar) ? obj.name : pathSoFar + "/" + obj.name;
             names.Add(pathSoFar);
             foreach (Transform child in obj.transform) {
                 GatherDescendentNames(names, child, pathSoFar);
