@@ -62,7 +62,7 @@ namespace ValdeDor.SparkCreationUtility.Sections {
                     return;
 
                 _isEnabled = value;
-                gameObject.SetActive(value);
+                gameObject.SetActive(value && (tabToggle == null || tabToggle.isOn));
                 OnEnabledChanged?.Invoke(value);
             }
         }
