@@ -49,9 +49,9 @@ namespace ValdeDor.SparkCreationUtility.Utilities
             // Clearing first matters because tempMeshes is appended to, not replaced.
             ClearTempCollections();
             root.GetComponentsInChildren(tempMeshFilters);
-            tempMeshes.AddRange(tempMeshFilters.Select(f => f.sharedMesh));
+            tempMeshes.AddRange(tempMeshFilters.Select(f => f.sharedMesh).Where(m => m));
             root.GetComponentsInChildren(tempSkinnedMeshRenderers);
-            tempMeshes.AddRange(tempSkinnedMeshRenderers.Select(s => s.sharedMesh));
+            tempMeshes.AddRange(tempSkinnedMeshRenderers.Select(s => s.sharedMesh).Where(m => m));
 
             // Index i of the acquired data lines up with tempMeshes[i], which the topology check
             // relies on.
