@@ -202,7 +202,7 @@ namespace ValdeDor.Common.Framework.Windowing.Elements
             TabsDocked[panel1Index] = panel2;
             TabsDocked[panel2Index] = temp;
 
-            if (panel1.HasInstance() && panel2Index < panel1.Instance.TabInstance.transform.childCount)
+            if (panel1.HasInstance())
             {
                 panel1.Instance.TabInstance.transform.SetSiblingIndex(panel2Index);
             }
