@@ -331,7 +331,7 @@ namespace ValdeDor.Common.Framework.Windowing.Elements
             if (direction is SplitDirection.Right or SplitDirection.Top)
             {
                 if (Equals(containerTemp.Child1, containableToSplit) &&
-                    direction == containerTemp.CurrentSplitDirection)
+                    direction == oldSplitDirection)
                 {
                     return true;
                 }
@@ -342,7 +342,7 @@ namespace ValdeDor.Common.Framework.Windowing.Elements
             else
             {
                 if (Equals(containerTemp.Child2, containableToSplit) &&
-                    direction == containerTemp.CurrentSplitDirection)
+                    direction == oldSplitDirection)
                 {
                     return true;
                 }
@@ -390,7 +390,7 @@ namespace ValdeDor.Common.Framework.Windowing.Elements
         {
             tabToggle.enabled = true;
             Instance.TabInstance.GetComponent<RectTransform>().offsetMin = Vector2.zero;
-            Instance.PanelInstance.SetActive(true);
+            Instance.PanelInstance.SetActive(tabToggle.isOn);
         }
 
         public void OnResize()
