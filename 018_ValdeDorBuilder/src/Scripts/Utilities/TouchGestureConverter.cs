@@ -26,12 +26,12 @@ namespace ValdeDor.Builder.Scripts.Utilities
 
         private void OnFingerLift(Finger obj)
         {
-            if (Touch.activeTouches.Count != 1)
+            if (Touch.activeTouches.Count > 1)
             {
                 return;
             }
 
-            // Stops pinch tracking once only one finger remains, and clears the stored distance so
+            // Stops pinch tracking once fewer than two fingers remain, and clears the stored distance so
             // the next pinch starts fresh.
             Touch.onFingerMove -= CheckForZoomAndPan;
             _previousDistance = 0;
