@@ -105,12 +105,15 @@ namespace ValdeDor.Builder.Utilities
 
             foreach (var (sparkClone, originalSpark) in clipboard)
             {
+                var countBeforeLoad = clonedSparks.Count;
+
                 yield return CreateNewSparkFromJson(
                     sparkClone,
                     clonedSparks);
 
-                // A Copy, or an original that no longer exists, leaves nothing to destroy.
-                if (!_wasCut || originalSpark == null)
+                // A Copy, an original that no longer exists, or a clone that failed to load
+                // destroys nothing.
+                if (!_wasCut || originalSpark == null || clonedSparks.Count == countBeforeLoad)
                     continue;
 
                 originalSpark.QueueDestroy();
