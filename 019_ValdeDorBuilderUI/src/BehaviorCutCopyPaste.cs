@@ -220,8 +220,8 @@ namespace ValdeDor.Builder.UI
 
 		/// <summary>
 		/// Fills the source lists from the current selection. Behaviors inside a selected subgraph
-		/// are added as well as the directly selected ones, so a behavior that is in both places is
-		/// listed twice. The JSON snapshots are taken now, so edits made after the copy do not
+		/// are added as well as the directly selected ones; a behavior that is in both places is
+		/// listed once. The JSON snapshots are taken now, so edits made after the copy do not
 		/// reach the paste.
 		/// </summary>
 		private void CopyInternal()
@@ -248,7 +248,7 @@ namespace ValdeDor.Builder.UI
 
 			// The JSON list is built from the behavior list, so index i in one matches index i in
 			// the other. Paste depends on this.
-			_behaviorSources.AddRange(AssetCache.Instance.SelectedBehaviors.Select(b => b as ICause));
+			_behaviorSources.AddRange(AssetCache.Instance.SelectedBehaviors.Select(b => b as ICause).Where(b => !_behaviorSources.Contains(b)).ToList());
 			_behaviorJsonSources.AddRange(_behaviorSources.Select(b => new Cause.Json(b)));
 		}
 
