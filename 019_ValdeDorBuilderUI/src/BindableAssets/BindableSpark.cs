@@ -56,7 +56,7 @@ namespace ValdeDor.Builder.UI.BindableAssets
                     bindableCause.Unbind();
                 }, null);
             // The pull reads Target lazily, so while unbound it yields no instances.
-            causes.Bind(new ListPull<ICause>(() => Target?.CauseInstances));
+            causes.Bind(new ListPull<ICause>(() => Target != null ? Target.CauseInstances : Array.Empty<ICause>()));
 
             // Each cause is exposed again as a settings parameter, chained on the causes binder so
             // it follows the same add and remove order.
@@ -70,7 +70,7 @@ namespace ValdeDor.Builder.UI.BindableAssets
                     NodeGraph.UILists.RemoveBindableEffect(bindableEffect);
                     bindableEffect.Unbind();
                 }, null);
-            effects.Bind(new ListPull<IEffect>(() => Target?.EffectInstances));
+            effects.Bind(new ListPull<IEffect>(() => Target != null ? Target.EffectInstances : Array.Empty<IEffect>()));
 
             // Effects use the settings-enabled control instead of the default control for their
             // parameter.
@@ -127,9 +127,6 @@ namespace ValdeDor.Builder.UI.BindableAssets
 
             settings.Clear();
 
-            causes.Unbind();
-            effects.Unbind();
-
             // Clearing the sockets drops only this side's links; the far sockets keep their own
             // entries.
             Input.Clear();
@@ -137,6 +134,11 @@ namespace ValdeDor.Builder.UI.BindableAssets
 
             Guid = Guid.Empty;
             Target = null;
+
+            // The pulls read Target lazily, so polling now empties causes and effects while the
+            // binders stay attached for the next Bind.
+            causes.Poll();
+            effects.Poll();
         }
 
         public void Poll()
@@ -169,6 +171,7 @@ namespace ValdeDor.Builder.UI.BindableAssets
             if (inputSocket != null && outputSocket != null)
             {
                 inputSocket.Add(outputSocket);
+                outputSocket.Add(inputSocket);
                 return;
             }
 
