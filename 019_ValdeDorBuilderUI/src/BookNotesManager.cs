@@ -318,9 +318,13 @@ namespace ValdeDor.Builder.UI
                     value =>
                     {
                         BookNotesData.SetNoteText(index, value);
-                        // Also updates the field without notification so undo and redo show the
-                        // text without starting a new delayed save.
-                        _inputTextNote.SetTextWithoutNotify(value);
+                        // Also updates the field, when this note is selected, without notification
+                        // so undo and redo show the text without starting a new delayed save.
+                        if (_dropdownNotes.value == index)
+                        {
+                            _inputTextNote.SetTextWithoutNotify(value);
+                            _lastSavedText = value;
+                        }
                     }
                 );
                 command.Do();
