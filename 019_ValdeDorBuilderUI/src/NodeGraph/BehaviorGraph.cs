@@ -293,9 +293,9 @@ namespace ValdeDor.Builder.UI.NodeGraph
             // every refresh.
             Clear();
 
-            // Reads the chapter directly with no null check. Poll normally keeps currentChapter in
-            // step with it.
-            foreach (Spark spark in Singleton<AssetCache>.Instance.SelectedChapter.Sparks)
+            // Reads the chapter directly; with no selected chapter there are no sparks. Poll
+            // normally keeps currentChapter in step with it.
+            foreach (Spark spark in (IEnumerable<Spark>)(Singleton<AssetCache>.Instance.SelectedChapter?.Sparks) ?? Array.Empty<Spark>())
             {
                 sparks.Add(spark);
                 spark.CauseInstances.CollectionChanged += SetDirty;
