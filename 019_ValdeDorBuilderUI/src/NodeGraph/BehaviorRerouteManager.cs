@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Linq;
 using ValdeDor.Builder.UI.BindableAssets;
 using ValdeDor.Builder.Utilities;
 using ValdeDor.Common.Architecture.Entities;
+using ValdeDor.Common.Assets.Types.Utilities;
 using ValdeDor.Common.Framework.Windowing.Utilities;
 using ValdeDor.Common.Manager.Utilities;
 using ValdeDor.Common.Utilities;
@@ -65,6 +67,8 @@ namespace ValdeDor.Builder.UI.NodeGraph
       NoodleClickRelay.DoubleClicked += InsertRerouteFromNoodle;
       Socket.ShouldSuppressNoodle += ShouldSuppressNoodle;
       Socket.ConnectionRemoving += RemoveRouteForDisconnectedConnection;
+      Singleton<UIData>.Instance.SelectedElements.CollectionChanged += DropSelectedRouteOnSelect;
+      Singleton<AssetCache>.Instance.SelectedBehaviors.CollectionChanged += DropSelectedRouteOnSelect;
     }
 
     private void OnDisable()
@@ -75,6 +79,8 @@ namespace ValdeDor.Builder.UI.NodeGraph
       NoodleClickRelay.DoubleClicked -= InsertRerouteFromNoodle;
       Socket.ShouldSuppressNoodle -= ShouldSuppressNoodle;
       Socket.ConnectionRemoving -= RemoveRouteForDisconnectedConnection;
+      Singleton<UIData>.Instance.SelectedElements.CollectionChanged -= DropSelectedRouteOnSelect;
+      Singleton<AssetCache>.Instance.SelectedBehaviors.CollectionChanged -= DropSelectedRouteOnSelect;
       // Releases pooled noodles and destroys reroute nodes so none stay behind while the manager
       // is off.
       Clear();
@@ -101,9 +107,10 @@ namespace ValdeDor.Builder.UI.NodeGraph
       if (!_hasSelectedRoute)
         return;
 
-      // The selected key can point at a route that has since been removed or reconnected; the
-      // selection is then dropped without deleting anything.
-      if (!TryGetRoute(_selectedRouteKey, out RerouteRoute selectedRoute))
+      // The selected key can point at a route that has since been removed or reconnected, or that
+      // is outside the open subgraph; the selection is then dropped without deleting anything.
+      if (!TryGetRoute(_selectedRouteKey, out RerouteRoute selectedRoute)
+        || !IsRouteInOpenSubGraph(Singleton<UIData>.Instance.GetOrCreateSelectedChapterUI(), selectedRoute))
       {
         _hasSelectedRoute = false;
         return;
@@ -236,6 +243,7 @@ namespace ValdeDor.Builder.UI.NodeGraph
 
     private void SelectRoutedNoodle(Noodle noodle, PointerEventData eventData)
     {
+      _hasSelectedRoute = false;
       if (!noodle)
         return;
 
@@ -244,6 +252,16 @@ namespace ValdeDor.Builder.UI.NodeGraph
 
       _selectedRouteKey = RouteKey.FromRoute(segment.Route);
       _hasSelectedRoute = true;
+    }
+
+    /// <summary>
+    /// Selecting another element after the noodle ends the noodle selection, so Delete no longer
+    /// reaches its route.
+    /// </summary>
+    private void DropSelectedRouteOnSelect(object sender, NotifyCollectionChangedEventArgs e)
+    {
+      if (e.Action == NotifyCollectionChangedAction.Add)
+        _hasSelectedRoute = false;
     }
 
     /// <summary>
