@@ -209,10 +209,10 @@ namespace ValdeDor.Builder.UI.NodeGraph
 
             // Don't delete the comment if we're interacting with an input
             GameObject selected = EventSystem.current.currentSelectedGameObject;
-            // A focused control inside any comment still allows deletion, but focus on another
-            // control means the key is for that control.
+            // A focused control inside any comment still allows deletion unless it is a text field,
+            // but focus on another control means the key is for that control.
             Selectable selectable = selected ? selected.GetComponentInParent<Selectable>() : null;
-            if (selectable && !selectable.GetComponentInParent<CommentElement>())
+            if (selectable && (selectable is TMP_InputField || !selectable.GetComponentInParent<CommentElement>()))
             {
                 return;
             }
@@ -301,7 +301,7 @@ namespace ValdeDor.Builder.UI.NodeGraph
                 return;
             }
 
-            if (!shiftKey.action.IsPressed())
+            if (!shiftKey || !shiftKey.action.IsPressed())
             {
                 Singleton<UIData>.Instance.SelectedElements.Clear();
                 Singleton<AssetCache>.Instance.SelectedSparks.Clear();
