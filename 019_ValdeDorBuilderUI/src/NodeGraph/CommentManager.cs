@@ -91,6 +91,7 @@ namespace ValdeDor.Builder.UI.NodeGraph
             }
 
             SubscribeChapter();
+            Rebuild();
         }
 
         /// <summary>
