@@ -303,7 +303,7 @@ namespace ValdeDor.Builder.UI.NodeGraph
             }
             else
             {
-                NoodleSource.Release(noodle);
+                RemoveConnectionNoodle(input, output);
                 UIManager.RequestDisconnection(input.Target, output.Target);
 
                 // The receiver is tested against the initiator, the reverse of IsValidHover's
