@@ -115,6 +115,8 @@ namespace ValdeDor.Builder.UI.NodeGraph
             {
                 openButton.onClick.RemoveListener(Open);
             }
+
+            Unbind();
         }
 
         /// <summary>
@@ -139,6 +141,7 @@ namespace ValdeDor.Builder.UI.NodeGraph
             // Every bound card hears every selection change, so UpdateSelectionEffect has to check
             // IsSelected itself.
             UIData.Instance.SelectedElements.CollectionChanged += UpdateSelectionEffect;
+            UpdateSelectionEffect(this, null);
             if (deleteButton)
             {
                 deleteButton.onClick.AddListener(Delete);
