@@ -171,12 +171,13 @@ namespace ValdeDor.Common.UI
                 return;
 
             var itemContainer = popup.transform.Find("Viewport/Content");
-            // This index counts every child of the content, including inactive ones, so it may not
-            // line up with the options index.
-            if (index < 0 || index >= itemContainer.childCount)
+            // Only active children are counted, which skips the inactive item template, so this
+            // index lines up with the options index.
+            var enabledItems = GetEnabledChildren(itemContainer);
+            if (index < 0 || index >= enabledItems.Count)
                 return;
 
-            if (itemContainer.GetChild(index).gameObject.TryGetComponent<DropdownItem>(out var dropdownItem))
+            if (enabledItems[index].TryGetComponent<DropdownItem>(out var dropdownItem))
             {
                 if (options[index] is not DropdownMenuOptionData optionData)
                     return;
