@@ -59,6 +59,9 @@ namespace ValdeDor.Common.UI
             // Listen for value changes
             _dropdown.onValueChanged.AddListener(OnDropdownValueChanged);
 
+            // Start with no selection so that picking the first entry also raises a change
+            _dropdown.SetValueWithoutNotify(-1);
+
             // Refresh to reflect options while instance is inactive
             _dropdown.RefreshShownValue();
         }
