@@ -97,7 +97,13 @@ namespace ValdeDor.Common.Utilities.UI.AssetControls
         
         public void Poll()
         {
+            UnsubscribeFromNameChanges();
             RebuildNamesList();
+            if (Target != null)
+            {
+                UpdateUI(this, EventArgs.Empty);
+                SubscribeToNameChanges();
+            }
         }
 
         private void RebuildNamesList(object sender, PropertyChangedEventArgs e)
