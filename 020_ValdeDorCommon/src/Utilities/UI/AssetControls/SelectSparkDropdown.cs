@@ -23,6 +23,7 @@ namespace ValdeDor.Common.Utilities.UI.AssetControls
     {
         private UGUIWrappers.TextDropdown dropdown;
         private readonly List<Spark> selectableSparks = new List<Spark>();
+        private ObservableCollection<Spark> observedSparks;
         private const string TEXT_DEFAULT = "Select...";
         
         private ObservableCollection<Spark> SelectedSparks => AssetCache.Instance.SelectedSparks;
@@ -147,6 +148,15 @@ namespace ValdeDor.Common.Utilities.UI.AssetControls
                 dropdown.TextValues.Add(spark.NameInstance);
                 spark.PropertyChanged += OnSparkNameChanged;
             }
+
+            observedSparks = LoadedSparks;
+            observedSparks.CollectionChanged += OnLoadedSparksChanged;
+        }
+
+        private void OnLoadedSparksChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            RebuildOptions();
+            UpdateDropdownValue();
         }
         
         private void UnsubscribeFromNameChanges()
@@ -155,6 +165,9 @@ namespace ValdeDor.Common.Utilities.UI.AssetControls
             {
                 spark.PropertyChanged -= OnSparkNameChanged;
             }
+
+            if (observedSparks != null) observedSparks.CollectionChanged -= OnLoadedSparksChanged;
+            observedSparks = null;
         }
 
         private void OnSparkNameChanged(object sender, PropertyChangedEventArgs e)
