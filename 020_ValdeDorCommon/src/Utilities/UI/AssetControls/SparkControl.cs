@@ -93,14 +93,19 @@ namespace ValdeDor.Common.Utilities.UI.AssetControls
         }
 
         /// <summary>
-        /// Polling rebuilds from the loaded sparks but does not reset the dropdown value.
+        /// Polling rebuilds from the loaded sparks and re-syncs the dropdown to the bound value.
         /// </summary>
-        public void Poll() => Rebuild();
+        public void Poll()
+        {
+            Rebuild();
+            if (Target != null) UpdateUI(this, EventArgs.Empty);
+        }
 
         private void Rebuild(object sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName != nameof(Spark.NameInstance)) return;
             Rebuild();
+            if (Target != null) UpdateUI(this, EventArgs.Empty);
         }
 
         private void Rebuild()
