@@ -116,7 +116,7 @@ namespace ValdeDor.Common.Utilities.UI.ParamControls
 		public override IEnumerable<string> GetKeywords()
 		{
 			foreach (var keyword in base.GetKeywords()) yield return keyword;
-			if (DynamicEnum == null) yield break;
+			if (Target == null || DynamicEnum == null) yield break;
 			yield return DynamicEnum.Label;
 		}
 
