@@ -18,7 +18,7 @@ namespace ValdeDor.Common.Utilities.UI.ParamControls
 		{
 			base.Awake();
 			if (!this.text) {
-				this.text = this.gameObject.AddComponent<TMP_Text>();
+				this.text = this.gameObject.AddComponent<TextMeshProUGUI>();
 			}
 		}
 
