@@ -20,6 +20,14 @@ namespace ValdeDor.Common.Utilities.UI.ParamControls
             // Pulls list changes once per frame, after Update, so controls added or removed this
             // frame appear before rendering.
             BindingMethods.PullElements(Target);
+
+            if (Target == null) return;
+            foreach (ILayout layoutElement in
+                GetComponentsInChildren<ILayout>().Where(layout => !ReferenceEquals(layout, this))
+            ) {
+                layoutElement.LayoutPerformed -= base.PerformLayout;
+                layoutElement.LayoutPerformed += base.PerformLayout;
+            }
         }
 
         public void Bind(IBindableListRO<IBindableParam> target)
