@@ -55,8 +55,9 @@ namespace ValdeDor.Common.Utilities.UI.ParamControls
         public override void Bind(IBindableParam target)
         {
             base.Bind(target);
-            fixedRatioToggle.SetIsOnWithoutNotify(GetIsTargetFixedRatio());
-            start = CurrentValue;
+            bool isOn = GetIsTargetFixedRatio();
+            fixedRatioToggle.SetIsOnWithoutNotify(isOn);
+            InitRatios(isOn);
         }
 
         protected override void UpdateUI(object sender, EventArgs args)
