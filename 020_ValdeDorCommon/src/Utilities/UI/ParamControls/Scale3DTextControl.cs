@@ -68,6 +68,7 @@ namespace ValdeDor.Common.Utilities.UI.ParamControls
             fixedRatioToggle.SetIsOnWithoutNotify(GetIsTargetFixedRatio());
             // start is kept in display order so it lines up with the x, y and z fields.
             start = ToDisplayValue(CurrentValue);
+            InitRatios(fixedRatioToggle.isOn);
         }
 
         protected override void UpdateUI(object sender, EventArgs args)
