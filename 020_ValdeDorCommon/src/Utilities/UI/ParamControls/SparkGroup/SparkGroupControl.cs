@@ -184,7 +184,7 @@ namespace ValdeDor.Common.Utilities.UI.ParamControls.SparkGroup
             {
                 for (int i = 0; i < remaining; i++)
                 {
-                    RemoveDropdown();
+                    DestroyDropdown();
                 }
             }
             // Pending user edits are only reported during a refresh. That refresh is driven by
