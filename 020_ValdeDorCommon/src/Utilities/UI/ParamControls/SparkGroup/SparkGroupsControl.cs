@@ -101,10 +101,21 @@ namespace ValdeDor.Common.Utilities.UI.ParamControls.SparkGroup
             var sparks = Singleton<AssetCache>.Instance.LoadedSparks;
             var optionData = GenerateOptionData(sparks.ToArray());
 
-            // Existing rows assume their dropdown count already matches the group's id count; a
-            // group that grew ids after its row was created would index past ValueInputs.
+            // A row whose dropdown count no longer matches its group's id count is dropped with
+            // every row after it, and the creation loop below rebuilds them in order.
             for (int i = 0; i < valuesCount && i < kvInput.Count; i++)
             {
+                if (kvInput[i].ValueInputs.Count() != values[i].Value.Count)
+                {
+                    for (int k = kvInput.Count - 1; k >= i; k--)
+                    {
+                        kvInput[k].PropertyChanged -= UpdateTarget;
+                        Object.Destroy(kvInput[k].gameObject);
+                        kvInput.RemoveAt(k);
+                    }
+                    break;
+                }
+
                 kvInput[i].KeyInput.Value = values[i].Key;
                 for (int j = 0; j < values[i].Value.Count; j++)
                 {
