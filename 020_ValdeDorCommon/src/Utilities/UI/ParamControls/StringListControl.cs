@@ -291,7 +291,7 @@ namespace ValdeDor.Common.Utilities.UI.ParamControls
                 // add more.
                 reorderableList.maxItems = valuesCount;
                 reorderableList.enabled = true;
-                reorderableList.IsDraggable = true;
+                reorderableList.IsDraggable = allowAddRemove;
             }
         }
 
