@@ -37,10 +37,10 @@ namespace ValdeDor.Common.Utilities.UI.ParamControls
             }
             x.EditSessionBeginning += BeginEditSession;
             x.PropertyChanged += AdaptUIEvent;
-            x.EditSessionEnded += RecordChange;
+            x.EditSessionEnded += EndEditSession;
             y.EditSessionBeginning += BeginEditSession;
             y.PropertyChanged += AdaptUIEvent;
-            y.EditSessionEnded += RecordChange;
+            y.EditSessionEnded += EndEditSession;
             if (_toggleFixedRatio != null)
             {
                 _toggleFixedRatio.onValueChanged.AddListener(InitRatios);
@@ -51,10 +51,10 @@ namespace ValdeDor.Common.Utilities.UI.ParamControls
         {
             x.EditSessionBeginning -= BeginEditSession;
             x.PropertyChanged -= AdaptUIEvent;
-            x.EditSessionEnded -= RecordChange;
+            x.EditSessionEnded -= EndEditSession;
             y.EditSessionBeginning -= BeginEditSession;
             y.PropertyChanged -= AdaptUIEvent;
-            y.EditSessionEnded -= RecordChange;
+            y.EditSessionEnded -= EndEditSession;
             if (_toggleFixedRatio != null)
             {
                 _toggleFixedRatio.onValueChanged.RemoveListener(InitRatios);
@@ -127,6 +127,21 @@ namespace ValdeDor.Common.Utilities.UI.ParamControls
             // The ratio baseline is captured once per edit session. Scaling from the live value
             // would compound each keystroke's factor onto the last.
             _fixedRatioStart = CurrentValue;
+            EventHandler handler = EditSessionBeginning;
+            if (handler != null)
+            {
+                handler(this, EventArgs.Empty);
+            }
+        }
+
+        private void EndEditSession(object sender, EventArgs e)
+        {
+            RecordChange(sender, e);
+            EventHandler handler = EditSessionEnded;
+            if (handler != null)
+            {
+                handler(this, EventArgs.Empty);
+            }
         }
 
         private Vector2 GetFixedRatioValue(object sender, Vector2 value)
