@@ -66,7 +66,8 @@ namespace ValdeDor.Common.Utilities.UI
 
         private void OnDestroy()
         {
-            Instance = null;
+            if (Instance == this)
+                Instance = null;
             loadedSparksBond?.Dispose();
         }
 
