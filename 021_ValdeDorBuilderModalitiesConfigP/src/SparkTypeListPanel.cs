@@ -69,6 +69,7 @@ namespace ValdeDor.Builder.Modalities.ConfigPanel
         private Dictionary<string, bool> _groupExpandedStates => BookState.GroupStates;
         private readonly Dictionary<Spark, UIContainer> _observedContainers = new();
         private readonly Dictionary<Spark, Action<string>> _containerNameChangedHandlers = new();
+        private readonly Dictionary<Spark, PropertyChangedEventHandler> _sparkPropertyChangedHandlers = new();
         private readonly List<EntitiesPanelGroupInstance> _activeGroupDisplays = new();
 
         internal EventListenerResponder _chapterChangeResponder;
@@ -257,6 +258,7 @@ namespace ValdeDor.Builder.Modalities.ConfigPanel
             _buttonSortAlpha.onClick.RemoveListener(OnSortAlphaClicked);
             _toggleGroupedView.onValueChanged.RemoveListener(OnGroupedViewToggleChanged);
             ClearContainedInNameSubscriptions();
+            ClearSparkPropertyChangedHandlers();
 
             _items.Clear();
             _chapterChangeResponder = default;
@@ -287,9 +289,11 @@ namespace ValdeDor.Builder.Modalities.ConfigPanel
             });
             newDisplay.Icon = Sprite.Create(spark.Preview, new Rect(Vector2.zero, new Vector2(spark.Preview.width, spark.Preview.height)), Vector2.one);
             newDisplay.SetName(GetDisplayName(spark), spark.NameInstance);
-            // This handler is never detached, and it captures the display. The null checks on
-            // newDisplay guard against it firing after the display has been destroyed.
-            spark.PropertyChanged += delegate(object sender, PropertyChangedEventArgs args)
+            // This handler captures the display and is stored so it can be detached when the
+            // display is removed. The null checks on newDisplay guard against it firing after the
+            // display has been destroyed.
+            DetachSparkPropertyChanged(spark);
+            PropertyChangedEventHandler propertyChangedHandler = delegate(object sender, PropertyChangedEventArgs args)
             {
                 if (args.PropertyName == nameof(Spark.NameInstance) && newDisplay != null)
                 {
@@ -316,6 +320,8 @@ namespace ValdeDor.Builder.Modalities.ConfigPanel
                     RefreshDisplay();
                 }
             };
+            _sparkPropertyChangedHandlers[spark] = propertyChangedHandler;
+            spark.PropertyChanged += propertyChangedHandler;
 
             SubscribeToContainedInNameChanges(spark);
 
@@ -376,6 +382,7 @@ namespace ValdeDor.Builder.Modalities.ConfigPanel
             _items.Remove(instance);
             _guidToInstanceMapper.Remove(spark.GuidInstance);
             UnsubscribeFromContainedInNameChanges(spark);
+            DetachSparkPropertyChanged(spark);
             Destroy(instance.gameObject);
         }
 
@@ -476,6 +483,7 @@ namespace ValdeDor.Builder.Modalities.ConfigPanel
             
             _guidToInstanceMapper.Clear();
             ClearContainedInNameSubscriptions();
+            ClearSparkPropertyChangedHandlers();
         }
 
         private void OnSelectedSparksChanged(object sender, NotifyCollectionChangedEventArgs e)
@@ -1144,6 +1152,25 @@ namespace ValdeDor.Builder.Modalities.ConfigPanel
 
             _observedContainers.Clear();
             _containerNameChangedHandlers.Clear();
+        }
+
+        private void DetachSparkPropertyChanged(Spark spark)
+        {
+            if (_sparkPropertyChangedHandlers.TryGetValue(spark, out var handler))
+            {
+                spark.PropertyChanged -= handler;
+                _sparkPropertyChangedHandlers.Remove(spark);
+            }
+        }
+
+        private void ClearSparkPropertyChangedHandlers()
+        {
+            foreach (var kvp in _sparkPropertyChangedHandlers)
+            {
+                kvp.Key.PropertyChanged -= kvp.Value;
+            }
+
+            _sparkPropertyChangedHandlers.Clear();
         }
 
         private void RefreshItemDisplayName(Spark spark)
