@@ -87,11 +87,14 @@ namespace ValdeDor.Builder.Modalities.ConfigPanel
                 BindVisibilityTrait(SparkShown?.GetTrait<TraitVisible>());
             }
 
-            // closeButton is only ever disabled here, never re-enabled, so a row reused for a
-            // deletable spark keeps the earlier state.
+            // closeButton is set on every setup, so a reused row reflects the current spark.
             if (!SparkShown.IsDeletable)
             {
                 closeButton.interactable = false;
+            }
+            else
+            {
+                closeButton.interactable = true;
             }
         }
 
@@ -302,13 +305,19 @@ namespace ValdeDor.Builder.Modalities.ConfigPanel
             }
             
 
-            string oldName = SparkShown.NameInstance;
+            var spark = SparkShown;
+            string oldName = spark.NameInstance;
             string newName = nameInput.text;
             // The same setter serves Do, Undo and Redo, so the input field, limit and
-            // _lastSavedText follow the stored name in each direction.
+            // _lastSavedText follow the stored name in each direction while this row still
+            // shows that spark.
             ICommand command = new ModifyValueCommand<string>(oldName, newName, name =>
             {
-                SparkShown.NameInstance = name;
+                spark.NameInstance = name;
+                if (SparkShown != spark)
+                {
+                    return;
+                }
                 int nameCharacterLimit = SparkInstanceNameInputPolicy.GetCharacterLimit(name);
                 nameInput.characterLimit = nameInput.isFocused
                     ? Math.Max(nameInput.characterLimit, nameCharacterLimit)
