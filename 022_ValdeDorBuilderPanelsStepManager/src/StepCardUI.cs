@@ -246,13 +246,13 @@ namespace ValdeDor.Builder.Panels.StepManager
     void ResolveAnchors()
     {
       // The anchors are found by child name only when they are not assigned in the Inspector. The
-      // `is null` test bypasses Unity's overloaded null check.
-      if ( _inputAnchor is null )
+      // `== null` test uses Unity's overloaded null check, so destroyed references are also resolved.
+      if ( _inputAnchor == null )
       {
         _inputAnchor = transform.Find( INPUT_ANCHOR_NAME )?.GetComponent<PositionNotifier>();
       }
 
-      if ( _outputAnchor is null )
+      if ( _outputAnchor == null )
       {
         _outputAnchor = transform.Find( OUTPUT_ANCHOR_NAME )?.GetComponent<PositionNotifier>();
       }
