@@ -527,6 +527,12 @@ namespace ValdeDor.Builder.Panels.StepManager
                 return;
             }
 
+            if (!IsUserInteracting())
+            {
+                RefreshOptionSourcesImmediate();
+                return;
+            }
+
             _refreshOptionsCoroutine = StartCoroutine(RefreshOptionsWhenIdle());
         }
 
