@@ -50,6 +50,7 @@ namespace ValdeDor.Builder.Panels.StepManager
 
         private readonly List<StepCardUI> _stepCards = new List<StepCardUI>();
         private readonly List<Noodle> _connectionNoodles = new List<Noodle>();
+        private readonly List<GraphConnectionRoute> _connectionRoutes = new List<GraphConnectionRoute>();
         private readonly Dictionary<Guid, StepCardUI> _stepCardsById = new Dictionary<Guid, StepCardUI>();
         private readonly HashSet<Guid> _stepsWithWarnings = new HashSet<Guid>();
 
@@ -291,6 +292,7 @@ namespace ValdeDor.Builder.Panels.StepManager
                 noodle.Init(outputAnchor, inputAnchor);
                 ApplyRouteStyle(noodle, route, outputAnchor, inputAnchor, hasCustomColor, routeColor);
                 _connectionNoodles.Add(noodle);
+                _connectionRoutes.Add(route);
             }
 
             // This refresh runs again after the noodles are bound, so that each one picks up the
@@ -315,6 +317,7 @@ namespace ValdeDor.Builder.Panels.StepManager
             }
 
             _connectionNoodles.Clear();
+            _connectionRoutes.Clear();
         }
 
         private IEnumerable<GraphConnectionRoute> EnumerateRoutes(StepPlan plan)
@@ -620,19 +623,12 @@ namespace ValdeDor.Builder.Panels.StepManager
                 return;
             }
 
-            // Noodles were created in the same order EnumerateRoutes yields, so the index pairs
-            // each noodle with its route. Routes that failed to resolve during the build made no
-            // noodle, so after such a skip the pairing shifts and later noodles get rebound to
-            // later routes.
-            int noodleIndex = 0;
-            foreach (GraphConnectionRoute route in EnumerateRoutes(_currentPlan))
+            // Each noodle's route was stored beside it during the build, so the index pairs each
+            // noodle with the route it was created for.
+            for (int noodleIndex = 0; noodleIndex < _connectionNoodles.Count && noodleIndex < _connectionRoutes.Count; noodleIndex++)
             {
-                if (noodleIndex >= _connectionNoodles.Count)
-                {
-                    return;
-                }
-
-                Noodle noodle = _connectionNoodles[noodleIndex++];
+                GraphConnectionRoute route = _connectionRoutes[noodleIndex];
+                Noodle noodle = _connectionNoodles[noodleIndex];
                 if (noodle == null)
                 {
                     continue;
