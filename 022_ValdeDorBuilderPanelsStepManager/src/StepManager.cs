@@ -93,6 +93,13 @@ namespace ValdeDor.Builder.Panels.StepManager
                 _hasPendingValidation = false;
             }
 
+            // A step notification still marked as queued lost its coroutine when the object was
+            // deactivated, so it is started again here.
+            if (_isStepChangedQueued)
+            {
+                StartCoroutine(NotifyStepChangedNextFrame());
+            }
+
             // Always validates after enabling, because the plan or the chapter may have changed
             // while the component was disabled.
             QueueValidation();
