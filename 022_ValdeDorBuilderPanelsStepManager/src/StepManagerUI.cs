@@ -83,7 +83,7 @@ namespace ValdeDor.Builder.Panels.StepManager
             StepConfigUI.OnStepOutcomeEvaluationValueCommitted += CommitOutcomeEvaluationValue;
             StepConfigUI.OnStepOutcomeNextStepCommitted += CommitOutcomeNextStep;
             // On the first enable Init has usually not run yet, so the manager may still be null
-            // and the selection handler is not attached then.
+            // and the selection handler is attached by Init instead.
             if (_stepManager != null)
             {
                 _stepManager.OnSelectionChanged += HandleSelectionChanged;
@@ -138,7 +138,17 @@ namespace ValdeDor.Builder.Panels.StepManager
         /// </summary>
         public void Init(StepManager manager)
         {
+            if (isActiveAndEnabled && _stepManager != null)
+            {
+                _stepManager.OnSelectionChanged -= HandleSelectionChanged;
+            }
+
             _stepManager = manager;
+            if (isActiveAndEnabled && _stepManager != null)
+            {
+                _stepManager.OnSelectionChanged += HandleSelectionChanged;
+                HandleSelectionChanged(_stepManager.SelectedStepId, null);
+            }
 
             _stepHierarchyView.Init(_stepManager);
             _stepGraphView.Init(_stepManager);
