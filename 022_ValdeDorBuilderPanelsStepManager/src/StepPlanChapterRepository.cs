@@ -130,6 +130,14 @@ namespace ValdeDor.Builder.Panels.StepManager
                 {
                     if (IsPlanEmpty(entry.Plan))
                     {
+                        // A blank plan cached after a failed parse keeps the raw JSON written back as-is.
+                        if (!entry.IsDirty && !string.IsNullOrWhiteSpace(entry.RawJson)
+                            && !StepPlanSerializer.TryDeserialize(entry.RawJson, out StepPlan _))
+                        {
+                            json = entry.RawJson;
+                            return true;
+                        }
+
                         return false;
                     }
 
