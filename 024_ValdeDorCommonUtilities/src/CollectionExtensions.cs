@@ -180,7 +180,7 @@ namespace ValdeDor.Common.Utilities
                     // Means we might be inserting here instead of removing
                     if(i + 1 < source.Count && equalityComparer.Equals(convert(source[i + 1]), list[i]))
                     {
-                        list.Insert(i, convert(source[i + 1]));
+                        list.Insert(i, sourceItem);
                         i++;
                         continue;
                     }
