@@ -35,6 +35,7 @@ namespace ValdeDor.Common.Utilities
         private bool _useOwnGameObject;
         private Matrix4x4 _meshMatrix;
         private GameObject _proxyRoot;
+        private Transform _visualParent;
 
         private readonly List<Transform> _sourceChain = new List<Transform>();
         private readonly List<Transform> _proxyChain = new List<Transform>();
@@ -87,11 +88,11 @@ namespace ValdeDor.Common.Utilities
                     }
 
                     // When this object was reparented under the proxy chain, it is moved back to
-                    // the owner. During OnDestroy the proxies are being destroyed anyway, so the
-                    // move is skipped.
+                    // its previous parent. During OnDestroy the proxies are being destroyed anyway,
+                    // so the move is skipped.
                     if (!destroying && _proxyRoot != null && transform.IsChildOf(_proxyRoot.transform))
                     {
-                        transform.SetParent(_owner, false);
+                        transform.SetParent(_visualParent, false);
                     }
                 }
                 else
@@ -230,6 +231,7 @@ namespace ValdeDor.Common.Utilities
             {
                 _visualizerObject.transform.SetParent(_owner, false);
             }
+            _visualParent = _visualizerObject.transform.parent;
             if (_layer >= 0)
             {
                 _visualizerObject.layer = _layer;
@@ -278,7 +280,7 @@ namespace ValdeDor.Common.Utilities
 
             if (_proxyRoot != null)
             {
-                _visualizerObject.transform.SetParent(_owner, false);
+                _visualizerObject.transform.SetParent(_visualParent, false);
                 ClearProxy();
             }
 
@@ -359,14 +361,14 @@ namespace ValdeDor.Common.Utilities
             // copied.
             if (_proxyChain.Count != _sourceChain.Count)
             {
-                _visualizerObject.transform.SetParent(_owner, false);
+                _visualizerObject.transform.SetParent(_visualParent, false);
                 if (_proxyRoot != null)
                 {
                     Destroy(_proxyRoot);
                 }
 
                 _proxyChain.Clear();
-                Transform parent = _owner;
+                Transform parent = null;
                 // The source chain is stored from the leaf up to the root. The proxies are created
                 // from the root down, so proxy i mirrors _sourceChain[Count - 1 - i].
                 for (var i = _sourceChain.Count - 1; i >= 0; i--)
