@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -19,8 +20,8 @@ namespace ValdeDor.Common.Utilities
 
             // Two collections compare element by element in order, so lists of vectors match when
             // their contents match rather than by reference.
-            if (a.ValueObject is IEnumerable<object> collectionA && b.ValueObject is IEnumerable<object> collectionB)
-                return collectionA.SequenceEqual(collectionB);
+            if (a.ValueObject is IEnumerable collectionA && b.ValueObject is IEnumerable collectionB)
+                return collectionA.Cast<object>().SequenceEqual(collectionB.Cast<object>());
 
             return a.ValueObject.Equals(b.ValueObject);
         }
