@@ -114,8 +114,8 @@ namespace ValdeDor.Common.Utilities
       {
         foreach (T element in elements)
         {
-          // A null element throws here.
-          log += element.ToString() + "\n";
+          // A null element is logged as "null".
+          log += (element?.ToString() ?? "null") + "\n";
         }
       }
       Debug.Log(log);
