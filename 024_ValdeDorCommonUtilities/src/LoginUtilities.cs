@@ -35,10 +35,10 @@ namespace ValdeDor.Common.Utilities
 
         public static bool IsValidEmail(string username)
         {
-            // Case-sensitive match on lowercase letters only, so an address with uppercase letters
-            // fails. The anchors require the whole string to match.
+            // Case-insensitive match, so letters of either case are accepted.
+            // The anchors require the whole string to match.
             const string pattern = @"\A[a-z0-9!#$%&'*+\/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+\/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\z";
-            return Regex.IsMatch(username, pattern);
+            return Regex.IsMatch(username, pattern, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         }
     }
 }
