@@ -358,7 +358,7 @@ namespace ValdeDor.Common.Utilities
 				public static readonly FloatProperty Parallax = new FloatProperty("_Parallax");
 				public static readonly FloatProperty OcclusionStrength = new FloatProperty("_OcclusionStrength");
 				public static readonly FloatProperty DetailNormalMapScale = new FloatProperty("_DetailNormalMapScale");
-				public static readonly FloatProperty MetallicV = new FloatProperty("_MetallicV");
+				public static readonly FloatProperty MetallicV = new FloatProperty("_Metallic");
 				public static readonly FloatProperty Cull = new FloatProperty("_Cull");
 				public static readonly FloatProperty SrcBlendAlpha = new FloatProperty("_SrcBlendAlpha");
 				public static readonly FloatProperty DstBlendAlpha = new FloatProperty("_DstBlendAlpha");
