@@ -83,6 +83,8 @@ public static class NetworkRequestManager
             // reports.
             if (retryCount > 0)
             {
+                // The caller's handler is kept for the next attempt.
+                www.disposeDownloadHandlerOnDispose = parameters.Handler == null;
                 yield return null;
             }
             else

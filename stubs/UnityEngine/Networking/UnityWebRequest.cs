@@ -61,6 +61,7 @@ namespace UnityEngine.Networking
         public int timeout { get; set; }
 
         public DownloadHandler downloadHandler { get; set; }
+        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
 
         public UploadHandler uploadHandler { get; set; }
 
@@ -290,7 +291,8 @@ namespace UnityEngine.Networking
         {
             if (!isDone)
                 m_Cancel?.Cancel();
-            downloadHandler?.Dispose();
+            if (disposeDownloadHandlerOnDispose)
+                downloadHandler?.Dispose();
             uploadHandler?.Dispose();
         }
     }
