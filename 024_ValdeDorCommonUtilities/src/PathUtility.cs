@@ -20,12 +20,10 @@ namespace ValdeDor.Common.Utilities
 
             var index1 = path.LastIndexOf('/');
             var index2 = path.LastIndexOf('\\');
-            // A dot also counts as a separator, so the text after the last dot wins:
-            // "Data/Levels/v1.2" gives "2". With no separator at all, Max is -1 and the whole path
+            // Only slashes count as separators, so a dot in the name is kept:
+            // "Data/Levels/v1.2" gives "v1.2". With no separator at all, Max is -1 and the whole path
             // is returned.
-            var index3 = path.LastIndexOf('.');
-
-            var index = Math.Max(index1, Math.Max(index2, index3)) + 1;
+            var index = Math.Max(index1, index2) + 1;
             var length = path.Length - index;
 
             return path.Substring(index, length);
@@ -43,9 +41,12 @@ namespace ValdeDor.Common.Utilities
             path1 = path1.Replace(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             path2 = path2.Replace(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 
-            // This is a plain culture-sensitive prefix test on the raw strings; neither path is
-            // made absolute.
-            return path1.StartsWith(path2);
+            // This is a culture-sensitive prefix test on the raw strings that must end at a separator;
+            // neither path is made absolute.
+            return path1.StartsWith(path2)
+                && (path1.Length == path2.Length
+                    || path2.EndsWith(Path.AltDirectorySeparatorChar.ToString())
+                    || (path1.Length > path2.Length && path1[path2.Length] == Path.AltDirectorySeparatorChar));
         }
 
         /// <summary>
