@@ -60,7 +60,7 @@ namespace ValdeDor.Common.Utilities
 
             if (safeFolders != null)
             {
-                foreach (var safeFolder in safeFolders)
+                foreach (var safeFolder in safeFolders.Select(x => Path.Combine(Application.persistentDataPath, x)))
                 {
                     if (Directory.Exists(safeFolder))
                     {
@@ -84,28 +84,33 @@ namespace ValdeDor.Common.Utilities
             }
             DirectoryInfo directoryInfo = new DirectoryInfo(Application.persistentDataPath);
 
-            // Player.log is kept, since the running player may still have it open.
-            foreach (FileInfo file in directoryInfo.GetFiles().Where(x => x.Name != "Player.log"))
+            try
             {
-                file.Delete();
-            }
-
-            foreach (DirectoryInfo subDirectory in directoryInfo.GetDirectories())
-            {
-                subDirectory.Delete(true);
-            }
-
-            foreach (var pair in moveLookup)
-            {
-                var fromFolder = Path.GetDirectoryName(pair.Key);
-                if (!Directory.Exists(fromFolder))
+                // Player.log is kept, since the running player may still have it open.
+                foreach (FileInfo file in directoryInfo.GetFiles().Where(x => x.Name != "Player.log"))
                 {
-                    // The parent path of a nested safe folder was deleted along with everything
-                    // else, so it has to be recreated before moving back.
-                    Directory.CreateDirectory(fromFolder);
+                    file.Delete();
                 }
 
-                Directory.Move(pair.Value, pair.Key);
+                foreach (DirectoryInfo subDirectory in directoryInfo.GetDirectories())
+                {
+                    subDirectory.Delete(true);
+                }
+            }
+            finally
+            {
+                foreach (var pair in moveLookup)
+                {
+                    var fromFolder = Path.GetDirectoryName(pair.Key);
+                    if (!Directory.Exists(fromFolder))
+                    {
+                        // The parent path of a nested safe folder was deleted along with everything
+                        // else, so it has to be recreated before moving back.
+                        Directory.CreateDirectory(fromFolder);
+                    }
+
+                    Directory.Move(pair.Value, pair.Key);
+                }
             }
 
             RestoreDefaultAssets();
