@@ -67,9 +67,9 @@ namespace ValdeDor.Common.Utilities
         {
             IsSmoothing = true;
 
-            // The plain difference is used, not the wrapped one, so 359 versus 1 counts as far
-            // apart even though SmoothDampAngle moves the short way.
-            while (OutsideDelta(Current, target, delta))
+            // The wrapped difference is used, not the plain one, so 359 versus 1 counts as close,
+            // matching the short way SmoothDampAngle moves.
+            while (Mathf.Abs(Mathf.DeltaAngle(Current, target)) > delta)
             {
                 assignCurrentValueToTarget(SmoothAngle());
                 yield return null;
