@@ -25,8 +25,12 @@ namespace ValdeDor.Common.Utilities
         public void OnPointerClick(PointerEventData eventData)
         {
             // The camera argument is null, which suits a Screen Space Overlay canvas. When no link
-            // is hit the index is -1, so the next line indexes out of range.
+            // is hit the index is -1 and the click is ignored.
             var linkIndex = TMP_TextUtilities.FindIntersectingLink(text, Input.mousePosition, null);
+            if ( linkIndex == -1 )
+            {
+                return;
+            }
             var clickedID = text.textInfo.linkInfo[linkIndex].GetLinkID();
             if ( linkId != clickedID )
             {
