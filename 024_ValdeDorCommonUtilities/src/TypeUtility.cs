@@ -13,9 +13,9 @@ namespace ValdeDor.Common.Utilities
             while (current != null &&
                 current != typeof(object))
             {
-                // Generic classes in the chain are compared by their open definition, so any type
-                // arguments match.
-                if (type == (current.IsGenericType ? current.GetGenericTypeDefinition() : current))
+                // Generic classes in the chain are compared as they are and by their open definition,
+                // so an open base matches any type arguments and a closed base only its own.
+                if (type == current || type == (current.IsGenericType ? current.GetGenericTypeDefinition() : current))
                     return true;
                 current = current.BaseType;
             }
