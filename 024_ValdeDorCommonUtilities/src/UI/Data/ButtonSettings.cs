@@ -28,11 +28,11 @@ namespace ValdeDor.Common.Utilities.UI.Data
 		{
 			var button = component as Button;
 
-			Transform t;
+			Transform t = null;
 			// An empty path means the graphic sits on the button's own object.
 			if (pathToGraphic == string.Empty)
 				t = component.transform;
-			else
+			else if (pathToGraphic != null)
 				t = component.transform.Find(pathToGraphic);
 
 			if (t != null)
