@@ -290,12 +290,12 @@ namespace ValdeDor.Common.Utilities.UI.Data
 		}
 
 		/// <summary>
-		/// Needs settings and go to be non-null, so only a Kindling captured from a live object,
-		/// with at least one supported component at every node, can be walked.
+		/// Needs go to be non-null, so only a Kindling captured from a live object can be walked;
+		/// a null settings list is treated as having no settings.
 		/// </summary>
 		private static void GetTextures(Kindling kindling, HashSet<Texture> textures)
 		{
-			foreach (var element in kindling.settings)
+			foreach (var element in kindling.settings ?? Enumerable.Empty<IComponentSettings>())
 			{
 				if (element is ParticleSystemSettings particleSystemElement)
 				{
