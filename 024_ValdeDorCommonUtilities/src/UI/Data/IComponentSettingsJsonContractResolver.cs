@@ -1,4 +1,5 @@
 using ValdeDor.Common.Utilities.UI.Data;
+using System;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using System.Linq;
@@ -18,7 +19,36 @@ namespace ValdeDor.Common.Utilities.UI.Data
             Formatting = Formatting.Indented,
             ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
             TypeNameHandling = TypeNameHandling.All,
+            SerializationBinder = new SettingsSerializationBinder(),
         };
+
+        private sealed class SettingsSerializationBinder : DefaultSerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = base.BindToType(assemblyName, typeName);
+                if (!IsAllowed(type))
+                    throw new JsonSerializationException($"Type '{typeName}' is not permitted in settings data.");
+                return type;
+            }
+
+            private static bool IsAllowed(Type type)
+            {
+                if (type.IsArray)
+                    return IsAllowed(type.GetElementType());
+                if (type.IsGenericType)
+                {
+                    var def = type.GetGenericTypeDefinition();
+                    bool defOk = def.IsValueType || def.Namespace == "System.Collections.Generic"
+                        || (def.Namespace != null && def.Namespace.StartsWith("ValdeDor"));
+                    return defOk && type.GetGenericArguments().All(IsAllowed);
+                }
+                // RectOffset is the type of FlowLayoutGroupSettings' obsolete padding in older data.
+                return type.IsPrimitive || type.IsEnum || type.IsValueType || type == typeof(string)
+                    || type == typeof(UnityEngine.RectOffset)
+                    || (type.Namespace != null && type.Namespace.StartsWith("ValdeDor"));
+            }
+        }
 
         protected override JsonProperty CreateProperty(
             MemberInfo member,
