@@ -146,6 +146,8 @@ namespace UnityEngine
         public void SetInt(int nameID, int value) => Set(nameID, value, ShaderPropertyType.Int);
         public int GetInt(string name) => GetInt(Shader.PropertyToID(name));
         public int GetInt(int nameID) => m_Values.TryGetValue(nameID, out object v) && v is float f ? (int)f : Get(nameID, 0);
+        public void SetInteger(string name, int value) => SetInt(name, value);
+        public int GetInteger(string name) => Get(Shader.PropertyToID(name), 0);
 
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => Set(nameID, value, ShaderPropertyType.Texture);

@@ -159,7 +159,7 @@ namespace ValdeDor.Common.Utilities.UI.Data
                         textures.Add(data);
                         break;
                     case ShaderPropertyType.Int:
-                        intProperties.Add(new Property<int>(prop, mat.GetInt(prop)));
+                        intProperties.Add(new Property<int>(prop, mat.GetInteger(prop)));
                         break;
                     default:
                         // Any property type not handled above is logged and left out.
@@ -210,7 +210,7 @@ namespace ValdeDor.Common.Utilities.UI.Data
             
             foreach (var (name, val) in intProperties)
             {
-                mat.SetInt(name, val);
+                mat.SetInteger(name, val);
             }
             
             foreach (var (name, val) in floatProperties)
