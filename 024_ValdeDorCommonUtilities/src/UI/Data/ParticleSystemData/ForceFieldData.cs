@@ -47,29 +47,28 @@ namespace ValdeDor.Common.Utilities.UI.Data.ParticleSystemData
 		}
 
 		/// <summary>
-		/// The new ParticleSystemForceField is constructed directly. Property values follow this
+		/// The new ParticleSystemForceField is added to a new GameObject. Property values follow this
 		/// data, and no GameObject placement is restored here.
 		/// </summary>
 		public ParticleSystemForceField Convert()
 		{
-			return new ParticleSystemForceField
-			{
-				directionX = this.directionX.Convert(),
-				directionY = this.directionY.Convert(),
-				directionZ = this.directionZ.Convert(),
-				drag = this.drag.Convert(),
-				endRange = this.endRange,
-				gravity = this.gravity.Convert(),
-				gravityFocus = this.gravityFocus,
-				length = this.length,
-				multiplyDragByParticleSize = this.multiplyDragByParticleSize,
-				multiplyDragByParticleVelocity = this.multiplyDragByParticleVelocity,
-				rotationAttraction = this.rotationAttraction.Convert(),
-				rotationRandomness = this.rotationRandomness,
-				rotationSpeed = this.rotationSpeed.Convert(),
-				shape = this.shape,
-				startRange = this.startRange
-			};
+			ParticleSystemForceField forceField = new GameObject(nameof(ParticleSystemForceField)).AddComponent<ParticleSystemForceField>();
+			forceField.directionX = this.directionX.Convert();
+			forceField.directionY = this.directionY.Convert();
+			forceField.directionZ = this.directionZ.Convert();
+			forceField.drag = this.drag.Convert();
+			forceField.endRange = this.endRange;
+			forceField.gravity = this.gravity.Convert();
+			forceField.gravityFocus = this.gravityFocus;
+			forceField.length = this.length;
+			forceField.multiplyDragByParticleSize = this.multiplyDragByParticleSize;
+			forceField.multiplyDragByParticleVelocity = this.multiplyDragByParticleVelocity;
+			forceField.rotationAttraction = this.rotationAttraction.Convert();
+			forceField.rotationRandomness = this.rotationRandomness;
+			forceField.rotationSpeed = this.rotationSpeed.Convert();
+			forceField.shape = this.shape;
+			forceField.startRange = this.startRange;
+			return forceField;
 		}
 	}
 }
