@@ -151,8 +151,9 @@ namespace ValdeDor.Common.Utilities.UI.Data
                 return;
             }
             Load(component);
-            // particleSystemRenderData must not be null here, unlike in Load, which guards against
-            // it.
+            // particleSystemRenderData may be null, as in Load; there are then no textures to load.
+            if (particleSystemRenderData == null)
+                return;
             foreach (var textureData in particleSystemRenderData.materialSettings.textures)
             {
                 AssetUtility.TryLoadTexture(textureData.assetName, assetPaths, (tex) =>
