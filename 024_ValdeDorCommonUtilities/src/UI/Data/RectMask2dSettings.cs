@@ -1,4 +1,5 @@
 using System;
+using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -25,7 +26,9 @@ namespace ValdeDor.Common.Utilities.UI.Data
             (component as RectMask2D).softness = this.softness;
         }
 
+        [SerializeField, JsonProperty]
         private Vector4 padding;
+        [SerializeField, JsonProperty]
         private Vector2Int softness;
     }
 }
