@@ -80,6 +80,7 @@ namespace ValdeDor.Common.Utilities.UI.Data
                     if (RawImageComponent)
                     {
                         RawImageComponent.texture = DownloadHandlerTexture.GetContent(_request);
+                        RawImageComponent.color = formerColor;
                         _rawImageSettings?.Load(RawImageComponent);
                         // The Vector4 is read as x, y, width, height for the Rect.
                         RawImageComponent.uvRect = new Rect(_uvRect.x, _uvRect.y, _uvRect.z, _uvRect.w);
@@ -89,8 +90,8 @@ namespace ValdeDor.Common.Utilities.UI.Data
                         Texture2D addedTexture = DownloadHandlerTexture.GetContent(_request);
                         
                         ImageComponent.sprite = _spriteSettings.CreateSprite(addedTexture);
-                        // Only the Image path restores the original colour. The RawImage path
-                        // leaves colour to _rawImageSettings.
+                        // Both paths restore the original colour. On the RawImage path,
+                        // _rawImageSettings may then override it.
                         ImageComponent.color = formerColor;
                     }
                 }
