@@ -29,8 +29,9 @@ namespace ValdeDor.Common.Utilities.UI
 			// The search starts at the parent, because GetComponentInParent on this transform
 			// would return this component itself.
 			var inputPassThrough = transform.parent.GetComponentInParent<DragInputPassThrough>();
+			var nearestHandler = transform.parent.GetComponentInParent<IDragHandler>() as Component;
 
-			if (inputPassThrough)
+			if (inputPassThrough && nearestHandler && inputPassThrough.gameObject == nearestHandler.gameObject)
 			{
 				//	other scripts wrap this script, so we need to get it as a layer between
 				beginTarget = inputPassThrough;
