@@ -320,17 +320,12 @@ namespace ValdeDor.Common.Utilities.UI.Layout
 		/// </param>
 		public static void LineUpCentered(Rectangle container, NativeArray<Rectangle> elements, Axis axis, in Padding padding, float spacing)
     {
-      // Afterwards the whole row is shifted so that the mean of the centers sits on the padded
-      // container's center. Centers of 10 and 30 average 20, and a padded center of 50 shifts
-      // every element by 30.
+      // Afterwards the whole row is shifted so that the midpoint of the row's bounds sits on the
+      // padded container's center. A row spanning 0 to 40 has a midpoint of 20, and a padded
+      // center of 50 shifts every element by 30.
       LineUp(container.Corner(Corner2D.LeftTop), elements, axis, padding, spacing);
       int coordinate = (int)axis;
-      float average = 0;
-      for (int i = 0; i < elements.Length; i++)
-      {
-        average += elements[i].Center[coordinate];
-      }
-      average /= elements.Length;
+      float average = GetBounds(elements).Center[coordinate];
       Rectangle paddedContainer = Rectangle.RemovePadding(container, padding);
       float offset = paddedContainer.Center[coordinate] - average;
       for (int i = 0; i < elements.Length; i++)
