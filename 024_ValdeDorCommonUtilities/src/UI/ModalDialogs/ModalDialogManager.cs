@@ -39,7 +39,7 @@ namespace ValdeDor.Common.Utilities.UI.ModalDialogs
     {
       // The first manager to be enabled keeps Instance; any later one destroys its whole
       // GameObject. The warning reads transform.parent.name, so a duplicate must have a parent.
-      if (Instance != null)
+      if (Instance != null && Instance != this)
       {
         Debug.LogWarning("Two ModalDialogManager were found in the scene. Destroying the one located under " + transform.parent.name);
         Destroy(gameObject);
