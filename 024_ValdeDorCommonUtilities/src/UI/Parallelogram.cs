@@ -81,9 +81,15 @@ namespace ValdeDor.Common.Utilities.UI
 		}
 		public Vector2 WorldPointToUV(Vector3 worldPoint)
 		{
+			var offset = worldPoint - lowerLeft;
+			var alongRight = Vector3.Dot(offset, right);
+			var alongUp = Vector3.Dot(offset, up);
+			var axisDot = Vector3.Dot(right, up);
+			var determinant = 1f - axisDot * axisDot;
+
 			return new Vector2(
-				Vector3.Dot(worldPoint - lowerLeft, right) / rightLength,
-				Vector3.Dot(worldPoint - lowerLeft, up) / upLength
+				(alongRight - axisDot * alongUp) / determinant / rightLength,
+				(alongUp - axisDot * alongRight) / determinant / upLength
 			);
 		}
 		public Vector3 UVToWorldPoint(Vector2 uv)
