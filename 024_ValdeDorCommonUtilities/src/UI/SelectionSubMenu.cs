@@ -1,3 +1,4 @@
+using System.Collections;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -91,11 +92,23 @@ namespace ValdeDor.Common.Utilities.UI
                     selectableIndex = NavigationPath.Length - 1;
                 }
 
-                NavigationPath[selectableIndex].OnSelect(eventData);
+                StartCoroutine(SelectNextFrame(NavigationPath[selectableIndex]));
             }
             else
             {
                 base.OnSelect(eventData);
+            }
+        }
+
+        /// <summary>
+        /// Moves the event system selection to the given Selectable once the current selection change has finished.
+        /// </summary>
+        private IEnumerator SelectNextFrame(Selectable target)
+        {
+            yield return null;
+            if (target != null)
+            {
+                target.Select();
             }
         }
     }
