@@ -183,8 +183,8 @@ namespace ValdeDor.Common.Utilities.UI.UGUIWrappers
                 // Restores the trigger that PointerClick hid, so the field can be dragged again.
                 eventTrigger.gameObject.SetActive(true);
             }
-            inputField.SetTextWithoutNotify(FloatToString(value, decimalPlaces));
             InvokePropertyChanged(text);
+            inputField.SetTextWithoutNotify(FloatToString(value, decimalPlaces));
             EditSessionEnded?.Invoke(this, EventArgs.Empty);
         }
 
@@ -260,7 +260,7 @@ namespace ValdeDor.Common.Utilities.UI.UGUIWrappers
             var result = value.ToString("F", numberFormat);
             // Only non-integers are trimmed, so "10" never becomes "1". With 2 places, 1.5 gives
             // "1.50" and then "1.5".
-            if (result.Length > 1 && !isInteger)
+            if (result.Length > 1 && !isInteger && result.Contains('.'))
             {
                 result = result.TrimEnd('0').TrimEnd('.');
             }
