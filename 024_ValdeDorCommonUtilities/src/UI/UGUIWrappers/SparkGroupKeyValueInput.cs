@@ -78,9 +78,20 @@ namespace ValdeDor.Common.Utilities.UI.UGUIWrappers
 
             // Only the most recently added dropdown is removed.
             var lastObject = ValueInputs.Count - 1;
-            Destroy(ValueInputs[lastObject].gameObject);
+            Destroy(GetCloneRoot(ValueInputs[lastObject]));
             ValueInputs.RemoveAt(lastObject);
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ValueInputs)));
+        }
+
+        private GameObject GetCloneRoot(TMP_Dropdown dropdown)
+        {
+            var templateParent = _dropdownTemplate.transform.parent;
+            var root = dropdown.transform;
+            while (root.parent != null && root.parent != templateParent)
+            {
+                root = root.parent;
+            }
+            return root.parent == templateParent ? root.gameObject : dropdown.gameObject;
         }
 
         private void OnEditSessionBeginning(object sender, EventArgs e)
@@ -114,6 +125,7 @@ namespace ValdeDor.Common.Utilities.UI.UGUIWrappers
         public void PerformLayout()
         {
             KeyInput.PerformLayout();
+            LayoutPerformed?.Invoke(this, EventArgs.Empty);
         }
     }
 }
