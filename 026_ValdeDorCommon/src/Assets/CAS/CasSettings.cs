@@ -161,6 +161,11 @@ namespace ValdeDor.Common.Assets.CAS
             }
 
             string trimmed = value.Trim();
+            if (trimmed.Trim('.').Length == 0)
+            {
+                return false;
+            }
+
             foreach (char c in trimmed)
             {
                 // char.IsLetterOrDigit accepts Unicode letters and digits, not only ASCII ones.
