@@ -43,7 +43,7 @@ namespace ValdeDor.Common.Assets.CAS.SparkCreationUtility.Normalizers
 
                     // A size that runs past the end of the file rejects the whole file rather than
                     // reading a truncated chunk.
-                    if (chunkDataOffset + chunkSize > data.Length)
+                    if (chunkSize < 0 || chunkSize > data.Length - chunkDataOffset)
                         return null;
 
                     if (c0 == 'f' && c1 == 'm' && c2 == 't' && c3 == ' ')
