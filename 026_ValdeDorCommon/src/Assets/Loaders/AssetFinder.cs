@@ -298,7 +298,16 @@ namespace ValdeDor.Common.Assets.Loaders
 
         private static void SearchLocal(string guid, AssetType type, Action<string, string> callback)
         {
-            if (!GetFilesLocal(type).TryGetValue(guid, out var files)) files = new List<string>();
+            List<string> files;
+            try
+            {
+                if (!GetFilesLocal(type).TryGetValue(guid, out files)) files = new List<string>();
+            }
+            catch (Exception e)
+            {
+                callback?.Invoke(null, $"Failed to locate {type} with GUID {guid} on local file system: {e.Message}");
+                return;
+            }
             switch (files.Count)
             {
                 case 0:
