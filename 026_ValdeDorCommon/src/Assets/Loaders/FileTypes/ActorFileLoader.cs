@@ -43,6 +43,7 @@ namespace ValdeDor.Common.Assets.Loaders.FileTypes
             Application.memoryUsageChanged += OnMemoryChange;
             _gltfDeferAgent = null;
             _gltfMaterialGenerator = null;
+            UnityEngine.Object.DontDestroyOnLoad(_defaultActor);
         }
 
         private void OnMemoryChange(in ApplicationMemoryUsageChange usage)
