@@ -215,28 +215,37 @@ namespace ValdeDor.Common.Assets
 
         /// <summary>
         /// The file name takes realtimeSinceStartupAsDouble, so overlapping downloads should get
-        /// distinct temp paths. Success is reported as true whenever no exception escapes.
+        /// distinct temp paths. Success is reported as false when the request or the write fails.
         /// </summary>
         private async void DownloadFile(string downloadLink, Action<bool, string> callback)
         {
             var filePath = string.Empty;
             var success = true;
             
-            using (var client = new HttpClient())
+            try
             {
-                var response = await client.GetAsync(downloadLink);
-
-                var mgmtExtension = response.Content.Headers.ContentType.MediaType;
-                var extension = _mimeTypesToExtension.TryGetValue(mgmtExtension, out var result)
-                    ? result
-                    : ".error";
-
-                filePath = Path.Combine(Application.temporaryCachePath,
-                    $"localizationTempFile{Time.realtimeSinceStartupAsDouble}{extension}");
-                await using (var stream = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None))
+                using (var client = new HttpClient())
                 {
-                    await response.Content.CopyToAsync(stream);
+                    var response = await client.GetAsync(downloadLink);
+                    response.EnsureSuccessStatusCode();
+
+                    var mgmtExtension = response.Content.Headers.ContentType?.MediaType ?? string.Empty;
+                    var extension = _mimeTypesToExtension.TryGetValue(mgmtExtension, out var result)
+                        ? result
+                        : ".error";
+
+                    filePath = Path.Combine(Application.temporaryCachePath,
+                        $"localizationTempFile{Time.realtimeSinceStartupAsDouble}{extension}");
+                    await using (var stream = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None))
+                    {
+                        await response.Content.CopyToAsync(stream);
+                    }
                 }
+            }
+            catch (Exception e)
+            {
+                LogUtility.LogError(e.Message);
+                success = false;
             }
 
             callback?.Invoke(success, filePath);
