@@ -32,7 +32,7 @@ namespace ValdeDor.Common.Assets
                     throw new InvalidOperationException("Cannot restore a null Map JSON object.");
 
                 // An empty Guid means no stored asset, so a blank map is created instead.
-                if (json.Guid != Guid.Empty)
+                if (json != null && json.Guid != Guid.Empty)
                 {
                     var filePath = await AssetFinder.FindMap(json.Guid);
                     if (strictRestoration)
@@ -63,7 +63,7 @@ namespace ValdeDor.Common.Assets
 
                 try
                 {
-                    json.Apply(map);
+                    json?.Apply(map);
                 }
                 catch (Exception e)
                 {
