@@ -94,6 +94,11 @@ namespace ValdeDor.Common.Assets
 
             // Dictionaries for caching settings for Sparks and Effects
             ConcurrentDictionary<Guid, IEffect> effects = new();
+            foreach (IEffect e in AssetCache.Instance.LoadedEffects)
+            {
+                effects[e.GuidInstance] = e;
+            }
+
             ConcurrentDictionary<Guid, (Spark.Json json, Spark spark)> sparks = new();
             ConcurrentBag<Spark> importedSparks = new();
 
