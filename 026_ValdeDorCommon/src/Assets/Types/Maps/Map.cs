@@ -42,6 +42,7 @@ namespace ValdeDor.Common.Assets.Types.Maps
             Metadata.Guid = metadata.Guid;
             Metadata.Name = metadata.Name;
             Metadata.Type = metadata.Type;
+            Metadata.KeyVals = metadata.KeyVals == null ? null : new Dictionary<string, string>(metadata.KeyVals);
 
             // Colliders and layers are set up before the actor is attached, so the actor already
             // has its physics setup once it carries a MapRef.
