@@ -354,6 +354,7 @@ public class PlayerActions
 	{
 		if(!_lastInteract)
 		{
+			_animator.SetBool(_actionNameInteract, false);
 			return;
 		}
 
