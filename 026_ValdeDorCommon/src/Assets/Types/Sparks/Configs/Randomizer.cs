@@ -112,7 +112,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Configs
             /// True while some value in [0, NumValidValues) has not been issued yet, e.g. 6 valid
             /// and 4 results leaves 2.
             /// </summary>
-            bool HasValidValues => _spark.Results.Count < _spark.NumValidValues;
+            bool HasValidValues => _spark.Results.FindAll(r => r < _spark.NumValidValues).Count < _spark.NumValidValues;
 
             readonly Randomizer _spark;
 
@@ -218,8 +218,8 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Configs
             protected override void OnEffect(Param[] @params, ISpark invoker)
             {
                 var value = @params[0].GetValue<int>();
-                // Lowering the count below existing results makes HasValidValues false at once, so
-                // the next unique call resets or reports no values.
+                // Lowering the count leaves older results in history, but HasValidValues only
+                // counts those below the new count.
                 _spark.NumValidValues = value;
                 InvokeOutput(invoker, 0);
             }
