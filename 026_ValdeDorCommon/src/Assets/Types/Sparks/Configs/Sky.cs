@@ -30,6 +30,9 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Configs
 
         private Material material;
 
+        private bool _activationRegistered;
+        private bool _skyActive;
+
         protected override void Initialize()
         {
             base.Initialize();
@@ -172,6 +175,14 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Configs
         {
             material.SetFloat("_Exposure", _exposure.Value);
 
+            // Handlers are registered once; later changes reapply the settings while active.
+            if (_activationRegistered)
+            {
+                if (_skyActive)
+                    ApplySkyRenderSettings(material);
+                return;
+            }
+            _activationRegistered = true;
 
             // Store and cache default skybox settings to restore them before deinitializing.
             var previousMode = AmbientMode.Skybox;
@@ -187,32 +198,38 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Configs
                 previousIntensity = RenderSettings.ambientIntensity;
                 previousLight = RenderSettings.ambientLight;
                 previousSkybox = RenderSettings.skybox;
-                
-                    // Sky mode scales skybox lighting by intensity; flat mode uses a white ambient
-                    // colour scaled by brightness.
-                    if (_ambientFromSky)
-                    {
-                        RenderSettings.ambientMode = AmbientMode.Skybox;
-                        RenderSettings.ambientIntensity = _ambientBrightness;
-                    }
-                    else
-                    {
-                        RenderSettings.ambientMode = AmbientMode.Flat;
-                        RenderSettings.ambientLight = Color.white * _ambientBrightness;
-                    }
-                
-                RenderSettings.skybox = material;
-                // Refreshes environment lighting so ambient and reflection changes show right
-                // away.
-                DynamicGI.UpdateEnvironment();
+                _skyActive = true;
+                ApplySkyRenderSettings(material);
             }, () =>
             {
+                _skyActive = false;
                 RenderSettings.ambientMode = previousMode;
                 RenderSettings.ambientIntensity = previousIntensity;
                 RenderSettings.ambientLight = previousLight;
                 RenderSettings.skybox = previousSkybox;
                 DynamicGI.UpdateEnvironment();
             });
+        }
+
+        private void ApplySkyRenderSettings(Material material)
+        {
+            // Sky mode scales skybox lighting by intensity; flat mode uses a white ambient
+            // colour scaled by brightness.
+            if (_ambientFromSky)
+            {
+                RenderSettings.ambientMode = AmbientMode.Skybox;
+                RenderSettings.ambientIntensity = _ambientBrightness;
+            }
+            else
+            {
+                RenderSettings.ambientMode = AmbientMode.Flat;
+                RenderSettings.ambientLight = Color.white * _ambientBrightness;
+            }
+
+            RenderSettings.skybox = material;
+            // Refreshes environment lighting so ambient and reflection changes show right
+            // away.
+            DynamicGI.UpdateEnvironment();
         }
 
         
