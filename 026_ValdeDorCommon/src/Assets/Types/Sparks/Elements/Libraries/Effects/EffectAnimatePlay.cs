@@ -68,6 +68,10 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects
             foreach (var renderer in spark.Actor.GetCandidateComponentsInChildren<Renderer>())
             foreach (var material in renderer.sharedMaterials)
             {
+                if (material == null)
+                {
+                    continue;
+                }
                 // Key is "renderer.material"; a renderer sharing one material twice, or two
                 // renderers with the same name, keep only the first entry.
                 var key = renderer.name + "." + material.name;
@@ -186,12 +190,13 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects
             switch (Direction3D)
             {
                 case DirectionType3D.X:
-                    // Wraps into [0, 360]; e.g. Speed 90 over one second from 300 gives 390,
-                    // stored as 30.
-                    rotation.x += Speed * Time.deltaTime;
-                    while (rotation.x > 360.0f) rotation.x -= 360.0f;
-                    while (rotation.x < 0.0f) rotation.x += 360.0f;
-                    break;
+                    // Turns about the object's own X axis each frame, so the spin stays
+                    // continuous past ninety degrees.
+                    if (_nameToObject.TryGetValue(ObjectName, out var go) && go != null)
+                    {
+                        go.transform.Rotate(Speed * Time.deltaTime, 0.0f, 0.0f, Space.Self);
+                    }
+                    return;
                 case DirectionType3D.Y:
                     rotation.y += Speed * Time.deltaTime;
                     while (rotation.y > 360.0f) rotation.y -= 360.0f;
