@@ -99,7 +99,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects
 
             // Finish is detected on the playing-to-stopped edge, so a clip that was never seen
             // playing does not trigger output.
-            if (_isPlayingLast && !_animation.isPlaying)
+            if (_isPlayingLast && !_animation.isPlaying && OwnsAnimation())
             {
                 // State is copied before clearing because ClearExecution nulls _invoker, which the
                 // output still needs.
