@@ -29,6 +29,8 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects
                 // in place once it is released.
                 eao.ConstraintEnable = false;
 
+                if (eao.Parent == null) continue;
+
                 // The holder is found with the same attach type the attach effect was set up with,
                 // so a root-level attach is also detached from the root.
                 var actor = EffectAttachUtils.GetActor(((IValueWrapperRO)eao.GetParams()[0]).GetValue<EffectAttachOn.AttachType>(), eao.Parent.gameObject);
