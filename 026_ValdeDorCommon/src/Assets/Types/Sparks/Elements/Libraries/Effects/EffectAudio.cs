@@ -151,9 +151,15 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects
                     ? _audioSources[clipIndex]
                     : null;
 
-                // One registration per source; a second play on the same source keeps the first
-                // hook.
-                if (source != null && executionToken.CanBeCanceled && !_playbackRegistrations.ContainsKey(source))
+                // One registration per source; a second play on the same source replaces the
+                // earlier hook.
+                if (source != null && _playbackRegistrations.TryGetValue(source, out var previous))
+                {
+                    _playbackRegistrations.Remove(source);
+                    previous.Dispose();
+                }
+
+                if (source != null && executionToken.CanBeCanceled)
                 {
                     // When the session is cancelled, playback stops and the hook removes and
                     // disposes itself.
