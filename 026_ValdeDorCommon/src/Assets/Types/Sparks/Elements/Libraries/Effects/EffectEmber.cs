@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -155,7 +156,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects {
             var parameters = GetParams();
             for (var i = 0; i < parameters.Length; i++) {
                 var param = parameters[i];
-                string value = param.ValueObject?.ToString() ?? string.Empty;
+                string value = Convert.ToString(param.ValueObject, CultureInfo.InvariantCulture) ?? string.Empty;
                 if (param.WrappedType == typeof(string)) {
                     // String arguments are quoted but not escaped, so a quote inside the value
                     // ends the literal.
