@@ -139,17 +139,17 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects
 				else
 				{
 					Vector3 desiredEuler = _rotationAngles;
-					// Each angle is wrapped to 0..360 and the shortest delta is taken per axis,
-					// e.g. from 350 to 10 turns +20 rather than -340.
+					// Each angle is wrapped to 0..360 and the turn from the old rotation is taken
+					// as the shortest delta per axis, e.g. from 350 to 10 turns +20 rather than -340.
 					desiredEuler.x = Mathf.Repeat(desiredEuler.x, 360f);
 					desiredEuler.y = Mathf.Repeat(desiredEuler.y, 360f);
 					desiredEuler.z = Mathf.Repeat(desiredEuler.z, 360f);
 
-					Vector3 currentEuler = _rotationOld.eulerAngles;
+					Vector3 currentEuler = (Quaternion.Inverse(_rotationOld) * Quaternion.Euler(desiredEuler)).eulerAngles;
 					_rotationAngles = new Vector3(
-						Mathf.DeltaAngle(currentEuler.x, desiredEuler.x),
-						Mathf.DeltaAngle(currentEuler.y, desiredEuler.y),
-						Mathf.DeltaAngle(currentEuler.z, desiredEuler.z)
+						Mathf.DeltaAngle(0f, currentEuler.x),
+						Mathf.DeltaAngle(0f, currentEuler.y),
+						Mathf.DeltaAngle(0f, currentEuler.z)
 					);
 					_rotationNew = Quaternion.Euler(desiredEuler);
 				}
