@@ -37,8 +37,8 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits {
             foreach (var animation in Animations) {
                 animation.playAutomatically = value;
                 if (value) {
-                    // Throws if an Animation has no clip assigned.
-                    var name = animation.clip!.name;
+                    // Skips an Animation that has no clip assigned.
+                    var name = animation.clip?.name;
                     if (!string.IsNullOrEmpty(name)) {
                         animation.Play(name);
                     }
