@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using ValdeDor.Common.Ember;
 using ValdeDor.Common.Utilities;
@@ -72,8 +73,29 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits
         {
             // Output is reset to null first so a failed call cannot leave a previous result
             // behind. For example, label Scale with value 2 appends "output = Scale(2)".
-            var functionCallString = $"output = null\noutput = {Label}({_value})";
+            var functionCallString = $"output = null\noutput = {Label}({ToEmberLiteral(_value)})";
             return _emberCode + "\n" + functionCallString;
+        }
+
+        private static string ToEmberLiteral(T value)
+        {
+            object boxed = value;
+            switch (boxed)
+            {
+                case null:
+                    return "null";
+                case string s:
+                    // MiniScript has no backslash escapes: a quote is doubled, and a line break,
+                    // which a literal cannot hold, is joined in with char().
+                    return "\"" + s.Replace("\"", "\"\"").Replace("\r", "\" + char(13) + \"")
+                        .Replace("\n", "\" + char(10) + \"") + "\"";
+                case bool b:
+                    return b ? "true" : "false";
+                case float f:
+                    return f.ToString("R", CultureInfo.InvariantCulture);
+                default:
+                    return Convert.ToString(boxed, CultureInfo.InvariantCulture);
+            }
         }
 
         private void OnRunComplete()
