@@ -75,9 +75,10 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits
                         }
 
                         Debug.Log($"Spark {newValueSpark.NameInstance} found");
-                        // This callback does not store value into _value.
+                        // The found target is applied and stored into _value.
                         SetIgnore((Spark)_value, false);
                         SetIgnore((Spark)value, true);
+                        _value = value;
                         Singleton<AssetCache>.Instance.OnSelectedChapterChangeDone -=
                             OnSelectedChapterChangeDone;
                     }
