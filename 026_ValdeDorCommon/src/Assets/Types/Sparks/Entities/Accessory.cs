@@ -49,6 +49,12 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Entities
             Singleton<Utilities.AssetCache>.Instance.PropertyChanged += OnPropertyChanged;
         }
 
+        protected override void DeInitialize()
+        {
+            Singleton<Utilities.AssetCache>.Instance.PropertyChanged -= OnPropertyChanged;
+            base.DeInitialize();
+        }
+
         private void SetupTraits()
         {
             // Position and rotation traits are removed because the parent constraint drives the
