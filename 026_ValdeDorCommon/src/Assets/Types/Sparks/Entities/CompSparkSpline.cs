@@ -62,7 +62,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Entities
         {
             // Init runs again when the extrude has lost its container, for example when
             // UpdateCurve is called before Awake.
-            if (!_extrude.Container)
+            if (!_extrude || !_extrude.Container)
             {
                 Init();
             }
@@ -92,12 +92,12 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Entities
                 _extrude.Radius = Radius;
                 _isDirty = true;
             }
-            // The clamped value is written back to SegmentsPerUnit, so the public field shows what
-            // is really used.
-            SegmentsPerUnit = ClampSegmentsPerUnit();
-            if (!NearlyEqual(_extrude.SegmentsPerUnit, SegmentsPerUnit))
+            // The clamped value is kept apart from SegmentsPerUnit, so the configured density
+            // stays the same for later curves.
+            var segmentsPerUnit = ClampSegmentsPerUnit();
+            if (!NearlyEqual(_extrude.SegmentsPerUnit, segmentsPerUnit))
             {
-                _extrude.SegmentsPerUnit = SegmentsPerUnit;
+                _extrude.SegmentsPerUnit = segmentsPerUnit;
                 _isDirty = true;
             }
 
@@ -130,13 +130,17 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Entities
 
         /// <summary>
         /// Caps the total segment count at MaxSegments. For example, length 20 at 16 per unit gives
-        /// 320, which is clamped to 256, so 256 / 20 = 12.8 per unit. A zero-length spline divides
-        /// zero by zero.
+        /// 320, which is clamped to 256, so 256 / 20 = 12.8 per unit. A zero-length spline keeps
+        /// SegmentsPerUnit as it is.
         /// </summary>
         private float ClampSegmentsPerUnit()
         {
             var spline = _container.Spline;
             var length = spline.GetLength();
+            if (length <= 0f)
+            {
+                return SegmentsPerUnit;
+            }
             var min = Mathf.Clamp(length * SegmentsPerUnit, 0, MaxSegments);
             return min / length;
         }
