@@ -312,7 +312,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Entities.Creatures
                 }
                 
 
-                string jsonName = fileInfoPath.Name.Replace(urlSuffix, ".json");
+                string jsonName = fileInfoPath.Path.Replace(urlSuffix, ".json");
                 if (System.IO.File.Exists(jsonName))
                 {
                     var jsonString = System.IO.File.ReadAllText(jsonName);
