@@ -309,7 +309,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Entities
                 // Add to groups approved names
                 List<string> addToGroups = new List<string>();
                 // Only names that currently match a loaded group are passed on; TryAddToGroup
-                // appends to _assignedGroups, so a name already assigned is added to it again.
+                // appends to _assignedGroups, so a name already assigned is skipped below.
                 foreach (string groupName in this._value)
                 {
                     foreach (Group loadedGroup in detectedGroups)
@@ -324,6 +324,10 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Entities
 
                 foreach (string groupName in addToGroups)
                 {
+                    if (_assignedGroups.Contains(groupName))
+                    {
+                        continue;
+                    }
                     TryAddToGroup(groupName, detectedGroups.ToArray());
                 }
             }
@@ -377,7 +381,10 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Entities
                     int index = _assignedGroups.IndexOf(lastName);
                     _assignedGroups[index] = newName;
                     index = _value.IndexOf(lastName);
-                    _value[index] = newName;
+                    if (index >= 0)
+                    {
+                        _value[index] = newName;
+                    }
                 }
                 // If _value already holds the new name, the spark is added to the renamed group
                 // and the name is appended to _assignedGroups, even when the replacement above has
@@ -461,8 +468,13 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Entities
 
             protected override void OnSet(ObservableCollection<string> value)
             {
-                // Replacing the collection does not move the CollectionChanged subscription from
-                // the old instance to the new one.
+                // Replacing the collection moves the CollectionChanged subscription from the old
+                // instance to the new one while the chapter listeners are attached.
+                if (_observedSparks != null)
+                {
+                    _value.CollectionChanged -= NotifyCollectionChanged;
+                    value.CollectionChanged += NotifyCollectionChanged;
+                }
                 this._value = value;
             }
         }
