@@ -29,6 +29,7 @@ namespace Unity.Mathematics
         public static float sqrt(float x) => MathF.Sqrt(x);
         public static float cos(float x) => MathF.Cos(x);
         public static float sin(float x) => MathF.Sin(x);
+        public static float radians(float x) => x * (MathF.PI / 180f);
 
         public static float2 abs(float2 x) => new float2(abs(x.x), abs(x.y));
         public static float2 min(float2 x, float2 y) => new float2(min(x.x, y.x), min(x.y, y.y));
@@ -60,6 +61,7 @@ namespace Unity.Mathematics
         public static float3 select(float3 a, float3 b, bool3 c) => new float3(c.x ? b.x : a.x, c.y ? b.y : a.y, c.z ? b.z : a.z);
         public static bool3 isfinite(float3 x) => new bool3(isfinite(x.x), isfinite(x.y), isfinite(x.z));
         public static float3 sign(float3 x) => new float3(sign(x.x), sign(x.y), sign(x.z));
+        public static float3 radians(float3 x) => new float3(radians(x.x), radians(x.y), radians(x.z));
         public static float3 rcp(float3 x) => 1f / x;
         public static float3 round(float3 x) => new float3(round(x.x), round(x.y), round(x.z));
         public static float3 sqrt(float3 x) => new float3(sqrt(x.x), sqrt(x.y), sqrt(x.z));

@@ -33,10 +33,10 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Entities
 
         private Quaternion StartRotation => Quaternion.Euler(_startRotation.GetValue<Vector3>());
         /// <summary>
-        /// Start uses Unity's Euler order while end uses Unity.Mathematics with ZXY order, so the
-        /// same angles may not give the same orientation at both ends.
+        /// Start uses Unity's Euler order while end uses Unity.Mathematics with ZXY order; both take
+        /// the angles in degrees, converted to radians for the end.
         /// </summary>
-        private Quaternion EndRotation => quaternion.Euler(_endRotation.GetValue<Vector3>(), math.RotationOrder.ZXY);
+        private Quaternion EndRotation => quaternion.Euler(math.radians(_endRotation.GetValue<Vector3>()), math.RotationOrder.ZXY);
         private float Radius => _radius.GetValue<float>();
         private float SegmentsPerUnit => _segmentPerUnit.GetValue<float>();
 
