@@ -50,8 +50,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Hierarchy.UIContainer
                 _hysteresisPositionFinder.Target = _playerHead;
             }
 
-            // This lambda is never unsubscribed. It also reads LoadedPlayer without a null check
-            // whenever that property changes.
+            // This lambda is never unsubscribed. It clears the head when LoadedPlayer becomes null.
             Singleton<AssetCache>.Instance.PropertyChanged += (sender, args) =>
             {
                 if (args.PropertyName != nameof(AssetCache.LoadedPlayer))
@@ -59,7 +58,8 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Hierarchy.UIContainer
                     return;
                 }
 
-                _playerHead = Singleton<AssetCache>.Instance.LoadedPlayer.GetBodyPart(HumanBodyBones.Head);
+                var player = Singleton<AssetCache>.Instance.LoadedPlayer;
+                _playerHead = player != null ? player.GetBodyPart(HumanBodyBones.Head) : null;
                 _hysteresisPositionFinder.Target = _playerHead;
             };
             
@@ -105,6 +105,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Hierarchy.UIContainer
         
         void OnChapterChangeDoneApplyUpdate(object sender, Chapter ch)
         {
+            Lifecycle.OnUpdateRemove(UIFollowPositionOnUpdate);
             Lifecycle.OnUpdate(UIFollowPositionOnUpdate);
         }
         
@@ -120,7 +121,11 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Hierarchy.UIContainer
         /// </summary>
         private void UIFollowPositionOnUpdate()
         {
-            // Depends on _playerHead being set; the update runs with no null check.
+            // Depends on _playerHead being set; nothing is done until it is.
+            if (_playerHead == null)
+            {
+                return;
+            }
             _hysteresisPositionFinder.HeadPositionOffset = _playerHead.forward * DistanceFromHead;
 
             var targetPosition = _hysteresisPositionFinder.SmoothedPosition;
