@@ -38,7 +38,8 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Hierarchy.UIContainer
 
         private void OnDestroy()
         {
-            UICamera = null;
+            if (UICamera == uiCamera)
+                UICamera = null;
         }
     }
 }
