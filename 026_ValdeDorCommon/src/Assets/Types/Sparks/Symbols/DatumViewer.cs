@@ -47,6 +47,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols
             AssetCache.Instance.OnSelectedChapterChangeDone -= OnChapterChangeDone;
             AssetCache.Instance.OnSelectedChapterChangeDone += OnChapterChangeDone;
 
+            _actorSeen = false;
             Lifecycle.OnUpdate(CheckDatumTrackedChanged);
 
             void OnChapterChangeDone(object o, Chapter chapter)
@@ -58,8 +59,8 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols
         }
 
         /// <summary>
-        /// The update hook is removed only when the finalizer runs, so until then the check keeps
-        /// running and returns early once the Actor is gone.
+        /// The update hook is removed by the check itself once the Actor is gone, and otherwise
+        /// when the finalizer runs.
         /// </summary>
         ~DatumViewer()
         {
@@ -71,14 +72,20 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols
         /// first value is always shown.
         /// </summary>
         float _value = float.MinValue;
+        private bool _actorSeen;
         private void CheckDatumTrackedChanged()
         {
-            if (_datumTracked == null)
+            if (Actor == null)
             {
+                if (_actorSeen)
+                {
+                    Lifecycle.OnUpdateRemove(CheckDatumTrackedChanged);
+                }
                 return;
             }
+            _actorSeen = true;
 
-            if (Actor == null)
+            if (_datumTracked == null)
             {
                 return;
             }
