@@ -67,9 +67,9 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols.Interactive
             AddTrait(typeof(InputFieldSymbol),
                      CreateAutoFontSizeTrait("Placeholder Auto Font Size", _placeholder, placeholderFontSizeTrait));
 
-            // Setting the trait writes the display component directly; TMP_InputField keeps its
-            // own text, which is what EffectApplyValue reads.
-            AddTrait(typeof(InputFieldSymbol), new TraitAnonymous<string>("Text", () => _text.text, value => _text.text = value));
+            // Setting the trait writes TMP_InputField's own text, which it redraws into the display
+            // component and which is what EffectApplyValue reads.
+            AddTrait(typeof(InputFieldSymbol), new TraitAnonymous<string>("Text", () => _inputField.text, value => _inputField.text = value));
 
             AddTrait(typeof(InputFieldSymbol),
                      new TraitAnonymous<Color32>("Text Color", () => _text.color, val => _text.color = (Color32) val, Color.black));
