@@ -25,6 +25,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols.Interactive
             // A trigger collider reports overlaps without physically blocking the player.
             _triggerCollider = gameObject.GetOrAddComponent<BoxCollider>();
             _triggerCollider.isTrigger = true;
+            _triggerCollider.size = ((RectTransform)transform).sizeDelta;
             _button = GetComponent<Button>();
             
             
