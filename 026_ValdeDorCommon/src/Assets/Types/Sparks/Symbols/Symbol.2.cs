@@ -99,7 +99,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols
                 typeof(RectTransform),
                 typeof(TextMeshProUGUI)
             );
-            ErrorDisplay.transform.SetParent(Actor.transform);
+            ErrorDisplay.transform.SetParent(Actor.transform, false);
             // The overlay fills the whole actor rect through stretched anchors with zero offsets.
             FillParent(ErrorDisplay.transform as RectTransform);
 
@@ -161,6 +161,11 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols
             */
             foreach (var graphic in Actor.GetCandidateComponentsInChildren<Graphic>())
             {
+                if (graphic.transform == Actor.transform)
+                {
+                    graphic.enabled = !isOn;
+                    continue;
+                }
                 graphic.gameObject.SetActive(!isOn);
             }
 
