@@ -27,7 +27,8 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols
 
         private void SetupTrait(Spark.BundledAssetInfo[] bundledAssetPaths, CompTextDisplay mainGraphic)
         {
-            Value = new DynamicEnum();
+            if (_value == null)
+                Value = new DynamicEnum();
             _textComponent = mainGraphic;
             FetchFonts(bundledAssetPaths);
         }
