@@ -86,7 +86,10 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols
 
         private void SetupTrait(Spark.BundledAssetInfo[] bundledAssets, Graphic mainGraphic)
         {
-            Value = new DynamicEnum();
+            if (_value == null)
+            {
+                Value = new DynamicEnum();
+            }
 
             MainGraphic = mainGraphic;
 
