@@ -275,7 +275,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols
 
         public virtual void SetVideoGraphicVisibility(bool isVisible)
         {
-            _graphic.enabled = isVisible;
+            if (_graphic) _graphic.enabled = isVisible;
         }
     }
 }
