@@ -302,12 +302,12 @@ namespace ValdeDor.Common.Assets.Types.Utilities
                     "chapter-reload-failed",
                     $"Failed to reload the chapter: {exception}");
             }
-            catch (Exception)
+            catch (Exception exception)
             {
-                // Any other failure returns a fixed diagnostic, without the exception details.
+                // Any other failure returns a diagnostic that includes the exception details.
                 deniedResult = rejected(
                     "chapter-preparation-failed",
-                    "The chapter could not be loaded completely. Your current content has been kept.");
+                    $"The chapter could not be loaded completely (module switch started: {moduleSwitchStarted}): {exception}");
                 return deniedResult;
             }
             finally
