@@ -65,6 +65,7 @@ namespace ValdeDor.Common.Assets.Types.Utilities
                 }
 
                 texture = image.sprite.texture;
+                resolution = Vector2Int.RoundToInt(image.sprite.rect.size);
             }
             else if (graphic is RawImage rawImage)
             {
@@ -79,9 +80,9 @@ namespace ValdeDor.Common.Assets.Types.Utilities
                 return false;
             }
             
-            // The texture's pixel size supplies the aspect ratio. For an Image this comes from the
-            // whole atlas texture, not from the sprite's rect.
-            resolution = new Vector2Int(texture.width, texture.height);
+            // The texture's pixel size supplies the aspect ratio. For an Image the sprite's rect
+            // is used instead, so a sprite packed in an atlas keeps its own proportions.
+            if (!(graphic is Image)) resolution = new Vector2Int(texture.width, texture.height);
             return true;
         }
 
