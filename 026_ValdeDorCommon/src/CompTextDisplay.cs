@@ -51,11 +51,17 @@ namespace ValdeDor.Common
                 // While scrambled, only _text is stored; ScrambleText(false) reapplies it.
                 if (_textDisplay != null && !_scrambled)
                 {
-                    if (Regex.IsMatch(value, @"\\u.{4}")) // looking for \u####
-                        value = Regex.Unescape(value);
+                    value = UnescapeText(value);
                     _textDisplay.text = value;
                 }
             }
+        }
+        private static string UnescapeText(string value)
+        {
+            if (value == null || !Regex.IsMatch(value, @"\\u.{4}")) // looking for \u####
+                return value;
+            try { return Regex.Unescape(value); }
+            catch (System.ArgumentException) { return value; }
         }
         public Color32 Color
         {
@@ -192,7 +198,7 @@ namespace ValdeDor.Common
                 return;
             }
 
-            _textDisplay.text = Text;
+            _textDisplay.text = UnescapeText(Text);
             _textDisplay.color = Color;
             _textDisplay.fontSize = FontSize;
             _textDisplay.raycastTarget = RaycastTarget;
