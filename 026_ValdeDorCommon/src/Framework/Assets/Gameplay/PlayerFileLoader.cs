@@ -85,9 +85,9 @@ namespace ValdeDor.Common.Framework.Assets.Gameplay
 
                 // DestroyImmediate is used so the prefab's placeholder children are gone before
                 // the model is parented and the animator rebinds.
-                foreach (Transform child in avatar)
+                for (int i = avatar.childCount - 1; i >= 0; i--)
                 {
-                    GameObject.DestroyImmediate(child.gameObject);
+                    GameObject.DestroyImmediate(avatar.GetChild(i).gameObject);
                 }
 
                 // With worldPositionStays false, the model keeps its local transform relative to
