@@ -12,7 +12,7 @@ namespace Obderex.Sparks.Quiz
 
         public CauseAnswered(Spark spark) : base(spark, 3)
         {
-            _spark = (IQuizSparkEvents)spark;
+            _spark = spark as IQuizSparkEvents;
 
             // Output ports 0, 1 and 2 are labelled in the same order as the AnswerCorrectness
             // values cast to an int in OnQuestionAnswered, so the order must stay in step with
