@@ -12,7 +12,7 @@ namespace Obderex.Sparks.Quiz
 
         public EffectReset(Spark spark) : base(spark, 1)
         {
-            _spark = (IQuizSparkReset)spark;
+            _spark = spark as IQuizSparkReset;
         }
 
         protected override void OnEffect(Param[] @params, ValdeDor.Common.Architecture.Entities.ISpark invoker)
