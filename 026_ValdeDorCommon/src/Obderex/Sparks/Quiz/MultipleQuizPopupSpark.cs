@@ -196,6 +196,7 @@ namespace Obderex.Sparks.Quiz
 
         private void InitializeCorrectAnswersTraits()
         {
+            _answerTraits.Clear();
             for(var index = 0; index < DEFAULT_CORRECT_COUNT; index++)
             {
                 var answerTrait = new TraitAnswer(this, new Answer(), new System.Guid(GUIDS[index]));
