@@ -119,7 +119,14 @@ namespace Obderex.Sparks.Quiz
             _quizPopupComponent.OnOptionClicked += HandleOptionClicked;
             // Pushes the options once at setup; later edits arrive through OnOptionsUpdated.
             _quizPopupComponent.UpdateOptions(_options.ToList());
+            Singleton<AssetCache>.Instance.OnSelectedChapterChangeDone -= OnChapterLoaded;
             Singleton<AssetCache>.Instance.OnSelectedChapterChangeDone += OnChapterLoaded;
+        }
+
+        protected override void DeInitialize()
+        {
+            Singleton<AssetCache>.Instance.OnSelectedChapterChangeDone -= OnChapterLoaded;
+            base.DeInitialize();
         }
 
         private void OnChapterLoaded(object sender, Chapter e)
