@@ -170,6 +170,16 @@ namespace ValdeDor.Builder.UI
             _options.RemoveAt(index);
 
             ValidateDropdown();
+
+            if (index < _selectedOption)
+            {
+                _selectedOption--;
+            }
+            else if (index == _selectedOption)
+            {
+                _selectedOption = -1;
+                SelectOption(0);
+            }
         }
 
         public void RemoveOption(string value)
@@ -186,10 +196,15 @@ namespace ValdeDor.Builder.UI
 
             ValidateDropdown();
 
-            // Runs after the removal: if the removed option was selected, the first option is
-            // selected instead.
-            if (_selectedOption == index)
+            // Runs after the removal: an option removed before the selection shifts it down; if
+            // the removed option was selected, the first option is selected instead.
+            if (index < _selectedOption)
             {
+                _selectedOption--;
+            }
+            else if (_selectedOption == index)
+            {
+                _selectedOption = -1;
                 SelectOption(0);
             }
         }
