@@ -73,13 +73,22 @@ namespace Bonfire.CAS.Storage
         public async Task<MemoryStream?> WriteAsync(CasUri uri, Stream content, CancellationToken ct = default)
         {
             var path = GetPathFor(uri);
-            // Content goes to a sibling ".tmp" file first, so the final path only appears once the
-            // copy has finished.
-            var tmp = path + ".tmp";
+            // Content goes to a uniquely named sibling ".tmp" file first, so the final path only
+            // appears once the copy has finished.
+            var tmp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
 
-            using (var file = File.Open(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
+            try
             {
-                await content.CopyToAsync(file, 81920, ct).ConfigureAwait(false);
+                using (var file = File.Open(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
+                {
+                    await content.CopyToAsync(file, 81920, ct).ConfigureAwait(false);
+                }
+            }
+            catch
+            {
+                // A failed or cancelled copy removes its own temp file, which no later write reuses.
+                File.Delete(tmp);
+                throw;
             }
 
             // When another writer has already placed the final file, the temp copy is dropped and
@@ -90,7 +99,14 @@ namespace Bonfire.CAS.Storage
             }
             else
             { 
-                File.Move(tmp, path);
+                try
+                {
+                    File.Move(tmp, path);
+                }
+                catch (IOException) when (File.Exists(path))
+                {
+                    File.Delete(tmp);
+                }
             }
 
             // The returned stream is a read-only in-memory copy of the whole file, so memory use
