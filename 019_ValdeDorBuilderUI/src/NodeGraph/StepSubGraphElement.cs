@@ -496,7 +496,7 @@ namespace ValdeDor.Builder.UI.NodeGraph
 
             // Shift adds to the selection. Without Shift, every kind of selection is replaced by
             // this node alone.
-            if (!shiftKey.action.IsPressed())
+            if (!shiftKey || !shiftKey.action.IsPressed())
             {
                 UIData.Instance.SelectedElements.Clear();
                 AssetCache.Instance.SelectedSparks.Clear();
