@@ -112,7 +112,10 @@ namespace ValdeDor.Builder.UI.NodeGraph
         {
             UnsubscribeChapter();
             chapter = Singleton<UIData>.Instance.GetOrCreateSelectedChapterUI();
-            chapter.Comments.CollectionChanged += Rebuild;
+            if (chapter != null)
+            {
+                chapter.Comments.CollectionChanged += Rebuild;
+            }
         }
 
         private void UnsubscribeChapter()
@@ -136,6 +139,11 @@ namespace ValdeDor.Builder.UI.NodeGraph
         {
             Clear();
             ChapterUI chapterUI = Singleton<UIData>.Instance.GetOrCreateSelectedChapterUI();
+            if (chapterUI == null)
+            {
+                return;
+            }
+
             // Only comments whose sub-graph equals the open one are shown; a null open sub-graph
             // shows the chapter-level comments.
             elements.AddRange(chapterUI.Comments.Where(c => c.SubGraph == subGraphManager.OpenSubGraph).Select(InitializeElement));
