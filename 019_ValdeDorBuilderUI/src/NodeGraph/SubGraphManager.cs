@@ -385,7 +385,7 @@ namespace ValdeDor.Builder.UI.NodeGraph
         
         private void UpdateSource()
         {
-            UpdateSource(openSubGraph == null ? UIData.Instance.GetOrCreateSelectedChapterUI().SubGraphs : null);
+            UpdateSource(openSubGraph == null ? UIData.Instance.GetOrCreateSelectedChapterUI()?.SubGraphs : null);
         }
 
         private void UpdateSource(ClearableObservableCollection<SubGraph> subGraphSource)
