@@ -365,7 +365,7 @@ namespace ValdeDor.Builder.UI.NodeGraph
 
             // Without shift, the click replaces the selection across all selection sets; with
             // shift, this card is added to it.
-            if (!shiftKey.action.IsPressed())
+            if (!shiftKey || !shiftKey.action.IsPressed())
             {
                 UIData.Instance.SelectedElements.Clear();
                 AssetCache.Instance.SelectedSparks.Clear();
