@@ -154,6 +154,8 @@ namespace ValdeDor.Builder.UI.NodeGraph
             {
                 openButton.onClick.RemoveListener(Open);
             }
+
+            Unbind();
         }
 
         public void Bind(SubGraph target)
@@ -174,6 +176,7 @@ namespace ValdeDor.Builder.UI.NodeGraph
 	            errorEffect.Init(target);
             }
             UIData.Instance.SelectedElements.CollectionChanged += UpdateSelectionEffect;
+            UpdateSelectionEffect(this, null);
             if (deleteButton)
             {
                 deleteButton.onClick.AddListener(Delete);
