@@ -125,9 +125,15 @@ namespace ValdeDor.Common.Utilities.UI.AssetControls
         /// </summary>
         public void Poll()
         {
-            // Rebuilds on every poll, so portals added or removed after Bind still show up, even
-            // though their name changes are not subscribed.
+            // Rebuilds on every poll, so portals added or removed after Bind still show up; while
+            // bound, the shown portal and the name subscriptions follow the new list.
+            this.UnsubscribeFromNameChanges();
             this.RebuildNamesList();
+            if (this.Target != null)
+            {
+                this.UpdateUI(this, EventArgs.Empty);
+                this.SubscribeToNameChanges();
+            }
         }
 
         /// <summary>
