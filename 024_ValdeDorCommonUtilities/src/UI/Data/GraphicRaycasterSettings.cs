@@ -1,4 +1,5 @@
 using System;
+using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -8,10 +9,7 @@ namespace ValdeDor.Common.Utilities.UI.Data
 	public class GraphicRaycasterSettings : IComponentSettings
 	{
 		public LayerMask BlockingMask;
-		/// <summary>
-		/// Private, so JSON serializers using public fields only skip it and the blocking setting
-		/// may load as its default.
-		/// </summary>
+		[SerializeField, JsonProperty]
 		private GraphicRaycaster.BlockingObjects _BlockingObjects;
 		public bool IgnoreReverse;
 
