@@ -131,7 +131,12 @@ namespace ValdeDor.Common.Utilities.UI.ParamControls.SparkGroup
         private void DestroyDropdown()
         {
             int index = _selectedSparkDropdowns.Count - 1;
-            Destroy(_selectedSparkDropdowns[index].gameObject);
+            var clone = _selectedSparkDropdowns[index].transform;
+            while (clone.parent != _dropDownTemplate.transform.parent)
+            {
+                clone = clone.parent;
+            }
+            Destroy(clone.gameObject);
             _selectedSparkDropdowns.RemoveAt(index);
         }
 
