@@ -65,6 +65,7 @@ namespace ValdeDor.Common.Utilities.UI.UGUIWrappers
             // Layout is delegated to both fields, key first.
             KeyInput.PerformLayout();
             ValueInput.PerformLayout();
+            LayoutPerformed?.Invoke(this, EventArgs.Empty);
         }
     }
 }
