@@ -212,6 +212,10 @@ namespace ValdeDor.Common.Assets.Loaders.FileTypes
                 var sharedMaterials = renderer.sharedMaterials;
                 foreach (var material in sharedMaterials)
                 {
+                    if (material == null)
+                    {
+                        continue;
+                    }
                     var texturePropertyNames = material.GetTexturePropertyNames();
                     foreach (var texturePropertyName in texturePropertyNames)
                     {
