@@ -149,7 +149,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects {
 
         /// <summary>
         /// Builds the call by appending the argument list to the script, for example
-        /// Foo("hi",2,True).
+        /// Foo("hi",2,true).
         /// </summary>
         private string AddParametersToEmberCode() {
             var arguments = string.Empty;
@@ -158,9 +158,12 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Effects {
                 var param = parameters[i];
                 string value = Convert.ToString(param.ValueObject, CultureInfo.InvariantCulture) ?? string.Empty;
                 if (param.WrappedType == typeof(string)) {
-                    // String arguments are quoted but not escaped, so a quote inside the value
-                    // ends the literal.
-                    value = "\"" + value + "\"";
+                    // String arguments are quoted the MiniScript way: a quote is doubled, and a
+                    // line break, which a literal cannot hold, is joined in with char().
+                    value = "\"" + value.Replace("\"", "\"\"").Replace("\r", "\" + char(13) + \"")
+                        .Replace("\n", "\" + char(10) + \"") + "\"";
+                } else if (param.WrappedType == typeof(bool)) {
+                    value = value.ToLowerInvariant();
                 }
                 arguments += value;
                 if (i + 1 < parameters.Length) {
