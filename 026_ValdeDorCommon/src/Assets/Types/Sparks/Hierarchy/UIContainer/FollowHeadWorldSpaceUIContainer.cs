@@ -50,18 +50,9 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Hierarchy.UIContainer
                 _hysteresisPositionFinder.Target = _playerHead;
             }
 
-            // This lambda is never unsubscribed. It clears the head when LoadedPlayer becomes null.
-            Singleton<AssetCache>.Instance.PropertyChanged += (sender, args) =>
-            {
-                if (args.PropertyName != nameof(AssetCache.LoadedPlayer))
-                {
-                    return;
-                }
-
-                var player = Singleton<AssetCache>.Instance.LoadedPlayer;
-                _playerHead = player != null ? player.GetBodyPart(HumanBodyBones.Head) : null;
-                _hysteresisPositionFinder.Target = _playerHead;
-            };
+            // Unsubscribed in Destroy. It clears the head when LoadedPlayer becomes null.
+            Singleton<AssetCache>.Instance.PropertyChanged -= OnLoadedPlayerChanged;
+            Singleton<AssetCache>.Instance.PropertyChanged += OnLoadedPlayerChanged;
             
             _distanceFromHeadTrait = new TraitAnonymous<float>("Distance from Head", 3);
             AddTrait(typeof(FollowHeadWorldSpaceUIContainer), _distanceFromHeadTrait);
@@ -103,6 +94,18 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Hierarchy.UIContainer
             RemoveTrait(typeof(WorldSpaceUIContainer), _rotateToCamera.Label);
         }
         
+        void OnLoadedPlayerChanged(object sender, System.ComponentModel.PropertyChangedEventArgs args)
+        {
+            if (args.PropertyName != nameof(AssetCache.LoadedPlayer))
+            {
+                return;
+            }
+
+            var player = Singleton<AssetCache>.Instance.LoadedPlayer;
+            _playerHead = player != null ? player.GetBodyPart(HumanBodyBones.Head) : null;
+            _hysteresisPositionFinder.Target = _playerHead;
+        }
+        
         void OnChapterChangeDoneApplyUpdate(object sender, Chapter ch)
         {
             Lifecycle.OnUpdateRemove(UIFollowPositionOnUpdate);
@@ -112,6 +115,7 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Hierarchy.UIContainer
         public override void Destroy()
         {
             Singleton<AssetCache>.Instance.OnSelectedChapterChangeDone -= OnChapterChangeDoneApplyUpdate;
+            Singleton<AssetCache>.Instance.PropertyChanged -= OnLoadedPlayerChanged;
             Lifecycle.OnUpdateRemove(UIFollowPositionOnUpdate);
             base.Destroy();
         }
