@@ -47,12 +47,15 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Entities
         public override Guid Guid => new Guid("a27b09a5-75f3-4217-a841-085ecd77f75c");
 
         /// <summary>
-        /// Value is replaced before the paths are read, so the enum's display names always come
-        /// from bundledAssetPaths rather than from initialValue.
+        /// A fresh value is made only when no initialValue was given; the enum's display names
+        /// always come from bundledAssetPaths.
         /// </summary>
         private void SetupTrait(string[] bundledAssetPaths, Transform actorContent)
         {
-            Value = new DynamicEnum();
+            if (_value == null)
+            {
+                Value = new DynamicEnum();
+            }
             ActorContent = actorContent;
             FetchModelPaths(bundledAssetPaths);
         }
