@@ -395,11 +395,11 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Entities.Creatures
             playerMeshGo.GetCandidateComponentInChildren<CharacterController>().enabled = false;
             var avatarParentGo = playerMeshGo.transform.Find("Avatar").transform;
             //Odd pattern #1: there's an Avatar child object in the JSON prefab that must be discarded in favor of the one in the Player prefab for jump component reasons
-            foreach (Transform child in avatarParentGo)
+            for (int i = avatarParentGo.childCount - 1; i >= 0; i--)
             {
                 // DestroyImmediate is used because the avatar is reparented into this same parent
                 // right after, and a deferred destroy would leave the old child in place.
-                UnityEngine.Object.DestroyImmediate(child.gameObject);
+                UnityEngine.Object.DestroyImmediate(avatarParentGo.GetChild(i).gameObject);
             }
             go.transform.SetParent(avatarParentGo, false);
             var line = playerMeshGo.GetCandidateComponentInChildren<LineRenderer>();
