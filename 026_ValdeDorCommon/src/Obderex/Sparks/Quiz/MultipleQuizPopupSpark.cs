@@ -170,7 +170,14 @@ namespace Obderex.Sparks.Quiz
             // matches.
             _quizPopupComponent.EnableSubmitButton(false);
             // Randomisation is applied each time a chapter finishes loading, not at setup.
+            Singleton<AssetCache>.Instance.OnSelectedChapterChangeDone -= OnChapterLoaded;
             Singleton<AssetCache>.Instance.OnSelectedChapterChangeDone += OnChapterLoaded;
+        }
+
+        protected override void DeInitialize()
+        {
+            Singleton<AssetCache>.Instance.OnSelectedChapterChangeDone -= OnChapterLoaded;
+            base.DeInitialize();
         }
 
         private void OnAnswersCountSet(int value)
