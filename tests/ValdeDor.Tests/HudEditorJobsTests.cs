@@ -145,6 +145,20 @@ namespace ValdeDor.Tests
             Assert.Contains(ImageSelected + " [dropdown 1 \"B\"]", Device.Execute("screen"));
         }
 
+        /// <summary>Text typed in the inspector for the selected text symbol, a Windows path, is shown as typed.</summary>
+        [Fact]
+        public void TextTypedInTheInspectorIsShownAsTyped()
+        {
+            TextViewer text = SelectedTextOnTheHud();
+            const string Input = "Traits Inspector(Clone)/Traits/Viewport/Content/StringControl(Clone)#2/Input";
+
+            Assert.Equal("", Device.Execute("type " + Input + @" C:\users\docs"));
+            Assert.Equal("", Device.Execute("submit " + Input));
+            Player.Frames(2);
+
+            Assert.Equal(@"C:\users\docs", text.Actor.GetComponentInChildren<TMP_Text>().text);
+        }
+
         [Fact]
         public void DraggingTheSelectionFrameMovesTheSymbolAndUndoPutsItBack()
         {

@@ -159,7 +159,7 @@ namespace ValdeDor.Tests
             int from = LogCount();
             (string output, _) = Run(DataDir("program"), Array.Empty<string>(),
                 () => "frames 10\n" + AcceptLicence + "click SelectAccountType/AccountLogin\nframes 2\nclick Login/ForgotPassword\nframes 2\n" +
-                      "type PasswordRecovery/Email forgetful@example.com\nsubmit PasswordRecovery/Email\nclick PasswordRecovery/SendEmail\nframes 60\nscreen\n",
+                      "type PasswordRecovery/Email Forgetful@example.com\nsubmit PasswordRecovery/Email\nclick PasswordRecovery/SendEmail\nframes 60\nscreen\n",
                 () => $"type VerifyCode/Code {CodeFor("forgetful@example.com", from)}\nsubmit VerifyCode/Code\nclick VerifyCode/VerifyCodeButton\nframes 60\n" +
                       "type NewPassword/Password new-password\ntype NewPassword/ConfirmPassword new-password\nclick NewPassword/ResetPassword\nframes 60\nscreen\n" +
                       SignIn("forgetful@example.com", "old-password") + "screen\n" + SignIn("forgetful@example.com", "new-password") + "screen\nquit\n");
