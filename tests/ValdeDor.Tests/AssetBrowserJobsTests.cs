@@ -21,7 +21,7 @@ using FileExtensions = ValdeDor.Common.Utilities.Constants.FileExtensions;
 namespace ValdeDor.Tests
 {
     /// <summary>
-    /// The asset browser's jobs (issue 24), each from the Builder on a new book as a signed-in Pro
+    /// The asset browser's jobs, each from the Builder on a new book as a signed-in Pro
     /// user, driven through the device: folders and breadcrumbs, the search index, rename, move by
     /// drop, delete (refused for a spark the open book uses), linked folders, import and export, and a refused import.
     /// </summary>

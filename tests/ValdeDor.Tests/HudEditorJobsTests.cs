@@ -23,7 +23,7 @@ using FileExtensions = ValdeDor.Common.Utilities.Constants.FileExtensions;
 namespace ValdeDor.Tests
 {
     /// <summary>
-    /// The HUD editor's jobs (issue 23) from a book opened with the ribbon's New, driven through the
+    /// The HUD editor's jobs from a book opened with the ribbon's New, driven through the
     /// device: choosing the UI container, dropping symbols from the asset browser onto it, moving,
     /// scaling, turning and nudging them with undo, the grid snap and the hidden-container warning.
     /// </summary>

@@ -39,7 +39,7 @@ using FileExtensions = ValdeDor.Common.Utilities.Constants.FileExtensions;
 namespace ValdeDor.Tests
 {
     /// <summary>
-    /// The platform jobs of the Builder (issue 24) from the Builder scene against the stand-in server.
+    /// The platform jobs of the Builder from the Builder scene against the stand-in server.
     /// </summary>
     public sealed class PlatformJobsTests : ServerRun
     {

@@ -37,7 +37,7 @@ using FileLocations = ValdeDor.Common.Utilities.Constants.FileLocations;
 namespace ValdeDor.Tests
 {
     /// <summary>
-    /// The spark jobs of the Builder (issue 22), each from a book opened with the ribbon's New and
+    /// The spark jobs of the Builder, each from a book opened with the ribbon's New and
     /// driven through the device: drops from the asset browser onto the map editor, the entities panel
     /// and the inspector; selection; trait edits; cut, copy, paste and delete; and the entities, config
     /// and symbols panels, with their order and folded groups saved in the book.
