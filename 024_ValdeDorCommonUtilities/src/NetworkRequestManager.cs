@@ -55,8 +55,8 @@ public static class NetworkRequestManager
                 {
                     if (timer.Elapsed.TotalSeconds > parameters.MaxSecondsBeforeTimeout)
                     {
-                        string error = $"Timed out after {(object)parameters.MaxSecondsBeforeTimeout} seconds while sending request to {(object)parameters.URL}";
-                        Debug.LogError((object) error);
+                        string error = $"Timed out after {parameters.MaxSecondsBeforeTimeout} seconds while sending request to {parameters.URL}";
+                        Debug.LogError(error);
                         parameters.OnCompleteFailedCallback?.Invoke(www, error);
                         yield break;
                     }
@@ -90,7 +90,7 @@ public static class NetworkRequestManager
             else
             {
                 var error = $"Web Request Result was not successful. {www.result}, error: {www.error}";
-                Debug.LogError((object) error);
+                Debug.LogError(error);
                 parameters.OnCompleteFailedCallback?.Invoke(www, error);
                 break;
             }
