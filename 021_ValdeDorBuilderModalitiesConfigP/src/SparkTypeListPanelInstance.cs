@@ -88,14 +88,7 @@ namespace ValdeDor.Builder.Modalities.ConfigPanel
             }
 
             // closeButton is set on every setup, so a reused row reflects the current spark.
-            if (!SparkShown.IsDeletable)
-            {
-                closeButton.interactable = false;
-            }
-            else
-            {
-                closeButton.interactable = true;
-            }
+            closeButton.interactable = SparkShown.IsDeletable;
         }
 
         private void InitializeVisibilityToggle()

@@ -15,7 +15,7 @@ namespace ValdeDor.Common.Utilities
             {
                 // Generic classes in the chain are compared as they are and by their open definition,
                 // so an open base matches any type arguments and a closed base only its own.
-                if (type == current || type == (current.IsGenericType ? current.GetGenericTypeDefinition() : current))
+                if (type == current || (current.IsGenericType && type == current.GetGenericTypeDefinition()))
                     return true;
                 current = current.BaseType;
             }

@@ -127,21 +127,13 @@ namespace ValdeDor.Common.Utilities.UI.ParamControls
             // The ratio baseline is captured once per edit session. Scaling from the live value
             // would compound each keystroke's factor onto the last.
             _fixedRatioStart = CurrentValue;
-            EventHandler handler = EditSessionBeginning;
-            if (handler != null)
-            {
-                handler(this, EventArgs.Empty);
-            }
+            EditSessionBeginning?.Invoke(this, EventArgs.Empty);
         }
 
         private void EndEditSession(object sender, EventArgs e)
         {
             RecordChange(sender, e);
-            EventHandler handler = EditSessionEnded;
-            if (handler != null)
-            {
-                handler(this, EventArgs.Empty);
-            }
+            EditSessionEnded?.Invoke(this, EventArgs.Empty);
         }
 
         private Vector2 GetFixedRatioValue(object sender, Vector2 value)

@@ -171,6 +171,8 @@ namespace ValdeDor.Builder.UI
 
             ValidateDropdown();
 
+            // Runs after the removal: an option removed before the selection shifts it down; if
+            // the removed option was selected, the first option is selected instead.
             if (index < _selectedOption)
             {
                 _selectedOption--;
@@ -189,24 +191,7 @@ namespace ValdeDor.Builder.UI
 
             if (foundOption == null) return;
 
-            int index = _options.IndexOf(foundOption);
-            DestroyOption(index);
-            _options.RemoveAt(index);
-
-
-            ValidateDropdown();
-
-            // Runs after the removal: an option removed before the selection shifts it down; if
-            // the removed option was selected, the first option is selected instead.
-            if (index < _selectedOption)
-            {
-                _selectedOption--;
-            }
-            else if (_selectedOption == index)
-            {
-                _selectedOption = -1;
-                SelectOption(0);
-            }
+            RemoveOption(_options.IndexOf(foundOption));
         }
 
         /// <summary>
