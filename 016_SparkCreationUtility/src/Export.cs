@@ -4,6 +4,7 @@ using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Threading.Tasks;
 using UnityEngine;
 
 public static class Export
@@ -24,13 +25,13 @@ public static class Export
         File.WriteAllText(Path.Combine(path, "Metadata.txt"), json);
     }
 
-    public static void BuildGeometry(GameObject go, string path)
+    public static async Task BuildGeometry(GameObject go, string path)
     {
         var export = new GameObjectExport();
         export.AddScene(new[] { go });
-        // Waits on the async export with .Result, which blocks the calling thread until the file
-        // has been written.
-        if (!export.SaveToFileAndDispose(path, default).Result)
+        // Awaits the async export, whose continuations need the main thread, so the calling
+        // (main) thread is not blocked while the file is written.
+        if (!await export.SaveToFileAndDispose(path, default))
         {
             Debug.LogError("Failed to export GLTF from " + go.name + " to " + path);
         }

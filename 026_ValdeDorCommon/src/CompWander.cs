@@ -104,12 +104,14 @@ namespace ValdeDor.Common
                 if (TryGetBounds(gameObject, out var localBounds))
                 {
                     // With a missing or zero-size renderer set, the added controller keeps Unity's
-                    // defaults. Example: bounds 2 high give height 2, radius 0.5 and centre y 1
-                    // plus skinWidth.
-                    var localSkinOffset = localBounds.size.y * 0.5f + _characterController.skinWidth;
+                    // defaults. The renderers' bounds are in world space and the controller's sizes
+                    // local, so the height is divided by the object's scale. Example: bounds 2 high
+                    // on an unscaled object give height 2, radius 0.5 and centre y 1 plus skinWidth.
+                    var localHeight = localBounds.size.y / transform.lossyScale.y;
+                    var localSkinOffset = localHeight * 0.5f + _characterController.skinWidth;
                     _characterController.center = new Vector3(0f, localSkinOffset, 0f);
-                    _characterController.radius = localBounds.size.y / 4;
-                    _characterController.height = localBounds.size.y;
+                    _characterController.radius = localHeight / 4;
+                    _characterController.height = localHeight;
                 }
             }
 
@@ -204,6 +206,9 @@ namespace ValdeDor.Common
 
         void UpdateSpeed()
         {
+            // A frame with no game time (time scale 0) has nothing to measure a speed over.
+            if (Time.deltaTime <= 0f)
+                return;
             var position = transform.position;
             // Horizontal speed is measured from actual displacement, so blocked movement reads as
             // slow even while a speed is requested.

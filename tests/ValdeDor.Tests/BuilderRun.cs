@@ -127,7 +127,7 @@ namespace ValdeDor.Tests
                 // A metre cube as its model, exported as the utility exports one.
                 var cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
                 string model = Path.Combine(Path.GetTempPath(), metadata.Guid + ".glb");
-                Export.BuildGeometry(cube, model);
+                Export.BuildGeometry(cube, model).Wait();
                 UnityEngine.Object.DestroyImmediate(cube);
                 actor = new[] { new SparkPackageSourceFile(model, name + ".glb") };
             }

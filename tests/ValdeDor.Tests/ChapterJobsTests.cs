@@ -114,6 +114,21 @@ namespace ValdeDor.Tests
         }
 
         [Fact]
+        public void ConnectingChaptersThatAreAlreadyLinkedLeavesNothingToUndo()
+        {
+            (Chapter first, Chapter second) = TwoChapters();
+            Connect(Socket(NodeOf(first), "Outputs"), Socket(NodeOf(second), "Inputs"));
+            Connect(Socket(NodeOf(second), "Outputs"), Socket(EndNode(), "Inputs"));
+
+            // The same link again is refused, so Undo takes back the last link made, to End.
+            Connect(Socket(NodeOf(first), "Outputs"), Socket(NodeOf(second), "Inputs"));
+            Assert.Equal("", Device.Execute("click " + Right + "Undo"));
+
+            Assert.Equal(new[] { second }, first.Outputs);
+            Assert.Empty(Loaded.ChaptersEnd);
+        }
+
+        [Fact]
         public void ConnectingStartToAChapterMakesItTheBooksFirstChapter()
         {
             (Chapter first, Chapter second) = TwoChapters();

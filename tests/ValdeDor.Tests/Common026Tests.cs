@@ -11,12 +11,14 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.Host;
 using UnityEngine.UI;
+using ValdeDor.Common;
 using ValdeDor.Common.Assets.CAS;
 using ValdeDor.Common.Assets.Loaders;
 using ValdeDor.Common.Assets.Packages;
 using ValdeDor.Common.Assets.Types.Sparks;
 using ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits;
 using ValdeDor.Common.Assets.Types.Sparks.Entities;
+using ValdeDor.Common.Ember;
 using ValdeDor.Start.Scenes;
 using Xunit;
 using FileExtensions = ValdeDor.Common.Utilities.Constants.FileExtensions;
@@ -124,6 +126,49 @@ namespace ValdeDor.Tests
 
             var trait = Assert.Single(spark.Traits, t => t.Label == "Glow");
             Assert.Equal(typeof(float), trait.WrappedType);
+        }
+
+        /// <summary>
+        /// Values handed to Ember scripts come back whole: a Vector4 keeps its w, a Color32 its
+        /// channels.
+        /// </summary>
+        [Fact]
+        public void MinifiedVectorsAndColoursComeBackWhole()
+        {
+            Assert.True(MiniScriptUtils.Minify(new Vector4(1f, 2f, 3f, 4f), out var vector));
+            Assert.True(MiniScriptUtils.DeMinify(vector, typeof(Vector4), out object vectorBack));
+            Assert.Equal(new Vector4(1f, 2f, 3f, 4f), vectorBack);
+
+            var colour = new Color32(200, 100, 50, 128);
+            Assert.True(MiniScriptUtils.Minify(colour, out var minified));
+            Assert.True(MiniScriptUtils.DeMinify(minified, typeof(Color32), out object colourBack));
+            Assert.Equal(colour, colourBack);
+        }
+
+        /// <summary>
+        /// A wanderer on a scaled object without a controller gets one of the object's local size,
+        /// and it stays where it is while game time is frozen (as a chapter reload freezes it).
+        /// </summary>
+        [Fact]
+        public void AWanderersControllerFitsTheScaledObjectAndFrozenTimeLeavesItInPlace()
+        {
+            var crate = GameObject.CreatePrimitive(UnityEngine.PrimitiveType.Cube);
+            crate.transform.localScale = new Vector3(1f, 2f, 1f);
+            crate.AddComponent<CompWander>();
+            try
+            {
+                Assert.Equal(1f, crate.GetComponent<CharacterController>().height, 3);
+                Player.Frames(10);
+                Vector3 at = crate.transform.position;
+                Time.timeScale = 0f;
+                Player.Frames(3);
+                Assert.Equal(at, crate.transform.position);
+            }
+            finally
+            {
+                Time.timeScale = 1f;
+                UnityEngine.Object.DestroyImmediate(crate);
+            }
         }
 
         private static T Child<T>(GameObject parent, string name) where T : Component

@@ -16,7 +16,8 @@ namespace ValdeDor.Tests
     {
         private enum TestEvent
         {
-            Deferred
+            Deferred,
+            Unheard
         }
 
         private sealed class LogCommand : ICommand
@@ -111,6 +112,14 @@ namespace ValdeDor.Tests
             {
                 EventManager.RemoveListener(TestEvent.Deferred, responder);
             }
+        }
+
+        [Fact]
+        public void AnEventNobodyListensToRunsItsFallback()
+        {
+            bool fellBack = false;
+            EventManager.TriggerEvent(TestEvent.Unheard, null, () => fellBack = true);
+            Assert.True(fellBack);
         }
 
         [Fact]

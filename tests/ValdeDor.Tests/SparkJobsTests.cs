@@ -53,7 +53,7 @@ namespace ValdeDor.Tests
             ground.transform.localScale = new Vector3(1000f, 1f, 1000f);
             ground.transform.position = new Vector3(0f, -0.5f, 0f);
             string model = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".glb");
-            Export.BuildGeometry(ground, model);
+            Export.BuildGeometry(ground, model).Wait();
             Object.DestroyImmediate(ground);
             byte[] bytes = File.ReadAllBytes(model);
             File.Delete(model);
@@ -203,7 +203,7 @@ namespace ValdeDor.Tests
             string path = Path.Combine(ValdeDor.Common.Utilities.Constants.FileLocations.Spark, metadata.Guid + FileExtensions.Spark);
             var cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
             string model = Path.Combine(Path.GetTempPath(), metadata.Guid + ".glb");
-            Export.BuildGeometry(cube, model);
+            Export.BuildGeometry(cube, model).Wait();
             Object.DestroyImmediate(cube);
             BuildSparkPackage(metadata, path, new[] { new SparkPackageSourceFile(model, name + ".glb") });
             File.Delete(model);

@@ -4,9 +4,13 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using TMPro;
+using UnityEngine;
 using UnityEngine.Host;
+using UnityEngine.UI;
 using ValdeDor.Common.Utilities;
 using ValdeDor.Common.Utilities.UI.Binding;
+using ValdeDor.Common.Utilities.UI.Data;
 using Xunit;
 
 namespace ValdeDor.Tests
@@ -175,6 +179,36 @@ namespace ValdeDor.Tests
             Assert.Equal(3, lateUpdates);
             Assert.Equal(stepsWhenStopped, steps);
             Assert.True(invoked);
+        }
+
+        /// <summary>
+        /// A UI element saved as Kindling, as a Symbol's actor is, comes back with its dropdown's
+        /// selection and its layout group's padding.
+        /// </summary>
+        [Fact]
+        public void AKindlingKeepsADropdownsSelectionAndALayoutGroupsPadding()
+        {
+            var panel = new GameObject("Panel", typeof(RectTransform));
+            var dropdown = panel.AddComponent<TMP_Dropdown>();
+            dropdown.options = new List<TMP_Dropdown.OptionData> { new("A"), new("B"), new("C") };
+            dropdown.value = 2;
+            var row = new GameObject("Row", typeof(RectTransform));
+            row.transform.SetParent(panel.transform, false);
+            row.AddComponent<HorizontalLayoutGroup>().padding = new RectOffset(1, 2, 3, 4);
+            var parent = new GameObject("Parent", typeof(RectTransform));
+            try
+            {
+                Transform copy = KindlingUtils.LoadJson(new Kindling(panel).ToJson(), parent.transform);
+
+                Assert.Equal(2, copy.GetComponent<TMP_Dropdown>().value);
+                RectOffset padding = copy.Find("Row").GetComponent<HorizontalLayoutGroup>().padding;
+                Assert.Equal((1, 2, 3, 4), (padding.left, padding.right, padding.top, padding.bottom));
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(panel);
+                UnityEngine.Object.DestroyImmediate(parent);
+            }
         }
     }
 }

@@ -574,16 +574,16 @@ namespace ValdeDor.Builder.UI.NodeGraph
                 Name = displayName,
             };
 
-            chapterUI.SubGraphs.Add(subGraph);
-
-            BuilderUIUtility.RecordCreation(subGraph);
-
-            // A null prefab keeps the prefab set earlier. This assignment comes after Add, so the
-            // element created for this sub-graph uses the prefab that was current before.
+            // A null prefab keeps the prefab set earlier. This assignment comes before Add, so the
+            // element created for this sub-graph uses the prefab passed for it.
             if (stepNodePrefab != null)
             {
                 _stepElementPrefab = stepNodePrefab;
             }
+
+            chapterUI.SubGraphs.Add(subGraph);
+
+            BuilderUIUtility.RecordCreation(subGraph);
 
             SubGraphCreated?.Invoke(subGraph);
 

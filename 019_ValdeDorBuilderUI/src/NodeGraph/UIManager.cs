@@ -201,13 +201,15 @@ namespace ValdeDor.Builder.UI.NodeGraph
                 return connected;
             }
 
-            // The undo entry is recorded before the connection is attempted, so an entry is added
-            // even when RequestConnectionInternal returns false.
-            UndoManager.RecordChange("Connect nodes", new Command(
-                () => RequestConnectionInternal(a, b),
-                () => RequestDisconnectionInternal(a, b)));
+            // The undo entry is recorded only when the connection is made, so a refused pair (one
+            // already linked, say) leaves no entry whose undo would remove an older link.
+            bool made = RequestConnectionInternal(a, b);
+            if (made)
+                UndoManager.RecordChange("Connect nodes", new Command(
+                    () => RequestConnectionInternal(a, b),
+                    () => RequestDisconnectionInternal(a, b)));
 
-            return RequestConnectionInternal(a, b);
+            return made;
         }
 
         private static bool RequestConnectionInternal(IConnection a, IConnection b)

@@ -33,7 +33,7 @@ namespace ValdeDor.Common.Ember
                 switch (value)
                 {
                     case Vector2 vector2:
-                        outputValue = Minify(vector2);
+                        outputValue = Minify((Vector3) vector2);
                         break;
                     case Vector3 vector3:
                         outputValue = Minify(vector3);
@@ -291,6 +291,11 @@ namespace ValdeDor.Common.Ember
             return new ValString($"({v3.x}, {v3.y}, {v3.z})");
         }
 
+        public static ValString Minify(this Vector4 v4)
+        {
+            return new ValString($"({v4.x}, {v4.y}, {v4.z}, {v4.w})");
+        }
+
         public static Vector4 DeMinifyVector4(this ValString s)
         {
             var str = s.value.Trim();
@@ -440,9 +445,12 @@ namespace ValdeDor.Common.Ember
             return map;
         }
 
+        /// <summary>
+        /// Written as a hex code, which DeMinifyColor32 reads back.
+        /// </summary>
         public static ValString Minify(this Color32 color)
         {
-            return new ValString(color.ToString());
+            return new ValString($"#{color.r:X2}{color.g:X2}{color.b:X2}{color.a:X2}");
         }
 
         public static Color32 DeMinifyColor32(this ValString valString)
@@ -1246,14 +1254,41 @@ namespace ValdeDor.Common.Ember
 
         private static async void GET(HttpClient client, string url, string key)
         {
-            var response = await client.GetAsync(url);
-            await ConvertResponseToValMap(response, key);
+            try
+            {
+                var response = await client.GetAsync(url);
+                await ConvertResponseToValMap(response, key);
+            }
+            catch (Exception e)
+            {
+                SetRestQueryFailed(key, e);
+            }
         }
 
         private static async void POST(HttpClient client, string url, HttpContent content, string key)
         {
-            var response = await client.PostAsync(url, content);
-            await ConvertResponseToValMap(response, key);
+            try
+            {
+                var response = await client.PostAsync(url, content);
+                await ConvertResponseToValMap(response, key);
+            }
+            catch (Exception e)
+            {
+                SetRestQueryFailed(key, e);
+            }
+        }
+
+        /// <summary>
+        /// A request that throws (no network, a time-out) still ends its query, with the failure
+        /// as its error, so scripts polling the status finish.
+        /// </summary>
+        private static void SetRestQueryFailed(string key, Exception exception)
+        {
+            var resMap = new ValMap();
+            resMap["error"] = new ValString(exception.Message);
+            resMap["isError"] = new ValNumber(1);
+            EmberParser.Instance.SetGlobalValue(key, resMap);
+            activeRestQueries[key] = RestStatus.Done;
         }
 
         private static HttpContent GenerateFormContent(string moduleId, string name, string type,
@@ -1311,18 +1346,31 @@ namespace ValdeDor.Common.Ember
             downloads[key] = DownloadStatus.InProgress;
             
             using var client = new HttpClient();
-            var response = await client.GetAsync(url);
-            
-            var uri = new UriBuilder(url);
-            var info = new FileInfo(uri.Path);
-
-            string filePath = Path.Combine(Application.temporaryCachePath, Path.GetRandomFileName() + info.Extension);
-            var stream = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None);
-            await using (stream)
+            try
             {
-                await response.Content.CopyToAsync(stream);
-                EmberParser.Instance.SetGlobalValue(key, new ValString(filePath));
-                downloads[key] = DownloadStatus.Complete;
+                var response = await client.GetAsync(url);
+                // An error page is not the file: the download ends as an error.
+                if (!response.IsSuccessStatusCode)
+                {
+                    downloads[key] = DownloadStatus.Error;
+                    return;
+                }
+
+                var uri = new UriBuilder(url);
+                var info = new FileInfo(uri.Path);
+
+                string filePath = Path.Combine(Application.temporaryCachePath, Path.GetRandomFileName() + info.Extension);
+                var stream = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None);
+                await using (stream)
+                {
+                    await response.Content.CopyToAsync(stream);
+                    EmberParser.Instance.SetGlobalValue(key, new ValString(filePath));
+                    downloads[key] = DownloadStatus.Complete;
+                }
+            }
+            catch (Exception)
+            {
+                downloads[key] = DownloadStatus.Error;
             }
         }
         

@@ -170,10 +170,12 @@ namespace ValdeDor.Common.Manager.Event
                 return;
             }
 
-            // If the event has no entry at all, this returns without calling
-            // actionOnNoValidSubscribersFound. That callback runs only when listeners exist and
-            // none succeeded.
-            if (!registeredEvents.TryGetValue(eventName, out HashSet<EventListenerResponder> eventResponders)) return;
+            // With no listeners at all, or none that succeed, actionOnNoValidSubscribersFound runs.
+            if (!registeredEvents.TryGetValue(eventName, out HashSet<EventListenerResponder> eventResponders))
+            {
+                actionOnNoValidSubscribersFound?.Invoke();
+                return;
+            }
 
             var numberOfSuccessfulExecutions = 0;
             foreach (EventListenerResponder eventResponder in eventResponders)

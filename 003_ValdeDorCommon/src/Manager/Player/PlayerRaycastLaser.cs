@@ -8,21 +8,22 @@ using UnityEngine;
 namespace ValdeDor.Common.Manager.Player
 {
     /// <summary>
-    /// Laser visibility is shared by all instances through static state and shows only when enabled
-    /// and the camera is not first-person.
+    /// Laser visibility is shared by all instances through static state and shows only when toggled
+    /// on, enabled and the camera is not first-person.
     /// </summary>
     [RequireComponent(typeof(LineRenderer))]
     public class PlayerRaycastLaser : MonoBehaviour
     {
         private static bool _isEnabled = true;
+        private static bool _isToggledOn = true;
         private static bool _isNotFirstPerson = true;
 
         private static readonly List<LineRenderer> _lineRenderers = new List<LineRenderer>();
-        private static bool IsLineRendererEnabled => _isEnabled && _isNotFirstPerson;
+        private static bool IsLineRendererEnabled => _isToggledOn && _isEnabled && _isNotFirstPerson;
 
         public static void ToggleLine()
         {
-            _isEnabled = !_isEnabled;
+            _isToggledOn = !_isToggledOn;
             foreach (var lineRenderer in _lineRenderers)
             {
                 if (lineRenderer == null) continue;
@@ -84,8 +85,8 @@ namespace ValdeDor.Common.Manager.Player
             {
                 return;
             }
-            // Shows the laser only while the player's raycast returns a hit. Because this
-            // overwrites the shared flag every tick, it also undoes a manual ToggleLine.
+            // Shows the laser only while the player's raycast returns a hit. ToggleLine keeps its
+            // own flag, so this tick does not undo it.
             SetVisibleLine(AssetCache.Instance.LoadedPlayer?.Actions.Raycast(true, true) !=
                            null);
         }

@@ -8,7 +8,8 @@ using System.Reflection;
 namespace ValdeDor.Common.Utilities.UI.Data
 {
     /// <summary>
-    /// Newtonsoft JSON serializer, specified to ignore properties.<para/>
+    /// Newtonsoft JSON serializer, specified to ignore properties, except those of RectOffset and
+    /// LayerMask, which hold their values only in properties.<para/>
     /// Saves memory by not including non-existent fields within an <see cref="IComponentSettings"/> object during a JSON deserialization process.
     /// </summary>
     public class IComponentSettingsJsonContractResolver : DefaultContractResolver
@@ -56,7 +57,8 @@ namespace ValdeDor.Common.Utilities.UI.Data
         {
             var prop = base.CreateProperty(member, memberSerialization);
 
-            if (member.MemberType == MemberTypes.Property)
+            if (member.MemberType == MemberTypes.Property && member.DeclaringType != typeof(UnityEngine.RectOffset)
+                && member.DeclaringType != typeof(UnityEngine.LayerMask))
             {
                 prop.ShouldSerialize = _ => false;
             }

@@ -102,9 +102,9 @@ namespace ValdeDor.Common.Utilities.UI.Data
                 dropdown.itemImage = component.transform.Find(ItemImagePath)?.GetComponent<Image>();
             }
 
-            dropdown.value = DefaultValue;
-
             dropdown.options = Options.Select(x => new TMP_Dropdown.OptionData(x)).ToList();
+
+            dropdown.value = DefaultValue;
         }
 
         private string FetchObjectPath(Transform component, Transform childToFind)

@@ -26,6 +26,15 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Symbols
             base.Initialize();
         }
 
+        /// <summary>
+        /// The render texture was created for this viewer, so it is destroyed with it.
+        /// </summary>
+        public override void Destroy()
+        {
+            UnityEngine.Object.Destroy(RenderTexture);
+            base.Destroy();
+        }
+
         // required to override Symbol.Initialize();
         private GameObject ConstructNewActor()
         {

@@ -32,9 +32,27 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Causes
 			}
 		}
 
-		~CauseAttacked()
+		/// <summary>
+		/// Unsubscribes when the cause is destroyed; the player's and colliders' events would keep
+		/// it alive, so a finalizer would never run while they are loaded.
+		/// </summary>
+		public override void Destroy()
 		{
-			Player.Actions.OnAttack -= OnAttacked;
+			var player = Player;
+			if (player != null)
+			{
+				player.Actions.OnAttack -= OnAttacked;
+			}
+			foreach (var c in ((Spark) Spark).Actor.GetCandidateComponentsInChildren<Collider>())
+			{
+				if (((Component) c).TryGetComponent<CompCollision>(out var collision))
+				{
+					collision.OnEnter -= OnCollideEnter;
+					collision.OnExit -= OnCollideExit;
+				}
+			}
+
+			base.Destroy();
 		}
 
 		private void OnAttacked(object sender, EventArgs args)

@@ -45,15 +45,23 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Causes
         }
 
         /// <summary>
-        /// Unsubscription only happens in the finalizer, which the event subscriptions themselves
-        /// keep from running while the player is alive.
+        /// Unsubscribes when the cause is destroyed; the player's events would keep it alive, so a
+        /// finalizer would never run while the player is loaded.
         /// </summary>
-        ~CauseGrabbed()
+        public override void Destroy()
         {
-            Player.Actions.OnGrabOn -= OnGrabOn;
-            Player.Actions.OnGrabOff -= OnGrabOff;
+            // Player is read once and null-checked, since it may already be unloaded during
+            // teardown.
+            var player = Player;
+            if (player != null)
+            {
+                player.Actions.OnGrabOn -= OnGrabOn;
+                player.Actions.OnGrabOff -= OnGrabOff;
+            }
             
             if (_trait != null) _trait.OnValueChanged -= OnGrabbableChanged;
+
+            base.Destroy();
         }
 
         private void OnGrabbableChanged(Trait<bool>.OnValueChangedStruct change)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI.Extensions;
 
@@ -24,16 +25,23 @@ namespace ValdeDor.Common.Assets.Types.Sparks.Elements.Libraries.Traits
         {
             _compAudio = spark.Actor.GetOrAddComponent<CompAudio>();
             CheckIfSourceActive();
-            _compAudio.OnClipsLoaded += _ => CheckIfSourceActive();
+            _compAudio.OnClipsLoaded += OnClipsLoaded;
             // The maximum range default is set on the field directly, so it does not pass through
             // OnSet at construction.
             _value.MaximumRange = 500;
         }
 
-        ~TraitVolumeRange()
+        /// <summary>
+        /// Unsubscribes when the trait is destroyed; the audio component's event would keep it
+        /// alive, so a finalizer would never run while the component exists.
+        /// </summary>
+        public override void Destroy()
         {
-            _compAudio.OnClipsLoaded -= _ => CheckIfSourceActive();
+            _compAudio.OnClipsLoaded -= OnClipsLoaded;
+            base.Destroy();
         }
+
+        private void OnClipsLoaded(IEnumerable<AudioClip> clips) => CheckIfSourceActive();
     
         private void CheckIfSourceActive()
         {
