@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -129,8 +130,8 @@ namespace ValdeDor.Tests
         }
 
         /// <summary>
-        /// Values handed to Ember scripts come back whole: a Vector4 keeps its w, a Color32 its
-        /// channels.
+        /// Values handed to Ember scripts come back whole: a Vector4 keeps its w, even under a
+        /// culture that writes decimal commas, and a Color32 keeps its channels.
         /// </summary>
         [Fact]
         public void MinifiedVectorsAndColoursComeBackWhole()
@@ -138,6 +139,19 @@ namespace ValdeDor.Tests
             Assert.True(MiniScriptUtils.Minify(new Vector4(1f, 2f, 3f, 4f), out var vector));
             Assert.True(MiniScriptUtils.DeMinify(vector, typeof(Vector4), out object vectorBack));
             Assert.Equal(new Vector4(1f, 2f, 3f, 4f), vectorBack);
+
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.True(MiniScriptUtils.Minify(new Vector4(1.5f, -2.25f, 3f, 0.5f), out var fractional));
+                Assert.True(MiniScriptUtils.DeMinify(fractional, typeof(Vector4), out object fractionalBack));
+                Assert.Equal(new Vector4(1.5f, -2.25f, 3f, 0.5f), fractionalBack);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             var colour = new Color32(200, 100, 50, 128);
             Assert.True(MiniScriptUtils.Minify(colour, out var minified));

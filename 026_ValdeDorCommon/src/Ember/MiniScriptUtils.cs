@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -288,12 +289,12 @@ namespace ValdeDor.Common.Ember
 
         public static ValString Minify(this Vector3 v3)
         {
-            return new ValString($"({v3.x}, {v3.y}, {v3.z})");
+            return new ValString(FormattableString.Invariant($"({v3.x}, {v3.y}, {v3.z})"));
         }
 
         public static ValString Minify(this Vector4 v4)
         {
-            return new ValString($"({v4.x}, {v4.y}, {v4.z}, {v4.w})");
+            return new ValString(FormattableString.Invariant($"({v4.x}, {v4.y}, {v4.z}, {v4.w})"));
         }
 
         public static Vector4 DeMinifyVector4(this ValString s)
@@ -304,7 +305,7 @@ namespace ValdeDor.Common.Ember
             var errors = new List<string>();
             if (strArray.Length > 0)
             {
-                if(float.TryParse(strArray[0], out var x))
+                if(float.TryParse(strArray[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x))
                 {
                     v4.x = x;
                 }
@@ -315,7 +316,7 @@ namespace ValdeDor.Common.Ember
             }
             if (strArray.Length > 1)
             {
-                if (float.TryParse(strArray[1], out var y))
+                if (float.TryParse(strArray[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y))
                 {
                     v4.y = y;
                 }
@@ -326,7 +327,7 @@ namespace ValdeDor.Common.Ember
             }
             if (strArray.Length > 2)
             {
-                if (float.TryParse(strArray[2], out var z))
+                if (float.TryParse(strArray[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var z))
                 {
                     v4.z = z;
                 }
@@ -337,7 +338,7 @@ namespace ValdeDor.Common.Ember
             }
             if (strArray.Length > 3)
             {
-                if (float.TryParse(strArray[3], out var w))
+                if (float.TryParse(strArray[3], NumberStyles.Float, CultureInfo.InvariantCulture, out var w))
                 {
                     v4.w = w;
                 }
@@ -994,7 +995,7 @@ namespace ValdeDor.Common.Ember
             {
                 throw new MiniscriptException($"Invalid param key found in param map: origin");
             }
-            if (!float.TryParse(map["x"].ToString(), out var xVal) || !float.TryParse(map["y"].ToString(), out var yVal) || !float.TryParse(map["z"].ToString(), out var zVal))
+            if (!float.TryParse(map["x"].ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var xVal) || !float.TryParse(map["y"].ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var yVal) || !float.TryParse(map["z"].ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var zVal))
             {
                 throw new MiniscriptException($"Invalid param key value found in param map: origin");
             }
@@ -1324,7 +1325,7 @@ namespace ValdeDor.Common.Ember
             
             var resMap = new ValMap();
 
-            bool isError = response.StatusCode != System.Net.HttpStatusCode.OK;
+            bool isError = !response.IsSuccessStatusCode;
             if (isError)
             {
                 resMap["error"] = new ValString(content);

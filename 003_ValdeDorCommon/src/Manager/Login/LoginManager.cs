@@ -40,7 +40,6 @@ namespace ValdeDor.Common.Manager.Login
         /// button has nowhere to go from Login.
         /// </summary>
         [Serializable]
-        [Tooltip("May be null if Guest accounts are not allowed")]
         class SelectAccountTypeSection
         {
             public GameObject Section;
@@ -96,6 +95,7 @@ namespace ValdeDor.Common.Manager.Login
 
         [SerializeField] private LicenseAgreementSection licenseAgreementSection;
 
+        [Tooltip("May be null if Guest accounts are not allowed")]
         [SerializeField] private SelectAccountTypeSection selectAccountSection;
         [SerializeField] private LoginAuthSection loginSection;
         [SerializeField] private RegisterAuthSection registerSection;
